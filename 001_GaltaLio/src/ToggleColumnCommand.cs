@@ -1,0 +1,28 @@
+using System;
+using Eto.Forms;
+
+namespace GaltaLio
+{
+  class ToggleColumnCommand : CheckMenuItem 
+  {
+    private readonly TreeGridView m_tree;
+    private readonly GridColumn m_column;
+
+    internal ToggleColumnCommand(TreeGridView tree, GridColumn column)
+    {
+      m_tree = tree;
+      m_column = column;
+      // The handler is attached once here, so each click flips the column's current visibility.
+      Click += ToggleColumn;
+    }
+
+    public void ToggleColumn(object o, EventArgs e)
+    {
+      // Layout is suspended around the visibility change so the tree relayouts once, after the
+      // column is shown or hidden.
+      m_tree.SuspendLayout();
+      m_column.Visible = !m_column.Visible;
+      m_tree.ResumeLayout();
+    }
+  }
+}

@@ -1,0 +1,12 @@
+using System.Collections.ObjectModel;
+
+namespace Callavo
+{
+	/// <summary>
+	/// A named collection of ColorGroup items.
+	/// </summary>
+	public class ColorGroupCollection : Collection<ColorGroup> 
+	{
+
+	}
+}
