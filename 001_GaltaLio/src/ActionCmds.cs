@@ -53,7 +53,7 @@ namespace GaltaLio
 
 			manager.ActionGroups.Add(action);
 			manager.RegisterAccessories(action);
-			record.Store(storeLinks: true);
+			record.Store(isRedo: true);
 
 			RegisterUndo(doc, "Undo action creation", record);
 
@@ -181,7 +181,7 @@ namespace GaltaLio
 				}
 			}
 
-			record.Store(storeLinks: true);
+			record.Store(isRedo: true);
 			ActionGroupsPanel.UpdatePanel(doc);
 			RegisterUndo(doc, "Undo action edit", record);
 			return Result.Success;
@@ -259,7 +259,7 @@ namespace GaltaLio
 
 			manager.ReevaluateAllActions(doc);
 
-			record.Store(storeLinks: true);
+			record.Store(isRedo: true);
 			ActionGroupsPanel.UpdatePanel(doc);
 			RegisterUndo(doc, "Undo action refresh", record);
 			return Result.Success;
@@ -313,7 +313,7 @@ namespace GaltaLio
 				manager.ActionGroups.RemoveAt(index);
 			}
 
-			record.Store(storeLinks: true);
+			record.Store(isRedo: true);
 			RegisterUndo(doc, "Undo action deletion", record);
 			return Result.Success;
 		}

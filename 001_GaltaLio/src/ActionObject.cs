@@ -15,6 +15,14 @@ namespace GaltaLio
         public ActionObject Original { get; set; } = null;
         public bool IsReplacing { get; set; } = false;
 
+        /// <summary>
+        /// The geometry of the document object with this id, or null when it is missing or of another type.
+        /// </summary>
+        public T GetGeometry<T>(Rhino.RhinoDoc doc) where T : GeometryBase
+        {
+            return doc.Objects.FindId(Id)?.Geometry as T;
+        }
+
         public bool Equals(ActionObject other)
         {
             return this.Id == other.Id;

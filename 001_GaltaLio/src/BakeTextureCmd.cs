@@ -8,7 +8,6 @@ using Rhino.Geometry;
 using Rhino.DocObjects.Custom;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Approx = Callavo.MathUtils.Approximation;
 using Rhino.UI;
 using Rhino.DocObjects;
 using Rhino.Render;

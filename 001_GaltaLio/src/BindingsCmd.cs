@@ -317,7 +317,7 @@ namespace GaltaLio
             {
                 Stitching settings = new Stitching();
                 settings.ThreadDiam = 0.2;
-                settings.Style = Stitching.EStyle.Style_Cyclinder;
+                settings.Style = Stitching.EStyle.Rounded;
                 settings.Pattern = sm.Patterns[StitchingDefaultPatterns.DefaultPatternName];
                 settings.ProjectOnMesh = true;
                 settings.ProjectionMaxDistance = 3;

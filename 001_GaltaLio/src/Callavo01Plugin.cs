@@ -26,7 +26,6 @@ using Line = Rhino.Geometry.Line;
 using Point = Rhino.Geometry.Point;
 using Eto.Forms;
 using GroupBox = Eto.Forms.GroupBox;
-using CallavoCommon;
 
 namespace GaltaLio
 {

@@ -107,7 +107,7 @@ namespace GaltaLio
                 currIndex = 0;
             }
 
-            var style = Settings.GetEnumValue(StyleKey, Stitching.EStyle.ThreadDepth);
+            var style = Settings.GetEnumValue(StyleKey, Stitching.EStyle.Rounded);
             bool project = Settings.GetBool(ProjectKey, false);
             double diam = Settings.GetDouble(DiameterKey, 0.250);
             double maxdist = Settings.GetDouble(MaxDistanceKey, 2.0);

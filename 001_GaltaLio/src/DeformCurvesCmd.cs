@@ -202,11 +202,11 @@ namespace GaltaLio
 
       public Remapper CreateRemapper()
       {
-        var remapper = new Remapper(Tolerance: RemapTolerance, EdgeLen: (float)RemapperEdgeLen);
+        var remapper = new Remapper(tolerance: RemapTolerance, segmentLength: (float)RemapperEdgeLen);
         // The remapped curve should probably not be smoothed
         remapper.SetSmooth(false);
-        // This has to be Strategy.OldAndNew, cannot remap using the mesh and pts as verts right now!
-        remapper.SetStrategy(Remapper.Strategy.OldAndNew);
+        // This has to be Strategy.Skinning (old and new mesh), cannot remap using the mesh and pts as verts right now!
+        remapper.SetStrategy(Remapper.Strategy.Skinning);
         // Curves are mapped from the transformed mesh to the deformed one, so both meshes must be
         // current before this is built.
         remapper.SetSourceMesh(TransformedMesh);

@@ -124,6 +124,24 @@ namespace GaltaLio
             return false;
         }
 
+        /// <summary>
+        /// True when every object carries a digital-texture modifier equal to the first one's; mods
+        /// then holds them in the objects' order.
+        /// </summary>
+        public static bool FindDigitalTexturesMods(List<RhinoObject> objects, out List<IDTmodifier> mods)
+        {
+            mods = new List<IDTmodifier>();
+            foreach (var obj in objects)
+            {
+                if (!FindDigitalTextureMod<IDTmodifier>(ModifierStack.Get(obj), out var mod))
+                    return false;
+                if (mods.Count > 0 && !mods[0].IsEqualTo(mod))
+                    return false;
+                mods.Add(mod);
+            }
+            return mods.Count > 0;
+        }
+
         public static List<Curve> RepeatCurvesOnCanvas(double canvasSize, double moduleW, double moduleH, List<Curve> curves)
         {
             return RepeatCurvesOnRectangle(new BoundingBox(Point3d.Origin, new Point3d(canvasSize, canvasSize, 0)), moduleW, moduleH, curves, out _);

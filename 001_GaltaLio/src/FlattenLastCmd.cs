@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using CallavoKernel.Rhino7;
 using Callavo;
-using Callavo.UnwrapUtils;
+using static Callavo.UnwrapUtils;
 using AutoMesh;
 using Rhino;
 using Rhino.Commands;

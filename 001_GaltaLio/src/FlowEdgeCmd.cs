@@ -1,5 +1,4 @@
 using Callavo;
-using Callavo.NativeOps;
 using Rhino;
 using Rhino.Collections;
 using Rhino.Commands;
@@ -17,7 +16,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Timers;
-using GaltaLio.ExceptionSafeCommands;
 
 namespace GaltaLio
 {

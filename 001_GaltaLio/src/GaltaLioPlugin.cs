@@ -240,7 +240,7 @@ namespace GaltaLio
 				// version, so the same version may be offered again.
 				if (choice == YakUtils.UpdateOption.NeverAsk)
 				{
-					this.Settings.SetInteger(UpdateKey, (int)YakUtils.UpdateOption.AskForUpdateAtStartup);
+					this.Settings.SetInteger(UpdateKey, (int)YakUtils.UpdateOption.AlwaysAskForUpdates);
 					return;
 				}
 				this.Settings.SetString(LastVersionKey, currentVersion);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CallavoKernel.Rhino7;
 using Callavo;
 using Rhino;
 using Rhino.Commands;

@@ -9,10 +9,8 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using Callavo;
-using Approx = Callavo.MathUtils.Approximation;
 using Eto.Forms;
 using Eto.Drawing;
-using Callavo.UI;
 
 namespace GaltaLio
 {

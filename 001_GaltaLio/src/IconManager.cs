@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using System.Collections.Generic;
-using P = CallavoProtobuf.ObjectInfo;
 
 namespace GaltaLio
 {

@@ -117,7 +117,7 @@ namespace GaltaLio
 
         LacesConstraint.EContraintType constraintType = (LacesConstraint.EContraintType)m_data.TypeConstraint;
         
-        if (constraintType== LacesConstraint.EContraintType.TunnelPoints)
+        if (constraintType== LacesConstraint.EContraintType.Tunnel)
         {
           // A straight tunnel is previewed only after its start point is picked. It runs from that
           // point to the cursor.
@@ -147,7 +147,7 @@ namespace GaltaLio
             }
           }
         }
-        else if (constraintType == LacesConstraint.EContraintType.CurvedTunnelPoints)
+        else if (constraintType == LacesConstraint.EContraintType.CurvedTunnel)
         {
           if (m_points.Count == 1)
           {
@@ -626,7 +626,7 @@ namespace GaltaLio
                   doc.Views.Redraw();
                 } 
                 break;
-              case LacesConstraint.EContraintType.TunnelPoints:
+              case LacesConstraint.EContraintType.Tunnel:
                  
                 // A straight tunnel needs two picks. The first is stored together with its normal,
                 // and the second builds the tunnel.
@@ -650,7 +650,7 @@ namespace GaltaLio
                   cgp.Points.Clear();
                 }
                 break;
-              case LacesConstraint.EContraintType.CurvedTunnelPoints:
+              case LacesConstraint.EContraintType.CurvedTunnel:
                 // A curved tunnel needs three picks: the centre, the start and the end.
                 if (cgp.Points.Count == 0)
                 {
@@ -809,10 +809,10 @@ namespace GaltaLio
         case LacesConstraint.EContraintType.Eyelet:
           gp.SetCommandPrompt(I18n.Tr("Select the location of eyelet"));
           break;
-        case LacesConstraint.EContraintType.TunnelPoints:
+        case LacesConstraint.EContraintType.Tunnel:
           gp.SetCommandPrompt(I18n.Tr("Select the start point for tunnel"));
           break;
-        case LacesConstraint.EContraintType.CurvedTunnelPoints:
+        case LacesConstraint.EContraintType.CurvedTunnel:
           gp.SetCommandPrompt(I18n.Tr("Select the center point for curved tunnel"));
           break;
       } 

@@ -120,7 +120,7 @@ namespace GaltaLio
             Polyline pl = null;
             // The user profile is asked for only after the settings are saved, so a failed pick
             // still keeps the new dimensions for the next run.
-            if (data.TypeProfile == LaceCreationData.ETypeProfile.UserProfile)
+            if (data.TypeProfile == LaceCreationData.ETypeProfile.User)
             {
                 pl = LacesUtils.GetUserProfile(doc);
                 if (pl == null)
@@ -170,7 +170,7 @@ namespace GaltaLio
             }
             // Only the naked-coating profile passes false to the SubD modifier step; every other
             // profile passes true.
-            bool bFalseInNAKED_COAT = data.TypeProfile != LaceCreationData.ETypeProfile.ShoeLacesNakedCoating;
+            bool bFalseInNAKED_COAT = data.TypeProfile != LaceCreationData.ETypeProfile.FlatZero;
             // All pieces share one attribute set, so they land on the same output layer and carry
             // the same name.
             ObjectAttributes atts = CreateOutputAttributes(doc, null, "");

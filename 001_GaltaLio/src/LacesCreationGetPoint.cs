@@ -8,7 +8,6 @@ using Rhino.Runtime;
 using System;
 using System.Collections.Generic;
 using Rhino.Commands;
-using Callavo.IO;
 using System.Drawing;
 using Eto.Forms;
 using Rhino.UI.Gumball;
@@ -43,7 +42,7 @@ namespace GaltaLio
         /// <summary>
         /// Chosed extreity of the constraint under the mouse cursor
         /// </summary>
-        LacesConstraint.EPosition m_constraintPosition = LacesConstraint.EPosition.None;
+        LacesConstraint.EPosition m_constraintPosition = LacesConstraint.EPosition.Unset;
 
         /// <summary>
         /// Final constraints path
@@ -113,7 +112,7 @@ namespace GaltaLio
                 // Reset before scanning so a click that hits no arrow leaves the constraint null;
                 // the caller only records a selection when Item1 is non-null.
                 m_constraintIntersection = null;
-                m_constraintPosition = LacesConstraint.EPosition.Start;
+                m_constraintPosition = LacesConstraint.EPosition.Outside;
                 List<LacesConstraint> constraints = m_lacesObjects.LacesConstraints;
                 foreach (var constraint in constraints)
                 {
@@ -142,10 +141,10 @@ namespace GaltaLio
                             if (intersect)
                             {
                                 m_constraintIntersection = constraint;
-                                // Gateway line 0 maps to the Start end and every other line to
-                                // End; this must match the red and blue arrow colours drawn in the
+                                // Gateway line 0 maps to the Outside end and every other line to
+                                // Inside; this must match the red and blue arrow colours drawn in the
                                 // preview.
-                                m_constraintPosition = i == 0 ? LacesConstraint.EPosition.Start : LacesConstraint.EPosition.End;
+                                m_constraintPosition = i == 0 ? LacesConstraint.EPosition.Outside : LacesConstraint.EPosition.Inside;
                                 // Only the inner loop stops, so a later constraint that is also
                                 // hit still overwrites this one: the last constraint in list order
                                 // wins.
@@ -170,10 +169,10 @@ namespace GaltaLio
 
             if (m_lacesObjects != null)
             {
-                // Unlike the mouse-down state, hover starts at None, so a miss adds no hovered
+                // Unlike the mouse-down state, hover starts at Unset, so a miss adds no hovered
                 // segment to the preview.
                 LacesConstraint tmpConstraintIntersection = null;
-                LacesConstraint.EPosition tmpConstraintPosition = LacesConstraint.EPosition.None;
+                LacesConstraint.EPosition tmpConstraintPosition = LacesConstraint.EPosition.Unset;
 
                 List<LacesConstraint> constraints = m_lacesObjects.LacesConstraints;
                 foreach (var constraint in constraints)
@@ -212,9 +211,9 @@ namespace GaltaLio
                             if (intersect)
                             {
                                 tmpConstraintIntersection = constraint;
-                                tmpConstraintPosition = i == 0 ? LacesConstraint.EPosition.Start : LacesConstraint.EPosition.End;
-                                // A hovered arrow turns yellow; otherwise red marks the Start end
-                                // and blue the End end.
+                                tmpConstraintPosition = i == 0 ? LacesConstraint.EPosition.Outside : LacesConstraint.EPosition.Inside;
+                                // A hovered arrow turns yellow; otherwise red marks the Outside end
+                                // and blue the Inside end.
                                 e.Display.DrawArrow(ll, Color.Yellow, 20, 0);
                             }
                             else

@@ -911,7 +911,7 @@ namespace GaltaLio
 			LaceCreationData lcd = new LaceCreationData();
 			lcd.Width = Settings.GetDouble("lace-create-dimension", 2.0);
 			lcd.Thickness = Settings.GetDouble("lace-create-thickness", 1.0);
-			lcd.TypeProfile = (LaceCreationData.ETypeProfile)Settings.GetInteger("lace-create-typeprofile", (int)LaceCreationData.ETypeProfile.Basic);
+			lcd.TypeProfile = (LaceCreationData.ETypeProfile)Settings.GetInteger("lace-create-typeprofile", (int)LaceCreationData.ETypeProfile.Round);
 			lcd.ExtremitiesIndex = Settings.GetInteger("lace-create-buildextremities", 0);
 			lcd.PiecesInContraints = Settings.GetBool("lace-create-inconstraints", true);
 			lcd.ConvertToSubD = Settings.GetBool("lace-create-convertsubd", false);

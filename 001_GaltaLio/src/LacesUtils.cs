@@ -26,7 +26,7 @@ namespace GaltaLio
 
                 using (var positionOption = new GetOption())
                 {
-                    positionOption.AddOptionEnumList<Callavo.LacesConstraint.EPosition>(Callavo.I18n.RhinoTr("Position"), Callavo.LacesConstraint.EPosition.Start);
+                    positionOption.AddOptionEnumList<Callavo.LacesConstraint.EPosition>(Callavo.I18n.RhinoTr("Position"), Callavo.LacesConstraint.EPosition.Outside);
                     positionOption.AcceptNothing(true);
 
                     GetResult get_rc = loop.Get();
@@ -346,7 +346,7 @@ namespace GaltaLio
                 case LaceCreationData.ETypeProfile.FlatZero:
                     laceProfile.SetFlatZero(m_data.Width);
                     break;
-                case LaceCreationData.ETypeProfile.UserProfile:
+                case LaceCreationData.ETypeProfile.User:
                     laceProfile.SetUserSection(m_data.UserProfile);
                     break;
             }

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Google.Protobuf;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -12,25 +11,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using Eto.Serialization.Xaml;
 using Callavo;
-using static GaltaLio.PinsAndPolygonsGumball;
-using P = CallavoProtobuf.ObjectInfo;
-using GroupFbx = CallavoProtobuf.ObjectInfo.GroupFbx;
 using Color = Eto.Drawing.Color;
 using Mesh = Rhino.Geometry.Mesh;
-using GaltaLio.Utils;
-using static GaltaLio.AllPurposeDlg;
 using Rhino.Input.Custom;
-using static GaltaLio.ProjectSettingCmd;
-using Callavo.Utils;
 using System.Windows.Input;
-using static GaltaLio.VerticesRecord;
 using static GaltaLio.MenuCommand;
 using Rhino.Display;
 using Rhino.Input;
 using static GaltaLio.UvUtils;
-using Callavo.OfflineLayouting;
 
 namespace GaltaLio
 {

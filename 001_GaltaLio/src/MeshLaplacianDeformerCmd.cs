@@ -379,7 +379,7 @@ namespace GaltaLio
           int[] vertexIndices = null;
           int[] colorStart = null;
           int manipulatorStart = -1;
-          m_deformer.GetVerticesInfo(ref vertexIndices, ref colorStart, ref manipulatorStart);
+          m_deformer.GetVerticesInfo(out vertexIndices, out colorStart, out manipulatorStart);
 
           // Entries before manipulatorStart move with the current transform (white); the rest stay
           // at their input positions (red).

@@ -1,5 +1,4 @@
 using Callavo;
-using Callavo.Modifiers;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;

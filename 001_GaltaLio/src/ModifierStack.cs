@@ -25,7 +25,7 @@ namespace GaltaLio
         //  Constants
         private const double k_UVsTransferDistance = 50;
         private const int k_subDivisions = 3;
-        private const TextureUtils.TransferMethod k_transferMethod = TextureUtils.TransferMethod.Normal;
+        private const TextureUtils.TransferMethod k_transferMethod = TextureUtils.TransferMethod.RayCast;
 
         /// <summary>
         /// Flag to force usage of limit surface when converting to mesh
@@ -89,7 +89,7 @@ namespace GaltaLio
         {
             var record = m_lastUndoRecord;
             
-            m_lastUndoRecord.Store(storeCurrentState: true);
+            m_lastUndoRecord.Store(isRedo: true);
             m_lastUndoRecord = null;
 
             return record;

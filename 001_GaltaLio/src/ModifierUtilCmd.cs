@@ -1,4 +1,3 @@
-using CallavoKernel.Utils.Modifiers;
 using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
@@ -13,7 +12,6 @@ using System.Drawing;
 using System.IO;
 using Callavo;
 using static Callavo.TextureUtils;
-using CallavoKernel;
 using Mesh = Rhino.Geometry.Mesh;
 
 namespace GaltaLio
@@ -792,7 +790,7 @@ namespace GaltaLio
                 }
 
                 mod.Distance = distance.CurrentValue;
-                mod.Method = mode.CurrentValue ? TransferMethod.Raycast : TransferMethod.Distance;
+                mod.Method = mode.CurrentValue ? TransferMethod.RayCast : TransferMethod.Distance;
             }
         }
 

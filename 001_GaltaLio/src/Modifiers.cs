@@ -272,7 +272,7 @@ namespace GaltaLio
 
 			// try update UV channel if needed
 
-			var data = new TextureUtils.TransferUvsData( TextureUtils.TransferMethod.Sample, input, m, 50.0 );
+			var data = new TextureUtils.TransferUvsData( TextureUtils.TransferMethod.Distance, input, m, 50.0 );
 			// UVs are transferred even when Reduce failed. The mesh's coordinates are replaced
 			// only if the transfer succeeds, and otherwise they stay as duplicated.
 			if( TextureUtils.TransferUvs( data, false, out var outUvs, out var error ) )

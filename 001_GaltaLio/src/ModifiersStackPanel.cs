@@ -402,7 +402,7 @@ namespace GaltaLio
 
         void OnApplyToLimitSrfClicked(object sender, EventArgs e)
         {
-            ModifierOps op = m_applyToLimitSrfBttn.Checked ? ModifierOps.ApplyToLimitSrfOn : ModifierOps.ApplyToLimitSrfOff;
+            ModifierOps op = m_applyToLimitSrfBttn.Checked ? ModifierOps.ApplyToLimitSrf : ModifierOps.ApplyToControlNet;
             ModifierCommand cmd = new ModifierCommand { ObjectId = m_currId, Operation = op };
             cmd.Execute();
         }

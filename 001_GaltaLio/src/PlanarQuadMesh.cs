@@ -8,10 +8,8 @@ using Rhino.Input.Custom;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 
-using Callavo.Meshing;
 
 using static Callavo.I18n;
-using static Callavo.FlexPhase.ParallelUtils;
 
 namespace GaltaLio
 {

@@ -53,7 +53,7 @@ namespace GaltaLio
             set { m_source = value; }
         }
 
-        private Remapper.Strategy m_strategy = Remapper.Strategy.UVMap;
+        private Remapper.Strategy m_strategy = Remapper.Strategy.UvMap;
         private bool m_smooth = true;
         private double m_tolerance = 0.02;
         private float m_curveTolerance = 5.0f;
@@ -365,9 +365,9 @@ namespace GaltaLio
             stratCombo.Items.Add(I18n.Tr("Skinning"));
 
             // Any strategy other than these two leaves the drop-down with no selection.
-            if (m_strategy == Remapper.Strategy.UVMap)
+            if (m_strategy == Remapper.Strategy.UvMap)
                 stratCombo.SelectedIndex = 0;
-            else if (m_strategy == Remapper.Strategy.Skinn)
+            else if (m_strategy == Remapper.Strategy.Skinning)
                 stratCombo.SelectedIndex = 1;
 
             stratCombo.SelectedIndexChanged += (s, e) =>
@@ -377,8 +377,8 @@ namespace GaltaLio
                     // and 1 is Skinning.
                     switch (stratCombo.SelectedIndex)
                     {
-                        case 0: m_strategy = Remapper.Strategy.UVMap; break;
-                        case 1: m_strategy = Remapper.Strategy.Skinn; break;
+                        case 0: m_strategy = Remapper.Strategy.UvMap; break;
+                        case 1: m_strategy = Remapper.Strategy.Skinning; break;
                     }
                 });
 
@@ -564,7 +564,7 @@ namespace GaltaLio
                     srcMesh.Vertices.Count == tarMesh.Vertices.Count &&
                     srcMesh.Faces.Count == tarMesh.Faces.Count)
                 {
-                    m_strategy = Remapper.Strategy.Skinn;
+                    m_strategy = Remapper.Strategy.Skinning;
                 }
                 Source = new ActionObject { Id = srcObjId.ObjectId };
                 Target = new ActionObject { Id = tarObjId.ObjectId };

@@ -167,7 +167,7 @@ namespace GaltaLio
       }
 
 
-      var strategy = strategyChoices.CurrentValue ? (int)Remapper.Strategy.Skinning : (int)Remapper.Strategy.UVMap;
+      var strategy = strategyChoices.CurrentValue ? (int)Remapper.Strategy.Skinning : (int)Remapper.Strategy.UvMap;
 
       var newgeos = RemapObjects(sourceUvMesh, targetUvMesh, toleranceOption.CurrentValue, edgeLength.CurrentValue, smoothToggle.CurrentValue, strategy, objectsToRemap, uvmeshes);
 

@@ -140,7 +140,7 @@ namespace GaltaLio
             if (input.TextureCoordinates.Count > 0)
             {
                 var ctx = new TextureUtils.TransferUvsData
-                    (TextureUtils.TransferMethod.RayCasting, input, output_mesh, 50.0);
+                    (TextureUtils.TransferMethod.RayCast, input, output_mesh, 50.0);
                 // Cleared before the transfer, so if the transfer fails the output ends up with no
                 // texture coordinates at all.
                 output_mesh.TextureCoordinates.Clear();

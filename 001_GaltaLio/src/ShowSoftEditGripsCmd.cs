@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Callavo;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;

@@ -33,7 +33,7 @@ namespace GaltaLio
         /// </summary>
         private const double k_UVsTransferDistance = 50;
         private const int k_subDivisions = 3;
-        private const TextureUtils.TransferMethod k_transferMethod = TextureUtils.TransferMethod.DistanceBased;
+        private const TextureUtils.TransferMethod k_transferMethod = TextureUtils.TransferMethod.Distance;
 
         #endregion
 

@@ -1,3 +1,4 @@
+using Callavo;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;

@@ -218,7 +218,7 @@ namespace GaltaLio
 
             foreach(var kvp in m_data.SectionLines)
             {
-                string typeLbl = kvp.Value.Type == ESectionType.CROSS ? m_crossSectionLbl : m_polylineSectionLbl;
+                string typeLbl = kvp.Value.Type == ESectionType.Cross ? m_crossSectionLbl : m_polylineSectionLbl;
                 var newItem = new SectionLineGridItem(kvp.Value.Name, typeLbl, kvp.Key);
                 m_sectionsDataStore.Add(newItem);
             }
@@ -238,14 +238,14 @@ namespace GaltaLio
             // Events are already muted, but the flag also blocks any handler hooked up before this
             // point.
             m_inhibitEvents = true;
-            m_rightBttn.Checked = m_data.Side == EToolingSide.RIGHT;
-            m_leftBttn.Checked = m_data.Side == EToolingSide.LEFT;
+            m_rightBttn.Checked = m_data.Side == EToolingSide.Right;
+            m_leftBttn.Checked = m_data.Side == EToolingSide.Left;
             //auto join settings
             m_autoJoinCheckBox.Checked = m_data.AutoJoin;
             m_joinDistanceTextBox.Value = m_data.AutoJoinTol;
-            m_joinAllRadio.Checked = m_data.AutoJoinType == EAutoJoin.ALL;
-            m_joinByLayerRadio.Checked = m_data.AutoJoinType == EAutoJoin.BY_LAYER;
-            m_joinByGroupRadio.Checked = m_data.AutoJoinType == EAutoJoin.BY_GROUP;
+            m_joinAllRadio.Checked = m_data.AutoJoinType == EAutoJoin.All;
+            m_joinByLayerRadio.Checked = m_data.AutoJoinType == EAutoJoin.ByLayer;
+            m_joinByGroupRadio.Checked = m_data.AutoJoinType == EAutoJoin.ByGroup;
             // Called directly because the auto-join CheckedChanged handler is not wired yet.
             UpdateJointTabControls(m_data.AutoJoin);
             m_inhibitEvents = false;
@@ -497,20 +497,20 @@ namespace GaltaLio
             m_data.SectionLines.Clear();
             foreach(var itm in m_sectionsDataStore)
             {
-                ESectionType type = itm.Type == m_crossSectionLbl ? ESectionType.CROSS : ESectionType.LONGITUDINAL;
+                ESectionType type = itm.Type == m_crossSectionLbl ? ESectionType.Cross : ESectionType.Polyline;
                 m_data.SectionLines[itm.Id] = new SectionLine(itm.Name, type, null);
             }
-            m_data.Side = m_rightBttn.Checked ? EToolingSide.RIGHT : EToolingSide.LEFT;
+            m_data.Side = m_rightBttn.Checked ? EToolingSide.Right : EToolingSide.Left;
             m_data.UpsideDown = m_upsideDownCheckBox.Checked.GetValueOrDefault();
             m_data.PaperType = GetPaperTypeFromList();
             m_data.AutoJoin = m_autoJoinCheckBox.Checked.GetValueOrDefault();
             m_data.AutoJoinTol = m_joinDistanceTextBox.Value;
             // ALL is the fallback when neither of the other radios is checked.
-            m_data.AutoJoinType = EAutoJoin.ALL;
+            m_data.AutoJoinType = EAutoJoin.All;
             if (m_joinByLayerRadio.Checked)
-                m_data.AutoJoinType = EAutoJoin.BY_LAYER;
+                m_data.AutoJoinType = EAutoJoin.ByLayer;
             else if (m_joinByGroupRadio.Checked)
-                m_data.AutoJoinType = EAutoJoin.BY_GROUP;
+                m_data.AutoJoinType = EAutoJoin.ByGroup;
             
             // Set before Close so the caller can tell OK apart from Cancel or closing the window.
             DialogResult = true;

@@ -86,7 +86,7 @@ namespace GaltaLio
 
 
             // Last method and distance are kept in settings, starting at Raycast and 5.
-            var method = base.Settings.GetEnumValue(MethodKey, TransferMethod.Raycast);
+            var method = base.Settings.GetEnumValue(MethodKey, TransferMethod.RayCast);
             var distance = base.Settings.GetDouble(DistanceKey, 5);
             if (mode == RunMode.Interactive)
             {

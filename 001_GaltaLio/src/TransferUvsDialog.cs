@@ -70,7 +70,7 @@ namespace GaltaLio
 				case Callavo.TextureUtils.TransferMethod.Distance:
 					m_methDropDown.SelectedIndex = 0;
 					break;
-				case Callavo.TextureUtils.TransferMethod.RayCasting:
+				case Callavo.TextureUtils.TransferMethod.RayCast:
 					m_methDropDown.SelectedIndex = 1;
 					break;
 				case Callavo.TextureUtils.TransferMethod.Topology:
@@ -121,7 +121,7 @@ namespace GaltaLio
 					Method = Callavo.TextureUtils.TransferMethod.Distance;
 					break;
 				case 1:
-					Method = Callavo.TextureUtils.TransferMethod.RayCasting;
+					Method = Callavo.TextureUtils.TransferMethod.RayCast;
 					break;
 				case 2:
 					Method = Callavo.TextureUtils.TransferMethod.Topology;

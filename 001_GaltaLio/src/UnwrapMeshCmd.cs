@@ -12,10 +12,8 @@ using Rhino.Collections;
 using Rhino.UI.Gumball;
 using Rhino.UI;
 using Callavo;
-using Callavo.Utils;
 using Rhino.Render.ChangeQueue;
 using static GaltaLio.UvUtils;
-using static Callavo.ArapDll;
 
 namespace GaltaLio
 {

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Callavo;
-using CallavoKernel.UV;
-using GaltaLio.APIs;
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino;

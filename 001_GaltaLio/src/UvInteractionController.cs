@@ -471,7 +471,7 @@ namespace GaltaLio
                     {
                         m_mouseAction = MouseAction.VertexRotate;
                     }
-                    else if (SelStyle == SelectionStyle.Rectangle)
+                    else if (SelStyle == SelectionStyle.Rect)
                     {
                         m_mouseAction = MouseAction.RectSelection;
                         if (SelVertices == SelectionVertices.Island)

@@ -119,13 +119,13 @@ namespace GaltaLio
             methodCombo.Items.Add(I18n.Tr("Distance based"));
             methodCombo.Items.Add(I18n.Tr("Raycasting"));
             // Any method other than DistanceBased shows as Raycasting, index 1.
-            methodCombo.SelectedIndex = m_method == TransferMethod.DistanceBased ? 0 : 1;
+            methodCombo.SelectedIndex = m_method == TransferMethod.Distance ? 0 : 1;
             methodCombo.SelectedIndexChanged += (s, e) =>
             {
                 if (methodCombo.SelectedIndex == 0)
-                    m_method = TransferMethod.DistanceBased;
+                    m_method = TransferMethod.Distance;
                 else
-                    m_method = TransferMethod.Raycast;
+                    m_method = TransferMethod.RayCast;
 
                 Refresh(ModifierOps.Refresh);
             };

@@ -1,5 +1,5 @@
 using Callavo;
-using Callavo.UnwrapUtils;
+using static Callavo.UnwrapUtils;
 using Rhino;
 using Rhino.Collections;
 using Rhino.DocObjects;
@@ -710,7 +710,7 @@ namespace GaltaLio
                 meshes[i] = meshstorages[i].OriginalMesh;
             }
 
-            var aggregate = MeshUtils.AggregateMeshes(meshes);
+            var aggregate = MeshUtils.AggregateMeshes(meshes, false);
             var flatverts = new List<int>();
 
             // Process to find the selected vertices from the mesh selection

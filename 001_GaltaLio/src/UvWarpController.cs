@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Eto.Drawing;
-using UvUtils = Callavo.UvEditing;
 
 namespace GaltaLio
 {

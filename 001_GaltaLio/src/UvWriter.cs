@@ -4,7 +4,6 @@ using Callavo;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.FileIO;
-using UvUtils = Callavo.UvEditing;
 
 namespace GaltaLio
 {

@@ -118,7 +118,8 @@ namespace GaltaLio
 		{
 			Update = 0,
 			SkipVersion = 1,
-			NeverAsk = 2
+			NeverAsk = 2,
+			AlwaysAskForUpdates = 3
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using Callavo.Applications;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.FileIO;

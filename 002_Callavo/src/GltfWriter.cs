@@ -1,4 +1,3 @@
-using TelnoVex.Rhino7;
 using Eto.Drawing;
 using Rhino;
 using Rhino.DocObjects;

@@ -314,5 +314,23 @@ namespace Callavo
       m_flippedSection = new PolylineCurve(pl);
       m_profileFoldable = false;
     }
+
+    internal void Read(Rhino.Collections.ArchivableDictionary dict)
+    {
+      m_lacesObjectId = dict.GetGuid("objectId", Guid.Empty);
+      m_section = dict.TryGetValue("section", out object section) ? section as Curve : null;
+      m_flippedSection = dict.TryGetValue("flippedSection", out object flipped) ? flipped as Curve : null;
+      m_profileFoldable = dict.GetBool("foldable", false);
+    }
+
+    internal void Write(Rhino.Collections.ArchivableDictionary dict)
+    {
+      dict.Set("objectId", m_lacesObjectId);
+      if (m_section != null)
+        dict.Set("section", m_section);
+      if (m_flippedSection != null)
+        dict.Set("flippedSection", m_flippedSection);
+      dict.Set("foldable", m_profileFoldable);
+    }
   }
 }

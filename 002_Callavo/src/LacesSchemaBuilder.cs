@@ -1214,7 +1214,7 @@ namespace Callavo
 
                 LacePieceBuilder builder = new LacePieceBuilder(m_thickness, samples);
 
-                builder.SetExtremityPlanes(piece, lace, addEndClosingSamples: false);
+                builder.SetExtremityPlanes(piece, lace, shrinkOffset: false, smooth: false);
                 Mesh msh = builder.Build(lace, piece.SignNormal);
                 if (msh != null)
                 {

@@ -1,5 +1,4 @@
 using Rhino;
-using TelnoVex.Rhino7;
 using Rhino.DocObjects;
 using Rhino.Commands;
 using Rhino.Geometry;

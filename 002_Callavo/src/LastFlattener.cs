@@ -375,7 +375,7 @@ namespace Callavo
         return null;
       }
       // About one control point per 10 of length, e.g. length 280 gives 28.
-      var resampledCrv = remappedCrv.Rebuild(Convert.ToInt32(remappedCrv.GetLength() * 0.1), 3, true);
+      Curve resampledCrv = remappedCrv.Rebuild(Convert.ToInt32(remappedCrv.GetLength() * 0.1), 3, true);
       if(resampledCrv == null) {
         resampledCrv = remappedCrv;
       }
@@ -428,7 +428,7 @@ namespace Callavo
         bottomCrvSplits = new List<Curve>();
         return null;
       }
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       // Split the object in the two meshes
       var fullRemeshed = Remesh(topCut, 3000, out Mesh fullQuadMesh);
@@ -439,11 +439,11 @@ namespace Callavo
         bottomCrvSplits = new List<Curve>();
         return null;
       }
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       var fstAMP = AreaMassProperties.Compute(splittedMeshes[0]);
       var sndAMP = AreaMassProperties.Compute(splittedMeshes[1]);
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       Mesh lastMesh;
       Mesh bottomMesh;
@@ -459,18 +459,18 @@ namespace Callavo
       bottomMesh = Remesh(bottomMesh, 2000, out Mesh _);
       bottomMesh.UnifyNormals();
       var cuttingPlanes = CreateCuttingPlanes(out bottomCrvSplits);
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       var planQuadrants = lastMesh.Split(cuttingPlanes);
       if (planQuadrants == null || planQuadrants.Length != 2) {
         RhinoApp.WriteLine(I18n.Tr("Cannot split the upper in two sections, check last and heel center"));
         return null;
       }
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       var firstAMP = AreaMassProperties.Compute(planQuadrants[0]);
       var secondAMP = AreaMassProperties.Compute(planQuadrants[1]);
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       Mesh lateral;
       Mesh medial;
@@ -497,7 +497,7 @@ namespace Callavo
         m_meshes[MedialCrvsKey] = lateral;
       }
       m_meshes[BottomCrvsKey] = bottomMesh;
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       StatusBar.HideProgressMeter();
       StatusBar.ShowProgressMeter(0, Iterations * 3, "Flattening...", true, true);
@@ -554,7 +554,7 @@ namespace Callavo
         DetectHardEdges = false
       };
       quadMesh = mesh.QuadRemesh(remeshParams);
-      StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+      StatusBar.UpdateProgressMeter(1, false);
       RhinoApp.Wait();
       if (quadMesh == null) {
         quadMesh = mesh;
@@ -611,7 +611,7 @@ namespace Callavo
         }
         for (int iter = 0; iter < Iterations; iter++) {
           arapResult.Step();
-          StatusBar.UpdateProgressMeter(1, relativeDelta: false);
+          StatusBar.UpdateProgressMeter(1, false);
           RhinoApp.Wait();
         }
       }

@@ -1,4 +1,3 @@
-using Callavo.Applications;
 using Rhino;
 using Rhino.Collections;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Callavo.Collections;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -236,7 +235,7 @@ namespace Callavo
         /// <param name="direction"></param>
         /// <param name="cutoffCrv"></param>
         /// <returns></returns>
-        public static Mesh Project(Mesh mesh, List<Mesh> colliders, Vector3d direction, Curve cutoffCrv = null)
+        public static Mesh Project(this Mesh mesh, List<Mesh> colliders, Vector3d direction, Curve cutoffCrv = null)
         {
             var currentPlane = Plane.Unset;
             cutoffCrv?.TryGetPlane(out currentPlane, 0.1);
@@ -344,7 +343,7 @@ namespace Callavo
         /// <param name="mesh"></param>
         /// <param name="colliders"></param>
         /// <returns></returns>
-        public static Mesh ClosePointProject(Mesh mesh, List<Mesh> colliders)
+        public static Mesh ClosePointProject(this Mesh mesh, List<Mesh> colliders)
         {
             var colliderMesh = new Mesh();
             /*Assemble all colliders in one mesh to limit number of closestPointprojection */
@@ -368,7 +367,7 @@ namespace Callavo
         /// <param name="edgeSmoohting"></param>
         /// <param name="skipAngles"></param>
         /// <returns></returns>
-        public static Mesh CatmulClarkSubdiv(Mesh input, bool edgeSmoohting, bool skipAngles = true)
+        public static Mesh CatmulClarkSubdiv(this Mesh input, bool edgeSmoohting, bool skipAngles = true)
         {
             TopologyInfo topologyInfo;
             if (skipAngles)
@@ -604,7 +603,7 @@ namespace Callavo
             return mesh;
         }
 
-        public static void RemoveFarVertices(Mesh referenceMesh, Mesh otherMesh, double maxDistance)
+        public static void RemoveFarVertices(this Mesh referenceMesh, Mesh otherMesh, double maxDistance)
         {
             var toBeRemoved = new List<int>();
             for (var i = 0; i < otherMesh.Vertices.Count; i++)
@@ -626,7 +625,7 @@ namespace Callavo
         /// <param name="input"></param>
         /// <param name="voxelSize"></param>
         /// <returns></returns>
-        public static Mesh MarchingCube(Mesh input, float voxelSize)
+        public static Mesh MarchingCube(this Mesh input, float voxelSize)
         {
             var vertices = input.Vertices.ToFloatArray();
             var triangles = input.Faces.ToIntArray(true);
@@ -666,7 +665,7 @@ namespace Callavo
         }
 
 
-        public static Mesh ShrinkWrap(Mesh mesh, double voxelSize, bool useSphere = true)
+        public static Mesh ShrinkWrap(this Mesh mesh, double voxelSize, bool useSphere = true)
         {
             var bbox = mesh.GetBoundingBox(true);
             bbox.Inflate(voxelSize);
@@ -786,7 +785,7 @@ namespace Callavo
         }
 
 
-        public static Mesh Thicken(Mesh m, float amount, bool cap, Dictionary<int, float> weightMap = null,
+        public static Mesh Thicken(this Mesh m, float amount, bool cap, Dictionary<int, float> weightMap = null,
             bool flipWhenNegative = true)
         {
             var mesh = m.DuplicateMesh();
@@ -880,7 +879,7 @@ namespace Callavo
         }
 
 
-        public static Mesh MoveVerticesAlongNormal(Mesh m, float amount, Dictionary<int, float> weightMap)
+        public static Mesh MoveVerticesAlongNormal(this Mesh m, float amount, Dictionary<int, float> weightMap)
         {
             var mesh = m.DuplicateMesh();
 
@@ -901,13 +900,13 @@ namespace Callavo
         }
 
 
-        public static Mesh ToMesh(RhinoObject obj)
+        public static Mesh ToMesh(this RhinoObject obj)
         {
             return ToMesh(obj.Geometry);
         }
 
 
-        public static Mesh ToMesh(GeometryBase geom)
+        public static Mesh ToMesh(this GeometryBase geom)
         {
             if (geom == null)
                 return null;
@@ -1945,7 +1944,7 @@ namespace Callavo
             return result;
         }
 
-        public static bool PlanarMeshInsideCurve(Mesh mesh, Curve curve, double tolerance)
+        public static bool PlanarMeshInsideCurve(this Mesh mesh, Curve curve, double tolerance)
         {
             var plane = Plane.WorldXY;
             foreach (var v in mesh.Vertices)
@@ -2058,6 +2057,8 @@ namespace Callavo
             public Mesh OriginalMesh;
 
             public List<OffsetPoint> OffsetPoints = new List<OffsetPoint>();
+
+            public Mesh OffsetMesh(double tol) => MeshUtils.OffsetMesh(this, tol);
         }
 
         public class OffsetPoint

@@ -1,5 +1,4 @@
 using System;
-using AutoMesh;
 using Rhino;
 using Rhino.Geometry;
 

@@ -56,7 +56,7 @@ namespace Callavo
             // straight data whose dash and space values sum to zero, it never does.
             while (curveLengthParameter < curveLength)
             {
-                if (pattern.StitchingType == StitchingPattern.EType.Straight)
+                if (pattern.StitchingType == StitchingPattern.EType.Linear)
                 {
                     // Data is read as (dash, space) pairs, so an odd count makes Data[i + 1] throw
                     // on the last entry.

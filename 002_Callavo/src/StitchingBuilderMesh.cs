@@ -38,7 +38,7 @@ namespace Callavo
             int index = 0;
             while (curveLengthParameter < curveLength)
             {
-                if (pattern.StitchingType == StitchingPattern.EType.Straight)
+                if (pattern.StitchingType == StitchingPattern.EType.Linear)
                 {
                     for (int i = 0; i < pattern.Data.Count; i += 2)
                     {

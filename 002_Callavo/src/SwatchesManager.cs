@@ -1,4 +1,3 @@
-using Callavo.Applications;
 using Rhino;
 using Rhino.UI;
 using System;

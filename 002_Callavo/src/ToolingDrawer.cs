@@ -969,7 +969,7 @@ namespace Callavo
 
         if (l.Geometry.TryGetPolyline(out var poly))
         {
-          if (l.Type == ToolingDrawerData.ESectionType.Axis)
+          if (l.Type == ToolingDrawerData.ESectionType.Cross)
           {
             var orig = poly[0];
             var dir = poly[1] - poly[0];
@@ -1242,7 +1242,7 @@ namespace Callavo
 
             dc.SetLayer(GetEntitiesLayerIndex(LAYER_LINES));
 
-            dc.AddPolyline(poly2);
+            dc.AddPolyline(poly2, false);
 
             dc.TextJustification = (TextJustification.Right | TextJustification.Bottom);
             dc.AddText(sl.Name, poly2.First);
@@ -1839,9 +1839,9 @@ namespace Callavo
               foreach (var polyline in intCurves)
               {
                 polyline.Transform(transform);
-                var curve = new PolylineCurve(polyline);
-                bb.Union(curve.GetBoundingBox(true));
-                listCurves.Add(curve);
+                var sectionCurve = new PolylineCurve(polyline);
+                bb.Union(sectionCurve.GetBoundingBox(true));
+                listCurves.Add(sectionCurve);
               }
             }
           }

@@ -20,7 +20,8 @@ namespace Callavo
             A2 = 2,
             ANSI_C = 3,
             ANSI_D = 4,
-            ANSI_E = 5
+            ANSI_E = 5,
+            A4 = 6
         }
 
         public enum EToolingSide

@@ -207,7 +207,7 @@ namespace LorneVia
             {
                 string letter = char.ConvertFromUtf32('A' + counter).ToString();
                 counter++;
-                ToolingDrawerData.SectionLine lline = new ToolingDrawerData.SectionLine(letter, ToolingDrawerData.ESectionType.Longitudinal, c);
+                ToolingDrawerData.SectionLine lline = new ToolingDrawerData.SectionLine(letter, ToolingDrawerData.ESectionType.Polyline, c);
                 config.SectionLines.Add(System.Guid.NewGuid(), lline);
             }
 

@@ -65,7 +65,7 @@ namespace LorneVia
 
             // A failed fit reports an error yet still outputs whatever starting points the
             // deformer holds.
-            if(!deformer.SetInitialCagePoints(inGeos, ref err))
+            if(!deformer.SetInitialCagePoints(inGeos, out err))
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, err);
 
             outputCageStartingPoints = deformer.CageStartingPoints;

@@ -94,7 +94,7 @@ namespace LorneVia
 
                 // Offsets and move counts must be set before ComputeTargetCagePoints, which uses
                 // them to place the target points.
-                if (deformer.SetInitialCagePoints(inGeos, ref err))
+                if (deformer.SetInitialCagePoints(inGeos, out err))
                 {
                     deformer.NumMoveX = numMoveX;
                     deformer.NumMoveY = numMoveY;
@@ -103,7 +103,7 @@ namespace LorneVia
                     deformer.Dy = dySlices;
                     deformer.Dz = dzSlices;
 
-                    deformer.ComputeTargetCagePoints(ref targetCagePoints);
+                    deformer.ComputeTargetCagePoints(out targetCagePoints);
                     outputMesh = deformer.Deform(inGeos, targetCagePoints, out err);
                 }
                 // A failed fit also ends here, since it leaves err set; the outputs are then not

@@ -98,7 +98,7 @@ namespace LorneVia
             meshToCopy.Transform(rotation);
 
             Plane outPln = default;
-            var outmesh = MeshUtils.MoveObjOnMeshPoint(targetMesh, meshToCopy, pln, null, point, ref outPln, tol);
+            var outmesh = MeshUtils.MoveObjOnMeshPoint(targetMesh, meshToCopy, pln, null, point, out outPln, tol);
             if (outmesh == null)
                 return;
 

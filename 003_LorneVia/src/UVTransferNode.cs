@@ -51,17 +51,17 @@ namespace LorneVia
 
             // Any method value other than 1 or 2, including negatives, falls back to the distance
             // method.
-            Callavo.TextureUtils.TransferMethod tMethod = Callavo.TextureUtils.TransferMethod.kTransferGeomDistance;
+            Callavo.TextureUtils.TransferMethod tMethod = Callavo.TextureUtils.TransferMethod.Distance;
             switch (method)
             {
                 case 1:
                     {
-                        tMethod = Callavo.TextureUtils.TransferMethod.kTransferRaycast;
+                        tMethod = Callavo.TextureUtils.TransferMethod.RayCast;
                         break;
                     }
                 case 2:
                     {
-                        tMethod = Callavo.TextureUtils.TransferMethod.kTransferUvGraph;
+                        tMethod = Callavo.TextureUtils.TransferMethod.Topology;
                         break;
                     }
             }

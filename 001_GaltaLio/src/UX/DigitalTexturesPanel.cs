@@ -1,5 +1,4 @@
 using Callavo;
-using Callavo.HueScripts;
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
@@ -369,7 +368,7 @@ namespace GaltaLio.UX
                     ModifierCommand command = new ModifierCommand
                     {
                         Operation = ModifierOps.AddDigitalTexture,
-                        Kind = it.DigitalTexture is VectorizedDigitalTexture ? Modifier.Kind.VectorizedDigitalTexture : Modifier.Kind.DigitalTexture,
+                        Kind = it.DigitalTexture is VectorizedDigitalTexture ? Modifier.Kind.VectorizedDT : Modifier.Kind.DigitalTexture,
                         ObjectId = id,
                         TextureFilename = it.Name
                     };

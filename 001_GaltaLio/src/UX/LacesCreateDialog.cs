@@ -154,7 +154,7 @@ namespace GaltaLio.UX
         /// </summary>
         void OnSelectedTypeChanged(object sender, EventArgs e)
         {
-            var v = (m_typeCombo.SelectedIndex == (int)LaceCreationData.ETypeProfile.FlatProfile || m_typeCombo.SelectedIndex == (int)LaceCreationData.ETypeProfile.StitchedProfile);
+            var v = (m_typeCombo.SelectedIndex == (int)LaceCreationData.ETypeProfile.Flat || m_typeCombo.SelectedIndex == (int)LaceCreationData.ETypeProfile.Stitched);
             m_thickNessUpDown.Enabled = v;
             m_thicknessLbl.Enabled = v;
         }

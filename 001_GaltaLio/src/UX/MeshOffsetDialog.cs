@@ -12,7 +12,6 @@ using Rhino.UI.Controls;
 using Eto.Drawing;
 using static Callavo.MeshUtils;
 
-using static GaltaLio.MainPlugin;
 using System.Collections.Generic;
 using System.IO.Compression;
 

@@ -168,7 +168,7 @@ namespace GaltaLio.UX
 
         /// <summary>
         /// The dropdown order is Smooth, Linear, Noise, Inverse Ramp, while Linear maps to index 0
-        /// and Cosinus to index 1 here. UpdateSoftSelection uses the same mapping in reverse, so a
+        /// and Smooth to index 1 here. UpdateSoftSelection uses the same mapping in reverse, so a
         /// saved group reads back the value it was stored with.
         /// </summary>
         private void WriteBackSoftSelection(VertexGroup group)
@@ -186,11 +186,11 @@ namespace GaltaLio.UX
                     m_softSelStyle.SelectedIndex = 0;
                     break;
 
-                case VertexGroup.SoftAttenuation.Cosinus:
+                case VertexGroup.SoftAttenuation.Smooth:
                     m_softSelStyle.SelectedIndex = 1;
                     break;
 
-                case VertexGroup.SoftAttenuation.Perlin:
+                case VertexGroup.SoftAttenuation.Noise:
                     m_softSelStyle.SelectedIndex = 2;
                     break;
 
@@ -222,11 +222,11 @@ namespace GaltaLio.UX
                         break;
 
                     case 1:
-                        group.Attenuation = VertexGroup.SoftAttenuation.Cosinus;
+                        group.Attenuation = VertexGroup.SoftAttenuation.Smooth;
                         break;
 
                     case 2:
-                        group.Attenuation = VertexGroup.SoftAttenuation.Perlin;
+                        group.Attenuation = VertexGroup.SoftAttenuation.Noise;
                         break;
 
                     case 3:

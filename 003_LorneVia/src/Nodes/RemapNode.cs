@@ -64,17 +64,17 @@ namespace LorneVia.Nodes
 
             // Strategy values other than 0 or 1 keep UV mapping, because strat starts at that
             // value.
-            var strat = Callavo.Remapper.Strategy.kRemapUvMapping;
+            var strat = Callavo.Remapper.Strategy.UvMap;
             switch (remapStrat)
             {
                 case 0:
                     {
-                        strat = Callavo.Remapper.Strategy.kRemapUvMapping;
+                        strat = Callavo.Remapper.Strategy.UvMap;
                         break;
                     }
                 case 1:
                     {
-                        strat = Callavo.Remapper.Strategy.kRemapSkinning;
+                        strat = Callavo.Remapper.Strategy.Skinning;
                         break;
                     }
             }
