@@ -32,9 +32,9 @@ namespace GaltaLio
       base.Read(dict);
       // Each value falls back to its current one when the key is missing, so older saves keep the
       // defaults.
-      XCopies = dict.Getint("array.xcopies", XCopies);
-      YCopies = dict.Getint("array.ycopies", YCopies);
-      ZCopies = dict.Getint("array.zcopies", ZCopies);
+      XCopies = dict.GetInteger("array.xcopies", XCopies);
+      YCopies = dict.GetInteger("array.ycopies", YCopies);
+      ZCopies = dict.GetInteger("array.zcopies", ZCopies);
       XDistance = dict.GetDouble("array.xdist", XDistance);
       YDistance = dict.GetDouble("array.ydist", YDistance);
       ZDistance = dict.GetDouble("array.zdist", ZDistance);

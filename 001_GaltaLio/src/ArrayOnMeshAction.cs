@@ -141,7 +141,7 @@ namespace GaltaLio
                 Point3d point = curve.PointAt(t[j]);
                 // Points whose placement returns no mesh are skipped, so the output can hold fewer
                 // copies than parameters.
-                if (MeshUtils.MoveObjOnMeshPoint(targetMesh, mesh, plane, curve, point, ref tgtPlane, ClosestPointTol) is Mesh newMesh)
+                if (MeshUtils.MoveObjOnMeshPoint(targetMesh, mesh, plane, curve, point, out tgtPlane, ClosestPointTol) is Mesh newMesh)
                 {
                     outputMesh.Append(newMesh);
                 }

@@ -141,7 +141,7 @@ namespace GaltaLio
       Plane destinationPlane = default(Plane);
       // The first point only places a preview copy so the user can set the rotation on the
       // surface.
-      var transformedCopy = MeshUtils.MoveObjOnMeshPoint(destinationMesh, geometry, tangentPlane, curveOnMesh, pt, ref destinationPlane, ClosestPointTol);
+      var transformedCopy = MeshUtils.MoveObjOnMeshPoint(destinationMesh, geometry, tangentPlane, curveOnMesh, pt, out destinationPlane, ClosestPointTol);
       
       if (transformedCopy == null)
         return Result.Failure;
@@ -160,7 +160,7 @@ namespace GaltaLio
       for (int i = 0; i < divs.Count; i++)
       {
         pt = curveOnMesh.PointAt(divs[i]);
-        var objCopyPlaced = MeshUtils.MoveObjOnMeshPoint(destinationMesh, geometry, tangentPlane, curveOnMesh, pt, ref placedPlane, ClosestPointTol);
+        var objCopyPlaced = MeshUtils.MoveObjOnMeshPoint(destinationMesh, geometry, tangentPlane, curveOnMesh, pt, out placedPlane, ClosestPointTol);
 
         // A point that cannot be placed is skipped and the numbering still advances, so names can
         // have gaps.

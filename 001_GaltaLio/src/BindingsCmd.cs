@@ -330,7 +330,7 @@ namespace GaltaLio
 
                 Mesh outputMesh = null;
 
-                Mesh resMesh = m_stBuilder.Build(mesh, stitchingCurve, settings, ref outputMesh);
+                Mesh resMesh = m_stBuilder.Build(mesh, stitchingCurve, settings, out outputMesh);
 
                 // Ajouter le mesh du Stitching
                 if (resMesh != null)

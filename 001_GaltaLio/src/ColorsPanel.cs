@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using OpenFileDialog = Eto.Forms.OpenFileDialog;
 
 namespace GaltaLio
 {

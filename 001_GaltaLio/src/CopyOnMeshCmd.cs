@@ -88,7 +88,7 @@ namespace GaltaLio
       }
 
       Plane destinationPlane = default(Plane);
-      var transformedCopy = MeshUtils.MoveObjOnMeshPoint(destinationMesh, geometry, tangentPlane, null, targetPoint, ref destinationPlane, ClosestPointTol);
+      var transformedCopy = MeshUtils.MoveObjOnMeshPoint(destinationMesh, geometry, tangentPlane, null, targetPoint, out destinationPlane, ClosestPointTol);
       if (transformedCopy == null)
         return Result.Failure;
 

@@ -90,11 +90,11 @@ namespace GaltaLio
 
             var sMgr = StitchingManager.Acquire(doc);
 
-            foreach(var p in sMgr.Patterns)
+            foreach(var kvp in sMgr.Patterns)
             {
                 // The option list uses sanitized names so it can match CurrentPattern, which is
                 // also sanitized.
-                patternsList.Add(StitchingManager.SanitizePatternName(p.Value.Name));
+                patternsList.Add(StitchingManager.SanitizePatternName(kvp.Value.Name));
             }
             
 

@@ -23,7 +23,7 @@ namespace GaltaLio
                 return;
 
             Guid texId = mod.TextureId;
-            var teaxture = doc.FindRenderTexture(texId);
+            var teaxture = TextureUtils.FindRenderTexture(doc, texId);
             if (teaxture == null)
                 return;
 
@@ -792,7 +792,7 @@ namespace GaltaLio
         /// </summary>
         private static Dictionary<int, float> CreateWeightMap(Mesh mesh, List<Curve> curves, double fading)
         {
-            var weightMap = VertexGroup.InitWeightMap(mesh);
+            var weightMap = VertexGroup.InitWeightMap(mesh, 1f);
             if (fading < 0)
                 return weightMap;
 

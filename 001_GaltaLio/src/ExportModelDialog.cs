@@ -6,6 +6,7 @@ using Eto.Forms;
 using Rhino.UI;
 
 using System;
+using SaveFileDialog = Rhino.UI.SaveFileDialog;
 
 namespace GaltaLio
 {

@@ -5,7 +5,6 @@ using Callavo;
 using System;
 using Rhino.Display;
 using System.Drawing;
-using Rhino.UI.Forms;
 
 namespace GaltaLio
 {

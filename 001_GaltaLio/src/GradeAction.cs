@@ -87,7 +87,7 @@ namespace GaltaLio
             // We scale dependent geometries only if the selected objects does not contain the Last 
             if (actObj.Id != m_last.Id)
             {
-                List<GeometryBase> originalDependantGeoms = new List<GeometryBase>() { resultGeom };
+                List<GeometryBase> originalDependantGeoms = new List<GeometryBase>() { origGeom.Duplicate() };
                 ScaleDependantGeometries(ref originalDependantGeoms, m_totalScale, m_gradingData.TargetToolingHeight, m_gradingData.ToolingUniformScale);
                 resultGeom = originalDependantGeoms[0];
             }

@@ -82,7 +82,7 @@ namespace GaltaLio
       EtoExtensions.PushPickButton(this, (s, args) =>
       {
         Point3d a = default, b = default, c = default;
-        GradingUtils.PickBallPlane(m_last, ref a, ref b, ref c);
+        GradingUtils.PickBallPlane(m_last, out a, out b, out c);
         var res = Plane.FitPlaneToPoints(new List<Point3d> { a, b, c }, out Plane plane);
         if (res == PlaneFitResult.Success)
         {
@@ -91,7 +91,7 @@ namespace GaltaLio
       });
       Point3d center = default;
       Curve[] curves = default;
-      m_ui.CurrBallLenUpDown.Value = GradingUtils.GetPerimeter(m_last, m_data, ref center, ref curves);
+      m_ui.CurrBallLenUpDown.Value = GradingUtils.GetPerimeter(m_last, m_data, out center, out curves);
     }
     protected override void OnKeyDown(KeyEventArgs e)
     {
@@ -209,7 +209,7 @@ namespace GaltaLio
     void hc(object s, EventArgs args)
     {
       Point3d a = default, b = default, c = default;
-      GradingUtils.PickBallPlane(m_last, ref a, ref b, ref c);
+      GradingUtils.PickBallPlane(m_last, out a, out b, out c);
       var res = Plane.FitPlaneToPoints(new List<Point3d> { a, b, c }, out Plane plane);
       if (res == PlaneFitResult.Success)
       {

@@ -40,40 +40,40 @@ namespace GaltaLio
     public static GradingUI Create(int decimalPlacesSize, int decimalPlacesDim)
     {
       var res = new GradingUI();
-      // These lines assign strings to Label fields, which relies on Eto's implicit conversion from
-      // string to Label.
-      res.SizeStyleLbl = I18n.Tr("Size style:");
+      // These lines assign strings to Label fields through Eto's conversion from string to Control,
+      // which makes a Label.
+      res.SizeStyleLbl = (Label)I18n.Tr("Size style:");
       res.SizeStyleCombo = new DropDown();
-      res.CurrentSizeLbl = I18n.Tr("Current size:");
+      res.CurrentSizeLbl = (Label)I18n.Tr("Current size:");
       res.CurrentSizeUpDown = new NumericStepper()
       {
         DecimalPlaces = decimalPlacesSize,
       };
-      res.TargetSizeLbl = I18n.Tr("TargetSize:");
+      res.TargetSizeLbl = (Label)I18n.Tr("TargetSize:");
       res.TargetSizeUpDown = new NumericStepper()
       {
         DecimalPlaces = decimalPlacesSize,
       };
-      res.MaxIterLbl = I18n.Tr("Max iterations:");
+      res.MaxIterLbl = (Label)I18n.Tr("Max iterations:");
       res.MaxIterUpDown = new NumericStepper()
       {
         DecimalPlaces = 0,
         Increment = 1,
         Value = 50
       };
-      res.PickLbl = "Objects to scale: ";
+      res.PickLbl = (Label)"Objects to scale: ";
       // PickLbl, PickBtn and ModeCombo are not added to any layout here. GradeGeometryDialog adds
       // the pick row itself.
       res.PickBtn = new Button() { Text = "Pick, 0 selected", Image = Resources.PickIcon };
 
-      res.CurrLenLbl = I18n.Tr("Current length:");
+      res.CurrLenLbl = (Label)I18n.Tr("Current length:");
       res.CurrLenUpDown = new NumericStepper()
       {
         ReadOnly = true,
         DecimalPlaces = decimalPlacesDim,
         Height = 23
       };
-      res.CurrBallLenLbl = I18n.Tr("Current ball length:");
+      res.CurrBallLenLbl = (Label)I18n.Tr("Current ball length:");
       res.CurrBallLenUpDown = new NumericStepper()
       {
         ReadOnly = true,
@@ -87,26 +87,26 @@ namespace GaltaLio
         Width = 23
       };
 
-      res.TargetLenLbl = I18n.Tr("Target length:");
+      res.TargetLenLbl = (Label)I18n.Tr("Target length:");
       res.TargetLenUpDown = new NumericStepper()
       {
         DecimalPlaces = decimalPlacesDim,
         Height = 23
       };
-      res.TargetBallLenLbl = I18n.Tr("Target ball length:");
+      res.TargetBallLenLbl = (Label)I18n.Tr("Target ball length:");
       res.TargetBallLenUpDown = new NumericStepper()
       {
         DecimalPlaces = decimalPlacesDim,
         Height = 23
       };
-      res.TargetHeightLbl = I18n.Tr("Target tooling height:");
+      res.TargetHeightLbl = (Label)I18n.Tr("Target tooling height:");
       res.TargetHeightUpDown = new NumericStepper()
       {
         DecimalPlaces = decimalPlacesDim,
         Height = 23
       };
 
-      res.ModeLbl = I18n.Tr("Scaling:");
+      res.ModeLbl = (Label)I18n.Tr("Scaling:");
       res.ModeCombo = new DropDown();
       // The item order defines ModeCombo indices: 0 is Cage, 1 is Uniform.
       res.ModeCombo.Items.Add(I18n.Tr("Cage"));

@@ -132,7 +132,7 @@ namespace GaltaLio
                 var rc = gumballComputation.CommandResult();
                 // On any non-success result the grips are moved to the current edit points, so the
                 // source curve matches what has been accepted so far.
-                if (rc != Result.Success)
+                if (rc != Rhino.Commands.Result.Success)
                 {
                     // Update all realtime grips
                     var source = m_doc.Objects.Find(m_sourceId);

@@ -106,7 +106,7 @@ namespace GaltaLio
             // cursor, so picking works on arrows at any depth rather than only at the construction
             // plane.
             Point2d screenPt = e.Viewport.WorldToClient(e.Point);
-            var camLine = e.Viewport.ClientToWorld(new Point2d(screenPt.x, screenPt.y));
+            var camLine = e.Viewport.ClientToWorld(new Point2d(screenPt.X, screenPt.Y));
             if (m_lacesObjects != null)
             {
                 // Reset before scanning so a click that hits no arrow leaves the constraint null;
@@ -165,7 +165,7 @@ namespace GaltaLio
         protected override void OnDynamicDraw(GetPointDrawEventArgs e)
         {
             Point2d screenPt = e.Viewport.WorldToClient(e.CurrentPoint);
-            var camLine = e.Viewport.ClientToWorld(new Point2d(screenPt.x, screenPt.y));
+            var camLine = e.Viewport.ClientToWorld(new Point2d(screenPt.X, screenPt.Y));
 
             if (m_lacesObjects != null)
             {

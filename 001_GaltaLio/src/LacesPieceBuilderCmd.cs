@@ -111,7 +111,7 @@ namespace GaltaLio
           var tan = curve.TangentAt(t);
           info.Plane = new Plane(point.PointGeometry.Location, tan);
 
-          string name = ((ModelComponent)point).Name;
+          string name = point.Name;
           var tokens = GetTokens(name);
           if (tokens.ContainsKey("ROT"))
             info.TorsionAngle = RhinoMath.ToRadians(tokens["ROT"]);

@@ -44,15 +44,15 @@ namespace GaltaLio
                             get_rc = loop.Get();
                         }
                     }
-                    // Cancel returns true and Enter (Nothing) returns false, so the return value
-                    // flags cancellation rather than success.
+                    // Cancel returns false and Enter (Nothing) ends the schema with true, as the
+                    // callers read it.
                     if (get_rc == Rhino.Input.GetResult.Cancel)
                     {
-                        return true;
+                        return false;
                     }
                     else if (get_rc == Rhino.Input.GetResult.Nothing)
                     {
-                        return false;
+                        return true;
                     }
                 }
             }

@@ -344,7 +344,7 @@ namespace GaltaLio
               return Result.Nothing;
             }
             var otherObj = getReferenceObject.Object(0).Object();
-            var otherMesh = otherObj.GetRenderMesh(false);
+            var otherMesh = MeshUtils.GetRenderMesh(otherObj, false);
             preview.SetReferenceMesh(otherMesh);
             // The original is hidden so the coloured preview mesh is not covered by it.
             doc.Objects.Hide(otherObj, true);
@@ -370,7 +370,7 @@ namespace GaltaLio
               var compareCmd = new CompareForm(doc, preview, getCompareObject);
               {
                 var compObj = getCompareObject.Object(0).Object();
-                var compMesh = compObj.GetRenderMesh(false);
+                var compMesh = MeshUtils.GetRenderMesh(compObj, false);
                 preview.SetCompareMesh(compMesh, compareCmd.MaxDistance, compareCmd);
                 doc.Objects.Hide(compObj, true);
                 thingsToShow.Add(compObj.Id);
@@ -393,7 +393,7 @@ namespace GaltaLio
                 if(rcComp == GetResult.Object)
                 {
                   var compObj = getCompareObject.Object(0).Object();
-                  var compMesh = compObj.GetRenderMesh(false);
+                  var compMesh = MeshUtils.GetRenderMesh(compObj, false);
                   // A null form means there are no min/max labels to update.
                   preview.SetCompareMesh(compMesh, optDist.CurrentValue, null);
                   doc.Objects.Hide(compObj, true);
@@ -572,7 +572,7 @@ namespace GaltaLio
             return;
           }
           var compObj = m_getobj.Object(0).Object();
-          var compMesh = compObj.GetRenderMesh(false);
+          var compMesh = MeshUtils.GetRenderMesh(compObj, false);
           m_preview.SetCompareMesh(compMesh, MaxDistance, this);
           m_doc.Objects.Hide(compObj, true);
           HideList.Add(compObj.Id);

@@ -368,7 +368,7 @@ namespace GaltaLio
         // Deforms on every move while dragging, writing the result into m_outMesh for drawing and
         // later document replacement.
         if (m_deformer.HandleLocation != Point3d.Unset)
-          m_deformer.Deform(Transform, ref m_outMesh);
+          m_deformer.Deform(Transform, out m_outMesh);
       }
 
       protected override void OnDynamicDraw(GetPointDrawEventArgs e)
@@ -415,7 +415,7 @@ namespace GaltaLio
         SetBasePoint(m_dc.BaseGumball.Frame.Plane.Origin, false);
 
         if (HaveTransform && m_deformer.HandleLocation != Point3d.Unset)
-          m_deformer.Deform(Transform, ref m_outMesh);
+          m_deformer.Deform(Transform, out m_outMesh);
 
         GetResult rc = Get(/*acceptNothing*/true);
         return rc;

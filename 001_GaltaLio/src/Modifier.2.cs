@@ -8,7 +8,6 @@ using Rhino.UI;
 using Rhino;
 using Callavo;
 using Rhino.Runtime;
-using Rhino.UI.Forms;
 using System.IO.Compression;
 using Rhino.DocObjects.Tables;
 

@@ -10,6 +10,7 @@ using Rhino.DocObjects.Custom;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Eto.Drawing;
+using Point = Eto.Drawing.Point;
 using System.Runtime.InteropServices;
 
 namespace GaltaLio

@@ -206,11 +206,11 @@ namespace GaltaLio
                     case ModifierOps.BakeAll:
                         // mappingMesh is passed by ref, so BuildRenderMesh may replace it. The
                         // mapping applied further down uses whatever value it returns.
-                        geom = stack.BuildRenderMesh( doc, obj.Geometry, ref mappingMesh );
+                        geom = stack.BuildRenderMesh( doc, obj.Geometry, ref mappingMesh, true );
                         stack.Modifiers.Clear();
                         break;
                     case ModifierOps.CopyAndBakeAll:
-                        geom = stack.BuildRenderMesh( doc, obj.Geometry, ref mappingMesh );
+                        geom = stack.BuildRenderMesh( doc, obj.Geometry, ref mappingMesh, true );
                         break;
                     case ModifierOps.Duplicate:
                         if( !IsValidIndex( stack, action.Index ) )

@@ -225,7 +225,7 @@ namespace GaltaLio
 		{
 			base.Read( dict );
 			AllowDistorsion = dict.GetBool( "reduce.allowdistorsion", AllowDistorsion );
-			Accuracy = dict.Getint( "reduce.accuracy", Accuracy );
+			Accuracy = dict.GetInteger( "reduce.accuracy", Accuracy );
 
 			// If the mode key is missing or does not parse, TargetMode keeps its current value.
 			if( dict.TryGetEnumValue<ETargetMode>( "reduce.mode", out var eTargetMode ) )
@@ -233,7 +233,7 @@ namespace GaltaLio
 				TargetMode = eTargetMode;
 			}
 
-			PolygonCount = dict.Getint( "reduce.polygons", PolygonCount );
+			PolygonCount = dict.GetInteger( "reduce.polygons", PolygonCount );
 			Percentage = dict.GetDouble( "reduce.percentage", Percentage );
 		}
 

@@ -39,7 +39,7 @@ namespace GaltaLio
     protected override Result SafeRun(RhinoDoc doc, RunMode mode)
     {
       // The vertices to be selected  subObjectId -> vIndices
-      var selection = CommonUtils.GetVerticesFromSubObject(I18n.Tr("Preselect vertices, faces, edges or meshes to soft edit"));
+      var selection = CommonUtils.GetVerticesFromSubObject(I18n.Tr("Preselect vertices, faces, edges or meshes to soft edit"), ObjectType.Mesh);
 
       // Find all the unique objects that need to be edited
       var selectedObjects = new List<RhinoObject>();

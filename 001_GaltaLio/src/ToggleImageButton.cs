@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Rhino.ApplicationSettings;
 using Rhino.UI.Controls;
-using Rhino.UI.Forms;
 using System;
 
 namespace GaltaLio

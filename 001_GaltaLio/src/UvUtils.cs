@@ -506,7 +506,7 @@ namespace GaltaLio
         /// <param name="fromRenderMesh">Extract uvs from the render mesh, that is normalised to 0-1 on UVs</param>
         /// <param name="useControlPolygon">For subd object take the control polygon as mapping mesh</param>
         /// <returns>The mesh with the desired uvs</returns>
-        public static Mesh GetMappingMesh(RhinoObject obj, bool fromRenderMesh, bool useControlPolygon = false)
+        public static Mesh GetMappingMesh(RhinoObject obj, bool fromRenderMesh = false, bool useControlPolygon = false)
         {
             Mesh renderMesh = null;
             int channel;
@@ -534,7 +534,7 @@ namespace GaltaLio
                 channel = channels[0];
             }
 
-            renderMesh = MeshUtils.GetRenderMesh(obj);
+            renderMesh = MeshUtils.GetRenderMesh(obj, false);
             var mappingMesh = renderMesh;
 
             // Get uvs from the uv texture mapping
@@ -585,7 +585,7 @@ namespace GaltaLio
         /// <param name="fromRenderMesh">Whether to use the rendermesh instead of the mappingmesh</param>
         /// <param name="useControlPolygon">Use the control polygon as a mapping mesh</param>
         /// <returns>Array of indivisual mesh with extracted uvs</returns>
-        public static List<MeshStorage> GetUvMeshCoords(RhinoObject obj, bool fromRenderMesh, bool useControlPolygon = false)
+        public static List<MeshStorage> GetUvMeshCoords(RhinoObject obj, bool fromRenderMesh = false, bool useControlPolygon = false)
         {
             Mesh renderMesh = null;
             int channel;
@@ -865,7 +865,7 @@ namespace GaltaLio
         /// </summary>
         /// <param name="obj">Object with correct uv setup</param>
         /// <returns>Mesh with the correct uvs</returns>
-        public static Mesh GetCorrectUvMesh(RhinoObject obj)
+        public static Mesh GetCorrectUvMesh(this RhinoObject obj)
         {
             var storages = GetUvMeshCoords(obj, false);
             var flat = MergeUvs(storages);
@@ -1220,7 +1220,7 @@ namespace GaltaLio
                     var outputColor = isTransparentMode ? Color.Transparent : Color.White;
 
                     int bcachepos = 0, gcachepos = 0, rcachepos = 0;
-                    TextureUtils.GetPixelColorIndices(x, y, bmpData.Stride, bpp, ref bcachepos, ref gcachepos, ref rcachepos);
+                    TextureUtils.GetPixelColorIndices(x, y, bmpData.Stride, bpp, out bcachepos, out gcachepos, out rcachepos);
 
                     // ClosestMeshPoint returns null when nothing lies within borderInPixels. A
                     // pixel counts as inside only when its closest mesh point coincides with the

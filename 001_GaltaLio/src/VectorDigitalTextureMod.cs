@@ -214,7 +214,7 @@ namespace GaltaLio
                 Image = tex.GetSquaredThumbNail().ToEto()
             };
 
-            Label percentLabel = I18n.Tr("%");
+            Label percentLabel = (Label)I18n.Tr("%");
 
             Label heightLabel = new Label() { Text = I18n.Tr("Height"), Width = 55 };
             Label whiteLabel = new Label() { Text = I18n.Tr("White"), Width = 55 };

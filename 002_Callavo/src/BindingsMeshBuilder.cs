@@ -239,9 +239,7 @@ namespace Callavo
                 bindingMesh.Faces.RemoveZeroAreaFaces(ref fixedCount);
                 if (JoinToMesh && m_meshes[a] != null)
                 {
-                    // With joining on, bindingMesh is already m_meshes[a], so this appends the
-                    // mesh to itself.
-                    m_meshes[a].Append(bindingMesh);
+                    // With joining on, bindingMesh is already m_meshes[a], so the strip is in it.
                     m_meshes[a].RebuildNormals();
                 }
                 else

@@ -223,13 +223,13 @@ namespace Callavo
                 gd[i] = double.MaxValue;
             for (int i = 0; i < list_W0_Management.Count; i++)
             {
-                // A vertex distance is taken only from a window whose interval reaches exactly
-                // that edge endpoint (b0 == 0 or b1 == edgeLength), as d + ro. The smallest such
-                // value wins.
-                if (list_W0_Management[i].b0 == 0)
+                // A vertex distance is taken only from a window whose interval reaches that edge
+                // endpoint (b0 or b1 within 1e-10 of 0 or edgeLength, as propagation leaves
+                // round-off there), as d + ro. The smallest such value wins.
+                if (Math.Abs(list_W0_Management[i].b0) < 1.0e-10)
                     if (list_W0_Management[i].d0 + list_W0_Management[i].ro < gd[list_W0_Management[i].n_point0])
                         gd[list_W0_Management[i].n_point0] = list_W0_Management[i].d0 + list_W0_Management[i].ro;
-                if (list_W0_Management[i].b1 == list_W0_Management[i].edgeLength)
+                if (Math.Abs(list_W0_Management[i].b1 - list_W0_Management[i].edgeLength) < 1.0e-10)
                     if (list_W0_Management[i].d1 + list_W0_Management[i].ro < gd[list_W0_Management[i].n_point1])
                         gd[list_W0_Management[i].n_point1] = list_W0_Management[i].d1 + list_W0_Management[i].ro;
             }

@@ -1179,7 +1179,7 @@ namespace Callavo
         public Mesh[] CreateLacePieces(Lace lace, 
                                        bool piecesInConstraints,
                                        bool joinPieces,
-                                       bool forceMinIndexPriority)
+                                       bool forceMinIndexPriority = false)
         {
             //get the section curve (if exists)
             PolylineCurve sectPoly = null;

@@ -143,7 +143,7 @@ namespace Callavo
             // The duplicate is welded at the angle threshold so that the rebuilt normals are
             // smoothed across edges below that angle. Those normals are then copied back by
             // matching positions, and the topology of self is left as it was.
-            dup.Weld(angle);
+            dup.Weld(RhinoMath.ToRadians(angle));
             dup.RebuildNormals();
             // For every normal slot this searches every vertex of the welded copy, so the cost
             // grows as the product of the two vertex counts. Only the first copied vertex within
@@ -557,24 +557,19 @@ namespace Callavo
             var mesh = new Mesh();
             var offset = 0;
 
-            // Vertices are laid out in three blocks: first the original vertices, then one face
-            // point per face starting at edgeOffset, then one edge point per edge starting at
+            // Vertices are laid out in three blocks: first the original vertices, then one edge
+            // point per edge starting at edgeOffset, then one face point per face starting at
             // faceOffset.
             mesh.Vertices.AddVertices(newPoints);
             mesh.TextureCoordinates.AddRange(newUvs);
-            // The names edgeOffset and faceOffset are swapped relative to the blocks they mark.
-            // edgeOffset is the start of the face-point block and faceOffset is the start of the
-            // edge-point block. The AddFace calls below add them to edge and face indices as they
-            // stand, so any change to this layout must keep those indices pointing at the right
-            // blocks.
             var edgeOffset = mesh.Vertices.Count;
-
-            mesh.Vertices.AddVertices(newFaceVert);
-            mesh.TextureCoordinates.AddRange(newFaceUvs);
-            var faceOffset = mesh.Vertices.Count;
 
             mesh.Vertices.AddVertices(newEdgeVerts);
             mesh.TextureCoordinates.AddRange(newEdgeUvs);
+            var faceOffset = mesh.Vertices.Count;
+
+            mesh.Vertices.AddVertices(newFaceVert);
+            mesh.TextureCoordinates.AddRange(newFaceUvs);
 
             /*Break the face total number of quads*/
             for (var i = 0; i < faces.Length; i++)

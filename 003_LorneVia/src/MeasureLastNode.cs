@@ -4,7 +4,6 @@ using Rhino.Geometry;
 using Grasshopper.Kernel;
 using Callavo;
 using Point = Rhino.Geometry.Point;
-using Grasshopper.GUI;
 using System.Windows.Forms;
 
 namespace LorneVia

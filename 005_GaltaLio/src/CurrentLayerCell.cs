@@ -23,7 +23,7 @@ namespace GaltaLio
 
             // Text is bound to the Name property of the row object held in the cell's data
             // context.
-            textBox.BindDataContext(c => c.Text, "Name");
+            textBox.BindDataContext(c => c.Text, Binding.Property<string>("Name"));
             // The edited text is pushed back to Name only when focus leaves the box, not on each
             // keystroke.
             textBox.LostFocus += (s, e) => textBox.UpdateBindings(BindingUpdateMode.Source);

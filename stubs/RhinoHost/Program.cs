@@ -26,8 +26,8 @@ namespace RhinoHost
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                if (line.Trim().Length > 0 && !RhinoApp.RunScript(line, true))
-                    Console.WriteLine($"Unknown command: {line}");
+                if (line.Trim().Length > 0)
+                    RhinoApp.RunScript(line, true);
             }
             PlugIn.ShutdownAll();
             return 0;

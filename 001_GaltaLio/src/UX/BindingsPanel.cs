@@ -323,10 +323,10 @@ namespace GaltaLio.UX
                 Spacing = new Eto.Drawing.Size(3, 3),
                 Rows =
                 {
-                        new Eto.Forms.TableLayout.Horizontal(6,
+                        Eto.Forms.TableLayout.Horizontal(6,
                         m_importBttn, m_exportBttn, m_depthLbl, m_depthStepper,
                         m_stichingChk, m_joinToMeshChk, m_selectByEdgeChk),
-                        new Eto.Forms.TableLayout.Row(m_patternListView){ScaleHeight = true }
+                        new Eto.Forms.TableRow(m_patternListView){ScaleHeight = true }
                 }
             };
         }

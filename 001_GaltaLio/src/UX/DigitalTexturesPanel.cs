@@ -11,6 +11,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using OpenFileDialog = Eto.Forms.OpenFileDialog;
+using Font = Eto.Drawing.Font;
 namespace GaltaLio.UX
 {
     [Guid("A5DF4087-F462-4994-AE38-327235C16593")]

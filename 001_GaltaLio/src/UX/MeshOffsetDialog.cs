@@ -14,6 +14,8 @@ using static Callavo.MeshUtils;
 
 using System.Collections.Generic;
 using System.IO.Compression;
+using SaveFileDialog = Eto.Forms.SaveFileDialog;
+using OpenFileDialog = Eto.Forms.OpenFileDialog;
 
 namespace GaltaLio.UX
 {

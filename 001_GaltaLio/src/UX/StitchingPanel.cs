@@ -9,6 +9,8 @@ using Eto.Forms;
 using Rhino;
 using Rhino.UI;
 using Rhino.UI.Controls;
+using SaveFileDialog = Eto.Forms.SaveFileDialog;
+using OpenFileDialog = Eto.Forms.OpenFileDialog;
 
 namespace GaltaLio.UX
 {

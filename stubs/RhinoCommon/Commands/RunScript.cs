@@ -40,6 +40,7 @@ namespace Rhino
                 }
             }
             finally { Macro.Pop(); }
+            if (running == null) RaiseIdle();
             return ran;
         }
     }

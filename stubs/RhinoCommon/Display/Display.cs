@@ -159,8 +159,20 @@ namespace Rhino.Display
         public DisplayMaterial(Color diffuse) { }
         public DisplayMaterial(Color diffuse, double transparency) { Transparency = transparency; }
         public double Transparency { get; set; }
-        public bool SetBitmapTexture(string filename, bool front) => System.IO.File.Exists(filename);
-        public bool SetBitmapTexture(Texture texture, bool front) => texture != null;
+        Texture m_front, m_back;
+        /// <summary>Keeps the texture for the front or back face; false (and nothing kept) when the file does not exist.</summary>
+        public bool SetBitmapTexture(string filename, bool front)
+        {
+            if (!System.IO.File.Exists(filename)) return false;
+            return SetBitmapTexture(new Texture { FileName = filename }, front);
+        }
+        public bool SetBitmapTexture(Texture texture, bool front)
+        {
+            if (texture == null) return false;
+            if (front) m_front = texture; else m_back = texture;
+            return true;
+        }
+        public Texture GetBitmapTexture(bool front) => front ? m_front : m_back;
     }
 
     public struct Color4f

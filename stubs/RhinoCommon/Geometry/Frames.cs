@@ -338,6 +338,8 @@ namespace Rhino.Geometry
     public struct Box
     {
         public Box(Plane plane, Interval x, Interval y, Interval z) { Plane = plane; X = x; Y = y; Z = z; }
+        public Box(Plane plane, BoundingBox b) { Plane = plane; X = new Interval(b.Min.X, b.Max.X); Y = new Interval(b.Min.Y, b.Max.Y); Z = new Interval(b.Min.Z, b.Max.Z); }
+        public static Box Unset => new Box(Plane.Unset, Interval.Unset, Interval.Unset, Interval.Unset);
         public Box(BoundingBox b) { Plane = Plane.WorldXY; X = new Interval(b.Min.X, b.Max.X); Y = new Interval(b.Min.Y, b.Max.Y); Z = new Interval(b.Min.Z, b.Max.Z); }
         public Box(Plane plane, IEnumerable<Point3d> points)
         {

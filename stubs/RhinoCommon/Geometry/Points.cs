@@ -321,7 +321,8 @@ namespace Rhino.Geometry
         public double DistanceTo(Point2f o) => ((Point2d)this).DistanceTo(o);
         public static explicit operator Point2f(Point2d p) => new Point2f((float)p.X, (float)p.Y);
         public static Point2f operator +(Point2f a, Point2f b) => new Point2f(a.X + b.X, a.Y + b.Y);
-        public static Point2f operator -(Point2f a, Point2f b) => new Point2f(a.X - b.X, a.Y - b.Y);
+        public static Vector2f operator -(Point2f a, Point2f b) => new Vector2f(a.X - b.X, a.Y - b.Y);
+        public static Point2f operator +(Point2f a, Vector2f b) => new Point2f(a.X + b.X, a.Y + b.Y);
         public static Point2f operator *(Point2f a, float t) => new Point2f(a.X * t, a.Y * t);
         public static Point2f operator *(float t, Point2f a) => new Point2f(a.X * t, a.Y * t);
         public static Point2f operator /(Point2f a, float t) => new Point2f(a.X / t, a.Y / t);
@@ -368,5 +369,7 @@ namespace Rhino.Geometry
     {
         public float X, Y;
         public Vector2f(float x, float y) { X = x; Y = y; }
+        public static double Multiply(Vector2f a, Vector2f b) => a.X * b.X + a.Y * b.Y;
+        public static Vector2f operator *(Vector2f a, float t) => new Vector2f(a.X * t, a.Y * t);
     }
 }

@@ -56,6 +56,7 @@ namespace Rhino.PlugIns
         public static LoadReturnCode LoadPlugIn(Assembly assembly, out PlugIn plugIn, out string errorMessage)
         {
             errorMessage = ""; plugIn = null;
+            Rhino.UI.HeadlessEto.Init(); // Rhino's Eto platform is up before any plug-in is created
             var types = assembly.GetTypes();
             var plugInType = types.FirstOrDefault(t => typeof(PlugIn).IsAssignableFrom(t) && !t.IsAbstract);
             if (plugInType == null) { errorMessage = "No plug-in class in " + assembly.GetName().Name; return LoadReturnCode.ErrorNoDialog; }

@@ -59,6 +59,23 @@ namespace Rhino.Render
         }
         protected virtual void CopyInto(RenderContent copy) { }
 
+        // For undo: a same-id copy of the state, and swapping every field with such a copy.
+        internal RenderContent Snapshot()
+        {
+            var copy = (RenderContent)MemberwiseClone();
+            copy.m_parameters = new Dictionary<string, object>(m_parameters);
+            copy.m_children = new Dictionary<string, RenderContent>(m_children);
+            return copy;
+        }
+        internal void SwapState(RenderContent other)
+        {
+            for (var t = GetType(); t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var mine = f.GetValue(this); f.SetValue(this, f.GetValue(other)); f.SetValue(other, mine);
+                }
+        }
+
         /// <summary>A content of the given type: basic material, bitmap, blend or HDR texture; null for other types.</summary>
         public static RenderContent Create(RhinoDoc doc, Guid type) => RenderContentType.NewContentFromTypeId(type);
         /// <summary>A bitmap texture for an image file (an HDR texture for .hdr/.exr); null when the file does not exist.</summary>
@@ -206,6 +223,26 @@ namespace Rhino.Render
         }
         public Color4f GetColor(Point3d uvw, Vector3d duvwdx, Vector3d duvwdy) => m_eval(uvw);
         public void Dispose() { }
+    }
+
+    /// <summary>
+    /// Records render-content changes as one undo step: the constructor opens an undo record, ModifyContent keeps the
+    /// content's state as it is before the change, and undo (or redo) swaps the kept state back in.
+    /// </summary>
+    public sealed class ContentUndoHelper : IDisposable
+    {
+        readonly RhinoDoc m_doc;
+        readonly uint m_record;
+        public ContentUndoHelper(RhinoDoc doc, string description) { m_doc = doc; m_record = doc?.BeginUndoRecord(description) ?? 0; }
+        public bool ModifyContent(RenderContent content)
+        {
+            if (m_doc == null || content == null) return false;
+            var kept = content.Snapshot();
+            Action<bool> step = null;
+            step = redo => { content.SwapState(kept); m_doc.RecordUndo(step); };
+            return m_doc.RecordUndo(step);
+        }
+        public void Dispose() { m_doc?.EndUndoRecord(m_record); }
     }
 
     /// <summary>Plug-in mesh providers; registered ones are kept, and nothing renders here, so Rhino never asks them for meshes.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon's Rhino.UI (Rhino can't be had here): message boxes, prompts and the progress meter, written from what the project calls.
 using System;
+using System.Linq;
 using System.Collections;
 
 namespace Rhino.UI
@@ -27,6 +28,15 @@ namespace Rhino.UI
             if (HeadlessEto.TryTakeAnswer(out var answer)) text = answer?.ToString();
             HeadlessEto.Print("ShowEditBox", title, message, text);
             return text != null;
+        }
+
+        /// <summary>Answers with the id of the document's first linetype, as the list opened on its first entry and confirmed.</summary>
+        public static object ShowLineTypes(string title, string message, RhinoDoc doc)
+        {
+            object result = doc?.Linetypes.FirstOrDefault()?.Id;
+            if (HeadlessEto.TryTakeAnswer(out var answer)) result = answer;
+            HeadlessEto.Print("ShowLineTypes", title, message, result);
+            return result;
         }
 
         /// <summary>Answers with the first item, as a list opened on its first entry and confirmed.</summary>

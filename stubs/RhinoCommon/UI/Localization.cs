@@ -12,5 +12,6 @@ namespace Rhino.UI
         public string English { get; }
         public string Local { get; }
         public override string ToString() => Local;
+        public static implicit operator string(LocalizeStringPair pair) => pair?.Local;
     }
 }
