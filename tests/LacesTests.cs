@@ -18,6 +18,9 @@ namespace Tests
     [Collection("GaltaLio")]
     public class LacesTests
     {
+        // The test bodies name GaltaLio's types, so its .rhp must resolve before they are compiled.
+        static LacesTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
+
         /// <summary>A new document holding a flat 20 x 20 mesh, the support the laces sit on.</summary>
         static RhinoDoc NewDocWithSupport(out Guid meshId)
         {
@@ -31,6 +34,18 @@ namespace Tests
         {
             RhinoApp.RunScript($"_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 {string.Join(" ", points)} _Enter", false);
             return LacesManager.AcquireFromDoc(doc).Current.LacesConstraints.Select(c => c.ObjectId).Reverse().ToArray();
+        }
+
+        /// <summary>Writes the dictionary to a file and reads it back, as the plug-in's WriteDocument and ReadDocument do.</summary>
+        static ArchivableDictionary ThroughFile(ArchivableDictionary dict)
+        {
+            var path = Path.GetTempFileName();
+            var file = new BinaryArchiveFile(path, BinaryArchiveMode.Write);
+            file.Open(); file.Writer.WriteDictionary(dict); file.Close();
+            file = new BinaryArchiveFile(path, BinaryArchiveMode.Read);
+            file.Open(); var read = file.Reader.ReadDictionary(); file.Close();
+            File.Delete(path);
+            return read;
         }
 
         static Mesh[] LaceMeshes(RhinoDoc doc, Guid but) => doc.Objects.OfType<MeshObject>().Where(o => o.Id != but).Select(o => o.MeshGeometry).ToArray();
@@ -51,19 +66,10 @@ namespace Tests
             Assert.NotNull(doc.Objects.FindId(tunnel.ObjectId));
             Assert.Equal(new[] { meshId }, tunnel.Surfaces.Keys);
 
-            // The plug-in's WriteDocument/ReadDocument pass the manager's dictionary through the file.
-            var path = Path.GetTempFileName();
-            var file = new BinaryArchiveFile(path, BinaryArchiveMode.Write);
-            file.Open();
             var written = new ArchivableDictionary();
             manager.Write(written);
-            file.Writer.WriteDictionary(written);
-            file.Close();
-            file = new BinaryArchiveFile(path, BinaryArchiveMode.Read);
-            file.Open();
             var read = new LacesManager();
-            read.Read(doc, file.Reader.ReadDictionary());
-            file.Close();
+            read.Read(doc, ThroughFile(written));
 
             var constraints = read.Current.LacesConstraints;
             Assert.Equal(new[] { LacesConstraint.EContraintType.Tunnel, LacesConstraint.EContraintType.Eyelet }, constraints.Select(c => c.ContraintType).ToArray());
@@ -78,6 +84,9 @@ namespace Tests
             var doc = NewDocWithSupport(out var meshId);
             var eyelets = PlaceEyelets(doc, meshId, "5,5,0", "15,5,0");
 
+            // A schema left with Cancel builds nothing; one ended with Enter builds the piece.
+            RhinoApp.RunScript($"_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside _Cancel", false);
+            Assert.Empty(LaceMeshes(doc, meshId));
             RhinoApp.RunScript($"_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
 
             var piece = LaceMeshes(doc, meshId).Single();
@@ -101,7 +110,7 @@ namespace Tests
             Action<Window> closeDialog = w => { dialogs++; w.Close(); };
             HeadlessEto.WindowShown += closeDialog;
             typeof(Control).GetMethod("OnMouseDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(items.Single(i => i.Name == LacesSchemaDefaultPatterns.Default), new object[] { new MouseEventArgs(MouseButtons.Primary, Keys.None, default) });
+                .Invoke(items.Single(i => i.Name == LacesSchemaDefaultPatterns.Lightning), new object[] { new MouseEventArgs(MouseButtons.Primary, Keys.None, default) });
             HeadlessEto.WindowShown -= closeDialog;
             Assert.Equal(1, dialogs);   // the double click ran B_LacesOnSchema, whose laces dialog was cancelled
 
@@ -110,11 +119,15 @@ namespace Tests
             RhinoApp.RunScript($"_B_LacesOnSchema {meshId} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter", false);
             HeadlessEto.WindowShown -= pressOk;
 
+            // Four corners and one eyelet halfway along each side, baked with the lace pieces.
             var eyelets = LacesManager.AcquireFromDoc(doc).Current.LacesConstraints;
-            Assert.Equal(6, eyelets.Count);
-            Console.WriteLine(string.Join(" ", eyelets.Select(e => e.GetLocation())));
+            Assert.Equal(new[] { 4.0, 4, 4, 16, 16, 16 }, eyelets.Select(e => e.GetLocation().X).OrderBy(x => x));
+            Assert.Equal(new[] { 4.0, 4, 10, 10, 16, 16 }, eyelets.Select(e => e.GetLocation().Y).OrderBy(y => y));
+            Assert.All(eyelets, e => Assert.NotNull(doc.Objects.FindId(e.ObjectId)));
             var pieces = LaceMeshes(doc, meshId);
-            Console.WriteLine(pieces.Length + " " + string.Join(" | ", pieces.Select(p => p.GetBoundingBox(true).Min + "/" + p.GetBoundingBox(true).Max)));
+            Assert.Equal(5, pieces.Length);
+            // Lightning runs down each side once; criss-cross pieces would all cross from side to side.
+            Assert.Equal(2, pieces.Count(p => p.GetBoundingBox(true).Diagonal.X < 2));
         }
 
         [Fact]
@@ -129,9 +142,12 @@ namespace Tests
 
             RhinoApp.RunScript($"_B_LacesPieceBuilder {string.Join(" ", ids)} _Enter", false);
 
-            var piece = doc.Objects.OfType<MeshObject>().Single().MeshGeometry;
-            var box = piece.GetBoundingBox(true);
-            Console.WriteLine(box.Min + " / " + box.Max + " faces " + piece.Faces.Count);
+            // The flat 4 x 1 section turns on its side halfway along the line.
+            var box = doc.Objects.OfType<MeshObject>().Single().MeshGeometry.GetBoundingBox(true);
+            Assert.Equal(0, box.Min.X, 3);
+            Assert.Equal(10, box.Max.X, 3);
+            Assert.Equal(2, box.Max.Y, 3);
+            Assert.Equal(2, box.Max.Z, 3);
         }
 
         [Fact]
@@ -143,8 +159,10 @@ namespace Tests
             RhinoApp.RunScript("_B_ActionCreate Kind Laces", false);
             RhinoApp.RunScript($"_B_ActionEdit Index 0 {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
 
-            var laces = LaceMeshes(doc, meshId);
-            Console.WriteLine(laces.Length + " " + string.Join(" | ", laces.Select(p => p.GetBoundingBox(true).Min + "/" + p.GetBoundingBox(true).Max)));
+            var box = LaceMeshes(doc, meshId).Single().GetBoundingBox(true);
+            Assert.InRange(box.Min.X, 4, 6);
+            Assert.InRange(box.Max.X, 14, 16);
+            Assert.Equal(0, box.Min.Z, 3);
         }
 
         [Fact]
@@ -174,12 +192,13 @@ namespace Tests
             saved.Set("thickness", 1.0);
             saved.Set("lace", laceDict);
 
+            var doc = RhinoDoc.CreateHeadless(null);
             var objects = new LacesObjects(-1);
-            objects.Read(RhinoDoc.CreateHeadless(null), saved);
+            objects.Read(doc, saved);
             var again = new ArchivableDictionary();
             objects.Write(again);
             var back = new LacesObjects(-1);
-            back.Read(RhinoDoc.CreateHeadless(null), again);
+            back.Read(doc, ThroughFile(again));
 
             Assert.Equal(3, back.ID);
             Assert.True(back.Lace.IsProfileFoldable);

@@ -80,8 +80,7 @@ namespace Tests
         {
             var grid = Meshes.Grid(4);
             var snapped = new SnapVerticesNode().Solve(grid, LineCrv(0, 1.2, 4, 1.2), 0.5).Out<Mesh>();
-            var ys = snapped.Vertices.Where((v, i) => i >= 5 && i < 10).Select(v => v.Y).ToList();
-            Assert.All(ys.Take(4), y => Assert.Equal(1.2f, y, 4));
+            Assert.All(Enumerable.Range(5, 5), i => Assert.Equal(1.2f, snapped.Vertices[i].Y, 4));
             Assert.Equal(1f, grid.Vertices[5].Y);
         }
 
@@ -93,7 +92,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MeshSnapMovesTheSourceTowardsTheTarget()
+        public void MeshSnapLaysTheSourceOnTheTarget()
         {
             var snap = new MeshSnapNode().Solve(Meshes.Grid(2).Moved(0, 0, 1), Meshes.Grid(4).Moved(-1, -1, 0), 1.0, 20.0, false, false).Out<Mesh>();
             Assert.All(snap.Vertices, v => Assert.Equal(0f, v.Z, 4));
@@ -251,7 +250,6 @@ namespace Tests
             for (int i = 0; i < tent.Vertices.Count; i++) tent.Vertices.SetVertex(i, tent.Vertices[i].X, tent.Vertices[i].Y, System.Math.Abs(tent.Vertices[i].X - 2));
             var node = new UnwrapMeshNode().Solve(tent, 20, 1.0);
             var flat = node.Out<Mesh>(0);
-            System.Console.WriteLine("unwrap " + string.Join(" ", flat.Vertices));
             Assert.Equal(25, flat.Vertices.Count);
             Assert.All(flat.Vertices, v => Assert.Equal(0f, v.Z));
             Assert.Equal(System.Math.Sqrt(2), flat.Vertices[0].DistanceTo(flat.Vertices[1]), 2);
@@ -265,10 +263,10 @@ namespace Tests
             var create = new CageCreationNode().Solve(new List<GeometryBase> { box }, 3, 3, 3);
             var pts = create.Out(1).Cast<Point3d>().ToList();
             Assert.Equal(27, pts.Count);
+            Assert.Equal(new BoundingBox(0, 0, 0, 2, 2, 2), new BoundingBox(pts));
             var moved = pts.Select(p => p + new Vector3d(1, 0, 0)).ToList();
             var deformed = new CageDeformerFromPointsNode().Solve(new List<GeometryBase> { box }, create.Out(0).Single(), moved).Out<Mesh>();
             Assert.Equal(new BoundingBox(1, 0, 0, 3, 2, 2), deformed.GetBoundingBox(true));
-            Assert.Equal(new BoundingBox(0, 0, 0, 2, 2, 2), new BoundingBox(pts));
             // CageDef moves the outer x slices out by dx.
             var node = new CageDeformerNode().Solve(new List<GeometryBase> { box }, 3, 3, 3, 1, 0, 0, 1.0, 0.0, 0.0);
             Assert.Equal(new BoundingBox(-1, 0, 0, 3, 2, 2), node.Out<Mesh>(0).GetBoundingBox(true));
@@ -344,21 +342,6 @@ namespace Tests
             Rhino.UI.HeadlessEto.Init();
             Assert.Equal(GH_LoadingInstruction.Abort, GH_ComponentServer.LoadAssembly(typeof(CallavoInfo).Assembly));
             Assert.DoesNotContain(GH_ComponentServer.Components, c => c is MeshLoftNode);
-        }
-    }
-
-    /// <summary>Blueprint reads its blocks template from the GaltaLio plug-in, which Rhino has loaded when Grasshopper runs.</summary>
-    [Collection("GaltaLio")]
-    public class LorneViaBlueprintTests
-    {
-        static LorneViaBlueprintTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(LorneViaTests).TypeHandle);
-
-        [Fact]
-        public void BlueprintDrawsTheViewsOfTheGeometry()
-        {
-            GaltaLioHost.NewDoc();
-            var node = new BlueprintNode().Solve(new List<GeometryBase> { Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 250, 90, 100), 2, 2, 2) });
-            System.Console.WriteLine("blueprint " + node.Out().Count + " " + string.Join(" ", node.Out().Select(o => o?.GetType().Name).Distinct()));
         }
     }
 }
