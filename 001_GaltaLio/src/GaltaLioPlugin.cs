@@ -230,7 +230,7 @@ namespace GaltaLio
 		{
 			// With no saved value the default is to always ask; lastVersion starts as the current
 			// version, so the first check compares against it.
-			var updChoice = (YakUtils.UpdateOption)this.Settings.GetInteger(UpdateKey, (int)YakUtils.UpdateOption.AlwaysAskForUpdates);
+			var updChoice = (YakUtils.UpdateOption)this.Settings.GetInteger(UpdateKey, (int)YakUtils.UpdateOption.Update);
 			var lastVersion = this.Settings.GetString(LastVersionKey, CurrentVersion);
 			string currentVersion;
 			if (updChoice != YakUtils.UpdateOption.NeverAsk && YakUtils.NewVersionAvailable(lastVersion, out currentVersion))
@@ -240,7 +240,7 @@ namespace GaltaLio
 				// version, so the same version may be offered again.
 				if (choice == YakUtils.UpdateOption.NeverAsk)
 				{
-					this.Settings.SetInteger(UpdateKey, (int)YakUtils.UpdateOption.AlwaysAskForUpdates);
+					this.Settings.SetInteger(UpdateKey, (int)YakUtils.UpdateOption.Update);
 					return;
 				}
 				this.Settings.SetString(LastVersionKey, currentVersion);

@@ -46,7 +46,7 @@ namespace GaltaLio
       MultiResolution, SubdivisionSurf, MirrorMesh, BevelEdge, WeldEdge, Array,
       Remesh, Reduce, Solidify, Thicken,
       MeshProject, UVTransfer, Remap, UnweldEdge, Displacement,
-      Smooth, SnapToMesh, DodgeCurve, DigitalTexture, AutoRepairMesh, VectorizedDT, Mesh
+      Smooth, SnapToMesh, DodgeCurve, DigitalTexture, AutoRepairMesh, VectorizedDT
     };
 
     public virtual Modifier.Kind ModKind { get { return Modifier.Kind.Invalid; } }

@@ -298,8 +298,8 @@ namespace GaltaLio
                 if (i == 0 && dict.TryGetBool("base.applytolimitsrf", out var applyToLimitSrf))
                     ApplyToLimitSrf = applyToLimitSrf;
 
-                // Entries without a kind are read as Mesh modifiers.
-                var modKind = (Modifier.Kind)dict.GetInteger("base.modkind", (int)Modifier.Kind.Mesh);
+                // Entries without a kind read as Invalid, which has no creator.
+                var modKind = (Modifier.Kind)dict.GetInteger("base.modkind", (int)Modifier.Kind.Invalid);
 
                 var mod = ModifierProvider.Create(Guid.Empty, modKind);
 

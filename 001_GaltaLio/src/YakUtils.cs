@@ -118,8 +118,7 @@ namespace GaltaLio
 		{
 			Update = 0,
 			SkipVersion = 1,
-			NeverAsk = 2,
-			AlwaysAskForUpdates = 3
+			NeverAsk = 2
 		}
 	}
 }

@@ -351,6 +351,8 @@ namespace Callavo
 
       var sb = new System.Text.StringBuilder();
       jsonNode.WriteToStringBuilder(sb, 4, 2, JSONTextMode.Indent);
+      if (!Directory.Exists(DigitalTexturesFolder))
+        Directory.CreateDirectory(DigitalTexturesFolder);
       File.WriteAllText(CategoriesFilepath, sb.ToString());
 
     }

@@ -138,9 +138,10 @@ namespace Callavo
 
                 var tmpl = new MeshOffsetTemplatesManager.Template();
                 BoundingBox meshBounds = mesh.GetBoundingBox(true);
-                // The reciprocals map each axis onto 0 to 1. If the box is flat on an axis, its
-                // extent is zero and that axis's coordinates become infinite or NaN.
-                double invX = (1.0 / meshBounds.Diagonal.X), invY = (1.0 / meshBounds.Diagonal.Y), invZ = (1.0 / meshBounds.Diagonal.Z);
+                // The reciprocals map each axis onto 0 to 1. On an axis where the box is flat every
+                // point lies at the minimum, so that axis's coordinate is 0.
+                var d = meshBounds.Diagonal;
+                double invX = d.X > 0 ? 1.0 / d.X : 0, invY = d.Y > 0 ? 1.0 / d.Y : 0, invZ = d.Z > 0 ? 1.0 / d.Z : 0;
 
                 foreach (var oPoint in points) {
                     var pCoord = oPoint.Point.Point;

@@ -16,6 +16,8 @@ namespace RhinoHost
         {
             var folder = Path.GetDirectoryName(typeof(Program).Assembly.Location);
             RhinoDoc.ActiveDoc = RhinoDoc.Create(null);
+            // A window a plug-in shows is named; no one answers it here, so it returns with no choice made.
+            Rhino.UI.HeadlessEto.WindowShown += w => Console.WriteLine("[" + w.GetType().Name + "] " + w.Title + " shown; no choice made");
 
             var code = PlugIn.LoadPlugIn(Assembly.LoadFrom(Path.Combine(folder, "GaltaLio.Rhino7.rhp")), out string error);
             Console.WriteLine($"GaltaLio.Rhino7.rhp: {code}{(string.IsNullOrEmpty(error) ? "" : ": " + error)}");

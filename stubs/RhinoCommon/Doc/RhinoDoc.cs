@@ -57,7 +57,7 @@ namespace Rhino
         public Guid DocumentId { get; } = Guid.NewGuid();
         public bool IsHeadless { get; private set; }
         public bool IsAvailable => !m_disposed;
-        public string Path { get; private set; } = "";
+        public string Path { get; private set; } // null until saved, as Rhino gives an unsaved document
         public string Name => string.IsNullOrEmpty(Path) ? "" : System.IO.Path.GetFileName(Path);
         public string Title => string.IsNullOrEmpty(Path) ? "Untitled" : System.IO.Path.GetFileNameWithoutExtension(Path);
         public bool Modified { get; set; }

@@ -89,6 +89,7 @@ namespace Rhino.UI
             }
             Add<Bitmap.IHandler>(() => new HeadlessBitmapHandler());
             Add<IconFrame.IHandler>(() => new HeadlessIconFrameHandler());
+            Add<Matrix.IHandler>(() => new HeadlessMatrixHandler()); // a typed factory: Eto finds matrices through Find<T>
         }
 
         public override string ID => "Headless";

@@ -1,0 +1,224 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using Eto.Forms;
+using GaltaLio;
+using Rhino;
+using Rhino.Geometry;
+using Rhino.Render;
+using Rhino.UI;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Modifier stacks as the program drives them (kept out of the test classes, so finding the tests does not load GaltaLio).</summary>
+    static class Stacks
+    {
+        /// <summary>Adds a modifier the way the Modifiers panel does: a ModifierCommand that B_ModifierUtil runs; returns the new modifier.</summary>
+        public static T Add<T>(Guid id, Modifier.Kind kind) where T : Modifier
+        {
+            new ModifierCommand { Operation = ModifierOps.Add, Kind = kind, ObjectId = id }.Execute();
+            return (T)Get(RhinoDoc.ActiveDoc, id).Modifiers.Last();
+        }
+
+        public static ModifierStack Get(RhinoDoc doc, Guid id) => ModifierStack.Get(doc.Objects.FindId(id));
+
+        /// <summary>The mesh the stack shows for the object (what ModifierRenderMeshProvider hands Rhino to draw).</summary>
+        public static Mesh Result(RhinoDoc doc, Guid id) => Get(doc, id).BuildRenderMeshesFromObject(doc.Objects.FindId(id)).Single();
+
+        public static Modifier.Kind[] Kinds(RhinoDoc doc, Guid id) => Get(doc, id).Modifiers.Select(m => m.ModKind).ToArray();
+
+        /// <summary>The Object Properties page's modifier panel for the object, and a click on an entry of its "Add Modifier" menu.</summary>
+        public static ModifiersStackPanel PageFor(RhinoDoc doc, Guid id)
+        {
+            var page = new ModifierPropertyPage();
+            page.UpdatePage(new ObjectPropertiesPageEventArgs(doc, new[] { doc.Objects.FindId(id) }));
+            return (ModifiersStackPanel)page.PageControl;
+        }
+        public static void ClickAdd(ModifiersStackPanel panel, string name)
+        {
+            var menu = (ContextMenu)typeof(ModifiersStackPanel).GetField("m_modifierContextMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(panel);
+            menu.Items.Single(i => i.Text == name).PerformClick();
+        }
+    }
+
+    [Collection("GaltaLio")]
+    public class ModifierTests
+    {
+        // The test bodies name GaltaLio's types, so its .rhp must resolve before they are compiled.
+        static ModifierTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
+
+        readonly RhinoDoc doc = GaltaLioHost.NewDoc();
+
+        [Fact]
+        public void PropertyPageAddsAMirrorThatItsEyeButtonTurnsOff()
+        {
+            // A 2 x 2 grid beside the YZ plane: the mirror adds its reflection without cutting it.
+            var id = doc.Objects.Add(Meshes.Grid(2, 1));
+            var panel = Stacks.PageFor(doc, id);
+            Stacks.ClickAdd(panel, "Mirror");
+
+            Assert.Equal(new[] { Modifier.Kind.MirrorMesh }, Stacks.Kinds(doc, id));
+            Assert.Equal(18, Stacks.Result(doc, id).Vertices.Count);
+            Assert.Equal(-3, Stacks.Result(doc, id).GetBoundingBox(true).Min.X, 6);
+
+            // The eye in the modifier's title bar; the edit runs B_ModifierUtil once the panel's 1.5 s debounce elapses.
+            var container = panel.Children.OfType<ModifierContainerControl>().Single();
+            container.Children.OfType<Rhino.UI.Controls.ImageButton>().ElementAt(1).PerformClick();
+            HeadlessEto.ElapseTimers();
+            Assert.Equal(9, Stacks.Result(doc, id).Vertices.Count);
+            Assert.Equal(4, ((Mesh)doc.Objects.FindId(id).Geometry).Faces.Count);
+        }
+
+        [Fact]
+        public void SubdivisionSurfaceSplitsEveryFaceInFourAtEachOfItsTwoLevels()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(2));
+            Stacks.Add<SubdivisionSurfaceMod>(id, Modifier.Kind.SubdivisionSurf);
+
+            Assert.Equal(4 * 4 * 4, Stacks.Result(doc, id).Faces.Count);
+            Assert.Equal(4, ((Mesh)doc.Objects.FindId(id).Geometry).Faces.Count);
+        }
+
+        [Fact]
+        public void CappedThickenGivesAClosedShellOfItsAmount()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(3));
+            var thicken = Stacks.Add<ThickenMod>(id, Modifier.Kind.Thicken);
+            thicken.Capped = true;
+
+            var shell = Stacks.Result(doc, id);
+            Assert.True(shell.IsClosed);
+            var box = shell.GetBoundingBox(true);
+            Assert.Equal(thicken.Amount, box.Max.Z - box.Min.Z, 3);
+        }
+
+        [Fact]
+        public void DisplacementRaisesTheInnerVerticesByTheTextureAndKeepsTheBorder()
+        {
+            var grid = Meshes.Grid(4);
+            foreach (var v in grid.Vertices) grid.TextureCoordinates.Add(v.X / 4, v.Y / 4);
+            var id = doc.Objects.Add(grid);
+            var white = new Bitmap(8, 8);
+            using (var g = Graphics.FromImage(white)) g.Clear(Color.White);
+            var texture = RenderTexture.NewBitmapTexture(white, doc);
+            doc.RenderTextures.Add(texture);
+
+            var displace = Stacks.Add<DisplacementMod>(id, Modifier.Kind.Displacement);
+            displace.Amount = 2;
+            displace.SetTexture(doc, texture.Id);
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(9, result.Vertices.Count(v => Math.Abs(v.Z - 2) < 1e-4));    // the 3 x 3 inner vertices, along their normals
+            Assert.Equal(16, result.Vertices.Count(v => v.Z == 0));                  // the border stays
+        }
+
+        [Fact]
+        public void SmoothPullsARaisedVertexTowardsItsNeighbours()
+        {
+            var grid = Meshes.Grid(4);
+            grid.Vertices.SetVertex(12, 2, 2, 1);
+            var id = doc.Objects.Add(grid);
+            Stacks.Add<SmoothMod>(id, Modifier.Kind.Smooth);
+
+            // One step at factor 1 puts each vertex at the average of its neighbours.
+            var smooth = Stacks.Result(doc, id);
+            Assert.Equal(0, smooth.Vertices[12].Z, 6);
+            Assert.Equal(0.25, smooth.Vertices[7].Z, 6);
+            Assert.Equal(0, smooth.Vertices[0].Z, 6);
+        }
+
+        [Fact]
+        public void WeldEdgesJoinsTwoFlatHalvesAlongTheirSeam()
+        {
+            var halves = Meshes.Grid(1);
+            halves.Append(Meshes.Grid(1, 1));
+            var id = doc.Objects.Add(halves);
+            Stacks.Add<WeldEdgeMod>(id, Modifier.Kind.WeldEdge);
+
+            Assert.Equal(8, ((Mesh)doc.Objects.FindId(id).Geometry).Vertices.Count);
+            Assert.Equal(6, Stacks.Result(doc, id).Vertices.Count);
+        }
+
+        [Fact]
+        public void ModifierCopyGivesEachTargetItsOwnCopyOfTheSourceStack()
+        {
+            var source = doc.Objects.Add(Meshes.Grid(2, 1));
+            var target = doc.Objects.Add(Meshes.Grid(2, 5));
+            Stacks.Add<SubdivisionSurfaceMod>(source, Modifier.Kind.SubdivisionSurf);
+            Stacks.Add<MirrorMeshMod>(source, Modifier.Kind.MirrorMesh);
+
+            RhinoApp.RunScript($"_B_ModifierCopy {source} {target} _Enter", false);
+
+            Assert.Equal(Stacks.Kinds(doc, source), Stacks.Kinds(doc, target));
+            Assert.NotSame(Stacks.Get(doc, source).Modifiers[0], Stacks.Get(doc, target).Modifiers[0]);
+            Assert.All(Stacks.Get(doc, target).Modifiers, m => Assert.Equal(target, m.OwnerId));
+            Assert.Equal(2 * 64, Stacks.Result(doc, target).Faces.Count);
+        }
+
+        [Fact]
+        public void ModifierMultiEditCopyResultAddsTheModifiedMeshesWithoutModifiers()
+        {
+            var a = doc.Objects.Add(Meshes.Grid(2, 1));
+            var b = doc.Objects.Add(Meshes.Grid(2, 5));
+            Stacks.Add<MirrorMeshMod>(a, Modifier.Kind.MirrorMesh);
+            Stacks.Add<MirrorMeshMod>(b, Modifier.Kind.MirrorMesh);
+            doc.Objects.Select(a);
+            doc.Objects.Select(b);
+
+            RhinoApp.RunScript("_B_ModifierMultiEdit _CopyResult", false);
+
+            var copies = doc.Objects.Where(o => o.Id != a && o.Id != b).ToList();
+            Assert.Equal(2, copies.Count);
+            Assert.All(copies, c => Assert.Equal(8, ((Mesh)c.Geometry).Faces.Count));
+            Assert.All(copies, c => Assert.Empty(ModifierStack.Get(c).Modifiers));
+            Assert.Single(Stacks.Get(doc, a).Modifiers);
+        }
+
+        [Fact]
+        public void TheStackSurvivesAnUndoAndASaveAndOpen()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(2, 1));
+            Stacks.Add<SubdivisionSurfaceMod>(id, Modifier.Kind.SubdivisionSurf).Subdivision = 1;
+            Stacks.Add<MirrorMeshMod>(id, Modifier.Kind.MirrorMesh);
+
+            doc.Undo();
+            Assert.Equal(new[] { Modifier.Kind.SubdivisionSurf }, Stacks.Kinds(doc, id));
+
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".3dm");
+            Assert.True(doc.SaveAs(path));
+            var reopened = RhinoDoc.Open(path, out _);
+            System.IO.File.Delete(path);
+            Assert.Equal(new[] { Modifier.Kind.SubdivisionSurf }, Stacks.Kinds(reopened, id));
+            Assert.Equal(16, Stacks.Result(reopened, id).Faces.Count);
+        }
+    }
+
+    [Collection("GaltaLio")]
+    public class ActionTests
+    {
+        static ActionTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
+
+        [Fact]
+        public void AnExtrudeCurveActionFollowsItsCurveUntilRemoved()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var curve = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(4, 0, 0)));
+            RhinoApp.RunScript("_B_ActionCreate Kind ExtrudeCurve", false);
+            var actions = ActionGroupsManager.Acquire(doc).ActionGroups;
+            // Surface output from the action's own controls (meshing a surface is Rhino's kernel work, which the stand-in fails).
+            ((Container)actions.Single().GetUiControl(doc)).Children.OfType<DropDown>().Last().SelectedIndex = 2;
+
+            RhinoApp.RunScript($"_B_ActionEdit Index 0 {curve} _Enter", false);
+            var extrusion = doc.Objects.Single(o => o.Id != curve);
+            Assert.Equal(new BoundingBox(0, 0, 0, 4, 0, 10), extrusion.Geometry.GetBoundingBox(true));
+
+            doc.Objects.Replace(curve, new LineCurve(new Point3d(0, 0, 0), new Point3d(8, 0, 0)));
+            RhinoApp.RunScript("_B_ActionRefreshAll", false);
+            Assert.Equal(8, doc.Objects.FindId(extrusion.Id).Geometry.GetBoundingBox(true).Max.X, 6);
+
+            RhinoApp.RunScript("_B_ActionRemove 0", false);
+            Assert.Empty(actions);
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Callavo;
+using Eto.Forms;
+using GaltaLio;
+using Rhino;
+using Rhino.PlugIns;
+using Rhino.UI;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The start: GaltaLio's load and its licence check, its document data, and the panels it registers.</summary>
+    [Collection("GaltaLio")]
+    public class StartTests
+    {
+        // The test bodies name GaltaLio's types, so its .rhp must resolve before they are compiled.
+        static StartTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
+
+        static string Output(Action run)
+        {
+            var was = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { run(); }
+            finally { Console.SetOut(was); }
+            return text.ToString();
+        }
+
+        /// <summary>The panels OnLoad registers, in its order (the load stops at the licence check before it gets there).</summary>
+        static Type[] RegisteredPanels() => new[]
+        {
+            typeof(UvEditorPanel), typeof(ModelOutlinerPanel), typeof(SoftEditPanel), typeof(GaltaLio.UX.StitchingPanel),
+            typeof(ColorsPanel), typeof(GaltaLio.UX.BindingsPanel), typeof(GaltaLio.UX.DigitalTexturesPanel), typeof(ModifiersPanel),
+            typeof(ActionGroupsPanel), typeof(GaltaLio.UX.LacesSchemaPanel), typeof(GaltaLio.UX.MoldPanel),
+        };
+
+        [Fact]
+        public void LoadShowsTheLicenceDialogThenRefusesAndNamesTheReason()
+        {
+            var shown = new List<Window>();
+            Action<Window> see = shown.Add;
+            HeadlessEto.WindowShown += see;
+            LoadReturnCode code = LoadReturnCode.Success;
+            string error = null;
+            var output = Output(() => code = PlugIn.LoadPlugIn(typeof(GaltaLioPlugin).Assembly, out error));
+            HeadlessEto.WindowShown -= see;
+
+            Assert.Equal(LoadReturnCode.ErrorShowDialog, code);
+            Assert.StartsWith("Callavo is either unlicensed or expired.", error);
+            Assert.Contains("No licence file: there is neither license.dat nor evaluation.dat", output);
+            Assert.IsType<LicenseCheckView>(Assert.Single(shown));   // closed with no choice: the load stops
+        }
+
+        [Fact]
+        public void CommandTypedWithoutALicenceAnswersNoCallavoLicense()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            GaltaLioHost.AddSelected(doc, Meshes.Grid(2));
+            ExceptionSafeCommand.LicenseInitialized = false;
+            string output;
+            try { output = Output(() => RhinoApp.RunScript("_B_RebuildMeshNormals", false)); }
+            finally { ExceptionSafeCommand.LicenseInitialized = true; }
+
+            Assert.Equal("No callavo license", output.Trim());
+        }
+
+        [Fact]
+        public void SavedAndOpenedDocumentKeepsTheStitchingPatternAdded()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            RhinoApp.RunScript("_B_StitchLinearPatternCreate 4,-2,0.5,-2 Saddle", false);
+            var path = Path.Combine(Path.GetTempPath(), "start-stitching.3dm");
+
+            // Rhino saves and opens a plug-in's document data only once its load passed: the test stands
+            // behind the licence check by listing GaltaLio among the loaded plug-ins for the while.
+            var loaded = (List<PlugIn>)typeof(PlugIn).GetField("s_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            loaded.Add(GaltaLioPlugin.Instance);
+            RhinoDoc opened;
+            try
+            {
+                Assert.True(doc.SaveAs(path));
+                doc.Dispose();
+                opened = RhinoDoc.Open(path, out _);
+            }
+            finally { loaded.Remove(GaltaLioPlugin.Instance); }
+
+            Assert.NotSame(doc, opened);
+            Assert.Equal(new[] { 4, -2, 0.5, -2 }, StitchingManager.Acquire(opened).Patterns["Saddle"].Data);
+        }
+
+        [Fact]
+        public void EveryRegisteredPanelOpensOnTheActiveDocument()
+        {
+            GaltaLioHost.NewDoc();
+            foreach (var type in RegisteredPanels())
+            {
+                Panels.RegisterPanel(GaltaLioPlugin.Instance, type, type.Name, null, PanelType.PerDoc);
+                Panels.OpenPanel(type.GUID);
+                Assert.True(Panels.IsPanelVisible(type.GUID), type.Name);
+            }
+        }
+
+        [Fact]
+        public void ColorsPanelShowsTheDefaultSwatchColours()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            Panels.RegisterPanel(GaltaLioPlugin.Instance, typeof(ColorsPanel), "Callavo colors", null, PanelType.PerDoc);
+            Panels.OpenPanel(ColorsPanel.ThisGuid);
+            var panel = Panels.GetPanel<ColorsPanel>(doc);
+
+            panel.Children.OfType<DropDown>().Single().SelectedKey = "CallavoDefaultSwatch.ase";   // the palette the plug-in installs
+            var items = panel.Children.OfType<ColorsPanel.ColorItem>().ToList();
+            Assert.Equal(new[] { "Black", "White", "Red", "Green", "Blue", "Grey" }, items.Select(i => i.ColorEntry.Name));
+            Assert.Equal(Eto.Drawing.Color.FromArgb(255, 0, 0), ((Panel)items[2].Content).BackgroundColor);
+            Assert.Equal(Eto.Drawing.Color.FromArgb(128, 128, 128), ((Panel)items[5].Content).BackgroundColor);
+        }
+    }
+}
