@@ -537,7 +537,7 @@ public class FlowEdgeCmd : ExceptionSafeCommand
 
           // baseModelPoints accumulates across all loops. Every later solve keeps every vertex
           // placed so far fixed.
-          baseModelPoints[vertex] = currentModelPoint;
+          baseModelPoints[meshComponent.TopologyVertices.MeshVertexIndices(vertex)[0]] = currentModelPoint;
 
           morphMesh.TopologyVertices[vertex] = new Point3f(
             Convert.ToSingle(currentModelPoint.X),

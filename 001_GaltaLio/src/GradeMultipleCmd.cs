@@ -79,15 +79,6 @@ namespace GaltaLio
 
       }//end of using
 
-      // Seeded with the untouched geometry of each companion object and passed by ref, so each
-      // size starts from whatever the previous size left in the list.
-      List<GeometryBase> modifiedOtherGeometries = new List<GeometryBase>();
-
-      foreach (var obj in gradingData.OtherObjs)
-      {
-        modifiedOtherGeometries.Add(obj.Geometry());
-      }
-
       // Work out new geometry
       var invalidSizes = new List<GradingUtils.SizeItem>();
 
@@ -95,6 +86,12 @@ namespace GaltaLio
       foreach (GradingUtils.SizeItem targetSize in targetSizes)
       {
         GeometryBase gr;
+
+        // Seeded with the untouched geometry of each companion object for every size, since the
+        // grading transform of a size is measured from the original last.
+        List<GeometryBase> modifiedOtherGeometries = new List<GeometryBase>();
+        foreach (var obj in gradingData.OtherObjs)
+          modifiedOtherGeometries.Add(obj.Geometry());
 
         // A false return skips the size silently, without adding it to invalidSizes, so it is
         // never reported.
@@ -255,7 +252,7 @@ namespace GaltaLio
       var parentLayer = doc.Layers[layerIndex];
 
       string parentName = parentLayer.FullPath + "::";
-      string childName = "Size " + sizeItem.Name + " ";
+      string childName = "Size " + sizeItem.Name;
 
       var newName = parentName + childName;
 

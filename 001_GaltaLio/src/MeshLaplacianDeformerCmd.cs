@@ -207,7 +207,7 @@ namespace GaltaLio
       // The deformer receives the current HandleSize and UnconstrainedSize, including any changes
       // made during the vertex prompt.
       var deformer = new Callavo.LaplacianDeformer(mesh, HandleSize, UnconstrainedSize);
-      if (!deformer.Init(vtxIndex))
+      if (!deformer.Init(vtxIndex < 0 ? vtxIndex : mesh.TopologyVertices.MeshVertexIndices(vtxIndex)[0]))
         deformer.Dispose();
 
       var gumball = new GumballObject();

@@ -75,7 +75,7 @@ namespace GaltaLio
 
       var smoothToggle = new OptionToggle(Settings.GetBool(SmoothKey, true), I18n.RhinoTr("No"), I18n.RhinoTr("Yes"));
 
-      // True means Skinning and false means UVMap; the mapping to Remapper.Strategy is done below.
+      // True means UVMap and false means Skinning; the mapping to Remapper.Strategy is done below.
       var strategyChoices = new OptionToggle(Settings.GetBool(RemapStrategyKey, true), I18n.RhinoTr("Skinning"), I18n.RhinoTr("UVMap"));
 
       using (var getObjectsToRemap = new GetObject())
@@ -167,7 +167,7 @@ namespace GaltaLio
       }
 
 
-      var strategy = strategyChoices.CurrentValue ? (int)Remapper.Strategy.Skinning : (int)Remapper.Strategy.UvMap;
+      var strategy = strategyChoices.CurrentValue ? (int)Remapper.Strategy.UvMap : (int)Remapper.Strategy.Skinning;
 
       var newgeos = RemapObjects(sourceUvMesh, targetUvMesh, toleranceOption.CurrentValue, edgeLength.CurrentValue, smoothToggle.CurrentValue, strategy, objectsToRemap, uvmeshes);
 

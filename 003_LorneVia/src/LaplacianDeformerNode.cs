@@ -130,7 +130,7 @@ namespace LorneVia
           m_cacheDeformer = new LaplacianDeformer(inMesh, handlReg, unconsReg);
           // If Init fails, the deformer is dropped and the key is left unchanged, so the next
           // solve tries again. Both outputs then stay empty.
-          bool initok = m_cacheDeformer.Init(vtxIdx);
+          bool initok = m_cacheDeformer.Init(vtxIdx < 0 ? vtxIdx : inMesh.TopologyVertices.MeshVertexIndices(vtxIdx)[0]);
           if (initok) {
             m_hashDeformer = hash;
           } else {

@@ -334,7 +334,7 @@ namespace Rhino.Geometry.Collections
         public bool SetTextureCoordinate(int index, double s, double t) => SetTextureCoordinate(index, new Point2f(s, t));
         public bool SetTextureCoordinate(int index, Point2d tc) => SetTextureCoordinate(index, new Point2f(tc.X, tc.Y));
         public bool SetTextureCoordinate(int index, Point3d tc) => SetTextureCoordinate(index, new Point2f(tc.X, tc.Y));
-        public bool SetTextureCoordinate(int index, Point2f tc) { if (index < 0 || index >= TC.Count) return false; TC[index] = tc; return true; }
+        public bool SetTextureCoordinate(int index, Point2f tc) { if (index < 0 || index > TC.Count) return false; if (index == TC.Count) TC.Add(tc); else TC[index] = tc; return true; }
         public bool SetTextureCoordinates(Point2f[] textureCoordinates) { TC.Clear(); TC.AddRange(textureCoordinates); return true; }
         /// <summary>Evaluating a texture mapping onto the mesh is render-kernel work; the stand-in reports failure.</summary>
         public bool SetTextureCoordinates(Rhino.DocObjects.TextureMapping mapping) => false;

@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.Linq;
+using GaltaLio;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("GaltaLio")]
+    public class DeformTests
+    {
+        static DeformTests()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(LorneViaTests).TypeHandle);
+        }
+
+        /// <summary>An n x n quad grid over the unit UV square, the vertex of (u, v) placed at at(u, v).</summary>
+        static Mesh UvGrid(int n, Func<double, double, Point3d> at)
+        {
+            var m = new Mesh();
+            for (int j = 0; j <= n; j++)
+                for (int i = 0; i <= n; i++)
+                {
+                    m.Vertices.Add(at((double)i / n, (double)j / n));
+                    m.TextureCoordinates.Add((double)i / n, (double)j / n);
+                }
+            for (int j = 0; j < n; j++)
+                for (int i = 0; i < n; i++)
+                    m.Faces.AddFace(j * (n + 1) + i, j * (n + 1) + i + 1, (j + 1) * (n + 1) + i + 1, (j + 1) * (n + 1) + i);
+            m.Normals.ComputeNormals();
+            return m;
+        }
+
+        /// <summary>The target: the UV square scaled by 8 and bent up across u.</summary>
+        static Point3d Bent(double u, double v) => new Point3d(8 * u, 8 * v, 2 * Math.Sin(Math.PI * u));
+
+        /// <summary>A document with the flat 4 x 4 source (4 units wide) and the finer 8 x 8 bent target, both with UVs.</summary>
+        static RhinoDoc WithUvMeshes(out Guid source, out Guid target)
+        {
+            var doc = GaltaLioHost.NewDoc();
+            source = doc.Objects.Add(UvGrid(4, (u, v) => new Point3d(4 * u, 4 * v, 0)));
+            target = doc.Objects.Add(UvGrid(8, Bent));
+            return doc;
+        }
+
+        static T Added<T>(RhinoDoc doc, int before) where T : GeometryBase => (T)doc.Objects.Skip(before).Single().Geometry;
+
+        static void Near(Point3d expected, Point3d actual) => Assert.True(expected.DistanceTo(actual) < 1e-4, expected + " != " + actual);
+
+        [Fact]
+        public void RemapObjectsCarriesALineFromTheFlatMeshOntoTheBentOne()
+        {
+            // Different vertex counts: only the UV map can carry the line (Skinning needs the same vertices).
+            var doc = WithUvMeshes(out var source, out var target);
+            GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"_B_RemapObjects Strategy=UVMap Smooth=No SegmentLength=0.5 {source} {target}", false);
+
+            var copy = Added<PolylineCurve>(doc, before);
+            Assert.Equal(5, copy.PointCount);
+            for (int i = 0; i < 5; i++)
+                Near(Bent(0.25 + i / 8.0, 0.5), copy.Point(i));
+        }
+
+        [Fact]
+        public void RemapActionAddsTheRemappedCopyOfItsObject()
+        {
+            var doc = WithUvMeshes(out var source, out var target);
+            var curve = doc.Objects.Add(new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"_B_ActionCreate Kind=Remap {source} {target}", false);
+            RhinoApp.RunScript($"_B_ActionEdit Index 0 {curve} _Enter", false);
+
+            var copy = Added<Curve>(doc, before);
+            Near(Bent(0.25, 0.5), copy.PointAtStart);
+            Near(Bent(0.75, 0.5), copy.PointAtEnd);
+        }
+
+        [Fact]
+        public void RemapModifierShowsTheMeshLaidOnTheTarget()
+        {
+            var doc = WithUvMeshes(out var source, out var target);
+            var id = doc.Objects.Add(UvGrid(2, (u, v) => new Point3d(1 + 2 * u, 1 + 2 * v, 0)));
+            new ModifierCommand { Operation = ModifierOps.Add, Kind = Modifier.Kind.Remap, ObjectId = id }.Execute();
+            var stack = ModifierStack.Get(doc.Objects.FindId(id));
+            var remap = (RemapMod)stack.Modifiers.Single();
+            remap.Source = source;
+            remap.Target = target;
+
+            var shown = stack.BuildRenderMeshesFromObject(doc.Objects.FindId(id)).Single();
+
+            Assert.Equal(9, shown.Vertices.Count);
+            var flat = (Mesh)doc.Objects.FindId(id).Geometry;
+            for (int i = 0; i < 9; i++)
+                Near(Bent(flat.Vertices[i].X / 4, flat.Vertices[i].Y / 4), shown.Vertices[i]);
+        }
+
+        [Fact]
+        public void ReflowSrfAddsTheSurfaceUnmovedWhenMorphingTheBrepFails()
+        {
+            // Morphing a brep is kernel work: the stand-in refuses as Rhino's failure value, and the
+            // command adds the brep whatever Morph returns.
+            var doc = WithUvMeshes(out var source, out var target);
+            var square = new Polyline(new[] { new Point3d(1, 1, 0), new Point3d(3, 1, 0), new Point3d(3, 3, 0), new Point3d(1, 3, 0), new Point3d(1, 1, 0) });
+            GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(square.ToNurbsCurve(), 0.01)[0]);
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"_B_ReflowSrf {source} {target}", false);
+
+            var box = Added<Brep>(doc, before).GetBoundingBox(true);
+            Near(new Point3d(1, 1, 0), box.Min);
+            Near(new Point3d(3, 3, 0), box.Max);
+        }
+
+        [Fact]
+        public void MeshProfileMatcherLaysTheProfileOnTheTargetAndKeepsTheMeshOutsideTheRegion()
+        {
+            // A box (each side its own vertices, as Rhino makes it) whose top is an 8 x 8 grid; the
+            // region square sits inside the top, the profile runs along its middle.
+            var doc = GaltaLioHost.NewDoc();
+            var box = Mesh.CreateFromBox(new BoundingBox(0, 0, -2, 8, 8, 0), 8, 8, 2);
+            var before = box.DuplicateMesh();
+            var id = GaltaLioHost.AddSelected(doc, box);
+            var region = doc.Objects.Add(new Polyline(new[] { new Point3d(1.5, 1.5, 0), new Point3d(6.5, 1.5, 0), new Point3d(6.5, 6.5, 0), new Point3d(1.5, 6.5, 0), new Point3d(1.5, 1.5, 0) }).ToPolylineCurve());
+            var profile = doc.Objects.Add(new LineCurve(new Point3d(2, 4, 0), new Point3d(6, 4, 0)));
+            var bump = NurbsCurve.Create(false, 2, new[] { new Point3d(2, 4, 0), new Point3d(4, 4, 4), new Point3d(6, 4, 0) });
+            var target = doc.Objects.Add(bump);
+
+            // Invert makes the inside of the region the part that moves.
+            RhinoApp.RunScript($"_B_MeshProfileMatcher {region} {profile} AreaOfInfluence 0.5 Invert _Enter {target}", false);
+
+            var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
+            Assert.Equal(before.Vertices.Count, mesh.Vertices.Count);
+            int Top(int x, int y) => Enumerable.Range(0, before.Vertices.Count).First(i => before.Vertices[i] == new Point3f(x, y, 0));
+            foreach (int x in new[] { 3, 4, 5 })
+            {
+                bump.ClosestPoint(mesh.Vertices[Top(x, 4)], out double t);
+                Near(bump.PointAt(t), mesh.Vertices[Top(x, 4)]);
+            }
+            Assert.Equal(2, mesh.Vertices[Top(4, 4)].Z, 3);
+            Assert.InRange(mesh.Vertices[Top(4, 3)].Z, 0.5, 1.5);
+            // Everything but the nine inner vertices of the region stays.
+            Assert.Equal(before.Vertices.Count - 9, Enumerable.Range(0, before.Vertices.Count).Count(i => mesh.Vertices[i] == before.Vertices[i]));
+        }
+
+        [Fact]
+        public void DeformScanPlacesScalesAndDeformsTheImageMesh()
+        {
+            // A 100 x 50 pixel image is 10 x 5 units; it is centred on 15,2.5, its corner 10,0 is
+            // kept while its corner 20,0 goes to 30,0 (twice the size), then its middle is pulled up by 2.
+            var doc = GaltaLioHost.NewDoc();
+            var png = Path.Combine(Path.GetTempPath(), "deformscan_test.png");
+            using (var bitmap = new System.Drawing.Bitmap(100, 50)) bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            Rhino.UI.HeadlessEto.Answers.Enqueue(png);
+
+            RhinoApp.RunScript("_B_DeformScan 15,2.5,0 10,0,0 10,0,0 20,0,0 30,0,0 20,5,0 20,7,0 _Enter", false);
+
+            var scan = doc.Objects.Single();
+            var mesh = (Mesh)scan.Geometry;
+            var box = mesh.GetBoundingBox(true);
+            Near(new Point3d(10, 0, 0), box.Min);
+            Near(new Point3d(30, 10, 0), box.Max);
+            int middle = Enumerable.Range(0, mesh.Vertices.Count).Single(i => new Point3d(20, 7, 0).DistanceTo(mesh.Vertices[i]) < 1e-4);
+            Assert.Equal(new Point2f(0.5f, 0.5f), mesh.TextureCoordinates[middle]);
+            Assert.Equal("DeformScan", scan.RenderMaterial.Name);
+        }
+
+        [Fact]
+        public void DeformCurvesMovesTheCurvesWithTheDeformedHelperMesh()
+        {
+            // The curves stay where they are (centre and two points kept), then the point 5,5 is pulled to 5,8.
+            var doc = GaltaLioHost.NewDoc();
+            GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
+            GaltaLioHost.AddSelected(doc, NurbsCurve.Create(false, 3, new[] { new Point3d(0, 5, 0), new Point3d(10 / 3.0, 5, 0), new Point3d(20 / 3.0, 5, 0), new Point3d(10, 5, 0) }));
+
+            RhinoApp.RunScript("_B_DeformCurves 5,2.5,0 0,0,0 0,0,0 10,0,0 10,0,0 5,5,0 5,8,0 _Enter", false);
+
+            var curves = doc.Objects.Skip(2).Select(o => (Curve)o.Geometry).ToList();
+            Assert.Equal(2, curves.Count);
+            Assert.All(new[] { 0.0, 0.5, 1.0 }, s => Assert.Equal(0, curves[0].PointAtNormalizedLength(s).Y, 4));
+            Assert.InRange(curves[1].PointAtNormalizedLength(0.5).Y, 6.5, 8);
+            Assert.True(curves[1].PointAtStart.Y < curves[1].PointAtNormalizedLength(0.5).Y - 1);
+        }
+
+        [Fact]
+        public void RemapObjectsStrategySkinningNeedsTheSameVertices()
+        {
+            // Skinning pairs the vertices: it carries the line onto a bent copy of the source, and
+            // on a target with other vertices the native refusal leaves the copy where it was.
+            var doc = WithUvMeshes(out var source, out var finer);
+            var bentCopy = doc.Objects.Add(UvGrid(4, Bent));
+            var line = GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"_B_RemapObjects Strategy=Skinning Smooth=No SegmentLength=0.5 {source} {bentCopy}", false);
+            doc.Objects.Select(line);
+            RhinoApp.RunScript($"_B_RemapObjects Strategy=Skinning {source} {finer}", false);
+
+            var copies = doc.Objects.Skip(before).Select(o => (Curve)o.Geometry).ToList();
+            Near(Bent(0.25, 0.5), copies[0].PointAtStart);
+            Near(new Point3d(1, 2, 0), copies[1].PointAtStart);
+            Near(new Point3d(3, 2, 0), copies[1].PointAtEnd);
+        }
+
+        [Fact]
+        public void LaplacianNodeMovesThePickedVertexOfAnUnweldedMesh()
+        {
+            // Two grids side by side, unwelded along x = 4: the point 6,2 is topology vertex 34 but
+            // mesh vertex 37 (mesh vertex 34 is 8,1, two rings away).
+            var mesh = Meshes.Grid(4);
+            mesh.Append(Meshes.Grid(4, 4));
+
+            var moved = new LorneVia.LaplacianDeformerNode().Solve(mesh, new Point3d(6, 2, 0), 1, 1, 0.0, 0.0, 1.0).Out<Mesh>();
+
+            Assert.Equal(new Point3f(6, 2, 1), moved.Vertices[37]);
+            Assert.Equal(new Point3f(8, 1, 0), moved.Vertices[34]);
+        }
+    }
+}

@@ -1,0 +1,244 @@
+using System;
+using System.IO;
+using System.Linq;
+using Callavo;
+using Eto.Forms;
+using GaltaLio;
+using Rhino;
+using Rhino.Geometry;
+using Rhino.UI;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("GaltaLio")]
+    public class LastToolsTests
+    {
+        static LastToolsTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
+
+        /// <summary>An ellipsoid last 260 long along X (heel at x = 0, toe at x = 260), 100 wide, 80 high, standing on XY.</summary>
+        static Mesh Last(int around = 64, int rings = 48)
+        {
+            var m = Mesh.CreateFromSphere(new Sphere(Point3d.Origin, 1), around, rings);
+            m.Transform(Transform.Translation(130, 0, 40) * Transform.Scale(Plane.WorldXY, 130, 50, 40));
+            m.Normals.ComputeNormals();
+            return m;
+        }
+
+        static Guid AddSole(RhinoDoc doc) => doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(0, -50, -20, 260, 50, 0), 2, 2, 2));
+
+        static double Length(GeometryBase g) { var box = g.GetBoundingBox(true); return box.Max.X - box.Min.X; }
+
+        /// <summary>The ball girth as the grading measures it: on the default ball plane of the last line from heel to toe.</summary>
+        static double Girth(Mesh last)
+        {
+            var xs = last.Vertices.Select(v => (Point3d)v).OrderBy(p => p.X).ToList();
+            var data = new GradingUtils.LastGradingData(GradingUtils.DefaultMeshPlane, 0.001, 1) { OriginalLastLine = new LineCurve(xs.First(), xs.Last()) };
+            return GradingUtils.GetPerimeter(last, data);
+        }
+
+        /// <summary>Runs a macro and returns what it wrote to the command line.</summary>
+        static string Run(string script, Action<Window> user = null)
+        {
+            var was = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            if (user != null) HeadlessEto.WindowShown += user;
+            try { RhinoApp.RunScript(script, false); }
+            finally
+            {
+                if (user != null) HeadlessEto.WindowShown -= user;
+                Console.SetOut(was);
+            }
+            Console.Write(text);
+            return text.ToString();
+        }
+
+        static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
+
+        [Fact]
+        public void GradeGeometryGradesTheLastAndItsSoleToTheTypedLengthAndGirth()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+            var sole = AddSole(doc);
+
+            Run($"_B_GradeGeometry {last} {sole} _Enter 20 280 250");
+
+            var graded = doc.Objects.Where(o => o.Attributes.Name == "graded").Select(o => o.Geometry).ToList();
+            var gradedLast = graded.OfType<Mesh>().Single(m => m.Vertices.Count == ((Mesh)doc.Objects.FindId(last).Geometry).Vertices.Count);
+            Assert.Equal(280, Length(gradedLast), 3);
+            Assert.Equal(250, Girth(gradedLast), 2);
+            Assert.Equal(280, Length(graded.Single(g => g != gradedLast)), 3);
+        }
+
+        [Fact]
+        public void GradeMultipleGradesEverySizeOfTheRunOntoItsOwnChildLayer()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+            var sole = AddSole(doc);
+
+            Run($"_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
+
+            // French sizes 34 to 48 around the sample size the last's length gives (39), a Paris point (2/3 cm) apart.
+            var layers = doc.Layers.Where(l => l.FullPath.StartsWith("Default::")).ToList();
+            Assert.Equal(Enumerable.Range(34, 15).Select(s => "Default::Size " + s), layers.Select(l => l.FullPath));
+            foreach (var layer in layers)
+            {
+                var size = int.Parse(layer.Name.Substring(5));
+                var pair = doc.Objects.Where(o => o.Attributes.LayerIndex == layer.Index).Select(o => o.Geometry).ToList();
+                Assert.Equal(2, pair.Count);
+                // The last and its sole are both graded from the originals to the size's length.
+                Assert.All(pair, g => Assert.Equal(260 + (size - 39) * 20.0 / 3, Length(g), 2));
+            }
+        }
+
+        [Fact]
+        public void GradeActionGradesItsObjectsTwoSizesUpLikeTheLast()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+            var sole = AddSole(doc);
+            Run($"_B_ActionCreate Kind Grade {last}");
+            var action = ActionGroupsManager.Acquire(doc).ActionGroups.Single();
+            // Current size, target size, iterations, then the measures; the edit goes out when the timer elapses.
+            var steppers = ((Container)action.GetUiControl(doc)).Children.OfType<NumericStepper>().ToList();
+            steppers[1].Value = steppers[0].Value + 2;
+            HeadlessEto.ElapseTimers();
+
+            Run($"_B_ActionEdit Index 0 {sole} _Enter");
+
+            var graded = doc.Objects.Single(o => o.Id != last && o.Id != sole).Geometry;
+            Assert.Equal(260 + 2 * 25.4 / 3, Length(graded), 2);   // two English sizes: two barleycorns
+        }
+
+        [Fact]
+        public void GradeTextureActionGivesTheTargetTheSourceTextureAtItsSize()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var source = Meshes.Grid(4);
+            foreach (var v in source.Vertices) source.TextureCoordinates.Add(v.X / 300, v.Y / 300);
+            var src = doc.Objects.Add(source);
+            var target = Meshes.Grid(4);
+            target.Scale(1.1);
+            var tgt = doc.Objects.Add(target);
+
+            Run($"_B_ActionCreate Kind GradeTexture {src} 0,0,0");
+            Run($"_B_ActionEdit Index 0 {tgt} _Enter");
+
+            // No UV info on either mesh: one UV unit spans the default 300 canvas from the snap point.
+            var graded = (Mesh)doc.Objects.Single(o => o.Id != src && o.Id != tgt).Geometry;
+            Assert.Equal(25, graded.TextureCoordinates.Count);
+            for (int i = 0; i < graded.Vertices.Count; i++)
+            {
+                Assert.Equal(graded.Vertices[i].X / 300, graded.TextureCoordinates[i].X, 5);
+                Assert.Equal(graded.Vertices[i].Y / 300, graded.TextureCoordinates[i].Y, 5);
+            }
+        }
+
+        [Fact]
+        public void ChangeLastMapsACurveFromTheSourceLastCurveOntoTheTarget()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var src = doc.Objects.Add(new Circle(Plane.WorldXY, 50).ToNurbsCurve());
+            var dst = doc.Objects.Add(new Circle(Plane.WorldXY, 60).ToNurbsCurve());
+            var crv = doc.Objects.Add(new LineCurve(new Point3d(-25, 0, 0), new Point3d(25, 0, 0)));
+
+            Run($"_B_ChangeLast {crv} _Enter {src} {dst}");
+
+            // The outline grows by a fifth all round, and the curve inside it with it (replaced, not copied).
+            Assert.Equal(3, doc.Objects.Count);
+            var mapped = (Curve)doc.Objects.FindId(crv).Geometry;
+            Assert.True(mapped.PointAtStart.DistanceTo(new Point3d(-30, 0, 0)) < 0.05, mapped.PointAtStart.ToString());
+            Assert.True(mapped.PointAtEnd.DistanceTo(new Point3d(30, 0, 0)) < 0.05, mapped.PointAtEnd.ToString());
+        }
+
+        [Fact]
+        public void Align3DMovesATurnedAndShiftedCopyBackOntoTheOriginal()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var original = Last(16, 12);
+            var target = doc.Objects.Add(original);
+            var copy = Last(16, 12);
+            copy.Rotate(0.3, Vector3d.ZAxis, new Point3d(100, 20, 0));
+            copy.Translate(5, 10, 3);
+            var moving = doc.Objects.Add(copy);
+
+            Run($"_B_Align3D {moving} {target}");
+
+            var aligned = (Mesh)doc.Objects.FindId(moving).Geometry;
+            Assert.All(Enumerable.Range(0, aligned.Vertices.Count), i => Assert.True(aligned.Vertices[i].DistanceTo(original.Vertices[i]) < 0.01));
+        }
+
+        [Fact]
+        public void FlattenLastStopsAtRhinosKernelStepAndRefusesALastOutOfPosition()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+            var bottom = new Circle(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 1).ToNurbsCurve();
+            bottom.Transform(Transform.Scale(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 100, 30, 1));
+            var ids = new[] { doc.Objects.Add(bottom), doc.Objects.Add(new LineCurve(new Point3d(60, 0, 0), new Point3d(260, 0, 0))), doc.Objects.Add(new LineCurve(new Point3d(0, -5, 0), new Point3d(100, 5, 0))) };
+            // The user picks the bottom curve and the two centre lines, previews and bakes.
+            Action<Window> user = w =>
+            {
+                var buttons = w.Children.OfType<Button>().ToList();
+                foreach (var pick in buttons.Take(3)) pick.PerformClick();
+                buttons.Single(b => b.Text == "Preview").PerformClick();
+                buttons.Single(b => b.Text == "Bake").PerformClick();
+            };
+
+            var text = Run($"_B_FlattenLast {last} {string.Join(" ", ids)}", user);
+
+            // The sole band is a loft meshed and split off (kernel work, which the stand-in fails): nothing is baked.
+            Assert.Contains("Failed to create bottom splitting geometry", text);
+            Assert.Equal(4, doc.Objects.Count);
+            var turned = Last();
+            turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
+            int shown = 0;
+            Assert.Contains(GradingUtils.WrongInputString, Run($"_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
+            Assert.Equal(0, shown);
+        }
+
+        [Fact]
+        public void BatchLastFlattenerFlattensEachAddedLastInTurnWithTheSameSettings()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+            var turned = Last();
+            turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
+            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 30).ToNurbsCurve()),
+                doc.Objects.Add(new LineCurve(new Point3d(60, 0, 0), new Point3d(260, 0, 0))), doc.Objects.Add(new LineCurve(new Point3d(0, -5, 0), new Point3d(100, 5, 0))) });
+            int listed = 0;
+            Action<Window> user = w =>
+            {
+                w.Children.OfType<NumericStepper>().First().Value = -10;    // height
+                var add = w.Children.OfType<Button>().Single(b => b.Text == "Add last");
+                for (int i = 0; i < 3; i++) add.PerformClick();
+                listed = w.Children.OfType<ListBox>().Single().Items.Count;
+                w.Children.OfType<Button>().Single(b => b.Text == "Bake all").PerformClick();
+            };
+
+            var text = Run($"_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
+
+            // The turned last is refused; the other two are flattened in turn, each stopping at the kernel step.
+            Assert.Equal(2, listed);
+            Assert.Contains(GradingUtils.WrongInputString, text);
+            Assert.Equal(2, Count(text, "Failed to create bottom splitting geometry"));
+            Assert.Equal(new[] { "Could not flatten Last 1", "Could not flatten Last 2" }, text.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Could not flatten")));
+            Assert.Equal(5, doc.Objects.Count);
+            Assert.Equal(-10, BatchLastFlattenerCmd.Instance.Settings.GetInteger("lastflat.height", 0));
+        }
+
+        [Fact]
+        public void FlattenLastOldStopsWhenRhinosQuadRemeshFails()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last(16, 12));
+            var cut = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 80), new Point3d(260, 0, 80)));
+
+            Assert.Contains("Could not remesh the input mesh", Run($"_B_FlattenLastOLD {last} {cut} _Enter"));
+            Assert.Equal(2, doc.Objects.Count);
+        }
+    }
+}
