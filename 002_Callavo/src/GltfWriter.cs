@@ -201,14 +201,22 @@ namespace Callavo
         if (locked.BitsPerPixel == 8 || locked.BitsPerPixel == 24 || locked.BitsPerPixel == 32)
           TextureUtils.FlipRedAndBlue(bmp, locked);
         
+        // The native side reads tightly packed rows, so padded rows (24-bit widths that are not
+        // a multiple of 4) are packed first.
+        int row = width * locked.BytesPerPixel;
+        var packed = new byte[row * height];
+        for (int y = 0; y < height; y++)
+          System.Runtime.InteropServices.Marshal.Copy(locked.Data + y * locked.ScanWidth, packed, y * row, row);
+        var pin = System.Runtime.InteropServices.GCHandle.Alloc(packed, System.Runtime.InteropServices.GCHandleType.Pinned);
         // The bits argument is bits per channel, e.g. 32 bits per pixel over 4 bytes gives 8. The
         // URI uses the cache size, so two textures added before either is cached get the same
         // name.
         res = bkGltfAddTexture(
           m_extid, width, height, locked.BytesPerPixel, 
           locked.BitsPerPixel / locked.BytesPerPixel,
-          locked.Data, 
+          pin.AddrOfPinnedObject(), 
           "Texture_" + m_textureDict.Count.ToString() + ".png");               
+        pin.Free();
       }
       return res;
     }

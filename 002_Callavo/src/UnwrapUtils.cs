@@ -144,15 +144,18 @@ namespace Callavo
             // the mesh count in advance.
             if(!CallavoNative.Check(bkBeginUvLayout(uvMeshes.Count, imagesize, padding)))
                 return false;
-            
-            // A failed push is only reported by Check and does not stop the loop.
-            for (int m = 0; m < uvMeshes.Count; m++)
-                CallavoNative.Check(bkPushUvLayoutMesh(uvMeshes[m].Uvs, uvMeshes[m].VertexCount, uvMeshes[m].Triangles, uvMeshes[m].TriangleCount));
 
-            if (!CallavoNative.Check(bkEndUvLayout()))
-                return false;
+            // End writes back through the pointers kept by each push: the arrays stay pinned until then.
+            var pins = uvMeshes.ConvertAll(m => GCHandle.Alloc(m.Uvs, GCHandleType.Pinned));
+            try
+            {
+                // A failed push is only reported by Check and does not stop the loop.
+                for (int m = 0; m < uvMeshes.Count; m++)
+                    CallavoNative.Check(bkPushUvLayoutMesh(uvMeshes[m].Uvs, uvMeshes[m].VertexCount, uvMeshes[m].Triangles, uvMeshes[m].TriangleCount));
 
-            return true;
+                return CallavoNative.Check(bkEndUvLayout());
+            }
+            finally { pins.ForEach(h => h.Free()); }
         }
 
         /// <summary>

@@ -11,8 +11,8 @@
 // * Islands are at least padding/imageSize apart, and half of that from the tile border.
 // * Packing: skyline, bottom-left, islands' bounding boxes by decreasing height.
 //
-// The arrays are pinned by the caller only during Push, so End checks that each array still holds
-// what was pushed before writing it (a moving collector would have left other contents there),
+// The caller keeps the arrays pinned from Begin to End; End still checks that each array holds
+// what was pushed before writing it (an array moved by a collector would hold other contents),
 // and refuses the whole layout otherwise.
 #include "callavo.h"
 

@@ -59,9 +59,9 @@ namespace Rhino.Display
         public void Redraw() { RedrawCount++; RedrawHook?.Invoke(this); }
         public System.Drawing.Point ClientToScreen(System.Drawing.Point clientPoint) => clientPoint;
         public System.Drawing.Point ScreenToClient(System.Drawing.Point screenPoint) => screenPoint;
-        /// <summary>Nothing is painted here, so there is no picture to capture (null, as Rhino returns on failure).</summary>
-        public System.Drawing.Bitmap CaptureToBitmap() => null;
-        public System.Drawing.Bitmap CaptureToBitmap(System.Drawing.Size size) => null;
+        /// <summary>Nothing is painted here, so the capture is a blank picture of the view's size.</summary>
+        public System.Drawing.Bitmap CaptureToBitmap() => CaptureToBitmap(Size);
+        public System.Drawing.Bitmap CaptureToBitmap(System.Drawing.Size size) => new System.Drawing.Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height));
         public override string ToString() => MainViewport.Name;
     }
 

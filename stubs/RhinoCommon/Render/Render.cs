@@ -110,8 +110,8 @@ namespace Rhino.Render
             return m;
         }
         public static RenderMaterial FromMaterial(Material material, RhinoDoc doc) => CreateBasicMaterial(material, doc);
-        /// <summary>No preview renderer here: returns false, as Rhino does when it cannot make the icon.</summary>
-        public bool DynamicIcon(Size size, out Bitmap bitmap, DynamicIconUsage usage) { bitmap = null; return false; }
+        /// <summary>No preview renderer here: the icon is a swatch of the material's diffuse colour.</summary>
+        public bool DynamicIcon(Size size, out Bitmap bitmap, DynamicIconUsage usage) { bitmap = new Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height)); using (var g = Graphics.FromImage(bitmap)) g.Clear(Material.DiffuseColor); return true; }
     }
 
     public partial class RenderTexture
