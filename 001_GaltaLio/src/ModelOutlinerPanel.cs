@@ -1811,7 +1811,7 @@ namespace GaltaLio
             {
                 foreach (var w in m_topBar.Items)
                 {
-                    Button b = w.Control as Button;
+                    var b = w.Control as OutlinerCommandButton;
                     if (b == null)
                     {
                         continue;

@@ -124,34 +124,4 @@ namespace Rhino.Geometry
     }
 
     public enum SilhouetteType { None = 0, Projecting = 1, TangentProjects = 2, Tangent = 4, Crease = 8, Boundary = 16, NonManifold = 32, SectionCut = 64, MiscellaneousFeature = 128, DraftCurve = 256 }
-
-    public class HiddenLineDrawingParameters
-    {
-        readonly List<GeometryBase> m_geometry = new List<GeometryBase>();
-        public double AbsoluteTolerance { get; set; } = 0.001;
-        public bool IncludeTangentEdges { get; set; } = true;
-        public bool IncludeTangentSeams { get; set; } = true;
-        public bool IncludeHiddenCurves { get; set; } = true;
-        public bool SetViewport(Rhino.Display.RhinoViewport viewport) => viewport != null;
-        public bool AddGeometry(GeometryBase geometry, Transform xform, object tag) { if (geometry == null) return false; m_geometry.Add(geometry); return true; }
-    }
-    public class HiddenLineDrawingObjectCurve
-    {
-        public SilhouetteType SilhouetteType { get; internal set; }
-    }
-    public class HiddenLineDrawingSegment
-    {
-        public enum Visibility { Unset = 0, Visible = 1, Hidden = 2, Duplicate = 3, Projecting = 4 }
-        public Visibility SegmentVisibility { get; internal set; }
-        public HiddenLineDrawingObjectCurve ParentCurve { get; internal set; }
-        public Curve CurveGeometry { get; internal set; }
-    }
-    /// <summary>Hidden-line computation is kernel work: Compute returns null.</summary>
-    public class HiddenLineDrawing : IDisposable
-    {
-        HiddenLineDrawing() { }
-        public IEnumerable<HiddenLineDrawingSegment> Segments => new HiddenLineDrawingSegment[0];
-        public static HiddenLineDrawing Compute(HiddenLineDrawingParameters parameters, bool multipleThreads) => null;
-        public void Dispose() { }
-    }
 }

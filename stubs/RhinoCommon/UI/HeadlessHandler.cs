@@ -143,7 +143,7 @@ namespace Rhino.UI
                     return string.IsNullOrEmpty(file) ? new List<string>() : new List<string> { file };
             }
             value = Default(name, type);
-            if (value != null && !type.IsValueType) m_values[name] = value;
+            if (value != null && !type.IsValueType && name != "SelectedItems") m_values[name] = value;   // the selection is computed on every read
             return value;
         }
 
