@@ -61,6 +61,23 @@ namespace Tests
         }
 
         [Fact]
+        public void MergeMultipleGripsMergesOnlyTheGripsWithinTheDistance()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(4));
+            var obj = doc.Objects.FindId(id);
+            obj.GripsOn = true;
+            foreach (var i in new[] { 0, 1, 24 })
+                obj.GetGrips()[i].Select(true);
+
+            RhinoApp.RunScript("_B_MergeMultipleGrips Distance=1.5 _Enter", false);
+
+            var mesh = MeshOf(id);
+            Assert.Equal(new Point3f(0.5f, 0, 0), mesh.Vertices[0]);
+            Assert.Equal(new Point3f(0.5f, 0, 0), mesh.Vertices[1]);
+            Assert.Equal(new Point3f(4, 4, 0), mesh.Vertices[24]);
+        }
+
+        [Fact]
         public void EditAlongNormalMovesThePickedGripsAlongTheirNormals()
         {
             // A grid stood up in the XZ plane: its normals point along -Y.

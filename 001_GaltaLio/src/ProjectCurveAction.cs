@@ -234,9 +234,6 @@ namespace GaltaLio
                 // split.
                 double angle = Vector3d.VectorAngle(-previous, next);
 
-                RhinoDoc.ActiveDoc.Objects.AddLine(new Line(curve.PointAt(dicontinousParam), next));
-                RhinoDoc.ActiveDoc.Objects.AddLine(new Line(curve.PointAt(dicontinousParam) , previous));
-
                 //If angle is lesss than the tolerance, we add to the list
                 if (angle < angleTolerance)
                 {
