@@ -162,7 +162,7 @@ namespace GaltaLio
                         }
                         else if (listOptValue.Index == diamOpt)
                         {
-                            diam = go.Number();
+                            diam = optionDiam.CurrentValue;
                         }
                         else if (listOptValue.Index == projOpt)
                         {

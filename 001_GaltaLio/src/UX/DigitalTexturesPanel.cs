@@ -23,7 +23,7 @@ namespace GaltaLio.UX
         private RhinoDoc m_doc;
         private DigitalTexturesManager m_manager;
 
-        private static UITimer s_timer = null;
+        private UITimer m_timer = null;
 
         private static Dictionary<uint, DigitalTexturesPanel> s_instances = new Dictionary<uint, DigitalTexturesPanel>();
 
@@ -314,22 +314,21 @@ namespace GaltaLio.UX
 
         /// <summary>
         /// Debounces typing in the search bar. Each keystroke restarts the timer, so the list is
-        /// rebuilt only once typing has paused for Timeout seconds. The timer is static, so one
-        /// timer is shared by every panel instance, and its callback refreshes the panel that
-        /// created it.
+        /// rebuilt only once typing has paused for Timeout seconds. Each panel has its own timer,
+        /// which refreshes that panel.
         /// </summary>
         private void OnTextChanged(object sender, EventArgs ev)
         {
-            if (s_timer == null)
+            if (m_timer == null)
             {
-                s_timer = new UITimer((s, e) => {
-                    s_timer.Stop();
+                m_timer = new UITimer((s, e) => {
+                    m_timer.Stop();
                     RefreshTexturesList();
                 });
-                s_timer.Interval = Timeout; // Set the timeout interval
+                m_timer.Interval = Timeout; // Set the timeout interval
             }
-            s_timer.Stop();
-            s_timer.Start();
+            m_timer.Stop();
+            m_timer.Start();
         }
 
         private void LocalizeForm()

@@ -464,7 +464,7 @@ namespace Rhino.Geometry
         /// <summary>Mesh-by-mesh splitting is kernel work; the stand-in reports failure.</summary>
         public Mesh[] Split(Mesh mesh) => null;
         public Mesh[] Split(IEnumerable<Mesh> meshes) => null;
-        public Mesh[] SplitWithProjectedPolylines(IEnumerable<PolylineCurve> curves, double tolerance) => null;
+        public Mesh[] SplitWithProjectedPolylines(IEnumerable<PolylineCurve> curves, double tolerance) => SplitAlongPolylines(curves, tolerance);
 
         // ---- naked edges -----------------------------------------------------------------
 
