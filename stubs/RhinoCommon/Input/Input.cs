@@ -213,36 +213,28 @@ namespace Rhino.Input.Custom
         CommandLineOption FindOption(string name) => m_options.FirstOrDefault(o => o.Matches(name));
 
         /// <summary>
-        /// Reads the option words at the head of the macro. "Name=Value" for a toggle, number or integer option sets it and
-        /// reading goes on; a list option given as "Name=Value", or a bare option name (a toggle flips, a number or list takes
-        /// the following word when it fits), makes the prompt return Option.
+        /// Reads the option word at the head of the macro: "Name=Value" sets the option, a bare option name flips a toggle
+        /// or takes the following word when it fits; either makes the prompt return Option, as Rhino does.
         /// </summary>
         internal bool ReadOptions(out GetResult result)
         {
             result = GetResult.NoResult;
-            while (true)
+            var w = Macro.Peek();
+            if (w == null || w.Quoted) return false;
+            string name = w.Text, value = null; int eq = name.IndexOf('=');
+            if (eq > 0) { value = name.Substring(eq + 1); name = name.Substring(0, eq); }
+            var o = FindOption(Macro.StripPrefix(name));
+            if (o == null) return false;
+            Macro.Next();
+            m_option = o;
+            if (value != null) o.SetValue(value);
+            else if (o.Kind == OptionKind.Toggle) o.Toggle.CurrentValue = !o.Toggle.CurrentValue;
+            else if (o.Kind != OptionKind.Plain)
             {
-                var w = Macro.Peek();
-                if (w == null || w.Quoted) return false;
-                string name = w.Text, value = null; int eq = name.IndexOf('=');
-                if (eq > 0) { value = name.Substring(eq + 1); name = name.Substring(0, eq); }
-                var o = FindOption(Macro.StripPrefix(name));
-                if (o == null) return false;
-                Macro.Next();
-                m_option = o;
-                if (value != null)
-                {
-                    bool set = o.SetValue(value);
-                    if (set && (o.Kind == OptionKind.Toggle || o.Kind == OptionKind.Double || o.Kind == OptionKind.Integer)) continue;
-                }
-                else if (o.Kind == OptionKind.Toggle) o.Toggle.CurrentValue = !o.Toggle.CurrentValue;
-                else if (o.Kind != OptionKind.Plain)
-                {
-                    var next = Macro.Peek();
-                    if (next != null && !Macro.IsEnter(next) && o.SetValue(next.Text)) Macro.Next();
-                }
-                result = Finish(GetResult.Option); return true;
+                var next = Macro.Peek();
+                if (next != null && !Macro.IsEnter(next) && o.SetValue(next.Text)) Macro.Next();
             }
+            result = Finish(GetResult.Option); return true;
         }
 
         /// <summary>The common tail of a prompt: options, then Enter / number / string / undo; anything else cancels.</summary>
