@@ -50,10 +50,10 @@ namespace Rhino.DocObjects
     public partial class GripObject : RhinoObject { }
     public partial class ObjRef { }
     public partial class ObjectAttributes : Rhino.Runtime.CommonObject { }
-    public partial class Layer : Rhino.Runtime.CommonObject { }
-    public partial class Material : Rhino.Runtime.CommonObject { }
+    public partial class Layer : DocComponent { }
+    public partial class Material : DocComponent { }
     public partial class Texture : Rhino.Runtime.CommonObject { }
-    public partial class DimensionStyle : Rhino.Runtime.CommonObject { }
+    public partial class DimensionStyle : DocComponent { }
     public partial class HistoryRecord { }
     public partial class ViewportInfo { }
     public partial class TextureMapping { }

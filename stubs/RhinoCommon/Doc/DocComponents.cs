@@ -10,7 +10,8 @@ namespace Rhino.DocObjects
     /// <summary>What the document tables need from their entries.</summary>
     internal interface IDocComponent { int Index { get; set; } Guid Id { get; set; } string Name { get; set; } bool IsDeleted { get; set; } RhinoDoc Doc { get; set; } }
 
-    public partial class Layer : IDocComponent
+    /// <summary>What every entry of a document table has: its index, id, name, deletion and document.</summary>
+    public abstract class DocComponent : Rhino.Runtime.CommonObject, IDocComponent
     {
         public int Index { get; set; } = -1;
         public Guid Id { get; set; } = Guid.NewGuid();
@@ -20,6 +21,11 @@ namespace Rhino.DocObjects
         internal RhinoDoc m_doc;
         bool IDocComponent.IsDeleted { get => IsDeleted; set => IsDeleted = value; }
         RhinoDoc IDocComponent.Doc { get => m_doc; set => m_doc = value; }
+        public abstract string Name { get; set; }
+    }
+
+    public partial class Layer
+    {
         public const string PathSeparator = "::";
         bool m_persistentVisibility = true, m_persistentLocking;
 
@@ -31,7 +37,7 @@ namespace Rhino.DocObjects
             if (name.Contains(PathSeparator)) return false;
             return name.IndexOfAny(new[] { '{', '}', '[', ']', '(', ')' }) != 0 && !name.Any(char.IsControl);
         }
-        public string Name { get; set; } = "";
+        public override string Name { get; set; } = "";
         public string FullPath
         {
             get
@@ -115,21 +121,13 @@ namespace Rhino.DocObjects
         public bool IsSet => FullPath.Length > 0;
     }
 
-    public partial class Material : IDocComponent
+    public partial class Material
     {
-        public int Index { get; set; } = -1;
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public bool IsDeleted { get; internal set; }
-        public bool HasId => Id != Guid.Empty;
-        public bool HasIndex => Index >= 0;
-        internal RhinoDoc m_doc;
-        bool IDocComponent.IsDeleted { get => IsDeleted; set => IsDeleted = value; }
-        RhinoDoc IDocComponent.Doc { get => m_doc; set => m_doc = value; }
         internal readonly Dictionary<TextureType, Texture> m_textures = new Dictionary<TextureType, Texture>();
         internal PhysicallyBasedMaterial m_pbr;
         public Material() { }
         public static Material DefaultMaterial => new Material { Index = -1, Id = Guid.Empty, Name = "Default" };
-        public string Name { get; set; } = "";
+        public override string Name { get; set; } = "";
         public Color DiffuseColor { get; set; } = Color.FromArgb(255, 255, 255);
         public Color AmbientColor { get; set; } = Color.Black;
         public Color EmissionColor { get; set; } = Color.Black;
@@ -237,18 +235,10 @@ namespace Rhino.DocObjects
         public override string ToString() => FamilyName;
     }
 
-    public partial class DimensionStyle : IDocComponent
+    public partial class DimensionStyle
     {
-        public int Index { get; set; } = -1;
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public bool IsDeleted { get; internal set; }
-        public bool HasId => Id != Guid.Empty;
-        public bool HasIndex => Index >= 0;
-        internal RhinoDoc m_doc;
-        bool IDocComponent.IsDeleted { get => IsDeleted; set => IsDeleted = value; }
-        RhinoDoc IDocComponent.Doc { get => m_doc; set => m_doc = value; }
         public DimensionStyle() { }
-        public string Name { get; set; } = "Default";
+        public override string Name { get; set; } = "Default";
         public DimensionStyle Duplicate()
         {
             var d = new DimensionStyle
@@ -282,34 +272,18 @@ namespace Rhino.DocObjects
         public bool CommitChanges() => m_doc != null && Index >= 0 && m_doc.DimStyles.Modify(this, Index, false);
     }
 
-    public class Linetype : Rhino.Runtime.CommonObject, IDocComponent
+    public class Linetype : DocComponent
     {
-        public int Index { get; set; } = -1;
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public bool IsDeleted { get; internal set; }
-        public bool HasId => Id != Guid.Empty;
-        public bool HasIndex => Index >= 0;
-        internal RhinoDoc m_doc;
-        bool IDocComponent.IsDeleted { get => IsDeleted; set => IsDeleted = value; }
-        RhinoDoc IDocComponent.Doc { get => m_doc; set => m_doc = value; }
-        public string Name { get; set; } = "Continuous";
+        public override string Name { get; set; } = "Continuous";
         public int LinetypeIndex => Index;
         public double PatternLength { get; set; }
         public int SegmentCount => 1;
     }
 
-    public class HatchPattern : Rhino.Runtime.CommonObject, IDocComponent
+    public class HatchPattern : DocComponent
     {
-        public int Index { get; set; } = -1;
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public bool IsDeleted { get; internal set; }
-        public bool HasId => Id != Guid.Empty;
-        public bool HasIndex => Index >= 0;
-        internal RhinoDoc m_doc;
-        bool IDocComponent.IsDeleted { get => IsDeleted; set => IsDeleted = value; }
-        RhinoDoc IDocComponent.Doc { get => m_doc; set => m_doc = value; }
         public HatchPattern() { }
-        public string Name { get; set; } = "Solid";
+        public override string Name { get; set; } = "Solid";
         public string Description { get; set; } = "";
         public HatchPatternFillType FillType { get; set; } = HatchPatternFillType.Solid;
         public static class Defaults
@@ -321,17 +295,9 @@ namespace Rhino.DocObjects
     }
     public enum HatchPatternFillType { Solid = 0, Lines = 1, Gradient = 2 }
 
-    public class Group : Rhino.Runtime.CommonObject, IDocComponent
+    public class Group : DocComponent
     {
-        public int Index { get; set; } = -1;
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public bool IsDeleted { get; internal set; }
-        public bool HasId => Id != Guid.Empty;
-        public bool HasIndex => Index >= 0;
-        internal RhinoDoc m_doc;
-        bool IDocComponent.IsDeleted { get => IsDeleted; set => IsDeleted = value; }
-        RhinoDoc IDocComponent.Doc { get => m_doc; set => m_doc = value; }
-        public string Name { get; set; } = "";
+        public override string Name { get; set; } = "";
     }
 
     /// <summary>The inputs a command records with the objects it makes (kept; the stand-in does not replay history by itself).</summary>
