@@ -221,5 +221,55 @@ namespace Tests
             Assert.Equal(new Point3f(6, 2, 1), moved.Vertices[37]);
             Assert.Equal(new Point3f(8, 1, 0), moved.Vertices[34]);
         }
+
+        [Fact]
+        public void LaplacianDeformerDragsThePickedVertexAndLeavesFarOnesStill()
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            Rhino.ApplicationSettings.ModelAidSettings.AutoGumballEnabled = true;
+            var doc = GaltaLioHost.NewDoc();
+            var id = doc.Objects.Add(Meshes.Grid(10));
+
+            // A 1-ring handle and 2 free rings; pick the vertex 5,5 and drag the gumball to 5,5,3; Enter ends.
+            RhinoApp.RunScript($"_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,3 _Enter", false);
+
+            var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
+            Near(new Point3d(5, 5, 3), mesh.Vertices[60]);
+            Near(new Point3d(0, 0, 0), mesh.Vertices[0]);
+        }
+
+        [Fact]
+        public void ProfileDeformerMovesTheProfileAndTheMeshAlongIt()
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = GaltaLioHost.NewDoc();
+            var id = doc.Objects.Add(Meshes.Grid(10));
+            var profile = doc.Objects.Add(new PolylineCurve(new[] { new Point3d(5, 0, 0), new Point3d(5, 5, 0), new Point3d(5, 10, 0) }));
+
+            // No region (Enter), the profile, default options (Enter), edit point 5,5 dragged to 5,5,2, Enter ends.
+            RhinoApp.RunScript($"_B_MeshProfileDeformer {id} _Enter {profile} _Enter 5,5,0 5,5,2 _Enter", false);
+
+            Near(new Point3d(5, 5, 2), GaltaLioHost.Geometry<Curve>(doc, profile).PointAt(1));
+            Assert.True(GaltaLioHost.Geometry<Mesh>(doc, id).Vertices[60].Z > 1);
+        }
+
+        [Fact]
+        public void FlowEdgeFlowsThePickedEdgeLoopOntoTheCurve()
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = GaltaLioHost.NewDoc();
+            var grid = Meshes.Grid(6);
+            var id = doc.Objects.Add(grid);
+            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
+            // The edges of the row y = 3, picked as sub-objects.
+            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"_B_FlowEdge {edges} _Enter {target} _Enter", false);
+
+            var flowed = Added<Mesh>(doc, before);
+            Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
+            Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
+        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino can't be had here): members GaltaLio calls that no other area holds, written from
-// what GaltaLio calls: the panel registry's plug-in calls, the mouse callback, the gumball (no mouse here, so it is
-// never picked and never drags) and a dense matrix with real math.
+// what GaltaLio calls: the panel registry's plug-in calls, the mouse callback, the gumball (no mouse here: a typed
+// point drags it) and a dense matrix with real math.
 using System;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
@@ -77,27 +77,42 @@ namespace Rhino.UI.Gumball
         public void SetToDefault() { Mode = GumballMode.None; }
     }
 
-    /// <summary>Shows a gumball; with no mouse, a pick never hits it, so it never drags and its own transform stays the identity.</summary>
+    /// <summary>
+    /// Shows a gumball. There is no mouse: a point typed while it is shown is a drag (GetPoint raises a mouse down,
+    /// which picks its free move, and a move to the point), translating the gumball's origin to the typed point.
+    /// </summary>
     public class GumballDisplayConduit : IDisposable
     {
-        public bool Enabled { get; set; }
+        Transform m_drag = Transform.Identity;
+        bool m_enabled;
+        /// <summary>The gumball enabled last, which a typed point drags.</summary>
+        internal static GumballDisplayConduit Shown { get; private set; }
+        public bool Enabled { get => m_enabled; set { m_enabled = value; if (value) Shown = this; } }
         public GumballObject BaseGumball { get; private set; } = new GumballObject();
         public GumballObject Gumball { get; private set; } = new GumballObject();
         public GumballPickResult PickResult { get; } = new GumballPickResult();
         public bool InRelocate => false;
         public Transform PreTransform { get; set; } = Transform.Identity;
-        public Transform GumballTransform => Transform.Identity;
+        public Transform GumballTransform => m_drag;
         public Transform TotalTransform => GumballTransform * PreTransform;
 
         public void SetBaseGumball(GumballObject gumball, GumballAppearanceSettings appearanceSettings)
         {
             BaseGumball = gumball;
             Gumball = new GumballObject { Frame = gumball.Frame };
+            m_drag = Transform.Identity; PickResult.SetToDefault();
         }
-        public bool PickGumball(Rhino.Input.Custom.PickContext pickContext, GetPoint getPoint) { PickResult.SetToDefault(); return false; }
-        public bool UpdateGumball(Point3d point, Line worldLine) => false;
+        public bool PickGumball(Rhino.Input.Custom.PickContext pickContext, GetPoint getPoint) { PickResult.Mode = Enabled ? GumballMode.TranslateFree : GumballMode.None; return Enabled; }
+        public bool UpdateGumball(Point3d point, Line worldLine)
+        {
+            if (PickResult.Mode == GumballMode.None) return false;
+            m_drag = Transform.Translation(point - BaseGumball.Frame.Plane.Origin);
+            var plane = BaseGumball.Frame.Plane; plane.Origin = point;
+            Gumball.Frame = new GumballFrame { Plane = plane, ScaleGripDistance = Gumball.Frame.ScaleGripDistance };
+            return true;
+        }
         public void CheckShiftAndControlKeys() { }
-        public void Dispose() { Enabled = false; }
+        public void Dispose() { Enabled = false; if (Shown == this) Shown = null; }
     }
 }
 

@@ -312,6 +312,14 @@ namespace Rhino.Input.Custom
         public GetResult Get(bool onMouseUp, bool get2DPoint) => ReadSimple(w =>
         {
             if (w.Quoted || !TryParsePoint(w.Text, out var p)) return null;
+            // With a gumball shown, a typed point is its drag: a mouse down on it, then a move to the point.
+            var dc = Rhino.UI.Gumball.GumballDisplayConduit.Shown;
+            if (dc != null && dc.Enabled)
+            {
+                var vp = View()?.ActiveViewport;
+                OnMouseDown(new GetPointMouseEventArgs(this, vp, dc.Gumball.Frame.Plane.Origin, default(System.Drawing.Point)));
+                OnMouseMove(new GetPointMouseEventArgs(this, vp, p, default(System.Drawing.Point)));
+            }
             var rc = FinishPoint(m_constraint != null ? m_constraint(p) : p);
             PointRead(Point());
             return rc;
@@ -362,6 +370,10 @@ namespace Rhino.Input.Custom
         internal override void PointRead(Point3d point)
         {
             Transform = CalculateTransform(View()?.ActiveViewport, point); HaveTransform = true;
+        }
+        protected override void OnMouseMove(GetPointMouseEventArgs e)
+        {
+            Transform = CalculateTransform(e.Viewport, e.Point); HaveTransform = true; base.OnMouseMove(e);
         }
     }
 
@@ -421,12 +433,14 @@ namespace Rhino.Input.Custom
                 if (m_objects.Count >= min) return Finish(GetResult.Object);
             }
             MacroWord w;
-            while (!Full() && (w = Macro.Peek()) != null && !w.Quoted && Guid.TryParse(w.Text, out var id))
+            // A word "{id}:e5" / "{id}:v12" picks that mesh topology edge / topology vertex of the object as a sub-object.
+            while (!Full() && (w = Macro.Peek()) != null && !w.Quoted && TryParseObject(w.Text, out var id, out var ci))
             {
                 Macro.Next();
                 var obj = doc.Objects.FindId(id);
-                if (obj == null || !Accepts(obj)) return Finish(GetResult.Cancel);
-                if (m_objects.All(r => r.ObjectId != id)) m_objects.Add(new ObjRef(obj));
+                if (obj == null || !Accepts(obj, ci)) return Finish(GetResult.Cancel);
+                if (m_objects.All(r => r.ObjectId != id || r.GeometryComponentIndex.Index != ci.Index || r.GeometryComponentIndex.ComponentIndexType != ci.ComponentIndexType))
+                    m_objects.Add(new ObjRef(obj, ci));
             }
             w = Macro.Peek();
             if (m_objects.Count == 0) { Macro.Next(); return w == null || Macro.IsEnter(w) ? FinishEmpty() : Finish(GetResult.Cancel); }
@@ -434,10 +448,29 @@ namespace Rhino.Input.Custom
             return Finish(m_objects.Count >= min ? GetResult.Object : GetResult.Cancel);
         }
 
-        bool Accepts(RhinoObject obj)
+        static bool TryParseObject(string text, out Guid id, out ComponentIndex ci)
+        {
+            ci = ComponentIndex.Unset;
+            int colon = text.LastIndexOf(':');
+            if (colon < 0) return Guid.TryParse(text, out id);
+            var part = text.Substring(colon + 1);
+            var type = part.StartsWith("e") ? ComponentIndexType.MeshTopologyEdge : part.StartsWith("v") ? ComponentIndexType.MeshTopologyVertex : ComponentIndexType.InvalidType;
+            if (!Guid.TryParse(text.Substring(0, colon), out id) || type == ComponentIndexType.InvalidType || !int.TryParse(part.Substring(1), out int index)) return false;
+            ci = new ComponentIndex(type, index); return true;
+        }
+
+        bool Accepts(RhinoObject obj) => Accepts(obj, ComponentIndex.Unset);
+        bool Accepts(RhinoObject obj, ComponentIndex ci)
         {
             if (obj == null) return false;
             var type = obj.ObjectType; var f = GeometryFilter;
+            if (ci.ComponentIndexType != ComponentIndexType.InvalidType)
+            {
+                if (!SubObjectSelect || !(obj.Geometry is Mesh mesh)) return false;
+                bool edge = ci.ComponentIndexType == ComponentIndexType.MeshTopologyEdge;
+                if (ci.Index < 0 || ci.Index >= (edge ? mesh.TopologyEdges.Count : mesh.TopologyVertices.Count)) return false;
+                type = edge ? ObjectType.MeshEdge : ObjectType.MeshVertex;
+            }
             bool ok = f == ObjectType.None || f == ObjectType.AnyObject || (f & type) != 0;
             if (!ok && (type == ObjectType.Extrusion || type == ObjectType.Brep) && (f & (ObjectType.Surface | ObjectType.Brep | ObjectType.PolysrfFilter)) != 0) ok = true;
             if (!ok) return false;
@@ -449,7 +482,7 @@ namespace Rhino.Input.Custom
                 if ((a & (GeometryAttributeFilter.ClosedCurve | GeometryAttributeFilter.OpenCurve)) != 0 &&
                     !((closed && (a & GeometryAttributeFilter.ClosedCurve) != 0) || (!closed && (a & GeometryAttributeFilter.OpenCurve) != 0))) return false;
             }
-            return m_filter == null || m_filter(obj, geometry, ComponentIndex.Unset);
+            return m_filter == null || m_filter(obj, geometry, ci);
         }
     }
 }
