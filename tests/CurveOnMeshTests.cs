@@ -44,7 +44,7 @@ namespace Tests
             var grid = Meshes.Grid(10);
             foreach (var v in grid.Vertices) grid.TextureCoordinates.Add(v.X / 10, v.Y / 10);
             var meshId = doc.Objects.AddMesh(grid);
-            var circle = doc.Objects.AddCurve(new Circle(new Plane(new Point3d(5, 5, 0), Vector3d.ZAxis), 3).ToNurbsCurve());
+            var circle = doc.Objects.AddCircle(new Circle(new Plane(new Point3d(5, 5, 0), Vector3d.ZAxis), 3));
 
             RhinoApp.RunScript($"_B_MakePatchOnMesh {circle} {meshId} _Enter", false);
 

@@ -147,11 +147,13 @@ namespace Rhino.Geometry.Intersect
                 res.Add(e);
             }
             bool linear = a.IsLinearKind && b.IsLinearKind;
+            bool Leaves(double s0, double s1, Point3d q, bool inner) { double lo = Math.Min(s0, s1), hi = Math.Max(s0, s1); for (int k = 0; k <= na; k++) if ((ta[k] > lo && ta[k] < hi) == inner && pa[k].DistanceTo(q) > tol) return true; return false; }
             foreach (var c in pts)
             {
                 double sa = c.sa, sb = c.sb; if (!linear) Refine(a, b, ref sa, ref sb);
                 var p = a.PointAt(sa); if (p.DistanceTo(b.PointAt(sb)) > tol) { sa = c.sa; sb = c.sb; p = a.PointAt(sa); }
                 if (merged.Any(o => sa >= o.a0 - 1e-12 && sa <= o.a1 + 1e-12)) continue;
+                if (self && (!Leaves(sa, sb, p, true) || (closedA && !Leaves(sa, sb, p, false)))) continue; // both ends of a loop must leave the point, else it is one spot (or the seam)
                 if (res.Any(e => e.IsPoint && e.PointA.DistanceTo(p) <= tol && (!self || Math.Abs(e.ParameterB - sb) <= 1e-9 * Math.Max(1, a.Domain.Length) || e.PointB.DistanceTo(b.PointAt(sb)) <= tol))) continue;
                 if (self && sa > sb) { var tt = sa; sa = sb; sb = tt; }
                 res.Add(IntersectionEvent.Point(a, sa, b, sb));
