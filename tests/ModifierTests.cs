@@ -141,6 +141,96 @@ namespace Tests
         }
 
         [Fact]
+        public void MultiResolutionSplitsEachFaceInFourOnTheFlatGrid()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(2));
+            Stacks.Add<MultiResolutionMod>(id, Modifier.Kind.MultiResolution);
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(16, result.Faces.Count);
+            Assert.Equal(25, result.Vertices.Count);
+            Assert.All(result.Vertices, v => Assert.Equal(0, v.Z, 6));
+        }
+
+        [Fact]
+        public void ArrayLaysTheCopiesOutAtItsDistances()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(1));
+            var array = Stacks.Add<ArrayMod>(id, Modifier.Kind.Array);
+            array.XCopies = 3;
+            array.YCopies = 2;
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(6, result.Faces.Count);
+            Assert.Equal(new BoundingBox(0, 0, 0, 101, 51, 0), result.GetBoundingBox(true));
+        }
+
+        [Fact]
+        public void BevelAndReduceHandTheMeshOnWhenTheKernelFails()
+        {
+            // Edge softening and Reduce are Rhino's kernel work, which the stand-in fails (null, false).
+            var id = doc.Objects.Add(Meshes.Grid(3));
+            Stacks.Add<BevelEdgeMod>(id, Modifier.Kind.BevelEdge);
+            var reduce = Stacks.Add<ReduceMod>(id, Modifier.Kind.Reduce);
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(9, result.Faces.Count);
+            Assert.Equal(16, result.Vertices.Count);
+            Assert.Equal(9, reduce.PolygonCount);   // the target is clamped to the input's faces
+        }
+
+        [Fact]
+        public void UnweldEdgesSplitsTheVerticesOfASharpFold()
+        {
+            var fold = new Mesh();
+            fold.Vertices.Add(0, 0, 0); fold.Vertices.Add(1, 0, 0); fold.Vertices.Add(1, 1, 0);
+            fold.Vertices.Add(0, 1, 0); fold.Vertices.Add(0, 1, 1); fold.Vertices.Add(1, 1, 1);
+            fold.Faces.AddFace(0, 1, 2, 3);
+            fold.Faces.AddFace(3, 2, 5, 4);
+            var id = doc.Objects.Add(fold);
+            Stacks.Add<UnweldEdgeMod>(id, Modifier.Kind.UnweldEdge);
+
+            Assert.Equal(8, Stacks.Result(doc, id).Vertices.Count);
+        }
+
+        [Fact]
+        public void ProjectAndSnapBringAGridDownOntoAColliderBelow()
+        {
+            var below = Meshes.Grid(4, -1);
+            below.Translate(0, -1, 0);
+            var collider = doc.Objects.Add(below);
+            var raised = Meshes.Grid(2);
+            raised.Translate(0, 0, 4);
+            var projected = doc.Objects.Add(raised);
+            var snapped = doc.Objects.Add(raised);
+
+            var project = Stacks.Add<MeshProjectMod>(projected, Modifier.Kind.MeshProject);
+            project.Direction = 3;   // along -Z
+            project.Colliders.Add(collider);
+            var snap = Stacks.Add<SnapToMod>(snapped, Modifier.Kind.SnapToMesh);
+            snap.Target = collider;
+            snap.Weight = 0.5;
+
+            Assert.All(Stacks.Result(doc, projected).Vertices, v => Assert.Equal(0, v.Z, 4));
+            Assert.All(Stacks.Result(doc, snapped).Vertices, v => Assert.Equal(2, v.Z, 4));
+            Assert.Equal(9, Stacks.Result(doc, snapped).Vertices.Count);
+        }
+
+        [Fact]
+        public void DodgeCurvePushesTheVerticesOnItsCurveBackByItsAmount()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(4));
+            var curve = doc.Objects.Add(new LineCurve(new Point3d(0, 2, 0), new Point3d(4, 2, 0)));
+            var dodge = Stacks.Add<DodgeCurveMod>(id, Modifier.Kind.DodgeCurve);
+            dodge.Curves.Add(curve);
+            dodge.Radius = 1;
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(5, result.Vertices.Count(v => Math.Abs(v.Z + 1) < 1e-4));
+            Assert.Equal(20, result.Vertices.Count(v => v.Z == 0));
+        }
+
+        [Fact]
         public void ModifierCopyGivesEachTargetItsOwnCopyOfTheSourceStack()
         {
             var source = doc.Objects.Add(Meshes.Grid(2, 1));
