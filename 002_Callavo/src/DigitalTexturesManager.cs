@@ -555,6 +555,7 @@ namespace Callavo
     public VectorizedDigitalTexture AddVectorized(string name, List<Curve> curves, Curve bound)
     {
       var newTex = new VectorizedDigitalTexture(name, curves, bound);
+      Directory.CreateDirectory(DigitalTexturesFolder);
       // The save result is not checked, so the texture is registered even if no file was written.
       newTex.SaveToFile(DigitalTexturesFolder);
       m_digitalTextures[newTex.Name] = newTex;
