@@ -38,20 +38,20 @@ namespace Tests
         };
 
         [Fact]
-        public void LoadShowsTheLicenceDialogThenRefusesAndNamesTheReason()
+        public void LoadShowsTheLicenceDialogAndDisableRefusesWithNoFurtherDialog()
         {
             var shown = new List<Window>();
-            Action<Window> see = shown.Add;
-            HeadlessEto.WindowShown += see;
+            Action<Window> disable = w => { shown.Add(w); w.Children.OfType<Button>().Single(b => b.Text == "Disable plug-in").PerformClick(); };
+            HeadlessEto.WindowShown += disable;
             LoadReturnCode code = LoadReturnCode.Success;
             string error = null;
             var output = Output(() => code = PlugIn.LoadPlugIn(typeof(GaltaLioPlugin).Assembly, out error));
-            HeadlessEto.WindowShown -= see;
+            HeadlessEto.WindowShown -= disable;
 
-            Assert.Equal(LoadReturnCode.ErrorShowDialog, code);
+            Assert.Equal(LoadReturnCode.ErrorNoDialog, code);          // the code CheckLicense gives for Disable
             Assert.StartsWith("Callavo is either unlicensed or expired.", error);
             Assert.Contains("No licence file: there is neither license.dat nor evaluation.dat", output);
-            Assert.IsType<LicenseCheckView>(Assert.Single(shown));   // closed with no choice: the load stops
+            Assert.IsType<LicenseCheckView>(Assert.Single(shown));
         }
 
         [Fact]

@@ -156,7 +156,7 @@ namespace GaltaLio
 				if (!success)
 				{
 					errorMessage = I18n.Tr("Callavo is either unlicensed or expired") + ".\n" + "Error:" + CallavoNative.GetLastError();
-					return LoadReturnCode.ErrorShowDialog;
+					return ret;
 				}
 				// Set only after a passing licence check, so command runs can depend on it.
 				ExceptionSafeCommand.LicenseInitialized = true;
