@@ -89,12 +89,29 @@ namespace Tests
             obj.GetGrips()[4].Select(true);
             obj.GetGrips()[8].Select(true);
 
-            RhinoApp.RunScript("_B_EditAlongNormal 0,0,0 0,0,1.5", false);
+            RhinoApp.RunScript("-_B_EditAlongNormal Action=Move 0,0,0 0,0,1.5", false);
 
             var mesh = MeshOf(id);
             Assert.Equal(new Point3f(1, -1.5f, 1), mesh.Vertices[4]);
             Assert.Equal(new Point3f(2, -1.5f, 2), mesh.Vertices[8]);
             Assert.Equal(7, mesh.Vertices.Count(v => Math.Abs(v.Y) < 1e-6));
+        }
+
+        [Fact]
+        public void EditAlongNormalExtrudesAnOpenRunOfBorderGripsIntoAWall()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(2));
+            var obj = doc.Objects.FindId(id);
+            obj.GripsOn = true;
+            foreach (var i in new[] { 0, 1, 2 })                                   // the bottom border, not the whole loop
+                obj.GetGrips()[i].Select(true);
+
+            RhinoApp.RunScript("-_B_EditAlongNormal Action=Extrude 0,0,0 0,0,1.5", false);
+
+            var mesh = MeshOf(id);
+            Assert.Equal(new[] { new Point3f(0, 0, 1.5f), new Point3f(1, 0, 1.5f), new Point3f(2, 0, 1.5f) }, mesh.Vertices.Skip(9));
+            Assert.Equal(4 + 2, mesh.Faces.Count);                                   // a quad under each of the two edges
+            Assert.Equal(new Point3f(0, 0, 0), mesh.Vertices[0]);                   // the originals stay
         }
 
         [Fact]

@@ -279,8 +279,8 @@ namespace GaltaLio
           if (faces[1] == -1)
           {
             int en = (info.A == v) ? info.B : info.A;
-            // and it is not a hole
-            if (!createE.Contains(en))
+            // and its other end is moved too and not yet bridged
+            if (!createE.Contains(en) && rverts.ContainsKey(en))
             {
               MeshFace face = mesh.Faces[faces[0]];
               int second = face.A, third = face.B;
