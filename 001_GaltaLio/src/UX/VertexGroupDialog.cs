@@ -167,9 +167,8 @@ namespace GaltaLio.UX
         }
 
         /// <summary>
-        /// The dropdown order is Smooth, Linear, Noise, Inverse Ramp, while Linear maps to index 0
-        /// and Smooth to index 1 here. UpdateSoftSelection uses the same mapping in reverse, so a
-        /// saved group reads back the value it was stored with.
+        /// The dropdown order is Smooth, Linear, Noise, Inverse Ramp. UpdateSoftSelection uses the
+        /// same mapping in reverse, so a saved group reads back the value it was stored with.
         /// </summary>
         private void WriteBackSoftSelection(VertexGroup group)
         {
@@ -182,11 +181,11 @@ namespace GaltaLio.UX
             // the checkbox shows that soft selection is off.
             switch (group.Attenuation)
             {
-                case VertexGroup.SoftAttenuation.Linear:
+                case VertexGroup.SoftAttenuation.Smooth:
                     m_softSelStyle.SelectedIndex = 0;
                     break;
 
-                case VertexGroup.SoftAttenuation.Smooth:
+                case VertexGroup.SoftAttenuation.Linear:
                     m_softSelStyle.SelectedIndex = 1;
                     break;
 
@@ -218,11 +217,11 @@ namespace GaltaLio.UX
                 switch (m_softSelStyle.SelectedIndex)
                 {
                     case 0:
-                        group.Attenuation = VertexGroup.SoftAttenuation.Linear;
+                        group.Attenuation = VertexGroup.SoftAttenuation.Smooth;
                         break;
 
                     case 1:
-                        group.Attenuation = VertexGroup.SoftAttenuation.Smooth;
+                        group.Attenuation = VertexGroup.SoftAttenuation.Linear;
                         break;
 
                     case 2:
