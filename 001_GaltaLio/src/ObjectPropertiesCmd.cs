@@ -109,6 +109,7 @@ namespace GaltaLio
                 else if (optsID == iColorSource)
                 {
                     // Set color source
+                    ObjectPropertiesManager.SetInput(ReferenceItem, Items);
                     commit = ObjectPropertiesManager.SetSourceProperty(doc, ColorSourceKey, go.GetSelectedEnumValue<ObjectColorSource>());
                 }
                 else if (optsID == iColor)
@@ -119,6 +120,7 @@ namespace GaltaLio
                 else if (optsID == iLinetypeSource)
                 {
                     // Set LineType source
+                    ObjectPropertiesManager.SetInput(ReferenceItem, Items);
                     commit = ObjectPropertiesManager.SetSourceProperty(doc, "LinetypeSource", go.GetSelectedEnumValue<ObjectLinetypeSource>());
                 }
                 else if (optsID == iLineType)
@@ -129,6 +131,7 @@ namespace GaltaLio
                 else if (optsID == iPlotColorSource)
                 {
                     // Set Print Color source
+                    ObjectPropertiesManager.SetInput(ReferenceItem, Items);
                     commit = ObjectPropertiesManager.SetSourceProperty(doc, "PlotColorSource", go.GetSelectedEnumValue<ObjectPlotColorSource>());
                 }
                 else if (optsID == iPrintColor)
