@@ -227,6 +227,8 @@ namespace GaltaLio.UX
 
     void OnChangePattern(object s, EventArgs e)
     {
+      // FillPatterns clears the selection when it replaces the list, then restores it.
+      if (m_patternSet.SelectedIndex < 0) return;
       RefreshPatternList();
       UpdateAnalysis();
       if (m_analyzeBttn.Checked)
