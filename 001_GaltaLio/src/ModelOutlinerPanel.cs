@@ -68,7 +68,7 @@ namespace GaltaLio
         internal static ArchivableDictionary PersistencyData = new ArchivableDictionary();
 
         static Dictionary<uint, ModelOutlinerPanel> s_instances = new Dictionary<uint, ModelOutlinerPanel>();
-        static Dictionary<string, bool> s_columnViz = new Dictionary<string, bool>();
+        internal static Dictionary<string, bool> s_columnViz = new Dictionary<string, bool>();
 
         RhinoDoc m_doc;
 
@@ -1954,13 +1954,13 @@ namespace GaltaLio
             m_tree.ContextMenu = m_contextMenu;
 
             m_columnFilterMenu = new ContextMenu();
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_currentColumn) { Checked = true, Text = I18n.Tr("Current") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_visibleColumn) { Checked = true, Text = I18n.Tr("Visibility") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lockedColumn) { Checked = true, Text = I18n.Tr("Lock state") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_colorColumn) { Checked = true, Text = I18n.Tr("Color") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lineTypeColumn) { Checked = true, Text = I18n.Tr("Linetype") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printColorColumn) { Checked = true, Text = I18n.Tr("Print color") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printWidthColumn) { Checked = true, Text = I18n.Tr("Print width") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_currentColumn, "current") { Checked = true, Text = I18n.Tr("Current") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_visibleColumn, "on") { Checked = true, Text = I18n.Tr("Visibility") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lockedColumn, "lock") { Checked = true, Text = I18n.Tr("Lock state") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_colorColumn, "color") { Checked = true, Text = I18n.Tr("Color") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lineTypeColumn, "linetype") { Checked = true, Text = I18n.Tr("Linetype") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printColorColumn, "print-color") { Checked = true, Text = I18n.Tr("Print color") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printWidthColumn, "print-width") { Checked = true, Text = I18n.Tr("Print width") });
 
             m_mainLayout = new DynamicLayout
             {

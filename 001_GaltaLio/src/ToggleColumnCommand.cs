@@ -7,11 +7,13 @@ namespace GaltaLio
   {
     private readonly TreeGridView m_tree;
     private readonly GridColumn m_column;
+    private readonly string m_key;
 
-    internal ToggleColumnCommand(TreeGridView tree, GridColumn column)
+    internal ToggleColumnCommand(TreeGridView tree, GridColumn column, string key)
     {
       m_tree = tree;
       m_column = column;
+      m_key = key;
       // The handler is attached once here, so each click flips the column's current visibility.
       Click += ToggleColumn;
     }
@@ -22,6 +24,8 @@ namespace GaltaLio
       // column is shown or hidden.
       m_tree.SuspendLayout();
       m_column.Visible = !m_column.Visible;
+      // Kept where the outliner saves the column state with the document.
+      ModelOutlinerPanel.s_columnViz[m_key] = m_column.Visible;
       m_tree.ResumeLayout();
     }
   }
