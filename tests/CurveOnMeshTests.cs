@@ -58,18 +58,24 @@ namespace Tests
         {
             var sphereId = doc.Objects.AddMesh(DrawOnMeshTests.Sphere());
             RhinoApp.RunScript($"_B_DrawCrvOnMesh {sphereId} -8,0,6 0,0,12 8,0,6 _Enter", false);
-            var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
+            var box = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -0.5, 0, 1, 0.5, 4), 1, 1, 1));
 
             // The new curve is still selected: the action takes it, and its target from the curve's data.
             ActionsPanel.Add(AbstractAction.Kind.ArrayOnMesh);
             doc.Objects.UnselectAll();
+            // The rotation in the action's controls, in degrees, applied when the panel's debounce elapses.
+            var controls = (Container)ActionGroupsManager.Acquire(doc).ActionGroups.Single().GetUiControl(doc);
+            controls.Children.OfType<NumericStepper>().Single(s => s.MaxValue == 360).Value = 90;
+            HeadlessEto.ElapseTimers();
             RhinoApp.RunScript($"_B_ActionEdit Index 0 {box} _Enter", false);
 
             var array = (Mesh)doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != sphereId && o.Id != box).Geometry;
-            var centres = array.SplitDisjointPieces().Select(m => m.GetBoundingBox(true).Center).ToList();
+            var pieces = array.SplitDisjointPieces().Select(m => m.GetBoundingBox(true)).ToList();
+            var centres = pieces.Select(b => b.Center).ToList();
             Assert.Equal(10, centres.Count);
             Assert.All(centres, c => Assert.Equal(12, c.DistanceTo(Point3d.Origin), 1));
             Assert.Contains(centres, c => c.DistanceTo(new Point3d(-12 * 0.8, 0, 12 * 0.6)) < 0.2);
+            Assert.All(pieces, b => Assert.Equal(1, b.Max.Y - b.Min.Y, 1));   // turned a quarter: the long side along the curve
         }
 
         [Fact]

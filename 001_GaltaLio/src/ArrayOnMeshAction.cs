@@ -128,8 +128,8 @@ namespace GaltaLio
             if (t.Count == 0)
                 return null;
 
-            // rotate mesh around projection plane normal
-            Transform rotationXF = Transform.Rotation(m_rotationAngle, plane.Normal, plane.Origin);
+            // rotate mesh around projection plane normal (the panel gives degrees)
+            Transform rotationXF = Transform.Rotation(RhinoMath.ToRadians(m_rotationAngle), plane.Normal, plane.Origin);
             mesh.Transform(rotationXF);
 
             // Shared across iterations and passed by ref, so each placement can read the plane
