@@ -114,9 +114,19 @@ namespace Tests
             HeadlessEto.WindowShown -= closeDialog;
             Assert.Equal(1, dialogs);   // the double click ran B_LacesOnSchema, whose laces dialog was cancelled
 
-            Action<Window> pressOk = w => ((LacesCreateDialog)w).DefaultButton.PerformClick();
+            int extremities = 0;                                        // None, Open, Inside, Tied
+            Action<Window> pressOk = w =>
+            {
+                w.Children.OfType<DropDown>().Single(d => d.Items.Any(i => i.Text == "Open")).SelectedIndex = extremities;
+                ((LacesCreateDialog)w).DefaultButton.PerformClick();
+            };
             HeadlessEto.WindowShown += pressOk;
-            RhinoApp.RunScript($"_B_LacesOnSchema {meshId} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter", false);
+            string Schema(Guid support) => $"-_B_LacesOnSchema {support} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter";
+            RhinoApp.RunScript(Schema(meshId), false);
+            // The same schema with open extremities, as chosen in the dialog.
+            var openDoc = NewDocWithSupport(out var openMeshId);
+            extremities = 1;
+            RhinoApp.RunScript(Schema(openMeshId), false);
             HeadlessEto.WindowShown -= pressOk;
 
             // Four corners and one eyelet halfway along each side, baked with the lace pieces.
@@ -128,6 +138,10 @@ namespace Tests
             Assert.Equal(5, pieces.Length);
             // Lightning runs down each side once; criss-cross pieces would all cross from side to side.
             Assert.Equal(2, pieces.Count(p => p.GetBoundingBox(true).Diagonal.X < 2));
+            // Open extremities: the lace's outside end hangs loose from its eyelet, with its aglet.
+            var open = LaceMeshes(openDoc, openMeshId);
+            Assert.Equal(5 + 2, open.Length);
+            Assert.Equal(2, open.Count(p => p.GetBoundingBox(true).Min.Z < -10));
         }
 
         [Fact]

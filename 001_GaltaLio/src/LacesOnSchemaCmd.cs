@@ -1100,17 +1100,28 @@ namespace GaltaLio
 			var pattern = patterns[m_lacesOnSchemaData.PatternName];
 			var schema = pattern.GetConstraintsSequence(eyelets);
 
-			// cd is a new LaceCreationData, so its Width, ExtremitiesIndex, Supports,
-			// PiecesInContraints and JointPieces are defaults, not the values chosen in the
-			// dialog; only the thickness and lace profile come from the stored CreationData.
-			LaceCreationData cd = new LaceCreationData();
+			// The values chosen in the dialog.
+			LaceCreationData cd = m_lacesOnSchemaData.CreationData;
 			Lace lace1 = Lace.CreateFromData(m_lacesOnSchemaData.CreationData);
 			LacesSchemaBuilder lceBuilder = new LacesSchemaBuilder(cd.Width, m_lacesOnSchemaData.CreationData.ThicknessLaces, lace1.IsProfileFoldable);
 			lceBuilder.LacesExtremityType = (LacesExtremity.EEndType)cd.ExtremitiesIndex;
 			lceBuilder.CreateRails(schema, cd.Supports);
 
 			bool forceRightPriority = pattern.ForceRightSidePriority;
-			return lceBuilder.CreateLacePieces(lace1, cd.PiecesInContraints, cd.JointPieces, forceRightPriority);
+			var pieces = new List<Mesh>(lceBuilder.CreateLacePieces(lace1, cd.PiecesInContraints, cd.JointPieces, forceRightPriority));
+
+			// The chosen extremities (index 0 is None), at the lace ends that lie outside.
+			if (cd.ExtremitiesIndex != 0 && lceBuilder.BuildExtremities(lace1))
+			{
+				foreach (var extremity in new[] { lceBuilder.LacesExtr0, lceBuilder.LacesExtr1 })
+				{
+					if (extremity != null && extremity.BuildObjects3d())
+						foreach (var geom in extremity.Objects3d)
+							if (geom is Mesh mesh)
+								pieces.Add(mesh);
+				}
+			}
+			return pieces.ToArray();
 		}
 
 		private GeometryBase[] CreateLacesObjects(List<LacesConstraint> eyelets)
