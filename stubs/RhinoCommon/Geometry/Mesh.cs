@@ -609,6 +609,7 @@ namespace Rhino.Geometry
             var pts = MeshBuild.SampleCurve(curve, Math.Max(32, Math.Min(4096, (int)(MeshBuild.CurveLength(curve) / Math.Max(tolerance, 1e-6)) + 1)));
             if (pts == null || F.Count == 0) return null;
             var pulled = new List<Point3d>(); foreach (var p in pts) { var q = ClosestPoint(p); if (q.IsValid && (pulled.Count == 0 || pulled[pulled.Count - 1].DistanceTo(q) > 1e-12)) pulled.Add(q); }
+            if (curve.IsClosed && pulled.Count > 2) pulled.Add(pulled[0]);
             return pulled.Count >= 2 ? new PolylineCurve(pulled) : null;
         }
 
