@@ -271,5 +271,25 @@ namespace Tests
             Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
             Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
         }
+
+        [Fact]
+        public void FlowEdgeFlowsTheLoopPickedOnTheFirstOfTwoPieces()
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = GaltaLioHost.NewDoc();
+            var grid = Meshes.Grid(6);
+            grid.Append(Meshes.Grid(6, 10));
+            var id = doc.Objects.Add(grid);
+            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
+            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
+
+            var flowed = Added<Mesh>(doc, before);
+            // Only the piece with the loop is added, its vertices in their order.
+            Near(new Point3d(0, 4, 0), flowed.Vertices[21]);
+            Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
+        }
     }
 }

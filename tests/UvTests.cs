@@ -144,6 +144,19 @@ namespace Tests
         }
 
         [Fact]
+        public void TransferUvsByTopologyCopiesTheUvsVertexByVertex()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            GaltaLioHost.AddSelected(doc, Textured(4, 0, 0.25f));
+            var targetId = doc.Objects.Add(Meshes.Grid(4, 10));
+
+            RhinoApp.RunScript("-_B_TransferUVs " + targetId + " Enter Method=Topology Enter", false);
+
+            var mesh = MeshOf(doc, targetId);
+            Assert.All(Enumerable.Range(0, 25), i => Assert.Equal(new Point2f((mesh.Vertices[i].X - 10) / 4, mesh.Vertices[i].Y / 4), mesh.TextureCoordinates[i]));
+        }
+
+        [Fact]
         public void PortraitUvsProjectsOnTheCurvesPlane()
         {
             var doc = GaltaLioHost.NewDoc();

@@ -421,11 +421,12 @@ namespace Rhino.Geometry
             return res;
         }
 
-        /// <summary>A new mesh of the given faces with their vertices and per-vertex channels.</summary>
+        /// <summary>A new mesh of the given faces with their vertices (in their original relative order) and per-vertex channels.</summary>
         internal Mesh SubMesh(IEnumerable<int> faces)
         {
-            var m = new Mesh(); var map = new Dictionary<int, int>();
+            var m = new Mesh(); var map = new Dictionary<int, int>(); faces = faces.ToList();
             bool n = N.Count == V.Count, tc = TC.Count == V.Count, vc = VC.Count == V.Count && VC.Count > 0, fn = FN.Count == F.Count;
+            foreach (int v in faces.SelectMany(fi => new[] { F[fi].A, F[fi].B, F[fi].C, F[fi].D }).Distinct().OrderBy(v => v)) Map(v);
             int Map(int v)
             {
                 if (map.TryGetValue(v, out int r)) return r;
