@@ -61,6 +61,23 @@ namespace Tests
         }
 
         [Fact]
+        public void MergeGripsPutsTwoSoftEditGripsAtTheirAverage()
+        {
+            Panels.RegisterPanel(GaltaLioPlugin.Instance, typeof(SoftEditPanel), "Callavo soft edit", null, PanelType.PerDoc);
+            var id = GaltaLioHost.AddSelected(doc, Meshes.Grid(10));
+            RhinoApp.RunScript("-_B_SoftEditGrips", false);
+            var grips = doc.Objects.FindId(id).GetGrips();
+            doc.Objects.UnselectAll();
+            grips[12].Select(true);
+            grips[14].Select(true);
+
+            RhinoApp.RunScript("-_B_MergeGrips _Enter", false);
+
+            Assert.Equal(new Point3f(2, 1, 0), MeshOf(id).Vertices[12]);
+            Assert.Equal(new Point3f(2, 1, 0), MeshOf(id).Vertices[14]);
+        }
+
+        [Fact]
         public void MergeMultipleGripsMergesOnlyTheGripsWithinTheDistance()
         {
             var id = doc.Objects.Add(Meshes.Grid(4));

@@ -243,12 +243,13 @@ namespace Rhino.DocObjects
         Point3d m_current;
         public int Index { get; internal set; }
         public Point3d OriginalLocation => m_original;
-        public Point3d CurrentLocation { get => m_current; set => m_current = value; }
+        /// <summary>The grip's geometry is a point at its current location.</summary>
+        public Point3d CurrentLocation { get => m_current; set { m_current = value; m_geometry = new Rhino.Geometry.Point(value); } }
         public bool Moved => m_current != m_original;
-        public void Move(Transform xform) => m_current = xform * m_current;
-        public void Move(Vector3d delta) => m_current += delta;
-        public void Move(Point3d newLocation) => m_current = newLocation;
-        public void UndoMove() => m_current = m_original;
+        public void Move(Transform xform) => CurrentLocation = xform * m_current;
+        public void Move(Vector3d delta) => CurrentLocation = m_current + delta;
+        public void Move(Point3d newLocation) => CurrentLocation = newLocation;
+        public void UndoMove() => CurrentLocation = m_original;
         public RhinoObject OwnerObject => m_owner;
         public Guid OwnerId => m_owner?.Id ?? Guid.Empty;
         public override ObjectType ObjectType => ObjectType.Grip;
@@ -259,7 +260,7 @@ namespace Rhino.DocObjects
             var pts = GripPoints(owner.Geometry);
             var grips = new GripObject[pts.Count];
             for (int i = 0; i < grips.Length; i++)
-                grips[i] = new GripObject { m_owner = owner, m_original = pts[i], m_current = pts[i], Index = i, m_doc = owner.Document, Id = Guid.NewGuid(), m_geometry = new Rhino.Geometry.Point(pts[i]) };
+                grips[i] = new GripObject { m_owner = owner, m_original = pts[i], CurrentLocation = pts[i], Index = i, m_doc = owner.Document, Id = Guid.NewGuid() };
             return grips;
         }
         static List<Point3d> GripPoints(GeometryBase g)
