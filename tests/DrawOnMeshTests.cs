@@ -182,7 +182,7 @@ namespace Tests
 
             var curve = ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry;
             RhinoApp.RunScript("_B_EditCrvOnMesh 8,0,6 _Cancel", false);
-            Assert.Same(curve, ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry);
+            Assert.Equal(curve.GetLength(), ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry.GetLength());
             Assert.Equal(3, DrawnOnMesh.Points(doc.Objects.FindId(obj.Id)).Count);
         }
 
@@ -231,6 +231,23 @@ namespace Tests
             // Each box stands on the sphere, its centre 2 above the surface.
             Assert.All(copies, c => Assert.Equal(12, c.DistanceTo(Point3d.Origin), 1));
             Assert.True(copies[1].DistanceTo(new Point3d(0, 0, 12)) < 0.2);
+        }
+
+        [Fact]
+        public void JobsThatAddCopiesLeaveTheirSourcesAsTheyWere()
+        {
+            // The array turned by 90 degrees and the snap with Copy=Yes edit the geometry the document hands them, then add it.
+            var crv = DrawOverTheTop(out Guid meshId);
+            var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -2, 0, 1, 2, 4), 1, 1, 1));
+            var gridId = doc.Objects.AddMesh(Meshes.Grid(4));
+            var lineId = doc.Objects.AddLine(new Point3d(0, 2.3, 0), new Point3d(4, 2.3, 0));
+
+            RhinoApp.RunScript($"-_B_ArrayOnMesh {boxId} World Mode=ArrayNumber Value=3 {crv.Id} 90", false);
+            RhinoApp.RunScript($"-_B_SnapVertices SnapDistance=1 Copy=Yes {gridId} {lineId}", false);
+
+            Assert.Equal(new BoundingBox(-1, -2, 0, 1, 2, 4), doc.Objects.FindId(boxId).Geometry.GetBoundingBox(true));
+            Assert.Equal(5, ((Mesh)doc.Objects.FindId(gridId).Geometry).Vertices.Count(v => v.Y == 2));
+            Assert.Equal(9, doc.Objects.Count);
         }
     }
 }

@@ -271,6 +271,7 @@ namespace Tests
                 Assert.Equal(1, normal.Z, 6);
             }
             Assert.Equal(15, copies.Min(c => c.GetBoundingBox(true).Min.X), 6);
+            Assert.Equal(new[] { 0.0, 5.0 }, new[] { leftId, rightId }.Select(i => GaltaLioHost.Geometry<Brep>(doc, i).GetBoundingBox(true).Min.X));
         }
 
         [Fact]

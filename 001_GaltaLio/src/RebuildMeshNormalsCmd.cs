@@ -70,8 +70,9 @@ namespace GaltaLio
             {
                 var mesh = obj.MeshGeometry;
                 // The angle and the model tolerance are passed as floats; the mesh geometry
-                // returned by the object is changed in place and not committed to the document.
+                // returned by the object is a copy, so the rebuilt mesh replaces the object's.
                 MeshUtils.RebuildNormals(mesh, System.Convert.ToSingle(angle.CurrentValue), System.Convert.ToSingle(doc.ModelAbsoluteTolerance));
+                doc.Objects.Replace(obj.Id, mesh);
             }
             return Result.Nothing;
         }

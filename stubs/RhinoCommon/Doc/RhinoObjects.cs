@@ -45,7 +45,8 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; }
         public uint RuntimeSerialNumber { get; private set; }
         public RhinoDoc Document => m_doc;
-        public GeometryBase Geometry => m_geometry;
+        /// <summary>A copy, as in Rhino: an edit reaches the document only through Replace.</summary>
+        public GeometryBase Geometry => m_geometry?.Duplicate();
         public ObjectAttributes Attributes { get => m_attributes; set => m_attributes = value?.Duplicate() ?? new ObjectAttributes(); }
         public virtual ObjectType ObjectType => m_geometry?.ObjectType ?? ObjectType.None;
         public string Name { get => m_attributes.Name; set => m_attributes.Name = value; }
@@ -86,7 +87,7 @@ namespace Rhino.DocObjects
 
         public GeometryBase DuplicateGeometry() => m_geometry?.Duplicate();
 
-        /// <summary>Writes edits made to Attributes (and Geometry) back to the document.</summary>
+        /// <summary>Writes edits made to Attributes back to the document.</summary>
         public bool CommitChanges()
         {
             if (m_doc == null || m_deleted) return false;
@@ -216,24 +217,24 @@ namespace Rhino.DocObjects
 
     public partial class MeshObject
     {
-        public Mesh MeshGeometry => m_geometry as Mesh;
+        public Mesh MeshGeometry => Geometry as Mesh;
         public override Mesh[] GetMeshes(MeshType meshType) => MeshGeometry == null ? new Mesh[0] : new[] { MeshGeometry };
         public override bool IsMeshable(MeshType meshType) => true;
     }
-    public partial class CurveObject { public Curve CurveGeometry => m_geometry as Curve; }
+    public partial class CurveObject { public Curve CurveGeometry => Geometry as Curve; }
     public partial class BrepObject
     {
-        public Brep BrepGeometry => m_geometry as Brep;
+        public Brep BrepGeometry => Geometry as Brep;
         public override ObjectType ObjectType => m_geometry is Surface && !(m_geometry is Brep) ? ObjectType.Surface : ObjectType.Brep;
     }
-    public partial class PointObject { public Rhino.Geometry.Point PointGeometry => m_geometry as Rhino.Geometry.Point; }
-    public class PointCloudObject : RhinoObject { public PointCloud PointCloudGeometry => m_geometry as PointCloud; }
-    public class SubDObject : RhinoObject { public SubD SubDGeometry => m_geometry as SubD; }
-    public class ExtrusionObject : RhinoObject { public Extrusion ExtrusionGeometry => m_geometry as Extrusion; }
-    public class AnnotationObjectBase : RhinoObject { public AnnotationBase AnnotationGeometry => m_geometry as AnnotationBase; }
-    public class TextObject : AnnotationObjectBase { public TextEntity TextGeometry => m_geometry as TextEntity; }
+    public partial class PointObject { public Rhino.Geometry.Point PointGeometry => Geometry as Rhino.Geometry.Point; }
+    public class PointCloudObject : RhinoObject { public PointCloud PointCloudGeometry => Geometry as PointCloud; }
+    public class SubDObject : RhinoObject { public SubD SubDGeometry => Geometry as SubD; }
+    public class ExtrusionObject : RhinoObject { public Extrusion ExtrusionGeometry => Geometry as Extrusion; }
+    public class AnnotationObjectBase : RhinoObject { public AnnotationBase AnnotationGeometry => Geometry as AnnotationBase; }
+    public class TextObject : AnnotationObjectBase { public TextEntity TextGeometry => Geometry as TextEntity; }
     public class TextDotObject : RhinoObject { }
-    public class InstanceObject : RhinoObject { public InstanceReferenceGeometry InstanceGeometry => m_geometry as InstanceReferenceGeometry; }
+    public class InstanceObject : RhinoObject { public InstanceReferenceGeometry InstanceGeometry => Geometry as InstanceReferenceGeometry; }
 
     /// <summary>A grip of an object whose grips are on: moving it changes the owner on GripUpdate.</summary>
     public partial class GripObject
