@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal(10, centres.Count);
             Assert.All(centres, c => Assert.Equal(12, c.DistanceTo(Point3d.Origin), 1));
             Assert.Contains(centres, c => c.DistanceTo(new Point3d(-12 * 0.8, 0, 12 * 0.6)) < 0.2);
-            Assert.All(pieces, b => Assert.Equal(1, b.Max.Y - b.Min.Y, 1));   // turned a quarter: the long side along the curve
+            Assert.All(pieces, b => Assert.Equal(2, b.Max.Y - b.Min.Y, 1));   // turned a quarter: the long side across the curve
         }
 
         [Fact]
