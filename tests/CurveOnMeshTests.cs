@@ -38,7 +38,7 @@ namespace Tests
         readonly RhinoDoc doc = GaltaLioHost.NewDoc();
 
         [Fact]
-        public void MakePatchOnMeshGetsNoPatchFromTheStandInKernel()
+        public void MakePatchOnMeshAddsAQuadPatchInsideTheCurveOnTheMesh()
         {
             // The grid's UVs lead the command to mesh the patch flat in UV space and map it back onto the grid.
             var grid = Meshes.Grid(10);
@@ -46,11 +46,14 @@ namespace Tests
             var meshId = doc.Objects.AddMesh(grid);
             var circle = doc.Objects.AddCircle(new Circle(new Plane(new Point3d(5, 5, 0), Vector3d.ZAxis), 3));
 
-            RhinoApp.RunScript($"_B_MakePatchOnMesh {circle} {meshId} _Enter", false);
+            RhinoApp.RunScript($"-_B_MakePatchOnMesh {circle} {meshId} _Enter", false);
 
-            // The curve is taken as drawn on the grid; the patch's quad remesh is Rhino's kernel work, which the stand-in fails (null), so no patch is added.
-            Assert.Single(doc.Objects.FindByObjectType(ObjectType.Mesh));
+            // The curve is taken as drawn on the grid.
             Assert.Equal(meshId, DrawnOnMesh.Mesh(doc.Objects.FindId(circle)));
+            var patch = (Mesh)doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != meshId).Geometry;
+            Assert.All(patch.Vertices, v => Assert.True(new Point3d(5, 5, 0).DistanceTo(v) < 3.01 && Math.Abs(v.Z) < 1e-6));
+            Assert.InRange(patch.GetBoundingBox(true).Diagonal.X, 5.9, 6);
+            Assert.True(patch.Faces.QuadCount > patch.Faces.Count / 2);
         }
 
         [Fact]
@@ -124,7 +127,7 @@ namespace Tests
             {
                 foreach (var pick in new[] { "m_pickBottomBtn", "m_pickLastCenterBtn", "m_pickHeelCenterBtn", "m_genBtn" })
                     FlattenerDialog.Click(dialog, pick);
-                // Preview projects the bottom curve on the last (the rest of the flattening needs a loft, kernel work the stand-in fails).
+                // Preview projects the bottom curve on the last.
                 before = FlattenerDialog.BottomCurve(dialog);
                 FlattenerDialog.Click(dialog, "m_editBottomBtn");
                 after = FlattenerDialog.BottomCurve(dialog);

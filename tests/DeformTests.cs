@@ -102,20 +102,35 @@ namespace Tests
         }
 
         [Fact]
-        public void ReflowSrfAddsTheSurfaceUnmovedWhenMorphingTheBrepFails()
+        public void ReflowSrfAddsTheSurfaceMovedOntoTheTarget()
         {
-            // Morphing a brep is kernel work: the stand-in refuses as Rhino's failure value, and the
-            // command adds the brep whatever Morph returns.
             var doc = WithUvMeshes(out var source, out var target);
-            var square = new Polyline(new[] { new Point3d(1, 1, 0), new Point3d(3, 1, 0), new Point3d(3, 3, 0), new Point3d(1, 3, 0), new Point3d(1, 1, 0) });
-            GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(square.ToNurbsCurve(), 0.01)[0]);
+            GaltaLioHost.AddSelected(doc, Square());
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_ReflowSrf {source} {target}", false);
+            RhinoApp.RunScript($"-_B_ReflowSrf {source} {target}", false);
+
+            // The corners (at u, v = 0.25 and 0.75) land where the target has them.
+            var box = Added<Brep>(doc, before).GetBoundingBox(true);
+            Near(Bent(0.25, 0.25), box.Min);
+            Near(Bent(0.75, 0.75), box.Max);
+        }
+
+        /// <summary>A planar square from 1,1 to 3,3.</summary>
+        static Brep Square() => Brep.CreatePlanarBreps(new Polyline(new[] { new Point3d(1, 1, 0), new Point3d(3, 1, 0), new Point3d(3, 3, 0), new Point3d(1, 3, 0), new Point3d(1, 1, 0) }).ToNurbsCurve(), 0.01)[0];
+
+        [Fact]
+        public void RemapObjectsLaysABrepOnTheTarget()
+        {
+            var doc = WithUvMeshes(out var source, out var target);
+            GaltaLioHost.AddSelected(doc, Square());
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=UVMap Smooth=No {source} {target}", false);
 
             var box = Added<Brep>(doc, before).GetBoundingBox(true);
-            Near(new Point3d(1, 1, 0), box.Min);
-            Near(new Point3d(3, 3, 0), box.Max);
+            Near(Bent(0.25, 0.25), box.Min);
+            Near(Bent(0.75, 0.75), box.Max);
         }
 
         [Fact]

@@ -218,6 +218,22 @@ namespace Tests
         }
 
         [Fact]
+        public void DrawCrvOnMeshAndCopyOnMeshTakeASurfaceAsTheirSupport()
+        {
+            var srfId = doc.Objects.Add(Brep.CreateFromSurface(Surface.CreateExtrusion(new LineCurve(Point3d.Origin, new Point3d(4, 0, 0)), new Vector3d(0, 4, 0))));
+            RhinoApp.RunScript($"-_B_DrawCrvOnMesh {srfId} 1,1,0 2,3,0 3,1,0 _Enter", false);
+            var curve = ((CurveObject)doc.Objects.FindByObjectType(ObjectType.Curve).Single()).CurveGeometry;
+            Assert.True(curve.PointAtStart.DistanceTo(new Point3d(1, 1, 0)) < 0.01 && curve.PointAtEnd.DistanceTo(new Point3d(3, 1, 0)) < 0.01);
+            Assert.Equal(0, curve.GetBoundingBox(true).Diagonal.Z, 6);
+
+            doc.Objects.UnselectAll();
+            var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
+            RhinoApp.RunScript($"-_B_CopyOnMesh {boxId} World {srfId} 2,2,0 _Enter", false);
+            var copy = doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != boxId);
+            Assert.Equal(new BoundingBox(1, 1, 0, 3, 3, 4), copy.Geometry.GetBoundingBox(true));
+        }
+
+        [Fact]
         public void ArrayOnMeshPlacesCopiesAlongACurveOnTheMesh()
         {
             var crv = DrawOverTheTop(out Guid meshId);

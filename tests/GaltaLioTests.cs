@@ -156,18 +156,19 @@ namespace Tests
         }
 
         [Fact]
-        public void FixNormalsLeavesTheSurfaceAloneWhenBrepMeshingFails()
+        public void FixNormalsTurnsADownFacingSurfaceUp()
         {
-            // Rhino's mesher is kernel work: the stand-in returns Rhino's failure value (null), and
-            // the command's guard takes the exception before anything is deleted or added.
+            // The square runs clockwise seen from above, so its surface faces down.
             var doc = GaltaLioHost.NewDoc();
             var square = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(0, 5, 0), new Point3d(5, 5, 0), new Point3d(5, 0, 0), new Point3d(0, 0, 0) });
             var id = GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(square.ToNurbsCurve(), 0.01)[0]);
 
-            RhinoApp.RunScript("_B_FixNormals", false);
+            RhinoApp.RunScript("-_B_FixNormals", false);
 
-            Assert.Equal(1, doc.Objects.Count);
-            Assert.NotNull(doc.Objects.FindId(id));
+            var brep = (Brep)doc.Objects.Single().Geometry;
+            Assert.Null(doc.Objects.FindId(id));
+            Assert.True(brep.ClosestPoint(new Point3d(2, 2, 0), out _, out _, out _, out _, 0, out Vector3d normal));
+            Assert.Equal(1, normal.Z, 6);
         }
     }
 }

@@ -48,6 +48,19 @@ namespace Tests
             return read;
         }
 
+        [Fact]
+        public void ConstraintsPlacesACurvedTunnelAsAPipeAroundItsArc()
+        {
+            var doc = NewDocWithSupport(out var meshId);
+
+            RhinoApp.RunScript($"-_B_LacesConstraints {meshId} _Enter Type CurvedTunnel Radius 1 10,10,0 15,10,0 10,15,0 _Enter", false);
+
+            var tunnel = LacesManager.AcquireFromDoc(doc).Current.LacesConstraints.OfType<LacesTunnel>().Single();
+            // An arc of radius 5 (4 to the start point, plus the tube's radius) round 10,10, lifted 1.5 off the mesh, in a tube of radius 1.
+            var box = Assert.IsType<Brep>(doc.Objects.FindId(tunnel.ObjectId).Geometry).GetBoundingBox(true);
+            Assert.True(box.Min.EpsilonEquals(new Point3d(10, 10, 0.5), 0.01) && box.Max.EpsilonEquals(new Point3d(16, 16, 2.5), 0.01), box.ToString());
+        }
+
         static Mesh[] LaceMeshes(RhinoDoc doc, Guid but) => doc.Objects.OfType<MeshObject>().Where(o => o.Id != but).Select(o => o.MeshGeometry).ToArray();
 
         [Fact]

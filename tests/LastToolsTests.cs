@@ -172,12 +172,12 @@ namespace Tests
         }
 
         [Fact]
-        public void FlattenLastStopsAtRhinosKernelStepAndRefusesALastOutOfPosition()
+        public void FlattenLastCutsTheLastIntoItsPiecesAndRefusesALastOutOfPosition()
         {
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
-            var bottom = new Circle(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 1).ToNurbsCurve();
-            bottom.Transform(Transform.Scale(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 100, 30, 1));
+            var bottom = new Circle(new Plane(new Point3d(130, 0, -10), Vector3d.ZAxis), 1).ToNurbsCurve();
+            bottom.Transform(Transform.Scale(new Plane(new Point3d(130, 0, -10), Vector3d.ZAxis), 100, 30, 1));
             var ids = new[] { doc.Objects.Add(bottom), doc.Objects.Add(new LineCurve(new Point3d(60, 0, 0), new Point3d(260, 0, 0))), doc.Objects.Add(new LineCurve(new Point3d(0, -5, 0), new Point3d(100, 5, 0))) };
             // The user picks the bottom curve and the two centre lines, previews and bakes.
             Action<Window> user = w =>
@@ -190,9 +190,10 @@ namespace Tests
 
             var text = Run($"_B_FlattenLast {last} {string.Join(" ", ids)}", user);
 
-            // The sole band is a loft meshed and split off (kernel work, which the stand-in fails): nothing is baked.
-            Assert.Contains("Failed to create bottom splitting geometry", text);
-            Assert.Equal(4, doc.Objects.Count);
+            // The sole band is lofted, meshed and split off, and the upper split in two; the pieces are flattened.
+            Assert.DoesNotContain("Failed", text);
+            Assert.DoesNotContain("Cannot split the upper", text);
+            Assert.Contains("Flattening...", text);
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
             int shown = 0;
@@ -207,7 +208,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
-            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 30).ToNurbsCurve()),
+            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(130, 0, -10), Vector3d.ZAxis), 30).ToNurbsCurve()),
                 doc.Objects.Add(new LineCurve(new Point3d(60, 0, 0), new Point3d(260, 0, 0))), doc.Objects.Add(new LineCurve(new Point3d(0, -5, 0), new Point3d(100, 5, 0))) });
             int listed = 0;
             Action<Window> user = w =>
@@ -221,24 +222,26 @@ namespace Tests
 
             var text = Run($"_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
 
-            // The turned last is refused; the other two are flattened in turn, each stopping at the kernel step.
+            // The turned last is refused; the other two are cut into their pieces and flattened in turn.
             Assert.Equal(2, listed);
             Assert.Contains(GradingUtils.WrongInputString, text);
-            Assert.Equal(2, Count(text, "Failed to create bottom splitting geometry"));
-            Assert.Equal(new[] { "Could not flatten Last 1", "Could not flatten Last 2" }, text.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Could not flatten")));
-            Assert.Equal(5, doc.Objects.Count);
+            Assert.Equal(2, Count(text, "Flattening..."));
+            Assert.DoesNotContain("Failed", text);
             Assert.Equal(-10, BatchLastFlattenerCmd.Instance.Settings.GetInteger("lastflat.height", 0));
         }
 
         [Fact]
-        public void FlattenLastOldStopsWhenRhinosQuadRemeshFails()
+        public void FlattenLastOldRemeshesCutsAndBakesFlatOutlines()
         {
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last(16, 12));
             var cut = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 80), new Point3d(260, 0, 80)));
 
-            Assert.Contains("Could not remesh the input mesh", Run($"_B_FlattenLastOLD {last} {cut} _Enter"));
-            Assert.Equal(2, doc.Objects.Count);
+            Run($"-_B_FlattenLastOLD {last} {cut} _Enter");
+
+            var outlines = doc.Objects.Where(o => o.Id != last && o.Id != cut).Select(o => (Curve)o.Geometry).ToList();
+            Assert.NotEmpty(outlines);
+            Assert.All(outlines, c => Assert.True(c.IsClosed && c.GetBoundingBox(true).Diagonal.Z == 0));
         }
     }
 }

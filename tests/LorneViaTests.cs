@@ -208,15 +208,18 @@ namespace Tests
             Assert.Equal(new BoundingBox(0, 0, 0, 5, 5, 1), node.ClippingBox);
             node.Solve(LineCrv(1, 1, 2, 2));
             Assert.Equal(new BoundingBox(1, 1, 0, 2, 2, 0), node.ClippingBox);
+            node.Solve(new List<GeometryBase> { Brep.CreateFromBox(new BoundingBox(0, 0, 0, 1, 2, 3)), SubD.CreateFromMesh(Meshes.Grid(2).Moved(0, 0, 5)) });
+            Assert.Equal(new BoundingBox(0, 0, 0, 2, 2, 5), node.ClippingBox);
         }
 
         static Curve Square(double size) => new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(size, 0, 0), new Point3d(size, size, 0), new Point3d(0, size, 0), new Point3d(0, 0, 0) });
 
         [Fact]
-        public void PlanarQuadmeshGivesRhinosFailureWhenItsQuadRemeshFails()
+        public void PlanarQuadmeshFillsTheBoundaryWithMostlyQuads()
         {
-            // The triangulation is quad-remeshed by Rhino's kernel, which the stand-in does not do: it returns null.
-            Assert.Null(new PlanarQuadMeshNode().Solve(Square(10), null, null, 2.0).Out().Single());
+            var m = new PlanarQuadMeshNode().Solve(Square(10), null, null, 2.0).Out<Mesh>();
+            Assert.Equal(new BoundingBox(0, 0, 0, 10, 10, 0), m.GetBoundingBox(true));
+            Assert.True(m.Faces.QuadCount > m.Faces.Count / 2, m.Faces.QuadCount + " of " + m.Faces.Count);
         }
 
         [Fact]
@@ -265,8 +268,9 @@ namespace Tests
             Assert.Equal(27, pts.Count);
             Assert.Equal(new BoundingBox(0, 0, 0, 2, 2, 2), new BoundingBox(pts));
             var moved = pts.Select(p => p + new Vector3d(1, 0, 0)).ToList();
-            var deformed = new CageDeformerFromPointsNode().Solve(new List<GeometryBase> { box }, create.Out(0).Single(), moved).Out<Mesh>();
-            Assert.Equal(new BoundingBox(1, 0, 0, 3, 2, 2), deformed.GetBoundingBox(true));
+            var deformed = new CageDeformerFromPointsNode().Solve(new List<GeometryBase> { box, Brep.CreateFromBox(new BoundingBox(0, 0, 0, 2, 2, 1)) }, create.Out(0).Single(), moved).Out();
+            Assert.Equal(new BoundingBox(1, 0, 0, 3, 2, 2), ((Mesh)deformed[0]).GetBoundingBox(true));
+            Assert.Equal(new BoundingBox(1, 0, 0, 3, 2, 1), ((Brep)deformed[1]).GetBoundingBox(true));
             // CageDef moves the outer x slices out by dx.
             var node = new CageDeformerNode().Solve(new List<GeometryBase> { box }, 3, 3, 3, 1, 0, 0, 1.0, 0.0, 0.0);
             Assert.Equal(new BoundingBox(-1, 0, 0, 3, 2, 2), node.Out<Mesh>(0).GetBoundingBox(true));
@@ -305,11 +309,13 @@ namespace Tests
         [Fact]
         public void RemapCarriesGeometryFromTheSourceMeshOntoTheTarget()
         {
-            var outs = new RemapNode().Solve(Uvs(Meshes.Grid(4)), Uvs(Meshes.Grid(4)).Moved(0, 0, 5), 0.02, 5.0, false, 0, new List<GeometryBase> { new Point(new Point3d(2, 2, 0)), LineCrv(1, 1, 3, 1) }).Out();
+            var brep = Brep.CreateFromBox(new BoundingBox(1, 1, 0, 3, 3, 1));
+            var outs = new RemapNode().Solve(Uvs(Meshes.Grid(4)), Uvs(Meshes.Grid(4)).Moved(0, 0, 5), 0.02, 5.0, false, 0, new List<GeometryBase> { new Point(new Point3d(2, 2, 0)), LineCrv(1, 1, 3, 1), brep }).Out();
             Assert.Equal(new Point3d(2, 2, 5), ((Point)outs[0]).Location);
             var line = (Curve)outs[1];
             Assert.Equal(new Point3d(1, 1, 5), line.PointAtStart);
             Assert.Equal(new Point3d(3, 1, 5), line.PointAtEnd);
+            Assert.Equal(new BoundingBox(1, 1, 5, 3, 3, 6), ((Brep)outs[2]).GetBoundingBox(true));
         }
 
         [Fact]

@@ -124,16 +124,16 @@ namespace Tests
         }
 
         [Fact]
-        public void PlanarQuadMeshAddsNothingWhenQuadRemeshingFails()
+        public void PlanarQuadMeshAddsAMostlyQuadMeshOfTheOutline()
         {
-            // QuadRemesh is kernel work: the stand-in returns Rhino's failure value (null), and the
-            // command skips the outline.
             var doc = GaltaLioHost.NewDoc();
             var id = GaltaLioHost.AddSelected(doc, Square(0, 10));
 
-            RhinoApp.RunScript("_B_PlanarQuadMesh EdgeLength=1 _Enter", false);
+            RhinoApp.RunScript("-_B_PlanarQuadMesh EdgeLength=1 _Enter", false);
 
-            Assert.Equal(id, doc.Objects.Single().Id);
+            var mesh = Added(doc, id).Single();
+            Assert.Equal(100, Area(mesh), 3);
+            Assert.True(mesh.Faces.QuadCount > mesh.Faces.Count / 2, mesh.Faces.QuadCount + " of " + mesh.Faces.Count);
         }
 
         [Fact]
@@ -154,6 +154,25 @@ namespace Tests
         }
 
         [Fact]
+        public void PaintCurvatureAndMeshOffsetWorkOnTheMeshOfASurface()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var id = GaltaLioHost.AddSelected(doc, Brep.CreateFromSurface(Surface.CreateExtrusion(new LineCurve(Point3d.Origin, new Point3d(3, 0, 0)), new Vector3d(0, 3, 0))));
+
+            RhinoApp.RunScript("-_B_PaintCurvature", false);
+            var painted = Added(doc, id).Single();
+            Assert.Equal(25, painted.VertexColors.Count);
+            Assert.Equal(new BoundingBox(0, 0, 0, 3, 3, 0), painted.GetBoundingBox(true));
+
+            doc.Objects.Delete(doc.Objects.Single(o => o.Id != id), true);
+            doc.Objects.Select(id);
+            RhinoApp.RunScript("-_B_MeshOffset 1,1,0 2 _Enter", false);
+            var offset = Added(doc, id).Single();
+            Assert.Equal(25, offset.Vertices.Count);
+            Assert.All(offset.Vertices, v => Assert.Equal(2f, v.Z, 3));
+        }
+
+        [Fact]
         public void MeshOffsetMovesTheMeshAlongItsNormalsByThePointsOffset()
         {
             var doc = GaltaLioHost.NewDoc();
@@ -167,12 +186,10 @@ namespace Tests
         }
 
         [Fact]
-        public void MeshBrepSavesThePresetTypedInItsDialogAndAddsNoMeshWhenBrepMeshingFails()
+        public void MeshBrepSavesThePresetTypedInItsDialogAndAddsTheBrepTriangulated()
         {
-            // Brep meshing is kernel work: the stand-in returns Rhino's failure value (null); the
-            // mesher skips that brep and the joined, empty mesh is not a valid object to add.
             var doc = GaltaLioHost.NewDoc();
-            GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(Square(0, 5), 0.01)[0]);
+            var id = GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(Square(0, 5), 0.01)[0]);
             Action<Eto.Forms.Window> setAndSave = w =>
             {
                 var steppers = w.Children.OfType<Eto.Forms.NumericStepper>().ToList();
@@ -187,7 +204,9 @@ namespace Tests
             try { RhinoApp.RunScript("_B_MeshBrep", false); }
             finally { Rhino.UI.HeadlessEto.WindowShown -= setAndSave; }
 
-            Assert.Equal(1, doc.Objects.Count);
+            var mesh = Added(doc, id).Single();
+            Assert.All(mesh.Faces, f => Assert.True(f.IsTriangle));
+            Assert.Equal(25, Area(mesh), 6);
             var coarse = BrepMeshingUtils.LoadPresets(new BrepMeshingUtils(new List<Brep>(), new List<int>()))["Coarse"];
             Assert.Equal(new[] { 0.05, 3, 0.5 }, new[] { coarse.MeshingTolerance, coarse.MeshingMaxEdge, coarse.MeshingMinEdge });
         }
@@ -303,16 +322,18 @@ namespace Tests
         [Theory]
         [InlineData("QuadPlanarMesh")]
         [InlineData("BrepMesh")]
-        public void MeshingActionsAddNothingWhenKernelMeshingFails(string kind)
+        public void MeshingActionsAddTheMeshOfTheirObject(string kind)
         {
             var doc = GaltaLioHost.NewDoc();
             var square = Square(0, 5);
             var id = kind == "BrepMesh" ? doc.Objects.Add(Brep.CreatePlanarBreps(square, 0.01)[0]) : doc.Objects.Add(square);
 
-            RhinoApp.RunScript("_B_ActionCreate Kind " + kind, false);
-            RhinoApp.RunScript($"_B_ActionEdit Index 0 {id} _Enter", false);
+            RhinoApp.RunScript("-_B_ActionCreate Kind " + kind, false);
+            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {id} _Enter", false);
 
-            Assert.Equal(id, doc.Objects.Single().Id);
+            var mesh = Added(doc, id).Single();
+            Assert.Equal(25, Area(mesh), 3);
+            Assert.Equal(new BoundingBox(0, 0, 0, 5, 5, 0), mesh.GetBoundingBox(true));
         }
 
         [Fact]

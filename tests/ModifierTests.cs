@@ -166,17 +166,54 @@ namespace Tests
         }
 
         [Fact]
-        public void BevelAndReduceHandTheMeshOnWhenTheKernelFails()
+        public void BevelHandsTheMeshOnAndReduceCollapsesItToItsTarget()
         {
-            // Edge softening and Reduce are Rhino's kernel work, which the stand-in fails (null, false).
-            var id = doc.Objects.Add(Meshes.Grid(3));
+            // Edge softening is Rhino's kernel work, which the stand-in fails (null).
+            var id = doc.Objects.Add(Meshes.Grid(4));
             Stacks.Add<BevelEdgeMod>(id, Modifier.Kind.BevelEdge);
             var reduce = Stacks.Add<ReduceMod>(id, Modifier.Kind.Reduce);
+            Assert.Equal(16, Stacks.Result(doc, id).Faces.Count);
+            Assert.Equal(16, reduce.PolygonCount);   // the target is clamped to the input's faces
+
+            reduce.PolygonCount = 8;
+            var result = Stacks.Result(doc, id);
+            Assert.InRange(result.Faces.Count, 4, 8);
+            Assert.All(result.Vertices, v => Assert.Equal(0f, v.Z));
+        }
+
+        [Fact]
+        public void RemeshPairsTheTrianglesOfAGridIntoQuads()
+        {
+            var grid = Meshes.Grid(3);
+            grid.Faces.ConvertQuadsToTriangles();
+            var id = doc.Objects.Add(grid);
+            Stacks.Add<RemeshMod>(id, Modifier.Kind.Remesh);
 
             var result = Stacks.Result(doc, id);
+            Assert.Equal(9, result.Faces.QuadCount);
             Assert.Equal(9, result.Faces.Count);
-            Assert.Equal(16, result.Vertices.Count);
-            Assert.Equal(9, reduce.PolygonCount);   // the target is clamped to the input's faces
+        }
+
+        [Fact]
+        public void MirrorAcrossItsOwnPlaneCutsOffWhatCrossesIt()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(4, -1));
+            Stacks.Add<MirrorMeshMod>(id, Modifier.Kind.MirrorMesh);
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(24, result.Faces.Count);
+            Assert.Equal(new BoundingBox(-3, 0, 0, 3, 4, 0), result.GetBoundingBox(true));
+        }
+
+        [Fact]
+        public void AModifierOnASubDWorksOnItsControlNet()
+        {
+            var id = doc.Objects.Add(SubD.CreateFromMesh(Meshes.Grid(1)));
+            Stacks.Add<ArrayMod>(id, Modifier.Kind.Array).XCopies = 3;
+
+            var result = Stacks.Result(doc, id);
+            Assert.Equal(3, result.Faces.Count);
+            Assert.Equal(new BoundingBox(0, 0, 0, 101, 1, 0), result.GetBoundingBox(true));
         }
 
         [Fact]
@@ -294,18 +331,23 @@ namespace Tests
         {
             var doc = GaltaLioHost.NewDoc();
             var curve = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 0), new Point3d(4, 0, 0)));
+            GeometryBase Output() => doc.Objects.Single(o => o.Id != curve).Geometry;
             RhinoApp.RunScript("_B_ActionCreate Kind ExtrudeCurve", false);
             var actions = ActionGroupsManager.Acquire(doc).ActionGroups;
-            // Surface output from the action's own controls (meshing a surface is Rhino's kernel work, which the stand-in fails).
-            ((Container)actions.Single().GetUiControl(doc)).Children.OfType<DropDown>().Last().SelectedIndex = 2;
 
             RhinoApp.RunScript($"_B_ActionEdit Index 0 {curve} _Enter", false);
-            var extrusion = doc.Objects.Single(o => o.Id != curve);
-            Assert.Equal(new BoundingBox(0, 0, 0, 4, 0, 10), extrusion.Geometry.GetBoundingBox(true));
+            Assert.Equal(new BoundingBox(0, 0, 0, 4, 0, 10), Assert.IsType<Mesh>(Output()).GetBoundingBox(true));
+
+            // SubD and then surface output from the action's own controls.
+            var output = ((Container)actions.Single().GetUiControl(doc)).Children.OfType<DropDown>().Last();
+            output.SelectedIndex = 1;
+            Assert.Equal(3, Assert.IsType<SubD>(Output()).Faces.Count);
+            Assert.Equal(new BoundingBox(0, 0, 0, 4, 0, 10), Output().GetBoundingBox(true));
+            output.SelectedIndex = 2;
 
             doc.Objects.Replace(curve, new LineCurve(new Point3d(0, 0, 0), new Point3d(8, 0, 0)));
             RhinoApp.RunScript("_B_ActionRefreshAll", false);
-            Assert.Equal(8, doc.Objects.FindId(extrusion.Id).Geometry.GetBoundingBox(true).Max.X, 6);
+            Assert.Equal(8, Assert.IsType<Brep>(Output()).GetBoundingBox(true).Max.X, 6);
 
             RhinoApp.RunScript("_B_ActionRemove 0", false);
             Assert.Empty(actions);

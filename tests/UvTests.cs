@@ -105,6 +105,28 @@ namespace Tests
         }
 
         [Fact]
+        public void PortraitUvsAndUnwrapMapAnArchedSurfaceThroughItsRenderMesh()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var arch = new ArcCurve(new Arc(new Point3d(0, 0, 0), new Point3d(2, 0, 0.6), new Point3d(4, 0, 0)));
+            var id = doc.Objects.Add(Brep.CreateFromSurface(Surface.CreateExtrusion(arch, new Vector3d(0, 4, 0))));
+            Mesh Mapped() { Assert.True(doc.Objects.FindId(id).GetTextureMapping(1).TryGetMappingMesh(out Mesh m)); return m; }
+
+            Portrait(doc, id, 10);
+            var planar = Mapped();
+            Assert.Equal(planar.Vertices.Count, planar.TextureCoordinates.Count);
+            for (int i = 0; i < planar.Vertices.Count; i++) Assert.Equal(planar.Vertices[i].X / 10, planar.TextureCoordinates[i].X, 3);
+
+            doc.Objects.Select(id);
+            RhinoApp.RunScript("-_B_Unwrap UVSize=10", false);
+            var flat = Mapped();
+            Assert.All(flat.TextureCoordinates, t => Assert.True(t.X >= 0 && t.Y >= 0 && t.X <= 1 && t.Y <= 1));
+            Vector3d T(int i) => new Vector3d(flat.TextureCoordinates[i].X, flat.TextureCoordinates[i].Y, 0);
+            double area = flat.Faces.Sum(f => Vector3d.CrossProduct(T(f.B) - T(f.A), T(f.C) - T(f.A)).Length + Vector3d.CrossProduct(T(f.C) - T(f.A), T(f.D) - T(f.A)).Length) / 2;
+            Assert.InRange(100 * area / (arch.GetLength() * 4), 0.98, 1.02);   // the 10-unit tile keeps the arch's area
+        }
+
+        [Fact]
         public void LayoutUvsPacksTwoOverlappingIslandsApart()
         {
             var doc = GaltaLioHost.NewDoc();

@@ -158,8 +158,9 @@ namespace Rhino.DocObjects
 
         // materials and meshes
         public virtual int MeshCount(MeshType meshType, MeshingParameters parameters) => GetMeshes(meshType).Length;
-        public virtual Mesh[] GetMeshes(MeshType meshType) => new Mesh[0];
-        public virtual bool IsMeshable(MeshType meshType) => false;
+        /// <summary>Brep, surface and extrusion objects give the stand-in's brep meshes (default parameters, new each call) as render meshes.</summary>
+        public virtual Mesh[] GetMeshes(MeshType meshType) => meshType == MeshType.Render && (m_geometry as Brep ?? (m_geometry as Surface)?.ToBrep()) is Brep b ? Mesh.CreateFromBrep(b, MeshingParameters.Default) ?? new Mesh[0] : new Mesh[0];
+        public virtual bool IsMeshable(MeshType meshType) => m_geometry is Brep || m_geometry is Surface;
         public Material GetMaterial(bool frontMaterial)
         {
             if (m_doc == null) return Material.DefaultMaterial;

@@ -461,9 +461,27 @@ namespace Rhino.Geometry
             foreach (var side in MeshBuild.SplitByPlane(this, plane)) if (side.F.Count > 0) pieces.AddRange(side.SplitDisjointPieces());
             return pieces.Count > 0 ? pieces.ToArray() : null;
         }
-        /// <summary>Mesh-by-mesh splitting is kernel work; the stand-in reports failure.</summary>
-        public Mesh[] Split(Mesh mesh) => null;
-        public Mesh[] Split(IEnumerable<Mesh> meshes) => null;
+        public Mesh[] Split(Mesh mesh) => Split(new[] { mesh });
+        /// <summary>The pieces on the sides of the splitters (null when they do not cut the mesh): faces stay whole, and a face that a splitter crosses is parted from a neighbour whose centre lies on the splitter's other side.</summary>
+        public Mesh[] Split(IEnumerable<Mesh> meshes) { var pieces = SplitBy(meshes); return pieces.Length > 1 ? pieces : null; }
+        internal Mesh[] SplitBy(IEnumerable<Mesh> splitters)
+        {
+            var t = Topo; var parent = Enumerable.Range(0, F.Count).ToArray(); var apart = new HashSet<int>();
+            int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+            foreach (var s in splitters.Where(m => m != null && m.F.Count > 0))
+            {
+                var tree = s.FaceTree(out var st); var cut = new bool[F.Count]; var side = new Dictionary<int, bool>();
+                foreach (var a in Triangles())
+                {
+                    var box = MeshBuild.TriangleBox(V[a.A], V[a.B], V[a.C]);
+                    tree.Query(b => MeshBuild.Overlaps(b, box), j => !(cut[a.Face] |= MeshBuild.TriTri(V[a.A], V[a.B], V[a.C], s.V[st[j].A], s.V[st[j].B], s.V[st[j].C], out _)));
+                }
+                bool Side(int f) { if (!side.TryGetValue(f, out bool r)) { var c = Faces.GetFaceCenter(f); var mp = s.ClosestMeshPoint(c, 0); side[f] = r = (c - mp.Point) * s.FaceNormal(mp.FaceIndex) >= 0; } return r; }
+                for (int e = 0; e < t.E.Count; e++) if (t.EF[e].Any(f => cut[f]) && t.EF[e].Any(f => Side(f) != Side(t.EF[e][0]))) apart.Add(e);
+            }
+            for (int e = 0; e < t.E.Count; e++) if (!apart.Contains(e)) foreach (int f in t.EF[e].Skip(1)) { int a = Find(t.EF[e][0]), b = Find(f); if (a != b) parent[b] = a; }
+            return Enumerable.Range(0, F.Count).GroupBy(Find).Select(g => SubMesh(g)).ToArray();
+        }
         public Mesh[] SplitWithProjectedPolylines(IEnumerable<PolylineCurve> curves, double tolerance) => SplitAlongPolylines(curves, tolerance);
 
         // ---- naked edges -----------------------------------------------------------------
@@ -686,11 +704,54 @@ namespace Rhino.Geometry
             return count;
         }
 
-        /// <summary>Mesh reduction is kernel work; the stand-in reports failure.</summary>
-        public bool Reduce(int desiredPolygonCount, bool allowDistortion, int accuracy, bool normalizeSize, bool threaded) => false;
-        /// <summary>Quad remeshing is kernel work; the stand-in returns null.</summary>
-        public Mesh QuadRemesh(QuadRemeshParameters parameters) => null;
-        public Mesh QuadRemesh(QuadRemeshParameters parameters, IEnumerable<Curve> guideCurves) => null;
+        /// <summary>Triangulates, then collapses the shortest edges to their midpoints (each neighbourhood once a pass) until at most desiredPolygonCount faces are left.</summary>
+        public bool Reduce(int desiredPolygonCount, bool allowDistortion, int accuracy, bool normalizeSize, bool threaded)
+        {
+            if (F.Count == 0 || desiredPolygonCount < 1) return false;
+            if (F.Count > desiredPolygonCount) Faces.ConvertQuadsToTriangles();
+            while (F.Count > desiredPolygonCount)
+            {
+                var t = Topo; var locked = new bool[t.TtoV.Length]; var into = Enumerable.Range(0, locked.Length).ToArray(); int left = F.Count;
+                double Len(int e) => t.Position(this, t.E[e].I).DistanceTo(t.Position(this, t.E[e].J));
+                foreach (int e in Enumerable.Range(0, t.E.Count).OrderBy(Len))
+                {
+                    int a = t.E[e].I, b = t.E[e].J; if (left <= desiredPolygonCount) break; if (locked[a] || locked[b]) continue;
+                    var ring = t.TE[a].Select(x => t.E[x].I == a ? t.E[x].J : t.E[x].I).ToList(); var ringB = t.TE[b].Select(x => t.E[x].I == b ? t.E[x].J : t.E[x].I).ToList();
+                    if (ring.Intersect(ringB).Count() != t.EF[e].Count) continue;   // the collapse would fold the surface
+                    foreach (int x in ring.Concat(ringB)) locked[x] = true;
+                    Point3d pa = t.Position(this, a), pb = t.Position(this, b); var mid = Store(pa + 0.5 * (pb - pa));
+                    foreach (int v in t.TtoV[a].Concat(t.TtoV[b])) V[v] = mid;
+                    into[b] = a; left -= t.EF[e].Count;
+                }
+                if (left == F.Count) break;
+                for (int i = 0; i < F.Count; i++) { var f = F[i]; for (int k = 0; k < 4; k++) { int tv = t.VtoT[f[k]]; if (into[tv] != tv) f[k] = t.TtoV[into[tv]][0]; } F[i] = f; }
+                TopologyChanged(); Faces.CullDegenerateFaces();
+            }
+            Vertices.CullUnused(); SyncChannels(); if (N.Count > 0) { N.Clear(); Normals.ComputeNormals(); }
+            return true;
+        }
+        /// <summary>A copy in which triangles that share an edge are paired into convex quads, longest shared edges first; guides and target sizes are not followed.</summary>
+        public Mesh QuadRemesh(QuadRemeshParameters parameters) => QuadRemesh(parameters, null);
+        public Mesh QuadRemesh(QuadRemeshParameters parameters, IEnumerable<Curve> guideCurves)
+        {
+            if (F.Count == 0) return null;
+            var m = DuplicateMesh(); var t = m.Topo; var quadOf = new MeshFace?[F.Count]; var gone = new bool[F.Count];
+            double Len(int e) => t.Position(m, t.E[e].I).DistanceTo(t.Position(m, t.E[e].J));
+            double Longest(int f) => t.FE[f].Where(e => e >= 0).Max(Len);
+            var pairs = Enumerable.Range(0, t.E.Count).Where(e => t.EF[e].Count == 2 && F[t.EF[e][0]].IsTriangle && F[t.EF[e][1]].IsTriangle && t.EdgeDirection(t.EF[e][0], e) != t.EdgeDirection(t.EF[e][1], e));
+            foreach (int e in pairs.OrderByDescending(e => Len(e) / Math.Max(Longest(t.EF[e][0]), Longest(t.EF[e][1]))).ToList())
+            {
+                int f = t.EF[e][0], g = t.EF[e][1]; if (quadOf[f] != null || gone[f] || quadOf[g] != null || gone[g]) continue;
+                int k = Array.IndexOf(t.FE[f], e), kg = Array.IndexOf(t.FE[g], e);
+                var q = new MeshFace(F[f][(k + 2) % 3], F[f][k], F[g][(kg + 2) % 3], F[f][(k + 1) % 3]);
+                var n = Vector3d.CrossProduct(V[q.C] - V[q.A], V[q.D] - V[q.B]);
+                if (Enumerable.Range(0, 4).Any(i => Vector3d.CrossProduct(V[q[(i + 1) % 4]] - V[q[i]], V[q[(i + 2) % 4]] - V[q[(i + 1) % 4]]) * n <= 0)) continue;
+                quadOf[f] = q; gone[g] = true;
+            }
+            m.F.Clear(); m.FN.Clear();
+            for (int i = 0; i < F.Count; i++) if (!gone[i]) m.F.Add(quadOf[i] ?? F[i]);
+            m.TopologyChanged(); m.N.Clear(); m.Normals.ComputeNormals(); return m;
+        }
         public Mesh WithDisplacement(MeshDisplacementInfo displacement) => null;
         public Mesh WithEdgeSoftening(double softeningRadius, bool chamfer, bool faceted, bool force, double angleThreshold) => null;
 
@@ -755,12 +816,49 @@ namespace Rhino.Geometry
             m.TopologyChanged(); m.N.Clear(); m.Normals.ComputeNormals(); return m;
         }
 
-        /// <summary>Brep, surface and SubD limit-surface meshing and mesh booleans are kernel work: the stand-in returns Rhino's failure values.</summary>
-        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => null;
-        public static Mesh CreateFromSurface(Surface surface) => null;
-        public static Mesh CreateFromSurface(Surface surface, MeshingParameters meshingParameters) => null;
-        public static Mesh CreateFromSubD(SubD subd, int displayDensity) => null;
-        public static Mesh[] CreateBooleanSplit(IEnumerable<Mesh> meshesToSplit, IEnumerable<Mesh> meshSplitters) => null;
+        /// <summary>
+        /// One mesh per face: an untrimmed face is sampled on a grid of its domain, with at least GridMinCount quads, edges no longer than
+        /// MaximumEdgeLength and turns of at most GridAngle; a planar trimmed face is triangulated from its outer loop.
+        /// </summary>
+        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
+        {
+            if (brep == null || !brep.IsValid) return null; var mp = meshingParameters ?? MeshingParameters.Default;
+            return brep.m_faces.Select(f => f.m_trimmed ? LoopMesh(f, mp) : GridMesh(f, mp, f.OrientationIsReversed)).Where(m => m != null).ToArray();
+        }
+        public static Mesh CreateFromSurface(Surface surface) => CreateFromSurface(surface, MeshingParameters.Default);
+        public static Mesh CreateFromSurface(Surface surface, MeshingParameters meshingParameters) => surface == null || !surface.IsValid ? null : GridMesh(surface, meshingParameters ?? MeshingParameters.Default, false);
+        static Mesh GridMesh(Surface s, MeshingParameters mp, bool reversed)
+        {
+            int nu = GridCount(s, 0, mp), nv = GridCount(s, 1, mp); var a = s.Domain(0); var b = s.Domain(1); var m = new Mesh();
+            for (int j = 0; j <= nv; j++) for (int i = 0; i <= nu; i++) { m.V.Add(m.Store(s.PointAt(a.ParameterAt((double)i / nu), b.ParameterAt((double)j / nv)))); m.TC.Add(new Point2f((double)i / nu, (double)j / nv)); }
+            for (int j = 0; j < nv; j++) for (int i = 0; i < nu; i++) { int c = j * (nu + 1) + i; var f = new MeshFace(c, c + 1, c + nu + 2, c + nu + 1); m.F.Add(reversed ? f.Flip() : f); }
+            m.Normals.ComputeNormals(); return m;
+        }
+        /// <summary>Quads along a direction: the most that the length, turning and count rules ask for on three isocurves.</summary>
+        static int GridCount(Surface s, int dir, MeshingParameters mp)
+        {
+            var d = s.Domain(dir); var o = s.Domain(1 - dir); int n = (int)Math.Ceiling(Math.Sqrt(Math.Max(1, mp.GridMinCount))); const int k = 32;
+            foreach (double c in new[] { 0, 0.5, 1 })
+            {
+                var p = Enumerable.Range(0, k + 1).Select(i => dir == 0 ? s.PointAt(d.ParameterAt((double)i / k), o.ParameterAt(c)) : s.PointAt(o.ParameterAt(c), d.ParameterAt((double)i / k))).ToList();
+                double len = 0, turn = 0;
+                for (int i = 1; i <= k; i++) { len += p[i - 1].DistanceTo(p[i]); double ang = i > 1 ? Vector3d.VectorAngle(p[i - 1] - p[i - 2], p[i] - p[i - 1]) : 0; if (ang != RhinoMath.UnsetValue) turn += ang; }
+                if (mp.MaximumEdgeLength > 0) n = Math.Max(n, (int)Math.Ceiling(len / mp.MaximumEdgeLength));
+                if (mp.GridAngle > 0) n = Math.Max(n, (int)Math.Ceiling(turn / mp.GridAngle));
+            }
+            return Math.Min(n, 512);
+        }
+        static Mesh LoopMesh(BrepFace face, MeshingParameters mp)
+        {
+            var loop = face.OuterLoop?.To3dCurve(); if (loop == null) return null;
+            var pts = MeshBuild.SampleCurve(loop, Math.Max(64, mp.MaximumEdgeLength > 0 ? (int)Math.Ceiling(loop.GetLength() / mp.MaximumEdgeLength) : 0)); pts.Add(pts[0]);
+            var m = CreateFromClosedPolyline(new Polyline(pts)); if (m == null) return null;
+            var d0 = face.Domain(0); var d1 = face.Domain(1); var n = face.NormalAt(d0.Mid, d1.Mid);
+            if (m.FaceNormal(0) * n < 0 != face.OrientationIsReversed) { m.Flip(true, true, true); } return m;
+        }
+        /// <summary>The SubD's control net stands for its limit surface.</summary>
+        public static Mesh CreateFromSubD(SubD subd, int displayDensity) => CreateFromSubDControlNet(subd);
+        public static Mesh[] CreateBooleanSplit(IEnumerable<Mesh> meshesToSplit, IEnumerable<Mesh> meshSplitters) => meshesToSplit?.Where(m => m != null).SelectMany(m => m.SplitBy(meshSplitters)).ToArray();
     }
 
     /// <summary>Topology vertices (mesh vertices grouped by identical single-precision location) and edges.</summary>

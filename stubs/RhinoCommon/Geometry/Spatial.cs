@@ -92,11 +92,18 @@ namespace Rhino.Geometry
         public bool PreserveStructure { get; set; }
         public abstract Point3d MorphPoint(Point3d point);
 
-        /// <summary>Meshes, points and point clouds morph for real; other geometry (breps, surfaces, curves) reports false.</summary>
+        /// <summary>Meshes, points and point clouds morph for real, NURBS surfaces and breps through their control points (faces made NURBS); other geometry reports false.</summary>
         public bool Morph(GeometryBase geometry)
         {
             switch (geometry)
             {
+                case NurbsSurface s:
+                    for (int i = 0; i < s.m_cv.GetLength(0); i++) for (int j = 0; j < s.m_cv.GetLength(1); j++) { var c = s.m_cv[i, j]; c.Location = MorphPoint(c.Location); s.m_cv[i, j] = c; }
+                    return true;
+                case Brep b:
+                    foreach (var f in b.m_faces) { var s = f.m_srf as NurbsSurface ?? f.m_srf.ToNurbsSurface(); if (s == null || !Morph(s)) return false; f.m_srf = s; }
+                    foreach (var e in b.m_edges) { var c = e.m_crv.ToNurbsCurve(); if (c == null) return false; for (int i = 0; i < c.Points.Count; i++) c.Points.SetPoint(i, MorphPoint(c.Points[i].Location)); e.m_crv = c; e.Invalidate(); }
+                    return true;
                 case Mesh m:
                     for (int i = 0; i < m.V.Count; i++) m.V[i] = m.Store(MorphPoint(m.V[i]));
                     m.GeometryChanged(); if (m.N.Count > 0) { m.N.Clear(); m.Normals.ComputeNormals(); } if (m.FN.Count > 0) m.FaceNormals.ComputeFaceNormals();

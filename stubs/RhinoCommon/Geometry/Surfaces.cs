@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino can't be had here): surfaces, Breps and SubDs, written from what the project calls.
 // NURBS surfaces and extrusions evaluate for real (tensor de Boor, closest point); Breps hold faces and edges (boxes, single surfaces, planar regions).
-// Solid-modelling kernel work (booleans, lofts, pipes, trims, joins that merge, SubD limit surfaces) returns Rhino's failure value.
+// Lofts and pipes are interpolated through sampled points; other solid-modelling kernel work (booleans, trims, joins that merge, SubD limit surfaces) returns Rhino's failure value.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -202,7 +202,7 @@ namespace Rhino.Geometry
 
     public class BrepFace : Surface
     {
-        internal Surface m_srf; internal Brep m_brep; internal int m_index; internal BrepLoop m_outer;
+        internal Surface m_srf; internal Brep m_brep; internal int m_index; internal BrepLoop m_outer; internal bool m_trimmed;
         internal BrepFace(Brep brep, int index, Surface srf) { m_brep = brep; m_index = index; m_srf = srf; }
         public int FaceIndex => m_index;
         public Brep Brep => m_brep;
@@ -262,7 +262,7 @@ namespace Rhino.Geometry
         public Brep DuplicateBrep()
         {
             var b = new Brep { m_solid = m_solid };
-            foreach (var f in m_faces) b.m_faces.Add(new BrepFace(b, f.m_index, f.m_srf.DupInner()) { OrientationIsReversed = f.OrientationIsReversed });
+            foreach (var f in m_faces) b.m_faces.Add(new BrepFace(b, f.m_index, f.m_srf.DupInner()) { OrientationIsReversed = f.OrientationIsReversed, m_trimmed = f.m_trimmed });
             foreach (var e in m_edges) b.m_edges.Add(new BrepEdge(b, e.m_index, e.m_crv.DuplicateCurve()) { m_faces = e.m_faces.ToList() });
             for (int i = 0; i < m_faces.Count; i++) if (m_faces[i].m_outer != null) b.m_faces[i].m_outer = new BrepLoop(b, m_faces[i].m_outer.m_edges);
             return CopyBaseTo(b);
@@ -320,15 +320,35 @@ namespace Rhino.Geometry
                 if (c == null || !c.IsClosed || !c.TryGetPlane(out Plane pl, Math.Max(tolerance, RhinoMath.ZeroTolerance))) return null;
                 var bb = c.GetBoundingBox(pl); var b = new Brep();
                 var es = c.DuplicateSegments().Select(s => b.AddEdge(s)).ToList();
-                b.AddFace(NurbsSurface.CreateBilinear(pl.PointAt(bb.Min.X, bb.Min.Y), pl.PointAt(bb.Max.X, bb.Min.Y), pl.PointAt(bb.Max.X, bb.Max.Y), pl.PointAt(bb.Min.X, bb.Max.Y)), es); res.Add(b);
+                b.AddFace(NurbsSurface.CreateBilinear(pl.PointAt(bb.Min.X, bb.Min.Y), pl.PointAt(bb.Max.X, bb.Min.Y), pl.PointAt(bb.Max.X, bb.Max.Y), pl.PointAt(bb.Min.X, bb.Max.Y)), es); b.m_faces[0].m_trimmed = true; res.Add(b);
             }
             return res.Count > 0 ? res.ToArray() : null;
         }
         /// <summary>Breps that would need merging along shared edges are kernel work: each input comes back as its own piece.</summary>
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance) => brepsToJoin?.Where(b => b != null).Select(b => b.DuplicateBrep()).ToArray();
         public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => null;
-        public static Brep[] CreateFromLoftRebuild(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed, int rebuildPointCount) => new Brep[0];
-        public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians) => new Brep[0];
+        /// <summary>A surface interpolated through the curves, each curve resampled at rebuildPointCount points evenly by length; end points are not lofted to.</summary>
+        public static Brep[] CreateFromLoftRebuild(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed, int rebuildPointCount)
+        {
+            var cs = curves?.Where(c => c != null && c.IsValid).ToList(); if (cs == null || cs.Count < 2 || rebuildPointCount < 2) return new Brep[0];
+            bool ring = cs.All(c => c.IsClosed); var pts = new List<Point3d>();
+            foreach (var c in cs) { c.DivideByCount(ring ? rebuildPointCount : rebuildPointCount - 1, true, out Point3d[] p); pts.AddRange(p); }
+            var s = NurbsSurface.CreateThroughPoints(pts, cs.Count, rebuildPointCount, Math.Min(3, cs.Count - (closed ? 0 : 1)), 3, closed, ring);
+            return s == null ? new Brep[0] : new[] { CreateFromSurface(s) };
+        }
+        /// <summary>A tube of the radius around the rail: circles in frames carried along the rail without twist, interpolated; no caps.</summary>
+        public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
+        {
+            if (rail == null || !rail.IsValid || radius <= 0) return new Brep[0];
+            var ts = rail.DivideByCount(Math.Max(8, (int)Math.Ceiling(rail.GetLength() / radius)), true); const int m = 16; var pts = new List<Point3d>(); var x = Vector3d.Unset;
+            foreach (var t in ts)
+            {
+                var tan = rail.TangentAt(t); if (!x.IsValid) { x = tan; x.PerpendicularTo(tan); } x -= (x * tan) * tan; x.Unitize(); var y = Vector3d.CrossProduct(tan, x);
+                for (int k = 0; k < m; k++) pts.Add(rail.PointAt(t) + radius * (Math.Cos(2 * Math.PI * k / m) * x + Math.Sin(2 * Math.PI * k / m) * y));
+            }
+            var s = NurbsSurface.CreateThroughPoints(pts, ts.Length, m, 3, 3, rail.IsClosed, true);
+            return s == null ? new Brep[0] : new[] { CreateFromSurface(s) };
+        }
         public static Brep CopyTrimCurves(BrepFace trimSource, Surface surfaceSource, double tolerance) => null;
     }
 
@@ -396,7 +416,17 @@ namespace Rhino.Geometry
                 }
             }
         }
-        public static SubD CreateFromLoft(IEnumerable<NurbsCurve> curves, bool closed, bool addCorners, bool addCreases, int divisions) => null;
+        /// <summary>The control net is the quads between the curves' control points (equal counts; closed curves wrap, and a closed loft returns to the first curve).</summary>
+        public static SubD CreateFromLoft(IEnumerable<NurbsCurve> curves, bool closed, bool addCorners, bool addCreases, int divisions)
+        {
+            var cs = curves?.ToList(); if (cs == null || cs.Count < 2 || cs.Any(c => c == null)) return null; bool wrap = cs.All(c => c.IsClosed);
+            var rows = cs.Select(c => c.Points.Select(p => p.Location).Take(c.Points.Count - (c.IsPeriodic ? c.Degree : wrap ? 1 : 0)).ToList()).ToList();
+            int n = rows[0].Count, nr = rows.Count; if (n < 2 || rows.Any(r => r.Count != n)) return null; var m = new Mesh();
+            foreach (var p in rows.SelectMany(r => r)) m.Vertices.Add(p);
+            for (int i = 0; i < nr - (closed ? 0 : 1); i++) for (int j = 0; j < n - (wrap ? 0 : 1); j++)
+                m.Faces.AddFace(i * n + j, i * n + (j + 1) % n, (i + 1) % nr * n + (j + 1) % n, (i + 1) % nr * n + j);
+            return CreateFromMesh(m);
+        }
         public Brep ToBrep() => null;
         public override GeometryBase Duplicate() { var s = new SubD { m_net = m_net?.DuplicateMesh() }; if (s.m_net != null) s.Build(); return CopyBaseTo(s); }
         public override bool Transform(Transform xf) { if (m_net == null) return false; m_net.Transform(xf); for (int i = 0; i < m_v.Count; i++) m_v[i].ControlNetPoint = m_net.Vertices[i]; return true; }
