@@ -59,7 +59,7 @@ namespace Tests
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_RemapObjects Strategy=UVMap Smooth=No SegmentLength=0.5 {source} {target}", false);
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=UVMap Smooth=No SegmentLength=0.5 {source} {target}", false);
 
             var copy = Added<PolylineCurve>(doc, before);
             Assert.Equal(5, copy.PointCount);
@@ -74,8 +74,8 @@ namespace Tests
             var curve = doc.Objects.Add(new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_ActionCreate Kind=Remap {source} {target}", false);
-            RhinoApp.RunScript($"_B_ActionEdit Index 0 {curve} _Enter", false);
+            RhinoApp.RunScript($"-_B_ActionCreate Kind=Remap {source} {target}", false);
+            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {curve} _Enter", false);
 
             var copy = Added<Curve>(doc, before);
             Near(Bent(0.25, 0.5), copy.PointAtStart);
@@ -111,7 +111,7 @@ namespace Tests
             GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(square.ToNurbsCurve(), 0.01)[0]);
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_ReflowSrf {source} {target}", false);
+            RhinoApp.RunScript($"-_B_ReflowSrf {source} {target}", false);
 
             var box = Added<Brep>(doc, before).GetBoundingBox(true);
             Near(new Point3d(1, 1, 0), box.Min);
@@ -133,7 +133,7 @@ namespace Tests
             var target = doc.Objects.Add(bump);
 
             // Invert makes the inside of the region the part that moves.
-            RhinoApp.RunScript($"_B_MeshProfileMatcher {region} {profile} AreaOfInfluence 0.5 Invert _Enter {target}", false);
+            RhinoApp.RunScript($"-_B_MeshProfileMatcher {region} {profile} AreaOfInfluence 0.5 Invert _Enter {target}", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
             Assert.Equal(before.Vertices.Count, mesh.Vertices.Count);
@@ -159,7 +159,7 @@ namespace Tests
             using (var bitmap = new System.Drawing.Bitmap(100, 50)) bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             Rhino.UI.HeadlessEto.Answers.Enqueue(png);
 
-            RhinoApp.RunScript("_B_DeformScan 15,2.5,0 10,0,0 10,0,0 20,0,0 30,0,0 20,5,0 20,7,0 _Enter", false);
+            RhinoApp.RunScript("-_B_DeformScan 15,2.5,0 10,0,0 10,0,0 20,0,0 30,0,0 20,5,0 20,7,0 _Enter", false);
 
             var scan = doc.Objects.Single();
             var mesh = (Mesh)scan.Geometry;
@@ -179,7 +179,7 @@ namespace Tests
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
             GaltaLioHost.AddSelected(doc, NurbsCurve.Create(false, 3, new[] { new Point3d(0, 5, 0), new Point3d(10 / 3.0, 5, 0), new Point3d(20 / 3.0, 5, 0), new Point3d(10, 5, 0) }));
 
-            RhinoApp.RunScript("_B_DeformCurves 5,2.5,0 0,0,0 0,0,0 10,0,0 10,0,0 5,5,0 5,8,0 _Enter", false);
+            RhinoApp.RunScript("-_B_DeformCurves 5,2.5,0 0,0,0 0,0,0 10,0,0 10,0,0 5,5,0 5,8,0 _Enter", false);
 
             var curves = doc.Objects.Skip(2).Select(o => (Curve)o.Geometry).ToList();
             Assert.Equal(2, curves.Count);
@@ -198,9 +198,9 @@ namespace Tests
             var line = GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_RemapObjects Strategy=Skinning Smooth=No SegmentLength=0.5 {source} {bentCopy}", false);
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=Skinning Smooth=No SegmentLength=0.5 {source} {bentCopy}", false);
             doc.Objects.Select(line);
-            RhinoApp.RunScript($"_B_RemapObjects Strategy=Skinning {source} {finer}", false);
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=Skinning {source} {finer}", false);
 
             var copies = doc.Objects.Skip(before).Select(o => (Curve)o.Geometry).ToList();
             Near(Bent(0.25, 0.5), copies[0].PointAtStart);
@@ -231,7 +231,7 @@ namespace Tests
             var id = doc.Objects.Add(Meshes.Grid(10));
 
             // A 1-ring handle and 2 free rings; pick the vertex 5,5 and drag the gumball to 5,5,3; Enter ends.
-            RhinoApp.RunScript($"_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,3 _Enter", false);
+            RhinoApp.RunScript($"-_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,3 _Enter", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
             Near(new Point3d(5, 5, 3), mesh.Vertices[60]);
@@ -247,7 +247,7 @@ namespace Tests
             var profile = doc.Objects.Add(new PolylineCurve(new[] { new Point3d(5, 0, 0), new Point3d(5, 5, 0), new Point3d(5, 10, 0) }));
 
             // No region (Enter), the profile, default options (Enter), edit point 5,5 dragged to 5,5,2, Enter ends.
-            RhinoApp.RunScript($"_B_MeshProfileDeformer {id} _Enter {profile} _Enter 5,5,0 5,5,2 _Enter", false);
+            RhinoApp.RunScript($"-_B_MeshProfileDeformer {id} _Enter {profile} _Enter 5,5,0 5,5,2 _Enter", false);
 
             Near(new Point3d(5, 5, 2), GaltaLioHost.Geometry<Curve>(doc, profile).PointAt(1));
             Assert.True(GaltaLioHost.Geometry<Mesh>(doc, id).Vertices[60].Z > 1);
@@ -265,7 +265,7 @@ namespace Tests
             var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_FlowEdge {edges} _Enter {target} _Enter", false);
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
 
             var flowed = Added<Mesh>(doc, before);
             Near(new Point3d(3, 4, 0), flowed.Vertices[24]);

@@ -126,7 +126,7 @@ namespace Tests
         CurveObject DrawOverTheTop(out Guid meshId)
         {
             meshId = doc.Objects.AddMesh(DrawOnMeshTests.Sphere());
-            RhinoApp.RunScript($"_B_DrawCrvOnMesh {meshId} -8,0,6 0,0,12 8,0,6 _Enter", false);
+            RhinoApp.RunScript($"-_B_DrawCrvOnMesh {meshId} -8,0,6 0,0,12 8,0,6 _Enter", false);
             // The new curve is left selected; the next command picks what its script names.
             doc.Objects.UnselectAll();
             return (CurveObject)doc.Objects.FindByObjectType(ObjectType.Curve).Single();
@@ -151,7 +151,7 @@ namespace Tests
             var obj = DrawOverTheTop(out Guid meshId);
             var before = DrawnOnMesh.Points(obj).ToList();
 
-            RhinoApp.RunScript($"_B_EditCrvOnMesh {obj.Id} 0,0,12 0,6,12 _Enter", false);
+            RhinoApp.RunScript($"-_B_EditCrvOnMesh {obj.Id} 0,0,12 0,6,12 _Enter", false);
 
             obj = (CurveObject)doc.Objects.FindId(obj.Id);
             var after = DrawnOnMesh.Points(obj);
@@ -169,19 +169,19 @@ namespace Tests
         public void EditCrvOnMeshInsertsAndRemovesPointsAndEscapeChangesNothing()
         {
             var obj = DrawOverTheTop(out _);
-            RhinoApp.RunScript($"_B_EditCrvOnMesh {obj.Id} Mode=Insert 5,0,9 _Enter", false);
+            RhinoApp.RunScript($"-_B_EditCrvOnMesh {obj.Id} Mode=Insert 5,0,9 _Enter", false);
             var points = DrawnOnMesh.Points(doc.Objects.FindId(obj.Id));
             Assert.Equal(4, points.Count);
             Assert.True(points[2].DistanceTo(new Point3d(5, 0, 9) / new Vector3d(5, 0, 9).Length * 10) < 0.1);
 
             // The edited curve is left selected, so the next edits take it without naming it.
-            RhinoApp.RunScript("_B_EditCrvOnMesh Mode=Remove 0,0,12 _Enter", false);
+            RhinoApp.RunScript("-_B_EditCrvOnMesh Mode=Remove 0,0,12 _Enter", false);
             points = DrawnOnMesh.Points(doc.Objects.FindId(obj.Id));
             Assert.Equal(3, points.Count);
             Assert.DoesNotContain(points, p => p.DistanceTo(new Point3d(0, 0, 10)) < 0.1);
 
             var curve = ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry;
-            RhinoApp.RunScript("_B_EditCrvOnMesh 8,0,6 _Cancel", false);
+            RhinoApp.RunScript("-_B_EditCrvOnMesh 8,0,6 _Cancel", false);
             Assert.Same(curve, ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry);
             Assert.Equal(3, DrawnOnMesh.Points(doc.Objects.FindId(obj.Id)).Count);
         }
@@ -193,7 +193,7 @@ namespace Tests
             var start = obj.CurveGeometry.PointAtStart;
             double length = obj.CurveGeometry.GetLength();
 
-            RhinoApp.RunScript($"_B_ContinueCrvOnMesh {obj.Id} 6,-8,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_ContinueCrvOnMesh {obj.Id} 6,-8,0 _Enter", false);
 
             var curve = ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry;
             Assert.True(curve.PointAtEnd.DistanceTo(new Point3d(6, -8, 0)) < 0.1);
@@ -207,7 +207,7 @@ namespace Tests
             var meshId = doc.Objects.AddMesh(DrawOnMeshTests.Sphere());
             var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
 
-            RhinoApp.RunScript($"_B_CopyOnMesh {boxId} World {meshId} 20,0,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_CopyOnMesh {boxId} World {meshId} 20,0,0 _Enter", false);
 
             var copy = doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != meshId && o.Id != boxId);
             var box = copy.Geometry.GetBoundingBox(true);
@@ -223,7 +223,7 @@ namespace Tests
             var crv = DrawOverTheTop(out Guid meshId);
             var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
 
-            RhinoApp.RunScript($"_B_ArrayOnMesh {boxId} World Mode=ArrayNumber Value=3 {crv.Id} _Enter", false);
+            RhinoApp.RunScript($"-_B_ArrayOnMesh {boxId} World Mode=ArrayNumber Value=3 {crv.Id} _Enter", false);
 
             var copies = doc.Objects.FindByObjectType(ObjectType.Mesh).Where(o => o.Id != meshId && o.Id != boxId)
                 .Select(o => o.Geometry.GetBoundingBox(true).Center).ToList();

@@ -82,7 +82,7 @@ namespace Tests
             l.Normals.ComputeNormals();
             var id = GaltaLioHost.AddSelected(doc, l);
 
-            RhinoApp.RunScript("_B_RebuildMeshNormals AngleWeld=45", false);
+            RhinoApp.RunScript("-_B_RebuildMeshNormals AngleWeld=45", false);
 
             var n = GaltaLioHost.Geometry<Mesh>(doc, id).Normals[2];
             Assert.True(Math.Abs(n.Z) > 0.99 || Math.Abs(n.Y) > 0.99, "crease normal " + n);
@@ -98,7 +98,7 @@ namespace Tests
             var moving = Meshes.Grid(2);
             var movingId = doc.Objects.Add(moving);
 
-            RhinoApp.RunScript("_B_MeshProject Direction=NegativeZ " + movingId, false);
+            RhinoApp.RunScript("-_B_MeshProject Direction=NegativeZ " + movingId, false);
 
             var projected = GaltaLioHost.Geometry<Mesh>(doc, movingId);
             Assert.Equal(9, projected.Vertices.Count);
@@ -113,7 +113,7 @@ namespace Tests
             var meshId = GaltaLioHost.AddSelected(doc, Meshes.Grid(4));
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 2.3, 0), new Point3d(4, 2.3, 0)));
 
-            RhinoApp.RunScript("_B_SnapVertices SnapDistance=1", false);
+            RhinoApp.RunScript("-_B_SnapVertices SnapDistance=1", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, meshId);
             Assert.Equal(25, mesh.Vertices.Count);
@@ -128,7 +128,7 @@ namespace Tests
             var meshId = GaltaLioHost.AddSelected(doc, Meshes.Grid(4));
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 2, 0), new Point3d(4, 2, 0)));
 
-            RhinoApp.RunScript("_B_UnweldByCurve SearchTolerance=0.5", false);
+            RhinoApp.RunScript("-_B_UnweldByCurve SearchTolerance=0.5", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, meshId);
             Assert.Equal(30, mesh.Vertices.Count);
@@ -144,7 +144,7 @@ namespace Tests
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript("_B_MeshLoft AroundSamples=5 AlongSamples=4", false);
+            RhinoApp.RunScript("-_B_MeshLoft AroundSamples=5 AlongSamples=4", false);
 
             Assert.Equal(before + 1, doc.Objects.Count);
             var loft = doc.Objects.OfType<Rhino.DocObjects.MeshObject>().Single().MeshGeometry;

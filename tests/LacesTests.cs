@@ -32,7 +32,7 @@ namespace Tests
         /// <summary>Places radius-1 eyelets at the given points with B_LacesConstraints; returns their curve ids in pick order.</summary>
         static Guid[] PlaceEyelets(RhinoDoc doc, Guid meshId, params string[] points)
         {
-            RhinoApp.RunScript($"_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 {string.Join(" ", points)} _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 {string.Join(" ", points)} _Enter", false);
             return LacesManager.AcquireFromDoc(doc).Current.LacesConstraints.Select(c => c.ObjectId).Reverse().ToArray();
         }
 
@@ -55,7 +55,7 @@ namespace Tests
         {
             var doc = NewDocWithSupport(out var meshId);
 
-            RhinoApp.RunScript($"_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 5,5,0 Type Tunnel 10,5,0 15,5,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 5,5,0 Type Tunnel 10,5,0 15,5,0 _Enter", false);
 
             var manager = LacesManager.AcquireFromDoc(doc);
             var eyelet = manager.Current.LacesConstraints.OfType<LacesEyelet>().Single();
@@ -85,9 +85,9 @@ namespace Tests
             var eyelets = PlaceEyelets(doc, meshId, "5,5,0", "15,5,0");
 
             // A schema left with Cancel builds nothing; one ended with Enter builds the piece.
-            RhinoApp.RunScript($"_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside _Cancel", false);
+            RhinoApp.RunScript($"-_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside _Cancel", false);
             Assert.Empty(LaceMeshes(doc, meshId));
-            RhinoApp.RunScript($"_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
 
             var piece = LaceMeshes(doc, meshId).Single();
             var box = piece.GetBoundingBox(true);
@@ -116,7 +116,7 @@ namespace Tests
 
             Action<Window> pressOk = w => ((LacesCreateDialog)w).DefaultButton.PerformClick();
             HeadlessEto.WindowShown += pressOk;
-            RhinoApp.RunScript($"_B_LacesOnSchema {meshId} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesOnSchema {meshId} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter", false);
             HeadlessEto.WindowShown -= pressOk;
 
             // Four corners and one eyelet halfway along each side, baked with the lace pieces.
@@ -140,7 +140,7 @@ namespace Tests
                 doc.Objects.AddPoint(new Point3d(5, 0, 0), new ObjectAttributes { Name = "ROT=90" }),
                 doc.Objects.AddPoint(new Point3d(10, 0, 0)) };
 
-            RhinoApp.RunScript($"_B_LacesPieceBuilder {string.Join(" ", ids)} _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesPieceBuilder {string.Join(" ", ids)} _Enter", false);
 
             // The flat 4 x 1 section turns on its side halfway along the line.
             var box = doc.Objects.OfType<MeshObject>().Single().MeshGeometry.GetBoundingBox(true);
@@ -156,8 +156,8 @@ namespace Tests
             var doc = NewDocWithSupport(out var meshId);
             var eyelets = PlaceEyelets(doc, meshId, "5,5,0", "15,5,0");
 
-            RhinoApp.RunScript("_B_ActionCreate Kind Laces", false);
-            RhinoApp.RunScript($"_B_ActionEdit Index 0 {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
+            RhinoApp.RunScript("-_B_ActionCreate Kind Laces", false);
+            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
 
             var box = LaceMeshes(doc, meshId).Single().GetBoundingBox(true);
             Assert.InRange(box.Min.X, 4, 6);

@@ -63,7 +63,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
 
-            Run($"_B_GradeGeometry {last} {sole} _Enter 20 280 250");
+            Run($"-_B_GradeGeometry {last} {sole} _Enter 20 280 250");
 
             var graded = doc.Objects.Where(o => o.Attributes.Name == "graded").Select(o => o.Geometry).ToList();
             var gradedLast = graded.OfType<Mesh>().Single(m => m.Vertices.Count == ((Mesh)doc.Objects.FindId(last).Geometry).Vertices.Count);
@@ -79,7 +79,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
 
-            Run($"_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
+            Run($"-_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
 
             // French sizes 34 to 48 around the sample size the last's length gives (39), a Paris point (2/3 cm) apart.
             var layers = doc.Layers.Where(l => l.FullPath.StartsWith("Default::")).ToList();
@@ -100,14 +100,14 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
-            Run($"_B_ActionCreate Kind Grade {last}");
+            Run($"-_B_ActionCreate Kind Grade {last}");
             var action = ActionGroupsManager.Acquire(doc).ActionGroups.Single();
             // Current size, target size, iterations, then the measures; the edit goes out when the timer elapses.
             var steppers = ((Container)action.GetUiControl(doc)).Children.OfType<NumericStepper>().ToList();
             steppers[1].Value = steppers[0].Value + 2;
             HeadlessEto.ElapseTimers();
 
-            Run($"_B_ActionEdit Index 0 {sole} _Enter");
+            Run($"-_B_ActionEdit Index 0 {sole} _Enter");
 
             var graded = doc.Objects.Single(o => o.Id != last && o.Id != sole).Geometry;
             Assert.Equal(260 + 2 * 25.4 / 3, Length(graded), 2);   // two English sizes: two barleycorns
@@ -124,8 +124,8 @@ namespace Tests
             target.Scale(1.1);
             var tgt = doc.Objects.Add(target);
 
-            Run($"_B_ActionCreate Kind GradeTexture {src} 0,0,0");
-            Run($"_B_ActionEdit Index 0 {tgt} _Enter");
+            Run($"-_B_ActionCreate Kind GradeTexture {src} 0,0,0");
+            Run($"-_B_ActionEdit Index 0 {tgt} _Enter");
 
             // No UV info on either mesh: one UV unit spans the default 300 canvas from the snap point.
             var graded = (Mesh)doc.Objects.Single(o => o.Id != src && o.Id != tgt).Geometry;
@@ -145,7 +145,7 @@ namespace Tests
             var dst = doc.Objects.Add(new Circle(Plane.WorldXY, 60).ToNurbsCurve());
             var crv = doc.Objects.Add(new LineCurve(new Point3d(-25, 0, 0), new Point3d(25, 0, 0)));
 
-            Run($"_B_ChangeLast {crv} _Enter {src} {dst}");
+            Run($"-_B_ChangeLast {crv} _Enter {src} {dst}");
 
             // The outline grows by a fifth all round, and the curve inside it with it (replaced, not copied).
             Assert.Equal(3, doc.Objects.Count);
@@ -165,7 +165,7 @@ namespace Tests
             copy.Translate(5, 10, 3);
             var moving = doc.Objects.Add(copy);
 
-            Run($"_B_Align3D {moving} {target}");
+            Run($"-_B_Align3D {moving} {target}");
 
             var aligned = (Mesh)doc.Objects.FindId(moving).Geometry;
             Assert.All(Enumerable.Range(0, aligned.Vertices.Count), i => Assert.True(aligned.Vertices[i].DistanceTo(original.Vertices[i]) < 0.01));
@@ -188,7 +188,7 @@ namespace Tests
                 buttons.Single(b => b.Text == "Bake").PerformClick();
             };
 
-            var text = Run($"_B_FlattenLast {last} {string.Join(" ", ids)}", user);
+            var text = Run($"-_B_FlattenLast {last} {string.Join(" ", ids)}", user);
 
             // The sole band is a loft meshed and split off (kernel work, which the stand-in fails): nothing is baked.
             Assert.Contains("Failed to create bottom splitting geometry", text);
@@ -196,7 +196,7 @@ namespace Tests
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
             int shown = 0;
-            Assert.Contains(GradingUtils.WrongInputString, Run($"_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
+            Assert.Contains(GradingUtils.WrongInputString, Run($"-_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
             Assert.Equal(0, shown);
         }
 
@@ -219,7 +219,7 @@ namespace Tests
                 w.Children.OfType<Button>().Single(b => b.Text == "Bake all").PerformClick();
             };
 
-            var text = Run($"_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
+            var text = Run($"-_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
 
             // The turned last is refused; the other two are flattened in turn, each stopping at the kernel step.
             Assert.Equal(2, listed);
@@ -237,7 +237,7 @@ namespace Tests
             var last = doc.Objects.Add(Last(16, 12));
             var cut = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 80), new Point3d(260, 0, 80)));
 
-            Assert.Contains("Could not remesh the input mesh", Run($"_B_FlattenLastOLD {last} {cut} _Enter"));
+            Assert.Contains("Could not remesh the input mesh", Run($"-_B_FlattenLastOLD {last} {cut} _Enter"));
             Assert.Equal(2, doc.Objects.Count);
         }
     }

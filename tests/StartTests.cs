@@ -71,7 +71,7 @@ namespace Tests
         public void SavedAndOpenedDocumentKeepsTheStitchingPatternAdded()
         {
             var doc = GaltaLioHost.NewDoc();
-            RhinoApp.RunScript("_B_StitchLinearPatternCreate 4,-2,0.5,-2 Saddle", false);
+            RhinoApp.RunScript("-_B_StitchLinearPatternCreate 4,-2,0.5,-2 Saddle", false);
             var path = Path.Combine(Path.GetTempPath(), "start-stitching.3dm");
 
             // Rhino saves and opens a plug-in's document data only once its load passed: the test stands

@@ -51,7 +51,7 @@ namespace Tests
         public void LinearPatternCreateMakesTheTypedDashesTheCurrentPattern()
         {
             var doc = GaltaLioHost.NewDoc();
-            RhinoApp.RunScript("_B_StitchLinearPatternCreate 4.0,-2.0,0.5,-2.0 Saddle", false);
+            RhinoApp.RunScript("-_B_StitchLinearPatternCreate 4.0,-2.0,0.5,-2.0 Saddle", false);
 
             var pattern = StitchingManager.Acquire(doc).Patterns["Saddle"];
             Assert.Equal(StitchingPattern.EType.Linear, pattern.StitchingType);
@@ -67,9 +67,9 @@ namespace Tests
             AddSaddle(doc);
             int count = StitchingManager.Acquire(doc).Patterns.Count;
 
-            RhinoApp.RunScript("_B_StitchLinearPatternCreate 4", false);
-            RhinoApp.RunScript("_B_StitchLinearPatternCreate 4,x", false);
-            RhinoApp.RunScript("_B_StitchLinearPatternCreate 1,-1 Saddle", false);
+            RhinoApp.RunScript("-_B_StitchLinearPatternCreate 4", false);
+            RhinoApp.RunScript("-_B_StitchLinearPatternCreate 4,x", false);
+            RhinoApp.RunScript("-_B_StitchLinearPatternCreate 1,-1 Saddle", false);
 
             Assert.Equal(count, StitchingManager.Acquire(doc).Patterns.Count);
             Assert.Equal(8.5, StitchingManager.Acquire(doc).Patterns["Saddle"].Length);
@@ -81,7 +81,7 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var a = doc.Objects.Add(new LineCurve(new Point3d(10, 0, 0), new Point3d(11, 1, 0)));
             var b = doc.Objects.Add(new LineCurve(new Point3d(11, 1, 0), new Point3d(12, 0, 0)));
-            RhinoApp.RunScript("_B_StitchPatternCreate 10,0,0 12,0,0 Vee " + a + " " + b + " _Enter", false);
+            RhinoApp.RunScript("-_B_StitchPatternCreate 10,0,0 12,0,0 Vee " + a + " " + b + " _Enter", false);
 
             var pattern = StitchingManager.Acquire(doc).Patterns["Vee"];
             Assert.Equal(StitchingPattern.EType.Shape, pattern.StitchingType);
@@ -101,7 +101,7 @@ namespace Tests
             var mesh = doc.Objects.Add(Meshes.Grid(10));
             var curve = doc.Objects.Add(new LineCurve(new Point3d(1, 5, 0), new Point3d(9, 5, 0)));
 
-            RhinoApp.RunScript("_B_StitchCreate Diameter 0.2 BUTTON_MODE=Rounded " + mesh + " " + curve + " _Enter", false);
+            RhinoApp.RunScript("-_B_StitchCreate Diameter 0.2 BUTTON_MODE=Rounded " + mesh + " " + curve + " _Enter", false);
 
             var stitch = doc.Objects.OfType<MeshObject>().Single(o => o.Id != mesh).MeshGeometry;
             var box = stitch.GetBoundingBox(true);
@@ -123,7 +123,7 @@ namespace Tests
             // What the Bindings panel stores before it runs the command: pattern, depth 2, stitching, no join.
             BindingsCreateCmd.Instance.SetSettings(BindingsDefaultPatterns.DefaultPatternName, 2, true, false, false);
 
-            RhinoApp.RunScript("_B_BindingsCreate " + a + " " + b + " 3,0,0 3,3,0 5,3,0 5,0,0", false);
+            RhinoApp.RunScript("-_B_BindingsCreate " + a + " " + b + " 3,0,0 3,3,0 5,3,0 5,0,0", false);
 
             var added = doc.Objects.OfType<MeshObject>().Where(o => o.Id != a && o.Id != b).Select(o => o.MeshGeometry).ToList();
             var strips = added.Where(m => m.Faces.Count == 12).Select(m => m.GetBoundingBox(true)).OrderBy(x => x.Min.X).ToList();

@@ -36,13 +36,14 @@ namespace GaltaLio
     {
       ModifierUtilCmd.Instance.AddAction(this);
       // Running the command by its English name with a leading underscore makes it resolve the
-      // same way in any interface language.
-      RhinoApp.RunScript("_" + ModifierUtilCmd.Instance.EnglishName, true);
+      // same way in any interface language; the '-' runs it scripted, so it takes the queued
+      // actions instead of prompting for an object and an operation.
+      RhinoApp.RunScript("-_" + ModifierUtilCmd.Instance.EnglishName, true);
     }
 
     public static void Flush()
     {
-      RhinoApp.RunScript("_" + ModifierUtilCmd.Instance.EnglishName, true);
+      RhinoApp.RunScript("-_" + ModifierUtilCmd.Instance.EnglishName, true);
     }
   }
 }

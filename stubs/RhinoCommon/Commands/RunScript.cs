@@ -9,8 +9,9 @@ namespace Rhino
     public static partial class RhinoApp
     {
         /// <summary>
-        /// Runs a macro: each command word ("_Name", "-_Name", "Name") names a registered command, run in Scripted mode on
-        /// the active document with the words after it queued as input; words a command leaves over start the next command.
+        /// Runs a macro: each command word ("_Name", "-_Name", "Name") names a registered command, run on the active document
+        /// with the words after it queued as input, as Rhino runs it: Scripted when a '-' comes before the name ("-_Name",
+        /// "_-Name"), else Interactive; words a command leaves over start the next command.
         /// Returns true when every command named was found and run. As in Rhino, a running command may run a script only when
         /// its style is ScriptRunner.
         /// </summary>
@@ -33,9 +34,10 @@ namespace Rhino
                 {
                     var word = words.Dequeue();
                     if (!word.Quoted && (word.Text == "!" || Macro.IsEnter(word))) continue;
-                    var command = word.Quoted ? null : Command.Find(Macro.StripPrefix(word.Text));
+                    var name = Macro.StripPrefix(word.Text);
+                    var command = word.Quoted ? null : Command.Find(name);
                     if (command == null) { Console.WriteLine("Unknown command: " + word.Text); return false; }
-                    command.Run(doc, RunMode.Scripted);
+                    command.Run(doc, word.Text.Substring(0, word.Text.Length - name.Length).Contains("-") ? RunMode.Scripted : RunMode.Interactive);
                     ran = true;
                 }
             }
