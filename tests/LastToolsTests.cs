@@ -73,6 +73,17 @@ namespace Tests
         }
 
         [Fact]
+        public void GradeGeometryWithNoCompanionGradesTheLastAlone()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+
+            Run($"-_B_GradeGeometry {last} _Enter 20 280 250");
+
+            Assert.Equal(280, Length(doc.Objects.Single(o => o.Attributes.Name == "graded").Geometry), 3);
+        }
+
+        [Fact]
         public void GradeMultipleGradesEverySizeOfTheRunOntoItsOwnChildLayer()
         {
             var doc = GaltaLioHost.NewDoc();

@@ -81,7 +81,7 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var a = doc.Objects.Add(new LineCurve(new Point3d(10, 0, 0), new Point3d(11, 1, 0)));
             var b = doc.Objects.Add(new LineCurve(new Point3d(11, 1, 0), new Point3d(12, 0, 0)));
-            RhinoApp.RunScript("-_B_StitchPatternCreate 10,0,0 12,0,0 Vee " + a + " " + b + " _Enter", false);
+            RhinoApp.RunScript("-_B_StitchPatternCreate DashLength=2 10,0,0 12,0,0 Vee " + a + " " + b + " _Enter", false);
 
             var pattern = StitchingManager.Acquire(doc).Patterns["Vee"];
             Assert.Equal(StitchingPattern.EType.Shape, pattern.StitchingType);
@@ -89,6 +89,7 @@ namespace Tests
             Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(1, 1, 0) }, pattern.ShapeCurves[0]);
             Assert.Equal(new[] { new Point3d(1, 1, 0), new Point3d(2, 0, 0) }, pattern.ShapeCurves[1]);
             Assert.Equal("Vee", CreateStitchingCmd.CurrentPattern);
+            Assert.Equal(2, CreatePatternCmd.DashLength);
         }
 
         [Fact]

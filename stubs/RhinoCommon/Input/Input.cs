@@ -187,7 +187,8 @@ namespace Rhino.Input.Custom
         protected virtual void Dispose(bool disposing) { }
 
         // ---- the scripted-input engine shared by every prompt ----
-        internal GetResult Finish(GetResult result) { m_result = result; return result; }
+        /// <summary>Ends a prompt; Option() names an option only after an Option result, as in Rhino.</summary>
+        internal GetResult Finish(GetResult result) { m_result = result; if (result != GetResult.Option) m_option = null; return result; }
         internal GetResult FinishNumber(double number) { m_number = number; return Finish(GetResult.Number); }
         internal GetResult FinishString(string text) { m_string = text; return Finish(GetResult.String); }
         internal GetResult FinishPoint(Point3d point) { m_point = point; return Finish(GetResult.Point); }
@@ -416,7 +417,8 @@ namespace Rhino.Input.Custom
         /// <summary>
         /// Takes the document's selected objects that pass the filters (as Rhino takes a preselection); when they are fewer
         /// than minimumNumber, the object ids at the head of the macro are added (up to maximumNumber, 0 = any count; an
-        /// Enter after them ends the list). Nothing selected and Enter gives Nothing where AcceptNothing; any other word cancels.
+        /// Enter after them ends the list). Nothing selected and Enter gives Nothing where AcceptNothing or minimumNumber
+        /// is 0; any other word cancels.
         /// </summary>
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
@@ -443,7 +445,7 @@ namespace Rhino.Input.Custom
                     m_objects.Add(new ObjRef(obj, ci));
             }
             w = Macro.Peek();
-            if (m_objects.Count == 0) { Macro.Next(); return w == null || Macro.IsEnter(w) ? FinishEmpty() : Finish(GetResult.Cancel); }
+            if (m_objects.Count == 0) { Macro.Next(); return w != null && Macro.IsEnter(w) && minimumNumber <= 0 ? Finish(GetResult.Nothing) : w == null || Macro.IsEnter(w) ? FinishEmpty() : Finish(GetResult.Cancel); }
             if (w != null && Macro.IsEnter(w) && !Full()) Macro.Next();
             return Finish(m_objects.Count >= min ? GetResult.Object : GetResult.Cancel);
         }
