@@ -37,7 +37,11 @@ namespace Rhino.DocObjects
             if (name.Contains(PathSeparator)) return false;
             return name.IndexOfAny(new[] { '{', '}', '[', ']', '(', ')' }) != 0 && !name.Any(char.IsControl);
         }
-        public override string Name { get; set; } = "";
+        string m_name = "";
+        Guid m_parentId;
+        Color m_color = Color.Black;
+        bool m_visible = true, m_locked;
+        public override string Name { get => m_name; set => Live(() => m_name = value); }
         public string FullPath
         {
             get
@@ -46,13 +50,13 @@ namespace Rhino.DocObjects
                 return parent == null || parent == this ? Name : parent.FullPath + PathSeparator + Name;
             }
         }
-        public Guid ParentLayerId { get; set; }
-        public Color Color { get; set; } = Color.Black;
+        public Guid ParentLayerId { get => m_parentId; set => Live(() => m_parentId = value); }
+        public Color Color { get => m_color; set => Live(() => m_color = value); }
         public Color PlotColor { get; set; } = Color.Black;
         public double PlotWeight { get; set; }
         public int LinetypeIndex { get; set; } = -1;
-        public bool IsVisible { get; set; } = true;
-        public bool IsLocked { get; set; }
+        public bool IsVisible { get => m_visible; set => Live(() => m_visible = value); }
+        public bool IsLocked { get => m_locked; set => Live(() => m_locked = value); }
         public bool IsExpanded { get; set; } = true;
         public int RenderMaterialIndex { get; set; } = -1;
         public Rhino.Render.RenderMaterial RenderMaterial { get; set; }
@@ -81,6 +85,14 @@ namespace Rhino.DocObjects
         }
         public bool IsChildOf(int layerIndex) => m_doc != null && IsChildOf(m_doc.Layers.FindIndex(layerIndex));
         public bool CommitChanges() => m_doc != null && Index >= 0 && m_doc.Layers.Modify(this, Index, false);
+        /// <summary>A property set on a layer of the document's table is committed at once, as in Rhino, raising the table's Modified event.</summary>
+        void Live(Action set)
+        {
+            var table = m_doc != null && Index >= 0 && !IsDeleted && !m_doc.Layers.Committing ? m_doc.Layers : null;
+            table?.KeepCommitted(Index);
+            set();
+            table?.Modify(this, Index, true);
+        }
         public void CopyAttributesFrom(Layer otherLayer)
         {
             Color = otherLayer.Color; PlotColor = otherLayer.PlotColor; PlotWeight = otherLayer.PlotWeight; LinetypeIndex = otherLayer.LinetypeIndex;

@@ -46,6 +46,10 @@ namespace Rhino.DocObjects.Tables
         internal LayerTable(RhinoDoc doc) : base(doc) { }
         internal void AddDefault() { Append(new Layer { Name = "Default" }); Snapshot(0); }
         void Snapshot(int index) => m_committed[index] = m_items[index].Copy();
+        /// <summary>Keeps the layer's state as it is before a change, when the table has none (a layer read from a file).</summary>
+        internal void KeepCommitted(int index) { if (!m_committed.ContainsKey(index)) Snapshot(index); }
+        /// <summary>True while Modify copies settings into a layer, whose property sets then commit nothing of their own.</summary>
+        internal bool Committing { get; private set; }
 
         public int CurrentLayerIndex => m_current;
         public Layer CurrentLayer => this[m_current];
@@ -118,12 +122,17 @@ namespace Rhino.DocObjects.Tables
             if (newSettings.Name != l.Name && (!Layer.IsValidName(newSettings.Name) || Find(newSettings.ParentLayerId, newSettings.Name, -1) >= 0)) return false;
             if (newSettings.ParentLayerId == l.Id) return false;
             var old = m_committed.TryGetValue(layerIndex, out var c) ? c : l.Copy();
-            if (!ReferenceEquals(newSettings, l))
+            Committing = true;
+            try
             {
-                l.Name = newSettings.Name; l.ParentLayerId = newSettings.ParentLayerId; l.IsExpanded = newSettings.IsExpanded;
-                l.CopyAttributesFrom(newSettings);
+                if (!ReferenceEquals(newSettings, l))
+                {
+                    l.Name = newSettings.Name; l.ParentLayerId = newSettings.ParentLayerId; l.IsExpanded = newSettings.IsExpanded;
+                    l.CopyAttributesFrom(newSettings);
+                }
+                if (layerIndex == m_current && !l.IsVisible) l.IsVisible = true;
             }
-            if (layerIndex == m_current && !l.IsVisible) l.IsVisible = true;
+            finally { Committing = false; }
             Snapshot(layerIndex);
             var restore = old.Copy();
             m_doc.RecordUndo(_ => Modify(restore, layerIndex, true));
