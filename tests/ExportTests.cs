@@ -182,7 +182,11 @@ namespace Tests
             Assert.StartsWith("%!PS-Adobe", ai);
             // The island outline and the 8 x 8 canvas frame, in points.
             Assert.Contains("%%BoundingBox: 0 0 23 23", ai);
-            using (var texture = new System.Drawing.Bitmap(Path.Combine(folder, "texture_0.png"))) Assert.Equal(8, texture.Width);
+            using (var texture = new System.Drawing.Bitmap(Path.Combine(folder, "texture_0.png")))
+            {
+                Assert.Equal(8, texture.Width);
+                Assert.Equal(System.Drawing.Color.White.ToArgb(), texture.GetPixel(4, 4).ToArgb());      // a blank white texture to paint on
+            }
             Assert.NotNull(doc.Objects.FindId(id).RenderMaterial);
             Assert.Single(doc.Objects.Where(o => o.ObjectType == ObjectType.Curve)); // the exported outlines are removed again
 

@@ -71,7 +71,7 @@ namespace Rhino.UI
         }
     }
 
-    /// <summary>Registers one factory for every handler interface in Eto.dll; images get real pixel storage.</summary>
+    /// <summary>Registers one factory for every handler interface in Eto.dll; images get real pixel storage, drawn on through System.Drawing.</summary>
     sealed class HeadlessPlatform : Platform
     {
         public HeadlessPlatform()
@@ -88,6 +88,10 @@ namespace Rhino.UI
                 Add(handlerType, () => HeadlessHandler.Create(handlerType));
             }
             Add<Bitmap.IHandler>(() => new HeadlessBitmapHandler());
+            Add<Graphics.IHandler>(() => new HeadlessGraphicsHandler());
+            Add<GraphicsPath.IHandler>(() => new HeadlessGraphicsPathHandler());
+            Add<SolidBrush.IHandler>(() => new HeadlessSolidBrushHandler());
+            Add<Pen.IHandler>(() => new HeadlessPenHandler());
             Add<IconFrame.IHandler>(() => new HeadlessIconFrameHandler());
             Add<Matrix.IHandler>(() => new HeadlessMatrixHandler()); // a typed factory: Eto finds matrices through Find<T>
         }

@@ -33,7 +33,7 @@ namespace Rhino.UI
         IntPtr Scan0 => m_pin.AddrOfPinnedObject();
 
         /// <summary>A System.Drawing bitmap over the same pixels, to read from.</summary>
-        SD.Bitmap Wrap() => new SD.Bitmap(m_width, m_height, m_stride, m_format, Scan0);
+        internal SD.Bitmap Wrap() => new SD.Bitmap(m_width, m_height, m_stride, m_format, Scan0);
 
         void Allocate(int width, int height, SDI.PixelFormat format)
         {
