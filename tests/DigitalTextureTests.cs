@@ -145,20 +145,21 @@ namespace Tests
         }
 
         [Fact]
-        public void AssignCategoryMovesTheTexturesThePanelHandsItToTheChosenCategory()
+        public void MoveToCategoryInATexturesRightClickMenuMovesItToTheChosenCategory()
         {
             var panel = DtLibrary.Panel(doc);
             DtLibrary.Import(token + "a.png");
-            DtLibrary.Import(token + "b.png").Category = "Suede" + token;
+            DtLibrary.Search(panel, token);
+            var tree = DtLibrary.Tree(panel);
 
-            // What the panel's "Move to category" does: the texture names go to the command, the category list answers.
-            DigitalTextureAssignCategoryCmd.Instance.DigTexturesToEdit = new List<string> { token + "a.png" };
+            // A right click on the texture's row, under the header and its category's row; then "Move to category".
+            typeof(Grid).GetMethod("OnCellClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(tree, new object[] { new GridCellMouseEventArgs(null, 1, 0, null, MouseButtons.Alternate, Keys.None, new Eto.Drawing.PointF(1, 2.5f * tree.RowHeight)) });
+            var menu = (ContextMenu)typeof(DigitalTexturesPanel).GetField("m_contextMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(panel);
             HeadlessEto.Answers.Enqueue("Suede" + token);
-            RhinoApp.RunScript("_B_DigitalTextureAssignCategory", false);
+            menu.Items.Single(i => i.Text == "Move to category").PerformClick();
 
-            var tree = DtLibrary.Search(panel, token);
-            Assert.Equal("Suede" + token, tree.Single().Category);
-            Assert.Equal(2, tree.Single().Items.Count);
+            Assert.Equal("Suede" + token, DtLibrary.Search(panel, token).Single().Category);
         }
 
         [Fact]

@@ -111,6 +111,10 @@ namespace Rhino.UI
                 case "UnselectAll":
                     SelectRows(name, args);
                     break;
+                case "GetCellAt":
+                    return CellAt((PointF)args[0]);
+                case "GetDragInfo":
+                    return DragInfo(((DragEventArgs)args[0]).Location);
             }
             if (name.StartsWith("Create", StringComparison.Ordinal))
                 StoreArguments(parameters, args);
@@ -303,6 +307,48 @@ namespace Rhino.UI
                 RaiseCallback(Widget, "OnSelectionChanged", EventArgs.Empty);
         }
 
+        /// <summary>
+        /// Where a point falls on a tree laid out headless: the header row (when shown), then the shown rows (each item, then
+        /// its children while it is expanded), RowHeight tall each; the visible columns side by side, 100 wide where no
+        /// width is set. The row is fractional: 2.5 is halfway down the third row, -0.5 on the header.
+        /// </summary>
+        float RowAt(PointF point, out List<ITreeGridItem> rows)
+        {
+            rows = new List<ITreeGridItem>();
+            void Add(List<ITreeGridItem> list, IDataStore<ITreeGridItem> store)
+            {
+                for (int i = 0; store != null && i < store.Count; i++)
+                {
+                    list.Add(store[i]);
+                    if (store[i].Expanded) Add(list, store[i] as IDataStore<ITreeGridItem>);
+                }
+            }
+            Add(rows, Get("DataStore", typeof(object)) as IDataStore<ITreeGridItem>);
+            var height = (int)Get("RowHeight", typeof(int));
+            return point.Y / height - ((bool)Get("ShowHeader", typeof(bool)) ? 1 : 0);
+        }
+
+        TreeGridCell CellAt(PointF point)
+        {
+            var columns = ((Grid)Widget).Columns;
+            float left = 0;
+            var column = columns.Where(c => c.Visible).FirstOrDefault(c => point.X < (left += c.Width > 0 ? c.Width : 100));
+            int row = (int)Math.Floor(RowAt(point, out var rows));
+            var item = row >= 0 && row < rows.Count ? rows[row] : null;
+            return new TreeGridCell(column, columns.IndexOf(column), row < 0 ? GridCellType.ColumnHeader : item == null ? GridCellType.None : GridCellType.Data, item);
+        }
+
+        /// <summary>A drop in the middle half of a row is over its item; above or below that, before or after it (past the rows, the last).</summary>
+        TreeGridViewDragInfo DragInfo(PointF point)
+        {
+            var at = RowAt(point, out var rows);
+            if (rows.Count == 0) return new TreeGridViewDragInfo((TreeGridView)Widget, null, null, null, GridDragPosition.Over);
+            int row = Math.Max(0, Math.Min(rows.Count - 1, (int)Math.Floor(at)));
+            var within = at - row;
+            var position = within < 0.25f ? GridDragPosition.Before : within > 0.75f ? GridDragPosition.After : GridDragPosition.Over;
+            return new TreeGridViewDragInfo((TreeGridView)Widget, rows[row].Parent, rows[row], null, position);
+        }
+
         /// <summary>Create(...) arguments are kept under the property they name (family → Family, style → FontStyle).</summary>
         void StoreArguments(ParameterInfo[] parameters, object[] args)
         {
@@ -339,6 +385,7 @@ namespace Rhino.UI
             switch (name)
             {
                 case "SelectedIndex" when type == typeof(int): return -1;
+                case "RowHeight" when type == typeof(int): return 20;
                 case "MaxValue" when type == typeof(int): return 100;
                 case "MaxValue" when type == typeof(double): return double.MaxValue;
                 case "MinValue" when type == typeof(double): return double.MinValue;
@@ -353,6 +400,7 @@ namespace Rhino.UI
                 case "Enabled" when type == typeof(bool):
                 case "Visible" when type == typeof(bool):
                 case "IsPrimary" when type == typeof(bool):
+                case "ShowHeader" when type == typeof(bool):
                 case "RecurseToChildren" when type == typeof(bool): return true;
                 case "Bounds" when type == typeof(RectangleF):
                 case "WorkingArea" when type == typeof(RectangleF): return new RectangleF(0, 0, 1920, 1080);
