@@ -75,6 +75,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AutoHoleFillAndSealCloseASheetWithAHoleWithoutNonManifoldEdges()
+        {
+            var sheet = Meshes.Grid(4);
+            sheet.Faces.DeleteFaces(new[] { 5, 6, 9, 10 }, false);  // the middle 2 x 2
+            foreach (var result in new[] { new LorneVia.AutoHoleFillNode().Solve(sheet, 0.5).Out<Mesh>(), new LorneVia.SealMeshNode().Solve(sheet, 0.1).Out<Mesh>() })
+            {
+                var uses = result.Faces.SelectMany(f => new[] { (f.A, f.B), (f.B, f.C), (f.C, f.A) }).GroupBy(e => (Math.Min(e.Item1, e.Item2), Math.Max(e.Item1, e.Item2))).Select(g => g.Count()).ToList();
+                Assert.All(uses, n => Assert.Equal(2, n));
+                Assert.True(Consistent(result));
+            }
+        }
+
+        [Fact]
         public void AutoRepairWeldsDropsAFlapAndClosesTheBox()
         {
             var mesh = Cube(withTop: false, welded: false);

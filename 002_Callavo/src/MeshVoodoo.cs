@@ -324,7 +324,7 @@ namespace Callavo
             return loops.Where(l => l.Count >= 3).ToList();
         }
 
-        /// <summary>Ear clipping in the loop's best-fit plane, the sharpest ear first; what cannot be clipped gets a fan around its centre.</summary>
+        /// <summary>Ear clipping in the loop's best-fit plane, the sharpest ear first, never along an edge the mesh has; what cannot be clipped gets a fan around its centre.</summary>
         static void FillLoop(Soup s, List<int> loop)
         {
             var n = Vector3d.Zero; var centre = Vector3d.Zero;
@@ -341,13 +341,14 @@ namespace Callavo
             var xy = loop.Select(i => { var d = s.P[i] - (Point3d)centre; return new Point2d(d * u, d * w); }).ToList();
             double Cross(Point2d a, Point2d b, Point2d c) => (b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X);
             var idx = Enumerable.Range(0, loop.Count).ToList();
+            var edges = EdgeMap(s);
             while (idx.Count > 3)
             {
                 int best = -1; double bestAngle = double.MaxValue;
                 for (int k = 0; k < idx.Count; k++)
                 {
                     int i0 = idx[(k + idx.Count - 1) % idx.Count], i1 = idx[k], i2 = idx[(k + 1) % idx.Count];
-                    if (Cross(xy[i0], xy[i1], xy[i2]) <= 0) continue;
+                    if (Cross(xy[i0], xy[i1], xy[i2]) <= 0 || edges.ContainsKey(Key(loop[i0], loop[i2]))) continue;
                     bool empty = true;
                     foreach (int j in idx)
                         if (j != i0 && j != i1 && j != i2 && Cross(xy[i0], xy[i1], xy[j]) >= 0 && Cross(xy[i1], xy[i2], xy[j]) >= 0 && Cross(xy[i2], xy[i0], xy[j]) >= 0) { empty = false; break; }
