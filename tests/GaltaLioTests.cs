@@ -111,9 +111,9 @@ namespace Tests
         {
             var doc = GaltaLioHost.NewDoc();
             var meshId = GaltaLioHost.AddSelected(doc, Meshes.Grid(4));
-            GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 2.3, 0), new Point3d(4, 2.3, 0)));
+            GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 2.3, 0), new Point3d(6, 2.3, 0)));  // running past the mesh
 
-            RhinoApp.RunScript("_B_SnapVertices SnapDistance=1", false);
+            RhinoApp.RunScript("-_B_SnapVertices SnapDistance=1", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, meshId);
             Assert.Equal(25, mesh.Vertices.Count);

@@ -79,7 +79,7 @@ namespace Tests
         public void SnapVerticesPullsTheNearestRowOntoTheCurve()
         {
             var grid = Meshes.Grid(4);
-            var snapped = new SnapVerticesNode().Solve(grid, LineCrv(0, 1.2, 4, 1.2), 0.5).Out<Mesh>();
+            var snapped = new SnapVerticesNode().Solve(grid, LineCrv(0, 1.2, 6, 1.2), 0.5).Out<Mesh>();
             Assert.All(Enumerable.Range(5, 5), i => Assert.Equal(1.2f, snapped.Vertices[i].Y, 4));
             Assert.Equal(1f, grid.Vertices[5].Y);
         }

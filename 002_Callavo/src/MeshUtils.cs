@@ -1765,11 +1765,13 @@ namespace Callavo
                 }
 
                 /*All that's left is to move the vertice*/
+                if (bestFitIdx < 0)
+                    break;
                 seenVerts.Add(bestFitIdx);
                 firstIdx = bestFitIdx;
 
-                if (replacedT > crvDomainStart)
-                    replacedT = crvDomainStart;
+                if (replacedT < bestFitT)
+                    replacedT = bestFitT;
                 crvDomainStart = bestFitT;
 
                 mesh.Vertices.SetVertex(bestFitIdx, bestPt);
