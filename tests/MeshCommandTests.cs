@@ -156,14 +156,18 @@ namespace Tests
         [Fact]
         public void MeshOffsetMovesTheMeshAlongItsNormalsByThePointsOffset()
         {
+            // DeleteInput typed before the first point, then at the point prompt after a pair: it only sets the option.
             var doc = GaltaLioHost.NewDoc();
             var id = GaltaLioHost.AddSelected(doc, Meshes.Grid(3));
 
-            RhinoApp.RunScript("_B_MeshOffset 1,1,0 2 _Enter", false);
+            RhinoApp.RunScript("-_B_MeshOffset DeleteInput=Yes 1,1,0 2 _Enter", false);
+            Assert.All(GaltaLioHost.Geometry<Mesh>(doc, id).Vertices, v => Assert.Equal(2f, v.Z, 3));
+            doc.Objects.Select(id);
+            RhinoApp.RunScript("-_B_MeshOffset 1,1,2 1 DeleteInput=No _Enter", false);
 
             var offset = Added(doc, id).Single();
             Assert.Equal(16, offset.Vertices.Count);
-            Assert.All(offset.Vertices, v => Assert.Equal(2f, v.Z, 3));
+            Assert.All(offset.Vertices, v => Assert.Equal(3f, v.Z, 3));
         }
 
         [Fact]

@@ -84,10 +84,11 @@ namespace GaltaLio
           pickPt.SetCommandPrompt(I18n.Tr("Please select the point on the mesh where you want to offset"));
           pickPt.AddOptionToggle(I18n.RhinoTr("DeleteInput"), ref delOpt);
           // Points keep being asked until the prompt returns something other than a point or an
-          // option, such as Enter. Toggling DeleteInput also returns here and pairs another offset
-          // with the last picked point.
+          // option, such as Enter. Toggling DeleteInput only sets the option.
           for (var pickResult = pickPt.Get(); pickResult == GetResult.Point || pickResult == GetResult.Option; pickResult = pickPt.Get())
           {
+            if (pickResult == GetResult.Option)
+              continue;
             var pt = pickPt.Point();
             // The picked point is snapped onto the mesh, which the point prompt is already
             // constrained to.
