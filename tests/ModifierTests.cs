@@ -166,6 +166,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AutoRepairRemovesTheInnerBoxOnceItsPanelAsksForInteriorTriangles()
+        {
+            var boxes = Mesh.CreateFromBox(new BoundingBox(0, 0, 0, 3, 3, 3), 1, 1, 1);
+            boxes.Append(Mesh.CreateFromBox(new BoundingBox(1, 1, 1, 2, 2, 2), 1, 1, 1));
+            var id = doc.Objects.Add(boxes);
+            var repair = Stacks.Add<AutoRepairMeshMod>(id, Modifier.Kind.AutoRepairMesh);
+            Assert.Equal(24, Stacks.Result(doc, id).Faces.Count);
+
+            ((Container)repair.GetUiControl(doc)).Children.OfType<DropDown>().Single().SelectedIndex = 1;
+            HeadlessEto.ElapseTimers();
+            Assert.Equal(12, Stacks.Result(doc, id).Faces.Count);
+        }
+
+        [Fact]
         public void BevelAndReduceHandTheMeshOnWhenTheKernelFails()
         {
             // Edge softening and Reduce are Rhino's kernel work, which the stand-in fails (null, false).

@@ -41,10 +41,6 @@ namespace GaltaLio
       }
     }
 
-    /// <summary>
-    /// These controls have no change handlers, so edits made in them are not stored on the
-    /// modifier.
-    /// </summary>
     public override Eto.Forms.Control GetUiControl(RhinoDoc doc)
     {
       var repairToleranceStepper = new NumericStepper() { Value = m_repairTolerance, DecimalPlaces = 4 };
@@ -58,6 +54,11 @@ namespace GaltaLio
       // The remove mode is used as the drop-down index, so the item order Nothing, Interior Tris,
       // Occluded Tris must match the values 0, 1 and 2.
       removeModeDropDown.SelectedIndex = m_removeMode;
+
+      repairToleranceStepper.ValueChanged += (s, e) => { BeginEdit(doc); m_repairTolerance = repairToleranceStepper.Value; Refresh(ModifierOps.Refresh); };
+      minEdgeToleranceStepper.ValueChanged += (s, e) => { BeginEdit(doc); m_minEdgeTolerance = minEdgeToleranceStepper.Value; Refresh(ModifierOps.Refresh); };
+      erosionIterationsStepper.ValueChanged += (s, e) => { BeginEdit(doc); m_erosionIterations = Convert.ToInt32(erosionIterationsStepper.Value); Refresh(ModifierOps.Refresh); };
+      removeModeDropDown.SelectedIndexChanged += (s, e) => { BeginEdit(doc); m_removeMode = removeModeDropDown.SelectedIndex; Refresh(ModifierOps.Refresh); };
 
       return new ModifierLayout
       {
