@@ -123,6 +123,22 @@ namespace Tests
         }
 
         [Fact]
+        public void TransferUvsFromASourceWithoutUvsSkipsTheTarget()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            GaltaLioHost.AddSelected(doc, Meshes.Grid(4));
+            var targetId = doc.Objects.Add(Meshes.Grid(2));
+            var was = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { RhinoApp.RunScript("-_B_TransferUVs " + targetId + " Enter Distance=1 Method=Distance Enter", false); }
+            finally { Console.SetOut(was); }
+
+            Assert.DoesNotContain("Error while running command", text.ToString());
+            Assert.Equal(0, MeshOf(doc, targetId).TextureCoordinates.Count);
+        }
+
+        [Fact]
         public void TransferUvsCopiesTheSourceUvsToTheNearbyTarget()
         {
             var doc = GaltaLioHost.NewDoc();

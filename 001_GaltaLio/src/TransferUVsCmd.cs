@@ -179,9 +179,10 @@ namespace GaltaLio
                 }
                 // Only the first error is shown, and only in interactive runs; an object with an
                 // error message is not written back.
-                if (displayErrorMessageBox == true && !String.IsNullOrEmpty(errorMsg) && mode == RunMode.Interactive)
+                if (!String.IsNullOrEmpty(errorMsg))
                 {
-                    MessageBox.Show(errorMsg, I18n.Tr("Transfering UVs failed for some objects"), MessageBoxType.Information);
+                    if (displayErrorMessageBox == true && mode == RunMode.Interactive)
+                        MessageBox.Show(errorMsg, I18n.Tr("Transfering UVs failed for some objects"), MessageBoxType.Information);
                     displayErrorMessageBox = false;
                 }
                 else
