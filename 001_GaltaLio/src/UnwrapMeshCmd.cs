@@ -145,7 +145,7 @@ namespace GaltaLio
             clashingCount +=
                 useUnweldedEdgesOption.CurrentValue
                 ? Unwrap(doc, objs, stepsOption.CurrentValue, sizeOption.CurrentValue,
-                    useSubDForStrategyOption.CurrentValue, methodOption)
+                    useSubDForStrategyOption.CurrentValue, methodOption, methodErrors)
                 : UnwrapWelded(doc, objs, stepsOption.CurrentValue, sizeOption.CurrentValue,
                     useSubDForStrategyOption.CurrentValue, methodOption);
 
@@ -208,7 +208,7 @@ namespace GaltaLio
         /// out together.
         /// </summary>
         private int Unwrap(RhinoDoc doc,
-            List<RhinoObject> objs, int stepCount, double canvasSize, bool useControlPolygon, int method)
+            List<RhinoObject> objs, int stepCount, double canvasSize, bool useControlPolygon, int method, List<string> methodErrors)
         {
             // The meter total must match one update per step per mesh. For example, 2 objects with
             // 3 meshes each and 30 steps give 180.
@@ -222,7 +222,6 @@ namespace GaltaLio
             }
             Rhino.UI.StatusBar.ShowProgressMeter(0, totalSteps, "Unwrapping", true, true);
             int clashingCount = 0;
-            var methodErrors = new List<string>();
             var flatList = new List<MeshStorage>();
             for (int i = 0; i < objs.Count; i++)
             {
