@@ -49,6 +49,17 @@ namespace Tests
         }
 
         public static T Geometry<T>(RhinoDoc doc, Guid id) where T : GeometryBase => (T)doc.Objects.FindId(id).Geometry;
+
+        /// <summary>Runs a macro and returns what it wrote to the command line.</summary>
+        public static string Run(string script)
+        {
+            var was = Console.Out;
+            var text = new System.IO.StringWriter();
+            Console.SetOut(text);
+            try { RhinoApp.RunScript(script, false); }
+            finally { Console.SetOut(was); }
+            return text.ToString();
+        }
     }
 
     [Collection("GaltaLio")]

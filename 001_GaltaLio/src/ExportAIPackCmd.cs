@@ -36,9 +36,9 @@ namespace GaltaLio
                 RhinoApp.WriteLine(I18n.Tr("Current file wasn't exported to AI, use B_StartAISync first"));
                 return Rhino.Commands.Result.Failure;
             }
-            // The export folder sits next to the .3dm, in its parent directory with any extension
-            // removed. Textures.ai must already be there from a previous B_StartAISync.
-            string exportFolderPath = Path.ChangeExtension(Directory.GetParent(docPath).FullName, null);
+            // The export folder is the .3dm's own folder. Textures.ai must already be there from a
+            // previous B_StartAISync.
+            string exportFolderPath = Path.GetDirectoryName(docPath);
             string aiFile = Path.Combine(exportFolderPath, "Textures.ai");
             if (!File.Exists(aiFile))
             {

@@ -200,7 +200,7 @@ namespace GaltaLio
             currentView.ActiveViewport.PreviousViewProjection();
             currentView.Redraw();
 
-            System.Diagnostics.Process.Start("explorer.exe", folderPath);
+            FileUtils.OpenFolder(folderPath);
 
             return Result.Success;
         }

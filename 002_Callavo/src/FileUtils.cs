@@ -80,7 +80,9 @@ namespace Callavo
         public static void OpenFolder(string foldername)
         {
             if (string.IsNullOrEmpty(foldername)) return;
-            Process.Start(new ProcessStartInfo(foldername) { UseShellExecute = true });   
+            // Mono's shell execute on Linux starts no opener for a folder: there xdg-open is run itself.
+            if (File.Exists("/usr/bin/xdg-open")) Process.Start(new ProcessStartInfo("/usr/bin/xdg-open", "\"" + foldername + "\"") { UseShellExecute = false });
+            else Process.Start(new ProcessStartInfo(foldername) { UseShellExecute = true });   
         }
         public static void OpenWithExe(string filename, string exeFilePath)
         {
