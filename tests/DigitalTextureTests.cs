@@ -197,8 +197,8 @@ namespace Tests
             DtLibrary.RunFilter(source.Name, DigitalTextureApplyFilterCmd.Filter.MakeTileable, 40);
 
             var tileable = ((DigitalTexture)DtLibrary.Find("tileable_" + token)).Image;
-            Assert.Equal(191, tileable.GetPixel(0, 1).R);   // a quarter of its own black, three quarters of the white edge
-            Assert.Equal(0, tileable.GetPixel(31, 1).R);    // the mirrored black edge
+            // The edges meet half way, and the band runs from there to the pixels' own colours: 159, 127 | 127, 95.
+            Assert.Equal(new[] { 159, 127, 127, 95 }, new[] { 30, 31, 0, 1 }.Select(x => (int)tileable.GetPixel(x, 1).R));
             Assert.Equal(255, tileable.GetPixel(24, 1).R);
             Assert.Equal(0, tileable.GetPixel(8, 1).R);
         }

@@ -891,10 +891,10 @@ namespace Callavo
             GetPixelColorIndices(x, y, bmpData.Stride, bpp, out var blueIndex, out var greenIndex, out var redIndex);
             if (xNeg < pixelsBlendWidth || xNeg >= pixelsInWidth - pixelsBlendWidth)
             {
-              // The weight of the pixel's own colour grows from the edge inward and reaches 1 at
-              // the inner end of the band. At the edge the weight is small, so the mirrored pixel
-              // dominates and both edges end up matching.
-              double tPos = Math.Min(1.0, Math.Min(x + 1, pixelsInWidth - x - 1) / (double)pixelsBlendWidth);
+              // The weight of the pixel's own colour grows from one half at the edge inward and
+              // reaches 1 at the inner end of the band. At the edge both pixels take the mean of the
+              // two edges, so both edges end up matching.
+              double tPos = Math.Min(1.0, 0.5 + Math.Min(x, pixelsInWidth - x - 1) / (2.0 * pixelsBlendWidth));
               double tNeg = 1.0 - tPos;
 
               GetPixelColorIndices(xNeg, y, originalData.Stride, bpp, out var blueIndexConvNeg,
@@ -944,7 +944,7 @@ namespace Callavo
             {
               GetPixelColorIndices(x, yNeg, originalData.Stride, bpp, out var blueIndexConvNeg,
                 out var greenIndexConvNeg, out var redIndexConvNeg);
-              double tPos = Math.Min(1.0, Math.Min(y + 1, pixelsInHeight - y - 1) / (double)pixelsBlendHeight);
+              double tPos = Math.Min(1.0, 0.5 + Math.Min(y, pixelsInHeight - y - 1) / (2.0 * pixelsBlendHeight));
               double tNeg = 1.0 - tPos;
               var colRNeg = intermediateRgbValues[redIndexConvNeg];
               var colGNeg = intermediateRgbValues[blueIndexConvNeg];
