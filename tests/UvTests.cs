@@ -298,10 +298,14 @@ namespace Tests
             var id = doc.Objects.Add(Meshes.Grid(4));
             Portrait(doc, id, 8);
             doc.Objects.Select(id);
+            GaltaLioHost.AddSelected(doc, Meshes.Grid(1, 10));
+            GaltaLioHost.AddSelected(doc, Meshes.Grid(1, 20));   // two objects without UVs: both are skipped
             var png = Path.Combine(Path.GetTempPath(), "fading.png");
+            File.Delete(png);
+            Rhino.UI.HeadlessEto.Answers.Enqueue(Eto.Forms.DialogResult.Ok);   // the box naming the objects without UVs
             Rhino.UI.HeadlessEto.Answers.Enqueue(png);
 
-            RhinoApp.RunScript("_B_ExportFading FadeAmount=1", false);
+            RhinoApp.RunScript("-_B_ExportFading FadeAmount=1", false);
 
             // A canvas of 8 at 0.2 a pixel: 40 pixels; the island covers the lower-left quarter (rows 20 to 40).
             using (var bmp = new System.Drawing.Bitmap(png))

@@ -82,7 +82,7 @@ namespace GaltaLio
                     var uvInfo = UvInfoUserData.GetUserData(gb.Object(i).Object());
                     // Every object without UV info is skipped; failed only records that at least
                     // one was found.
-                    if (uvInfo == null && !failed)
+                    if (uvInfo == null)
                         failed = true;
                     else
                         objs.Add(gb.Object(i).Object());
