@@ -106,6 +106,8 @@ namespace Tests
             Assert.Equal(13, node.Solve(Meshes.Grid(2), 1, 1).Out<Mesh>().Vertices.Count);
             Assert.Equal(16, node.Out<Mesh>().Faces.Count);
             Assert.Equal(25, node.Solve(Meshes.Grid(2), 1, 2).Out<Mesh>().Vertices.Count);
+            // With only the mesh connected: three simple subdivisions, the first strategy.
+            Assert.Equal(4 * 4 * 4 * 4, new MultiResolutionNode().Solve(Meshes.Grid(2)).Out<Mesh>().Faces.Count);
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace LorneVia
         GH_ParamAccess.item, 3);
       m_inStrategy = pManager.AddIntegerParameter(
         "Strategy", "strat", "0 - simple, 1 - star, 2 - bezier",
-        GH_ParamAccess.item, 3);
+        GH_ParamAccess.item, 0);
     }
 
     /// <summary>
