@@ -37,20 +37,23 @@ namespace Tests
 
         readonly RhinoDoc doc = GaltaLioHost.NewDoc();
 
-        [Fact]
-        public void MakePatchOnMeshGetsNoPatchFromTheStandInKernel()
+        [Theory]
+        [InlineData(true)]    // the grid's UVs lead the command to mesh the patch flat in UV space and map it back onto the grid
+        [InlineData(false)]   // without UVs the grid is split along the curve instead
+        public void MakePatchOnMeshGetsNoPatchFromTheStandInKernel(bool uvs)
         {
-            // The grid's UVs lead the command to mesh the patch flat in UV space and map it back onto the grid.
             var grid = Meshes.Grid(10);
-            foreach (var v in grid.Vertices) grid.TextureCoordinates.Add(v.X / 10, v.Y / 10);
+            if (uvs) foreach (var v in grid.Vertices) grid.TextureCoordinates.Add(v.X / 10, v.Y / 10);
             var meshId = doc.Objects.AddMesh(grid);
             var circle = doc.Objects.AddCircle(new Circle(new Plane(new Point3d(5, 5, 0), Vector3d.ZAxis), 3));
 
-            RhinoApp.RunScript($"_B_MakePatchOnMesh {circle} {meshId} _Enter", false);
+            var output = GaltaLioHost.Run($"-_B_MakePatchOnMesh {circle} {meshId} _Enter");
 
+            Assert.Equal(meshId, DrawnOnMesh.Mesh(doc.Objects.FindId(circle)));
+            // Without UVs the split patch goes on to the kernel's quad remesh, never to the UV mesh.
+            if (!uvs) { Assert.DoesNotContain("Error while running command", output); return; }
             // The curve is taken as drawn on the grid; the patch's quad remesh is Rhino's kernel work, which the stand-in fails (null), so no patch is added.
             Assert.Single(doc.Objects.FindByObjectType(ObjectType.Mesh));
-            Assert.Equal(meshId, DrawnOnMesh.Mesh(doc.Objects.FindId(circle)));
         }
 
         [Fact]

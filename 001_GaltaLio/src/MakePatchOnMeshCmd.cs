@@ -82,7 +82,7 @@ namespace GaltaLio
             // Check if the object we are drawing onto has valid uv coordinates that represent a flat plane
             bool uvsAreValid = true;
             List<UvUtils.MeshStorage> uvMeshes = UvUtils.GetUvMeshCoords(polySrf, false, false);
-            if (uvMeshes == null || uvMeshes.Count == 0)
+            if (uvMeshes == null || uvMeshes.Count == 0 || uvMeshes.Any(m => m.Uvs.Uvs.Length == 0))
             {
                 uvsAreValid = false;
                 // Without usable UVs the remap mode cannot build remappers, so the toggle is
