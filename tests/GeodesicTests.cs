@@ -101,6 +101,9 @@ namespace Tests
             Assert.True(radii[0].Last() > 2.5 * step);
             Assert.All(radii[0].Zip(radii[0].Skip(1), (a, b) => b - a), d => Assert.True(d > -0.05));
             Assert.All(radii.Skip(1).SelectMany(r => r), r => Assert.Equal(4 * step, r, 1));
+            // The isolines: the contours themselves, at the start, at each step and at the far corners.
+            var levels = node.Out(0).Cast<PolylineCurve>().Select(p => Enumerable.Range(0, p.PointCount).Average(i => p.Point(i).DistanceTo(centre)) / step);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4, 4, 4, 4, 5 }, levels.Select(l => (int)Math.Round(l)));
         }
     }
 }

@@ -113,7 +113,6 @@ namespace LorneVia
 
             //Get the discritisation
             List<Curve> outLines = new List<Curve>();
-            // The isoline curves are collected here but never set on an output.
             foreach (var l in m_distanceManager.Lines){
                 outLines.Add(new LineCurve(l));
             }
@@ -138,6 +137,7 @@ namespace LorneVia
                 }
             }
 
+            DA.SetDataList(m_outIsolines, outContours);
             DA.SetDataList(m_outPath, outPaths);
         }
 
