@@ -182,6 +182,10 @@ namespace Tests
             Assert.Empty(node.Out(1));
             Assert.Equal(12, pts.Count);
             Assert.All(pts, p => { Assert.Equal(5, p.Y, 3); Assert.InRange(p.X, 1, 9); });
+            // Style 1 is Rounded, its dashes lying on the mesh; 0 is Curved, their ends bent down into it.
+            Assert.Equal(0, stitches.GetBoundingBox(true).Min.Z, 3);
+            var curved = new StitchingNode().Solve(pattern, 0, 0.2, 5.0, false, LineCrv(1, 5, 9, 5), Meshes.Grid(10), false).Out<Mesh>(0);
+            Assert.Equal(-0.1, curved.GetBoundingBox(true).Min.Z, 3);
         }
 
         static Mesh Box() => Mesh.CreateFromBox(new BoundingBox(new Point3d(-0.5, -0.5, 0), new Point3d(0.5, 0.5, 1)), 1, 1, 1);

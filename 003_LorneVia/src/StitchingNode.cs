@@ -118,9 +118,9 @@ namespace LorneVia
 
       DA.GetData(m_style, ref style);
       
-      // The integer is cast to the enum with no range check. Per the input description, 0, 1 and 2
-      // mean Curved, Rounded and Fat.
-      var styleID = (Stitching.EStyle)style;
+      // Per the input description, 0, 1 and 2 mean Curved, Rounded and Fat; any other integer is
+      // cast to the enum with no range check.
+      var styleID = style == 0 ? Stitching.EStyle.Curved : style == 1 ? Stitching.EStyle.Rounded : (Stitching.EStyle)style;
       
       DA.GetData(m_diameter, ref threadDiam);
       DA.GetData(m_maxDist, ref maximumDistance);
