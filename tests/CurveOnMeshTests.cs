@@ -37,19 +37,21 @@ namespace Tests
 
         readonly RhinoDoc doc = GaltaLioHost.NewDoc();
 
-        [Fact]
-        public void MakePatchOnMeshAddsAQuadPatchInsideTheCurveOnTheMesh()
+        [Theory]
+        [InlineData(true)]    // the grid's UVs lead the command to mesh the patch flat in UV space and map it back onto the grid
+        [InlineData(false)]   // without UVs the grid is split along the curve instead
+        public void MakePatchOnMeshAddsAQuadPatchInsideTheCurveOnTheMesh(bool uvs)
         {
-            // The grid's UVs lead the command to mesh the patch flat in UV space and map it back onto the grid.
             var grid = Meshes.Grid(10);
-            foreach (var v in grid.Vertices) grid.TextureCoordinates.Add(v.X / 10, v.Y / 10);
+            if (uvs) foreach (var v in grid.Vertices) grid.TextureCoordinates.Add(v.X / 10, v.Y / 10);
             var meshId = doc.Objects.AddMesh(grid);
             var circle = doc.Objects.AddCircle(new Circle(new Plane(new Point3d(5, 5, 0), Vector3d.ZAxis), 3));
 
-            RhinoApp.RunScript($"-_B_MakePatchOnMesh {circle} {meshId} _Enter", false);
+            var output = GaltaLioHost.Run($"-_B_MakePatchOnMesh {circle} {meshId} _Enter");
 
             // The curve is taken as drawn on the grid.
             Assert.Equal(meshId, DrawnOnMesh.Mesh(doc.Objects.FindId(circle)));
+            Assert.DoesNotContain("Error while running command", output);
             var patch = (Mesh)doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != meshId).Geometry;
             Assert.All(patch.Vertices, v => Assert.True(new Point3d(5, 5, 0).DistanceTo(v) < 3.01 && Math.Abs(v.Z) < 1e-6));
             Assert.InRange(patch.GetBoundingBox(true).Diagonal.X, 5.9, 6);

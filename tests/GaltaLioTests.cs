@@ -49,6 +49,17 @@ namespace Tests
         }
 
         public static T Geometry<T>(RhinoDoc doc, Guid id) where T : GeometryBase => (T)doc.Objects.FindId(id).Geometry;
+
+        /// <summary>Runs a macro and returns what it wrote to the command line.</summary>
+        public static string Run(string script)
+        {
+            var was = Console.Out;
+            var text = new System.IO.StringWriter();
+            Console.SetOut(text);
+            try { RhinoApp.RunScript(script, false); }
+            finally { Console.SetOut(was); }
+            return text.ToString();
+        }
     }
 
     [Collection("GaltaLio")]
@@ -111,7 +122,7 @@ namespace Tests
         {
             var doc = GaltaLioHost.NewDoc();
             var meshId = GaltaLioHost.AddSelected(doc, Meshes.Grid(4));
-            GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 2.3, 0), new Point3d(4, 2.3, 0)));
+            GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 2.3, 0), new Point3d(6, 2.3, 0)));  // running past the mesh
 
             RhinoApp.RunScript("-_B_SnapVertices SnapDistance=1", false);
 

@@ -79,7 +79,7 @@ namespace Tests
         public void SnapVerticesPullsTheNearestRowOntoTheCurve()
         {
             var grid = Meshes.Grid(4);
-            var snapped = new SnapVerticesNode().Solve(grid, LineCrv(0, 1.2, 4, 1.2), 0.5).Out<Mesh>();
+            var snapped = new SnapVerticesNode().Solve(grid, LineCrv(0, 1.2, 6, 1.2), 0.5).Out<Mesh>();
             Assert.All(Enumerable.Range(5, 5), i => Assert.Equal(1.2f, snapped.Vertices[i].Y, 4));
             Assert.Equal(1f, grid.Vertices[5].Y);
         }
@@ -106,6 +106,8 @@ namespace Tests
             Assert.Equal(13, node.Solve(Meshes.Grid(2), 1, 1).Out<Mesh>().Vertices.Count);
             Assert.Equal(16, node.Out<Mesh>().Faces.Count);
             Assert.Equal(25, node.Solve(Meshes.Grid(2), 1, 2).Out<Mesh>().Vertices.Count);
+            // With only the mesh connected: three simple subdivisions, the first strategy.
+            Assert.Equal(4 * 4 * 4 * 4, new MultiResolutionNode().Solve(Meshes.Grid(2)).Out<Mesh>().Faces.Count);
         }
 
         [Fact]
@@ -180,6 +182,10 @@ namespace Tests
             Assert.Empty(node.Out(1));
             Assert.Equal(12, pts.Count);
             Assert.All(pts, p => { Assert.Equal(5, p.Y, 3); Assert.InRange(p.X, 1, 9); });
+            // Style 1 is Rounded, its dashes lying on the mesh; 0 is Curved, their ends bent down into it.
+            Assert.Equal(0, stitches.GetBoundingBox(true).Min.Z, 3);
+            var curved = new StitchingNode().Solve(pattern, 0, 0.2, 5.0, false, LineCrv(1, 5, 9, 5), Meshes.Grid(10), false).Out<Mesh>(0);
+            Assert.Equal(-0.1, curved.GetBoundingBox(true).Min.Z, 3);
         }
 
         static Mesh Box() => Mesh.CreateFromBox(new BoundingBox(new Point3d(-0.5, -0.5, 0), new Point3d(0.5, 0.5, 1)), 1, 1, 1);
