@@ -72,14 +72,19 @@ namespace Tests
         {
             var doc = WithUvMeshes(out var source, out var target);
             var curve = doc.Objects.Add(new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
+            var square = doc.Objects.Add(Square());
             int before = doc.Objects.Count;
 
             RhinoApp.RunScript($"-_B_ActionCreate Kind=Remap {source} {target}", false);
-            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {curve} _Enter", false);
+            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {curve} {square} _Enter", false);
 
-            var copy = Added<Curve>(doc, before);
+            var copies = doc.Objects.Skip(before).Select(o => o.Geometry).ToList();
+            var copy = copies.OfType<Curve>().Single();
             Near(Bent(0.25, 0.5), copy.PointAtStart);
             Near(Bent(0.75, 0.5), copy.PointAtEnd);
+            var box = copies.OfType<Brep>().Single().GetBoundingBox(true);
+            Near(Bent(0.25, 0.25), box.Min);
+            Near(Bent(0.75, 0.75), box.Max);
         }
 
         [Fact]
