@@ -230,8 +230,9 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var id = doc.Objects.Add(Meshes.Grid(10));
 
-            // A 1-ring handle and 2 free rings; pick the vertex 5,5 and drag the gumball to 5,5,3; Enter ends.
-            RhinoApp.RunScript($"_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,3 _Enter", false);
+            // A 1-ring handle and 2 free rings; pick the vertex 5,5, drag the gumball to 5,5,2, then
+            // 1 up from there; Enter ends. The second drag starts from the shape the first one left.
+            RhinoApp.RunScript($"-_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,2 5,5,3 _Enter", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
             Near(new Point3d(5, 5, 3), mesh.Vertices[60]);

@@ -11,7 +11,8 @@
 // rest Laplacian coordinates. The normal equations AᵀA are factorised once by sparse Cholesky
 // (PrepareDeform); each move solves with R = I, then refines a few times with R_i fitted to each
 // vertex's deformed one-ring, so that details turn with the surface (back-substitutions only).
-// Moves are absolute with respect to the rest pose: each one sets every held vertex anew.
+// MoveHandle and MoveVertices are absolute with respect to the rest pose; TransformHandle moves the
+// handle on from where the last move left it, as the command measures each gumball drag from the new shape.
 #include "deform.h"
 
 #include <Eigen/SparseCholesky>
@@ -423,7 +424,7 @@ BK_EXPORT int32_t bkLaplacianMeshMoveVertices(int32_t meshId, const int32_t* ind
     });
 }
 
-// The moving handle vertices at T·rest, T the 3×4 row-major affine trfMatrix[row*4 + col]
+// The moving handle vertices at T·(their last position), T the 3×4 row-major affine trfMatrix[row*4 + col]
 // (translation at 3, 7, 11); everything else held at rest; re-solves.
 BK_EXPORT int32_t bkLaplacianMeshTransformHandle(int32_t meshId, const float* trfMatrix)
 {
@@ -446,10 +447,11 @@ BK_EXPORT int32_t bkLaplacianMeshTransformHandle(int32_t meshId, const float* tr
         }
         if (!linear.allFinite() || !translation.allFinite())
             return bk::fail(bk::WrongArgument, "bkLaplacianMeshTransformHandle: matrix is not finite");
-        resetTargets(*m);
         for (size_t i = 0; i < m->rest.size(); ++i)
             if (m->role[i] == Moving)
-                m->current[i] = linear * m->rest[i] + translation;
+                m->current[i] = linear * m->current[i] + translation;
+            else if (m->role[i] != Free)
+                m->current[i] = m->rest[i];
         return solve(*m, "bkLaplacianMeshTransformHandle");
     });
 }
