@@ -239,19 +239,25 @@ namespace Tests
             Near(new Point3d(0, 0, 0), mesh.Vertices[0]);
         }
 
-        [Fact]
-        public void ProfileDeformerMovesTheProfileAndTheMeshAlongIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProfileDeformerMovesTheProfileAndTheMeshAlongIt(bool alongX)
         {
             ExceptionSafeCommand.LicenseInitialized = true;
             var doc = GaltaLioHost.NewDoc();
             var id = doc.Objects.Add(Meshes.Grid(10));
-            var profile = doc.Objects.Add(new PolylineCurve(new[] { new Point3d(5, 0, 0), new Point3d(5, 5, 0), new Point3d(5, 10, 0) }));
+            Point3d At(double along) => alongX ? new Point3d(along, 5, 0) : new Point3d(5, along, 0);
+            var profile = doc.Objects.Add(new PolylineCurve(new[] { At(0), At(5), At(10) }));
 
-            // No region (Enter), the profile, default options (Enter), edit point 5,5 dragged to 5,5,2, Enter ends.
-            RhinoApp.RunScript($"_B_MeshProfileDeformer {id} _Enter {profile} _Enter 5,5,0 5,5,2 _Enter", false);
+            // No region (Enter), the profile, an area of influence of 2, edit point 5,5 dragged to 5,5,2, Enter ends.
+            RhinoApp.RunScript($"-_B_MeshProfileDeformer {id} _Enter {profile} AreaOfInfluence 2 _Enter 5,5,0 5,5,2 _Enter", false);
 
             Near(new Point3d(5, 5, 2), GaltaLioHost.Geometry<Curve>(doc, profile).PointAt(1));
-            Assert.True(GaltaLioHost.Geometry<Mesh>(doc, id).Vertices[60].Z > 1);
+            var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
+            Assert.True(mesh.Vertices[60].Z > 1);
+            // The rows beside the profile keep their distance from it.
+            Assert.Equal(4, alongX ? mesh.Vertices[49].Y : mesh.Vertices[59].X, 3);
         }
 
         [Fact]

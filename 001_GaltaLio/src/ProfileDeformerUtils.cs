@@ -64,7 +64,7 @@ namespace GaltaLio
             mtxC.Transpose();
             var mtxE = mtxC * mtxS;
             var mtxF = mtxE * mtxA;
-            combinedVec = new Vector3d(mtxF[2, 1], mtxF[0, 2], mtxF[1, 0]);
+            combinedVec = new Vector3d(mtxF[2, 1] - mtxF[1, 2], mtxF[0, 2] - mtxF[2, 0], mtxF[1, 0] - mtxF[0, 1]);
 
             return combinedVec;
         }
