@@ -208,6 +208,27 @@ namespace Tests
             Near(new Point3d(3, 2, 0), copies[1].PointAtEnd);
         }
 
+        [Theory]
+        [InlineData("DoNothing", 9, 0)]
+        [InlineData("Copy", 9, 1)]
+        [InlineData("ApplyBeforeRemap", 25, 0)]
+        [InlineData("ApplyAfterRemap", 25, 0)]
+        public void RemapObjectsKeepsTheModifiersOnlyWhenTheyAreCopied(string modifiers, int vertices, int modifierCount)
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = WithUvMeshes(out var source, out var target);
+            var patch = GaltaLioHost.AddSelected(doc, Meshes.Grid(2, 1));
+            Stacks.Add<SubdivisionSurfaceMod>(patch, Modifier.Kind.SubdivisionSurf).Subdivision = 1;
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=UVMap Modifiers={modifiers} {source} {target}", false);
+
+            // A modifier applied before or after the remap is in the copy's geometry, not in a stack on it.
+            var copy = doc.Objects.Skip(before).Single();
+            Assert.Equal(vertices, ((Mesh)copy.Geometry).Vertices.Count);
+            Assert.Equal(modifierCount, ModifierStack.Get(copy)?.Modifiers.Count ?? 0);
+        }
+
         [Fact]
         public void LaplacianNodeMovesThePickedVertexOfAnUnweldedMesh()
         {

@@ -195,6 +195,11 @@ namespace GaltaLio
         {
           Modifier.CopyModifiers(attribs, objrefsToRemap[origIdx]);
         }
+        else
+        {
+          // The duplicated attributes carry the input's stack, which only Copy keeps.
+          (attribs.UserData.Find(ModifierStack.Type) as ModifierStack)?.Modifiers.Clear();
+        }
 
         var addedId = doc.Objects.Add(newgeos[i], attribs, history, false);
 
