@@ -286,18 +286,21 @@ namespace Tests
         {
             ExceptionSafeCommand.LicenseInitialized = true;
             var doc = GaltaLioHost.NewDoc();
+            // Two separate pieces; the loop is the top row of the first, its first edge ending on the
+            // first piece's last vertex (6,6).
             var grid = Meshes.Grid(6);
+            grid.Append(Meshes.Grid(6, 8));
             var id = doc.Objects.Add(grid);
-            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
-            // The edges of the row y = 3, picked as sub-objects.
-            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
+            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 7, 0), new Point3d(6, 7, 0)));
+            var edges = string.Join(" ", Enumerable.Range(0, 6).Reverse().Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(42 + i, 43 + i)}"));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_FlowEdge {edges} _Enter {target} _Enter", false);
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
 
             var flowed = Added<Mesh>(doc, before);
-            Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
-            Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
+            Near(new Point3d(3, 7, 0), flowed.Vertices[45]);
+            Near(new Point3d(6, 7, 0), flowed.Vertices[48]);
+            Assert.Equal(49, flowed.Vertices.Count);
         }
     }
 }

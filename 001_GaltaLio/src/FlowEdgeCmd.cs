@@ -615,7 +615,7 @@ public class FlowEdgeCmd : ExceptionSafeCommand
           // Only the first coupled vertex decides which component a loop belongs to. The whole
           // loop is assumed to lie in one disjoint piece.
           int current = CurrentCoupledVert[0];
-          if (current >= offsetIndex - 1 && current < offsetIndex + mesh.TopologyVertices.Count)
+          if (current >= offsetIndex && current < offsetIndex + mesh.TopologyVertices.Count)
           {
             for (int i = 0; i < CurrentCoupledVert.Count; i++)
               CurrentCoupledVert[i] -= offsetIndex;            
@@ -630,7 +630,7 @@ public class FlowEdgeCmd : ExceptionSafeCommand
         foreach (var couples in data.TopologyVerticesLinks)
         {
           if (couples.VertexIndex < offsetIndex + mesh.TopologyVertices.Count && 
-              couples.VertexIndex >= offsetIndex-1)
+              couples.VertexIndex >= offsetIndex)
           {
             couples.VertexIndex -= offsetIndex;
             splittedData[j].TopologyVerticesLinks.Add(couples);
