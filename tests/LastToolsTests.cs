@@ -16,24 +16,24 @@ namespace Tests
     {
         static LastToolsTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
 
-        /// <summary>An ellipsoid last 260 long along X (heel at x = 0, toe at x = 260), 100 wide, 80 high, standing on XY.</summary>
+        /// <summary>An ellipsoid last 260 long along Y (heel at y = 0, toe at y = 260), 100 wide, 80 high, standing on XY.</summary>
         static Mesh Last(int around = 64, int rings = 48)
         {
             var m = Mesh.CreateFromSphere(new Sphere(Point3d.Origin, 1), around, rings);
-            m.Transform(Transform.Translation(130, 0, 40) * Transform.Scale(Plane.WorldXY, 130, 50, 40));
+            m.Transform(Transform.Translation(0, 130, 40) * Transform.Scale(Plane.WorldXY, 50, 130, 40));
             m.Normals.ComputeNormals();
             return m;
         }
 
-        static Guid AddSole(RhinoDoc doc) => doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(0, -50, -20, 260, 50, 0), 2, 2, 2));
+        static Guid AddSole(RhinoDoc doc) => doc.Objects.Add(Mesh.CreateFromBox(new BoundingBox(-50, 0, -20, 50, 260, 0), 2, 2, 2));
 
-        static double Length(GeometryBase g) { var box = g.GetBoundingBox(true); return box.Max.X - box.Min.X; }
+        static double Length(GeometryBase g) { var box = g.GetBoundingBox(true); return box.Max.Y - box.Min.Y; }
 
         /// <summary>The ball girth as the grading measures it: on the default ball plane of the last line from heel to toe.</summary>
         static double Girth(Mesh last)
         {
-            var xs = last.Vertices.Select(v => (Point3d)v).OrderBy(p => p.X).ToList();
-            var data = new GradingUtils.LastGradingData(GradingUtils.DefaultMeshPlane, 0.001, 1) { OriginalLastLine = new LineCurve(xs.First(), xs.Last()) };
+            var ys = last.Vertices.Select(v => (Point3d)v).OrderBy(p => p.Y).ToList();
+            var data = new GradingUtils.LastGradingData(GradingUtils.DefaultMeshPlane, 0.001, 1) { OriginalLastLine = new LineCurve(ys.First(), ys.Last()) };
             return GradingUtils.GetPerimeter(last, data);
         }
 
@@ -63,7 +63,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
 
-            Run($"_B_GradeGeometry {last} {sole} _Enter 20 280 250");
+            Run($"-_B_GradeGeometry {last} {sole} _Enter 20 280 250");
 
             var graded = doc.Objects.Where(o => o.Attributes.Name == "graded").Select(o => o.Geometry).ToList();
             var gradedLast = graded.OfType<Mesh>().Single(m => m.Vertices.Count == ((Mesh)doc.Objects.FindId(last).Geometry).Vertices.Count);
@@ -79,7 +79,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
 
-            Run($"_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
+            Run($"-_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
 
             // French sizes 34 to 48 around the sample size the last's length gives (39), a Paris point (2/3 cm) apart.
             var layers = doc.Layers.Where(l => l.FullPath.StartsWith("Default::")).ToList();
@@ -100,7 +100,7 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
-            Run($"_B_ActionCreate Kind Grade {last}");
+            Run($"-_B_ActionCreate Kind Grade {last}");
             var action = ActionGroupsManager.Acquire(doc).ActionGroups.Single();
             // Current size, target size, iterations, then the measures; the edit goes out when the timer elapses.
             var steppers = ((Container)action.GetUiControl(doc)).Children.OfType<NumericStepper>().ToList();
@@ -176,9 +176,9 @@ namespace Tests
         {
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
-            var bottom = new Circle(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 1).ToNurbsCurve();
-            bottom.Transform(Transform.Scale(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 100, 30, 1));
-            var ids = new[] { doc.Objects.Add(bottom), doc.Objects.Add(new LineCurve(new Point3d(60, 0, 0), new Point3d(260, 0, 0))), doc.Objects.Add(new LineCurve(new Point3d(0, -5, 0), new Point3d(100, 5, 0))) };
+            var bottom = new Circle(new Plane(new Point3d(0, 130, 8), Vector3d.ZAxis), 1).ToNurbsCurve();
+            bottom.Transform(Transform.Scale(new Plane(new Point3d(0, 130, 8), Vector3d.ZAxis), 30, 100, 1));
+            var ids = new[] { doc.Objects.Add(bottom), doc.Objects.Add(new LineCurve(new Point3d(0, 60, 0), new Point3d(0, 260, 0))), doc.Objects.Add(new LineCurve(new Point3d(5, 0, 0), new Point3d(-5, 100, 0))) };
             // The user picks the bottom curve and the two centre lines, previews and bakes.
             Action<Window> user = w =>
             {
@@ -188,7 +188,7 @@ namespace Tests
                 buttons.Single(b => b.Text == "Bake").PerformClick();
             };
 
-            var text = Run($"_B_FlattenLast {last} {string.Join(" ", ids)}", user);
+            var text = Run($"-_B_FlattenLast {last} {string.Join(" ", ids)}", user);
 
             // The sole band is a loft meshed and split off (kernel work, which the stand-in fails): nothing is baked.
             Assert.Contains("Failed to create bottom splitting geometry", text);
@@ -196,7 +196,7 @@ namespace Tests
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
             int shown = 0;
-            Assert.Contains(GradingUtils.WrongInputString, Run($"_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
+            Assert.Contains(GradingUtils.WrongInputString, Run($"-_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
             Assert.Equal(0, shown);
         }
 
@@ -207,8 +207,8 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
-            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(130, 0, 8), Vector3d.ZAxis), 30).ToNurbsCurve()),
-                doc.Objects.Add(new LineCurve(new Point3d(60, 0, 0), new Point3d(260, 0, 0))), doc.Objects.Add(new LineCurve(new Point3d(0, -5, 0), new Point3d(100, 5, 0))) });
+            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(0, 130, 8), Vector3d.ZAxis), 30).ToNurbsCurve()),
+                doc.Objects.Add(new LineCurve(new Point3d(0, 60, 0), new Point3d(0, 260, 0))), doc.Objects.Add(new LineCurve(new Point3d(5, 0, 0), new Point3d(-5, 100, 0))) });
             int listed = 0;
             Action<Window> user = w =>
             {
@@ -219,7 +219,7 @@ namespace Tests
                 w.Children.OfType<Button>().Single(b => b.Text == "Bake all").PerformClick();
             };
 
-            var text = Run($"_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
+            var text = Run($"-_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
 
             // The turned last is refused; the other two are flattened in turn, each stopping at the kernel step.
             Assert.Equal(2, listed);

@@ -13,7 +13,7 @@ using Rhino.Input.Custom;
 namespace Callavo
 {
     /// <summary>
-    /// Shoe-last grading. A last lies on its mesh plane (the world XY plane) with its length along X, toe towards +X and
+    /// Shoe-last grading. A last lies on its mesh plane (the world XY plane) with its length along Y, toe towards +Y and
     /// top towards +Z. Its length is its extent along the last line (heel to toe); its ball girth is what a tape round
     /// the section by the ball plane measures, the perimeter of the section's convex hull. Grading scales the last along
     /// the last line by the length ratio and across it by the girth ratio, again until both measures meet their targets;
@@ -30,7 +30,7 @@ namespace Callavo
 
         public static Plane DefaultMeshPlane => Plane.WorldXY;
 
-        public static string WrongInputString => I18n.Tr("The last must lie along the X axis, toe towards +X and top towards +Z");
+        public static string WrongInputString => I18n.Tr("The last must lie along the Y axis, toe towards +Y and top towards +Z");
 
         #region Nested types
 
@@ -217,19 +217,19 @@ namespace Callavo
 
         #region Measures
 
-        /// <summary>True when the last's longest side lies along X and its back half (the cone) stands highest.</summary>
+        /// <summary>True when the last's longest side lies along Y and its back half (the cone) stands highest.</summary>
         public static bool CheckShoeLastPosition(GeometryBase last)
         {
             if (last == null) return false;
             var box = last.GetBoundingBox(DefaultMeshPlane);
             var size = box.Diagonal;
-            if (!box.IsValid || size.X <= size.Y || size.X <= size.Z) return false;
+            if (!box.IsValid || size.Y <= size.X || size.Y <= size.Z) return false;
             var mesh = MeshUtils.ToMesh(last);
             if (mesh == null || mesh.Vertices.Count == 0) return true;
-            double midX = (box.Min.X + box.Max.X) / 2, back = double.MinValue, front = double.MinValue;
+            double midY = (box.Min.Y + box.Max.Y) / 2, back = double.MinValue, front = double.MinValue;
             foreach (Point3f v in mesh.Vertices)
             {
-                if (v.X <= midX) back = Math.Max(back, v.Z);
+                if (v.Y <= midY) back = Math.Max(back, v.Z);
                 else front = Math.Max(front, v.Z);
             }
             return back >= front - 0.01 * size.Z;
@@ -453,8 +453,8 @@ namespace Callavo
             Point3d heel = Point3d.Unset, toe = Point3d.Unset;
             foreach (Point3f v in lastMesh.Vertices)
             {
-                if (!heel.IsValid || v.X < heel.X) heel = v;
-                if (!toe.IsValid || v.X > toe.X) toe = v;
+                if (!heel.IsValid || v.Y < heel.Y) heel = v;
+                if (!toe.IsValid || v.Y > toe.Y) toe = v;
             }
             data = new LastGradingData(DefaultMeshPlane, 0.001, 50);
             data.OriginalLastLine = GetLastLine(heel, toe, out _);
