@@ -240,5 +240,39 @@ namespace Tests
             Assert.Contains("Could not remesh the input mesh", Run($"_B_FlattenLastOLD {last} {cut} _Enter"));
             Assert.Equal(2, doc.Objects.Count);
         }
+
+        /// <summary>B_FlattenLastOLD's steps after Rhino's quad remesh (which the stand-in fails), on a mesh as the remesh would give it.</summary>
+        static object FlattenLastOldStep(string step, params object[] args) =>
+            typeof(FlattenLastCmd).GetMethod(step, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new FlattenLastCmd(), args);
+
+        [Fact]
+        public void FlattenLastOldCutsAlongAClosedCurveAndBakesEachPieceLyingAlongX()
+        {
+            // A tube of 96 quads round, rings 5 apart; the closed cut runs through its middle ring.
+            var tube = new Mesh();
+            for (int k = 0; k < 5; k++)
+                for (int j = 0; j < 96; j++)
+                    tube.Vertices.Add(20 * Math.Cos(j * Math.PI / 48), 20 * Math.Sin(j * Math.PI / 48), 5 * k);
+            for (int k = 0; k < 4; k++)
+                for (int j = 0; j < 96; j++)
+                    tube.Faces.AddFace(96 * k + j, 96 * k + (j + 1) % 96, 96 * (k + 1) + (j + 1) % 96, 96 * (k + 1) + j);
+            var ring = new Circle(new Plane(new Point3d(0, 0, 10), Vector3d.ZAxis), 20).ToNurbsCurve();
+
+            var cut = (Mesh)FlattenLastOldStep("CutMeshAlongCurves", tube, new System.Collections.Generic.List<Curve> { ring }, 1.1);
+            Assert.Equal(2, cut.ExplodeAtUnweldedEdges().Length);
+
+            // A 200 x 20 strip whose unwrap came out turned by -30 degrees bakes as its outline along X.
+            var doc = GaltaLioHost.NewDoc();
+            var strip = Meshes.Grid(20);
+            strip.Transform(Transform.Scale(Plane.WorldXY, 10, 10, 1));
+            strip.Faces.DeleteFaces(Enumerable.Range(40, 360));
+            strip.Compact();
+            var turn = Transform.Rotation(-Math.PI / 6, Point3d.Origin);
+            foreach (var v in strip.Vertices) { var p = turn * (Point3d)v; strip.TextureCoordinates.Add(p.X, p.Y); }
+            FlattenLastOldStep("BakeUnwrappedMesh", doc, strip, true);
+            var box = doc.Objects.Single().Geometry.GetBoundingBox(true);
+            Assert.Equal(200, box.Max.X - box.Min.X, 1);
+            Assert.Equal(20, box.Max.Y - box.Min.Y, 1);
+        }
     }
 }

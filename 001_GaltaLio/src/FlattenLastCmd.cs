@@ -377,18 +377,18 @@ namespace GaltaLio
 
             // build a list of all the edges we need to unweld
             HashSet<int> edgesId = new HashSet<int>();
-            foreach (SortedList<double,int> item in curveCutVertices)
+            for (int c = 0; c < curves.Count; c++)
             {
-                var verts = item.Values;
+                var verts = curveCutVertices[c].Values;
 
                 // Each pair of vertices that follow each other along a curve gives a candidate cut
-                // edge.
-                for (int i = 1; i < verts.Count; i++)
+                // edge; on a closed curve the last vertex is followed by the first.
+                for (int i = 1; i < verts.Count + (curves[c].IsClosed ? 1 : 0); i++)
                 {
                     // Edge lookup works on topology vertices, so mesh vertex indices are mapped
                     // first.
                     var topoVert1 = mesh.TopologyVertices.TopologyVertexIndex(verts[i-1]);
-                    var topoVert2 = mesh.TopologyVertices.TopologyVertexIndex(verts[i]);
+                    var topoVert2 = mesh.TopologyVertices.TopologyVertexIndex(verts[i % verts.Count]);
 
                     
 
@@ -511,11 +511,11 @@ namespace GaltaLio
                 {
                     // get direction and orient
                     var dir = AM_Util.GetPrincipalDirection(new PolylineCurve(outline));
-                    // The angle is unsigned, from 0 to π. Rotating by its negative about the
-                    // bounding-box corner turns the principal direction towards X.
-                    var angle = Vector3d.VectorAngle(dir, new Vector3d(1, 0, 0));
+                    // The angle runs counter-clockwise from the principal direction to X, so
+                    // rotating by it about the bounding-box corner turns that direction onto X.
+                    var angle = Vector3d.VectorAngle(dir, new Vector3d(1, 0, 0), Plane.WorldXY);
 
-                    var rot = Transform.Rotation(-angle, outline.BoundingBox.Min);
+                    var rot = Transform.Rotation(angle, outline.BoundingBox.Min);
                     outline.Transform(rot);
 
                     var bb = outline.BoundingBox;
