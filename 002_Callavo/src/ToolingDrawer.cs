@@ -1380,6 +1380,9 @@ namespace Callavo
           g.Transform(trf);
           m_geomBB.Union(g.GetBoundingBox(true));
         }
+
+        // The section lines below are taken from the input, so they get the whole turn at once.
+        trf = Transform.PlaneToPlane(plane, Plane.WorldXY);
       }
 
       // Section curves still in the document are copied from it. Curves whose objects are gone use
