@@ -59,7 +59,7 @@ namespace Tests
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_RemapObjects Strategy=UVMap Smooth=No SegmentLength=0.5 {source} {target}", false);
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=UVMap Smooth=No SegmentLength=0.5 {source} {target}", false);
 
             var copy = Added<PolylineCurve>(doc, before);
             Assert.Equal(5, copy.PointCount);
@@ -74,8 +74,8 @@ namespace Tests
             var curve = doc.Objects.Add(new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_ActionCreate Kind=Remap {source} {target}", false);
-            RhinoApp.RunScript($"_B_ActionEdit Index 0 {curve} _Enter", false);
+            RhinoApp.RunScript($"-_B_ActionCreate Kind=Remap {source} {target}", false);
+            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {curve} _Enter", false);
 
             var copy = Added<Curve>(doc, before);
             Near(Bent(0.25, 0.5), copy.PointAtStart);
@@ -102,20 +102,35 @@ namespace Tests
         }
 
         [Fact]
-        public void ReflowSrfAddsTheSurfaceUnmovedWhenMorphingTheBrepFails()
+        public void ReflowSrfAddsTheSurfaceMovedOntoTheTarget()
         {
-            // Morphing a brep is kernel work: the stand-in refuses as Rhino's failure value, and the
-            // command adds the brep whatever Morph returns.
             var doc = WithUvMeshes(out var source, out var target);
-            var square = new Polyline(new[] { new Point3d(1, 1, 0), new Point3d(3, 1, 0), new Point3d(3, 3, 0), new Point3d(1, 3, 0), new Point3d(1, 1, 0) });
-            GaltaLioHost.AddSelected(doc, Brep.CreatePlanarBreps(square.ToNurbsCurve(), 0.01)[0]);
+            GaltaLioHost.AddSelected(doc, Square());
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_ReflowSrf {source} {target}", false);
+            RhinoApp.RunScript($"-_B_ReflowSrf {source} {target}", false);
+
+            // The corners (at u, v = 0.25 and 0.75) land where the target has them.
+            var box = Added<Brep>(doc, before).GetBoundingBox(true);
+            Near(Bent(0.25, 0.25), box.Min);
+            Near(Bent(0.75, 0.75), box.Max);
+        }
+
+        /// <summary>A planar square from 1,1 to 3,3.</summary>
+        static Brep Square() => Brep.CreatePlanarBreps(new Polyline(new[] { new Point3d(1, 1, 0), new Point3d(3, 1, 0), new Point3d(3, 3, 0), new Point3d(1, 3, 0), new Point3d(1, 1, 0) }).ToNurbsCurve(), 0.01)[0];
+
+        [Fact]
+        public void RemapObjectsLaysABrepOnTheTarget()
+        {
+            var doc = WithUvMeshes(out var source, out var target);
+            GaltaLioHost.AddSelected(doc, Square());
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=UVMap Smooth=No {source} {target}", false);
 
             var box = Added<Brep>(doc, before).GetBoundingBox(true);
-            Near(new Point3d(1, 1, 0), box.Min);
-            Near(new Point3d(3, 3, 0), box.Max);
+            Near(Bent(0.25, 0.25), box.Min);
+            Near(Bent(0.75, 0.75), box.Max);
         }
 
         [Fact]
@@ -133,7 +148,7 @@ namespace Tests
             var target = doc.Objects.Add(bump);
 
             // Invert makes the inside of the region the part that moves.
-            RhinoApp.RunScript($"_B_MeshProfileMatcher {region} {profile} AreaOfInfluence 0.5 Invert _Enter {target}", false);
+            RhinoApp.RunScript($"-_B_MeshProfileMatcher {region} {profile} AreaOfInfluence 0.5 Invert _Enter {target}", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
             Assert.Equal(before.Vertices.Count, mesh.Vertices.Count);
@@ -159,7 +174,7 @@ namespace Tests
             using (var bitmap = new System.Drawing.Bitmap(100, 50)) bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             Rhino.UI.HeadlessEto.Answers.Enqueue(png);
 
-            RhinoApp.RunScript("_B_DeformScan 15,2.5,0 10,0,0 10,0,0 20,0,0 30,0,0 20,5,0 20,7,0 _Enter", false);
+            RhinoApp.RunScript("-_B_DeformScan 15,2.5,0 10,0,0 10,0,0 20,0,0 30,0,0 20,5,0 20,7,0 _Enter", false);
 
             var scan = doc.Objects.Single();
             var mesh = (Mesh)scan.Geometry;
@@ -179,7 +194,7 @@ namespace Tests
             GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
             GaltaLioHost.AddSelected(doc, NurbsCurve.Create(false, 3, new[] { new Point3d(0, 5, 0), new Point3d(10 / 3.0, 5, 0), new Point3d(20 / 3.0, 5, 0), new Point3d(10, 5, 0) }));
 
-            RhinoApp.RunScript("_B_DeformCurves 5,2.5,0 0,0,0 0,0,0 10,0,0 10,0,0 5,5,0 5,8,0 _Enter", false);
+            RhinoApp.RunScript("-_B_DeformCurves 5,2.5,0 0,0,0 0,0,0 10,0,0 10,0,0 5,5,0 5,8,0 _Enter", false);
 
             var curves = doc.Objects.Skip(2).Select(o => (Curve)o.Geometry).ToList();
             Assert.Equal(2, curves.Count);
@@ -198,9 +213,9 @@ namespace Tests
             var line = GaltaLioHost.AddSelected(doc, new LineCurve(new Point3d(1, 2, 0), new Point3d(3, 2, 0)));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"_B_RemapObjects Strategy=Skinning Smooth=No SegmentLength=0.5 {source} {bentCopy}", false);
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=Skinning Smooth=No SegmentLength=0.5 {source} {bentCopy}", false);
             doc.Objects.Select(line);
-            RhinoApp.RunScript($"_B_RemapObjects Strategy=Skinning {source} {finer}", false);
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=Skinning {source} {finer}", false);
 
             var copies = doc.Objects.Skip(before).Select(o => (Curve)o.Geometry).ToList();
             Near(Bent(0.25, 0.5), copies[0].PointAtStart);
@@ -286,21 +301,40 @@ namespace Tests
         {
             ExceptionSafeCommand.LicenseInitialized = true;
             var doc = GaltaLioHost.NewDoc();
-            // Two separate pieces; the loop is the top row of the first, its first edge ending on the
-            // first piece's last vertex (6,6).
             var grid = Meshes.Grid(6);
-            grid.Append(Meshes.Grid(6, 8));
+            var id = doc.Objects.Add(grid);
+            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
+            // The edges of the row y = 3, picked as sub-objects.
+            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
+
+            var flowed = Added<Mesh>(doc, before);
+            Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
+            Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
+        }
+
+        [Fact]
+        public void FlowEdgeFlowsTheLoopPickedOnTheFirstOfTwoPieces()
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = GaltaLioHost.NewDoc();
+            var grid = Meshes.Grid(6);
+            grid.Append(Meshes.Grid(6, 10));
             var id = doc.Objects.Add(grid);
             var target = doc.Objects.Add(new LineCurve(new Point3d(0, 7, 0), new Point3d(6, 7, 0)));
+            // The top row of the first piece, its first edge ending on that piece's last vertex (6,6).
             var edges = string.Join(" ", Enumerable.Range(0, 6).Reverse().Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(42 + i, 43 + i)}"));
             int before = doc.Objects.Count;
 
             RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
 
             var flowed = Added<Mesh>(doc, before);
-            Near(new Point3d(3, 7, 0), flowed.Vertices[45]);
-            Near(new Point3d(6, 7, 0), flowed.Vertices[48]);
+            // Only the piece with the loop is added, its vertices in their order.
             Assert.Equal(49, flowed.Vertices.Count);
+            Near(new Point3d(0, 7, 0), flowed.Vertices[42]);
+            Near(new Point3d(6, 7, 0), flowed.Vertices[48]);
         }
     }
 }

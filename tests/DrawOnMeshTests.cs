@@ -126,7 +126,7 @@ namespace Tests
         CurveObject DrawOverTheTop(out Guid meshId)
         {
             meshId = doc.Objects.AddMesh(DrawOnMeshTests.Sphere());
-            RhinoApp.RunScript($"_B_DrawCrvOnMesh {meshId} -8,0,6 0,0,12 8,0,6 _Enter", false);
+            RhinoApp.RunScript($"-_B_DrawCrvOnMesh {meshId} -8,0,6 0,0,12 8,0,6 _Enter", false);
             // The new curve is left selected; the next command picks what its script names.
             doc.Objects.UnselectAll();
             return (CurveObject)doc.Objects.FindByObjectType(ObjectType.Curve).Single();
@@ -151,7 +151,7 @@ namespace Tests
             var obj = DrawOverTheTop(out Guid meshId);
             var before = DrawnOnMesh.Points(obj).ToList();
 
-            RhinoApp.RunScript($"_B_EditCrvOnMesh {obj.Id} 0,0,12 0,6,12 _Enter", false);
+            RhinoApp.RunScript($"-_B_EditCrvOnMesh {obj.Id} 0,0,12 0,6,12 _Enter", false);
 
             obj = (CurveObject)doc.Objects.FindId(obj.Id);
             var after = DrawnOnMesh.Points(obj);
@@ -169,20 +169,20 @@ namespace Tests
         public void EditCrvOnMeshInsertsAndRemovesPointsAndEscapeChangesNothing()
         {
             var obj = DrawOverTheTop(out _);
-            RhinoApp.RunScript($"_B_EditCrvOnMesh {obj.Id} Mode=Insert 5,0,9 _Enter", false);
+            RhinoApp.RunScript($"-_B_EditCrvOnMesh {obj.Id} Mode=Insert 5,0,9 _Enter", false);
             var points = DrawnOnMesh.Points(doc.Objects.FindId(obj.Id));
             Assert.Equal(4, points.Count);
             Assert.True(points[2].DistanceTo(new Point3d(5, 0, 9) / new Vector3d(5, 0, 9).Length * 10) < 0.1);
 
             // The edited curve is left selected, so the next edits take it without naming it.
-            RhinoApp.RunScript("_B_EditCrvOnMesh Mode=Remove 0,0,12 _Enter", false);
+            RhinoApp.RunScript("-_B_EditCrvOnMesh Mode=Remove 0,0,12 _Enter", false);
             points = DrawnOnMesh.Points(doc.Objects.FindId(obj.Id));
             Assert.Equal(3, points.Count);
             Assert.DoesNotContain(points, p => p.DistanceTo(new Point3d(0, 0, 10)) < 0.1);
 
             var curve = ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry;
-            RhinoApp.RunScript("_B_EditCrvOnMesh 8,0,6 _Cancel", false);
-            Assert.Same(curve, ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry);
+            RhinoApp.RunScript("-_B_EditCrvOnMesh 8,0,6 _Cancel", false);
+            Assert.Equal(curve.GetLength(), ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry.GetLength());
             Assert.Equal(3, DrawnOnMesh.Points(doc.Objects.FindId(obj.Id)).Count);
         }
 
@@ -193,7 +193,7 @@ namespace Tests
             var start = obj.CurveGeometry.PointAtStart;
             double length = obj.CurveGeometry.GetLength();
 
-            RhinoApp.RunScript($"_B_ContinueCrvOnMesh {obj.Id} 6,-8,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_ContinueCrvOnMesh {obj.Id} 6,-8,0 _Enter", false);
 
             var curve = ((CurveObject)doc.Objects.FindId(obj.Id)).CurveGeometry;
             Assert.True(curve.PointAtEnd.DistanceTo(new Point3d(6, -8, 0)) < 0.1);
@@ -207,7 +207,7 @@ namespace Tests
             var meshId = doc.Objects.AddMesh(DrawOnMeshTests.Sphere());
             var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
 
-            RhinoApp.RunScript($"_B_CopyOnMesh {boxId} World {meshId} 20,0,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_CopyOnMesh {boxId} World {meshId} 20,0,0 _Enter", false);
 
             var copy = doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != meshId && o.Id != boxId);
             var box = copy.Geometry.GetBoundingBox(true);
@@ -218,12 +218,28 @@ namespace Tests
         }
 
         [Fact]
+        public void DrawCrvOnMeshAndCopyOnMeshTakeASurfaceAsTheirSupport()
+        {
+            var srfId = doc.Objects.Add(Brep.CreateFromSurface(Surface.CreateExtrusion(new LineCurve(Point3d.Origin, new Point3d(4, 0, 0)), new Vector3d(0, 4, 0))));
+            RhinoApp.RunScript($"-_B_DrawCrvOnMesh {srfId} 1,1,0 2,3,0 3,1,0 _Enter", false);
+            var curve = ((CurveObject)doc.Objects.FindByObjectType(ObjectType.Curve).Single()).CurveGeometry;
+            Assert.True(curve.PointAtStart.DistanceTo(new Point3d(1, 1, 0)) < 0.01 && curve.PointAtEnd.DistanceTo(new Point3d(3, 1, 0)) < 0.01);
+            Assert.Equal(0, curve.GetBoundingBox(true).Diagonal.Z, 6);
+
+            doc.Objects.UnselectAll();
+            var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
+            RhinoApp.RunScript($"-_B_CopyOnMesh {boxId} World {srfId} 2,2,0 _Enter", false);
+            var copy = doc.Objects.FindByObjectType(ObjectType.Mesh).Single(o => o.Id != boxId);
+            Assert.Equal(new BoundingBox(1, 1, 0, 3, 3, 4), copy.Geometry.GetBoundingBox(true));
+        }
+
+        [Fact]
         public void ArrayOnMeshPlacesCopiesAlongACurveOnTheMesh()
         {
             var crv = DrawOverTheTop(out Guid meshId);
             var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -1, 0, 1, 1, 4), 1, 1, 1));
 
-            RhinoApp.RunScript($"_B_ArrayOnMesh {boxId} World Mode=ArrayNumber Value=3 {crv.Id} _Enter", false);
+            RhinoApp.RunScript($"-_B_ArrayOnMesh {boxId} World Mode=ArrayNumber Value=3 {crv.Id} _Enter", false);
 
             var copies = doc.Objects.FindByObjectType(ObjectType.Mesh).Where(o => o.Id != meshId && o.Id != boxId)
                 .Select(o => o.Geometry.GetBoundingBox(true).Center).ToList();
@@ -231,6 +247,23 @@ namespace Tests
             // Each box stands on the sphere, its centre 2 above the surface.
             Assert.All(copies, c => Assert.Equal(12, c.DistanceTo(Point3d.Origin), 1));
             Assert.True(copies[1].DistanceTo(new Point3d(0, 0, 12)) < 0.2);
+        }
+
+        [Fact]
+        public void JobsThatAddCopiesLeaveTheirSourcesAsTheyWere()
+        {
+            // The array turned by 90 degrees and the snap with Copy=Yes edit the geometry the document hands them, then add it.
+            var crv = DrawOverTheTop(out Guid meshId);
+            var boxId = doc.Objects.AddMesh(Mesh.CreateFromBox(new BoundingBox(-1, -2, 0, 1, 2, 4), 1, 1, 1));
+            var gridId = doc.Objects.AddMesh(Meshes.Grid(4));
+            var lineId = doc.Objects.AddLine(new Point3d(0, 2.3, 0), new Point3d(4, 2.3, 0));
+
+            RhinoApp.RunScript($"-_B_ArrayOnMesh {boxId} World Mode=ArrayNumber Value=3 {crv.Id} 90", false);
+            RhinoApp.RunScript($"-_B_SnapVertices SnapDistance=1 Copy=Yes {gridId} {lineId}", false);
+
+            Assert.Equal(new BoundingBox(-1, -2, 0, 1, 2, 4), doc.Objects.FindId(boxId).Geometry.GetBoundingBox(true));
+            Assert.Equal(5, ((Mesh)doc.Objects.FindId(gridId).Geometry).Vertices.Count(v => v.Y == 2));
+            Assert.Equal(9, doc.Objects.Count);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Tests
         /// <summary>Places radius-1 eyelets at the given points with B_LacesConstraints; returns their curve ids in pick order.</summary>
         static Guid[] PlaceEyelets(RhinoDoc doc, Guid meshId, params string[] points)
         {
-            RhinoApp.RunScript($"_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 {string.Join(" ", points)} _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 {string.Join(" ", points)} _Enter", false);
             return LacesManager.AcquireFromDoc(doc).Current.LacesConstraints.Select(c => c.ObjectId).Reverse().ToArray();
         }
 
@@ -48,6 +48,19 @@ namespace Tests
             return read;
         }
 
+        [Fact]
+        public void ConstraintsPlacesACurvedTunnelAsAPipeAroundItsArc()
+        {
+            var doc = NewDocWithSupport(out var meshId);
+
+            RhinoApp.RunScript($"-_B_LacesConstraints {meshId} _Enter Type CurvedTunnel Radius 1 10,10,0 15,10,0 10,15,0 _Enter", false);
+
+            var tunnel = LacesManager.AcquireFromDoc(doc).Current.LacesConstraints.OfType<LacesTunnel>().Single();
+            // An arc of radius 5 (4 to the start point, plus the tube's radius) round 10,10, lifted 1.5 off the mesh, in a tube of radius 1.
+            var box = Assert.IsType<Brep>(doc.Objects.FindId(tunnel.ObjectId).Geometry).GetBoundingBox(true);
+            Assert.True(box.Min.EpsilonEquals(new Point3d(10, 10, 0.5), 0.01) && box.Max.EpsilonEquals(new Point3d(16, 16, 2.5), 0.01), box.ToString());
+        }
+
         static Mesh[] LaceMeshes(RhinoDoc doc, Guid but) => doc.Objects.OfType<MeshObject>().Where(o => o.Id != but).Select(o => o.MeshGeometry).ToArray();
 
         [Fact]
@@ -55,7 +68,7 @@ namespace Tests
         {
             var doc = NewDocWithSupport(out var meshId);
 
-            RhinoApp.RunScript($"_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 5,5,0 Type Tunnel 10,5,0 15,5,0 _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesConstraints {meshId} _Enter Type Eyelet Radius 1 5,5,0 Type Tunnel 10,5,0 15,5,0 _Enter", false);
 
             var manager = LacesManager.AcquireFromDoc(doc);
             var eyelet = manager.Current.LacesConstraints.OfType<LacesEyelet>().Single();
@@ -85,9 +98,9 @@ namespace Tests
             var eyelets = PlaceEyelets(doc, meshId, "5,5,0", "15,5,0");
 
             // A schema left with Cancel builds nothing; one ended with Enter builds the piece.
-            RhinoApp.RunScript($"_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside _Cancel", false);
+            RhinoApp.RunScript($"-_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside _Cancel", false);
             Assert.Empty(LaceMeshes(doc, meshId));
-            RhinoApp.RunScript($"_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesCreate Profile Round Width 1 _Enter {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
 
             var piece = LaceMeshes(doc, meshId).Single();
             var box = piece.GetBoundingBox(true);
@@ -114,9 +127,19 @@ namespace Tests
             HeadlessEto.WindowShown -= closeDialog;
             Assert.Equal(1, dialogs);   // the double click ran B_LacesOnSchema, whose laces dialog was cancelled
 
-            Action<Window> pressOk = w => ((LacesCreateDialog)w).DefaultButton.PerformClick();
+            int extremities = 0;                                        // None, Open, Inside, Tied
+            Action<Window> pressOk = w =>
+            {
+                w.Children.OfType<DropDown>().Single(d => d.Items.Any(i => i.Text == "Open")).SelectedIndex = extremities;
+                ((LacesCreateDialog)w).DefaultButton.PerformClick();
+            };
             HeadlessEto.WindowShown += pressOk;
-            RhinoApp.RunScript($"_B_LacesOnSchema {meshId} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter", false);
+            string Schema(Guid support) => $"-_B_LacesOnSchema {support} _Enter Subdivisions 1 EyeletsRadius 0.5 4,4,0 4,16,0 16,16,0 16,4,0 _Enter";
+            RhinoApp.RunScript(Schema(meshId), false);
+            // The same schema with open extremities, as chosen in the dialog.
+            var openDoc = NewDocWithSupport(out var openMeshId);
+            extremities = 1;
+            RhinoApp.RunScript(Schema(openMeshId), false);
             HeadlessEto.WindowShown -= pressOk;
 
             // Four corners and one eyelet halfway along each side, baked with the lace pieces.
@@ -128,6 +151,10 @@ namespace Tests
             Assert.Equal(5, pieces.Length);
             // Lightning runs down each side once; criss-cross pieces would all cross from side to side.
             Assert.Equal(2, pieces.Count(p => p.GetBoundingBox(true).Diagonal.X < 2));
+            // Open extremities: the lace's outside end hangs loose from its eyelet, with its aglet.
+            var open = LaceMeshes(openDoc, openMeshId);
+            Assert.Equal(5 + 2, open.Length);
+            Assert.Equal(2, open.Count(p => p.GetBoundingBox(true).Min.Z < -10));
         }
 
         [Fact]
@@ -140,7 +167,7 @@ namespace Tests
                 doc.Objects.AddPoint(new Point3d(5, 0, 0), new ObjectAttributes { Name = "ROT=90" }),
                 doc.Objects.AddPoint(new Point3d(10, 0, 0)) };
 
-            RhinoApp.RunScript($"_B_LacesPieceBuilder {string.Join(" ", ids)} _Enter", false);
+            RhinoApp.RunScript($"-_B_LacesPieceBuilder {string.Join(" ", ids)} _Enter", false);
 
             // The flat 4 x 1 section turns on its side halfway along the line.
             var box = doc.Objects.OfType<MeshObject>().Single().MeshGeometry.GetBoundingBox(true);
@@ -156,8 +183,8 @@ namespace Tests
             var doc = NewDocWithSupport(out var meshId);
             var eyelets = PlaceEyelets(doc, meshId, "5,5,0", "15,5,0");
 
-            RhinoApp.RunScript("_B_ActionCreate Kind Laces", false);
-            RhinoApp.RunScript($"_B_ActionEdit Index 0 {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
+            RhinoApp.RunScript("-_B_ActionCreate Kind Laces", false);
+            RhinoApp.RunScript($"-_B_ActionEdit Index 0 {meshId} _Enter {eyelets[0]} Position Outside {eyelets[1]} Position Inside _Enter", false);
 
             var box = LaceMeshes(doc, meshId).Single().GetBoundingBox(true);
             Assert.InRange(box.Min.X, 4, 6);

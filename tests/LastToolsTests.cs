@@ -73,6 +73,17 @@ namespace Tests
         }
 
         [Fact]
+        public void GradeGeometryWithNoCompanionGradesTheLastAlone()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            var last = doc.Objects.Add(Last());
+
+            Run($"-_B_GradeGeometry {last} _Enter 20 280 250");
+
+            Assert.Equal(280, Length(doc.Objects.Single(o => o.Attributes.Name == "graded").Geometry), 3);
+        }
+
+        [Fact]
         public void GradeMultipleGradesEverySizeOfTheRunOntoItsOwnChildLayer()
         {
             var doc = GaltaLioHost.NewDoc();
@@ -107,7 +118,7 @@ namespace Tests
             steppers[1].Value = steppers[0].Value + 2;
             HeadlessEto.ElapseTimers();
 
-            Run($"_B_ActionEdit Index 0 {sole} _Enter");
+            Run($"-_B_ActionEdit Index 0 {sole} _Enter");
 
             var graded = doc.Objects.Single(o => o.Id != last && o.Id != sole).Geometry;
             Assert.Equal(260 + 2 * 25.4 / 3, Length(graded), 2);   // two English sizes: two barleycorns
@@ -124,8 +135,8 @@ namespace Tests
             target.Scale(1.1);
             var tgt = doc.Objects.Add(target);
 
-            Run($"_B_ActionCreate Kind GradeTexture {src} 0,0,0");
-            Run($"_B_ActionEdit Index 0 {tgt} _Enter");
+            Run($"-_B_ActionCreate Kind GradeTexture {src} 0,0,0");
+            Run($"-_B_ActionEdit Index 0 {tgt} _Enter");
 
             // No UV info on either mesh: one UV unit spans the default 300 canvas from the snap point.
             var graded = (Mesh)doc.Objects.Single(o => o.Id != src && o.Id != tgt).Geometry;
@@ -145,7 +156,7 @@ namespace Tests
             var dst = doc.Objects.Add(new Circle(Plane.WorldXY, 60).ToNurbsCurve());
             var crv = doc.Objects.Add(new LineCurve(new Point3d(-25, 0, 0), new Point3d(25, 0, 0)));
 
-            Run($"_B_ChangeLast {crv} _Enter {src} {dst}");
+            Run($"-_B_ChangeLast {crv} _Enter {src} {dst}");
 
             // The outline grows by a fifth all round, and the curve inside it with it (replaced, not copied).
             Assert.Equal(3, doc.Objects.Count);
@@ -165,19 +176,19 @@ namespace Tests
             copy.Translate(5, 10, 3);
             var moving = doc.Objects.Add(copy);
 
-            Run($"_B_Align3D {moving} {target}");
+            Run($"-_B_Align3D {moving} {target}");
 
             var aligned = (Mesh)doc.Objects.FindId(moving).Geometry;
             Assert.All(Enumerable.Range(0, aligned.Vertices.Count), i => Assert.True(aligned.Vertices[i].DistanceTo(original.Vertices[i]) < 0.01));
         }
 
         [Fact]
-        public void FlattenLastStopsAtRhinosKernelStepAndRefusesALastOutOfPosition()
+        public void FlattenLastCutsTheLastIntoItsPiecesAndRefusesALastOutOfPosition()
         {
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
-            var bottom = new Circle(new Plane(new Point3d(0, 130, 8), Vector3d.ZAxis), 1).ToNurbsCurve();
-            bottom.Transform(Transform.Scale(new Plane(new Point3d(0, 130, 8), Vector3d.ZAxis), 30, 100, 1));
+            var bottom = new Circle(new Plane(new Point3d(0, 130, -10), Vector3d.ZAxis), 1).ToNurbsCurve();
+            bottom.Transform(Transform.Scale(new Plane(new Point3d(0, 130, -10), Vector3d.ZAxis), 30, 100, 1));
             var ids = new[] { doc.Objects.Add(bottom), doc.Objects.Add(new LineCurve(new Point3d(0, 60, 0), new Point3d(0, 260, 0))), doc.Objects.Add(new LineCurve(new Point3d(5, 0, 0), new Point3d(-5, 100, 0))) };
             // The user picks the bottom curve and the two centre lines, previews and bakes.
             Action<Window> user = w =>
@@ -190,9 +201,10 @@ namespace Tests
 
             var text = Run($"-_B_FlattenLast {last} {string.Join(" ", ids)}", user);
 
-            // The sole band is a loft meshed and split off (kernel work, which the stand-in fails): nothing is baked.
-            Assert.Contains("Failed to create bottom splitting geometry", text);
-            Assert.Equal(4, doc.Objects.Count);
+            // The sole band is lofted, meshed and split off, and the upper split in two; the pieces are flattened.
+            Assert.DoesNotContain("Failed", text);
+            Assert.DoesNotContain("Cannot split the upper", text);
+            Assert.Contains("Flattening...", text);
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
             int shown = 0;
@@ -207,7 +219,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
-            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(0, 130, 8), Vector3d.ZAxis), 30).ToNurbsCurve()),
+            var curves = string.Join(" ", new[] { doc.Objects.Add(new Circle(new Plane(new Point3d(0, 130, -10), Vector3d.ZAxis), 30).ToNurbsCurve()),
                 doc.Objects.Add(new LineCurve(new Point3d(0, 60, 0), new Point3d(0, 260, 0))), doc.Objects.Add(new LineCurve(new Point3d(5, 0, 0), new Point3d(-5, 100, 0))) });
             int listed = 0;
             Action<Window> user = w =>
@@ -221,24 +233,26 @@ namespace Tests
 
             var text = Run($"-_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
 
-            // The turned last is refused; the other two are flattened in turn, each stopping at the kernel step.
+            // The turned last is refused; the other two are cut into their pieces and flattened in turn.
             Assert.Equal(2, listed);
             Assert.Contains(GradingUtils.WrongInputString, text);
-            Assert.Equal(2, Count(text, "Failed to create bottom splitting geometry"));
-            Assert.Equal(new[] { "Could not flatten Last 1", "Could not flatten Last 2" }, text.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("Could not flatten")));
-            Assert.Equal(5, doc.Objects.Count);
+            Assert.Equal(2, Count(text, "Flattening..."));
+            Assert.DoesNotContain("Failed", text);
             Assert.Equal(-10, BatchLastFlattenerCmd.Instance.Settings.GetInteger("lastflat.height", 0));
         }
 
         [Fact]
-        public void FlattenLastOldStopsWhenRhinosQuadRemeshFails()
+        public void FlattenLastOldRemeshesCutsAndBakesFlatOutlines()
         {
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last(16, 12));
-            var cut = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 80), new Point3d(260, 0, 80)));
+            var cut = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 80), new Point3d(0, 260, 80)));
 
-            Assert.Contains("Could not remesh the input mesh", Run($"_B_FlattenLastOLD {last} {cut} _Enter"));
-            Assert.Equal(2, doc.Objects.Count);
+            Run($"-_B_FlattenLastOLD {last} {cut} _Enter");
+
+            var outlines = doc.Objects.Where(o => o.Id != last && o.Id != cut).Select(o => (Curve)o.Geometry).ToList();
+            Assert.NotEmpty(outlines);
+            Assert.All(outlines, c => Assert.True(c.IsClosed && c.GetBoundingBox(true).Diagonal.Z == 0));
         }
 
         /// <summary>B_FlattenLastOLD's steps after Rhino's quad remesh (which the stand-in fails), on a mesh as the remesh would give it.</summary>

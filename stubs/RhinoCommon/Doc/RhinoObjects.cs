@@ -45,7 +45,8 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; }
         public uint RuntimeSerialNumber { get; private set; }
         public RhinoDoc Document => m_doc;
-        public GeometryBase Geometry => m_geometry;
+        /// <summary>A copy, as in Rhino: an edit reaches the document only through Replace.</summary>
+        public GeometryBase Geometry => m_geometry?.Duplicate();
         public ObjectAttributes Attributes { get => m_attributes; set => m_attributes = value?.Duplicate() ?? new ObjectAttributes(); }
         public virtual ObjectType ObjectType => m_geometry?.ObjectType ?? ObjectType.None;
         public string Name { get => m_attributes.Name; set => m_attributes.Name = value; }
@@ -86,7 +87,7 @@ namespace Rhino.DocObjects
 
         public GeometryBase DuplicateGeometry() => m_geometry?.Duplicate();
 
-        /// <summary>Writes edits made to Attributes (and Geometry) back to the document.</summary>
+        /// <summary>Writes edits made to Attributes back to the document.</summary>
         public bool CommitChanges()
         {
             if (m_doc == null || m_deleted) return false;
@@ -158,8 +159,9 @@ namespace Rhino.DocObjects
 
         // materials and meshes
         public virtual int MeshCount(MeshType meshType, MeshingParameters parameters) => GetMeshes(meshType).Length;
-        public virtual Mesh[] GetMeshes(MeshType meshType) => new Mesh[0];
-        public virtual bool IsMeshable(MeshType meshType) => false;
+        /// <summary>Brep, surface and extrusion objects give the stand-in's brep meshes (default parameters, new each call) as render meshes.</summary>
+        public virtual Mesh[] GetMeshes(MeshType meshType) => meshType == MeshType.Render && (m_geometry as Brep ?? (m_geometry as Surface)?.ToBrep()) is Brep b ? Mesh.CreateFromBrep(b, MeshingParameters.Default) ?? new Mesh[0] : new Mesh[0];
+        public virtual bool IsMeshable(MeshType meshType) => m_geometry is Brep || m_geometry is Surface;
         public Material GetMaterial(bool frontMaterial)
         {
             if (m_doc == null) return Material.DefaultMaterial;
@@ -216,24 +218,24 @@ namespace Rhino.DocObjects
 
     public partial class MeshObject
     {
-        public Mesh MeshGeometry => m_geometry as Mesh;
+        public Mesh MeshGeometry => Geometry as Mesh;
         public override Mesh[] GetMeshes(MeshType meshType) => MeshGeometry == null ? new Mesh[0] : new[] { MeshGeometry };
         public override bool IsMeshable(MeshType meshType) => true;
     }
-    public partial class CurveObject { public Curve CurveGeometry => m_geometry as Curve; }
+    public partial class CurveObject { public Curve CurveGeometry => Geometry as Curve; }
     public partial class BrepObject
     {
-        public Brep BrepGeometry => m_geometry as Brep;
+        public Brep BrepGeometry => Geometry as Brep;
         public override ObjectType ObjectType => m_geometry is Surface && !(m_geometry is Brep) ? ObjectType.Surface : ObjectType.Brep;
     }
-    public partial class PointObject { public Rhino.Geometry.Point PointGeometry => m_geometry as Rhino.Geometry.Point; }
-    public class PointCloudObject : RhinoObject { public PointCloud PointCloudGeometry => m_geometry as PointCloud; }
-    public class SubDObject : RhinoObject { public SubD SubDGeometry => m_geometry as SubD; }
-    public class ExtrusionObject : RhinoObject { public Extrusion ExtrusionGeometry => m_geometry as Extrusion; }
-    public class AnnotationObjectBase : RhinoObject { public AnnotationBase AnnotationGeometry => m_geometry as AnnotationBase; }
-    public class TextObject : AnnotationObjectBase { public TextEntity TextGeometry => m_geometry as TextEntity; }
+    public partial class PointObject { public Rhino.Geometry.Point PointGeometry => Geometry as Rhino.Geometry.Point; }
+    public class PointCloudObject : RhinoObject { public PointCloud PointCloudGeometry => Geometry as PointCloud; }
+    public class SubDObject : RhinoObject { public SubD SubDGeometry => Geometry as SubD; }
+    public class ExtrusionObject : RhinoObject { public Extrusion ExtrusionGeometry => Geometry as Extrusion; }
+    public class AnnotationObjectBase : RhinoObject { public AnnotationBase AnnotationGeometry => Geometry as AnnotationBase; }
+    public class TextObject : AnnotationObjectBase { public TextEntity TextGeometry => Geometry as TextEntity; }
     public class TextDotObject : RhinoObject { }
-    public class InstanceObject : RhinoObject { public InstanceReferenceGeometry InstanceGeometry => m_geometry as InstanceReferenceGeometry; }
+    public class InstanceObject : RhinoObject { public InstanceReferenceGeometry InstanceGeometry => Geometry as InstanceReferenceGeometry; }
 
     /// <summary>A grip of an object whose grips are on: moving it changes the owner on GripUpdate.</summary>
     public partial class GripObject
@@ -243,12 +245,13 @@ namespace Rhino.DocObjects
         Point3d m_current;
         public int Index { get; internal set; }
         public Point3d OriginalLocation => m_original;
-        public Point3d CurrentLocation { get => m_current; set => m_current = value; }
+        /// <summary>The grip's geometry is a point at its current location.</summary>
+        public Point3d CurrentLocation { get => m_current; set { m_current = value; m_geometry = new Rhino.Geometry.Point(value); } }
         public bool Moved => m_current != m_original;
-        public void Move(Transform xform) => m_current = xform * m_current;
-        public void Move(Vector3d delta) => m_current += delta;
-        public void Move(Point3d newLocation) => m_current = newLocation;
-        public void UndoMove() => m_current = m_original;
+        public void Move(Transform xform) => CurrentLocation = xform * m_current;
+        public void Move(Vector3d delta) => CurrentLocation = m_current + delta;
+        public void Move(Point3d newLocation) => CurrentLocation = newLocation;
+        public void UndoMove() => CurrentLocation = m_original;
         public RhinoObject OwnerObject => m_owner;
         public Guid OwnerId => m_owner?.Id ?? Guid.Empty;
         public override ObjectType ObjectType => ObjectType.Grip;
@@ -259,7 +262,7 @@ namespace Rhino.DocObjects
             var pts = GripPoints(owner.Geometry);
             var grips = new GripObject[pts.Count];
             for (int i = 0; i < grips.Length; i++)
-                grips[i] = new GripObject { m_owner = owner, m_original = pts[i], m_current = pts[i], Index = i, m_doc = owner.Document, Id = Guid.NewGuid(), m_geometry = new Rhino.Geometry.Point(pts[i]) };
+                grips[i] = new GripObject { m_owner = owner, m_original = pts[i], CurrentLocation = pts[i], Index = i, m_doc = owner.Document, Id = Guid.NewGuid() };
             return grips;
         }
         static List<Point3d> GripPoints(GeometryBase g)
