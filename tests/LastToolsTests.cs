@@ -246,47 +246,19 @@ namespace Tests
         {
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last(16, 12));
-            var cut = doc.Objects.Add(new LineCurve(new Point3d(0, 0, 80), new Point3d(0, 260, 80)));
+            // A closed cut right round the middle of the last.
+            var girth = new Plane(new Point3d(0, 130, 40), Vector3d.XAxis, Vector3d.ZAxis);
+            var ring = new Circle(girth, 1).ToNurbsCurve();
+            ring.Transform(Transform.Scale(girth, 50, 40, 1));
+            var cut = doc.Objects.Add(ring);
 
-            Run($"-_B_FlattenLastOLD {last} {cut} _Enter");
+            Run($"-_B_FlattenLastOLD {last} RemeshEdgeLength=5 {cut} _Enter");
 
+            // The two halves, each flat and turned so that its longer side runs along X.
             var outlines = doc.Objects.Where(o => o.Id != last && o.Id != cut).Select(o => (Curve)o.Geometry).ToList();
-            Assert.NotEmpty(outlines);
+            Assert.Equal(2, outlines.Count);
             Assert.All(outlines, c => Assert.True(c.IsClosed && c.GetBoundingBox(true).Diagonal.Z == 0));
-        }
-
-        /// <summary>B_FlattenLastOLD's steps after Rhino's quad remesh (which the stand-in fails), on a mesh as the remesh would give it.</summary>
-        static object FlattenLastOldStep(string step, params object[] args) =>
-            typeof(FlattenLastCmd).GetMethod(step, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(new FlattenLastCmd(), args);
-
-        [Fact]
-        public void FlattenLastOldCutsAlongAClosedCurveAndBakesEachPieceLyingAlongX()
-        {
-            // A tube of 96 quads round, rings 5 apart; the closed cut runs through its middle ring.
-            var tube = new Mesh();
-            for (int k = 0; k < 5; k++)
-                for (int j = 0; j < 96; j++)
-                    tube.Vertices.Add(20 * Math.Cos(j * Math.PI / 48), 20 * Math.Sin(j * Math.PI / 48), 5 * k);
-            for (int k = 0; k < 4; k++)
-                for (int j = 0; j < 96; j++)
-                    tube.Faces.AddFace(96 * k + j, 96 * k + (j + 1) % 96, 96 * (k + 1) + (j + 1) % 96, 96 * (k + 1) + j);
-            var ring = new Circle(new Plane(new Point3d(0, 0, 10), Vector3d.ZAxis), 20).ToNurbsCurve();
-
-            var cut = (Mesh)FlattenLastOldStep("CutMeshAlongCurves", tube, new System.Collections.Generic.List<Curve> { ring }, 1.1);
-            Assert.Equal(2, cut.ExplodeAtUnweldedEdges().Length);
-
-            // A 200 x 20 strip whose unwrap came out turned by -30 degrees bakes as its outline along X.
-            var doc = GaltaLioHost.NewDoc();
-            var strip = Meshes.Grid(20);
-            strip.Transform(Transform.Scale(Plane.WorldXY, 10, 10, 1));
-            strip.Faces.DeleteFaces(Enumerable.Range(40, 360));
-            strip.Compact();
-            var turn = Transform.Rotation(-Math.PI / 6, Point3d.Origin);
-            foreach (var v in strip.Vertices) { var p = turn * (Point3d)v; strip.TextureCoordinates.Add(p.X, p.Y); }
-            FlattenLastOldStep("BakeUnwrappedMesh", doc, strip, true);
-            var box = doc.Objects.Single().Geometry.GetBoundingBox(true);
-            Assert.Equal(200, box.Max.X - box.Min.X, 1);
-            Assert.Equal(20, box.Max.Y - box.Min.Y, 1);
+            Assert.All(outlines, c => Assert.True(c.GetBoundingBox(true).Diagonal.X > c.GetBoundingBox(true).Diagonal.Y + 10));
         }
     }
 }
