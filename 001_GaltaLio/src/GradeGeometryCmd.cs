@@ -68,6 +68,9 @@ namespace GaltaLio
 
             List<SizeItem> targetSizes;
 
+            // A macro run's answer is not kept for the next run.
+            m_acceptGrading = null;
+
             // Create and reside custom conduit
             using (var conduit = new CustomDisplayConduit(doc))
             {

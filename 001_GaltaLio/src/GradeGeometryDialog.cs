@@ -91,7 +91,8 @@ namespace GaltaLio
       });
       Point3d center = default;
       Curve[] curves = default;
-      m_ui.CurrBallLenUpDown.Value = GradingUtils.GetPerimeter(m_last, m_data, out center, out curves);
+      m_ui.CurrBallLenUpDown.Value = m_data.OriginPerimeter = GradingUtils.GetPerimeter(m_last, m_data, out center, out curves);
+      OnSizeChanged();
     }
     protected override void OnKeyDown(KeyEventArgs e)
     {
