@@ -261,14 +261,14 @@ namespace GaltaLio
         }
 
         /// <summary>
-        /// Sizes are read from the steppers rather than the fields so the new value is used even
-        /// from the style change path. Target length and ball are rounded to two decimals; if the
-        /// measures are invalid, the previous targets are kept.
+        /// Sizes are read from the fields, which the steppers and the style change both set. Target
+        /// length and ball are rounded to two decimals; if the measures are invalid, the previous
+        /// targets are kept.
         /// </summary>
         private void OnSizeChanged(RhinoDoc doc, GradingUI ui)
         {
-            var current = ui.CurrentSizeUpDown.Value;
-            var target = ui.TargetSizeUpDown.Value;
+            var current = m_currentSize;
+            var target = m_targetSize;
             var res = GetTargetMeasures(m_style, current, target, m_gradingData.OriginLength, m_gradingData.OriginPerimeter);
             if (res.IsValid)
             {
