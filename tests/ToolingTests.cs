@@ -137,23 +137,17 @@ namespace Tests
         public void BlueprintNodeTurnsTheSectionLinesWithALastLyingAlongXWhoseFrontIsWider()
         {
             // 250 long along X, 60 high, 40 wide at the back and 80 at the front: the drawer turns it a quarter and then half a turn.
-            List<GeometryBase> Last()
-            {
-                var last = Mesh.CreateFromBox(new BoundingBox(0, -40, 0, 250, 40, 60), 4, 2, 2);
-                for (int i = 0; i < last.Vertices.Count; i++)
-                    last.Vertices.SetVertex(i, last.Vertices[i].X, last.Vertices[i].Y * (0.5 + last.Vertices[i].X / 500), last.Vertices[i].Z);
-                return new List<GeometryBase> { last };
-            }
+            var last = Mesh.CreateFromBox(new BoundingBox(0, -40, 0, 250, 40, 60), 4, 2, 2);
+            for (int i = 0; i < last.Vertices.Count; i++)
+                last.Vertices.SetVertex(i, last.Vertices[i].X, last.Vertices[i].Y * (0.5 + last.Vertices[i].X / 500), last.Vertices[i].Z);
             var cross = new LineCurve(new Point3d(100, -60, 30), new Point3d(100, 60, 30));
             var along = new LineCurve(new Point3d(-20, 0, 30), new Point3d(270, 0, 30));
 
-            var section = new LorneVia.BlueprintNode().Solve(Last(), true, false, false, true, false, false, new List<Curve> { cross }, null, null, null, "A1").Out();
-            var longitudinal = new LorneVia.BlueprintNode().Solve(Last(), true, false, false, true, false, false, null, new List<Curve> { along }, null, null, "A1").Out();
+            var output = new LorneVia.BlueprintNode().Solve(new List<GeometryBase> { last }, true, false, false, true, false, false, new List<Curve> { cross }, new List<Curve> { along }, null, null, "A1").Out();
 
-            // The cross line still cuts the last 100 from its back: 56 wide there.
-            Assert.Single(section.OfType<PolylineCurve>(), c => c.IsClosed && c.GetBoundingBox(true).Diagonal.EpsilonEquals(new Vector3d(56, 60, 0), 1e-9));
-            // The longitudinal line is drawn on the top view, along it.
-            Assert.Single(longitudinal.OfType<PolylineCurve>(), c => Math.Abs(c.GetLength() - 290) < 1e-6 && Math.Abs(c.PointAtEnd.Y - c.PointAtStart.Y - 290) < 1e-6);
+            // The cross line still cuts the last 100 from its back, 56 wide there; the longitudinal line is drawn along the top view.
+            Assert.Single(output.OfType<PolylineCurve>(), c => c.IsClosed && c.GetBoundingBox(true).Diagonal.EpsilonEquals(new Vector3d(56, 60, 0), 1e-9));
+            Assert.Single(output.OfType<PolylineCurve>(), c => Math.Abs(c.GetLength() - 290) < 1e-6 && Math.Abs(c.PointAtEnd.Y - c.PointAtStart.Y - 290) < 1e-6);
         }
 
         [Fact]
