@@ -228,6 +228,27 @@ namespace Tests
             Near(new Point3d(3, 2, 0), copies[1].PointAtEnd);
         }
 
+        [Theory]
+        [InlineData("DoNothing", 9, 0)]
+        [InlineData("Copy", 9, 1)]
+        [InlineData("ApplyBeforeRemap", 25, 0)]
+        [InlineData("ApplyAfterRemap", 25, 0)]
+        public void RemapObjectsKeepsTheModifiersOnlyWhenTheyAreCopied(string modifiers, int vertices, int modifierCount)
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = WithUvMeshes(out var source, out var target);
+            var patch = GaltaLioHost.AddSelected(doc, Meshes.Grid(2, 1));
+            Stacks.Add<SubdivisionSurfaceMod>(patch, Modifier.Kind.SubdivisionSurf).Subdivision = 1;
+            int before = doc.Objects.Count;
+
+            RhinoApp.RunScript($"-_B_RemapObjects Strategy=UVMap Modifiers={modifiers} {source} {target}", false);
+
+            // A modifier applied before or after the remap is in the copy's geometry, not in a stack on it.
+            var copy = doc.Objects.Skip(before).Single();
+            Assert.Equal(vertices, ((Mesh)copy.Geometry).Vertices.Count);
+            Assert.Equal(modifierCount, ModifierStack.Get(copy)?.Modifiers.Count ?? 0);
+        }
+
         [Fact]
         public void LaplacianNodeMovesThePickedVertexOfAnUnweldedMesh()
         {
@@ -250,27 +271,34 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var id = doc.Objects.Add(Meshes.Grid(10));
 
-            // A 1-ring handle and 2 free rings; pick the vertex 5,5 and drag the gumball to 5,5,3; Enter ends.
-            RhinoApp.RunScript($"-_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,3 _Enter", false);
+            // A 1-ring handle and 2 free rings; pick the vertex 5,5, drag the gumball to 5,5,2, then
+            // 1 up from there; Enter ends. The second drag starts from the shape the first one left.
+            RhinoApp.RunScript($"-_B_MeshLaplacianDeformer HandleSize=1 UnconstrainedSize=2 {id} 5,5,0 5,5,2 5,5,3 _Enter", false);
 
             var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
             Near(new Point3d(5, 5, 3), mesh.Vertices[60]);
             Near(new Point3d(0, 0, 0), mesh.Vertices[0]);
         }
 
-        [Fact]
-        public void ProfileDeformerMovesTheProfileAndTheMeshAlongIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProfileDeformerMovesTheProfileAndTheMeshAlongIt(bool alongX)
         {
             ExceptionSafeCommand.LicenseInitialized = true;
             var doc = GaltaLioHost.NewDoc();
             var id = doc.Objects.Add(Meshes.Grid(10));
-            var profile = doc.Objects.Add(new PolylineCurve(new[] { new Point3d(5, 0, 0), new Point3d(5, 5, 0), new Point3d(5, 10, 0) }));
+            Point3d At(double along) => alongX ? new Point3d(along, 5, 0) : new Point3d(5, along, 0);
+            var profile = doc.Objects.Add(new PolylineCurve(new[] { At(0), At(5), At(10) }));
 
-            // No region (Enter), the profile, default options (Enter), edit point 5,5 dragged to 5,5,2, Enter ends.
-            RhinoApp.RunScript($"-_B_MeshProfileDeformer {id} _Enter {profile} _Enter 5,5,0 5,5,2 _Enter", false);
+            // No region (Enter), the profile, an area of influence of 2, edit point 5,5 dragged to 5,5,2, Enter ends.
+            RhinoApp.RunScript($"-_B_MeshProfileDeformer {id} _Enter {profile} AreaOfInfluence 2 _Enter 5,5,0 5,5,2 _Enter", false);
 
             Near(new Point3d(5, 5, 2), GaltaLioHost.Geometry<Curve>(doc, profile).PointAt(1));
-            Assert.True(GaltaLioHost.Geometry<Mesh>(doc, id).Vertices[60].Z > 1);
+            var mesh = GaltaLioHost.Geometry<Mesh>(doc, id);
+            Assert.True(mesh.Vertices[60].Z > 1);
+            // The rows beside the profile keep their distance from it.
+            Assert.Equal(4, alongX ? mesh.Vertices[49].Y : mesh.Vertices[59].X, 3);
         }
 
         [Fact]
@@ -300,16 +328,18 @@ namespace Tests
             var grid = Meshes.Grid(6);
             grid.Append(Meshes.Grid(6, 10));
             var id = doc.Objects.Add(grid);
-            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
-            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
+            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 7, 0), new Point3d(6, 7, 0)));
+            // The top row of the first piece, its first edge ending on that piece's last vertex (6,6).
+            var edges = string.Join(" ", Enumerable.Range(0, 6).Reverse().Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(42 + i, 43 + i)}"));
             int before = doc.Objects.Count;
 
             RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
 
             var flowed = Added<Mesh>(doc, before);
             // Only the piece with the loop is added, its vertices in their order.
-            Near(new Point3d(0, 4, 0), flowed.Vertices[21]);
-            Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
+            Assert.Equal(49, flowed.Vertices.Count);
+            Near(new Point3d(0, 7, 0), flowed.Vertices[42]);
+            Near(new Point3d(6, 7, 0), flowed.Vertices[48]);
         }
     }
 }
