@@ -456,32 +456,24 @@ namespace Rhino.Geometry
             return order.Select(SubMesh).ToArray();
         }
 
-        public Mesh[] Split(Plane plane)
-        {
-            var pieces = new List<Mesh>();
-            foreach (var side in MeshBuild.SplitByPlane(this, plane)) if (side.F.Count > 0) pieces.AddRange(side.SplitDisjointPieces());
-            return pieces.Count > 0 ? pieces.ToArray() : null;
-        }
+        public Mesh[] Split(Plane plane) { var pieces = MeshBuild.SplitAlong(this, v => plane.DistanceTo(V[v])); return pieces.Length > 0 ? pieces : null; }
         public Mesh[] Split(Mesh mesh) => Split(new[] { mesh });
-        /// <summary>The pieces on the sides of the splitters (null when they do not cut the mesh): faces stay whole, and a face that a splitter crosses is parted from a neighbour whose centre lies on the splitter's other side.</summary>
+        /// <summary>The pieces on the sides of the splitters (null when they do not cut the mesh). The splitters are taken together: the faces that cross or touch them are cut along the zero
+        /// of the signed distance to the nearest (the side given by its face normal at the closest point).</summary>
         public Mesh[] Split(IEnumerable<Mesh> meshes) { var pieces = SplitBy(meshes); return pieces.Length > 1 ? pieces : null; }
         internal Mesh[] SplitBy(IEnumerable<Mesh> splitters)
         {
-            var t = Topo; var parent = Enumerable.Range(0, F.Count).ToArray(); var apart = new HashSet<int>();
-            int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
-            foreach (var s in splitters.Where(m => m != null && m.F.Count > 0))
+            var s = new Mesh(); foreach (var m in splitters.Where(m => m != null)) s.Append(m);
+            var tree = s.FaceTree(out var st); var d = V.Select(v => double.NaN).ToArray(); var near = V.Select(v => s.ClosestMeshPoint(v, RhinoMath.SqrtEpsilon) != null).ToArray();
+            foreach (var a in Triangles())
             {
-                var tree = s.FaceTree(out var st); var cut = new bool[F.Count]; var side = new Dictionary<int, bool>();
-                foreach (var a in Triangles())
-                {
-                    var box = MeshBuild.TriangleBox(V[a.A], V[a.B], V[a.C]);
-                    tree.Query(b => MeshBuild.Overlaps(b, box), j => !(cut[a.Face] |= MeshBuild.TriTri(V[a.A], V[a.B], V[a.C], s.V[st[j].A], s.V[st[j].B], s.V[st[j].C], out _)));
-                }
-                bool Side(int f) { if (!side.TryGetValue(f, out bool r)) { var c = Faces.GetFaceCenter(f); var mp = s.ClosestMeshPoint(c, 0); side[f] = r = (c - mp.Point) * s.FaceNormal(mp.FaceIndex) >= 0; } return r; }
-                for (int e = 0; e < t.E.Count; e++) if (t.EF[e].Any(f => cut[f]) && t.EF[e].Any(f => Side(f) != Side(t.EF[e][0]))) apart.Add(e);
+                var box = MeshBuild.TriangleBox(V[a.A], V[a.B], V[a.C]);
+                if (!tree.Query(b => MeshBuild.Overlaps(b, box), j => !MeshBuild.TriTri(V[a.A], V[a.B], V[a.C], s.V[st[j].A], s.V[st[j].B], s.V[st[j].C], out _))) near[a.A] = near[a.B] = near[a.C] = true;
             }
-            for (int e = 0; e < t.E.Count; e++) if (!apart.Contains(e)) foreach (int f in t.EF[e].Skip(1)) { int a = Find(t.EF[e][0]), b = Find(f); if (a != b) parent[b] = a; }
-            return Enumerable.Range(0, F.Count).GroupBy(Find).Select(g => SubMesh(g)).ToArray();
+            // the distance is given at the corners of the faces around those corners too, so that no face sharing a corner with the cut stays whole
+            for (int f = 0; f < F.Count; f++)
+                if (F[f].IsValid(V.Count) && Enumerable.Range(0, 4).Any(k => near[F[f][k]])) for (int k = 0; k < 4; k++) { int v = F[f][k]; var mp = s.ClosestMeshPoint(V[v], 0); d[v] = (V[v] - mp.Point) * s.FaceNormal(mp.FaceIndex); }
+            return near.Contains(true) ? MeshBuild.SplitAlong(this, v => d[v]) : new[] { DuplicateMesh() };
         }
         public Mesh[] SplitWithProjectedPolylines(IEnumerable<PolylineCurve> curves, double tolerance) => SplitAlongPolylines(curves, tolerance);
 

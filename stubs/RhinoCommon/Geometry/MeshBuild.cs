@@ -227,40 +227,52 @@ namespace Rhino.Geometry
         }
         public static double CurveLength(Curve curve) => curve == null ? 0 : curve.GetLength();
 
-        /// <summary>Cuts the faces crossing the plane and returns the part above and the part below.</summary>
-        public static Mesh[] SplitByPlane(Mesh m, Plane plane)
+        /// <summary>Cuts the faces whose corners' signed distances change sign along their zero (a face with a NaN distance stays whole; a corner nearer than SqrtEpsilon is on the cut)
+        /// and returns the connected parts, the two sides of a cut apart.</summary>
+        public static Mesh[] SplitAlong(Mesh m, Func<int, double> distance)
         {
-            var above = new Mesh(); var below = new Mesh(); var t = m.Topo;
-            var dist = m.V.Select(p => plane.DistanceTo(p)).ToArray();
-            var cut = new Dictionary<long, Point3d>(PairKey.Comparer);
-            Point3d EdgePoint(int a, int b) { long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a; if (!cut.TryGetValue(key, out var p)) { double s = dist[a] / (dist[a] - dist[b]); p = m.V[a] + s * (m.V[b] - m.V[a]); cut[key] = p; } return p; }
-            var maps = new[] { new Dictionary<Point3d, int>(), new Dictionary<Point3d, int>() }; var outs = new[] { above, below };
-            int Vert(int side, Point3d p) { if (!maps[side].TryGetValue(p, out int i)) { i = outs[side].V.Count; outs[side].V.Add(p); maps[side][p] = i; } return i; }
+            var d = Enumerable.Range(0, m.V.Count).Select(v => { double x = distance(v); return Math.Abs(x) < RhinoMath.SqrtEpsilon ? 0 : x; }).ToArray(); var tv = m.Topo.VtoT;
+            var r = m.DuplicateMesh(); r.F.Clear(); r.FN.Clear();
+            // vertices meet where their places do: (topology vertex or edge, side), side -1 off the cut
+            var place = tv.Select(t => (t, t, -1)).ToList(); var made = new Dictionary<(int, int, int), int>();
+            int Vert(int a, int b, int side)
+            {
+                if (a == b && d[a] != 0) return a;
+                if (a > b) (a, b) = (b, a);
+                if (made.TryGetValue((a, b, side), out int i)) return i;
+                double s = a == b ? 0 : d[a] / (d[a] - d[b]); made[(a, b, side)] = i = r.V.Count; r.V.Add(r.Store(m.V[a] + s * (m.V[b] - m.V[a])));
+                if (r.N.Count == i) { var n = (Vector3d)m.N[a] + s * ((Vector3d)m.N[b] - (Vector3d)m.N[a]); n.Unitize(); r.N.Add((Vector3f)n); }
+                if (r.TC.Count == i) r.TC.Add(new Point2f(m.TC[a].X + (float)s * (m.TC[b].X - m.TC[a].X), m.TC[a].Y + (float)s * (m.TC[b].Y - m.TC[a].Y)));
+                if (r.VC.Count == i) r.VC.Add(m.VC[a]);
+                place.Add((Math.Min(tv[a], tv[b]), Math.Max(tv[a], tv[b]), side)); return i;
+            }
             for (int fi = 0; fi < m.F.Count; fi++)
             {
-                var f = m.F[fi]; if (!f.IsValid(m.V.Count)) continue; int n = f.CornerCount;
-                bool allAbove = true, allBelow = true; for (int k = 0; k < n; k++) { if (dist[f[k]] < 0) allAbove = false; if (dist[f[k]] > 0) allBelow = false; }
-                if (allAbove || allBelow)
+                var f = m.F[fi]; if (!f.IsValid(m.V.Count)) continue; var c = Enumerable.Range(0, f.CornerCount).Select(k => f[k]).ToArray();
+                bool above = c.Any(v => d[v] > 0), below = c.Any(v => d[v] < 0);
+                if (!above || !below || c.Any(v => double.IsNaN(d[v])))
                 {
-                    int side = allAbove && !allBelow ? 0 : allBelow && !allAbove ? 1 : 0;
-                    var idx = Enumerable.Range(0, n).Select(k => Vert(side, m.V[f[k]])).ToArray();
-                    outs[side].F.Add(n == 3 ? new MeshFace(idx[0], idx[1], idx[2]) : new MeshFace(idx[0], idx[1], idx[2], idx[3])); continue;
-                }
-                var polys = new[] { new List<Point3d>(), new List<Point3d>() };
-                for (int k = 0; k < n; k++)
-                {
-                    int a = f[k], b = f[(k + 1) % n]; double da = dist[a], db = dist[b];
-                    if (da >= 0) polys[0].Add(m.V[a]); if (da <= 0) polys[1].Add(m.V[a]);
-                    if (da > 0 && db < 0 || da < 0 && db > 0) { var p = EdgePoint(a, b); polys[0].Add(p); polys[1].Add(p); }
+                    var w = c.Select(v => Vert(v, v, above || !below ? 0 : 1)).ToArray();
+                    r.F.Add(w.Length == 3 ? new MeshFace(w[0], w[1], w[2]) : new MeshFace(w[0], w[1], w[2], w[3])); continue;
                 }
                 for (int side = 0; side < 2; side++)
                 {
-                    var poly = polys[side]; if (poly.Count < 3) continue; var idx = poly.Select(p => Vert(side, p)).ToList();
-                    for (int k = 1; k + 1 < idx.Count; k++) if (idx[0] != idx[k] && idx[k] != idx[k + 1] && idx[0] != idx[k + 1]) outs[side].F.Add(new MeshFace(idx[0], idx[k], idx[k + 1]));
+                    var poly = new List<int>();
+                    for (int k = 0; k < c.Length; k++)
+                    {
+                        int a = c[k], b = c[(k + 1) % c.Length];
+                        if (side == 0 ? d[a] >= 0 : d[a] <= 0) poly.Add(Vert(a, a, side));
+                        if (d[a] * d[b] < 0) poly.Add(Vert(a, b, side));
+                    }
+                    for (int k = 1; k + 1 < poly.Count; k++) r.F.Add(new MeshFace(poly[0], poly[k], poly[k + 1]));
                 }
             }
-            foreach (var o in outs) if (o.F.Count > 0) o.Normals.ComputeNormals();
-            return outs;
+            var parent = Enumerable.Range(0, r.F.Count).ToArray(); var owner = new Dictionary<(int, int, int), int>();
+            int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+            for (int fi = 0; fi < r.F.Count; fi++)
+                for (int k = 0; k < r.F[fi].CornerCount; k++) { var w = place[r.F[fi][k]]; if (!owner.TryGetValue(w, out int g)) owner[w] = fi; else { int x = Find(g), y = Find(fi); if (x != y) parent[y] = x; } }
+            r.TopologyChanged();
+            return Enumerable.Range(0, r.F.Count).GroupBy(Find).Select(g => r.SubMesh(g)).ToArray();
         }
     }
 }
