@@ -54,7 +54,23 @@ namespace Tests
             return text.ToString();
         }
 
-        static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
+        /// <summary>Checks the flat patterns baked on a layer: every curve at z = 0; the sole, a closed outline as long as the bottom curve with its 8 notches;
+        /// the lateral and the medial side, each a lasting line along about half the sole with its 3 notches.</summary>
+        static void AssertFlatPatterns(RhinoDoc doc, string layer, double soleLength)
+        {
+            var baked = doc.Objects.Where(o => doc.Layers[o.Attributes.LayerIndex].Name == layer).ToList();
+            Assert.All(baked, o => { var box = o.Geometry.GetBoundingBox(true); Assert.True(Math.Abs(box.Min.Z) < 1e-6 && Math.Abs(box.Max.Z) < 1e-6); });
+            Curve[] Part(Eto.Drawing.Color color) => baked.Where(o => o.Attributes.ObjectColor.ToArgb() == color.ToArgb()).Select(o => (Curve)o.Geometry).OrderByDescending(c => c.GetLength()).ToArray();
+            var sole = Part(UISettings.FlatBottomColor);
+            Assert.Equal(9, sole.Length);
+            Assert.True(sole[0].IsClosed);
+            Assert.Equal(soleLength, sole[0].GetLength(), soleLength * 0.02);
+            foreach (var side in new[] { Part(UISettings.FlatLateralColor), Part(UISettings.FlatMedialColor) })
+            {
+                Assert.Equal(4, side.Length);
+                Assert.InRange(side[0].GetLength(), 0.5 * soleLength, 0.65 * soleLength);
+            }
+        }
 
         [Fact]
         public void GradeGeometryGradesTheLastAndItsSoleToTheTypedLengthAndGirth()
@@ -228,10 +244,10 @@ namespace Tests
 
             var text = Run($"-_B_FlattenLast {last} {string.Join(" ", ids)}", user);
 
-            // The sole band is lofted, meshed and split off, and the upper split in two; the pieces are flattened.
+            // The sole band is lofted, meshed and split off, and the upper split in two; the pieces are flattened and their patterns baked.
             Assert.DoesNotContain("Failed", text);
-            Assert.DoesNotContain("Cannot split the upper", text);
-            Assert.Contains("Flattening...", text);
+            Assert.DoesNotContain("Cannot", text);
+            AssertFlatPatterns(doc, UISettings.LastFlattenLayerName, bottom.GetLength());
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
             int shown = 0;
@@ -260,11 +276,12 @@ namespace Tests
 
             var text = Run($"-_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
 
-            // The turned last is refused; the other two are cut into their pieces and flattened in turn.
+            // The turned last is refused; the other two are cut into their pieces, flattened and baked in turn, each to its own layer.
             Assert.Equal(2, listed);
             Assert.Contains(GradingUtils.WrongInputString, text);
-            Assert.Equal(2, Count(text, "Flattening..."));
+            Assert.DoesNotContain("Could not flatten", text);
             Assert.DoesNotContain("Failed", text);
+            for (int i = 1; i <= 2; i++) AssertFlatPatterns(doc, UISettings.LastFlattenLayerName + " " + i, 2 * Math.PI * 30);
             Assert.Equal(-10, BatchLastFlattenerCmd.Instance.Settings.GetInteger("lastflat.height", 0));
         }
 
