@@ -50,14 +50,20 @@ namespace Tests
 
         public static T Geometry<T>(RhinoDoc doc, Guid id) where T : GeometryBase => (T)doc.Objects.FindId(id).Geometry;
 
-        /// <summary>Runs a macro and returns what it wrote to the command line.</summary>
-        public static string Run(string script)
+        /// <summary>Runs a macro, with the user's answer to each window it shows, and returns what it wrote to the command line.</summary>
+        public static string Run(string script, Action<Eto.Forms.Window> user = null)
         {
             var was = Console.Out;
             var text = new System.IO.StringWriter();
             Console.SetOut(text);
+            if (user != null) Rhino.UI.HeadlessEto.WindowShown += user;
             try { RhinoApp.RunScript(script, false); }
-            finally { Console.SetOut(was); }
+            finally
+            {
+                if (user != null) Rhino.UI.HeadlessEto.WindowShown -= user;
+                Console.SetOut(was);
+            }
+            Console.Write(text);
             return text.ToString();
         }
     }

@@ -37,23 +37,6 @@ namespace Tests
             return GradingUtils.GetPerimeter(last, data);
         }
 
-        /// <summary>Runs a macro and returns what it wrote to the command line.</summary>
-        static string Run(string script, Action<Window> user = null)
-        {
-            var was = Console.Out;
-            var text = new StringWriter();
-            Console.SetOut(text);
-            if (user != null) HeadlessEto.WindowShown += user;
-            try { RhinoApp.RunScript(script, false); }
-            finally
-            {
-                if (user != null) HeadlessEto.WindowShown -= user;
-                Console.SetOut(was);
-            }
-            Console.Write(text);
-            return text.ToString();
-        }
-
         /// <summary>Checks the flat patterns baked on a layer: every curve at z = 0; the sole, a closed outline as long as the bottom curve with its 8 notches;
         /// the lateral and the medial side, each a lasting line along about half the sole with its 3 notches.</summary>
         static void AssertFlatPatterns(RhinoDoc doc, string layer, double soleLength)
@@ -79,7 +62,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
 
-            Run($"-_B_GradeGeometry {last} {sole} _Enter 20 280 250");
+            GaltaLioHost.Run($"-_B_GradeGeometry {last} {sole} _Enter 20 280 250");
 
             var graded = doc.Objects.Where(o => o.Attributes.Name == "graded").Select(o => o.Geometry).ToList();
             var gradedLast = graded.OfType<Mesh>().Single(m => m.Vertices.Count == ((Mesh)doc.Objects.FindId(last).Geometry).Vertices.Count);
@@ -102,7 +85,7 @@ namespace Tests
             };
             HeadlessEto.Answers.Enqueue(ShowMessageResult.No);
             string text;
-            try { text = Run($"_B_GradeGeometry {last} 50,160,35 -50,140,35 0,150,80", user); }
+            try { text = GaltaLioHost.Run($"_B_GradeGeometry {last} 50,160,35 -50,140,35 0,150,80", user); }
             finally { HeadlessEto.Answers.Clear(); }
 
             Assert.Equal(Math.Round(girth + 2 * 25.4 / 4, 2), targetGirth, 2);   // a quarter inch of girth a size
@@ -116,7 +99,7 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
 
-            Run($"-_B_GradeGeometry {last} _Enter 20 280 250");
+            GaltaLioHost.Run($"-_B_GradeGeometry {last} _Enter 20 280 250");
 
             Assert.Equal(280, Length(doc.Objects.Single(o => o.Attributes.Name == "graded").Geometry), 3);
         }
@@ -128,7 +111,7 @@ namespace Tests
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
 
-            Run($"-_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
+            GaltaLioHost.Run($"-_B_GradeMultiple {last} SizeStyle French {sole} _Enter 20");
 
             // French sizes 34 to 48 around the sample size the last's length gives (39), a Paris point (2/3 cm) apart.
             var layers = doc.Layers.Where(l => l.FullPath.StartsWith("Default::")).ToList();
@@ -149,7 +132,7 @@ namespace Tests
             var doc = GaltaLioHost.NewDoc();
             var last = doc.Objects.Add(Last());
             var sole = AddSole(doc);
-            Run($"-_B_ActionCreate Kind Grade {last}");
+            GaltaLioHost.Run($"-_B_ActionCreate Kind Grade {last}");
             var action = ActionGroupsManager.Acquire(doc).ActionGroups.Single();
             // Current size, target size, iterations, then the measures; the edit goes out when the timer elapses.
             var ui = (Container)action.GetUiControl(doc);
@@ -157,7 +140,7 @@ namespace Tests
             steppers[1].Value = steppers[0].Value + 2;
             HeadlessEto.ElapseTimers();
 
-            Run($"-_B_ActionEdit Index 0 {sole} _Enter");
+            GaltaLioHost.Run($"-_B_ActionEdit Index 0 {sole} _Enter");
 
             var graded = doc.Objects.Single(o => o.Id != last && o.Id != sole).Geometry;
             Assert.Equal(260 + 2 * 25.4 / 3, Length(graded), 2);   // two English sizes: two barleycorns
@@ -178,8 +161,8 @@ namespace Tests
             target.Scale(1.1);
             var tgt = doc.Objects.Add(target);
 
-            Run($"-_B_ActionCreate Kind GradeTexture {src} 0,0,0");
-            Run($"-_B_ActionEdit Index 0 {tgt} _Enter");
+            GaltaLioHost.Run($"-_B_ActionCreate Kind GradeTexture {src} 0,0,0");
+            GaltaLioHost.Run($"-_B_ActionEdit Index 0 {tgt} _Enter");
 
             // No UV info on either mesh: one UV unit spans the default 300 canvas from the snap point.
             var graded = (Mesh)doc.Objects.Single(o => o.Id != src && o.Id != tgt).Geometry;
@@ -199,7 +182,7 @@ namespace Tests
             var dst = doc.Objects.Add(new Circle(Plane.WorldXY, 60).ToNurbsCurve());
             var crv = doc.Objects.Add(new LineCurve(new Point3d(-25, 0, 0), new Point3d(25, 0, 0)));
 
-            Run($"-_B_ChangeLast {crv} _Enter {src} {dst}");
+            GaltaLioHost.Run($"-_B_ChangeLast {crv} _Enter {src} {dst}");
 
             // The outline grows by a fifth all round, and the curve inside it with it (replaced, not copied).
             Assert.Equal(3, doc.Objects.Count);
@@ -219,7 +202,7 @@ namespace Tests
             copy.Translate(5, 10, 3);
             var moving = doc.Objects.Add(copy);
 
-            Run($"-_B_Align3D {moving} {target}");
+            GaltaLioHost.Run($"-_B_Align3D {moving} {target}");
 
             var aligned = (Mesh)doc.Objects.FindId(moving).Geometry;
             Assert.All(Enumerable.Range(0, aligned.Vertices.Count), i => Assert.True(aligned.Vertices[i].DistanceTo(original.Vertices[i]) < 0.01));
@@ -242,7 +225,7 @@ namespace Tests
                 buttons.Single(b => b.Text == "Bake").PerformClick();
             };
 
-            var text = Run($"-_B_FlattenLast {last} {string.Join(" ", ids)}", user);
+            var text = GaltaLioHost.Run($"-_B_FlattenLast {last} {string.Join(" ", ids)}", user);
 
             // The sole band is lofted, meshed and split off, and the upper split in two; the pieces are flattened and their patterns baked.
             Assert.DoesNotContain("Failed", text);
@@ -251,7 +234,7 @@ namespace Tests
             var turned = Last();
             turned.Rotate(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin);
             int shown = 0;
-            Assert.Contains(GradingUtils.WrongInputString, Run($"-_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
+            Assert.Contains(GradingUtils.WrongInputString, GaltaLioHost.Run($"-_B_FlattenLast {doc.Objects.Add(turned)}", w => shown++));
             Assert.Equal(0, shown);
         }
 
@@ -274,7 +257,7 @@ namespace Tests
                 w.Children.OfType<Button>().Single(b => b.Text == "Bake all").PerformClick();
             };
 
-            var text = Run($"-_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
+            var text = GaltaLioHost.Run($"-_B_BatchLastFlattener {last} {curves} {doc.Objects.Add(turned)} {curves} {last} {curves}", user);
 
             // The turned last is refused; the other two are cut into their pieces, flattened and baked in turn, each to its own layer.
             Assert.Equal(2, listed);
@@ -296,7 +279,7 @@ namespace Tests
             ring.Transform(Transform.Scale(girth, 50, 40, 1));
             var cut = doc.Objects.Add(ring);
 
-            Run($"-_B_FlattenLastOLD {last} RemeshEdgeLength=5 {cut} _Enter");
+            GaltaLioHost.Run($"-_B_FlattenLastOLD {last} RemeshEdgeLength=5 {cut} _Enter");
 
             // The two halves, each flat and turned so that its longer side runs along X.
             var outlines = doc.Objects.Where(o => o.Id != last && o.Id != cut).Select(o => (Curve)o.Geometry).ToList();
