@@ -185,7 +185,7 @@ namespace Tests
             using (var texture = new System.Drawing.Bitmap(Path.Combine(folder, "texture_0.png")))
             {
                 Assert.Equal(8, texture.Width);
-                Assert.Equal(System.Drawing.Color.White.ToArgb(), texture.GetPixel(4, 4).ToArgb());      // a blank white texture to paint on
+                Assert.All(Enumerable.Range(0, 64), i => Assert.Equal(System.Drawing.Color.White.ToArgb(), texture.GetPixel(i % 8, i / 8).ToArgb()));  // a blank white texture to paint on
             }
             Assert.NotNull(doc.Objects.FindId(id).RenderMaterial);
             Assert.Single(doc.Objects.Where(o => o.ObjectType == ObjectType.Curve)); // the exported outlines are removed again

@@ -72,11 +72,14 @@ namespace Tests
 
             // Then at the command line: the ball plane picked through three points on the last, tilted;
             // two sizes up, one iteration, which misses the targets: the user is asked, and says no.
+            // A first pick is cancelled: the dialog stays open and keeps its ball plane.
             double girth = 0, targetGirth = 0;
             Action<Window> user = w =>
             {
                 var steppers = w.Children.OfType<NumericStepper>().ToList();    // sizes, iterations, then current and target measures
-                w.Children.OfType<Button>().Single(b => b.Image != null && string.IsNullOrEmpty(b.Text)).PerformClick();
+                var pick = w.Children.OfType<Button>().Single(b => b.Image != null && string.IsNullOrEmpty(b.Text));
+                pick.PerformClick();
+                pick.PerformClick();
                 steppers[1].Value = steppers[0].Value + 2;
                 steppers[2].Value = 1;
                 girth = steppers[4].Value;
@@ -85,7 +88,7 @@ namespace Tests
             };
             HeadlessEto.Answers.Enqueue(ShowMessageResult.No);
             string text;
-            try { text = GaltaLioHost.Run($"_B_GradeGeometry {last} 50,160,35 -50,140,35 0,150,80", user); }
+            try { text = GaltaLioHost.Run($"_B_GradeGeometry {last} _Cancel 50,160,35 -50,140,35 0,150,80", user); }
             finally { HeadlessEto.Answers.Clear(); }
 
             Assert.Equal(Math.Round(girth + 2 * 25.4 / 4, 2), targetGirth, 2);   // a quarter inch of girth a size

@@ -70,7 +70,7 @@ namespace Rhino.Geometry
         public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane, out double maximumDeviation)
         {
             var pts = points.ToList(); plane = Unset; maximumDeviation = 0;
-            if (pts.Count < 3) return PlaneFitResult.Failure;
+            if (pts.Count < 3 || pts.Any(p => !p.IsValid)) return PlaneFitResult.Failure;
             var c = new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
             var m = new double[3, 3];
             foreach (var p in pts) { var d = p - c; for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d[i] * d[j]; }

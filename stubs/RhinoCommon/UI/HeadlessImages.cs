@@ -128,14 +128,24 @@ namespace Rhino.UI
 
         public Color GetPixel(int x, int y) => Read(Scan0, m_stride, BitsPerPixel, m_format != SDI.PixelFormat.Format32bppArgb, x, y);
 
+        /// <summary>A copy of the pixels in a bitmap System.Drawing owns: libgdiplus misreads the end of a 24-bit bitmap over outside memory when it saves.</summary>
+        SD.Bitmap Owned()
+        {
+            var bitmap = new SD.Bitmap(m_width, m_height, m_format);
+            var data = bitmap.LockBits(new SD.Rectangle(0, 0, m_width, m_height), SDI.ImageLockMode.WriteOnly, m_format);
+            for (int y = 0; y < m_height; y++) Marshal.Copy(m_pixels, y * m_stride, data.Scan0 + y * data.Stride, Math.Min(m_stride, data.Stride));
+            bitmap.UnlockBits(data);
+            return bitmap;
+        }
+
         public void Save(Stream stream, ImageFormat format)
         {
-            using (var bitmap = Wrap()) bitmap.Save(stream, Map(format));
+            using (var bitmap = Owned()) bitmap.Save(stream, Map(format));
         }
 
         public void Save(string fileName, ImageFormat format)
         {
-            using (var bitmap = Wrap()) bitmap.Save(fileName, Map(format));
+            using (var bitmap = Owned()) bitmap.Save(fileName, Map(format));
         }
 
         public BitmapData Lock() => new HeadlessBitmapData((Image)Widget, Scan0, m_stride, BitsPerPixel, m_format != SDI.PixelFormat.Format32bppArgb);
