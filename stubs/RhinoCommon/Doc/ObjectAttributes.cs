@@ -20,7 +20,9 @@ namespace Rhino.DocObjects
         public ObjectColorSource ColorSource { get; set; } = ObjectColorSource.ColorFromLayer;
         public int MaterialIndex { get; set; } = -1;
         public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
-        public Rhino.Render.RenderMaterial RenderMaterial { get; set; }
+        Rhino.Render.RenderMaterial m_renderMaterial;
+        /// <summary>As in Rhino, assigning a render material makes it the object's own: MaterialFromObject, with its document material's index.</summary>
+        public Rhino.Render.RenderMaterial RenderMaterial { get => m_renderMaterial; set { m_renderMaterial = value; MaterialSource = ObjectMaterialSource.MaterialFromObject; MaterialIndex = value?.Material.Index ?? -1; } }
         public int LinetypeIndex { get; set; } = -1;
         public ObjectLinetypeSource LinetypeSource { get; set; } = ObjectLinetypeSource.LinetypeFromLayer;
         public Color PlotColor { get; set; } = Color.Black;
@@ -63,7 +65,7 @@ namespace Rhino.DocObjects
             var d = new ObjectAttributes
             {
                 ObjectId = ObjectId, Name = Name, LayerIndex = LayerIndex, ObjectColor = ObjectColor, ColorSource = ColorSource,
-                MaterialIndex = MaterialIndex, MaterialSource = MaterialSource, RenderMaterial = RenderMaterial,
+                RenderMaterial = RenderMaterial, MaterialIndex = MaterialIndex, MaterialSource = MaterialSource,
                 LinetypeIndex = LinetypeIndex, LinetypeSource = LinetypeSource, PlotColor = PlotColor, PlotColorSource = PlotColorSource,
                 PlotWeight = PlotWeight, PlotWeightSource = PlotWeightSource, Visible = Visible, Mode = Mode, WireDensity = WireDensity,
                 DisplayOrder = DisplayOrder, Url = Url, CastsShadows = CastsShadows, ReceivesShadows = ReceivesShadows, Space = Space, ViewportId = ViewportId,

@@ -179,7 +179,7 @@ namespace Rhino.DocObjects
                 if (m_attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject || m_doc == null) return m_attributes.RenderMaterial;
                 return m_doc.Layers.FindIndex(m_attributes.LayerIndex)?.RenderMaterial;
             }
-            set { m_attributes.RenderMaterial = value; m_attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject; CommitChanges(); }
+            set { m_attributes.RenderMaterial = value; CommitChanges(); }
         }
         public Rhino.Render.RenderMaterial GetRenderMaterial(bool frontMaterial) => RenderMaterial;
         public Rhino.Render.RenderMaterial GetRenderMaterial(ComponentIndex componentIndex, Guid plugInId, Guid viewportId) => RenderMaterial;
