@@ -223,7 +223,10 @@ namespace Tests
         public void AModifierOnASubDWorksOnItsControlNet()
         {
             var id = doc.Objects.Add(SubD.CreateFromMesh(Meshes.Grid(1)));
-            Stacks.Add<ArrayMod>(id, Modifier.Kind.Array).XCopies = 3;
+            var panel = Stacks.PageFor(doc, id);
+            Stacks.ClickAdd(panel, "Array geometry");
+            ((ArrayMod)Stacks.Get(doc, id).Modifiers.Single()).XCopies = 3;
+            Assert.Single(panel.Children.OfType<ToggleButton>(), b => b.ToolTip == "Apply modifiers to subD limit surface");   // still offered after the add
 
             var result = Stacks.Result(doc, id);
             Assert.Equal(3, result.Faces.Count);

@@ -464,6 +464,15 @@ namespace GaltaLio
                 new TableCell(m_menuBtn) { ScaleWidth = false }
                 );
 
+            // get Id from object or from doc
+            if (obj == null)
+            {
+                RhinoDoc doc = (m_doc == null) ? RhinoDoc.ActiveDoc : m_doc;
+                obj = doc.Objects.FindId(m_currId);
+            }
+            if (m_doc == null)
+                m_doc = obj.Document;
+
             // The limit-surface toggle is shown only for SubD objects.
             if (obj != null && obj.Geometry is Rhino.Geometry.SubD)
                 panel.Rows.Add(TableLayout.Horizontal(2,
@@ -476,15 +485,6 @@ namespace GaltaLio
             
             panel.Rows.Add(m_scrollable);
 
-
-            // get Id from object or from doc
-            if (obj == null)
-            {
-                RhinoDoc doc = (m_doc == null) ? RhinoDoc.ActiveDoc : m_doc;
-                obj = doc.Objects.FindId(m_currId);
-            }
-            if (m_doc == null)
-                m_doc = obj.Document;
 
             // keep the scroll position only when the same object is displayed again
             Point scrollPos = new Point(0, 0);
