@@ -1954,13 +1954,13 @@ namespace GaltaLio
             m_tree.ContextMenu = m_contextMenu;
 
             m_columnFilterMenu = new ContextMenu();
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_currentColumn, "current") { Checked = true, Text = I18n.Tr("Current") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_visibleColumn, "on") { Checked = true, Text = I18n.Tr("Visibility") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lockedColumn, "lock") { Checked = true, Text = I18n.Tr("Lock state") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_colorColumn, "color") { Checked = true, Text = I18n.Tr("Color") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lineTypeColumn, "linetype") { Checked = true, Text = I18n.Tr("Linetype") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printColorColumn, "print-color") { Checked = true, Text = I18n.Tr("Print color") });
-            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printWidthColumn, "print-width") { Checked = true, Text = I18n.Tr("Print width") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_currentColumn, "current") { Checked = m_currentColumn.Visible, Text = I18n.Tr("Current") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_visibleColumn, "on") { Checked = m_visibleColumn.Visible, Text = I18n.Tr("Visibility") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lockedColumn, "lock") { Checked = m_lockedColumn.Visible, Text = I18n.Tr("Lock state") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_colorColumn, "color") { Checked = m_colorColumn.Visible, Text = I18n.Tr("Color") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_lineTypeColumn, "linetype") { Checked = m_lineTypeColumn.Visible, Text = I18n.Tr("Linetype") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printColorColumn, "print-color") { Checked = m_printColorColumn.Visible, Text = I18n.Tr("Print color") });
+            m_columnFilterMenu.Items.Add(new ToggleColumnCommand(m_tree, m_printWidthColumn, "print-width") { Checked = m_printWidthColumn.Visible, Text = I18n.Tr("Print width") });
 
             m_mainLayout = new DynamicLayout
             {
