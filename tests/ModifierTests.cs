@@ -183,16 +183,19 @@ namespace Tests
         public void BevelHandsTheMeshOnAndReduceCollapsesItToItsTarget()
         {
             // Edge softening is Rhino's kernel work, which the stand-in fails (null).
-            var id = doc.Objects.Add(Meshes.Grid(4));
+            var id = doc.Objects.Add(Meshes.Grid(10));
             Stacks.Add<BevelEdgeMod>(id, Modifier.Kind.BevelEdge);
             var reduce = Stacks.Add<ReduceMod>(id, Modifier.Kind.Reduce);
-            Assert.Equal(16, Stacks.Result(doc, id).Faces.Count);
-            Assert.Equal(16, reduce.PolygonCount);   // the target is clamped to the input's faces
+            Assert.Equal(100, Stacks.Result(doc, id).Faces.Count);
+            Assert.Equal(100, reduce.PolygonCount);   // the target is clamped to the input's faces
 
-            reduce.PolygonCount = 8;
+            reduce.TargetMode = ReduceMod.ETargetMode.Percentage; reduce.Percentage = 0.25;
             var result = Stacks.Result(doc, id);
-            Assert.InRange(result.Faces.Count, 4, 8);
+            Assert.InRange(result.Faces.Count, 24, 25);   // floor(100 x 25 %), less at most the one face a collapse may overshoot by
             Assert.All(result.Vertices, v => Assert.Equal(0f, v.Z));
+            // the border stays: the sheet keeps its 10 x 10 outline
+            Assert.Equal(new BoundingBox(0, 0, 0, 10, 10, 0), result.GetBoundingBox(true));
+            Assert.Equal(100, AreaMassProperties.Compute(result).Area, 6);
         }
 
         [Fact]

@@ -698,7 +698,7 @@ namespace Rhino.Geometry
             return count;
         }
 
-        /// <summary>Triangulates, then collapses the shortest edges to their midpoints (each neighbourhood once a pass) until at most desiredPolygonCount faces are left.</summary>
+        /// <summary>Triangulates, then collapses the shortest edges to their midpoints, or onto the border vertex (each neighbourhood once a pass), until at most desiredPolygonCount faces are left.</summary>
         public bool Reduce(int desiredPolygonCount, bool allowDistortion, int accuracy, bool normalizeSize, bool threaded)
         {
             if (F.Count == 0 || desiredPolygonCount < 1) return false;
@@ -707,21 +707,27 @@ namespace Rhino.Geometry
             {
                 var t = Topo; var locked = new bool[t.TtoV.Length]; var into = Enumerable.Range(0, locked.Length).ToArray(); int left = F.Count;
                 double Len(int e) => t.Position(this, t.E[e].I).DistanceTo(t.Position(this, t.E[e].J));
+                var naked = new bool[locked.Length]; for (int e = 0; e < t.E.Count; e++) if (t.EF[e].Count == 1) naked[t.E[e].I] = naked[t.E[e].J] = true;
+                bool Straight(int v) { var nb = t.TE[v].Where(x => t.EF[x].Count == 1).Select(x => (Point3d)t.Position(this, t.E[x].I == v ? t.E[x].J : t.E[x].I) - t.Position(this, v)).ToList(); return nb.Count == 2 && nb[0].IsParallelTo(nb[1]) == -1; }
                 foreach (int e in Enumerable.Range(0, t.E.Count).OrderBy(Len))
                 {
                     int a = t.E[e].I, b = t.E[e].J; if (left <= desiredPolygonCount) break; if (locked[a] || locked[b]) continue;
+                    if (naked[b] && (!naked[a] || Straight(a))) (a, b) = (b, a);   // b goes: a border vertex stays, or slides along a straight run of the border onto its neighbour
+                    if (naked[b] && (t.EF[e].Count != 1 || !Straight(b))) continue;
                     var ring = t.TE[a].Select(x => t.E[x].I == a ? t.E[x].J : t.E[x].I).ToList(); var ringB = t.TE[b].Select(x => t.E[x].I == b ? t.E[x].J : t.E[x].I).ToList();
                     if (ring.Intersect(ringB).Count() != t.EF[e].Count) continue;   // the collapse would fold the surface
+                    Point3d pa = t.Position(this, a), pb = t.Position(this, b); var mid = Store(naked[a] ? pa : pa + 0.5 * (pb - pa));
+                    Vector3d Nrm(int fi, bool moved) { var p = Enumerable.Range(0, 3).Select(k => t.VtoT[F[fi][k]]).Select(tv => moved && (tv == a || tv == b) ? mid : (Point3d)t.Position(this, tv)).ToArray(); return Vector3d.CrossProduct(p[1] - p[0], p[2] - p[0]); }
+                    if (t.TF[a].Union(t.TF[b]).Except(t.EF[e]).Any(fi => Nrm(fi, true) * Nrm(fi, false) <= 0)) continue;   // ... or flip or flatten a face
                     foreach (int x in ring.Concat(ringB)) locked[x] = true;
-                    Point3d pa = t.Position(this, a), pb = t.Position(this, b); var mid = Store(pa + 0.5 * (pb - pa));
                     foreach (int v in t.TtoV[a].Concat(t.TtoV[b])) V[v] = mid;
                     into[b] = a; left -= t.EF[e].Count;
                 }
                 if (left == F.Count) break;
                 for (int i = 0; i < F.Count; i++) { var f = F[i]; for (int k = 0; k < 4; k++) { int tv = t.VtoT[f[k]]; if (into[tv] != tv) f[k] = t.TtoV[into[tv]][0]; } F[i] = f; }
-                TopologyChanged(); Faces.CullDegenerateFaces();
+                TopologyChanged(); Faces.CullDegenerateFaces(); Vertices.CullUnused();   // no stale vertex is left to stand for a topology vertex next pass
             }
-            Vertices.CullUnused(); SyncChannels(); if (N.Count > 0) { N.Clear(); Normals.ComputeNormals(); }
+            SyncChannels(); if (N.Count > 0) { N.Clear(); Normals.ComputeNormals(); }
             return true;
         }
         /// <summary>A copy in which triangles that share an edge are paired into convex quads, longest shared edges first; guides and target sizes are not followed.</summary>
