@@ -242,6 +242,12 @@ namespace Tests
             Assert.Equal(new[] { 9, 3 }, parts.Select(m => m.Faces.Count));
             Assert.All(parts[0].Vertices, v => Assert.Equal(0f, v.Z));
             Assert.All(parts[1].Vertices, v => Assert.Equal(3f, v.Y));
+
+            // The source was shown again when the split ended; hidden afterwards, it stays hidden through the next command.
+            Assert.False(doc.Objects.FindId(id).IsHidden);
+            doc.Objects.Hide(id, false);
+            RhinoApp.RunScript("-_Layer New Upper _Enter", false);
+            Assert.True(doc.Objects.FindId(id).IsHidden);
         }
 
         [Fact]

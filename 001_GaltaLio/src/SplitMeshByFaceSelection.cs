@@ -116,9 +116,11 @@ namespace GaltaLio
                 }
 
                 // The original is hidden while the working copy is drawn by the conduit. It is
-                // shown again when the command ends, including on cancel.
+                // shown again when this command ends, including on cancel.
                 doc.Objects.Hide(rhobj.ObjectId, false);
-                Rhino.Commands.Command.EndCommand += (s, e) => doc.Objects.Show(rhobj.ObjectId, false);
+                EventHandler<CommandEventArgs> show = null;
+                show = (s, e) => { if (e.CommandId != Id) return; Rhino.Commands.Command.EndCommand -= show; doc.Objects.Show(rhobj.ObjectId, false); };
+                Rhino.Commands.Command.EndCommand += show;
             }
 
             doc.Objects.UnselectAll();
