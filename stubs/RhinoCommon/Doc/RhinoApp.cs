@@ -1,9 +1,11 @@
 // Stand-in for RhinoCommon (Rhino can't be had here): the application (output, version, events) and its settings, written from what the project calls.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace Rhino
 {
@@ -37,19 +39,22 @@ namespace Rhino
         public static void SendKeystrokes(string characters, bool appendReturn) { }
         public static bool Exit() { Closing?.Invoke(null, EventArgs.Empty); return true; }
 
-        /// <summary>Nothing is pending in the stand-in; waiting returns at once.</summary>
-        public static void Wait() { }
-        /// <summary>There is one thread in the stand-in: the call runs at once.</summary>
-        public static void InvokeOnUiThread(Delegate method, params object[] args) => method?.DynamicInvoke(args);
-        public static bool InvokeRequired => false;
+        /// <summary>The main (UI) thread: the one that first touches RhinoApp, which runs the commands.</summary>
+        static readonly Thread s_uiThread = Thread.CurrentThread;
+        static readonly ConcurrentQueue<Action> s_uiCalls = new ConcurrentQueue<Action>();
+        /// <summary>On the main thread, runs the calls other threads queued for it (as the host does when a command ends).</summary>
+        public static void Wait() { while (!InvokeRequired && s_uiCalls.TryDequeue(out var call)) call(); }
+        /// <summary>On the main thread the call runs at once; from another thread it is queued, to run in Wait on the main thread.</summary>
+        public static void InvokeOnUiThread(Delegate method, params object[] args) { if (InvokeRequired) s_uiCalls.Enqueue(() => method?.DynamicInvoke(args)); else method?.DynamicInvoke(args); }
+        public static bool InvokeRequired => Thread.CurrentThread != s_uiThread;
 
         public static event EventHandler Idle;
         public static event EventHandler Closing;
         public static event EventHandler Initialized;
         public static event EventHandler AppSettingsChanged;
         public static event EventHandler EscapeKeyPressed;
-        /// <summary>Raised by the host after each line it runs.</summary>
-        internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+        /// <summary>Raised by the host after each line it runs, once the calls queued for the main thread have run.</summary>
+        internal static void RaiseIdle() { Wait(); Idle?.Invoke(null, EventArgs.Empty); }
         internal static void RaiseClosing() => Closing?.Invoke(null, EventArgs.Empty);
         internal static void RaiseInitialized() => Initialized?.Invoke(null, EventArgs.Empty);
         internal static void RaiseEscapeKeyPressed() => EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
