@@ -519,9 +519,8 @@ namespace Rhino.Geometry
 
         public bool[] GetNakedEdgePointStatus()
         {
-            var t = Topo; var naked = new bool[t.TtoV.Length]; bool any = false;
-            for (int e = 0; e < t.E.Count; e++) if (t.EF[e].Count == 1) { naked[t.E[e].I] = naked[t.E[e].J] = true; any = true; }
-            if (!any) return null;
+            var t = Topo; var naked = t.Naked();
+            if (!naked.Contains(true)) return null;
             var r = new bool[V.Count]; for (int i = 0; i < V.Count; i++) r[i] = naked[t.VtoT[i]]; return r;
         }
 
@@ -647,7 +646,7 @@ namespace Rhino.Geometry
         {
             if (F.Count == 0) return false;
             var t = Topo; int ntv = t.TtoV.Length; var pos = new Point3d[ntv]; for (int i = 0; i < ntv; i++) pos[i] = t.Position(this, i);
-            var naked = new bool[ntv]; if (bFixBoundaries) for (int e = 0; e < t.E.Count; e++) if (t.EF[e].Count == 1) naked[t.E[e].I] = naked[t.E[e].J] = true;
+            var naked = bFixBoundaries ? t.Naked() : new bool[ntv];
             for (int i = 0; i < ntv; i++)
             {
                 if (naked[i] || t.TE[i].Count == 0) continue;
@@ -707,7 +706,7 @@ namespace Rhino.Geometry
             {
                 var t = Topo; var locked = new bool[t.TtoV.Length]; var into = Enumerable.Range(0, locked.Length).ToArray(); int left = F.Count;
                 double Len(int e) => t.Position(this, t.E[e].I).DistanceTo(t.Position(this, t.E[e].J));
-                var naked = new bool[locked.Length]; for (int e = 0; e < t.E.Count; e++) if (t.EF[e].Count == 1) naked[t.E[e].I] = naked[t.E[e].J] = true;
+                var naked = t.Naked();
                 bool Straight(int v) { var nb = t.TE[v].Where(x => t.EF[x].Count == 1).Select(x => (Point3d)t.Position(this, t.E[x].I == v ? t.E[x].J : t.E[x].I) - t.Position(this, v)).ToList(); return nb.Count == 2 && nb[0].IsParallelTo(nb[1]) == -1; }
                 foreach (int e in Enumerable.Range(0, t.E.Count).OrderBy(Len))
                 {
@@ -871,6 +870,8 @@ namespace Rhino.Geometry
         public readonly int[][] FE;
         public readonly List<int>[] TE, TF;
         readonly Dictionary<long, int> m_lookup = new Dictionary<long, int>(PairKey.Comparer);
+        /// <summary>For each topology vertex, whether it lies on a naked edge (an edge of one face).</summary>
+        public bool[] Naked() { var n = new bool[TtoV.Length]; for (int e = 0; e < E.Count; e++) if (EF[e].Count == 1) n[E[e].I] = n[E[e].J] = true; return n; }
 
         public MeshTopology(Mesh m)
         {
