@@ -304,7 +304,7 @@ namespace Rhino.DocObjects.Tables
         public bool ModifyRenderMaterial(RhinoObject obj, Rhino.Render.RenderMaterial material)
         {
             if (obj == null) return false;
-            var a = obj.Attributes.Duplicate(); a.RenderMaterial = material; a.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+            var a = obj.Attributes.Duplicate(); a.RenderMaterial = material;
             return ModifyAttributes(obj, a, true);
         }
 
