@@ -282,11 +282,8 @@ namespace Tests
             // The user paints the mask black in an editor: the file watcher's refresh, queued for the main thread, runs once it waits.
             var mask = ((DigitalTextureMod)ModifierStack.Get(doc.Objects.FindId(mesh)).Modifiers.Single()).MaskFilepath;
             using (var black = new System.Drawing.Bitmap(4, 4)) using (var g = System.Drawing.Graphics.FromImage(black)) { g.Clear(System.Drawing.Color.Black); black.Save(mask); }
-            var was = Console.Out; var text = new StringWriter(); Console.SetOut(text);
-            try { for (int i = 0; i < 100 && DtLibrary.Result(doc, mesh).Vertices.Any(v => Math.Abs(v.Z) > 0.01); i++) { System.Threading.Thread.Sleep(50); RhinoApp.Wait(); HeadlessEto.ElapseTimers(); } }
-            finally { Console.SetOut(was); }
-            Console.Write(text);
-            Assert.DoesNotContain("Collection was modified", text.ToString());
+            var text = StartTests.Output(() => { for (int i = 0; i < 100 && DtLibrary.Result(doc, mesh).Vertices.Any(v => Math.Abs(v.Z) > 0.01); i++) { System.Threading.Thread.Sleep(50); RhinoApp.Wait(); HeadlessEto.ElapseTimers(); } });
+            Assert.DoesNotContain("Collection was modified", text);
             Assert.All(DtLibrary.Result(doc, mesh).Vertices, v => Assert.Equal(0, v.Z, 2));   // black is the zero level
         }
 

@@ -19,7 +19,7 @@ namespace Tests
         // The test bodies name GaltaLio's types, so its .rhp must resolve before they are compiled.
         static StartTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GaltaLioHost).TypeHandle);
 
-        static string Output(Action run)
+        internal static string Output(Action run)
         {
             var was = Console.Out;
             var text = new StringWriter();
