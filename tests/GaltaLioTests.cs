@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using GaltaLio;
 using Rhino;
@@ -46,6 +47,22 @@ namespace Tests
             var id = doc.Objects.Add(geometry);
             doc.Objects.Select(id);
             return id;
+        }
+
+        /// <summary>Saves the document, closes it and opens the file again, as a user does. Rhino saves and opens a plug-in's
+        /// document data only once its load passed: GaltaLio stands among the loaded plug-ins for the while.</summary>
+        public static RhinoDoc Reopen(RhinoDoc doc)
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".3dm");
+            var loaded = (List<Rhino.PlugIns.PlugIn>)typeof(Rhino.PlugIns.PlugIn).GetField("s_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            loaded.Add(GaltaLioPlugin.Instance);
+            try
+            {
+                Assert.True(doc.SaveAs(path));
+                doc.Dispose();
+                return RhinoDoc.Open(path, out _);
+            }
+            finally { loaded.Remove(GaltaLioPlugin.Instance); System.IO.File.Delete(path); }
         }
 
         public static T Geometry<T>(RhinoDoc doc, Guid id) where T : GeometryBase => (T)doc.Objects.FindId(id).Geometry;

@@ -332,10 +332,7 @@ namespace Tests
             doc.Undo();
             Assert.Equal(new[] { Modifier.Kind.SubdivisionSurf }, Stacks.Kinds(doc, id));
 
-            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".3dm");
-            Assert.True(doc.SaveAs(path));
-            var reopened = RhinoDoc.Open(path, out _);
-            System.IO.File.Delete(path);
+            var reopened = GaltaLioHost.Reopen(doc);
             Assert.Equal(new[] { Modifier.Kind.SubdivisionSurf }, Stacks.Kinds(reopened, id));
             Assert.Equal(16, Stacks.Result(reopened, id).Faces.Count);
         }

@@ -72,20 +72,7 @@ namespace Tests
         {
             var doc = GaltaLioHost.NewDoc();
             RhinoApp.RunScript("-_B_StitchLinearPatternCreate 4,-2,0.5,-2 Saddle", false);
-            var path = Path.Combine(Path.GetTempPath(), "start-stitching.3dm");
-
-            // Rhino saves and opens a plug-in's document data only once its load passed: the test stands
-            // behind the licence check by listing GaltaLio among the loaded plug-ins for the while.
-            var loaded = (List<PlugIn>)typeof(PlugIn).GetField("s_loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-            loaded.Add(GaltaLioPlugin.Instance);
-            RhinoDoc opened;
-            try
-            {
-                Assert.True(doc.SaveAs(path));
-                doc.Dispose();
-                opened = RhinoDoc.Open(path, out _);
-            }
-            finally { loaded.Remove(GaltaLioPlugin.Instance); }
+            var opened = GaltaLioHost.Reopen(doc);
 
             Assert.NotSame(doc, opened);
             Assert.Equal(new[] { 4, -2, 0.5, -2 }, StitchingManager.Acquire(opened).Patterns["Saddle"].Data);

@@ -388,6 +388,12 @@ namespace Callavo
                 AutoJoinTol = toolingDict.GetDouble(AutoJoinTolKey);
             if (toolingDict.ContainsKey(AutoJoinTypeKey))
                 AutoJoinType = toolingDict.GetEnumValue<EAutoJoin>(AutoJoinTypeKey);
+            if (toolingDict.ContainsKey(BuildSectionKey))
+                BuildSection = toolingDict.GetBool(BuildSectionKey);
+            if (toolingDict.ContainsKey(BuildTitleBlockKey))
+                BuildTitleBlock = toolingDict.GetBool(BuildTitleBlockKey);
+            if (toolingDict.ContainsKey(BuildRevisionBlockKey))
+                BuildRevisionBlock = toolingDict.GetBool(BuildRevisionBlockKey);
     
             // Tool Building
             m_medialOption = new Tuple<bool, String>(toolingDict.GetBool(BuildMedialKey), toolingDict.GetString(MedialKey));
