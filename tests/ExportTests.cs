@@ -53,7 +53,9 @@ namespace Tests
                     for (int x = 0; x < 3; x++) bmp.SetPixel(x, y, new[] { System.Drawing.Color.Red, System.Drawing.Color.Lime, System.Drawing.Color.Blue }[x]);
                 bmp.Save(png);
             }
-            doc.Materials.Single(m => m.Name == "Calf").SetBitmapTexture(png);
+            var calf = doc.Materials.Single(m => m.Name == "Calf");
+            calf.SetBitmapTexture(png);
+            calf.CommitChanges();
 
             RhinoApp.RunScript($"-_B_ExportModel ObjectsToExport=All Enter \"{folder}/scene.glb\"", false);
             RhinoApp.RunScript($"-_B_ExportModel ObjectsToExport=All Enter \"{folder}/scene.gltf\"", false);

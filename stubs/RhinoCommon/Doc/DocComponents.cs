@@ -403,15 +403,15 @@ namespace Rhino.DocObjects
     /// <summary>A texture mapping: its kind, primitive transform, plane and, for custom mesh mappings, the mapping mesh.</summary>
     public partial class TextureMapping : Rhino.Runtime.CommonObject
     {
-        Mesh m_mesh;
+        internal Mesh m_mesh;
         public TextureMapping() { }
         public Guid Id { get; } = Guid.NewGuid();
-        public TextureMappingType MappingType { get; private set; } = TextureMappingType.None;
+        public TextureMappingType MappingType { get; internal set; } = TextureMappingType.None;
         public Transform PrimitiveTransform { get; set; } = Transform.Identity;
         public Transform NormalTransform { get; set; } = Transform.Identity;
         public Transform UvwTransform { get; set; } = Transform.Identity;
-        public Plane Plane { get; private set; } = Plane.WorldXY;
-        public bool Capped { get; private set; }
+        public Plane Plane { get; internal set; } = Plane.WorldXY;
+        public bool Capped { get; internal set; }
         public static TextureMapping CreateCustomMeshMapping(Mesh mesh) => mesh == null ? null : new TextureMapping { MappingType = TextureMappingType.MeshMappingPrimitive, m_mesh = mesh.DuplicateMesh() };
         public static TextureMapping CreateSurfaceParameterMapping() => new TextureMapping { MappingType = TextureMappingType.SurfaceParameters };
         public static TextureMapping CreatePlaneMapping(Plane plane, Interval dx, Interval dy, Interval dz) => CreatePlaneMapping(plane, dx, dy, dz, false);

@@ -66,6 +66,8 @@ namespace Rhino.FileIO
         internal File3dmObject(GeometryBase geometry, ObjectAttributes attributes) { Geometry = geometry; Attributes = attributes; }
         public GeometryBase Geometry { get; internal set; }
         public ObjectAttributes Attributes { get; internal set; }
+        /// <summary>The object's texture mapping channels, as Rhino keeps them in the file.</summary>
+        internal Dictionary<int, Tuple<TextureMapping, Transform>> m_mappings = new Dictionary<int, Tuple<TextureMapping, Transform>>();
         public Guid Id => Attributes.ObjectId;
         public string Name { get => Attributes.Name; set => Attributes.Name = value; }
         public bool TryReadUserData(Guid userDataId, bool readFromAttributes, Func<BinaryArchiveReader, bool> dataReader) => false;
@@ -217,6 +219,7 @@ namespace Rhino.FileIO
             foreach (var o in Objects) { ModelIO.WriteAttributes(a, o.Attributes); a.WriteGeometry(o.Geometry); }
             w.Write(m_plugInData.Count);
             foreach (var kv in m_plugInData) { a.WriteGuid(kv.Key); w.Write(kv.Value.Length); w.Write(kv.Value); }
+            foreach (var o in Objects) ModelIO.WriteMappings(a, o.m_mappings);
         }
         internal static File3dm ReadModel(BinaryArchiveReader a)
         {
@@ -242,6 +245,8 @@ namespace Rhino.FileIO
             }
             n = r.ReadInt32();
             for (int i = 0; i < n; i++) { var id = a.ReadGuid(); f.m_plugInData.Add(new KeyValuePair<Guid, byte[]>(id, r.ReadBytes(r.ReadInt32()))); }
+            // The mappings come last, so a file written before they were kept still reads.
+            if (!a.AtEnd()) foreach (var o in f.Objects) o.m_mappings = ModelIO.ReadMappings(a);
             return f;
         }
 
@@ -260,6 +265,29 @@ namespace Rhino.FileIO
     /// <summary>The parts of the format shared by File3dm and the document (attributes, layers, materials, styles).</summary>
     internal static class ModelIO
     {
+        internal static void WriteMappings(BinaryArchiveWriter a, Dictionary<int, Tuple<TextureMapping, Transform>> mappings)
+        {
+            a.WriteInt(mappings.Count);
+            foreach (var kv in mappings)
+            {
+                var m = kv.Value.Item1;
+                a.WriteInt(kv.Key); a.WriteInt((int)m.MappingType); a.WriteTransform(m.PrimitiveTransform); a.WriteTransform(m.NormalTransform); a.WriteTransform(m.UvwTransform);
+                a.WritePlane(m.Plane); a.WriteBool(m.Capped); a.WriteBool(m.m_mesh != null); if (m.m_mesh != null) a.WriteGeometry(m.m_mesh);
+                a.WriteTransform(kv.Value.Item2);
+            }
+        }
+        internal static Dictionary<int, Tuple<TextureMapping, Transform>> ReadMappings(BinaryArchiveReader a)
+        {
+            var mappings = new Dictionary<int, Tuple<TextureMapping, Transform>>();
+            for (int i = a.ReadInt(); i > 0; i--)
+            {
+                int channel = a.ReadInt();
+                var m = new TextureMapping { MappingType = (TextureMappingType)a.ReadInt(), PrimitiveTransform = a.ReadTransform(), NormalTransform = a.ReadTransform(), UvwTransform = a.ReadTransform(), Plane = a.ReadPlane(), Capped = a.ReadBool() };
+                if (a.ReadBool()) m.m_mesh = (Mesh)a.ReadGeometry();
+                mappings[channel] = Tuple.Create(m, a.ReadTransform());
+            }
+            return mappings;
+        }
         internal static void WriteAttributes(BinaryArchiveWriter a, ObjectAttributes at)
         {
             var w = a.m_w;
@@ -402,7 +430,7 @@ namespace Rhino.FileIO
             {
                 var g = ro.Geometry;
                 if (options.Xform != Transform.Identity) { g = g.Duplicate(); g.Transform(options.Xform); }
-                f.Objects.AddObject(new File3dmObject(g, ro.Attributes));
+                f.Objects.AddObject(new File3dmObject(g, ro.Attributes) { m_mappings = ro.m_mappings });
             }
             if (!options.WriteGeometryOnly)
             {
@@ -467,7 +495,8 @@ namespace Rhino.FileIO
                 if (a.MaterialIndex >= 0) a.MaterialIndex += materialOffset;
                 if (groupOffset > 0) { var gl = a.GetGroupList() ?? new int[0]; a.RemoveFromAllGroups(); foreach (var gi in gl) a.AddToGroup(gi + groupOffset); }
                 if (options.ImportMode && doc.Objects.FindId(a.ObjectId) != null) a.ObjectId = Guid.Empty;
-                doc.Objects.Add(o.Geometry, a);
+                var added = doc.Objects.FindId(doc.Objects.Add(o.Geometry, a));
+                foreach (var kv in o.m_mappings) added?.SetTextureMapping(kv.Key, kv.Value.Item1, kv.Value.Item2);
             }
             var plugIns = PlugIns().ToList();
             foreach (var kv in f.m_plugInData)

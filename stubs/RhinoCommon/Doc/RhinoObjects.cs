@@ -17,7 +17,7 @@ namespace Rhino.DocObjects
         internal int m_selected;
         bool m_gripsOn;
         GripObject[] m_grips;
-        readonly Dictionary<int, Tuple<TextureMapping, Transform>> m_mappings = new Dictionary<int, Tuple<TextureMapping, Transform>>();
+        internal readonly Dictionary<int, Tuple<TextureMapping, Transform>> m_mappings = new Dictionary<int, Tuple<TextureMapping, Transform>>();
 
         internal RhinoObject() { RuntimeSerialNumber = s_nextSerial++; }
 

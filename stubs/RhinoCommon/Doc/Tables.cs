@@ -17,11 +17,14 @@ namespace Rhino.DocObjects.Tables
         public RhinoDoc Document => m_doc;
         public int Count => m_items.Count;
         public int ActiveCount => m_items.Count(i => !C(i).IsDeleted);
-        public T this[int index] => index >= 0 && index < m_items.Count ? m_items[index] : null;
+        public T this[int index] => Out(At(index));
+        internal T At(int index) => index >= 0 && index < m_items.Count ? m_items[index] : null;
+        /// <summary>What the table hands out for an entry: the entry itself, or a copy where Rhino's table hands out one.</summary>
+        internal virtual T Out(T item) => item;
         public T FindIndex(int index) => this[index];
-        public T FindId(Guid id) => id == Guid.Empty ? null : m_items.FirstOrDefault(i => C(i).Id == id && !C(i).IsDeleted);
-        public T FindName(string name) => name == null ? null : m_items.FirstOrDefault(i => !C(i).IsDeleted && string.Equals(C(i).Name, name, StringComparison.OrdinalIgnoreCase));
-        public IEnumerator<T> GetEnumerator() => m_items.Where(i => !C(i).IsDeleted).ToList().GetEnumerator();
+        public T FindId(Guid id) => id == Guid.Empty ? null : Out(m_items.FirstOrDefault(i => C(i).Id == id && !C(i).IsDeleted));
+        public T FindName(string name) => name == null ? null : Out(m_items.FirstOrDefault(i => !C(i).IsDeleted && string.Equals(C(i).Name, name, StringComparison.OrdinalIgnoreCase)));
+        public IEnumerator<T> GetEnumerator() => m_items.Where(i => !C(i).IsDeleted).Select(Out).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         internal int Append(T item)
         {
@@ -179,6 +182,8 @@ namespace Rhino.DocObjects.Tables
     public sealed class MaterialTable : ComponentTable<Material>
     {
         internal MaterialTable(RhinoDoc doc) : base(doc) { }
+        /// <summary>As in Rhino, a material handed out is the caller's copy: it changes the document only through Modify or CommitChanges.</summary>
+        internal override Material Out(Material m) { if (m == null) return null; var c = m.Copy(); c.m_doc = m_doc; c.IsDeleted = m.IsDeleted; return c; }
         public int CurrentMaterialIndex { get; set; } = -1;
         public int Add() => Add(new Material { Name = UniqueName("Material") });
         public int Add(Material material) => Add(material, false);
@@ -193,14 +198,14 @@ namespace Rhino.DocObjects.Tables
         public int Find(Guid materialId, bool ignoreDeletedMaterials) => m_items.FindIndex(m => m.Id == materialId && (!ignoreDeletedMaterials || !m.IsDeleted));
         public bool Modify(Material newSettings, int materialIndex, bool quiet)
         {
-            var m = this[materialIndex];
+            var m = At(materialIndex);
             if (m == null || newSettings == null) return false;
             if (!ReferenceEquals(m, newSettings)) m.CopyFrom(newSettings);
             m_doc.Modified = true;
             return true;
         }
-        public bool ResetMaterial(int materialIndex) { var m = this[materialIndex]; if (m == null) return false; m.Default(); return true; }
-        public bool Delete(int materialIndex, bool quiet) { var m = this[materialIndex]; if (m == null || m.IsDeleted) return false; m.IsDeleted = true; return true; }
+        public bool ResetMaterial(int materialIndex) { var m = At(materialIndex); if (m == null) return false; m.Default(); return true; }
+        public bool Delete(int materialIndex, bool quiet) { var m = At(materialIndex); if (m == null || m.IsDeleted) return false; m.IsDeleted = true; return true; }
         public bool Delete(Material material) => material != null && Delete(material.Index, true);
     }
 
@@ -353,13 +358,27 @@ namespace Rhino.DocObjects.Tables
         internal RenderContentTableBase(RhinoDoc doc) { m_doc = doc; }
         public int Count => m_items.Count;
         public T this[int index] => index >= 0 && index < m_items.Count ? m_items[index] : null;
-        public bool Add(T content) { if (content == null || m_items.Contains(content)) return false; m_items.Add(content); m_doc.Modified = true; return true; }
+        public bool Add(T content) { if (content == null || m_items.Contains(content)) return false; m_items.Add(content); Added(content); m_doc.Modified = true; return true; }
+        internal virtual void Added(T content) { }
         public bool Remove(T content) => m_items.Remove(content);
         public void BeginChange(Rhino.Render.RenderContent.ChangeContexts changeContext) => m_changeDepth++;
         public bool EndChange() { if (m_changeDepth == 0) return false; m_changeDepth--; return true; }
         public IEnumerator<T> GetEnumerator() => m_items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
-    public sealed class RenderMaterialTable : RenderContentTableBase<Rhino.Render.RenderMaterial> { internal RenderMaterialTable(RhinoDoc doc) : base(doc) { } }
+    public sealed class RenderMaterialTable : RenderContentTableBase<Rhino.Render.RenderMaterial>
+    {
+        internal RenderMaterialTable(RhinoDoc doc) : base(doc) { }
+        /// <summary>As in Rhino, a render material in the document has a document material, linked by RenderMaterialInstanceId, that carries its
+        /// colour and textures: the material it was made from when that is the document's, else a copy of it added.</summary>
+        internal override void Added(Rhino.Render.RenderMaterial content)
+        {
+            var m = content.Material;
+            var live = m_doc.Materials.At(m.Index);
+            if (live == null || live.Id != m.Id) live = m_doc.Materials.At(m_doc.Materials.Add(m));
+            live.RenderMaterialInstanceId = content.Id;
+            content.Material = live;
+        }
+    }
     public sealed class RenderTextureTable : RenderContentTableBase<Rhino.Render.RenderTexture> { internal RenderTextureTable(RhinoDoc doc) : base(doc) { } }
 }

@@ -101,7 +101,7 @@ namespace Rhino.Render
     {
         internal RenderMaterial(Guid typeId) { TypeId = typeId; }
         /// <summary>The document material this render material stands for.</summary>
-        internal Material Material { get; private set; } = new Material();
+        internal Material Material { get; set; } = new Material();
 
         public static RenderMaterial CreateBasicMaterial(Material material, RhinoDoc doc)
         {
