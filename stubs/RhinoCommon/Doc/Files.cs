@@ -496,7 +496,7 @@ namespace Rhino.FileIO
                 if (groupOffset > 0) { var gl = a.GetGroupList() ?? new int[0]; a.RemoveFromAllGroups(); foreach (var gi in gl) a.AddToGroup(gi + groupOffset); }
                 if (options.ImportMode && doc.Objects.FindId(a.ObjectId) != null) a.ObjectId = Guid.Empty;
                 var added = doc.Objects.FindId(doc.Objects.Add(o.Geometry, a));
-                foreach (var kv in o.m_mappings) added?.SetTextureMapping(kv.Key, kv.Value.Item1, kv.Value.Item2);
+                added?.CopyMappingsFrom(o.m_mappings);
             }
             var plugIns = PlugIns().ToList();
             foreach (var kv in f.m_plugInData)

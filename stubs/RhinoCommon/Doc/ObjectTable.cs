@@ -251,7 +251,7 @@ namespace Rhino.DocObjects.Tables
             var ro = RhinoObject.Create(copy ? geometry.Duplicate() : geometry);
             ro.Id = old.Id;
             ro.m_attributes = old.m_attributes.Duplicate();
-            ro.CopyMappingsFrom(old);
+            ro.CopyMappingsFrom(old.m_mappings);
             ro.CopyUserDataFrom(old);
             Swap(old, ro);
             return true;

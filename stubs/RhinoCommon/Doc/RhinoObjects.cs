@@ -197,7 +197,7 @@ namespace Rhino.DocObjects
             if (tm == null) m_mappings.Remove(channel); else m_mappings[channel] = Tuple.Create(tm, objectTransform);
             return channel;
         }
-        internal void CopyMappingsFrom(RhinoObject other) { foreach (var kv in other.m_mappings) m_mappings[kv.Key] = kv.Value; }
+        internal void CopyMappingsFrom(Dictionary<int, Tuple<TextureMapping, Transform>> mappings) { foreach (var kv in mappings) m_mappings[kv.Key] = kv.Value; }
 
         /// <summary>The render meshes of the objects that have one, as references.</summary>
         public static ObjRef[] GetRenderMeshes(IEnumerable<RhinoObject> rhinoObjects, bool okToCreate, bool returnAllObjects)
