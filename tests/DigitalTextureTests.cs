@@ -288,6 +288,33 @@ namespace Tests
         }
 
         [Fact]
+        public void DigitalTextureModifierKeepsItsMeshAfterASaveAndOpenAndExportsItsTexture()
+        {
+            var mesh = DtLibrary.UvGrid(doc, 4);
+            DtLibrary.Import(token + "X4_Y4.png", 64, 64);
+            var panel = DtLibrary.Panel(doc);
+            doc.Objects.Select(mesh);
+            DtLibrary.DoubleClick(panel, DtLibrary.Search(panel, token).Single().Items.Single());
+            var displaced = DtLibrary.Result(doc, mesh).Vertices.ToArray();
+
+            var reopened = GaltaLioHost.Reopen(doc);
+            Assert.Equal(displaced, DtLibrary.Result(reopened, mesh).Vertices.ToArray());
+
+            // Exported with "Export tooling texture as images" ticked, the modifier's texture is written beside the model.
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            GaltaLioHost.Run("_B_ExportModel", w =>
+            {
+                HeadlessEto.Answers.Enqueue(Path.Combine(folder, "model.obj"));
+                w.Children.OfType<Button>().First().PerformClick();
+                foreach (var c in w.Children.OfType<CheckBox>()) c.Checked = c.Text == "Export tooling texture as images";
+                w.Children.OfType<Button>().Last().PerformClick();
+            });
+            // The texture's black left half lowers the mesh, its white right half raises it.
+            using (var dt = new System.Drawing.Bitmap(Path.Combine(folder, "DT0.png")))
+                Assert.True(dt.GetPixel(640, 1280).R < dt.GetPixel(1920, 1280).R);
+        }
+
+        [Fact]
         public void DigitalTextureModifierIsNotAddedToAMeshWithoutUvMapping()
         {
             var mesh = doc.Objects.Add(Meshes.Grid(4));

@@ -111,6 +111,11 @@ namespace Tests
             var result = Stacks.Result(doc, id);
             Assert.Equal(9, result.Vertices.Count(v => Math.Abs(v.Z - 2) < 1e-4));    // the 3 x 3 inner vertices, along their normals
             Assert.Equal(16, result.Vertices.Count(v => v.Z == 0));                  // the border stays
+
+            // The texture is saved with the document: after an open, the same mesh, and the modifier's drop-down shows the texture.
+            var reopened = GaltaLioHost.Reopen(doc);
+            Assert.Equal(result.Vertices.ToArray(), Stacks.Result(reopened, id).Vertices.ToArray());
+            Assert.Contains(Stacks.PageFor(reopened, id).Children.OfType<DropDown>(), d => d.SelectedValue is ListItem item && Equals(item.Tag, texture.Id));
         }
 
         [Fact]

@@ -79,6 +79,39 @@ namespace Tests
         }
 
         [Fact]
+        public void SavedAndOpenedDocumentKeepsItsRenderMaterialsAndAMaterialWayRestoresThem()
+        {
+            var doc = GaltaLioHost.NewDoc();
+            Rhino.Render.RenderMaterial Add(string name)
+            {
+                var m = Rhino.Render.RenderMaterial.CreateBasicMaterial(new Rhino.DocObjects.Material { Name = name }, doc);
+                doc.RenderMaterials.Add(m);
+                return m;
+            }
+            var (oxblood, sand, navy) = (Add("Oxblood"), Add("Sand"), Add("Navy"));
+            var upper = doc.Layers[doc.Layers.Add("Upper", System.Drawing.Color.Black)];
+            foreach (var (layer, m) in new[] { (doc.Layers[0], oxblood), (upper, sand) }) { layer.RenderMaterial = m; doc.Layers.Modify(layer, layer.Index, true); }
+            var objects = new[] { doc.Objects.Add(Meshes.Grid(2)), doc.Objects.Add(Meshes.Grid(2)) };
+            doc.Objects.FindId(objects[0]).RenderMaterial = navy;
+            doc.Objects.FindId(objects[1]).RenderMaterial = oxblood;
+            MaterialWayManager.Acquire(doc).Ways.Add(MaterialWay.ReadCurrent(doc));
+
+            var opened = GaltaLioHost.Reopen(doc);
+            string[] Assigned() => opened.Layers.Select(l => l.RenderMaterial?.Name).Concat(objects.Select(id => opened.Objects.FindId(id).RenderMaterial?.Name)).ToArray();
+            Assert.Equal(new[] { (oxblood.Id, "Oxblood"), (sand.Id, "Sand"), (navy.Id, "Navy") }, opened.RenderMaterials.Select(m => (m.Id, m.Name)));
+            Assert.Equal(new[] { "Oxblood", "Sand", "Navy", "Oxblood" }, Assigned());
+            Assert.Equal(3, opened.Materials.Count);   // each still linked to its own document material
+
+            // After a change, the way kept with the document puts every layer and object back.
+            foreach (var id in objects) opened.Objects.FindId(id).RenderMaterial = opened.RenderMaterials[1];
+            var first = opened.Layers[0];
+            first.RenderMaterial = opened.RenderMaterials[2];
+            opened.Layers.Modify(first, 0, true);
+            MaterialWayManager.Get(opened).Ways.Single().Apply(opened);
+            Assert.Equal(new[] { "Oxblood", "Sand", "Navy", "Oxblood" }, Assigned());
+        }
+
+        [Fact]
         public void EveryRegisteredPanelOpensOnTheActiveDocument()
         {
             GaltaLioHost.NewDoc();

@@ -142,6 +142,8 @@ namespace Rhino.FileIO
         internal const int Magic = 0x4D334853; // "SH3M"
         internal readonly List<KeyValuePair<string, string>> m_strings = new List<KeyValuePair<string, string>>();
         internal readonly List<KeyValuePair<Guid, byte[]>> m_plugInData = new List<KeyValuePair<Guid, byte[]>>();
+        /// <summary>The model's render materials and textures (children are kept inside their parents).</summary>
+        internal readonly List<Rhino.Render.RenderContent> m_renderContent = new List<Rhino.Render.RenderContent>();
 
         public File3dm() { }
         public File3dmObjectTable Objects { get; } = new File3dmObjectTable();
@@ -220,6 +222,9 @@ namespace Rhino.FileIO
             w.Write(m_plugInData.Count);
             foreach (var kv in m_plugInData) { a.WriteGuid(kv.Key); w.Write(kv.Value.Length); w.Write(kv.Value); }
             foreach (var o in Objects) ModelIO.WriteMappings(a, o.m_mappings);
+            w.Write(m_renderContent.Count); foreach (var c in m_renderContent) c.Write(a);
+            foreach (var l in AllLayers) a.WriteGuid(l.RenderMaterial?.Id ?? Guid.Empty);
+            foreach (var o in Objects) a.WriteGuid(o.Attributes.RenderMaterial?.Id ?? Guid.Empty);
         }
         internal static File3dm ReadModel(BinaryArchiveReader a)
         {
@@ -245,8 +250,14 @@ namespace Rhino.FileIO
             }
             n = r.ReadInt32();
             for (int i = 0; i < n; i++) { var id = a.ReadGuid(); f.m_plugInData.Add(new KeyValuePair<Guid, byte[]>(id, r.ReadBytes(r.ReadInt32()))); }
-            // The mappings come last, so a file written before they were kept still reads.
+            // The mappings and then the render content come last, so a file written before they were kept still reads.
             if (!a.AtEnd()) foreach (var o in f.Objects) o.m_mappings = ModelIO.ReadMappings(a);
+            if (a.AtEnd()) return f;
+            for (int i = r.ReadInt32(); i > 0; i--) f.m_renderContent.Add(Rhino.Render.RenderContent.Read(a));
+            var materials = f.m_renderContent.OfType<Rhino.Render.RenderMaterial>().ToDictionary(m => m.Id);
+            Rhino.Render.RenderMaterial Material(Guid id) => materials.TryGetValue(id, out var m) ? m : null;
+            foreach (var l in f.AllLayers) l.RenderMaterial = Material(a.ReadGuid());
+            foreach (var o in f.Objects) o.Attributes.m_renderMaterial = Material(a.ReadGuid());
             return f;
         }
 
@@ -425,6 +436,7 @@ namespace Rhino.FileIO
             foreach (var d in doc.DimStyles.m_items) f.AllDimStyles.m_items.Add(d);
             foreach (var l in doc.Linetypes.m_items) f.AllLinetypes.m_items.Add(l);
             f.m_strings.AddRange(doc.Strings.Items);
+            f.m_renderContent.AddRange(doc.RenderMaterials); f.m_renderContent.AddRange(doc.RenderTextures);
             var objects = options.WriteSelectedObjectsOnly ? doc.Objects.GetSelectedObjects(false, false) : doc.Objects;
             foreach (var ro in objects)
             {
@@ -484,6 +496,10 @@ namespace Rhino.FileIO
                 if (options.ImportMode && l.RenderMaterialIndex >= 0) l.RenderMaterialIndex += materialOffset;
             }
             foreach (var m in f.AllMaterials) { bool deleted = m.IsDeleted; doc.Materials.Append(m); m.IsDeleted = deleted; }
+            // Each render material takes back the document material linked to it, as in Rhino.
+            foreach (var c in f.m_renderContent)
+                if (c is Rhino.Render.RenderMaterial rm) { rm.Material = doc.Materials.m_items.LastOrDefault(m => m.RenderMaterialInstanceId == rm.Id) ?? rm.Material; doc.RenderMaterials.Add(rm); }
+                else doc.RenderTextures.Add((Rhino.Render.RenderTexture)c);
             foreach (var g in f.AllGroups) { bool deleted = g.IsDeleted; doc.Groups.Append(g); g.IsDeleted = deleted; }
             foreach (var d in f.AllDimStyles) if (doc.DimStyles.FindName(d.Name) == null) doc.DimStyles.Append(d);
             foreach (var l in f.AllLinetypes) if (doc.Linetypes.FindName(l.Name) == null) doc.Linetypes.Append(l);

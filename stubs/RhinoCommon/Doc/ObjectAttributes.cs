@@ -20,7 +20,7 @@ namespace Rhino.DocObjects
         public ObjectColorSource ColorSource { get; set; } = ObjectColorSource.ColorFromLayer;
         public int MaterialIndex { get; set; } = -1;
         public ObjectMaterialSource MaterialSource { get; set; } = ObjectMaterialSource.MaterialFromLayer;
-        Rhino.Render.RenderMaterial m_renderMaterial;
+        internal Rhino.Render.RenderMaterial m_renderMaterial;
         /// <summary>As in Rhino, assigning a render material makes it the object's own: MaterialFromObject, with its document material's index.</summary>
         public Rhino.Render.RenderMaterial RenderMaterial { get => m_renderMaterial; set { m_renderMaterial = value; MaterialSource = ObjectMaterialSource.MaterialFromObject; MaterialIndex = value?.Material.Index ?? -1; } }
         public int LinetypeIndex { get; set; } = -1;

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Rhino.Display;
+using Rhino.FileIO;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
@@ -58,6 +59,29 @@ namespace Rhino.Render
             return copy;
         }
         protected virtual void CopyInto(RenderContent copy) { }
+
+        // The file form, as Rhino keeps render content in the model: type, id, name, file, parameters, child contents, then a kind's own part.
+        internal void Write(BinaryArchiveWriter a)
+        {
+            a.WriteGuid(TypeId); a.WriteGuid(Id); a.WriteString(Name); a.WriteString(Filename);
+            var parameters = new Rhino.Collections.ArchivableDictionary();
+            foreach (var kv in m_parameters) parameters[kv.Key] = kv.Value;
+            a.WriteDictionary(parameters);
+            a.WriteInt(m_children.Count);
+            foreach (var kv in m_children) { a.WriteString(kv.Key); kv.Value.Write(a); }
+            WriteOwn(a);
+        }
+        internal static RenderContent Read(BinaryArchiveReader a)
+        {
+            var c = RenderContentType.NewContentFromTypeId(a.ReadGuid());
+            c.Id = a.ReadGuid(); c.Name = a.ReadString(); c.Filename = a.ReadString();
+            foreach (var kv in a.ReadDictionary()) c.m_parameters[kv.Key] = kv.Value;
+            for (int i = a.ReadInt(); i > 0; i--) c.m_children[a.ReadString()] = Read(a);
+            c.ReadOwn(a);
+            return c;
+        }
+        internal virtual void WriteOwn(BinaryArchiveWriter a) { }
+        internal virtual void ReadOwn(BinaryArchiveReader a) { }
 
         // For undo: a same-id copy of the state, and swapping every field with such a copy.
         internal RenderContent Snapshot()
@@ -136,6 +160,19 @@ namespace Rhino.Render
         public void SetRepeat(Vector3d value, ChangeContexts changeContext) { m_repeat = value; }
         public void SetRotation(Vector3d value, ChangeContexts changeContext) { m_rotation = value; }
         protected override void CopyInto(RenderContent copy) { var t = (RenderTexture)copy; t.m_bitmap = m_bitmap == null ? null : new Bitmap(m_bitmap); }
+        /// <summary>Repeat, rotation, and the image itself when it is not in a file that can be read (Rhino embeds such bitmaps in the model).</summary>
+        internal override void WriteOwn(BinaryArchiveWriter a)
+        {
+            a.WriteVector3d(m_repeat); a.WriteVector3d(m_rotation);
+            var image = File.Exists(Filename) ? null : Image;
+            using (var ms = new MemoryStream()) { if (image != null) lock (image) image.Save(ms, System.Drawing.Imaging.ImageFormat.Png); a.WriteByteArray(ms.ToArray()); }
+        }
+        internal override void ReadOwn(BinaryArchiveReader a)
+        {
+            m_repeat = a.ReadVector3d(); m_rotation = a.ReadVector3d();
+            var png = a.ReadByteArray();
+            if (png.Length > 0) using (var ms = new MemoryStream(png)) using (var b = new Bitmap(ms)) m_bitmap = new Bitmap(b);
+        }
 
         /// <summary>The image behind a bitmap texture (kept, or read from Filename); null for other kinds or an unreadable file.</summary>
         internal Bitmap Image
