@@ -302,7 +302,7 @@ namespace Tests
             Assert.Equal(displaced, DtLibrary.Result(reopened, mesh).Vertices.ToArray());
 
             // Exported with "Export tooling texture as images" ticked, the modifier's texture is written beside the model.
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var folder = ExportTests.NewFolder();
             GaltaLioHost.Run("_B_ExportModel", w =>
             {
                 HeadlessEto.Answers.Enqueue(Path.Combine(folder, "model.obj"));
