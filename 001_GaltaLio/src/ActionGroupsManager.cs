@@ -142,7 +142,10 @@ namespace GaltaLio
                 // disappears, because the lookup needs the link.
                 act.TransformedObjects.Remove(act.Links[actObject]);
                 act.Links.Remove(actObject);
-                RemoveActionObject(obj);
+                if (!m_actionGroups.Any(g => g.Links.ContainsKey(actObject) || g.Links.Values.Contains(actObject)))
+                {
+                    RemoveActionObject(obj);
+                }
                 return;
             }
         }
