@@ -49,10 +49,11 @@ namespace GaltaLio
         {
             Id = dict.GetGuid(IdKey);
             var origActObj = new ActionObject();
-            // The stored original is read into a local object and is not assigned to Original.
+            // The stored original is read into a local object and assigned to Original.
             if(dict.ContainsKey(OriginalKey))
             {
                 origActObj.Read(dict.GetDictionary(OriginalKey));
+                Original = origActObj;
             }
             // GetBool throws if the key is missing, so dictionaries must come from Write.
             IsValid = dict.GetBool(IsValidKey);
