@@ -40,9 +40,11 @@ namespace GaltaLio
             doc.Objects.UnselectAll();
             foreach(var obj in ObjectsToBake)
             {
-                // FindId returns null for an Id that is no longer in the document, so every key
-                // must still refer to an existing object.
+                // FindId returns null for an Id that is no longer in the document; such keys
+                // are skipped.
                 var rObj = doc.Objects.FindId(obj.Key);
+                if (rObj == null)
+                    continue;
                 UvUtils.ReplaceUvs(doc, rObj, obj.Value);
                 doc.Objects.Select(rObj.Id, true);
             }
