@@ -130,7 +130,7 @@ namespace GaltaLio
       }
       else
       {
-        divs = new List<double>(curveOnMesh.DivideByLength(value.CurrentValue, true));
+        divs = new List<double>(curveOnMesh.DivideByLength(value.CurrentValue, true) ?? new double[0]);
       }
 
       // A spacing longer than the curve can yield no parameters; nothing is added then.
