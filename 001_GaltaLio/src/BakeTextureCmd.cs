@@ -173,7 +173,7 @@ namespace GaltaLio
         var dialog = new Rhino.UI.SaveFileDialog();
         dialog.Title = msg;
         dialog.FileName = texturePath;
-        dialog.Filter = "PNG files (*.png)";
+        dialog.Filter = "PNG files (*.png)|*.png";
         dialog.DefaultExt = "png";
 
         if (!dialog.ShowSaveDialog())
