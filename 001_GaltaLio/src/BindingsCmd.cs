@@ -676,6 +676,10 @@ namespace GaltaLio
                     // the hovered edges' parameters.
                     if (selectByEdge)
                     {
+                        if (endEdgeParam0 == double.MaxValue && endEdgeParam1 == double.MaxValue)
+                        {
+                            return Result.Failure;
+                        }
                         startParam = startEdgeParam0;
                         endParam = endEdgeParam1;
                     }
@@ -754,7 +758,7 @@ namespace GaltaLio
 
             // Compute arrow
             
-            if (crv.IsClosed)
+            if (crv.IsClosed && resCrv != null)
             {
                 // The arrow starts at the span's end and points along its tangent there. It is
                 // only set for closed curves, where flipping changes the result.
