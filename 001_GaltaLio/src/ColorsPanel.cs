@@ -28,11 +28,10 @@ namespace GaltaLio
     RhinoDoc m_doc = null;
     SwatchesManager m_manager = null;
     /// <summary>
-    /// Static, so every panel instance shares one debounce timer; its callback captures the panel
-    /// that created it, so later instances' keystrokes restart a timer that refreshes that first
-    /// panel.
+    /// Each panel instance owns its debounce timer; its callback refreshes the panel that created
+    /// it.
     /// </summary>
-    static UITimer s_timer = null;
+    UITimer s_timer = null;
 
     const int GriditemSide = 24;
     const int GridItemTotalSide = 28;
