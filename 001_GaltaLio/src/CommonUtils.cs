@@ -363,11 +363,13 @@ namespace GaltaLio
                 }
 
                 // After a successful pick the loop repeats the prompt, so the user can keep adding
-                // components. Any result other than Option or Object falls through to curve
-                // picking.
+                // components. A cancel returns null; any other result ends the loop and returns
+                // the collected set.
                 continue;
             }
 
+            if (res == GetResult.Cancel)
+              return null;
             break;
           }
 
