@@ -320,6 +320,10 @@ namespace GaltaLio
           // Same signed in-plane angle as the preview, so the result matches what was shown.
           angle = Vector3d.VectorAngle(startLine.Direction, endRotationPt - center, tangentPlane);
         }
+        else if (get_rc == GetResult.Number)
+        {
+          angle = getEndPt.Number() * Math.PI / 180.0;
+        }
         else if (get_rc == GetResult.Nothing)
         {
           angle = 0;
