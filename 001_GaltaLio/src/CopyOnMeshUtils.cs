@@ -66,8 +66,8 @@ namespace GaltaLio
     }
 
     /// <summary>
-    /// Builds a plane from a base point and two axis direction points. Only Cancel aborts; other
-    /// results read the current point.
+    /// Builds a plane from a base point and two axis direction points. Any result other than a
+    /// picked point aborts.
     /// </summary>
     public static bool GetPlaneFrom3Points(out Plane plane)
     {
@@ -80,7 +80,7 @@ namespace GaltaLio
         pt.SetCommandPrompt(I18n.Tr("Base point"));
         var res = pt.Get();
 
-        if (res == GetResult.Cancel)
+        if (res != GetResult.Point)
           return false;
 
         origin = pt.Point();
@@ -89,7 +89,7 @@ namespace GaltaLio
         pt.SetBasePoint(origin, false);
         pt.DrawLineFromPoint(origin, true);
         res = pt.Get();
-        if (res == GetResult.Cancel)
+        if (res != GetResult.Point)
           return false;
 
         pt1 = pt.Point();
@@ -97,7 +97,7 @@ namespace GaltaLio
         pt.DrawLineFromPoint(origin, true);
         pt.SetCommandPrompt(I18n.Tr("Second axis direction"));
         res = pt.Get();
-        if (res == GetResult.Cancel)
+        if (res != GetResult.Point)
           return false;
 
         pt2 = pt.Point();
