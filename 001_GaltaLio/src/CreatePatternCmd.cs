@@ -63,15 +63,28 @@ namespace GaltaLio
                 resBasePoint = getBasePoint.Get();
             }
 
+            if (resBasePoint != GetResult.Point)
+            {
+                return Result.Cancel;
+            }
             Point3d basePoint = getBasePoint.Point();
             getBasePoint.SetCommandPrompt("End of leading line");
             // Draws a rubber-band line from the first point while the end point is picked.
             getBasePoint.SetBasePoint(basePoint, false);
             getBasePoint.DrawLineFromPoint(basePoint, true);
-            getBasePoint.Get();
+            var resSecondPoint = getBasePoint.Get();
+            while (resSecondPoint == GetResult.Option && getBasePoint.OptionIndex() == dashListI)
+            {
+                DashLength = optDash.CurrentValue;
+                resSecondPoint = getBasePoint.Get();
+            }
             if (getBasePoint.CommandResult() != Result.Success)
             {
                 return getBasePoint.CommandResult();
+            }
+            if (resSecondPoint != GetResult.Point)
+            {
+                return Result.Cancel;
             }
             Point3d secondPoint = getBasePoint.Point();
             var baseLine = new Line(basePoint, secondPoint);
