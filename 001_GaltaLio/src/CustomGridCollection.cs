@@ -77,8 +77,8 @@ namespace GaltaLio
         {
             int index = m_dataStore.IndexOf(value);
             // A value that is not in the store gives index -1, and RemoveAt then throws.
-            m_dataStore.RemoveAt(index);
             m_controlCache.RemoveAt(index);
+            m_dataStore.RemoveAt(index);
             UpdateLayout();
         }
 
@@ -137,7 +137,7 @@ namespace GaltaLio
         }
 
         /// <summary>
-        /// Only items that are themselves Controls in the cache are found by the getter. The setter
+        /// The getter returns the data store index of each selected item. The setter
         /// indexes the data store directly, so every index must be in range.
         /// </summary>
         public HashSet<int> SelectedIndices
@@ -147,13 +147,9 @@ namespace GaltaLio
                 HashSet<int> selectedIndices = new HashSet<int>();
                 foreach (T item in m_selectedItems)
                 {
-                    Control control = item as Control;
-                    if (control != null)
-                    {
-                        int index = m_controlCache.IndexOf(control);
-                        if (index != -1)
-                            selectedIndices.Add(index);
-                    }
+                    int index = m_dataStore.IndexOf(item);
+                    if (index != -1)
+                        selectedIndices.Add(index);
                 }
                 return selectedIndices;
             }
@@ -243,9 +239,9 @@ namespace GaltaLio
             var padding = new Size(10, 10);
             var externalPadding = 10;
             // Counts how many items fit across. For example a width of 200 with 20-pixel items
-            // gives (200 - 20 + 10) / 30 = 6 columns. A width too small for one item gives 0
-            // columns, and the row count then divides by zero.
-            m_columnCount = (Width - (2 * externalPadding) + padding.Width) / (m_itemSize.Width + padding.Width);
+            // gives (200 - 20 + 10) / 30 = 6 columns. A width too small for one item still
+            // counts as one column.
+            m_columnCount = Math.Max(1, (Width - (2 * externalPadding) + padding.Width) / (m_itemSize.Width + padding.Width));
             m_rowCount = (int)Math.Ceiling(m_dataStore.Count / (float)m_columnCount);
             // Adds a trailing empty column that scales to take the spare width. Every index rule
             // elsewhere uses m_columnCount - 1 as the real number of columns.
@@ -412,6 +408,8 @@ namespace GaltaLio
             else if (keysToMoveGridAroundFocuedItem.Contains(e.Key))
             {
                 int index = 0;
+                if (m_dataStore.Count == 0)
+                    return;
                 int SelectedItemIndex = -1;
                 if (m_selectedItems.Count != 0) { SelectedItemIndex = m_dataStore.IndexOf(m_selectedItems[m_selectedItems.Count - 1]); }
                 if (SelectedItemIndex != -1)
