@@ -91,7 +91,7 @@ namespace GaltaLio
       box.Inflate(inflateDist, inflateDist, 0);
       // Moving the plane origin to the box minimum puts the mesh corner at the world origin after
       // ToWorldXY.
-      plane.Origin = box.Min;
+      plane.Origin = plane.PointAt(box.Min.X, box.Min.Y, box.Min.Z);
       var width = box.Max.X - box.Min.X;
       var height = box.Max.Y - box.Min.Y;
 
