@@ -186,8 +186,8 @@ namespace GaltaLio
                 Tuple<ModelComponent, ModelComponent> comp_ = unprocessedComps.Pop();
                 // The parent is pushed back below its children, so it is popped again only after
                 // they are removed. Each removal calls RemoveChild, so Count reaches 0 and the
-                // parent is then deleted. A child that is skipped because it is missing from the
-                // document is never removed from its parent, and the parent stays in the model.
+                // parent is then deleted. A child that is missing from the document is still
+                // removed from its parent.
                 if (comp_.Item1.Count > 0) //Push all children before deleting element
                 {
                     unprocessedComps.Push(comp_);
@@ -202,17 +202,23 @@ namespace GaltaLio
                     if (comp_.Item1.IsLayer)
                     {
                         Layer layer = doc.Layers.FindId(compId);
-                        // The layer may already be gone from the document; skip it without
-                        // touching the tree.
+                        // The layer may already be gone from the document; only detach it from
+                        // the tree.
                         if (layer == null)
+                        {
+                            comp_.Item2?.RemoveChild(comp_.Item1.Id);
                             continue;
+                        }
                         doc.Layers.Delete(comp_.Item1.Id, true);
                     }
                     else
                     {
                         var obj = doc.Objects.FindId(compId);
                         if (obj == null)
+                        {
+                            comp_.Item2?.RemoveChild(comp_.Item1.Id);
                             continue;
+                        }
                         //Make sure the object is visible before deleting it
                         obj.Attributes.Visible = true;
                         obj.CommitChanges();
