@@ -459,6 +459,8 @@ namespace GaltaLio
             dict.Set("digitaltexture.id", m_texid);
             dict.Set("digitaltexture.subd", m_subdivisions);
             dict.Set("digitaltexture.exportsubds", m_exportSubds);
+            if (m_fileToWatchName != null)
+                {dict.Set("digitaltexture.filetowatch", m_fileToWatchName);}
         }
     }
 
