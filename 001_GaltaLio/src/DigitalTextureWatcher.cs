@@ -102,7 +102,7 @@ namespace GaltaLio
         /// </summary>
         static double GetNewScaleValue(double oldScale)
         {
-            var y = System.Math.Sign(oldScale) * (oldScale * 0.1 + 1);
+            var y = System.Math.Sign(oldScale) * (System.Math.Abs(oldScale) * 0.1 + 1);
             return y;
         }
 
