@@ -175,11 +175,12 @@ namespace GaltaLio
 
             // The combo entries are added in the same order as the Direction enum, so the selected
             // index converts directly to and from Dir.
-            var directionCombo = new DropDown { SelectedIndex = (int)Dir };
+            var directionCombo = new DropDown();
             directionCombo.Items.Add(I18n.Tr("Normal"));
             directionCombo.Items.Add(I18n.Tr("X"));
             directionCombo.Items.Add(I18n.Tr("Y"));
             directionCombo.Items.Add(I18n.Tr("Z"));
+            directionCombo.SelectedIndex = (int)Dir;
             directionCombo.SelectedIndexChanged += (s, e) =>
             {
                 BeginEdit(doc);
