@@ -123,15 +123,16 @@ namespace GaltaLio
                 }
                 // Save the curves
                 RhinoDoc doc = null;
-                // Picked curves are added to the ones already stored, so picking the same curve
-                // twice adds a second copy of its id.
+                // Picked curves replace the ones already stored, and each id is kept only once.
+                m_curves.Clear();
                 for (int i = 0; i < getPoints.ObjectCount; i++)
                 {
                     var objRef = getPoints.Object(i);
                     // The document is taken from the picked objects, because this handler receives
                     // no document. The loop has at least one object, so doc is set by the end.
                     doc = objRef.Object().Document;
-                    m_curves.Add(objRef.ObjectId);
+                    if (!m_curves.Contains(objRef.ObjectId))
+                        m_curves.Add(objRef.ObjectId);
                 }
                 // Selects the owning object again after picking so that its modifier panel stays
                 // in view.
