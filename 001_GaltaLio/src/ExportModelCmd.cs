@@ -107,30 +107,31 @@ namespace GaltaLio
 				return Result.Nothing;
 			}
 
-			// The match is case-sensitive and ignores the dot, so "MODEL.GLB" matches no branch
-			// and the command reports success without writing.
-			if (file.EndsWith("glb") || file.EndsWith("gltf"))
+			// The match ignores case and the dot; a name matching no branch is reported as a
+			// failure.
+			if (file.EndsWith("glb", StringComparison.OrdinalIgnoreCase) || file.EndsWith("gltf", StringComparison.OrdinalIgnoreCase))
 			{
 				return ExportGltf(doc, cfg, meshHandling);
 			}
 
-			if (file.EndsWith("obj"))
+			if (file.EndsWith("obj", StringComparison.OrdinalIgnoreCase))
 			{
 				return ExportObj(doc, cfg, meshHandling);
 			}
 
 
-			if (file.EndsWith("3dm"))
+			if (file.EndsWith("3dm", StringComparison.OrdinalIgnoreCase))
 			{
 				return Export3dm(doc, cfg, meshHandling);
 			}
 
-			if (file.EndsWith("stl"))
+			if (file.EndsWith("stl", StringComparison.OrdinalIgnoreCase))
 			{
 				return ExportStl(doc, cfg, meshHandling);
 			}
 
-			return Result.Success;
+			RhinoApp.WriteLine(I18n.Tr("Unsupported file type"));
+			return Result.Failure;
 		}
 
 		/// <summary>
@@ -180,8 +181,11 @@ namespace GaltaLio
 
 					// Each texture is rendered at 2560 by 2560 pixels and 32 bits per pixel.
 					rt.SaveAsImage(texturePath, 2560, 2560, 32);
-					newMaterial.SetBitmapTexture(texturePath);
-					newMaterial.CommitChanges();
+					Material texMaterial = new Material();
+					texMaterial.CopyFrom(material);
+					texMaterial.Id = Guid.NewGuid();
+					texMaterial.SetBitmapTexture(texturePath);
+					idMaterial = newDoc.Materials.Add(texMaterial);
 
 					textureIndex++;
 				}
@@ -314,7 +318,7 @@ namespace GaltaLio
 
 		private Result ExportGltf(RhinoDoc doc, ExportConfig cfg, IExportMeshHandling convertMesh)
 		{
-			bool isGlb = cfg.Filename.EndsWith("glb");
+			bool isGlb = cfg.Filename.EndsWith("glb", StringComparison.OrdinalIgnoreCase);
 
 			using (var writer = new GltfWriter())
 			{
