@@ -67,6 +67,7 @@ namespace GaltaLio
                     // Z moves the far edge by (0,0,10); a negative amount extrudes the other way
                     // and zero gives a degenerate extrusion.
                     var srf = Surface.CreateExtrusion(crv, m_direction * m_amount);
+                    if (srf is null) return null;
                     geom = Mesh.CreateFromSurface(srf);
                     break;
 
@@ -86,7 +87,9 @@ namespace GaltaLio
                     break;
 
                 case OutputGeometry.Surface:
-                    geom = Surface.CreateExtrusion(crv, m_direction * m_amount).ToBrep();
+                    var extrusion = Surface.CreateExtrusion(crv, m_direction * m_amount);
+                    if (extrusion is null) return null;
+                    geom = extrusion.ToBrep();
                     break;
             }
 
@@ -205,7 +208,7 @@ namespace GaltaLio
             var vec = getpoint.Point() - basep;
             // Unitized so the amount alone sets the extrusion length; picks 3 and 4 units apart
             // both give the same direction.
-            vec.Unitize();
+            if (!vec.Unitize()) { getpoint.Dispose(); return; }
 
             Edit(() => m_direction = vec);
             getpoint.Dispose();
