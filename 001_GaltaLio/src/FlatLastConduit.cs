@@ -162,7 +162,7 @@ namespace GaltaLio
         public Curve TransformCurve(Curve crv, bool isUpper = true)
         {
             crv = crv.DuplicateCurve();
-            crv.Rotate(isUpper ? UpperRotation : BottomRotation, Vector3d.ZAxis, UppRotCenter);
+            crv.Rotate(isUpper ? UpperRotation : BottomRotation, Vector3d.ZAxis, isUpper ? UppRotCenter : BotRotCenter);
             return crv;
         }
 
