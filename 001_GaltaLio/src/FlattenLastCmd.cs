@@ -187,6 +187,7 @@ namespace GaltaLio
                 };
 
                 // NOTE : Has to extend to include all objs types which can represent generic geometry for last
+                m_lastMesh = null;
                 switch (lastObj.Geometry)
                 {
                     case Mesh mesh:
