@@ -75,7 +75,7 @@ namespace GaltaLio
 
             // The transform is computed lazily; it stays Unset after a failed grading, so each
             // Apply retries until grading succeeds.
-            if (m_totalScale == Transform.Unset) RecomputeScale(doc);
+            if (m_totalScale == Transform.Unset && !RecomputeScale(doc)) return null;
 
             // Transforming the object
             var origGeom = actObj.GetGeometry<GeometryBase>(doc);
@@ -151,6 +151,11 @@ namespace GaltaLio
                     OnStyleChanged(doc, ui);
                     RecomputeScale(doc);
                 });
+                // The steppers take the new style's range and sizes once the edit has run, as their
+                // own edits cannot be queued while it runs.
+                ui.SetNumericSteppers();
+                ui.CurrentSizeUpDown.Value = m_currentSize;
+                ui.TargetSizeUpDown.Value = m_targetSize;
             };
             ui.CurrentSizeUpDown.ValueChanged += (s, e) =>
             {
@@ -309,7 +314,9 @@ namespace GaltaLio
 
             // Grading data is rebuilt from defaults each time and then overwritten by stored
             // values. Any key that is absent keeps the default from this constructor.
-            m_gradingData = new LastGradingData(DefaultMeshPlane, 0.001, 0);
+            Plane meshPlane = DefaultMeshPlane;
+            dict.TryGetPlane(MeshPlaneKey, ref meshPlane);
+            m_gradingData = new LastGradingData(meshPlane, 0.001, 0);
             m_gradingData.OriginLength = dict.GetDouble(OriginLengthKey, m_gradingData.OriginLength);
             m_gradingData.OriginPerimeter = dict.GetDouble(OriginPerimeterKey, m_gradingData.OriginPerimeter);
             m_gradingData.MaxIterations = dict.GetInteger(MaxIterationsKey, m_gradingData.MaxIterations);
@@ -350,8 +357,8 @@ namespace GaltaLio
             dict.Set(ExpanderKey, m_expanded);
             dict.Set($"{LastLineKey}0", m_gradingData.OriginalLastLine.PointAtStart);
             dict.Set($"{LastLineKey}1", m_gradingData.OriginalLastLine.PointAtEnd);
-            // The mesh plane is written but Read always takes DefaultMeshPlane from the
-            // constructor, so the saved value is not restored.
+            // The mesh plane is written and Read passes it to the constructor, falling back to
+            // DefaultMeshPlane when absent.
             dict.Set(MeshPlaneKey, m_gradingData.MeshPlane);
             dict.Set(ToolingUniformScaleKey, m_gradingData.ToolingUniformScale);
             return dict;
