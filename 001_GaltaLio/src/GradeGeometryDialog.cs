@@ -148,6 +148,7 @@ namespace GaltaLio
       m_ui.CurrentSizeUpDown.Value = GradingUtils.InferCurrentSizeByLength(m_style, m_data.OriginLength);
       m_ui.TargetSizeUpDown.Value = m_ui.CurrentSizeUpDown.Value;
       m_inhibitEvents = false;
+      OnSizeChanged();
     }
 
     private void OnSizeChanged(object s = null, EventArgs e = null)
