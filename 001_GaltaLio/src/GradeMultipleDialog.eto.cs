@@ -226,13 +226,12 @@ namespace GaltaLio
                 int sIndex = -1;
                 foreach (var item in this.SelectedItems)
                 {
-                    // sIndex counts positions within SelectedItems, so it is the row reloaded only
-                    // when the selection is in grid order.
-                    sIndex++;
                     SizeGridItem? selectedSizeItem = item as SizeGridItem;
                     // Leaving here skips the reset below, so m_isediting stays true and all later
                     // edits are ignored.
                     if (selectedSizeItem == null) return;
+                    // sIndex is the grid row of the selected item within the data store.
+                    sIndex = (this.DataStore as IList<SizeGridItem>)?.IndexOf(selectedSizeItem) ?? -1;
                     if (selectedSizeItem == editedItem) continue;
                     if (isLengthEditing)
                     {
@@ -243,7 +242,7 @@ namespace GaltaLio
                         selectedSizeItem.Width = editedItem.Width;
                     }
 
-                    this.ReloadData(sIndex);
+                    if (sIndex >= 0) this.ReloadData(sIndex);
                 }
                 m_isediting = false;
             }
