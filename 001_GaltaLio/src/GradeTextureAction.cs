@@ -237,8 +237,8 @@ namespace GaltaLio
             };
 
             NumericStepper stepperDistance = new NumericStepper() { Value = m_maxDistance, DecimalPlaces = 1 };
-            // Unlike the other controls, the distance change is not wrapped in PauseAndEdit.
-            stepperDistance.ValueChanged += (s, e) => { m_maxDistance = stepperDistance.Value; };
+            // Like the other controls, the distance change is wrapped in PauseAndEdit.
+            stepperDistance.ValueChanged += (s, e) => { PauseAndEdit(() => { m_maxDistance = stepperDistance.Value; }); };
 
             ToggleButton relaxToggle = new ToggleButton() { Text = I18n.Tr("Relax"), Checked = m_relax };
             relaxToggle.Click += (s, e) =>
