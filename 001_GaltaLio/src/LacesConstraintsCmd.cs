@@ -593,6 +593,7 @@ namespace GaltaLio
               CommandLineOption opt = cgp.Option();
               type = (LacesConstraint.EContraintType)opt.CurrentListOptionIndex;
               constraintData.TypeConstraint = opt.CurrentListOptionIndex;
+              cgp.Points.Clear();
               // Type 3 needs a curve pick, so control returns to the outer loop, which opens the
               // curve getter.
               if (constraintData.TypeConstraint == 3)
@@ -613,7 +614,12 @@ namespace GaltaLio
           if (get_rc == GetResult.Point)
           {
             Vector3d normalForClosestPoint = Vector3d.ZAxis;
-            LacesConstraintsCmd.GetClosestPoint(constraintData.Geoms, cgp.Point(),out normalForClosestPoint,out geomForEye, out geomIdForEye);
+            if (!LacesConstraintsCmd.GetClosestPoint(constraintData.Geoms, cgp.Point(),out normalForClosestPoint,out geomForEye, out geomIdForEye))
+            {
+              RhinoApp.WriteLine(I18n.Tr("The picked point has to be close to the surface"));
+              get_rc = cgp.Get();
+              continue;
+            }
 
             switch (type)
             {
