@@ -368,6 +368,7 @@ namespace GaltaLio
             // A fixed 1.0 model-unit search distance. Meshes and breps use it as a maximum
             // distance; surfaces are rejected when farther than that.
             double tolerance = 1.0;
+            double bestDistance = double.MaxValue;
 
             // Find closest point no matter the object type given
             for (int i = 0; i < geoms.Count; i++)
@@ -377,8 +378,9 @@ namespace GaltaLio
                 {
                     var m = geom as Rhino.Geometry.Mesh;
                     var mp = m.ClosestPoint(testPoint, out Rhino.Geometry.Point3d ptOnMesh, out Rhino.Geometry.Vector3d meshVector, tolerance);
-                    if (mp != -1)
+                    if (mp != -1 && ptOnMesh.DistanceTo(testPoint) < bestDistance)
                     {
+                        bestDistance = ptOnMesh.DistanceTo(testPoint);
                         normal = meshVector;
                         surfGeometry = geom;
                         surfObjectId = geoms[i].Id;
@@ -389,8 +391,10 @@ namespace GaltaLio
                     var s = geom as Rhino.Geometry.Surface;
                     if (s.ClosestPoint(testPoint, out double u, out double v))
                     {
-                        if (s.PointAt(u, v).DistanceTo(testPoint) < tolerance)
+                        double dist = s.PointAt(u, v).DistanceTo(testPoint);
+                        if (dist < tolerance && dist < bestDistance)
                         {
+                            bestDistance = dist;
                             normal = s.NormalAt(u, v);
                             surfGeometry = geom;
                             surfObjectId = geoms[i].Id;
@@ -400,8 +404,9 @@ namespace GaltaLio
                 else if (geom is Rhino.Geometry.Brep)
                 {
                     var b = geom as Rhino.Geometry.Brep;
-                    if (b.ClosestPoint(testPoint, out Rhino.Geometry.Point3d closestPoint, out Rhino.Geometry.ComponentIndex ci, out double s, out double t, tolerance, out Rhino.Geometry.Vector3d n))
+                    if (b.ClosestPoint(testPoint, out Rhino.Geometry.Point3d closestPoint, out Rhino.Geometry.ComponentIndex ci, out double s, out double t, tolerance, out Rhino.Geometry.Vector3d n) && closestPoint.DistanceTo(testPoint) < bestDistance)
                     {
+                        bestDistance = closestPoint.DistanceTo(testPoint);
                         normal = n;
                         surfGeometry = geom;
                         surfObjectId = geoms[i].Id;
