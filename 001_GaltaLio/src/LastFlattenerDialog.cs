@@ -267,6 +267,7 @@ namespace GaltaLio
                 {
                     m_bottomCrv = objref.Curve();
                     m_pickBottomBtn.BackgroundColor = BackgroundColor;
+                    m_flattener = null;
                 }
             };
 
@@ -276,6 +277,7 @@ namespace GaltaLio
                 if (objref != null)
                 {
                     m_pickLastCenterBtn.BackgroundColor = BackgroundColor;
+                    m_flattener = null;
                     // A curve that isn't a LineCurve is accepted when linear within 0.05 and
                     // replaced by a line through its end points. Otherwise the field stays null
                     // and Preview stays blocked.
@@ -298,6 +300,7 @@ namespace GaltaLio
                 if (objref != null)
                 {
                     m_pickHeelCenterBtn.BackgroundColor = BackgroundColor;
+                    m_flattener = null;
                     // Same linear check and conversion as for the last centre line.
                     m_heelCenterCrv = objref.Curve() as LineCurve;
                     if (m_heelCenterCrv == null)
@@ -434,8 +437,8 @@ namespace GaltaLio
 
         /// <summary>
         /// Does nothing until the mesh, bottom curve and both centre lines are set. The flattener
-        /// is built once from the first complete set of picks, so picking new geometry afterwards
-        /// doesn't reach it; only the option values are copied in on every call.
+        /// is built from the current picks and built again after a new pick; the option values
+        /// are copied in on every call.
         /// </summary>
         void GenPreview(object s = null, EventArgs e = null)
         {
@@ -473,7 +476,7 @@ namespace GaltaLio
                     // preview.
                     m_upperRotStep.Value = Math.Round(m_flattener.MirrorRotation);
                     m_preview.Enabled = true;
-                    m_preview.AllCurves = m_flattener.Curves;
+                    m_preview.AllCurves = m_flattener.Curves.ToDictionary(kv => kv.Key, kv => kv.Value);
                     m_preview.Meshes = m_flattener.Meshes;
                     m_preview.FirstPoint = m_flattener.FirstIntersect;
                     m_preview.SecondPoint = m_flattener.SecondIntersect;
@@ -482,9 +485,9 @@ namespace GaltaLio
             catch (Exception ex)
             {
                 Error($"{ex.Message}\n{ex.StackTrace}");
-                // After a failed Generate the conduit is disposed but m_preview keeps the
-                // reference, so later handlers still reach the disposed object.
-                m_preview.Dispose();
+                // After a failed Generate the conduit is hidden; the next successful Generate
+                // shows it again.
+                m_preview.Enabled = false;
             }
             finally
             {
