@@ -137,6 +137,10 @@ namespace GaltaLio
                     if (res == Rhino.Input.GetResult.Option && go.OptionIndex() == modeOptionIndex)
                     {
                         generatedPatch = InitializePatch(patchData, patchModeOption.CurrentValue, InitialEdgeLen);
+                        if (generatedPatch == null)
+                        {
+                            return Result.Failure;
+                        }
                     }
 
                     // In split mode the patch is taken from the cached components on every pass,
@@ -271,7 +275,7 @@ namespace GaltaLio
 
 
         /// <summary>
-        /// Returns null when the remap yields anything but a single curve, or when the split leaves
+        /// Returns null when the support has no usable UVs, when the remap yields anything but a single curve, or when the split leaves
         /// zero or more than two usable components.
         /// </summary>
         Mesh InitializePatch(PatchData data, bool remappedMode, double edgeLen)
@@ -284,6 +288,10 @@ namespace GaltaLio
                 if (data.ToUVsRemapper == null)
                 {
                     data.ToMeshRemapper = CreateRemappers(data.SupportObject, data.SupportMesh, out data.ToUVsRemapper);
+                    if (data.ToUVsRemapper == null)
+                    {
+                        return null;
+                    }
                 }
 
                 generatedMesh = CreatePlanarPatchAndRemap(data, edgeLen);
@@ -346,6 +354,11 @@ namespace GaltaLio
         Remapper CreateRemappers(RhinoObject obj, Mesh mesh, out Remapper toUVsRemapper)
         {
             List<UvUtils.MeshStorage> uvMeshes = UvUtils.GetUvMeshCoords(obj, false, false);
+            if (uvMeshes == null || uvMeshes.Count == 0 || uvMeshes.Any(m => m.Uvs.Uvs.Length == 0))
+            {
+                toUVsRemapper = null;
+                return null;
+            }
             Mesh uvMesh = new Mesh();
             foreach (UvUtils.MeshStorage meshStore in uvMeshes)
             {
