@@ -74,6 +74,7 @@ namespace GaltaLio
             // The copy is made after RotateFlip so the returned bitmap has upright pixels. It is
             // then converted to an Eto bitmap.
             var no_exif = new System.Drawing.Bitmap(img);
+            img.Dispose();
 
             return no_exif.ToEto();
         }
@@ -107,8 +108,9 @@ namespace GaltaLio
                     else return MaterialUtils.LoadAndRotate(layerTexture.FileName);
 
                 case Rhino.DocObjects.ObjectMaterialSource.MaterialFromObject:
-                    // The object material index is used without checking for -1, unlike the layer
-                    // branch.
+                    // An object material index of -1 means the object has no material, as in the
+                    // layer branch.
+                    if (obj.Attributes.MaterialIndex == -1) return null;
                     var objTexture = doc.Materials[obj.Attributes.MaterialIndex].GetBitmapTexture();
                     if (objTexture == null) return null;
                     else return MaterialUtils.LoadAndRotate(objTexture.FileName);
