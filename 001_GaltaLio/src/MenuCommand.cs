@@ -127,6 +127,8 @@ namespace GaltaLio
                 // The selection is copied first, because the action may change the tree while the
                 // loop runs.
                 List<object> selectedItems = new List<object>(m_tree.SelectedItems);
+                if (!selectedItems.All(i => i is ModelComponent))
+                    selectedItems = m_tree.SelectedItem is ModelComponent ? new List<object> { m_tree.SelectedItem } : new List<object>();
                 foreach (ModelComponent item in selectedItems)
                 {
                     m_simpleAction(item);
