@@ -141,30 +141,30 @@ namespace GaltaLio
                 Text = I18n.Tr("Natural"),
                 Checked = m_projectionDir == NaturalMeshDir,
             };
-            // Each toggle sets its own direction whenever its checked state changes, including
-            // when it is unchecked. The other toggles are not unchecked by this code.
-            natural.CheckedChanged += (s, e) => SetProjectionDirection(NaturalMeshDir);
+            // Each toggle sets its own direction when it becomes checked; unchecking it changes
+            // nothing. The other toggles are not unchecked by this code.
+            natural.CheckedChanged += (s, e) => { if (natural.Checked == true) SetProjectionDirection(NaturalMeshDir); };
 
             var xdir = new ToggleButton
             {
                 Text = "X",
                 Checked = m_projectionDir == XMeshDir,
             };
-            xdir.CheckedChanged += (s, e) => SetProjectionDirection(XMeshDir);
+            xdir.CheckedChanged += (s, e) => { if (xdir.Checked == true) SetProjectionDirection(XMeshDir); };
 
             var ydir = new ToggleButton
             {
                 Text = "Y",
                 Checked = m_projectionDir == YMeshDir,
             };
-            ydir.CheckedChanged += (s, e) => SetProjectionDirection(YMeshDir);
+            ydir.CheckedChanged += (s, e) => { if (ydir.Checked == true) SetProjectionDirection(YMeshDir); };
 
             var zdir = new ToggleButton
             {
                 Text = "Z",
                 Checked = m_projectionDir == ZMeshDir,
             };
-            zdir.CheckedChanged += (s, e) => SetProjectionDirection(ZMeshDir);
+            zdir.CheckedChanged += (s, e) => { if (zdir.Checked == true) SetProjectionDirection(ZMeshDir); };
 
             var layout = new ModifierLayout()
             {
