@@ -491,7 +491,7 @@ namespace GaltaLio
                     p.RemoveChild(Id);
 
                 m_parent = null;
-                m_fullpath = layer.FullPath;
+                SetInternalName(m_name); // refreshes this and all descendant full paths
                 return true;
             }
 
@@ -522,7 +522,7 @@ namespace GaltaLio
                 }
 
                 layer.ParentLayerId = nuParent.Id;
-                m_fullpath = layer.FullPath;
+                SetInternalName(m_name); // refreshes this and all descendant full paths
             }
             else
             {
