@@ -567,7 +567,7 @@ namespace GaltaLio
                 if (objV.OldLayerIndex != objV.NewLayerIndex)
                 {
                     modifiedLayers.Add(newLayer.Id);
-                    while (newLayer.ParentLayerId != Guid.Empty)
+                    while (newLayer != null && newLayer.ParentLayerId != Guid.Empty)
                     {
                         modifiedLayers.Add(newLayer.ParentLayerId);
                         newLayer = m_doc.Layers.FindId(newLayer.ParentLayerId);
@@ -972,9 +972,9 @@ namespace GaltaLio
             ModelComponent target = info.Item as ModelComponent;
 
             // We can only drop item in layers, we'll drop them in the parent layer in that case
-            if (info.Position == GridDragPosition.Over)
+            if (info.Position != GridDragPosition.Over || (target != null && !target.IsLayer))
             {
-                target = target.Parent as ModelComponent;
+                target = target?.Parent as ModelComponent;
             }
 
             // ToReparent is a HashSet of Tuple. That helps us keeping the items and their new parent together
@@ -1249,7 +1249,7 @@ namespace GaltaLio
                 return;
             }
 
-            if (e.Modifiers == Keys.None && e.Key == Keys.F8)
+            if (e.Modifiers == Keys.None && e.Key == Keys.Delete)
             {
                 if (m_tree.SelectedItem != null)
                 {
