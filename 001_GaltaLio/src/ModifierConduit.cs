@@ -97,15 +97,21 @@ namespace GaltaLio
 
             var mstack = ModifierStack.Get(obj);
             if(mstack == null)
+            {
+                m_objMeshes.Remove(obj.Id);
                 return;
+            }
             
             var conmaterial = mstack.UpdateConduitMaterial(doc, obj);
             // Objects with no conduit material are neither cached nor drawn.
             if(conmaterial==null)
+            {
+                m_objMeshes.Remove(obj.Id);
                 return;
+            }
 
             var meshes = mstack.BuildRenderMeshesFromObject(obj);
-            m_objMeshes[obj.Id] = new ConduitData(new List<Mesh>(meshes), conmaterial);
+            m_objMeshes[obj.Id] = new ConduitData(new List<Mesh>(meshes.Where(m => m != null)), conmaterial);
         }
 
         void RemoveObject(RhinoObject obj)
@@ -162,12 +168,14 @@ namespace GaltaLio
                         {
                             var rhObj = e.RhinoDoc.Objects.Find(t.Key);
                             var stack = ModifierStack.Get(rhObj);
-                            // Returns out of the whole draw, so the rest of the objects are
-                            // skipped this frame.
-                            if(stack == null)
-                                return;
+                            material = stack?.UpdateConduitMaterial(e.RhinoDoc, rhObj);
+                            // Drops the entry and moves on to the next object.
+                            if(material == null)
+                            {
+                                m_objMeshes.Remove(t.Key);
+                                break;
+                            }
 
-                            material = stack.UpdateConduitMaterial(e.RhinoDoc, rhObj);
                             // Replaces the cached material so the refresh runs only once and not
                             // on every frame.
                             m_objMeshes[t.Key]= new ConduitData(t.Value.Meshes, material);
