@@ -103,7 +103,8 @@ namespace GaltaLio
             Mesh[] meshes = AcquireMeshes(rhObj, modifierstack);
 
             foreach(var mesh in meshes)
-                objMeshes.Add(mesh, rMat);
+                if (mesh != null)
+                    objMeshes.Add(mesh, rMat);
             return true;
 
         }
