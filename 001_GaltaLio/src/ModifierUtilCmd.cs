@@ -229,6 +229,8 @@ namespace GaltaLio
                         }
                         break;
                     case ModifierOps.ToggleActive:
+                        if( !IsValidIndex( stack, action.Index ) )
+                            continue;
                         if( mode == RunMode.Interactive )
                             stack.Modifiers[ action.Index ].IsActive = !stack.Modifiers[ action.Index ].IsActive;
                         break;
@@ -423,7 +425,7 @@ namespace GaltaLio
             MultiResolutionMod mod = modifier as MultiResolutionMod;
             using( var getOption = new GetOption() )
             {
-                var strategyOpt = new OptionInteger( (int)0 );
+                var strategyOpt = new OptionInteger( (int)mod.Strategy );
                 getOption.AddOptionInteger( "Strategy", ref strategyOpt );
 
                 var subOpt = new OptionInteger( (int)mod.Subdivision );
@@ -447,10 +449,10 @@ namespace GaltaLio
             var mod = modifier as SubdivisionSurfaceMod;
             using( var getOption = new GetOption() )
             {
-                var smooth = new OptionToggle( true, "No", "Yes" );
+                var smooth = new OptionToggle( mod.EdgeSmoothing, "No", "Yes" );
                 getOption.AddOptionToggle( "SmoothEdges", ref smooth );
 
-                var subOpt = new OptionInteger( 0 );
+                var subOpt = new OptionInteger( (int)mod.Subdivision );
                 getOption.AddOptionInteger( "Subdivision", ref subOpt );
                 // Enum list options carry no ref holder, so their selection is applied inside the
                 // loop whenever that option is the one picked.
