@@ -53,14 +53,14 @@ namespace GaltaLio
             // Narrow white bands of twice the tolerance mark 45, 90, 135 and 180 degrees, between
             // coloured stripes.
             zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(MoldAnglesConduit.AngleTolerance, Color.FromArgb(191, 0, 0)));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(45 - MoldAnglesConduit.AngleTolerance, Color.White));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(45 + MoldAnglesConduit.AngleTolerance, Color.FromArgb(153, 191, 0)));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(90 - MoldAnglesConduit.AngleTolerance, Color.White));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(90 + MoldAnglesConduit.AngleTolerance, Color.FromArgb(0, 191, 77)));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(135 - MoldAnglesConduit.AngleTolerance, Color.White));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(135 + MoldAnglesConduit.AngleTolerance, Color.FromArgb(0, 77, 191)));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(180 - MoldAnglesConduit.AngleTolerance, Color.White));
-            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(180, Color.FromArgb(153, 0, 191)));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(45 - MoldAnglesConduit.AngleTolerance, Color.FromArgb(153, 191, 0)));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(45 + MoldAnglesConduit.AngleTolerance, Color.White));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(90 - MoldAnglesConduit.AngleTolerance, Color.FromArgb(0, 191, 77)));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(90 + MoldAnglesConduit.AngleTolerance, Color.White));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(135 - MoldAnglesConduit.AngleTolerance, Color.FromArgb(0, 77, 191)));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(135 + MoldAnglesConduit.AngleTolerance, Color.White));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(180 - MoldAnglesConduit.AngleTolerance, Color.FromArgb(153, 0, 191)));
+            zebra_pattern.AngleRanges.Add(new Tuple<double, Color>(180, Color.White));
             pattern_list.Add(zebra_pattern);
 
             var onlysplit_pattern = new MoldAngleAnalysisPattern();
