@@ -149,6 +149,7 @@ namespace GaltaLio
             // Custom uses the caller's vector as given; the fixed directions come from
             // GetDirection.
             conduit.SetDirection(dir == Direction.Custom ? vec : GetDirection(dir), showDirection);
+            conduit.Split = split;
             conduit.SetPattern(pattern);
             conduit.SetMeshesToAnalyze(selectedObjsIncludingGroup, meshesNormalsOnFace);
             conduit.UpdateMeshWithTexture();
