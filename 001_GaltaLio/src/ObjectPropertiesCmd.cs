@@ -158,6 +158,8 @@ namespace GaltaLio
             bool commit = true;
             using (GetString go = new GetString())
             {
+                if (ReferenceItem == null)
+                    return false;
                 go.SetCommandPrompt("Object name");
                 // Any result other than a typed string, including Cancel, counts as not committed.
                 if (go.Get() != Rhino.Input.GetResult.String)
