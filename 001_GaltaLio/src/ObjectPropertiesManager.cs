@@ -182,8 +182,13 @@ namespace GaltaLio
         public static bool SetPrintColor(RhinoDoc doc)
         {
             var ret = true;
-            // Unlike SetColor this has no empty check, so it throws when there is neither a
-            // reference item nor any input item.
+            // Like SetColor this returns false when there is neither a reference item nor any
+            // input item.
+            if (s_referenceItem == null && (s_items == null || s_items.Count == 0))
+            {
+                ResetInput();
+                return false;
+            }
             var color = s_referenceItem != null ? s_referenceItem.Color : s_items[0].Color;
             var sysColor = color.ToSystemDrawing();
             if (Dialogs.ShowColorDialog(ref sysColor))
