@@ -115,6 +115,11 @@ namespace GaltaLio
                 RhinoApp.WriteLine(Callavo.I18n.Tr("The target mesh has no texture coordinates, unwrap it before projecting"));
                 return Result.Failure;
             }
+            if (m_sourceMesh.TextureCoordinates.Count == 0)
+            {
+                RhinoApp.WriteLine(Callavo.I18n.Tr("The source mesh has no texture coordinates"));
+                return Result.Failure;
+            }
 
             // UV Tree for target mesh
             var targetUVTree = ComputeUVTree(m_targetMesh);
