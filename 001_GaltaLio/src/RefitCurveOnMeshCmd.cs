@@ -146,10 +146,10 @@ namespace GaltaLio
                         {
                             points.RemoveAt(points.Count - 1);
                         }
-                        // After undo drops the count from 3 to 2, the options are rebuilt without
-                        // Close. Undoing further to 1 leaves Close hidden because it is already
+                        // When undo drops the count below 2, the options are rebuilt without
+                        // Close. Undoing further leaves Close hidden because it is already
                         // gone.
-                        if (points.Count == 2)
+                        if (points.Count < 2 && optionIndex >= 0)
                         {
                             optionIndex = -1;
                             gp.ClearCommandOptions();
