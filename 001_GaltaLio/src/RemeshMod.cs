@@ -65,10 +65,10 @@ namespace GaltaLio
         public override void Read(ArchivableDictionary dict)
         {
             base.Read(dict);
-            ETargetMode etm;
-            if (dict.TryGetEnumValue<ETargetMode>("remesh.targetmode", out etm))
+            int etm;
+            if (dict.TryGetInteger("remesh.targetmode", out etm))
             {
-                TargetMode = etm;
+                TargetMode = (ETargetMode)etm;
             }
 
             DetectHardEdges = dict.GetBool("remesh.detectedges", DetectHardEdges);
@@ -88,7 +88,7 @@ namespace GaltaLio
         public override void Write(ArchivableDictionary dict)
         {
             base.Write(dict);
-            // Stored as an int so Read can turn it back into the enum with TryGetEnumValue.
+            // Stored as an int so Read can cast it back into the enum.
             dict.Set("remesh.targetmode", (int)TargetMode);
             dict.Set("remesh.detectedges", DetectHardEdges);
             dict.Set("remesh.edgelength", TargetEdgeLength);
@@ -131,6 +131,9 @@ namespace GaltaLio
             {
                 output_mesh = input.QuadRemesh(remesh_params);
             }
+
+            if (output_mesh == null)
+                return input;
 
             // Normals are rebuilt so shading follows the new topology.
             output_mesh.RebuildNormals();
@@ -285,8 +288,8 @@ namespace GaltaLio
             var guideDropdown = new DropDown();
             guideDropdown.Items.Add(I18n.Tr("None"));
             guideDropdown.Items.Add(I18n.Tr("Approximate"));
-            guideDropdown.Items.Add(I18n.Tr("Edge loop"));
             guideDropdown.Items.Add(I18n.Tr("Edge ring"));
+            guideDropdown.Items.Add(I18n.Tr("Edge loop"));
             // The +1 offset maps influence -1 to the "None" entry at index 0.
             guideDropdown.SelectedIndex = m_curveInfluence + 1;
             guideDropdown.SelectedIndexChanged += (s, e) =>
