@@ -374,8 +374,7 @@ public class SoftEditGripContainer : CustomObjectGrips
     protected override GeometryBase? NewGeometry()
     {
         Mesh? mesh = null;
-        // mesh stays null when no grip has moved, and the null-forgiving RebuildNormals call below
-        // then throws.
+        // mesh stays null when no grip has moved, and null is then returned.
         if (GripsMoved)
         {
             m_isGenerating = true;
@@ -389,7 +388,7 @@ public class SoftEditGripContainer : CustomObjectGrips
                 return SubD.CreateFromMesh(mesh, opt);
             }
         }
-        mesh!.RebuildNormals();
+        mesh?.RebuildNormals();
         return mesh;
     }
 }
