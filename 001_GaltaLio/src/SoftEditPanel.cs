@@ -454,14 +454,16 @@ namespace GaltaLio
 			vertexGroupGbox.Content = vertexGroupControl;
 			vertexGroupGbox.Enabled = SoftEditGripContainer.EnableVertexGroups;
 
-			// This subscribes again on every rebuild, so the handler count grows with each
-			// selection that has meshes or SubDs.
-			m_vGroupCheck.CheckedChanged += (s, e) =>
+			// The handler from the previous rebuild is removed so only one stays subscribed.
+			if (m_vGroupHandler != null)
+				m_vGroupCheck.CheckedChanged -= m_vGroupHandler;
+			m_vGroupHandler = (s, e) =>
 			{
 				SoftEditGripContainer.EnableVertexGroups = m_vGroupCheck.Checked.GetValueOrDefault();
 				vertexGroupGbox.Enabled = m_vGroupCheck.Checked.GetValueOrDefault();
 				m_doc.Views.Redraw();
 			};
+			m_vGroupCheck.CheckedChanged += m_vGroupHandler;
 
 			var layoutVG = new Eto.Forms.TableLayout()
 			{
@@ -493,6 +495,7 @@ namespace GaltaLio
 		Eto.Forms.Button m_editButton = new Eto.Forms.Button { Text = Callavo.I18n.Tr("Edit") };
 
 		Eto.Forms.CheckBox m_vGroupCheck = new Eto.Forms.CheckBox { Text = Callavo.I18n.Tr("Enable"), Checked = SoftEditGripContainer.EnableVertexGroups };
+		EventHandler<EventArgs> m_vGroupHandler;
 		private Rhino.RhinoDoc m_doc;
 		const int ThisSpacing = 5;
 		#endregion
