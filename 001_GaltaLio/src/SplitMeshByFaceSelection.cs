@@ -160,6 +160,7 @@ namespace GaltaLio
                             ApplyVertexColor(mesh, highlightFaces);
                     };
                     Stack<HashSet<int>> previousHighlitedFaceStack = new Stack<HashSet<int>>();
+                    HashSet<int> preStrokeFaces = new HashSet<int>(highlightFaces);
                     // Starting with Option makes the first pass build the option list before the
                     // first Get.
                     GetResult findFace = GetResult.Option;
@@ -194,9 +195,9 @@ namespace GaltaLio
                         }
                         else if (brushModeOpt.CurrentValue)
                         {
-                            // In brush mode the conduit changes the set while dragging, so only a
-                            // snapshot for undo is taken here.
-                            previousHighlitedFaceStack.Push(new HashSet<int>(highlightFaces));
+                            // In brush mode the conduit changes the set while dragging, so only the
+                            // snapshot taken before the stroke is kept for undo here.
+                            previousHighlitedFaceStack.Push(preStrokeFaces);
                         }
                         else if (gp.Result() == GetResult.Point)
                         {
@@ -212,6 +213,7 @@ namespace GaltaLio
                         // The conduit must share this exact set so brushing changes it; undo swaps
                         // in a new set, so it is set again each pass.
                         conduit.HighlightFaces = highlightFaces;
+                        preStrokeFaces = new HashSet<int>(highlightFaces);
                         findFace = gp.Get();
 
                     } while (findFace != GetResult.Nothing);
