@@ -139,6 +139,8 @@ namespace GaltaLio
                     opt.InteriorCreaseTest = SubDCreationOptions.InteriorCreaseOption.AtMeshCrease;
 
                 var subD = SubD.CreateFromMesh(current_mesh, opt);
+                if (subD == null)
+                    return input;
                 // Subdivision here is the SubD mesh density level rather than a pass count.
                 current_mesh = Mesh.CreateFromSubD(subD, Subdivision);
                 if (current_mesh == null)
