@@ -107,10 +107,11 @@ namespace GaltaLio
                 // Selection goes by key, so item.Type has to hold the same translated text used as
                 // the key, either m_crossSectionLbl or m_polylineSectionLbl.
                 control.SelectedKey = item.Type;
+                control.Tag = item;
           
                 // This writes back to the grid item at once, so the chosen type is kept even if
                 // the row is recycled before OK is pressed.
-                control.SelectedIndexChanged += (s, ev) => { item.Type = control.SelectedKey; };
+                control.SelectedIndexChanged += (s, ev) => { if (control.Tag is SectionLineGridItem cur) cur.Type = control.SelectedKey; };
 
                 return control;
             }
@@ -124,6 +125,8 @@ namespace GaltaLio
                 DropDown dropdown = control as DropDown;
                 if (dropdown == null)
                     return;
+                dropdown.Tag = item;
+                dropdown.SelectedKey = item.Type;
                 dropdown.UpdateBindings();
                 dropdown.Invalidate();
 
@@ -674,6 +677,7 @@ namespace GaltaLio
             m_paperTypeList.SelectedIndex = 1;
             var revLayout = new TableLayout() { Spacing = new Size(5, 5) };
             revLayout.Rows.Add(TableLayout.Horizontal(m_revisionChk, null));
+            revLayout.Rows.Add(new TableRow(m_revisionView) { ScaleHeight = true });
             revLayout.Rows.Add(null);
 
             m_blocksLayout = new TableLayout() { Spacing = new Size(5, 5) };
