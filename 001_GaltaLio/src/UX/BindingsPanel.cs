@@ -80,9 +80,9 @@ namespace GaltaLio.UX
 
         private void FillForm()
         {
-            // The selectByEdge value is read here but not applied, so the By Edge box keeps its
-            // initial state.
+            // The stored values, selectByEdge included, are applied to the controls.
             BindingsCreateCmd.Instance.GetSettings(out double depth, out bool stiching, out bool joinToMesh, out bool selectByEdge);
+            m_selectByEdgeChk.Checked = selectByEdge;
             m_joinToMeshChk.Checked = joinToMesh;
             m_stichingChk.Checked = stiching;
             m_depthStepper.Value = depth;
