@@ -94,7 +94,7 @@ namespace GaltaLio.UX
         void OnPresetSelectionChanged(object sender, System.EventArgs e)
         {
             BrepMeshingUtils param;
-            if (Presets.TryGetValue(m_presetCombo.SelectedKey, out param))
+            if (m_presetCombo.SelectedKey != null && Presets.TryGetValue(m_presetCombo.SelectedKey, out param))
             {
                 m_params = param;
                 RefreshParams();
