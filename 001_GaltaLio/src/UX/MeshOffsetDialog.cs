@@ -389,6 +389,8 @@ namespace GaltaLio.UX
                             break;
                         }
                     }
+                    if (m_selectedOffset > m_data.OffsetPoints.Count - 1)
+                        return;
                 }
 
                 using (GetPoint getter = new GetPoint())
