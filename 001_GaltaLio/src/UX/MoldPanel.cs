@@ -67,7 +67,7 @@ namespace GaltaLio.UX
       // FillForm loads the pattern list into MoldAngleAnalysisUtils.Patterns, which FillPatterns
       // and RefreshPatternList then read, so it has to run first.
       FillForm();
-      FillPatterns(false);
+      FillPatterns(true);
       RefreshPatternList();
 
       LocalizeForm();
@@ -117,6 +117,7 @@ namespace GaltaLio.UX
       m_showDirectionChk.Checked = showDirection;
 
       // patterns
+      FillPatterns(false);
       m_patternSet.SelectedIndex = selectedPattern;
     }
 
