@@ -58,8 +58,8 @@ namespace GaltaLio
 		}
 
 		/// <summary>
-		/// These lists only grow. Repeated Exec calls append further snapshots, and Undo or Redo
-		/// replays all of them in order, so the last snapshot for each storage wins.
+		/// These lists only grow. Repeated Exec calls append further snapshots. Redo replays them
+		/// in order, so the last snapshot for each storage wins; Undo replays them in reverse, so the first wins.
 		/// </summary>
 		private List<UvSnapshot> m_mementoBefore = new List<UvSnapshot>();
 
@@ -84,7 +84,7 @@ namespace GaltaLio
 
 		public void Undo()
 		{
-			for (var i = 0; i < m_mementoBefore.Count; i++) m_mementoBefore[i].Restore();
+			for (var i = m_mementoBefore.Count - 1; i >= 0; i--) m_mementoBefore[i].Restore();
 		}
 
 		public void Redo()
