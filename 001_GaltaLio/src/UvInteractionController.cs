@@ -184,10 +184,9 @@ namespace GaltaLio
                 minY = m_lastMousePos.Y;
             }
 
-            // FromSides is passed (maxX, minY, minX, maxY), which puts the larger X in the left
-            // slot. The width can therefore come out negative, and the selection code compares
-            // widths through Math.Abs.
-            return RectangleF.FromSides(maxX, minY, minX, maxY);
+            // FromSides is passed (minX, minY, maxX, maxY), so the width is never negative. The
+            // selection code still compares widths through Math.Abs.
+            return RectangleF.FromSides(minX, minY, maxX, maxY);
         }
 
         void PerformRectangleSelection(bool addToSelection)
@@ -1349,13 +1348,13 @@ namespace GaltaLio
         void PushUndoRecord(UvCommandContainer command)
         {
             // Check here if we can add a position...
-            if(m_commandHistory.Count > 1)
+            if(m_commandHistory.Count > 0)
             {
                 if(m_nextUndoIndex < m_commandHistory.Count)
                 {
                     // Pushing a new command drops every record at or after the cursor, so an
-                    // undone step can no longer be redone. This trim only runs once the history
-                    // holds two or more records.
+                    // undone step can no longer be redone. This trim runs whenever the history
+                    // holds any records.
                     m_commandHistory.RemoveRange(m_nextUndoIndex, (m_commandHistory.Count - m_nextUndoIndex));
                 }
             }
