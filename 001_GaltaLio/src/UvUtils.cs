@@ -1167,8 +1167,8 @@ namespace GaltaLio
                 bitmapSize = width;
             }
 
-            // maxCanvasSize stays double.MinValue when no object carries UV user data, so this
-            // ratio and the border width come out at a vanishing size.
+            // maxCanvasSize takes the default storage canvas size when no object carries UV user
+            // data.
             var possiblePixels = bitmapSize / (float)maxCanvasSize;
 
             var bmp = new Bitmap(bitmapSize, bitmapSize);
@@ -1193,7 +1193,7 @@ namespace GaltaLio
                 // copy the caller may alter.
                 var bitmapUvs = GetFlattenUvMesh(mesh, bitmapSize);
                 flatMesh.Append(bitmapUvs);
-                var fillBounds = bitmapUvs.GetNakedEdges();
+                var fillBounds = bitmapUvs.GetNakedEdges() ?? new Polyline[0];
                 nakedEdges.AddRange(fillBounds);
             }
 
@@ -1304,6 +1304,12 @@ namespace GaltaLio
                 {
                     maxCanvasSize = uvinfo.CanvasSize;
                 }
+            }
+
+            // Objects without UV user data fall back to the default storage canvas size
+            if (maxCanvasSize == double.MinValue)
+            {
+                maxCanvasSize = new MeshStorage(Guid.Empty).CanvasSize;
             }
 
             // With a canvas of 500 and pixelSize 0.2 this gives 2500 pixels per side. Ceiling
