@@ -46,6 +46,8 @@ namespace GaltaLio
             m_strengthSlider.Value = (int)Math.Round(data.Strength);
             // Relies on the drop-down items being added in the same order as the WarpMode values.
             m_modeCombo.SelectedIndex = (int)data.Mode-1;
+            m_fixBoundBttn.Checked = data.FixBoundaries;
+            m_fixBoundBttn.Text = data.FixBoundaries ? I18n.Tr("Fixed") : I18n.Tr("Moving");
 
             m_hardnessSlider.ValueChanged += (s, e) =>
             {
