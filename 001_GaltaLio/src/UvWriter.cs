@@ -56,7 +56,7 @@ namespace GaltaLio
                 m.Vertices.SetVertex(i, storage.Uvs.Uvs[i * 2] * storage.CanvasSize,
                     storage.Uvs.Uvs[i * 2 + 1] * storage.CanvasSize, 0);
             }
-            return m.GetNakedEdges();
+            return m.GetNakedEdges() ?? new Polyline[0];
         }
         private static bool ExportPdf(string filename, List<Polyline> pls, double canvasSize, double unitToInch)
         {
