@@ -1576,6 +1576,7 @@ namespace AutoMesh
             for (int j = 0; j < rgn.ArrayInnerVertex.Count; j++)
             {
                 AM_RegionVertex rv = rgn.ArrayInnerVertex[j];
+                if (rv.MeshVertex == null) continue;
 
                 if (rv.MeshVertex != null)
                 {
@@ -1610,7 +1611,7 @@ namespace AutoMesh
                 AM_CurveWork crv_info = rgn_info.m_InnerCurves[i].Item1 as AM_CurveWork;
                 // Only Puffyness and Selected_bevel curves are handled here. Stitching curves go
                 // through PostProcessInnerCut.
-                if (crv_info.Type == AM_CurveInfo.EType.Puffyness || crv_info.Type == AM_CurveInfo.EType.Selected_bevel)
+                if (crv_info != null && (crv_info.Type == AM_CurveInfo.EType.Puffyness || crv_info.Type == AM_CurveInfo.EType.Selected_bevel))
                 {
                     if (crv_info.Offset != 0.0)
                     { 
@@ -2462,8 +2463,8 @@ namespace AutoMesh
             // 2: correct normals of border vertices connected to stiches
             foreach (var kv in vertices_to_curves_sets)
             {
-                // The keys are indices into rhino_mesh but are bounds-checked against stitchMesh.
-                if (kv.Key < 0 || kv.Key >= stitchMesh.Vertices.Count) continue;
+                // The keys are indices into rhino_mesh and are bounds-checked against it.
+                if (kv.Key < 0 || kv.Key >= rhino_mesh.Vertices.Count) continue;
                 Point3f pt = rhino_mesh.Vertices[kv.Key];
                 AM_CurveWork crv = kv.Value as AM_CurveWork;
 
