@@ -37,8 +37,8 @@ namespace Callavo
         
         public List<Point2d>[] ControlPoints { get => m_controlPoints; set => m_controlPoints = value; }
         /// <summary>
-        /// The curve cache is filled on demand by GetCurve. Replacing ControlPoints or reading new
-        /// data leaves cached curves in place, so old curves keep being returned.
+        /// The curve cache is filled on demand by GetCurve. Replacing ControlPoints leaves cached
+        /// curves in place, so old curves keep being returned; reading new data clears them.
         /// </summary>
         private Curve?[] m_curves = new Curve[2];
         private Point2d m_stitchingLocation = Point2d.Unset;
@@ -97,9 +97,9 @@ namespace Callavo
                 {
                     if (i == 1)
                     {
-                        // The second curve is mirrored across the YZ plane, which maps X to -X.
-                        // This must match the flip applied to its points when drawing.
-                        var mirror = Transform.Mirror(Plane.WorldYZ);
+                        // The second curve is given a half-turn about the origin, which maps (X, Y)
+                        // to (-X, -Y). This must match the flip applied to its points when drawing.
+                        var mirror = Transform.Rotation(Math.PI, Point3d.Origin);
                         curve.Transform(mirror);
                     }
                     var bboxi = curve.GetBoundingBox(false);
@@ -145,8 +145,8 @@ namespace Callavo
                     for (int j = 0; j < polyline.Count; ++j)
                     {
                         Point3d pt = polyline.PointAt(j);
-                        // Negating X and Y together is a half-turn, not the YZ mirror, which only
-                        // negates X. The shown bbox covers the mirrored X but the original Y.
+                        // X and Y are negated together, the half-turn used for the bbox; the second
+                        // list is stored with Y negated, so it shows as the mirror image.
                         double flip = (i == 1) ? -1 : 1;
                         points[j] = mapPoint(offsetX + (float)(flip*pt.X - bbox.Min.X), offsetY + (float)(flip*pt.Y - bbox.Min.Y));
                     }
@@ -165,6 +165,7 @@ namespace Callavo
         {
             m_name = (string?)node[NameKey]!;
             m_controlPoints = new List<Point2d>[2];
+            m_curves = new Curve[2];
 
             m_controlPoints[0] = new List<Point2d>();
             m_controlPoints[1] = new List<Point2d>();
@@ -234,6 +235,7 @@ namespace Callavo
         {
             m_name = dict.GetString(NameKey);
             m_controlPoints =new List<Point2d>[2];
+            m_curves = new Curve[2];
             m_controlPoints[0] = new List<Point2d>();
             m_controlPoints[1] = new List<Point2d>();
 
