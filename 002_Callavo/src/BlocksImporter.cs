@@ -47,7 +47,10 @@ namespace Callavo
         #region parameters
         public Vector2d Origin {
             get => m_origin;
-            set => m_origin = value;
+            set {
+                m_origin = value;
+                m_translation = new Vector3d(m_origin.X / m_scale, m_origin.Y / m_scale, 0);
+            }
         }
 
         public int TitleLayerIndex {
@@ -155,8 +158,9 @@ namespace Callavo
 
             // attributes
             var defaultAttributes = m_doc.CreateDefaultAttributes();
-            if (m_titleLayerIndex!=-1) {
-                defaultAttributes.LayerIndex = isTitleBlock ? m_titleLayerIndex : m_revisionLayerIndex;
+            int targetLayerIndex = isTitleBlock ? m_titleLayerIndex : m_revisionLayerIndex;
+            if (targetLayerIndex!=-1) {
+                defaultAttributes.LayerIndex = targetLayerIndex;
             }
 
             // objects
@@ -190,7 +194,7 @@ namespace Callavo
                     }
                     else
                     {
-                        var geometry = obj.Geometry;
+                        var geometry = obj.Geometry.Duplicate();
                         // Uses the same translate-then-scale order as for text.
                         geometry.Transform(Transform.Translation(m_translation));
                         geometry.Transform(Transform.Scale(Point3d.Origin, m_scale));
@@ -333,7 +337,7 @@ namespace Callavo
         public GeometryBase Geometry { 
             get => m_geometry;
             set {
-                if(m_geometry!=null) 
+                if(m_geometry!=value) 
                 {
                     m_geometry = value;
                 }
