@@ -439,7 +439,7 @@ namespace Callavo
             var loadres = dlopen(LibraryName, RTLD_NOW | RTLD_GLOBAL);
             LogInfo("Loaded CallavoNative at: " + loadres.ToString());
         }
-        [DllImport("libdl.dylib ")]
+        [DllImport("libdl.dylib")]
         private static extern IntPtr dlopen(string filename, int flags);
 
         /// <summary>
