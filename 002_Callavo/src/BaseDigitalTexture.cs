@@ -117,14 +117,18 @@ namespace Callavo
     {
       var ext = System.IO.Path.GetExtension(filename);
       BaseDigitalTexture text;
-      // The comparison is case-sensitive, so ".JSON" goes to DigitalTexture. The error text is
-      // discarded.
-      if (ext == ".json")
+      // Returns null for a file that cannot be read; the error text is discarded.
+      if (string.Equals(ext, ".json", StringComparison.OrdinalIgnoreCase))
       {
         text = new VectorizedDigitalTexture(filename, out string error);
+        if (!string.IsNullOrEmpty(error))
+          return null;
       }
       else
-        text = new DigitalTexture(filename);
+      {
+        try { text = new DigitalTexture(filename); }
+        catch (ArgumentException) { return null; }
+      }
       return text;
     }
 

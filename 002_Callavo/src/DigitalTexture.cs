@@ -21,7 +21,7 @@ namespace Callavo
     public DigitalTexture (string filepath): base(Path.GetFileName(filepath))
     {
       System.Drawing.Bitmap image;
-      if (filepath.EndsWith(".hdr") || filepath.EndsWith(".exr"))
+      if (filepath.EndsWith(".hdr", StringComparison.OrdinalIgnoreCase) || filepath.EndsWith(".exr", StringComparison.OrdinalIgnoreCase))
       {
         // HDR and EXR files are tone-mapped to an ordinary image first, because System.Drawing
         // cannot open them directly.

@@ -48,7 +48,11 @@ namespace Callavo
         if (m_tempFolderPath != null && Directory.Exists(m_tempFolderPath))
         {
           if (!Directory.Exists(m_maskFolderPath))
-            Directory.Move(m_tempFolderPath, m_maskFolderPath);
+          {
+            Directory.CreateDirectory(m_maskFolderPath);
+            foreach (var file in Directory.GetFiles(m_tempFolderPath))
+              File.Copy(file, Path.Combine(m_maskFolderPath, Path.GetFileName(file)));
+          }
           if (Directory.Exists(m_tempFolderPath))
             Directory.Delete(m_tempFolderPath, true);
           m_tempFolderPath = null;
@@ -191,7 +195,7 @@ namespace Callavo
       {
         if (!String.IsNullOrEmpty(file))
         {
-          if (Path.GetExtension(file) == ".zip")
+          if (string.Equals(Path.GetExtension(file), ".zip", StringComparison.OrdinalIgnoreCase))
           {
             LoadTexturesFromZip(file);
           }
@@ -205,7 +209,7 @@ namespace Callavo
 
     public bool IsSupportedImageFormat(string extension)
     {
-      if (SupportedExtensions.Contains(extension))
+      if (SupportedExtensions.Contains(extension?.ToLowerInvariant()))
       {
         return true;
       }
@@ -245,8 +249,8 @@ namespace Callavo
           var finalFilepath = Path.Combine(DigitalTexturesFolder, entry.Name);
           // Extraction throws if a file with that name already exists in the textures folder.
           entry.ExtractToFile(finalFilepath);
-          // Every entry becomes a raster texture, including .json entries.
-          var texture = new DigitalTexture(finalFilepath);
+          // Returns null for unreadable files. Those are reported and not registered.
+          var texture = BaseDigitalTexture.CreateFromFile(finalFilepath);
           if (texture != null)
           {
             m_digitalTextures[entry.Name] = texture;
@@ -447,7 +451,8 @@ namespace Callavo
       {
         Directory.CreateDirectory(DigitalTexturesFolder);
       }
-      var newFilePath = Path.Combine(DigitalTexturesFolder, name);
+      var fileName = IsSupportedImageFormat(Path.GetExtension(name)) ? name : name + ".png";
+      var newFilePath = Path.Combine(DigitalTexturesFolder, fileName);
       double ratio = dtWidth / dtHeight;
       // Width is fixed at 1024 and height is 1024 times the width/height ratio. The height value
       // is passed as the first size argument.
@@ -463,7 +468,7 @@ namespace Callavo
       }
       else
       {
-        m_digitalTextures[name] = texture;
+        m_digitalTextures[fileName] = texture;
         return texture;
       }
     }
@@ -507,7 +512,7 @@ namespace Callavo
       m_digitalTextures.Remove(oldname);
       m_digitalTextures[tex.Name] = tex;
       var oldPath = Path.Combine(DigitalTexturesFolder, oldname);
-      if (File.Exists(oldPath))
+      if (!string.Equals(oldname, tex.Name, StringComparison.OrdinalIgnoreCase) && File.Exists(oldPath))
         File.Delete(oldPath);
       return true;
     }
