@@ -54,6 +54,8 @@ namespace Callavo
             // Without a wrapped document, the active document's dimension styles are searched and
             // changed.
             var doc = RhinoDoc.ActiveDoc;
+            if (doc == null)
+                return false;
             var ds = doc.DimStyles.FindName(dimStyleName);
             if (ds != null)
             {
@@ -298,7 +300,10 @@ namespace Callavo
             {
                 // Even without a wrapped document, this needs RhinoDoc.ActiveDoc for a style to
                 // copy.
-                var style = RhinoDoc.ActiveDoc.DimStyles.Current.Duplicate();
+                var doc = RhinoDoc.ActiveDoc;
+                if (doc == null)
+                    return Guid.Empty;
+                var style = doc.DimStyles.Current.Duplicate();
                 // The text is built from a copy of the current style, so the document's own style
                 // is not changed.
                 var tText = TextEntity.Create(text, plane, style, false, 0, 0);
@@ -390,6 +395,8 @@ namespace Callavo
             // With no wrapped document and no active document, doc is null here.
             var doc = m_doc ?? RhinoDoc.ActiveDoc;
             var index = -1;
+            if (doc == null)
+                return index;
             foreach (var ld in doc.Linetypes)
             {
                 if (ld.Name == ltName)
