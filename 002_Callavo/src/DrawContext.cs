@@ -272,7 +272,7 @@ namespace Callavo
             Point3d end = Trf * (center + height * dir);
             // side lies in world XY, so dir must not be parallel to Z or the cross product is
             // zero.
-            Vector3d side = Vector3d.CrossProduct(Vector3d.ZAxis, dir);
+            Vector3d side = Vector3d.CrossProduct(Vector3d.ZAxis, end - start);
             side.Unitize();
 
             Point3d[] outline = null;
@@ -317,12 +317,13 @@ namespace Callavo
             if (hatches != null && hatches.Length == 1)
             {
                 ObjectColorSource prevSource = m_Attributes.ColorSource;
+                var prevColor = m_Attributes.ObjectColor;
                 m_Attributes.ColorSource = ObjectColorSource.ColorFromObject;
                 m_Attributes.ObjectColor = color;
                 id = m_doc.AddObject(hatches[0], m_Attributes);
-                // Only the colour source is restored; ObjectColor keeps the hatch colour
-                // afterwards, so it shows again on the next item whose source is ColorFromObject.
+                // The colour source and the object colour are both restored afterwards.
                 m_Attributes.ColorSource = prevSource;
+                m_Attributes.ObjectColor = prevColor;
             }
             return id;
         }
@@ -356,12 +357,16 @@ namespace Callavo
             Vector3d toEnd = e - c;
             toStart.Unitize();
             toEnd.Unitize();
-            // Acos gives 0 to pi, so the sweep never exceeds a half circle and ccw is not used.
-            double cosAngle = Vector3d.Multiply(toStart, toEnd);
-            double angle = Math.Acos(cosAngle);
+            // The sweep runs from start toward end about world Z, counterclockwise when ccw is set,
+            // and may exceed a half circle.
+            Vector3d normal = ccw ? Vector3d.ZAxis : -Vector3d.ZAxis;
+            Vector3d yAxis = Vector3d.CrossProduct(normal, toStart);
+            double angle = Math.Atan2(Vector3d.Multiply(toEnd, yAxis), Vector3d.Multiply(toEnd, toStart));
+            if (angle <= 0.0)
+                angle += 2.0 * Math.PI;
             // The plane's X axis points from the centre toward start, so the arc begins at start;
             // the radius comes from start, and end only sets the angle.
-            Plane plane = new Plane(c, s, e);
+            Plane plane = new Plane(c, toStart, yAxis);
             double radius = s.DistanceTo(c);
             return m_doc.AddObject(new ArcCurve(new Arc(plane, radius, angle)), m_Attributes);
         }
