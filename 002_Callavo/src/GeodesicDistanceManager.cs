@@ -293,8 +293,8 @@ namespace Callavo
                     // example, min 0, step 2 and gd 5 give div 2.5, index 2 and floor 4.
                     var div = (oldGd - min) / step;
                     int floorDiv = (int)div;
-                    var floor = floorDiv * step;
-                    // The floor level is measured from zero, not from min. Nudging the index by
+                    var floor = min + floorDiv * step;
+                    // The floor level is measured from min. Nudging the index by
                     // one keeps it inside the edge's distance range when the edge is not flat.
                     if (GD01 != 0)
                     {
@@ -318,7 +318,7 @@ namespace Callavo
                     d0 = Math.Sign(d0);
                 if (d0 == 0)
                 {
-                    var floor = clampedIndices[0] * step;
+                    var floor = min + clampedIndices[0] * step;
                     // out of coedge range
                     if (floor < Math.Min(gds[0], gds[1]) || floor > Math.Max(gds[0], gds[1]))
                         continue;
@@ -331,7 +331,7 @@ namespace Callavo
                     var range = clampedIndices[0];
                     do
                     {
-                        var fgd = range * step;
+                        var fgd = min + range * step;
                         // Linear interpolation of where the level value falls on the edge. For
                         // example, gds 1 and 5 with level 4 give hit 0.75.
                         var hit = (fgd - gds[0]) / GD01;
@@ -765,12 +765,13 @@ namespace Callavo
                                 GeodesicWindows g1 = new GeodesicWindows(newWindows[i]);
                                 GeodesicWindows g2 = new GeodesicWindows(oldWindows[j]);
 
-                                // The window whose b0 lies inside the other's interval becomes g1.
+                                // The window that starts further left becomes g1. When the new
+                                // window's b0 lies inside the old interval, the old one is g1.
                                 // In every other case g1 stays the new window and g2 the old one.
                                 if (newWindows[i].b0 >= oldWindows[j].b0 && newWindows[i].b0 <= oldWindows[j].b1)
                                 {
-                                    g1 = new GeodesicWindows(newWindows[i]);
-                                    g2 = new GeodesicWindows(oldWindows[j]);
+                                    g1 = new GeodesicWindows(oldWindows[j]);
+                                    g2 = new GeodesicWindows(newWindows[i]);
                                 }
 
                                 if (newWindows[i].b0 <= oldWindows[j].b0 && newWindows[i].b0 >= oldWindows[j].b1)
