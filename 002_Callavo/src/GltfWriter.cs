@@ -142,8 +142,10 @@ namespace Callavo
         {
           string newFile = new_folder_path + Path.DirectorySeparatorChar + 
             Path.GetFileName(file);
-          // File.Move throws if the target already exists, so exporting twice to the same name
-          // fails here unless the folder is emptied first.
+          // File.Move throws if the target already exists, so an earlier file of the same name is
+          // removed first.
+          if (File.Exists(newFile))
+            File.Delete(newFile);
           File.Move(file, newFile);          
         }
       }
@@ -276,8 +278,8 @@ namespace Callavo
     }
 
     /// <summary>
-    /// The cache key is the id of the last enabled input in the order rough, metal, occlusion, so
-    /// two materials sharing that map but differing in the others reuse the first combined texture.
+    /// The cache key is derived from the ids of all loaded inputs, so only materials sharing the
+    /// same rough, metal and occlusion maps reuse a combined texture.
     /// </summary>
     public int CombineRoughMetalTexture(Rhino.DocObjects.Texture rough,
       Texture metal, Texture occlusion)
@@ -287,7 +289,7 @@ namespace Callavo
       Bitmap metalBitmap = null;
       Bitmap occlusionBitmap = null;
 
-      if (rough != null && rough.Enabled)
+      if (rough != null && rough.Enabled && File.Exists(rough.FileName))
       {
         // All three images are loaded before the cache check, so a cache hit still reads every
         // file.
@@ -297,7 +299,7 @@ namespace Callavo
         textureId = rough.Id;
       }
 
-      if (metal != null && metal.Enabled)
+      if (metal != null && metal.Enabled && File.Exists(metal.FileName))
       {
         metalBitmap = new Bitmap(metal.FileName);
         if (!metal.UvwTransform.IsIdentity && metal.ApplyUvwTransform)
@@ -305,7 +307,7 @@ namespace Callavo
         textureId = metal.Id;
       }
       
-      if (occlusion != null && occlusion.Enabled)
+      if (occlusion != null && occlusion.Enabled && File.Exists(occlusion.FileName))
       {
         occlusionBitmap = new Bitmap(occlusion.FileName);
         if (!occlusion.UvwTransform.IsIdentity && occlusion.ApplyUvwTransform)
@@ -318,6 +320,11 @@ namespace Callavo
         return -1;
 
 
+      textureId = CombineIds(
+        roughBitmap != null ? rough.Id : Guid.Empty,
+        metalBitmap != null ? metal.Id : Guid.Empty,
+        occlusionBitmap != null ? occlusion.Id : Guid.Empty);
+
       if (m_textureDict.TryGetValue(textureId, out int texId))
         return texId;
 
@@ -327,6 +334,15 @@ namespace Callavo
       texId = AddTexture(combined);
       m_textureDict[textureId] = texId;
       return texId;
+    }
+
+    private static Guid CombineIds(Guid a, Guid b, Guid c)
+    {
+      using (var md5 = System.Security.Cryptography.MD5.Create())
+      {
+        var bytes = a.ToByteArray().Concat(b.ToByteArray()).Concat(c.ToByteArray()).ToArray();
+        return new Guid(md5.ComputeHash(bytes));
+      }
     }
 
     public int AddMaterial(Rhino.DocObjects.PhysicallyBasedMaterial pbrMaterial)
