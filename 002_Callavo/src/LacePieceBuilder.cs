@@ -304,7 +304,7 @@ namespace Callavo
                         // Section Y goes along the plane Y with the offset, section X along the
                         // plane normal, and signNormal mirrors both. Subtracting the centroid
                         // centres the folded profile when KeepCentroid is set.
-                        Point3d ptOnPlane = plane.PointAt(0.0, off + signNormal * pt.Y - centroid.Y, signNormal * pt.X - centroid.X);
+                        Point3d ptOnPlane = plane.PointAt(0.0, off + signNormal * (pt.Y - centroid.Y), signNormal * (pt.X - centroid.X));
                         int vi = mesh.Vertices.Add(ptOnPlane);
                         verticesCurve.Add(vi);
                     }
