@@ -184,9 +184,9 @@ namespace Callavo
       {
         var eyelet = new LacesEyelet();
         eyelet.m_plane = plane;
-        // The rectangle has its corner at the world origin, not its centre, so the plane origin
-        // lies at a corner of the opening.
-        var rect = new Rectangle3d(Plane.WorldXY, w, h);
+        // The rectangle is centred on the world origin, so the plane origin lies at the centre
+        // of the opening.
+        var rect = new Rectangle3d(Plane.WorldXY, new Interval(-w / 2, w / 2), new Interval(-h / 2, h / 2));
         eyelet.m_boundary2d = new PolylineCurve(rect.ToPolyline());
         eyelet.m_surfaces[surfObjectId] = gb;
         
@@ -208,7 +208,7 @@ namespace Callavo
       if (gb == null)
         return null;
       if (plane.IsValid &&
-          pl != null && (pl.IsClosed) == false)
+          pl != null && pl.IsClosed)
       {
         var crv = pl.ToPolylineCurve();
         if (crv.IsInPlane(Plane.WorldXY))
@@ -231,7 +231,7 @@ namespace Callavo
         return null;
 
       if (plane.IsValid &&
-          crv != null && (crv.IsClosed) == false)
+          crv != null && crv.IsClosed)
       {
         if (crv.IsInPlane(Plane.WorldXY))
         {
