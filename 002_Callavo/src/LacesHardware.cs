@@ -87,7 +87,7 @@ namespace Callavo
       else
       {
         LacePiece p = lacePieces[lacePieces.Count - 1];
-        Shrink = p.StartShrink;
+        Shrink = p.EndShrink;
         StartFoldAngle = p.EndFoldedAngle;
         m_startPlane = p.EndPlane;
         m_constraint = p.EndConstraint;
