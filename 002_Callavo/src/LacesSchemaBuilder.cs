@@ -132,7 +132,7 @@ namespace Callavo
                 if (constr != null)
                     constr.UpdateSurfaceThickness(m_thickness);
             }
-            m_supports = supports;
+            m_supports = supports ?? new Dictionary<Guid, GeometryBase>();
             bool textureSignNormal = false;
             // Starts at -1. BuildLacesPieces flips it before use when textureSignNormal is false,
             // so the first piece gets +1 and the value then alternates piece by piece.
@@ -1269,7 +1269,7 @@ namespace Callavo
             
             var pieceSamples = new List<LacesSampleInfo>();
             var shrink = end ? piece.EndShrink : piece.StartShrink;
-            LacesSampleInfo sistSample = end ? piece.Samples[0] : piece.Samples.Last();
+            LacesSampleInfo sistSample = end ? piece.Samples.Last() : piece.Samples[0];
             double sampleStep = SampleStep;
             // Curved tunnels are sampled four times as densely.
             if (tnl.IsCurved)
