@@ -67,6 +67,18 @@ namespace Callavo
       }
     }
 
+    Arc BuildArc(double offset)
+    {
+      double x, y;
+      m_plane.ClosestParameter(m_p1, out x, out y);
+      var angle = Math.Atan2(y, x);
+      if (angle <= 0)
+        angle += 2 * Math.PI;
+      var plane = m_plane;
+      plane.Translate(offset * m_plane.Normal);
+      return new Arc(plane, m_radius + m_curveRadius, angle);
+    }
+
     /// <summary>
     /// A zero curve radius means straight. The frame built here matches GetGatewayPlane and
     /// GetInsidePieceSamples, so the body lines up with the gates.
@@ -100,15 +112,10 @@ namespace Callavo
         }
         else
         {
-          // VectorAngle returns a value in [0, pi], so the sweep is the unsigned angle between the
-          // ends. An angle passed to CreateCurved outside that range, or negative, is not
-          // reproduced here.
-          var angle = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
-          var plane = m_plane;
-          plane.Translate(m_offset * m_plane.Normal);
+          // The sweep runs counter-clockwise from the start to the stored end point, in (0, 2pi].
           // The arc runs at the tube centre radius, curveRadius + radius. For example, curveRadius
           // 5 and radius 1 give an arc of radius 6.
-          var arc = new Arc(plane, m_radius + m_curveRadius, angle);
+          var arc = BuildArc(m_offset);
 
           var arcCrv = new ArcCurve(arc);
           var breps = Brep.CreatePipe(arcCrv, m_radius, true, PipeCapMode.None, false, Tolerance, Tolerance);
@@ -291,10 +298,7 @@ namespace Callavo
 
       if (IsCurved)
       {
-        var angle = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
-        var plane = m_plane;
-        plane.Translate(m_offset * m_plane.Normal);
-        var arc = new Arc(plane, m_radius + m_curveRadius, angle);
+        var arc = BuildArc(m_offset);
 
         var arcCrv = new ArcCurve(arc);
         return arcCrv;
@@ -351,9 +355,8 @@ namespace Callavo
       }
       else
       {
-        var angle = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
         var plane = m_plane;
-        var arc = new Arc(plane, m_radius + m_curveRadius, angle);
+        var arc = BuildArc(0);
 
         var count = (int)(arc.Length / step);
         count = Math.Max(count, 1);
