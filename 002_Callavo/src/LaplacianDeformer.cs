@@ -288,6 +288,12 @@ namespace Callavo
         unconstrainedIndices, unconstrainedIndices.Length, 
         deformedUnconstrainedXYZ);
 
+      if (res3 != 0 || res4 != 0)
+      {
+        outMesh = null;
+        return false;
+      }
+
       for (int i = 0; i < handleIndices.Length; i++)
       {
         int idx = handleIndices[i];
@@ -351,6 +357,12 @@ namespace Callavo
       int res4 = LaplacianDeformer.bkLaplacianMeshGetDeformedVertices(m_meshId,
         unconstrainedIndices, unconstrainedIndices.Length,
         deformedUnconstrainedXYZ);
+
+      if (res3 != 0 || res4 != 0)
+      {
+        outMesh = null;
+        return false;
+      }
 
       for (int i = 0; i < handleIndices.Length; i++)
       {
@@ -426,6 +438,12 @@ namespace Callavo
       int res4 = LaplacianDeformer.bkLaplacianMeshGetDeformedVertices(m_meshId,
         unconstrainedIndices, unconstrainedIndices.Length,
         deformedUnconstrainedXYZ);
+
+      if (res3 != 0 || res4 != 0)
+      {
+        outMesh = null;
+        return false;
+      }
 
       for (int i = 0; i < handleIndices.Length; i++)
       {
