@@ -389,6 +389,9 @@ namespace Callavo
       }
       var upperCrv = RobustOffset(resampledCrv, 5.0);
       var lowerCrv = RobustOffset(resampledCrv, -5.0);
+      if (upperCrv == null || lowerCrv == null) {
+        return null;
+      }
       upperCrv.Translate(0, 0, 5.0);
       lowerCrv.Translate(0, 0, -5.0);
       resampledCrv = resampledCrv.Rebuild(35, 3, false);
@@ -528,7 +531,7 @@ namespace Callavo
       var bottomBoundaries = flatBottom.GetNakedEdges();
       var principal = AutoMesh.AM_Util.GetPrincipalDirection(new PolylineCurve(bottomBoundaries[0]));
       var bottomOriented = flatBottom.DuplicateMesh();
-      bottomOriented.Rotate(Vector3d.VectorAngle(principal, Vector3d.XAxis), Vector3d.ZAxis, Point3d.Origin);
+      bottomOriented.Rotate(-Vector3d.VectorAngle(Vector3d.XAxis, principal, Plane.WorldXY), Vector3d.ZAxis, Point3d.Origin);
 
       // Translate meshes
       lateralOriented.Translate(350, 0, 0);
@@ -705,7 +708,7 @@ namespace Callavo
     private Mesh OrientMesh(Mesh left)
     {
       Vector3d principal = AM_Util.GetPrincipalDirection(left);
-      var angle = Vector3d.VectorAngle(Vector3d.XAxis, principal);
+      var angle = -Vector3d.VectorAngle(Vector3d.XAxis, principal, Plane.WorldXY);
       var oriented = left.DuplicateMesh();
       oriented.Rotate(angle, Vector3d.ZAxis, left.Vertices[0]);
       return oriented;
@@ -1194,7 +1197,7 @@ namespace Callavo
       var notchPts = GetNotchPoints(bottomCrvSplits);
 
       var bottomNotches = CreateBottomNotches(notchPts, flatBottomF, flatBottom, out var bottomEdgeCurve);
-      m_meshes[FlatBottomKey] = flatBottom;
+      m_meshes[FlatBottomKey] = flatBottom.DuplicateMesh();
       Point3d[][] pts = GetTweenPoints(topCutF, flatRight, out var heelTween, out var topTween, out var frontTween);
       if (pts == null) {
         return false;
@@ -1253,6 +1256,9 @@ namespace Callavo
       // Start generating next crvs
       var sideMedialIntPt = intersectionMedialBot[0].PointA;
       var heelHeightLine = CreateHeelHeightLine(heelTween, fstNet, out var heelBotPt, out var heelHeightPt);
+      if (heelHeightLine == null) {
+        return false;
+      }
       var collarHeightCrvs = CreateCollarHeightLines(rightBackNotch, heelBotPt);
       var collarCrvs = CreateCollarCurves(frontTween, sideMedialIntPt, heelHeightPt, collarHeightCrvs);
       if (heelHeightLine == null || collarCrvs == null || collarHeightCrvs == null) {
