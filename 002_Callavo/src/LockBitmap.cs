@@ -23,6 +23,8 @@ namespace Callavo
 
         BitmapData m_bitmapData = null;
 
+        bool m_locked = false;
+
         public LockBitmap(Eto.Drawing.Bitmap source)
         {
             m_source = source;
@@ -51,13 +53,13 @@ namespace Callavo
 
             int rgbaPixelCount = Depth / 8;
 
-            // The buffer holds Width*Height*bytes-per-pixel bytes, but indexing uses ScanWidth. If
-            // row stride exceeds Width*bpp, the last rows fall beyond the copied range.
-            Pixels = new byte[PixelCount * rgbaPixelCount];
+            // The buffer holds ScanWidth*Height bytes, matching the ScanWidth-based indexing.
+            Pixels = new byte[m_bitmapData.ScanWidth * Height];
 
             m_iptr = m_bitmapData.Data;
 
             Marshal.Copy(m_iptr,Pixels,0,Pixels.Length);
+            m_locked = true;
         }
 
         /// <summary>
@@ -69,6 +71,7 @@ namespace Callavo
             // Calling this without LockBits throws because m_bitmapData is null.
             Marshal.Copy(Pixels, 0, m_iptr, Pixels.Length);
             m_bitmapData.Dispose();
+            m_locked = false;
         }
 
         /// <summary>
@@ -151,7 +154,8 @@ namespace Callavo
 		/// </summary>
 		public void Dispose()
 		{
-			UnlockBits();
+			if (m_locked)
+				UnlockBits();
 		}
 	}
 }
