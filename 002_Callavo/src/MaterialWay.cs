@@ -40,7 +40,7 @@ namespace Callavo
             foreach (Layer layer in doc.Layers)
             {
                 var mat = layer.RenderMaterial;
-                colorWay.LayerMaterials[layer.Id] = mat.Id;
+                colorWay.LayerMaterials[layer.Id] = mat != null ? mat.Id : Guid.Empty;
             }
 
             // objects
@@ -48,7 +48,7 @@ namespace Callavo
             {
                 var mat = obj.RenderMaterial;
                 var source=obj.Attributes.MaterialSource;
-                colorWay.ObjectMaterials[obj.Id] = new Item { MaterialSource = source, MaterialId = mat.Id };
+                colorWay.ObjectMaterials[obj.Id] = new Item { MaterialSource = source, MaterialId = mat != null ? mat.Id : Guid.Empty };
             }
 
 
