@@ -121,7 +121,7 @@ namespace Callavo
         /// </summary>
         public static double Ramp(double fst, double snd, double amount)
         {
-            var diff = Math.Abs(snd - fst) * 3;
+            var diff = (snd - fst) * 3;
             return Hermite(fst, 0, snd, diff, amount);
         }
 
@@ -130,7 +130,7 @@ namespace Callavo
         /// </summary>
         public static double InverseRamp(double fst, double snd, double amount)
         {
-            var diff = Math.Abs(snd - fst) * 3;
+            var diff = (snd - fst) * 3;
             return Hermite(fst, diff, snd, 0, amount);
         }
 
@@ -390,9 +390,8 @@ namespace Callavo
             // Takes every stride-th Greville point to reach roughly the requested density. For
             // example, 100 points with a target of 20 gives a stride of 5.
             int stride = (int)Math.Round((double)grevillePoints.Count / totalPoints);
-            // A stride of 0 means a zero-length curve or more points wanted than exist; it leads
-            // to a divide-by-zero below.
-            if (stride == 1)
+            // A stride of 0 means more points wanted than exist, so all points are returned.
+            if (stride <= 1)
                 return new List<Point3d>(grevillePoints);
 
             totalPoints = grevillePoints.Count / stride;
@@ -412,9 +411,11 @@ namespace Callavo
 
         public static double GetMaxDistanceCurveMesh(Curve curve, Mesh mesh, double tol)
         {
-            // Samples the curve about every tol units, ends included. A curve shorter than tol can
-            // return null.
+            // Samples the curve about every tol units, ends included. A curve shorter than tol is
+            // sampled at its ends only.
             double[] crvLengths = curve.DivideByLength(tol, true);
+            if (crvLengths == null)
+                crvLengths = new[] { curve.Domain.T0, curve.Domain.T1 };
             double maxDist = double.MinValue;
 
             foreach (var length in crvLengths)
