@@ -45,7 +45,7 @@ namespace Callavo
         /// Unset marks a rectangle that holds no extent yet; IsValid tests for these sentinel
         /// values.
         /// </summary>
-        public static Rect2d Unset { get { return new Rect2d(double.MaxValue, double.MinValue, double.MinValue, double.MinValue); } }
+        public static Rect2d Unset { get { return new Rect2d(double.MaxValue, double.MinValue, double.MaxValue, double.MinValue); } }
         public static Rect2d Empty { get { return new Rect2d(0, 0, 0, 0); } }
         public override bool Equals(object o)
         {
