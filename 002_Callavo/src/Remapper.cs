@@ -238,7 +238,15 @@ namespace Callavo
             vCt = Math.Max(vCt, 2);
             List<Point3d> pts = MathUtils.SubdivideSurface(dup, uCt, vCt);
             List<Point3d> newPts = DoRemap(pts);
+            if (newPts == null || newPts.Count == 0)
+            {
+                return dup;
+            }
             NurbsSurface newRemap = NurbsSurface.CreateThroughPoints(newPts, uCt, vCt, dup.Degree(0), dup.Degree(1), dup.IsClosed(0), dup.IsClosed(1));
+            if (newRemap == null)
+            {
+                return dup;
+            }
             // The original domains are restored so parameters, and trims copied onto the result,
             // still line up.
             newRemap.SetDomain(0, dom0);
@@ -284,6 +292,10 @@ namespace Callavo
             m.CollapseFacesByArea(0.01, 1E+9);
 
             m = Remap(m);
+            if (m == null)
+            {
+                return s;
+            }
             
             var creationOptions = new SubDCreationOptions();
             // Vertices are treated as control points, not interpolated, so the moved cage keeps
@@ -308,7 +320,7 @@ namespace Callavo
             // same order.
             Mesh wip = new Mesh();
             List<Point3f> mapped = DoRemap(m.Vertices);
-            if (mapped == null)
+            if (mapped == null || mapped.Count == 0)
             {
                 return null;
             }
@@ -440,7 +452,7 @@ namespace Callavo
             }
 
             List<Point3f> newPoints = DoRemap(pts);
-            if (newPoints == null)
+            if (newPoints == null || newPoints.Count == 0)
             {
                 // On native failure the untouched input curve is returned.
                 return crv;
@@ -484,7 +496,7 @@ namespace Callavo
                 {
                     deg = deg+1;
                 }
-                return Curve.CreateInterpolatedCurve(newPtsDouble, deg, makeClosed ? CurveKnotStyle.Chord : CurveKnotStyle.ChordPeriodic);
+                return Curve.CreateInterpolatedCurve(newPtsDouble, deg, makeClosed ? CurveKnotStyle.ChordPeriodic : CurveKnotStyle.Chord);
             }
         }
 
@@ -535,6 +547,8 @@ namespace Callavo
                     {
                         vCt = Convert.ToInt32(crv1.GetLength() * factor);
                     }
+                    uCt = Math.Max(uCt, Math.Max(dsrf.Degree(0), 3) + 1);
+                    vCt = Math.Max(vCt, Math.Max(dsrf.Degree(1), 3) + 1);
                     NurbsSurface rebuild = dsrf.Rebuild(Math.Max(dsrf.Degree(0),3), Math.Max(dsrf.Degree(1), 3), uCt, vCt);
                     if (rebuild != null)
                     {
