@@ -52,7 +52,7 @@ namespace Callavo
 			{
 			case EAlignFlag.AF_HORIZ:
 				{
-					dvec.Y = 0.0;
+					dvec = new Vector2d(Math.Abs(dvec.X), 0.0);
 					p10.X = Math.Min(p1.X, p2.X);
 					p11.X = Math.Max(p1.X, p2.X);
 					// Horizontal and vertical modes place the dimension line through pthrough and
@@ -62,7 +62,7 @@ namespace Callavo
 				break;
 			case EAlignFlag.AF_VERT:
 				{
-					dvec.X = 0.0;
+					dvec = new Vector2d(0.0, Math.Abs(dvec.Y));
 					p10.Y = Math.Min(p1.Y, p2.Y);
 					p11.Y = Math.Max(p1.Y, p2.Y);
 					p11.X = p10.X = pthrough.X;
