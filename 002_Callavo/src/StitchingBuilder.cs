@@ -60,7 +60,7 @@ namespace Callavo
                 {
                     // Data is read as (dash, space) pairs, so an odd count makes Data[i + 1] throw
                     // on the last entry.
-                    for (int i = 0; i < pattern.Data.Count; i += 2)
+                    for (int i = 0; i < pattern.Data.Count && curveLengthParameter < curveLength; i += 2)
                     {
                         // EndSpace trims both ends of each dash, so the drawn thread is dashLength
                         // - 2 * EndSpace long. For example, dash 4 with EndSpace 0.5 gives 3.
@@ -144,8 +144,11 @@ namespace Callavo
                         // this end.
                         previousDashEndPoint = dashEnd;
                         previousDashEndNormal = dashEndNormal;
-                        StitchingPoints.Add(dashFrom);
-                        StitchingPoints.Add(dashEnd);
+                        if (buildDash)
+                        {
+                            StitchingPoints.Add(dashFrom);
+                            StitchingPoints.Add(dashEnd);
+                        }
                     }
                 }
                 else if (pattern.StitchingType == StitchingPattern.EType.Shape)
