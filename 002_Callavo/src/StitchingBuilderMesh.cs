@@ -40,7 +40,7 @@ namespace Callavo
             {
                 if (pattern.StitchingType == StitchingPattern.EType.Linear)
                 {
-                    for (int i = 0; i < pattern.Data.Count; i += 2)
+                    for (int i = 0; i < pattern.Data.Count && curveLengthParameter < curveLength; i += 2)
                     {
                         double dashFromParameter = curveLengthParameter + stitching.EndSpace;
                         Point3d dashFrom = crv.PointAtLength(dashFromParameter);
@@ -76,9 +76,11 @@ namespace Callavo
                         {
                             // The snap happens after the closest-point query, so the trimmed curve
                             // positions decide which mesh points are used. A failed query leaves
-                            // these as whatever ClosestPoint returned.
-                            dashFrom = dashFromOnMesh;
-                            dashEnd = dashEndOnMesh;
+                            // the curve points in place.
+                            if (dashFromOnMesh != Point3d.Unset)
+                                dashFrom = dashFromOnMesh;
+                            if (dashEndOnMesh != Point3d.Unset)
+                                dashEnd = dashEndOnMesh;
                         }
 
                         if (buildDash)
@@ -127,8 +129,11 @@ namespace Callavo
                         // hole uses the snapped end.
                         previousPrevDashEndPoint = dashEnd;
                         previousPrevDashEndNormal = dashEndNormal;
-                        StitchingPoints.Add(dashFrom);
-                        StitchingPoints.Add(dashEnd);
+                        if (buildDash)
+                        {
+                            StitchingPoints.Add(dashFrom);
+                            StitchingPoints.Add(dashEnd);
+                        }
                     }
                 }
                 else if (pattern.StitchingType == StitchingPattern.EType.Shape)
@@ -159,11 +164,12 @@ namespace Callavo
                         buildDash = false;
                     Vector3d eccentricityDir = 0.5 * (ptPrevNormal + ptNextNormal);
                     // The cross product uses the on-mesh chord, even when the plane origin is the
-                    // unsnapped curve point.
-                    Vector3d normal = Vector3d.CrossProduct(eccentricityDir, dashEndOnMesh - dashFromOnMesh);
+                    // unsnapped curve point; the curve chord stands in when a query failed.
+                    bool onMesh = dashFromOnMesh != Point3d.Unset && dashEndOnMesh != Point3d.Unset;
+                    Vector3d normal = Vector3d.CrossProduct(eccentricityDir, onMesh ? dashEndOnMesh - dashFromOnMesh : dashEnd - dashFrom);
 
                     Plane holePlane = new Plane(dashFrom, dashEnd - dashFrom, normal);
-                    if (stitching.ProjectOnMesh)
+                    if (stitching.ProjectOnMesh && onMesh)
                         holePlane = new Plane(dashFromOnMesh, dashEndOnMesh - dashFromOnMesh, normal);
                     for (int indexCurve = 0; indexCurve < pattern.ShapeCurves.Count; indexCurve++)
                     {
@@ -190,8 +196,10 @@ namespace Callavo
                                 // normals belong to the unsnapped points.
                                 if (stitching.ProjectOnMesh)
                                 {
-                                    segmentFrom = segmentFromOnMesh;
-                                    segmentTo = segmentToOnMesh;
+                                    if (segmentFromOnMesh != Point3d.Unset)
+                                        segmentFrom = segmentFromOnMesh;
+                                    if (segmentToOnMesh != Point3d.Unset)
+                                        segmentTo = segmentToOnMesh;
                                 }
 
                                 sewing.Append(BuildDash(stitching, segmentFrom, segmentTo, dashFromNormal, ptToNormal, index));
