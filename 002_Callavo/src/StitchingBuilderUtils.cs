@@ -139,7 +139,7 @@ namespace Callavo
                                     else
                                     {
                                         int vertexIndex = mesh.Vertices.Add(target);
-                                        double z = j == 0 ? k * borderIncType : 1 - (countBorders - k) * borderIncType;
+                                        double z = j == 0 ? (countBorders - 1 - k) * borderIncType : 1 - (countBorders - 1 - k) * borderIncType;
                                         mesh.TextureCoordinates.Add(z, i * incThreadDiam);
                                         indices1[j, k, i] = vertexIndex;
                                     }
