@@ -98,7 +98,7 @@ namespace Callavo
       var length = curve.GetLength();
       // For example, a length of 5 with a segment length of 2 gives Math.Round(2.5) = 2, using
       // banker's rounding.
-      var count = (int)(Math.Round(length / segmentLen));
+      var count = Math.Max(1, (int)(Math.Round(length / segmentLen)));
       curve.DivideByCount(count, true, out var pos);
       var lst = new List<Point3d>(pos);
       // Division points of a closed curve do not repeat the start, so the end point is added to
