@@ -302,22 +302,22 @@ namespace Callavo
 
             if (occlusion != null)
             {
-              var xConvertedCoord = Convert.ToInt32(xNorm * occlusion.Width);
-              var yConvertedCoord = Convert.ToInt32(yNorm * occlusion.Height);
+              var xConvertedCoord = (int)(xNorm * occlusion.Width);
+              var yConvertedCoord = (int)(yNorm * occlusion.Height);
               col.R = occlusion.GetPixel(xConvertedCoord, yConvertedCoord).R;
             }
 
             if (roughness != null)
             {
-              var xConvertedCoord = Convert.ToInt32(xNorm * roughness.Width);
-              var yConvertedCoord = Convert.ToInt32(yNorm * roughness.Height);
+              var xConvertedCoord = (int)(xNorm * roughness.Width);
+              var yConvertedCoord = (int)(yNorm * roughness.Height);
               col.G = roughness.GetPixel(xConvertedCoord, yConvertedCoord).R;
             }
 
             if (metalness != null)
             {
-              var xConvertedCoord = Convert.ToInt32(xNorm * metalness.Width);
-              var yConvertedCoord = Convert.ToInt32(yNorm * metalness.Height);
+              var xConvertedCoord = (int)(xNorm * metalness.Width);
+              var yConvertedCoord = (int)(yNorm * metalness.Height);
               col.B = metalness.GetPixel(xConvertedCoord, yConvertedCoord).R;
             }
 
@@ -566,7 +566,7 @@ namespace Callavo
       // example, with min -0.2 and max 0.3, grey 255 means 0.3 and grey 0 means -0.2.
       baseLine = minDist;
       amount = maxDist - minDist;
-      var rangeMap = 1 / (maxDist - minDist);
+      var rangeMap = maxDist > minDist ? 1 / (maxDist - minDist) : 0.0;
 
       var rect = new System.Drawing.Rectangle(0, 0, output.Width, output.Height);
       var bmpData = output.LockBits(rect, ImageLockMode.ReadWrite, output.PixelFormat);
@@ -1052,7 +1052,9 @@ namespace Callavo
         var bmi = new MemoryStream();
         bmp.Save(bmi, Eto.Drawing.ImageFormat.Png);
         bmi.Position = 0;
-        var sd = new System.Drawing.Bitmap(bmi);
+        System.Drawing.Bitmap sd;
+        using (var streamed = new System.Drawing.Bitmap(bmi))
+          sd = new System.Drawing.Bitmap(streamed);
         bmi.Close();
         bmi.Dispose();
         return sd;
