@@ -181,6 +181,7 @@ namespace Callavo
             List<int>[] adjacentVerts = new List<int>[m_vertConnectedEdges.Length];
             bool[] visitedVert = new bool[m_vertConnectedEdges.Length];
             int currentVert = 0, nextVert = 0, componentCount = 0;
+            Stack<int> walkPath = new Stack<int>();
 
             // For each vert in list of verts connected to this edge,
             // look up the vert on the opposite end of that edge
@@ -188,24 +189,30 @@ namespace Callavo
                 nextVert = currentVert;
                 // Check if there are un-traversed edges, indicating a gap in the mesh
                 bool noMoreEdges = false;
-                // Neighbour lists are copied from the edge sets only when a vertex is first
-                // reached.
-                if (adjacentVerts[currentVert] == null) // Optimization: lazy-init
-                    adjacentVerts[currentVert] = new List<int>(m_vertConnectedEdges[currentVert]);
-                foreach (var edgeI in adjacentVerts[currentVert]) {
-                    var edge = Edges[edgeI];
-                    if (edge.A == currentVert) {
-                        nextVert = edge.B;
-                    }
-                    else {
-                        nextVert = edge.A;
-                    }
-                    if (!visitedVert[nextVert]) {
-                        noMoreEdges = true;
-                        break;
-                    }
-                }
                 visitedVert[currentVert] = true;
+                walkPath.Push(currentVert);
+                while (!noMoreEdges && walkPath.Count > 0) {
+                    int walkVert = walkPath.Peek();
+                    // Neighbour lists are copied from the edge sets only when a vertex is first
+                    // reached.
+                    if (adjacentVerts[walkVert] == null) // Optimization: lazy-init
+                        adjacentVerts[walkVert] = new List<int>(m_vertConnectedEdges[walkVert]);
+                    foreach (var edgeI in adjacentVerts[walkVert]) {
+                        var edge = Edges[edgeI];
+                        if (edge.A == walkVert) {
+                            nextVert = edge.B;
+                        }
+                        else {
+                            nextVert = edge.A;
+                        }
+                        if (!visitedVert[nextVert]) {
+                            noMoreEdges = true;
+                            break;
+                        }
+                    }
+                    if (!noMoreEdges)
+                        walkPath.Pop();
+                }
 
                 // Start a new component
                 if (!noMoreEdges) {
