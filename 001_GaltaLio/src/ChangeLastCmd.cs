@@ -186,7 +186,8 @@ namespace GaltaLio
 
       // arr holds XY pairs that the solver updates in place; it is read back after stepping.
       var arap = UnwrapUtils.Arap.Create(meshVerts, mesh.Vertices.Count, meshTriangles, meshTriangles.Length / 3, lockedCoordinates.ToArray(), lockedIndexes.ToArray(), arr, true, 1.0);
-
+      if (arap == null)
+        return Result.Failure;
       // Progress is shown only from 3 iterations up.
       var showProgress = iterations.CurrentValue >= 3;
 

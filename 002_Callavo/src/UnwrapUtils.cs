@@ -159,7 +159,7 @@ namespace Callavo
         }
 
         /// <summary>
-        /// Appends one texture coordinate per vertex, in vertex order, to the existing list.
+        /// Replaces the texture coordinates with one per vertex, in vertex order.
         /// </summary>
         public static bool GenerateTexCoords(Mesh input, double canvasSize, int iterations)
         {
@@ -167,6 +167,7 @@ namespace Callavo
             if (flatverts == null)
                 return false;
 
+            input.TextureCoordinates.Clear();
             for (int i = 0; i < input.Vertices.Count; i++)
             {
                 var uv = flatverts[i];
@@ -197,9 +198,11 @@ namespace Callavo
             float[] inUvCoords = new float[input.Vertices.Count * 2];
             float canvasSize = 1;
 
-            // No pins and a canvas of 1; Create can return null, which would make Step throw.
+            // No pins and a canvas of 1; Create can return null, in which case no mesh is built.
             using (var arap = Arap.Create(vertices, input.Vertices.Count, tris, tris.Length / 3, new float[0], new uint[0], inUvCoords, false, canvasSize))
             {
+                if (arap == null)
+                    return null;
                 for (int i = 0; i < iterations; i++)
                 {
                     // Each step refines inUvCoords in place; the report shows progress such as

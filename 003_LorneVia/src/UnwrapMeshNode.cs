@@ -66,7 +66,8 @@ namespace LorneVia
                     Message = msg;
                     this.OnDisplayExpired(true);
                 }));
-
+                if (uvMesh == null)
+                    continue;
                 Mesh applyMeshTmp = meshes[i].DuplicateMesh();
                 applyMeshTmp.TextureCoordinates.Clear();
 
