@@ -32,6 +32,11 @@ namespace Callavo
       }
       var obj = jsonNode.AsObject;
       ReadFromJson(obj);
+      if (m_bound == null)
+      {
+        err = I18n.Tr("error reading json file");
+        return;
+      }
       // Width and height come from the bound's bounding box extents.
       var bb = m_bound.GetBoundingBox(false);
       m_width = bb.Diagonal.X;
@@ -59,9 +64,8 @@ namespace Callavo
     public override System.Drawing.Bitmap GetSquaredThumbNail()
     {
       var bb = m_bound.GetBoundingBox(false);
-      // Scale maps the bound width to about 500 pixels, e.g. width 20 gives 25. The cast to int
-      // truncates, so a width above 500 gives a scale of 0.
-      var scale = (int)(ThumbnailSize / bb.Diagonal.X);
+      // Scale maps the bound width to about 500 pixels, e.g. width 20 gives 25.
+      var scale = ThumbnailSize / bb.Diagonal.X;
       bb.Transform(Transform.Scale(bb.Min, scale));
       int thumbNailWidth = (int)bb.Diagonal.X;
       int thumbnailHeight = (int)bb.Diagonal.Y;
@@ -130,6 +134,8 @@ namespace Callavo
     {
       m_curves = new List<Curve>();
       var curvesJson = node["curves"] as SimpleJSON.JSONArray;
+      if (curvesJson == null)
+        return;
       foreach (var c in curvesJson)
       {
         var curve = Rhino.Runtime.CommonObject.FromJSON((string)c.Value) as Curve;
