@@ -343,7 +343,9 @@ namespace Callavo
             positions = new List<Point3f>() { Point3f.Unset };
 
             RTree r = new RTree();
-            for (int i = 1; i <= s.Vertices.Count; ++i)
+            uint maxId = 0;
+            foreach (SubDVertex v in s.Vertices) maxId = Math.Max(maxId, v.Id);
+            for (int i = 1; i <= maxId; ++i)
             {
                 SubDVertex vtx = s.Vertices.Find(i);
                 if (vtx == null)
