@@ -202,7 +202,7 @@ namespace Tests
         [Fact]
         public void ArrayOnMeshPutsTheCountOfCopiesAlongTheCurve()
         {
-            var copies = new ArrayOnMesh().Solve(Box(), Meshes.Grid(10), LineCrv(1, 5, 9, 5), null, null, false, 3.0).Out().Cast<Mesh>().ToList();
+            var copies = new ArrayOnMesh().Solve(Box(), Meshes.Grid(10), LineCrv(1, 5, 9, 5), null, null, true, 3.0).Out().Cast<Mesh>().ToList();
             Assert.Equal(new[] { 1.0, 5.0, 9.0 }, copies.Select(c => System.Math.Round(c.GetBoundingBox(true).Center.X, 6)));
             Assert.All(copies, c => Assert.Equal(0, c.GetBoundingBox(true).Min.Z, 6));
         }
@@ -335,7 +335,7 @@ namespace Tests
         [Fact]
         public void ArrayOnMeshPutsAtLeastTheTwoEndCopies()
         {
-            var node = new ArrayOnMesh().Solve(Box(), Meshes.Grid(10), LineCrv(1, 5, 9, 5), null, null, false, 1.0);
+            var node = new ArrayOnMesh().Solve(Box(), Meshes.Grid(10), LineCrv(1, 5, 9, 5), null, null, true, 1.0);
             Assert.Equal(new[] { 1.0, 9.0 }, node.Out().Cast<Mesh>().Select(c => System.Math.Round(c.GetBoundingBox(true).Center.X, 6)));
             Assert.Single(node.RuntimeMessages(GH_RuntimeMessageLevel.Blank));
         }

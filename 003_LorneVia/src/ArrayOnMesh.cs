@@ -102,11 +102,14 @@ namespace LorneVia
 
 
             List<double> tList = new List<double>();
-            // A true mode splits the curve by arc length and keeps the end points, so a length of
+            // A false mode splits the curve by arc length and keeps the end points, so a length of
             // 10 on a curve of length 35 gives parameters at 0, 10, 20, 30 and the end.
-            if (mode)
+            if (!mode)
             {
-                tList = new List<double>(curve.DivideByLength(distanceValue, true));
+                double[] divParams = curve.DivideByLength(distanceValue, true);
+                if (divParams == null)
+                    return;
+                tList = new List<double>(divParams);
             }
             else
             {
@@ -127,8 +130,9 @@ namespace LorneVia
             // The angle input is in degrees and is turned into radians here, about the plane
             // normal through the plane origin.
             Transform rot = Transform.Rotation(angle * Math.PI / 180.0, plane.Normal, plane.Origin);
-            // This rotation changes the input object in place, once, before any copy is made, so
+            // This rotation changes a duplicate of the input object, once, before any copy is made, so
             // every copy inherits it.
+            obj = obj.Duplicate();
             obj.Transform(rot);
 
             List<GeometryBase> objList = new List<GeometryBase>();
