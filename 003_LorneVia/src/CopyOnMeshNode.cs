@@ -94,7 +94,8 @@ namespace LorneVia
             MathUtils.MovePlaneUnderObject(ref pln, meshToCopy);
             // The angle is taken as degrees and converted to radians: 90 becomes π/2.
             var rotation = Transform.Rotation((angle * Math.PI) / 180.0, pln.Normal, pln.Origin);
-            // The input object is transformed in place before being placed.
+            // A copy of the input object is transformed before being placed.
+            meshToCopy = meshToCopy.Duplicate();
             meshToCopy.Transform(rotation);
 
             Plane outPln = default;
