@@ -156,6 +156,7 @@ namespace LorneVia
 
         // For example, a center at (10,0,0) graded to (12,0,0) moves the geometry by (2,0,0)
         // without scaling it.
+        moveNoScale[i] = moveNoScale[i].Duplicate();
         moveNoScale[i].Translate(moveVec - oldpt);
 
         // Dropping each helper point leaves only the user's other geometries in the graded output.
