@@ -60,11 +60,12 @@ namespace LorneVia
         {
             Assembly currentAssembly = Assembly.GetExecutingAssembly();
             // The stream is disposed once the Bitmap is built. GDI+ can need the source stream to
-            // stay open for the bitmap's lifetime, so drawing a bitmap made this way may fail
-            // later.
+            // stay open for the bitmap's lifetime, so the returned bitmap is a copy that does not
+            // depend on it.
             using (var stream = currentAssembly.GetManifestResourceStream("LorneVia.Rhino8." + res))
+            using (var loaded = new Bitmap(stream))
             {
-                return new Bitmap(stream);
+                return new Bitmap(loaded);
             }
         }
 
