@@ -125,7 +125,7 @@ namespace LorneVia
       if (inMesh != null) {
         // Generate deformer if necessary
         string hash = GetHashCode(inMesh, vtxIdx, handlReg, unconsReg);
-        if (m_hashDeformer != hash) {
+        if (m_hashDeformer != hash || m_cacheDeformer == null) {
           m_cacheDeformer?.Dispose();
           m_cacheDeformer = new LaplacianDeformer(inMesh, handlReg, unconsReg);
           // If Init fails, the deformer is dropped and the key is left unchanged, so the next
