@@ -73,14 +73,18 @@ namespace LorneVia
 
             Point2f[] transferUvs;
             string infoMessage;
-            // On failure the copy goes out with its own texture coordinates untouched, and
-            // infoMessage is not shown anywhere.
+            // On failure infoMessage is reported as an error and no mesh goes out.
             if (Callavo.TextureUtils.TransferUvs(transferUvData, false, out transferUvs, out infoMessage))
             {
                 // Clear first so the result holds only the transferred set and not old coordinates
                 // with new ones appended after them.
                 tgtMesh.TextureCoordinates.Clear();
                 tgtMesh.TextureCoordinates.AddRange(transferUvs);
+            }
+            else
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "UV transfer failed: " + infoMessage);
+                return;
             }
 
             DA.SetData(m_outMesh,tgtMesh);
