@@ -809,9 +809,9 @@ namespace AutoMesh
       if (boundary_crvInfo.Offset > 0)
       {
         // we've set the local offset from the curve
-        // so we override the global settings
+        // so it takes precedence over the global settings for this region
         // global offset wouldn't make any sense in this case
-        local_crv_offset = m_settings.PuffynessBorderOffset = boundary_crvInfo.Offset;
+        local_crv_offset = boundary_crvInfo.Offset;
       }
 
       if (local_crv_offset > 0)
@@ -1119,7 +1119,7 @@ namespace AutoMesh
       AM_Mesh2d mesh2d = region.Mesh2D;
 
       // The border pass runs when there is a global border offset or any hole with its own offset.
-      bool canContinue = m_settings.PuffynessBorderOffset > 0;
+      bool canContinue = m_settings.PuffynessBorderOffset > 0 || rgn_info.m_Curve.Offset > 0;
       foreach (AM_RegionInfo child in rgn_info.m_Children)
       {
         if (child.m_Curve.Offset > 0)
@@ -1136,7 +1136,7 @@ namespace AutoMesh
         // we can iterate individually later
 
         List<AM_CurveInfo> containers = new List<AM_CurveInfo>();
-        if (m_settings.PuffynessBorderOffset > 0)
+        if (m_settings.PuffynessBorderOffset > 0 || rgn_info.m_Curve.Offset > 0)
         {
           containers.Add(rgn_info.m_Curve);
         }
@@ -1361,7 +1361,8 @@ namespace AutoMesh
         {
           AM_Edge fa_e = fa[k];
           if ((fa_e.Flag & AM_Edge.EFlag.BoundaryLines) != 0
-              || (fa_e.Flag & AM_Edge.EFlag.InnerLines) != 0)
+              || (fa_e.Flag & AM_Edge.EFlag.InnerLines) != 0
+              || inner_faces.Contains(fa_e.Symm().CcwFace()))
           {
             continue;
           }
@@ -1489,6 +1490,7 @@ namespace AutoMesh
         for (int j = 0; j < rgn.ArrayInnerVertex.Count; ++j)
         {
           AM_RegionVertex work_pt = rgn.ArrayInnerVertex[j];
+          if (work_pt.MeshVertex == null) continue;
 
           if (work_pt.MeshVertex != null)
           {
@@ -2468,8 +2470,7 @@ namespace AutoMesh
       foreach (KeyValuePair<int, AM_CurveInfo> v in expandedVts)
       {
         int i = v.Key;
-        // This bounds check uses work_mesh2 while the loop reads and writes work_mesh.
-        if (i >= 0 && i < work_mesh2.Vertices.Count)
+        if (i >= 0 && i < work_mesh.Vertices.Count)
         {
           Point3f pos = work_mesh.Vertices[v.Key];
           AM_CurveWork cw = v.Value as AM_CurveWork;
