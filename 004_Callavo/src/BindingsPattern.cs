@@ -54,8 +54,8 @@ namespace Callavo
 
         List<Point2d>[] m_controlPoints = new List<Point2d>[2];
         /// <summary>
-        /// Lazy cache filled by GetCurve; it is not cleared when ControlPoints is replaced or read
-        /// again.
+        /// Lazy cache filled by GetCurve; it is not cleared when ControlPoints is replaced, and
+        /// reading new data clears it.
         /// </summary>
         Curve[] m_curves = new Curve[2];
         /// <summary>
@@ -106,14 +106,14 @@ namespace Callavo
             // pass.
             for(int i=0;i<m_curves.Length;i++)
             {
-                var curveDuplicate = GetCurve(i).DuplicateCurve();
+                var curveDuplicate = GetCurve(i)?.DuplicateCurve();
                 if(curveDuplicate != null)
                 {
-                    // The second curve is mirrored across the YZ plane so both sides appear as a
-                    // pair facing each other, the same flip as sign = -1 below.
+                    // The second curve is given a half-turn about the origin so both sides appear
+                    // as a pair facing each other, the same flip as sign = -1 below.
                     if(i==1)
                     {
-                        var mirrorXT = Transform.Mirror(Plane.WorldYZ);
+                        var mirrorXT = Transform.Rotation(Math.PI, Point3d.Origin);
                         curveDuplicate.Transform(mirrorXT);
                     }
                     var bb = curveDuplicate.GetBoundingBox(false);
@@ -151,7 +151,7 @@ namespace Callavo
 
             for(int i=0;i<m_curves.Length;i++)
             {
-                var curveDuplicate = GetCurve(i).DuplicateCurve();
+                var curveDuplicate = GetCurve(i)?.DuplicateCurve();
                 if (curveDuplicate != null)
                 {
                     // The curve is flattened to segments because the graphics API draws only
@@ -161,7 +161,7 @@ namespace Callavo
                     for (int p = 0; p < polyline.Count; p++)
                     {
                         var pt = polyline.PointAt(p);
-                        // Negates X and Y of the second curve, matching the mirror used for the
+                        // Negates X and Y of the second curve, matching the half-turn used for the
                         // bounding box.
                         double sign = i == 1 ? - 1 : 1;
                         pts[p] = flipV(dX + (float)(sign * pt.X - allContourBBox.Min.X), dY + (float)(sign * pt.Y - allContourBBox.Min.Y));
@@ -185,6 +185,7 @@ namespace Callavo
         {
             m_name = node[NameKey];
             m_controlPoints = new List<Point2d>[2];
+            m_curves = new Curve[2];
             m_controlPoints[0] = new List<Point2d>();
             m_controlPoints[1] = new List<Point2d>();
 
@@ -243,6 +244,7 @@ namespace Callavo
         {
             m_name = dict.GetString(NameKey);
             m_controlPoints = new List<Point2d>[2];
+            m_curves = new Curve[2];
             m_controlPoints[0] = new List<Point2d>();
             m_controlPoints[1] = new List<Point2d>();
             if (dict.TryGetInteger(FirstNumberPoints, out int count1))
