@@ -440,9 +440,9 @@ namespace Callavo
     #endregion
 
     /// <summary>
-    /// The library name string ends with a trailing space; it is used exactly as written.
+    /// The library name string is used exactly as written.
     /// </summary>
-    [DllImport("libdl.dylib ", CharSet = CharSet.Ansi)] //> void* dlopen(const char* filename, int);
+    [DllImport("libdl.dylib", CharSet = CharSet.Ansi)] //> void* dlopen(const char* filename, int);
     static extern IntPtr dlopen(string filename, int flags);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
