@@ -209,9 +209,9 @@ namespace Callavo
     /// </summary>
     public void SetStitchedSection(double radius, double stitchedSideWidth, double stitchedSideHeight, bool sideOnRight = false)
     {
-      // Where the flat side of half-height h meets the circle: x = r·cos(asin(h/2r)). This needs
-      // stitchedSideHeight ≤ 2·radius, or the result is NaN.
-      double a = Math.Asin(stitchedSideHeight / (2 * radius));
+      // Where the flat side of half-height h meets the circle: x = r·cos(asin(h/2r)). When
+      // stitchedSideHeight exceeds 2·radius, the ratio is capped at 1 so the flat side meets the centre.
+      double a = Math.Asin(Math.Min(1.0, stitchedSideHeight / (2 * radius)));
       double dx = radius * Math.Cos(a);
       int nbArcPoints = 12;
       double dt = 2 * Math.PI / nbArcPoints;
@@ -259,11 +259,11 @@ namespace Callavo
     /// </summary>
     public bool SetSection(Curve section)
     {
-      // The flipped section is left unchanged, so GetSectionPolyline(-1) still returns the
-      // previous flipped profile.
+      // The flipped section uses the same curve as the section.
       if ((section != null) && section.IsClosed && section.IsValid)
       {
         m_section = section;
+        m_flippedSection = section;
         return true;
       }
       return false;
