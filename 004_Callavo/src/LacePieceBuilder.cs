@@ -234,7 +234,7 @@ namespace Callavo
             {
               // The centroid stays at the origin unless m_keepCentroid is set, and in that case
               // the folded profile is shifted to centre on it.
-              Point3d mp = plane.PointAt(0, normalOffset + signNormal * p.Y - centroid.Y, signNormal * p.X - centroid.X);
+              Point3d mp = plane.PointAt(0, normalOffset + signNormal * (p.Y - centroid.Y), signNormal * (p.X - centroid.X));
               int index = mesh.Vertices.Add(mp);
               current.Add(index);
             }
