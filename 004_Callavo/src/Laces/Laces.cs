@@ -129,6 +129,7 @@ namespace Callavo.Laces
         /// </summary>
         public void SetStitchedSection(double radius, double stitchedSideWidth, double stitchedSideHeight, bool sideOnRight = false)
         {
+            if (radius > 0 && stitchedSideHeight <= 2 * radius)
             {
                 //stitchedSideWidth should be larger than the radius*cosAsinB
 
@@ -222,13 +223,13 @@ namespace Callavo.Laces
             else
             {
                 BoundingBox bbox = m_section.GetBoundingBox(true);
-                // The tolerance is the smaller bbox side, capped at 0.5, so small sections are not
-                // flattened past their own size.
+                // The tolerance is the smaller bbox side, capped at 0.5. No minimum edge length is
+                // imposed, so small sections keep enough segments.
                 double tol = Math.Min(Math.Min(bbox.Max.X - bbox.Min.X, bbox.Max.Y - bbox.Min.Y), 0.5);
                 if (signNormal != 1.0)
-                    return (m_flippedSection.ToPolyline(0.01, 0.1, tol, bbox.Diagonal.Length));
+                    return (m_flippedSection.ToPolyline(0.01, 0.1, 0.0, bbox.Diagonal.Length));
                 else
-                    return (m_section.ToPolyline(0.01, 0.1, tol, bbox.Diagonal.Length));
+                    return (m_section.ToPolyline(0.01, 0.1, 0.0, bbox.Diagonal.Length));
             }
         }
     }
