@@ -240,7 +240,7 @@ namespace Callavo.Laces
                 }
                 else if (go is Brep)
                 {
-                    if (Intersection.BrepPlane(go as Brep, p, 0.01, out Curve[] cs, out Point3d[] pts2))
+                    if (Intersection.BrepPlane(go as Brep, p, 0.01, out Curve[] cs, out Point3d[] pts2) && cs != null && cs.Length > 0)
                     {
                         Curve cTest = cs[0];
                         if (cTest.PointAtStart.DistanceTo(c.PointAtEnd) > cTest.PointAtEnd.DistanceTo(c.PointAtEnd))
