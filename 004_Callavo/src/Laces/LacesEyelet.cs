@@ -105,7 +105,7 @@ namespace Callavo.Laces
             if(gb == null)
                 return null;
             
-            if (plane.IsValid && pl != null && (!pl.IsClosed))
+            if (plane.IsValid && pl != null && (pl.IsClosed))
             {
                 PolylineCurve closedPl = pl.ToPolylineCurve();
                 // The boundary must lie in world XY because Curve3d maps it from XY onto the
@@ -128,7 +128,7 @@ namespace Callavo.Laces
             if(gb == null)
                 return null;
             
-            if (plane.IsValid && crv != null && (!crv.IsClosed) && crv.IsInPlane(Plane.WorldXY))
+            if (plane.IsValid && crv != null && (crv.IsClosed) && crv.IsInPlane(Plane.WorldXY))
             {
                 var ef = new LacesEyelet
                 {
