@@ -1210,7 +1210,7 @@ namespace Callavo.Laces
 			var samples = new List<LacesSampleInfo>();
 			// Constant offsets on start and end pieces
 			var offsets = end ? piece.EndShrink : piece.StartShrink;
-			var refSample = end ? piece.Samples[0] : piece.Samples.Last();
+			var refSample = end ? piece.Samples.Last() : piece.Samples[0];
 			var sampleStep = SampleStep;
 			if (constraint is LacesTunnel && ((LacesTunnel)constraint).IsCurved)
 			{
@@ -1273,9 +1273,12 @@ namespace Callavo.Laces
 				dUs[i] = 1.0;
 				dVs[i] = 0.0;
 			}
+			if (samples.Count == 0)
+			{
+				return null;
+			}
 			var pieceBuilder = new LacePieceBuilder(m_thickness, samples);
-			// samples[0] throws when no sample point was found on the geometry within dist, so the
-			// samples list is assumed to be non-empty here.
+			// The samples list is non-empty here, since an empty one returns null above.
 			if (samples[0].FoldAngle != 0.0)
 			{
 				pieceBuilder.BaseOffset = 0.5;
