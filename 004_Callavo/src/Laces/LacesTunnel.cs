@@ -63,9 +63,9 @@ namespace Callavo.Laces
                 }
                 else
                 {
-                    // VectorAngle is unsigned and at most pi, so an arc built with a negative or
-                    // larger-than-pi angle is rebuilt here as its absolute value up to pi.
-                    double angle = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
+                    // The sweep is measured counter-clockwise from p0 to p1 in the tunnel plane,
+                    // so negative or larger-than-pi angles reach the stored end point.
+                    double angle = CurvedAngle();
                     Plane cylinderBase = m_plane;
                     cylinderBase.Translate(m_offset * m_plane.Normal);
                     // Arc radius is curveRadius plus radius, the same R used for p0 and p1 in
@@ -220,7 +220,7 @@ namespace Callavo.Laces
             Plane zz1 = GetGatewayPlane(1);
             if (IsCurved)
             {
-                double angle = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
+                double angle = CurvedAngle();
                 Plane cylinderBase = m_plane;
                 cylinderBase.Translate(m_offset * m_plane.Normal);
                 return new ArcCurve(new Arc(cylinderBase, m_radius+m_curveRadius, angle));
@@ -229,6 +229,15 @@ namespace Callavo.Laces
                 return new LineCurve(zz0.Origin, zz1.Origin);
         }
         
+        // Counter-clockwise sweep from p0 to p1 in the tunnel plane, in (0, 2pi].
+        private double CurvedAngle()
+        {
+            double s, t;
+            m_plane.ClosestParameter(m_p1, out s, out t);
+            double angle = Math.Atan2(t, s);
+            return angle > 0 ? angle : angle + 2 * Math.PI;
+        }
+
         internal override void Read(RhinoDoc doc, ArchivableDictionary constraintDict)
         {
             base.Read(doc, constraintDict);
