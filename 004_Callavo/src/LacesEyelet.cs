@@ -167,8 +167,8 @@ namespace Callavo
         return null;
       }
 
-      // Only open polylines are accepted, and the curve must lie in world XY.
-      if (plane.IsValid && pl != null && !pl.IsClosed)
+      // Only closed polylines are accepted, and the curve must lie in world XY.
+      if (plane.IsValid && pl != null && pl.IsClosed)
       {
         var plc = pl.ToPolylineCurve();
         if (plc.IsInPlane(Plane.WorldXY))
