@@ -322,6 +322,8 @@ namespace Callavo
             var toePt = pointIntersect[0].PointA;
 
             var heelHeightCrv = CreateHeelHeightLine(heelTween, tweenLateral, out var heelBotPt, out var heelHeightPt);
+            if (heelHeightCrv == null)
+                return false;
             var collarCrvsHeight = CreateCollarHeightLines(rightBackNotch, heelBotPt);
             var collarCrvs = CreateCollarCurves(frontTween, toePt, heelHeightPt, collarCrvsHeight);
 
@@ -429,6 +431,7 @@ namespace Callavo
 
                 m_meshes[FlatLeftKey].Transform(mirror2DplaneTf);
                 m_meshes[FlatRightKey].Transform(mirror2DplaneTf);
+                m_meshes[FlatBottomKey] = m_meshes[FlatBottomKey].DuplicateMesh();
                 m_meshes[FlatBottomKey].Transform(mirror2DplaneTf);
             }
 
@@ -661,6 +664,8 @@ namespace Callavo
 
             var bottom = RobustOffset(rebuilded, 5);
             var upper = RobustOffset(rebuilded, -5);
+            if (bottom == null || upper == null)
+                return null;
 
             // Offsets are lifted 5 up and 5 down so the lofted band crosses the last surface at
             // the bottom curve.
@@ -1075,7 +1080,7 @@ namespace Callavo
         {
             // The mesh is rotated to bring its principal direction onto X about its first vertex.
             var inertia = AutoMesh.AM_Util.GetPrincipalDirection(left);
-            var angle = Vector3d.VectorAngle(Vector3d.XAxis, inertia);
+            var angle = -Vector3d.VectorAngle(Vector3d.XAxis, inertia, Plane.WorldXY);
             var ret = left.DuplicateMesh();
             ret.Rotate(angle, Vector3d.ZAxis, left.Vertices[0]);
             return ret;
