@@ -90,6 +90,7 @@ namespace Callavo
 
             // Assumes one flattened coordinate per vertex, in vertex order, so texture coordinates
             // line up with vertices.
+            input.TextureCoordinates.Clear();
             for (int i = 0; i < input.Vertices.Count; i++)
             {
                 var uv = texs[i];
@@ -120,6 +121,8 @@ namespace Callavo
             // which stays valid after disposal.
             using (var arap = Arap.Create(vertices, input.Vertices.Count, triangles, triangles.Length / 3, Array.Empty<float>(), Array.Empty<uint>(), uvs, false, 1.0))
             {
+                if (arap == null)
+                    return null;
                 for (int i = 0; i < iterations; i++)
                 {
                     // Each step refines the same uvs buffer, so more iterations give a more
