@@ -16,6 +16,7 @@ namespace GaltaLio
         private readonly Bitmap m_source;
         private IntPtr m_iptr = IntPtr.Zero;
         private BitmapData m_bitmapData;
+        private bool m_locked;
 
         public byte[] Pixels { get; set; }
         public int Depth { get; private set; }
@@ -54,7 +55,7 @@ namespace GaltaLio
             int depthInBytes = Depth / 8;
 
             // Create storage for pixel data
-            Pixels = new byte[pixelCount * depthInBytes];
+            Pixels = new byte[m_bitmapData.ScanWidth * Height];
 
             // Copy data from pointer to array
             m_iptr = m_bitmapData.Data;
@@ -62,6 +63,7 @@ namespace GaltaLio
             // Pixels is a copy, so edits reach the image only when UnlockBits copies the array
             // back.
             Marshal.Copy(m_iptr, Pixels, 0, Pixels.Length);
+            m_locked = true;
         }
 
         /// <summary>
@@ -74,6 +76,7 @@ namespace GaltaLio
 
             // Unlock bitmap data
             m_bitmapData.Dispose();
+            m_locked = false;
         }
 
         /// <summary>
@@ -152,12 +155,15 @@ namespace GaltaLio
         }
 
         /// <summary>
-        /// Disposing writes Pixels back and releases the lock, so LockBits must have been called
-        /// first.
+        /// Disposing writes Pixels back and releases the lock if the bitmap is still locked, and
+        /// does nothing otherwise.
         /// </summary>
         public void Dispose()
         {
-            UnlockBits();
+            if (m_locked)
+            {
+                UnlockBits();
+            }
         }
     }
 }
