@@ -122,7 +122,7 @@ namespace GaltaLio
             {
                 // A length larger than the curve, or a non-positive length, can yield no
                 // parameters; the empty check below then stops the action.
-                t = new List<double>(curve.DivideByLength(m_number, true));
+                t = new List<double>(curve.DivideByLength(m_number, true) ?? new double[0]);
             }
 
             if (t.Count == 0)
