@@ -385,7 +385,7 @@ namespace GaltaLio
         {
             exe = null;
             var openFileDialog = new Rhino.UI.OpenFileDialog();
-            openFileDialog.Filter = "EXE files (*.exe)";
+            openFileDialog.Filter = "EXE files (*.exe)|*.exe";
             openFileDialog.DefaultExt = "exe";
             if (!openFileDialog.ShowOpenDialog()) {return false;}
             // Only the file name without folder or extension is returned, not the full path.

@@ -109,7 +109,7 @@ namespace GaltaLio
             {
                 //Save into one file
                 Rhino.UI.SaveFileDialog sfd = new Rhino.UI.SaveFileDialog();
-                sfd.Filter = "PNG files (*.png)";
+                sfd.Filter = "PNG files (*.png)|*.png";
                 sfd.DefaultExt = "png";
                 if (!sfd.ShowSaveDialog())
                     return Rhino.Commands.Result.Cancel;

@@ -491,7 +491,7 @@ namespace Callavo
     {
       exe = null;
       var dialog = new Rhino.UI.OpenFileDialog();
-      dialog.Filter = "EXE files (*.exe)";
+      dialog.Filter = "EXE files (*.exe)|*.exe";
       dialog.DefaultExt = "exe";
       if (!dialog.ShowOpenDialog())
         return false;
