@@ -450,7 +450,7 @@ public class FlowEdgeCmd : ExceptionSafeCommand
       }
       // The arrow shows the running direction at the end of the chosen span. It is only set for
       // closed curves, where the direction is ambiguous and can be flipped.
-      if(crv.IsClosed)
+      if(crv.IsClosed && foundCurve != null)
         arrow = new Line((foundCurve as Curve).PointAtEnd,
                   (foundCurve as Curve).PointAtEnd + (foundCurve as Curve).TangentAtEnd);
 
