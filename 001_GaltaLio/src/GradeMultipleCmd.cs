@@ -48,6 +48,7 @@ namespace GaltaLio
 
     protected override Result SafeRun(RhinoDoc doc, RunMode mode)
     {
+      m_acceptGrading = null;
       // Filled by PrepareGradingData; OtherObjs, MaxIterations and the target sizes are then
       // supplied by the dialog or the macro prompts.
       GradingUtils.LastGradingData gradingData = null;
