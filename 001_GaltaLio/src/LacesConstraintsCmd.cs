@@ -741,9 +741,8 @@ namespace GaltaLio
     }
 
     /// <summary>
-    /// Every object is tested, and a later match overwrites an earlier one, so the last object in
-    /// the list within tolerance wins. The function returns false when no object is within 1.0
-    /// model unit.
+    /// Every object is tested and the nearest match within 1.0 model unit wins; the function
+    /// returns false when no object is within it.
     /// </summary>
     internal static bool GetClosestPoint(List<RhinoObject> geoms,Point3d testPoint,out Vector3d normal,out GeometryBase surfGeometry, out Guid surfObjectId )
     {
@@ -755,6 +754,7 @@ namespace GaltaLio
         return false;
 
       double testToleranceClosestPoint = 1.0;
+      double bestDistance = double.MaxValue;
 
       for (int i = 0; i < geoms.Count; ++i)
       {
@@ -766,8 +766,9 @@ namespace GaltaLio
           Vector3d closestMeshNormal;
 
           // A result of -1 means no mesh face lies within the tolerance.
-          if (meshObj.ClosestPoint(testPoint, out closestPoint, out closestMeshNormal, testToleranceClosestPoint) != -1)
+          if (meshObj.ClosestPoint(testPoint, out closestPoint, out closestMeshNormal, testToleranceClosestPoint) != -1 && closestPoint.DistanceTo(testPoint) < bestDistance)
           {
+            bestDistance = closestPoint.DistanceTo(testPoint);
             normal = closestMeshNormal;
             surfGeometry = geometry;
             surfObjectId = geoms[i].Id;
@@ -781,8 +782,10 @@ namespace GaltaLio
           {
             // Surface.ClosestPoint has no distance limit, so the tolerance is applied here by
             // hand.
-            if (srf.PointAt(u, v).DistanceTo(testPoint) < testToleranceClosestPoint)
+            double dist = srf.PointAt(u, v).DistanceTo(testPoint);
+            if (dist < testToleranceClosestPoint && dist < bestDistance)
             {
+              bestDistance = dist;
               normal = srf.NormalAt(u, v);
               surfGeometry = geometry;
               surfObjectId = geoms[i].Id;
@@ -797,8 +800,9 @@ namespace GaltaLio
           ComponentIndex compIdx;
           double u, v;
           Vector3d srfNormal;
-          if (srf.ClosestPoint(testPoint, out closestPoint, out compIdx, out u, out v, testToleranceClosestPoint, out srfNormal))
+          if (srf.ClosestPoint(testPoint, out closestPoint, out compIdx, out u, out v, testToleranceClosestPoint, out srfNormal) && closestPoint.DistanceTo(testPoint) < bestDistance)
           {
+            bestDistance = closestPoint.DistanceTo(testPoint);
             normal = srfNormal;
             surfGeometry = geometry;
             surfObjectId = geoms[i].Id;
