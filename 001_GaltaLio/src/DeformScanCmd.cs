@@ -534,6 +534,7 @@ namespace GaltaLio
                 }
 
                 Bitmap tempBitmap = new Bitmap(tempImage);
+                tempImage.Dispose();
 
 
                 // The size in model units is pixels times UnitsPerPixel. For example, a 1200×800
