@@ -219,9 +219,9 @@ namespace Callavo
 
     public void SetStitchedSection(double radius, double stitchedSideWidth, double stitchedSideHeight, bool sideOnRight = false)
     {
-      // A half-angle where the flat strip meets the circle; stitchedSideHeight must not exceed
-      // 2*radius or Asin returns NaN.
-      double a = Math.Asin(stitchedSideHeight / (2.0 * radius));
+      // A half-angle where the flat strip meets the circle; when stitchedSideHeight exceeds
+      // 2*radius, the ratio is capped at 1 so the flat strip meets the centre.
+      double a = Math.Asin(Math.Min(1.0, stitchedSideHeight / (2.0 * radius)));
       double rrr = radius * Math.Cos(a);
       double stichedWidth = stitchedSideWidth + rrr;
 
@@ -267,14 +267,15 @@ namespace Callavo
     }
 
     /// <summary>
-    /// Replaces only the main section; the flipped section and foldable flag keep their previous
-    /// values.
+    /// Replaces the main section and the flipped section with the same curve; the foldable flag
+    /// keeps its previous value.
     /// </summary>
     public bool SetSection(Curve section)
     {
       if (section != null && section.IsClosed && section.IsValid)
       {
         m_section = section;
+        m_flippedSection = section;
         return true;
       }
       return false;
@@ -299,11 +300,8 @@ namespace Callavo
         return m_flippedSection as PolylineCurve;
 
       var bb = m_section.GetBoundingBox(true);
-      double dim = Math.Min((bb.Max.X - bb.Min.X), (bb.Max.Y - bb.Min.Y));
-      // Polyline tolerance is capped by the smaller section dimension so small profiles keep their
-      // shape.
-      double tolerance = Math.Min(dim, 0.5);
-      var pc = signNormal == 1.0 ? m_section.ToPolyline(0.01, 0.1, tolerance, bb.Diagonal.Length) : m_flippedSection.ToPolyline(0.01, 0.1, tolerance, bb.Diagonal.Length);
+      // No minimum edge length is imposed, so small profiles keep enough segments.
+      var pc = signNormal == 1.0 ? m_section.ToPolyline(0.01, 0.1, 0.0, bb.Diagonal.Length) : m_flippedSection.ToPolyline(0.01, 0.1, 0.0, bb.Diagonal.Length);
 
       return pc;
     }
