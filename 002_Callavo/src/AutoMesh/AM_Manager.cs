@@ -864,10 +864,10 @@ namespace AutoMesh
             // cas du contour exterieur
             if (ri.m_Curve.Offset > 0.0)
             {
-                // A non-zero offset on the outer curve overwrites the shared setting
-                // PuffynessBorderOffset. PostProcessBorderPuffyness reads that setting later to
-                // decide whether the outer border is puffed.
-                offset = m_settings.PuffynessBorderOffset = ri.m_Curve.Offset;
+                // A non-zero offset on the outer curve takes precedence over the shared setting
+                // PuffynessBorderOffset for this region only; the setting itself is left unchanged,
+                // and PostProcessBorderPuffyness checks the curve's own offset too.
+                offset = ri.m_Curve.Offset;
             }
 
             if (offset > 0.0)
@@ -1210,7 +1210,7 @@ namespace AutoMesh
 
             // The border pass runs only if the outer border or at least one hole has a positive
             // offset.
-            bool onebound = m_settings.PuffynessBorderOffset > 0.0;
+            bool onebound = m_settings.PuffynessBorderOffset > 0.0 || rgn_info.m_Curve.Offset > 0.0;
             foreach(var child_rgn in rgn_info.m_Children)
             {
                 if (child_rgn.m_Curve.Offset > 0.0)
@@ -1223,7 +1223,7 @@ namespace AutoMesh
             if (onebound && m_settings.Thickness != 0)
             {
                 List<AM_CurveInfo> boundaries = new List<AM_CurveInfo>();
-                if (m_settings.PuffynessBorderOffset > 0.0)
+                if (m_settings.PuffynessBorderOffset > 0.0 || rgn_info.m_Curve.Offset > 0.0)
                 {
                     boundaries.Add(rgn_info.m_Curve);
                 }
