@@ -284,12 +284,12 @@ namespace Callavo
       if ((signNormal == -1.0) && (m_flippedSection is PolylineCurve)) return m_flippedSection as PolylineCurve;
 
       var bbox = m_section.GetBoundingBox(true);
-      // The angle tolerance is the smaller box side, capped at 0.5 rad, so small sections get
-      // finer polylines.
+      // maxAngle is the smaller box side, capped at 0.5. No minimum edge length is imposed, so
+      // small sections keep enough segments.
       double maxAngle = System.Math.Min(System.Math.Min(bbox.Max.X - bbox.Min.X, bbox.Max.Y - bbox.Min.Y), 0.5);
 
-      if (signNormal != 1.0) return m_flippedSection.ToPolyline(0.01, 0.1, maxAngle, bbox.Diagonal.Length);
-      return m_section.ToPolyline(0.01, 0.1, maxAngle, bbox.Diagonal.Length);
+      if (signNormal != 1.0) return m_flippedSection.ToPolyline(0.01, 0.1, 0.0, bbox.Diagonal.Length);
+      return m_section.ToPolyline(0.01, 0.1, 0.0, bbox.Diagonal.Length);
     }
 
     /// <summary>

@@ -149,9 +149,9 @@ namespace Callavo
       {
         var constraint = new LacesEyelet();
         constraint.m_plane = plane;
-        // The rectangle starts at the world origin, so the plane origin becomes its corner, not
-        // its centre. E.g. w 4, h 2 spans (0,0) to (4,2).
-        var rectangle = new Rectangle3d(Plane.WorldXY, w, h);
+        // The rectangle is centred on the world origin, so the plane origin becomes its centre.
+        // E.g. w 4, h 2 spans (-2,-1) to (2,1).
+        var rectangle = new Rectangle3d(Plane.WorldXY, new Interval(-w / 2, w / 2), new Interval(-h / 2, h / 2));
         constraint.m_boundary2d = new PolylineCurve(rectangle.ToPolyline());
         constraint.m_surfaces[surfObjectId] = gb;
         return constraint;
@@ -192,7 +192,7 @@ namespace Callavo
         return null;
       }
 
-      if (plane.IsValid && crv != null && !crv.IsClosed && crv.IsInPlane(Plane.WorldXY))
+      if (plane.IsValid && crv != null && crv.IsClosed && crv.IsInPlane(Plane.WorldXY))
       {
         return new LacesEyelet
         {

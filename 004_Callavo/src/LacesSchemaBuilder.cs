@@ -1338,7 +1338,7 @@ namespace Callavo
       LacesTunnel tunnel = constraint as LacesTunnel;
       List<LacesSampleInfo> inputSamples = new List<LacesSampleInfo>();
       Vector2d shrink = end ? piece.EndShrink : piece.StartShrink;
-      LacesSampleInfo refSample = end? piece.Samples[0] : piece.Samples.Last();
+      LacesSampleInfo refSample = end ? piece.Samples.Last() : piece.Samples[0];
 
       double step = SampleStep;
       if (tunnel.IsCurved)

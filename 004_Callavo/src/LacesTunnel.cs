@@ -88,9 +88,9 @@ namespace Callavo
         }
         else
         {
-          // The sweep angle comes from the end points, so it is always between 0 and pi; a larger
-          // angle given to CreateCurved is not reproduced here.
-          var a = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
+          // The sweep is measured counter-clockwise from p0 to p1 in the plane, so an angle given
+          // to CreateCurved above pi or below 0 still ends at p1.
+          var a = CurvedAngle();
 
           var plane = m_plane;
           // The plane is a copy, so the offset moves the tube without changing the stored plane.
@@ -266,7 +266,7 @@ namespace Callavo
       var plane1 = GetGatewayPlane(1);
       if (IsCurved)
       {
-        var a = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
+        var a = CurvedAngle();
 
         var plane = m_plane;
         plane.Translate(m_offset * m_plane.Normal);
@@ -277,6 +277,15 @@ namespace Callavo
       {
         return new LineCurve(plane0.Origin, plane1.Origin);
       }
+    }
+
+    // Counter-clockwise sweep from p0 to p1 in the tunnel plane, in (0, 2pi].
+    private double CurvedAngle()
+    {
+      double s, t;
+      m_plane.ClosestParameter(m_p1, out s, out t);
+      double angle = Math.Atan2(t, s);
+      return angle > 0 ? angle : angle + 2 * Math.PI;
     }
 
     public List<LacesSampleInfo> GetInsidePieceSamples(Lace lace, double step, Vector2d shrink, double endFoldAngle)
@@ -317,7 +326,7 @@ namespace Callavo
       }
       else
       {
-        var a = Vector3d.VectorAngle(m_p0 - m_plane.Origin, m_p1 - m_plane.Origin);
+        var a = CurvedAngle();
         var plane = m_plane;
         // This arc is not moved by the offset, unlike TunnelObject and GetPieceCurve.
         var arc = new Arc(plane, m_radius + m_curveRadius, a);

@@ -861,7 +861,7 @@ namespace Callavo
 
             var op = AutoMesh.AM_Util.GetPrincipalDirection(new PolylineCurve(flatBottom.GetNakedEdges()[0]));
             var orientedBottom = flatBottom.DuplicateMesh();
-            orientedBottom.Rotate(Vector3d.VectorAngle(op, Vector3d.XAxis), Vector3d.ZAxis, Point3d.Origin);
+            orientedBottom.Rotate(-Vector3d.VectorAngle(Vector3d.XAxis, op, Plane.WorldXY), Vector3d.ZAxis, Point3d.Origin);
 
 
             // Flat pieces are shifted so they sit beside the 3D last.

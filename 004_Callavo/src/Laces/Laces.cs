@@ -181,14 +181,15 @@ namespace Callavo.Laces
         }
 
         /// <summary>
-        /// Replaces only the main section. The flipped section, the foldable flag and null, open or
-        /// invalid curves are all left untouched, with false returned for the rejected cases.
+        /// Replaces the main section and uses the same curve as the flipped section. The foldable
+        /// flag is left untouched, and null, open or invalid curves are rejected with false.
         /// </summary>
         public bool SetSection(Curve section)
         {
             if (section != null && section.IsClosed && section.IsValid)
             {
                 m_section = section;
+                m_flippedSection = section;
                 return true;
             }
 

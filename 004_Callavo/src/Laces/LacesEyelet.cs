@@ -90,9 +90,8 @@ namespace Callavo.Laces
             {
                 var ef = new LacesEyelet();
                 ef.m_plane = plane;
-                // Rectangle has a corner at the world origin, not its centre, so the plane origin
-                // sits at a corner.
-                Rectangle3d rect = new Rectangle3d(Plane.WorldXY, w, h);
+                // Rectangle is centred on the world origin, so the plane origin sits at its centre.
+                Rectangle3d rect = new Rectangle3d(Plane.WorldXY, new Interval(-w / 2, w / 2), new Interval(-h / 2, h / 2));
                 ef.m_boundary2d = new PolylineCurve(rect.ToPolyline());
                 ef.m_surfaces[surfObjectId] = gb;
                 return ef;
