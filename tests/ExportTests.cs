@@ -120,6 +120,11 @@ namespace Tests
             Assert.Equal(84 + 50 * 18, bytes.Length);
             // The first facet's normal is +Z.
             Assert.Equal(1f, BitConverter.ToSingle(bytes, 84 + 8));
+
+            // An upper-case extension picks the same writer.
+            var upper = Path.Combine(Path.GetDirectoryName(stl), "SOLE2.STL");
+            RhinoApp.RunScript($"-_B_ExportModel Enter \"{upper}\"", false);
+            Assert.Equal(bytes, File.ReadAllBytes(upper));
         }
 
         [Fact]

@@ -197,6 +197,11 @@ namespace Tests
             var box = copy.GetBoundingBox(true);
             Assert.Equal(new Point3d(1.5, 1.5, 3), box.Min);
             Assert.Equal(new Point3d(2.5, 2.5, 4), box.Max);
+
+            // A turned copy leaves the input object as it was.
+            var input = Box();
+            new CopyOnMeshNode().Solve(input, Meshes.Grid(4).Moved(0, 0, 3), new Point3d(2, 2, 3), null, 45.0);
+            Assert.Equal(Box().GetBoundingBox(true), input.GetBoundingBox(true));
         }
 
         [Fact]
@@ -322,6 +327,12 @@ namespace Tests
             Assert.Equal(new Point3d(1, 1, 5), line.PointAtStart);
             Assert.Equal(new Point3d(3, 1, 5), line.PointAtEnd);
             Assert.Equal(new BoundingBox(1, 1, 5, 3, 3, 6), ((Brep)outs[2]).GetBoundingBox(true));
+
+            // Smoothed, an open curve stays open.
+            var arc = new ArcCurve(new Arc(new Point3d(1, 2, 0), new Point3d(2, 3, 0), new Point3d(3, 2, 0)));
+            var smooth = (Curve)new RemapNode().Solve(Uvs(Meshes.Grid(4)), Uvs(Meshes.Grid(4)).Moved(0, 0, 5), 0.02, 0.5, true, 0, new List<GeometryBase> { arc }).Out().Single();
+            Assert.False(smooth.IsClosed);
+            Assert.Equal(new Point3d(1, 2, 5), smooth.PointAtStart);
         }
 
         [Fact]
