@@ -298,8 +298,12 @@ namespace Tests
             var mesh = DtLibrary.AppliedFromPanel(doc, token);
             var displaced = DtLibrary.Result(doc, mesh).Vertices.ToArray();
 
+            var mask = ((DigitalTextureMod)ModifierStack.Get(doc.Objects.FindId(mesh)).Modifiers.Single()).MaskFilepath;
+
             var reopened = GaltaLioHost.Reopen(doc);
             Assert.Equal(displaced, DtLibrary.Result(reopened, mesh).Vertices.ToArray());
+            // The watched mask file is kept too.
+            Assert.Equal(mask, ((DigitalTextureMod)ModifierStack.Get(reopened.Objects.FindId(mesh)).Modifiers.Single()).MaskFilepath);
 
             // Exported with "Export tooling texture as images" ticked, the modifier's texture is written beside the model.
             var folder = ExportTests.NewFolder();
