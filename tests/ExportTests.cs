@@ -82,6 +82,11 @@ namespace Tests
             Assert.Equal(2, gltf["meshes"].Count());
             var bin = new FileInfo(Path.Combine(folder, "scene", (string)gltf["buffers"][0]["uri"]));
             Assert.Equal((long)gltf["buffers"][0]["byteLength"], bin.Length);
+
+            // Exported again to the same name with one mesh left, it replaces the first export.
+            doc.Objects.Delete(doc.Objects.OfType<MeshObject>().First(), true);
+            RhinoApp.RunScript($"-_B_ExportModel ObjectsToExport=All Enter \"{folder}/scene.gltf\"", false);
+            Assert.Single(JObject.Parse(File.ReadAllText(Path.Combine(folder, "scene", "scene.gltf")))["meshes"]);
         }
 
         [Fact]
