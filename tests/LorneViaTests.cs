@@ -160,6 +160,11 @@ namespace Tests
             Assert.Equal(2, goo.Pattern.ShapeCurves.Count);
             Assert.Equal(-1, goo.Pattern.HeightRange.T0, 6);
             Assert.Equal(1, goo.Pattern.HeightRange.T1, 6);
+
+            // A bent piece shorter than half the stitch length keeps its two ends.
+            var vee = new List<Curve> { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(0.25, 0.5, 0), new Point3d(0.5, 0, 0) }) };
+            var small = new StitchingPatternNode().Solve(vee, new Line(Point3d.Origin, new Point3d(1, 0, 0)), 4.0).Out<StitchingPatternGoo>();
+            Assert.Equal(2, small.Pattern.ShapeCurves.Single().Count);
         }
 
         [Fact]
