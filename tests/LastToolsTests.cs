@@ -151,6 +151,11 @@ namespace Tests
             // Another size style starts from the last's own size in it, so the copy goes back to the last's length.
             ui.Children.OfType<DropDown>().First().SelectedKey = "French";
             Assert.Equal(260, Length(doc.Objects.Single(o => o.Id != last && o.Id != sole).Geometry), 2);
+            // Its steppers show the last's French size as both current and target.
+            Assert.InRange(steppers[0].Value, 35, 48);
+            Assert.Equal(steppers[0].Value, steppers[1].Value);
+            HeadlessEto.ElapseTimers();
+            Assert.Equal(260, Length(doc.Objects.Single(o => o.Id != last && o.Id != sole).Geometry), 2);
         }
 
         [Fact]
