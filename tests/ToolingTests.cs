@@ -155,8 +155,10 @@ namespace Tests
         {
             var box = GaltaLioHost.AddSelected(doc, Box());
             bool?[] ticks = null;
+            int blockGrids = 0;
             Action<Window> untick = w =>
             {
+                blockGrids = w.Children.OfType<GridView>().Count(g => g.DataStore?.GetType().GetGenericArguments().SingleOrDefault()?.Name == "BlockGridItem");
                 var blocks = w.Children.OfType<CheckBox>().Where(c => c.Text == "Title block" || c.Text == "Revision block").ToList();
                 ticks = blocks.Select(c => c.Checked).ToArray();
                 foreach (var c in blocks) c.Checked = false;
@@ -170,6 +172,7 @@ namespace Tests
             GaltaLioHost.Run("-_B_BlueprintGen", untick);
 
             Assert.Equal(new bool?[] { false, false }, ticks);
+            Assert.Equal(2, blockGrids);   // the title and revision block texts
             Assert.DoesNotContain(reopened.Objects, o => reopened.Layers[o.Attributes.LayerIndex].FullPath.EndsWith("Block"));
         }
 
