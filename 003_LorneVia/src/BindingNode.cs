@@ -52,7 +52,7 @@ namespace LorneVia
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            double length = 1.0;
+            double depth = 1.0;
             // Both tolerances start at zero, but the registered defaults always fill them when the
             // inputs are empty.
             double tolerance = 0.0, angleTol = 0.0;
@@ -62,7 +62,7 @@ namespace LorneVia
             DA.GetData(m_inTolerance, ref tolerance);
             DA.GetData(m_inAngleTolerance, ref angleTol);
 
-            DA.GetData(m_inDepth, ref length);
+            DA.GetData(m_inDepth, ref depth);
             DA.GetData(m_inJoinMeshes, ref joinMeshes);
 
             Mesh m1 = null;
@@ -105,7 +105,7 @@ namespace LorneVia
                 new Mesh[2] { m1, m2 },
                 new Curve[2] { r,l });
             builder.JoinToMesh = joinMeshes;
-            builder.Depth = length;
+            builder.Depth = depth;
 
             // When creation fails, both outputs stay empty and no message is reported.
             if(builder.Create())

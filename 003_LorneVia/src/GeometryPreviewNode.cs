@@ -22,7 +22,7 @@ namespace LorneVia
             : base("Geometry preview", "Gview", "Preview a list of geometry in the 3D view", CallavoCat.Callavo, CallavoCat.GenTools)
         { }
 
-        int m_inCurve = 0;
+        int m_inGeometry = 0;
         int m_inColor = 1;
 
         ViewManager m_viewManager = new ViewManager();
@@ -32,7 +32,7 @@ namespace LorneVia
         }
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            m_inCurve = pManager.AddGeometryParameter("Geometry", "geos", "Geometry to preview", GH_ParamAccess.item);
+            m_inGeometry = pManager.AddGeometryParameter("Geometry", "geos", "Geometry to preview", GH_ParamAccess.item);
             m_inColor = pManager.AddColourParameter("Color", "cl", "Color of the preview", GH_ParamAccess.item);
         }
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -67,15 +67,15 @@ namespace LorneVia
         {
 
             // The default is an empty mesh, so when there is no input an empty mesh is added.
-            GeometryBase curve = new Mesh();
+            GeometryBase geometry = new Mesh();
             System.Drawing.Color col = Color.Black;
 
-            DA.GetData(m_inCurve, ref curve);
+            DA.GetData(m_inGeometry, ref geometry);
             DA.GetData(m_inColor, ref col);
 
             // Curve is matched before the other types. Extrusions and other unlisted geometry
             // types are not drawn.
-            switch (curve)
+            switch (geometry)
             {
                 case Curve c :
                     m_viewManager.Curves.Add(c);

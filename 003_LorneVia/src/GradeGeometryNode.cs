@@ -106,7 +106,7 @@ namespace LorneVia
 
       // Get original attributes
       double originalLength, originalPerimeter;
-      List<Point3d> lastHull;
+      List<Point3d> moveCenters;
       // midPoint from here is overwritten by GetPerimeter below, so only the last line is kept.
       grading.OriginalLastLine = GradingUtils.GetLastLine(lastLn.From, lastLn.To, out Point3d midPoint);
       originalLength = GradingUtils.GetLength(lastGeom, grading.OriginalLastLine, grading);
@@ -120,13 +120,13 @@ namespace LorneVia
       grading.ToolingUniformScale = heightScaleMode;
 
       // Save the centers of the geometries to move, graded along as points
-      lastHull = new List<Point3d>(); ;
+      moveCenters = new List<Point3d>(); ;
       // The center of each move-only geometry is appended to otherGeoms as a Point so it is graded
       // with the rest. These points sit after the user's geometries, in the same order as
       // moveNoScale.
       for (int i = 0; i < moveNoScale.Count; i++) {
         var bbox = moveNoScale[i].GetBoundingBox(true);
-        lastHull.Add(bbox.Center);
+        moveCenters.Add(bbox.Center);
         otherGeoms.Add(new Point(bbox.Center));
       }
 
@@ -146,7 +146,7 @@ namespace LorneVia
         // Walking backwards, the last item of otherGeoms is the graded center of moveNoScale[i].
         // This pairing holds only while the appended points stay last and in order.
         var newpt = otherGeoms[otherGeoms.Count - 1] as Point;
-        var oldpt = lastHull[i];
+        var oldpt = moveCenters[i];
         var moveVec = oldpt;
 
         // If that item is not a Point, moveVec stays at oldpt and the geometry is not moved.

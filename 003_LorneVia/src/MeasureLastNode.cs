@@ -85,8 +85,8 @@ namespace LorneVia
       var selected = args.Document.SelectedObjects().Contains(this);
 
       if (selected && m_lastFitCurves != null) {
-        foreach (var m_lastFitCurve in m_lastFitCurves) {
-          args.Display.DrawCurve(m_lastFitCurve, args.WireColour_Selected, args.DefaultCurveThickness);
+        foreach (var fitCurve in m_lastFitCurves) {
+          args.Display.DrawCurve(fitCurve, args.WireColour_Selected, args.DefaultCurveThickness);
         }
       }
     }

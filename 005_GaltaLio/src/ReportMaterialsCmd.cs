@@ -25,7 +25,7 @@ namespace GaltaLio
                 return Rhino.Commands.Result.Nothing;
 
             string path = fileDialog.FileName;
-            using (BomReporter writeFile = new BomReporter(doc))
+            using (BomReporter reporter = new BomReporter(doc))
             {
                 string ext = System.IO.Path.GetExtension(path);
                 BomReporter.IWriter writer = null;
@@ -43,7 +43,7 @@ namespace GaltaLio
                 if (writer == null)
                     return Rhino.Commands.Result.Nothing;
 
-                writeFile.Write(writer);
+                reporter.Write(writer);
             }
             return Rhino.Commands.Result.Success;
         }
