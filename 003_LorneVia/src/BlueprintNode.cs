@@ -196,7 +196,7 @@ namespace LorneVia
             {
                 // Past 26 lines the labels run beyond 'Z' into the following character codes
                 // rather than wrapping or doubling letters.
-                string letter = char.ConvertFromUtf32('A' + counter).ToString();
+                string letter = char.ConvertFromUtf32('A' + counter);
                 counter++;
                 ToolingDrawerData.SectionLine cline = new ToolingDrawerData.SectionLine(letter, ToolingDrawerData.ESectionType.Cross, c);
                 // Each section line gets a fresh random key, so the same input produces different
@@ -205,7 +205,7 @@ namespace LorneVia
             }
             foreach (Curve c in llines)
             {
-                string letter = char.ConvertFromUtf32('A' + counter).ToString();
+                string letter = char.ConvertFromUtf32('A' + counter);
                 counter++;
                 ToolingDrawerData.SectionLine lline = new ToolingDrawerData.SectionLine(letter, ToolingDrawerData.ESectionType.Polyline, c);
                 config.SectionLines.Add(System.Guid.NewGuid(), lline);

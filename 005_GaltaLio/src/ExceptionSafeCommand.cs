@@ -56,7 +56,7 @@ namespace GaltaLio
             }
             catch (Exception ex)
             {
-                CallavoNative.LogError(ex.Message.ToString());
+                CallavoNative.LogError(ex.Message);
             }
             // re-register the undo handler so the user can redo the operation
             doc.AddCustomUndoEvent(e.ActionDescription, PrivateUndoFunc, e.Tag);
