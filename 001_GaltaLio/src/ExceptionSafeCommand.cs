@@ -65,7 +65,7 @@ namespace GaltaLio
             }
             catch (Exception exception)
             {
-                CallavoNative.LogError(exception.Message.ToString());
+                CallavoNative.LogError(exception.Message);
             }
             // Re-registers itself so the opposite step calls back too, which keeps undo and redo
             // alternating indefinitely.

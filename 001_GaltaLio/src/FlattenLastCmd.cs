@@ -475,7 +475,7 @@ namespace GaltaLio
             catch (Exception ex)
             {
                 // Any failure is logged and reported as false, so the caller can stop the command.
-                CallavoNative.LogError(ex.Message.ToString());
+                CallavoNative.LogError(ex.Message);
                 return false;
             }
 

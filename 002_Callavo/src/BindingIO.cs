@@ -41,7 +41,7 @@ namespace Callavo
       }
       catch (Exception ex)
       {
-        CallavoNative.LogError(ex.Message.ToString());
+        CallavoNative.LogError(ex.Message);
       }
       finally
       {
@@ -62,7 +62,7 @@ namespace Callavo
       }
       catch (Exception ex)
       {
-        CallavoNative.LogError(ex.Message.ToString());
+        CallavoNative.LogError(ex.Message);
       }
       finally
       {
@@ -80,7 +80,7 @@ namespace Callavo
       }
       catch (Exception ex)
       {
-        CallavoNative.LogError(ex.Message.ToString());
+        CallavoNative.LogError(ex.Message);
       }
     }
 
@@ -92,7 +92,7 @@ namespace Callavo
       }
       catch (Exception ex)
       {
-        CallavoNative.LogError(ex.Message.ToString());
+        CallavoNative.LogError(ex.Message);
       }
     }
 

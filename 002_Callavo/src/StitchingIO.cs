@@ -44,7 +44,7 @@ namespace Callavo
       }
       catch (Exception ex)
       {
-        CallavoNative.LogError(ex.Message.ToString());
+        CallavoNative.LogError(ex.Message);
       }
       finally
       {
@@ -67,7 +67,7 @@ namespace Callavo
       }
       catch (Exception ex)
       {
-        CallavoNative.LogError(ex.Message.ToString());
+        CallavoNative.LogError(ex.Message);
       }
       finally
       {

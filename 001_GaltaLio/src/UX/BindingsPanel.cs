@@ -155,7 +155,7 @@ namespace GaltaLio.UX
                 // A failed draw yields an empty bitmap of the same size, so the list still gets
                 // one row per pattern.
                 bitmap = errorBitmap;
-                CallavoNative.LogError(e.Message.ToString());
+                CallavoNative.LogError(e.Message);
             }
             return bitmap;
         }

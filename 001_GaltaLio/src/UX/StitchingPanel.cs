@@ -269,7 +269,7 @@ namespace GaltaLio.UX
 				// If drawing fails, a blank bitmap of the same 80x30 size is returned, so the row
 				// keeps its layout and the error is only logged.
 				image = defaultImg;
-				CallavoNative.LogError(e.Message.ToString());
+				CallavoNative.LogError(e.Message);
 			}
 
 			return image;
