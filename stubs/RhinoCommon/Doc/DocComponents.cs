@@ -155,7 +155,7 @@ namespace Rhino.DocObjects
         public Guid RenderMaterialInstanceId { get; set; }
         public static double MaxShine => 255.0;
         public int MaterialIndex => Index;
-        public void Default() { var d = new Material(); CopyFrom(d); }
+        public void Default() => CopyFrom(new Material());
         public void CopyFrom(Material other)
         {
             Name = other.Name; DiffuseColor = other.DiffuseColor; AmbientColor = other.AmbientColor; EmissionColor = other.EmissionColor; SpecularColor = other.SpecularColor;

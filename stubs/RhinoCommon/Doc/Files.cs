@@ -52,7 +52,7 @@ namespace Rhino.FileIO
     {
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.DefaultAngleTolerance;
         public double ModelAngleToleranceDegrees { get => RhinoMath.ToDegrees(ModelAngleToleranceRadians); set => ModelAngleToleranceRadians = RhinoMath.ToRadians(value); }
         public double ModelRelativeTolerance { get; set; } = 0.01;
         public UnitSystem PageUnitSystem { get; set; } = UnitSystem.Millimeters;
@@ -583,7 +583,7 @@ namespace Rhino.FileIO
                 count++;
                 var name = ro != null && !string.IsNullOrEmpty(ro.Attributes.Name) ? ro.Attributes.Name : "mesh_" + count;
                 if (options.ExportObjectNames) obj.AppendLine("o " + name.Replace(' ', '_'));
-                if (options.ExportGroupNameLayerNames && doc != null && ro != null) { var layer = doc.Layers.FindIndex(ro.Attributes.LayerIndex); if (layer != null) obj.AppendLine("g " + layer.FullPath.Replace(' ', '_').Replace("::", "_")); }
+                if (options.ExportGroupNameLayerNames && doc != null && ro != null) { var layer = doc.Layers.FindIndex(ro.Attributes.LayerIndex); if (layer != null) obj.AppendLine("g " + layer.FullPath.Replace(' ', '_').Replace(Layer.PathSeparator, "_")); }
                 if (options.ExportMaterialDefinitions)
                 {
                     var mat = ro?.GetMaterial(true) ?? Material.DefaultMaterial;

@@ -87,7 +87,7 @@ namespace Rhino
         // ---- tolerances and units
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
         public double ModelRelativeTolerance { get; set; } = 0.01;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
+        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.DefaultAngleTolerance;
         public double ModelAngleToleranceDegrees { get => RhinoMath.ToDegrees(ModelAngleToleranceRadians); set => ModelAngleToleranceRadians = RhinoMath.ToRadians(value); }
         public double PageAbsoluteTolerance { get; set; } = 0.01;
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;

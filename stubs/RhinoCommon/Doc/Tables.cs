@@ -234,7 +234,7 @@ namespace Rhino.DocObjects.Tables
             return m_doc.Objects.ModifyAttributes(ro, a, true);
         }
         public bool AddToGroup(int groupIndex, IEnumerable<Guid> objectIds) => objectIds.ToList().Count(id => AddToGroup(groupIndex, id)) > 0;
-        public int Find(string groupName) { var g = FindName(groupName); return g?.Index ?? -1; }
+        public int Find(string groupName) => FindName(groupName)?.Index ?? -1;
         public string GroupName(int groupIndex) => this[groupIndex]?.Name;
         public string[] GroupNames(bool ignoreDeletedGroups) => m_items.Where(g => !ignoreDeletedGroups || !g.IsDeleted).Select(g => g.Name).ToArray();
         public bool ChangeGroupName(int groupIndex, string newName) { var g = this[groupIndex]; if (g == null) return false; g.Name = newName; return true; }
@@ -269,8 +269,7 @@ namespace Rhino.DocObjects.Tables
         public int Add(DimensionStyle dimstyle, bool reference)
         {
             if (dimstyle == null || string.IsNullOrEmpty(dimstyle.Name) || FindName(dimstyle.Name) != null) return -1;
-            var d = dimstyle.Duplicate();
-            return Append(d);
+            return Append(dimstyle.Duplicate());
         }
         public bool Modify(DimensionStyle newSettings, int dimstyleIndex, bool quiet)
         {
@@ -288,7 +287,7 @@ namespace Rhino.DocObjects.Tables
         internal LinetypeTable(RhinoDoc doc) : base(doc) { Append(new Linetype { Name = "Continuous" }); }
         public int CurrentLinetypeIndex { get; set; }
         public Linetype CurrentLinetype => this[CurrentLinetypeIndex];
-        public int Find(string name) { var l = FindName(name); return l?.Index ?? -1; }
+        public int Find(string name) => FindName(name)?.Index ?? -1;
         public int Find(string name, bool ignoreDeletedLinetypes) => Find(name);
         public int Add(string name, IEnumerable<double> segmentLengths) => FindName(name) != null || string.IsNullOrEmpty(name) ? -1 : Append(new Linetype { Name = name, PatternLength = segmentLengths?.Sum(Math.Abs) ?? 0 });
         public int Add(Linetype linetype) => linetype == null || FindName(linetype.Name) != null ? -1 : Append(new Linetype { Name = linetype.Name, PatternLength = linetype.PatternLength });

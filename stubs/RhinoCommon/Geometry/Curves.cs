@@ -78,7 +78,7 @@ namespace Rhino.Geometry
         }
         public bool Reverse() { ReverseInner(); Invalidate(); return true; }
         public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.FitThrough(this);
-        public NurbsCurve ToNurbsCurve(Interval subdomain) { var c = Trim(subdomain); return c?.ToNurbsCurve(); }
+        public NurbsCurve ToNurbsCurve(Interval subdomain) => Trim(subdomain)?.ToNurbsCurve();
         public bool SetStartPoint(Point3d p) => SetEndInner(p, true);
         public bool SetEndPoint(Point3d p) => SetEndInner(p, false);
         internal virtual bool SetEndInner(Point3d p, bool start) => false;
@@ -622,7 +622,7 @@ namespace Rhino.Geometry
 
         // ---- text form, for CommonObject.ToJSON/FromJSON ----
         internal string ToJsonText() => "{\"type\":\"" + GetType().Name + "\",\"data\":\"" + string.Join(" ", Serialize().Select(x => x.ToString("R", CultureInfo.InvariantCulture))) + "\"}";
-        internal virtual double[] Serialize() { var n = ToNurbsCurve(); return n.Serialize(); }
+        internal virtual double[] Serialize() => ToNurbsCurve().Serialize();
         internal static Curve FromJsonText(string json)
         {
             if (string.IsNullOrEmpty(json)) return null; int a = json.IndexOf("\"type\":\""), b = json.IndexOf("\"data\":\""); if (a < 0 || b < 0) return null;

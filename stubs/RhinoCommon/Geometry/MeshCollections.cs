@@ -234,7 +234,7 @@ namespace Rhino.Geometry.Collections
         /// <summary>Indices of faces that repeat an earlier face's set of topology vertices.</summary>
         public int[] GetDuplicateFaces()
         {
-            var t = m_mesh.Topo; var seen = new HashSet<string>(); var r = new List<int>();
+            var seen = new HashSet<string>(); var r = new List<int>();
             for (int i = 0; i < F.Count; i++) { var key = string.Join(",", GetTopologicalVertices(i).Distinct().OrderBy(x => x)); if (!seen.Add(key)) r.Add(i); }
             return r.ToArray();
         }
