@@ -187,11 +187,11 @@ namespace Callavo
             var pointOnMesh = m_meshes[0].ClosestMeshPoint(point, 0);
 
             var meshNormal = MeshUtils.GetFaceNormal(mesh, pointOnMesh.FaceIndex);
-            var edgeLengths = mesh.TopologyEdges.GetEdgesForFace(pointOnMesh.FaceIndex);
+            var edgeIds = mesh.TopologyEdges.GetEdgesForFace(pointOnMesh.FaceIndex);
             double maxLength = double.MinValue;
-            for (int i = 0; i < edgeLengths.Length; i++)
+            for (int i = 0; i < edgeIds.Length; i++)
             {
-                var length = mesh.TopologyEdges.EdgeLine(edgeLengths[i]).Length;
+                var length = mesh.TopologyEdges.EdgeLine(edgeIds[i]).Length;
                 if (length > maxLength)
                 {
                     maxLength = length;

@@ -203,8 +203,8 @@ namespace Callavo
             double currLen = 0;
             for (var i = 0; i < polyline.PointCount; i++)
             {
-              double cw = weights[i, 0];
-              double lw = weights[i, 1];
+              double leftWeight = weights[i, 0];
+              double rightWeight = weights[i, 1];
 
               Point3d rp = polyline.Point(i);
               if (i > 0)
@@ -219,8 +219,8 @@ namespace Callavo
 
               // Each section point is expressed in both fold frames and blended by its weights, so
               // points weighted to a single side follow only that side's fold.
-              Point3d opt1 = cw * topPlanes[0].PointAt(p.X, p.Y);
-              Point3d opt2 = lw * topPlanes[1].PointAt(q.X, q.Y);
+              Point3d opt1 = leftWeight * topPlanes[0].PointAt(p.X, p.Y);
+              Point3d opt2 = rightWeight * topPlanes[1].PointAt(q.X, q.Y);
               Point3d v = opt1 + opt2;
               profile.Add(new Point3d(shrink.X * v.X, shrink.Y * v.Y, 0.0));
             }

@@ -1166,32 +1166,32 @@ namespace Callavo
       {
         List<LacesSampleInfo> samples = p.Samples;
 
-        double[] shrinks = new double[samples.Count];
+        double[] offsets = new double[samples.Count];
         double exitFactor = p.StartPosition == LacesConstraint.EPosition.Outside ? 1 : -1;
         
-        //shrink interpolation
+        //offset interpolation
         if (p.StartPosition == p.EndPosition)
         {
           double totalL = 0;
           for (int i = 0; i < samples.Count-1; i++)
           {
-            shrinks[i] = totalL;
+            offsets[i] = totalL;
             double dist = samples[i].Location.DistanceTo(samples[i+1].Location);
             totalL += dist;
           }
-          shrinks[samples.Count - 1] = totalL;
+          offsets[samples.Count - 1] = totalL;
           double endValue = exitFactor > 0 ? -1 : 1;
-          for (int i = 0; i < shrinks.Length; i++)
+          for (int i = 0; i < offsets.Length; i++)
           {
-            double factor = shrinks[i] / totalL;
-            shrinks[i] = LacePiece.Interpolate(exitFactor, endValue, factor);
+            double factor = offsets[i] / totalL;
+            offsets[i] = LacePiece.Interpolate(exitFactor, endValue, factor);
           }
         }
         else
         {
-          for (int i = 0; i < shrinks.Length; i++)
+          for (int i = 0; i < offsets.Length; i++)
           {
-            shrinks[i] = exitFactor;
+            offsets[i] = exitFactor;
           }
         }
 
@@ -1201,13 +1201,13 @@ namespace Callavo
         {
           Plane plane = samples[k].Plane;
 
-          // Shrink is in half-thickness units, so ±1 puts the ribbon on one face of the lace.
-          double shrink = shrinks[k] * m_thickness / 2;
+          // Offset is in half-thickness units, so ±1 puts the ribbon on one face of the lace.
+          double offset = offsets[k] * m_thickness / 2;
 
-          Point3d pt0 = plane.PointAt(0, shrink, 0);
-          Point3d pt2 = plane.PointAt(0, shrink, -p.SignNormal * m_dimRibbon);
+          Point3d pt0 = plane.PointAt(0, offset, 0);
+          Point3d pt2 = plane.PointAt(0, offset, -p.SignNormal * m_dimRibbon);
 
-          Point3d pt1 = plane.PointAt(0, shrink, p.SignNormal * m_dimRibbon);
+          Point3d pt1 = plane.PointAt(0, offset, p.SignNormal * m_dimRibbon);
 
           totalRibbon.Vertices.Add(pt0);
           totalRibbon.Vertices.Add(pt1);

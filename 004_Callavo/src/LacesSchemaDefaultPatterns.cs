@@ -112,7 +112,7 @@ namespace Callavo
       List<Tuple<LacesConstraint, LacesConstraint.EPosition>> patternEyelets = new List<Tuple<LacesConstraint, LacesConstraint.EPosition>>();
 
       var halfCount = eyelets.Count / 2;
-      bool noeReste = ((halfCount) % 2) != 0;
+      bool oddHalfCount = ((halfCount) % 2) != 0;
       LacesConstraint.EPosition pos = LacesConstraint.EPosition.Inside;
       for (int i = 0; i < halfCount; i += 2)
       {
@@ -120,14 +120,14 @@ namespace Callavo
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
         // When halfCount is odd, the first half ends on a single hole at index halfCount-1.
-        if (ind == halfCount - 1 && noeReste) break;
+        if (ind == halfCount - 1 && oddHalfCount) break;
 
         ind = eyelets.Count - (i + 2);
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
         // When halfCount is even, the far-end walk reaches the middle. The hole just below it is
         // added before stopping.
-        if (ind == halfCount && !noeReste)
+        if (ind == halfCount && !oddHalfCount)
         { // Force right side priority
           pos = SwapPosition(pos);
           patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind - 1], pos));
@@ -161,7 +161,7 @@ namespace Callavo
     {
       List<Tuple<LacesConstraint, LacesConstraint.EPosition>> patternEyelets = new List<Tuple<LacesConstraint, LacesConstraint.EPosition>>();
       var halfCount = eyelets.Count / 2;
-      bool noeReste = ((halfCount) % 2) != 0;
+      bool oddHalfCount = ((halfCount) % 2) != 0;
       var pos = LacesConstraint.EPosition.Outside;
       int ind;
       for (int i = 0; i < halfCount; i += 2)
@@ -171,7 +171,7 @@ namespace Callavo
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
         // Even halfCount stops one pair early. The extra swap cancels the flip, so the hole at
         // halfCount-1 keeps this side.
-        if (ind == halfCount - 2 && !noeReste)
+        if (ind == halfCount - 2 && !oddHalfCount)
         {
           pos = SwapPosition(pos);
           break;
@@ -180,7 +180,7 @@ namespace Callavo
         ind = eyelets.Count - (i + 3);
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
-        if (ind == halfCount && noeReste)
+        if (ind == halfCount && oddHalfCount)
         {
           pos = SwapPosition(pos);
           break;
@@ -191,7 +191,7 @@ namespace Callavo
       ind = halfCount - 1;
       patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
 
-      if (noeReste)
+      if (oddHalfCount)
       {
         pos = SwapPosition(pos);
         ind--;
@@ -200,7 +200,7 @@ namespace Callavo
 
       // Odd halfCount has already used the hole at halfCount, so the second half starts one index
       // later.
-      for (int i = noeReste ? halfCount + 1 : halfCount; 
+      for (int i = oddHalfCount ? halfCount + 1 : halfCount; 
         i < eyelets.Count; i += 2)
       {
         ind = i;
@@ -234,7 +234,7 @@ namespace Callavo
       List<Tuple<LacesConstraint, LacesConstraint.EPosition>> patternEyelets = new List<Tuple<LacesConstraint, LacesConstraint.EPosition>>();
 
       var halfCount = eyelets.Count / 2;
-      bool noeReste = ((halfCount) % 2) != 0;
+      bool oddHalfCount = ((halfCount) % 2) != 0;
       var pos = LacesConstraint.EPosition.Inside;
       int ind;
       for (int i = 0; i < halfCount; i += 2)
@@ -246,7 +246,7 @@ namespace Callavo
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
 
-        if (!noeReste && ind == halfCount - 1)
+        if (!oddHalfCount && ind == halfCount - 1)
           break;
 
         ind = eyelets.Count - (i + 2);
@@ -256,7 +256,7 @@ namespace Callavo
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
 
-        if (ind == halfCount && noeReste)
+        if (ind == halfCount && oddHalfCount)
         {
           pos = SwapPosition(pos);
           break;
@@ -266,20 +266,20 @@ namespace Callavo
       // Odd halfCount starts the second phase at halfCount-1 and steps down by two. The extra swap
       // keeps alternation after the break swap above.
       int i1 = halfCount;
-      if (noeReste)
+      if (oddHalfCount)
       {
         i1 = halfCount - 1;
         pos = SwapPosition(pos);
       }
 
-      for (int ind1 = i1; ind1 < eyelets.Count; ind1 += noeReste ? -2 : 2)
+      for (int ind1 = i1; ind1 < eyelets.Count; ind1 += oddHalfCount ? -2 : 2)
       {
         ind = ind1;
 
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
 
-        if (noeReste) ind--;
+        if (oddHalfCount) ind--;
         else ind++;
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
@@ -287,13 +287,13 @@ namespace Callavo
         // The sequence ends once the final hole has been added.
         if (ind == eyelets.Count - 1) break;
 
-        if (noeReste)
+        if (oddHalfCount)
           ind = eyelets.Count - ind1;
         else
           ind = eyelets.Count - (ind1 + 2);
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));
-        if (noeReste) ind++;
+        if (oddHalfCount) ind++;
         else ind--;
         pos = SwapPosition(pos);
         patternEyelets.Add(new Tuple<LacesConstraint, LacesConstraint.EPosition>(eyelets[ind], pos));

@@ -1558,17 +1558,17 @@ namespace AutoMesh
 
         // The walk starts from every vertex of the curve's mesh boundary. Vertices that hit the
         // recursion cap are appended here and restarted later in the same loop.
-        List<AM_Vertex> boundary_visitedEdges = new List<AM_Vertex>();
+        List<AM_Vertex> boundary_vertices = new List<AM_Vertex>();
         for (int j = 0; j < boundary.GetNumVertices(); ++j)
         {
           AM_Vertex v = boundary.Vertex(j);
-          boundary_visitedEdges.Add(v);
+          boundary_vertices.Add(v);
         }
 
         List<int> transition_vts = new List<int>();
-        for (int j = 0; j < boundary_visitedEdges.Count; j++)
+        for (int j = 0; j < boundary_vertices.Count; j++)
         {
-          AM_Vertex vt = boundary_visitedEdges[j];
+          AM_Vertex vt = boundary_vertices[j];
 
           int i_lvl = 0;
           List<AM_Vertex> restart_vts = new List<AM_Vertex>();
@@ -1576,7 +1576,7 @@ namespace AutoMesh
 
           if (restart_vts.Count > 0)
           {
-            boundary_visitedEdges.AddRange(restart_vts);
+            boundary_vertices.AddRange(restart_vts);
           }
         }
 

@@ -157,22 +157,22 @@ namespace Callavo.Laces
 
         public override bool GetGateway(out Curve[] gates, out Line[] directions, out Plane[] planes)
         {
-            Plane zz0 = GetGatewayPlane(0);
-            Plane zz1 = GetGatewayPlane(1);
+            Plane plane0 = GetGatewayPlane(0);
+            Plane plane1 = GetGatewayPlane(1);
 
             Curve[] outGates = new Curve[2];
-            outGates[0] = new ArcCurve(new Circle(zz0, m_radius));
-            outGates[1] = new ArcCurve(new Circle(zz1, m_radius));
+            outGates[0] = new ArcCurve(new Circle(plane0, m_radius));
+            outGates[1] = new ArcCurve(new Circle(plane1, m_radius));
 
             Line[] outDirections = new Line[2];
             // Entry direction points back out of the tunnel at p0, exit direction forward out at
             // p1.
-            outDirections[0] = new Line(zz0.Origin, -zz0.Normal);
-            outDirections[1] = new Line(zz1.Origin, zz1.Normal);
+            outDirections[0] = new Line(plane0.Origin, -plane0.Normal);
+            outDirections[1] = new Line(plane1.Origin, plane1.Normal);
             
             Plane[] outPlanes = new Plane[2];
-            outPlanes[0] = zz0;
-            outPlanes[1] = zz1;
+            outPlanes[0] = plane0;
+            outPlanes[1] = plane1;
             
             gates = outGates;
             directions = outDirections;
@@ -216,8 +216,8 @@ namespace Callavo.Laces
 
         public override Curve GetPieceCurve()
         {
-            Plane zz0 = GetGatewayPlane(0);
-            Plane zz1 = GetGatewayPlane(1);
+            Plane plane0 = GetGatewayPlane(0);
+            Plane plane1 = GetGatewayPlane(1);
             if (IsCurved)
             {
                 double angle = CurvedAngle();
@@ -226,7 +226,7 @@ namespace Callavo.Laces
                 return new ArcCurve(new Arc(cylinderBase, m_radius+m_curveRadius, angle));
             }
             else
-                return new LineCurve(zz0.Origin, zz1.Origin);
+                return new LineCurve(plane0.Origin, plane1.Origin);
         }
         
         // Counter-clockwise sweep from p0 to p1 in the tunnel plane, in (0, 2pi].
