@@ -127,7 +127,7 @@ namespace Callavo
             var yRatio = controlBBdy / viewRect.Height;
             // The larger ratio fits both axes in the view; for a 20 by 10 box in a 100 by 100 view
             // the ratio is 0.2 and the box fills 100 by 50 pixels.
-            float vRatio = (float)Math.Max(xRatio, yRatio);
+            float vRatio = Math.Max(xRatio, yRatio);
             float displayX = vRatio * viewRect.Width;
             float displayY = vRatio * viewRect.Height;
 

@@ -114,11 +114,10 @@ namespace Callavo
             var matName = material != null ? material.Name : null;
             if (matName == null)
                 matName = "Default";
-            string matNameTxt = matName;
 
 
             m_lines.Add($@"<th scope=""row"">{partName}</th>");
-            m_lines.Add("<td>" + matNameTxt + "</td>");
+            m_lines.Add("<td>" + matName + "</td>");
             AddMaterialPreview(material);
             m_lines.Add("</tr>");
             // Each nesting level adds four &nbsp; entities, 24 characters, which EndLayer removes
@@ -143,10 +142,9 @@ namespace Callavo
             var matName = material != null ? material.Name : null;
             if (matName == null)
                 matName = "Default";
-            string matNameTxt = matName;
             m_lines.Add($@"<th scope=""row"">{partName}</th>");
 
-            m_lines.Add("<td>" + matNameTxt + "</td>");
+            m_lines.Add("<td>" + matName + "</td>");
             AddMaterialPreview(material);
             m_lines.Add("</tr>");
         }

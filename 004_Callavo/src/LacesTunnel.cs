@@ -83,8 +83,7 @@ namespace Callavo
 
           var c = new Circle(plane, m_radius);
           var cylinder = new Cylinder(c, w);
-          var mm = Extrusion.CreateCylinderExtrusion(cylinder, false, false);
-          return mm;
+          return Extrusion.CreateCylinderExtrusion(cylinder, false, false);
         }
         else
         {

@@ -483,7 +483,7 @@ namespace Callavo
                 return m_projectedBottomCrv;
 
             var bbox = m_bottomCrv.GetBoundingBox(false);
-            var bCopy = (Curve)m_bottomCrv.Rebuild(100, 3, false);
+            var bCopy = m_bottomCrv.Rebuild(100, 3, false);
             // A 10-unit offset of the bottom curve bounds the projection of the triangulated sole
             // onto the last.
             var offsets = bCopy.Offset(bbox.Center, Vector3d.ZAxis, 10, 0.1, CurveOffsetCornerStyle.None);
@@ -579,9 +579,9 @@ namespace Callavo
 
             var bottomSplitParams = new List<double>();
 
-            foreach (var item2 in extra)
+            foreach (var evt in extra)
             {
-                bottomSplitParams.Add(item2.ParameterA);
+                bottomSplitParams.Add(evt.ParameterA);
             }
 
             // Split pieces are turned to match the last center line so their start is at the heel
@@ -589,14 +589,14 @@ namespace Callavo
             var bottomSplits = projected.Split(bottomSplitParams);
 
             crvs = new List<Curve>(bottomSplits.Length);
-            foreach (var item1 in bottomSplits)
+            foreach (var splitCrv in bottomSplits)
             {
-                if (!Curve.DoDirectionsMatch(item1, m_lastCenterLine))
+                if (!Curve.DoDirectionsMatch(splitCrv, m_lastCenterLine))
                 {
-                    item1.Reverse();
+                    splitCrv.Reverse();
                 }
 
-                crvs.Add(item1);
+                crvs.Add(splitCrv);
             }
 
             return new[] { lastPlane, heelPlane };
@@ -935,7 +935,7 @@ namespace Callavo
             {
                 int count = 0;
 
-                var point = (Point3f)input.Vertices[idx];
+                var point = input.Vertices[idx];
                 if (point.X < inputBboxCenter.X)
                 {
                     idx += 1;
@@ -945,7 +945,7 @@ namespace Callavo
                     count += 1;
                 }
 
-                point = (Point3f)input.Vertices[otherIdx];
+                point = input.Vertices[otherIdx];
                 if (point.X < inputBboxCenter.X)
                 {
                     otherIdx -= 1;

@@ -12,31 +12,31 @@ namespace Callavo
     /// </summary>
     public static class UnwrapUtils
     {
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         static extern int bkBeginUvLayout(int meshCount, uint imageSize, uint padding);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         static extern int bkEndUvLayout();
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         static extern int bkPushUvLayoutMesh(float[] uvcoords, int vertexCount, int[] triangles, int triangleCount);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         internal static extern int bkArapUnwrapperCreate(float[] vertices, int vertexCount, int[] triangles, int triangleCount, float[] pinnedPosition, uint[] pinnedVerts, int pinnedCount, float[] outTextureCoords, bool useReunwrap, float canvasSize, int[] outArapId);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         internal static extern int bkArapUnwrapperChangePinPositions(int arapId, uint[] indexes, float[] positions, uint count);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         internal static extern int bkArapUnwrapperStep(int arapId, float[] step);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         internal static extern int bkArapUnwrapperGetErrors(int arapId, StringBuilder outErrors, int maxErrorStringSize);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         internal static extern int bkArapUnwrapperDestroy(int arapId);
 
-        [DllImport("libCallavoNative2026.2.3.dylib")]
+        [DllImport(CallavoNative.LibraryName)]
         internal static extern int bkAngleBasedFlattening(float[] vertices, int vertexCount, int[] triangles, int triCount, int inIterations, float[] outUvs);
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace Callavo
             {
                 // One-million-character buffer; the native side is told this capacity as its
                 // maximum error string size.
-                var error = new StringBuilder(1024 * 1024);
+                var error = new StringBuilder(CallavoNative.StringSize);
 
                 if (CallavoNative.Check(bkArapUnwrapperGetErrors(m_id, error, error.Capacity)))
                     return error.ToString();

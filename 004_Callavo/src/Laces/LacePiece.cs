@@ -318,7 +318,7 @@ namespace Callavo.Laces
                 for (int j = 0; j < signOffset.Length; j++)
                 {
                     double t = signOffset[j] / acc;
-                    signOffset[j] = Interpolate((int)startSign, (int)endSign, t);
+                    signOffset[j] = Interpolate(startSign, endSign, t);
                 }
             }
             

@@ -158,8 +158,7 @@ namespace Callavo.Laces
             }
 
             LacePieceBuilder lacePieceBuilder = new LacePieceBuilder(thickness, m_samples, true);
-            Mesh m = lacePieceBuilder.Build(lace);
-            m_object3d = m;
+            m_object3d = lacePieceBuilder.Build(lace);
 
             m_agletObject = BuildAglet(m_agletsRadius, m_agletsDim);
 

@@ -70,13 +70,12 @@ namespace Callavo.Laces
             // gives null.
             if (location != Point3d.Unset && normal != Vector3d.Unset && radius > 0)
             {
-                var ef = new LacesEyelet
+                return new LacesEyelet
                 {
                     m_plane = new Plane(location, normal),
                     m_boundary2d = new ArcCurve(new Circle(radius)),
                     m_surfaces = {[surfObjectId] = gb}
                 };
-                return ef;
             }
 
             return null;
@@ -111,13 +110,12 @@ namespace Callavo.Laces
                 // eyelet plane.
                 if (closedPl.IsInPlane(Plane.WorldXY))
                 {
-                    var ef = new LacesEyelet
+                    return new LacesEyelet
                     {
                         m_plane = plane,
                         m_boundary2d = closedPl,
                         m_surfaces = {[surfObjectId] = gb}
                     };
-                    return ef;
                 }
             }
             return null;
@@ -129,13 +127,12 @@ namespace Callavo.Laces
             
             if (plane.IsValid && crv != null && (crv.IsClosed) && crv.IsInPlane(Plane.WorldXY))
             {
-                var ef = new LacesEyelet
+                return new LacesEyelet
                 {
                     m_plane = plane,
                     m_boundary2d = crv,
                     m_surfaces = {[surfObjectId] = gb}
                 };
-                return ef;
             }
             return null;
         }

@@ -98,13 +98,11 @@ namespace Callavo.Laces
 			Point3d tmpPt;
 			Point3d planePt = planes[enterIdx].Origin + new Point3d(railTransversal);
 			planes[enterIdx].RemapToPlaneSpace(planePt, out tmpPt);
-			var v = planes[enterIdx].PointAt(tmpPt.X, tmpPt.Y) - planes[enterIdx].Origin;
-			dirEnter = v;
+			dirEnter = planes[enterIdx].PointAt(tmpPt.X, tmpPt.Y) - planes[enterIdx].Origin;
 			dirEnter.Unitize();
 			planePt = planes[exitIdx].Origin + new Point3d(railTransversal);
 			planes[exitIdx].RemapToPlaneSpace(planePt, out tmpPt);
-			v = planes[exitIdx].PointAt(tmpPt.X, tmpPt.Y) - planes[exitIdx].Origin;
-			dirExit = v;
+			dirExit = planes[exitIdx].PointAt(tmpPt.X, tmpPt.Y) - planes[exitIdx].Origin;
 			dirExit.Unitize();
 
 			Point3d ptEnter = lineEnter.From + sign * m_dimRibbon * dirEnter;
@@ -528,14 +526,14 @@ namespace Callavo.Laces
 						}
 
 						// Make first and last sample transversal to constraint
-						var plnX = lacePiece.Samples[0].Plane;
+						var startPlane = lacePiece.Samples[0].Plane;
 						if (constraint0 is LacesEyelet)
 						{
 							// The first frame is turned so that its X axis is the constraint
 							// normal, making the lace cross the eyelet square to its surface.
-							plnX = new Plane(exitPoint, normal0, Vector3d.CrossProduct(plnX.ZAxis, normal0));
+							startPlane = new Plane(exitPoint, normal0, Vector3d.CrossProduct(startPlane.ZAxis, normal0));
 							// Offset
-							plnX.Translate(-0.5 * m_thickness * plnX.XAxis);
+							startPlane.Translate(-0.5 * m_thickness * startPlane.XAxis);
 						}
 						else if (constraint0 is LacesTunnel)
 						{
@@ -546,7 +544,7 @@ namespace Callavo.Laces
 							if ((m_thicknessRibbon / 2.0) < tnl.Radius)
 							{
 								var offsetDir = tnl.Radius - m_thicknessRibbon / 2;
-								plnX.Origin -= offsetDir * plnX.YAxis;
+								startPlane.Origin -= offsetDir * startPlane.YAxis;
 								lacePiece.StartFoldedAngle = -signNormal * Rhino.RhinoMath.ToRadians(30);
 								if (laceFoldable)
 								{
@@ -555,9 +553,9 @@ namespace Callavo.Laces
 							}
 						}
 
-						lacePiece.StartPlane = plnX;
+						lacePiece.StartPlane = startPlane;
 
-						var plnY = lacePiece.Samples[lacePiece.Samples.Count - 1].Plane;
+						var endPlane = lacePiece.Samples[lacePiece.Samples.Count - 1].Plane;
 
 						if (constraint0 is LacesTunnel)
 						{
@@ -580,14 +578,14 @@ namespace Callavo.Laces
 							// eyelet the same way.
 							if (p0 == p1)
 							{
-								plnY = new Plane(enterPoint, outNormal1, Vector3d.CrossProduct(plnY.ZAxis, outNormal1));
+								endPlane = new Plane(enterPoint, outNormal1, Vector3d.CrossProduct(endPlane.ZAxis, outNormal1));
 							}
 							else
 							{
-								plnY = new Plane(enterPoint, -outNormal1, Vector3d.CrossProduct(plnY.ZAxis, -outNormal1));
+								endPlane = new Plane(enterPoint, -outNormal1, Vector3d.CrossProduct(endPlane.ZAxis, -outNormal1));
 							}
 							// Offset
-							plnY.Translate(0.5 * m_thickness * plnY.XAxis);
+							endPlane.Translate(0.5 * m_thickness * endPlane.XAxis);
 						}
 						else if (constraint1 is LacesTunnel)
 						{
@@ -595,7 +593,7 @@ namespace Callavo.Laces
 							if ((m_thicknessRibbon / 2.0) < tnl.Radius)
 							{
 								var offsetDir = tnl.Radius - m_thicknessRibbon / 2;
-								plnY.Origin -= offsetDir * plnY.YAxis;
+								endPlane.Origin -= offsetDir * endPlane.YAxis;
 								lacePiece.EndFoldedAngle = -signNormal * Rhino.RhinoMath.ToRadians(30);
 								if (laceFoldable)
 								{
@@ -604,7 +602,7 @@ namespace Callavo.Laces
 							}
 						}
 
-						lacePiece.EndPlane = plnY;
+						lacePiece.EndPlane = endPlane;
 					}
 				}
 			}
@@ -1208,8 +1206,8 @@ namespace Callavo.Laces
 				return null;
 			}
 			var samples = new List<LacesSampleInfo>();
-			// Constant offsets on start and end pieces
-			var offsets = end ? piece.EndShrink : piece.StartShrink;
+			// Constant shrink on start and end pieces
+			var shrink = end ? piece.EndShrink : piece.StartShrink;
 			var refSample = end ? piece.Samples.Last() : piece.Samples[0];
 			var sampleStep = SampleStep;
 			if (constraint is LacesTunnel && ((LacesTunnel)constraint).IsCurved)
@@ -1260,7 +1258,7 @@ namespace Callavo.Laces
 					var sampleInfo = new LacesSampleInfo();
 					sampleInfo.Plane = new Plane(ptOnSurface, dir, normal);
 					sampleInfo.Param_t = t;
-					sampleInfo.Shrink = offsets;
+					sampleInfo.Shrink = shrink;
 					sampleInfo.FoldAngle = refSample.FoldAngle;
 					samples.Add(sampleInfo);
 				}
