@@ -222,15 +222,15 @@ namespace Callavo
       // A half-angle where the flat strip meets the circle; when stitchedSideHeight exceeds
       // 2*radius, the ratio is capped at 1 so the flat strip meets the centre.
       double a = Math.Asin(Math.Min(1.0, stitchedSideHeight / (2.0 * radius)));
-      double rrr = radius * Math.Cos(a);
-      double stichedWidth = stitchedSideWidth + rrr;
+      double stripJoinX = radius * Math.Cos(a);
+      double stichedWidth = stitchedSideWidth + stripJoinX;
 
       int nbPts = 12;
       double da = 2.0 * Math.PI / nbPts;
 
 
       // First pts
-      List<Point3d> ptsList = new List<Point3d>() { new Point3d(-stichedWidth, -stitchedSideHeight/2.0, 0.0),  new Point3d(-rrr, -stitchedSideHeight / 2.0, 0.0) };
+      List<Point3d> ptsList = new List<Point3d>() { new Point3d(-stichedWidth, -stitchedSideHeight/2.0, 0.0),  new Point3d(-stripJoinX, -stitchedSideHeight / 2.0, 0.0) };
 
       for (int i = 0; i < nbPts; i++)
       {
@@ -239,14 +239,14 @@ namespace Callavo
         double dy = radius * Math.Sin(alpha);
 
         // Skips circle points left of where the strip joins, so the strip replaces that arc.
-        if (dx < -rrr)
+        if (dx < -stripJoinX)
           continue;
 
         Point3d p = new Point3d(dx, dy, 0.0);
         ptsList.Add(p);
       }
 
-      ptsList.Add(new Point3d(-rrr, stitchedSideHeight/2.0, 0.0));
+      ptsList.Add(new Point3d(-stripJoinX, stitchedSideHeight/2.0, 0.0));
       ptsList.Add(new Point3d(-stichedWidth, stitchedSideHeight / 2.0, 0.0));
       ptsList.Add(new Point3d(-stichedWidth, stitchedSideHeight / 2.0, 0.0));
       ptsList.Add(new Point3d(-stichedWidth, -stitchedSideHeight / 2.0, 0.0));

@@ -435,10 +435,10 @@ namespace Callavo
                                 var quatEnd = new g4.Quaterniond(q1.A, q1.B, q1.C, q1.D);
                                 for (int ss = i; ss < s; ss++)
                                 {
-                                    double unKnown = den * (ss - i + 1);
+                                    double slerpT = den * (ss - i + 1);
 
                                     //slerp these two
-                                    var slerp = g4.Quaterniond.Slerp(quatStart, quatEnd, unKnown);
+                                    var slerp = g4.Quaterniond.Slerp(quatStart, quatEnd, slerpT);
                                     Quaternion newQ = new Quaternion(slerp.x, slerp.y, slerp.z, slerp.w);
                                     newQ.GetRotation(out Plane setPlane);
 

@@ -449,14 +449,14 @@ namespace Callavo
       {
         int idx = handleIndices[i];
         int offset = i * 3;
-        var deordered = new Point3f(
+        var deformed = new Point3f(
           deformedHandleXYZ[offset],
           deformedHandleXYZ[offset + 1],
           deformedHandleXYZ[offset + 2]);
         var unweldedIndices = m_mapToUnwelded[idx];
         foreach(int unwIdx in unweldedIndices)
         {
-          outMesh.Vertices.SetVertex(unwIdx, deordered);
+          outMesh.Vertices.SetVertex(unwIdx, deformed);
         }
       }
 
@@ -464,13 +464,13 @@ namespace Callavo
       {        
         int idx = unconstrainedIndices[i];
         int offset = i * 3;
-        var deordered = new Point3f(
+        var deformed = new Point3f(
           deformedUnconstrainedXYZ[offset],
           deformedUnconstrainedXYZ[offset + 1],
           deformedUnconstrainedXYZ[offset + 2]);
         var unweldedIndices = m_mapToUnwelded[idx];
         foreach(int unwIdx in unweldedIndices)
-          outMesh.Vertices.SetVertex(unwIdx, deordered);
+          outMesh.Vertices.SetVertex(unwIdx, deformed);
       }
 
       return true;

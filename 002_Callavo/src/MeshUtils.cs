@@ -384,10 +384,9 @@ namespace Callavo
 
 
             Point2f[] uvs = null;
-            // This is true when the mesh does have texture coordinates, despite the name. Every UV
-            // step below runs only when it is true.
-            var isUvnull = input.TextureCoordinates.Count > 0;
-            if (isUvnull)
+            // Every UV step below runs only when the mesh has texture coordinates.
+            var hasUvs = input.TextureCoordinates.Count > 0;
+            if (hasUvs)
             {
                 uvs = new Point2f[input.TextureCoordinates.Count];
                 for (var i = 0; i < uvs.Length; i++) uvs[i] = input.TextureCoordinates[i];
@@ -403,13 +402,13 @@ namespace Callavo
                 var uvf_avg = new Point2f(0f, 0f);
                 // A triangle averages three values and a quad averages four, scaled by 1/3 or 0.25
                 // below.
-                if (isUvnull) uvf_avg = Add(Add(uvs[face.A], uvs[face.B]), uvs[face.C]);
+                if (hasUvs) uvf_avg = Add(Add(uvs[face.A], uvs[face.B]), uvs[face.C]);
 
                 if (face.IsQuad)
                 {
                     avg += verts[face.D];
                     avg *= 0.25f;
-                    if (isUvnull)
+                    if (hasUvs)
                     {
                         uvf_avg = Add(uvf_avg, uvs[face.D]);
                         uvf_avg *= 0.25f;
@@ -442,7 +441,7 @@ namespace Callavo
                 // overwrite it with the average of the two face points and the midpoint.
                 var pos = (verts[a] + verts[b]) * 0.5f;
                 var uvpos = new Point2f(0f, 0f);
-                if (isUvnull)
+                if (hasUvs)
                     uvpos = Add(uvs[a], uvs[b]) * 0.5f;
 
 

@@ -119,17 +119,17 @@ namespace Callavo
             var topoid = TheMesh.TopologyVertices.TopologyVertexIndex(vertid);
             var edges = TheMesh.TopologyVertices.ConnectedEdges(topoid);
 
-            var onebring = new FastHashSet<int>();
+            var connectedEdges = new FastHashSet<int>();
             foreach ( var te in edges ) {
                 // Throws if a topology edge at this vertex was never reached while building, since
                 // only edges of faces are entered.
-                var bringid = m_topoEdgeMap[te];
-                onebring.Add(bringid);
+                var edgeId = m_topoEdgeMap[te];
+                connectedEdges.Add(edgeId);
             }
 
-            m_vertNeighbourCache[vertid] = onebring;
+            m_vertNeighbourCache[vertid] = connectedEdges;
 
-            return onebring;
+            return connectedEdges;
         }
 
         public override List<int> VertexConnectedFaces(int vertid)

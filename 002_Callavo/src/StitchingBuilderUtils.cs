@@ -132,8 +132,8 @@ namespace Callavo
                                     double x1 = incBorderRadius * Math.Sin(localAngle);
                                     double y1 = x1 * Math.Cos(angle);
                                     double z1 = x1 * Math.Sin(angle);
-                                    double som = incBorderRadius * Math.Cos(localAngle);
-                                    Point3d target = pt1 + y1 * cs + z1 * ptsNormal + useDirection * som * p0p1;
+                                    double axialOffset = incBorderRadius * Math.Cos(localAngle);
+                                    Point3d target = pt1 + y1 * cs + z1 * ptsNormal + useDirection * axialOffset * p0p1;
                                     if (k == countBorders - 1)
                                         indices1[j, k, i] = p0Unic;
                                     else

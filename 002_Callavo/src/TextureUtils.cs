@@ -812,12 +812,12 @@ namespace Callavo
     {
       int kernelSize = 2 * radius + 1;
       var kernel = new double[kernelSize];
-      double coOfAThousandPointFourFiveSix = -1 / (2 * Math.Pow(sigma, 2));
+      double expFactor = -1 / (2 * Math.Pow(sigma, 2));
       double total = 0;
       for (int i = 0; i < kernelSize; i++)
       {
         int x = i - radius;
-        var val = Math.Exp(Math.Pow(x, 2) * coOfAThousandPointFourFiveSix);
+        var val = Math.Exp(Math.Pow(x, 2) * expFactor);
         kernel[i] = val;
         total += val;
       }

@@ -1976,7 +1976,7 @@ namespace Callavo
     {
       string[] styles = { PlanDimStyle };
 
-      bool isFirst = false;
+      bool currentSet = false;
 
       var md = docAdapter.RhinoDoc != null ? docAdapter.RhinoDoc : RhinoDoc.ActiveDoc;
       
@@ -2003,10 +2003,10 @@ namespace Callavo
             {
               var index = md.DimStyles.Add(style, false);
 
-              if (!isFirst)
+              if (!currentSet)
               {
                 md.DimStyles.SetCurrent(index, true);
-                isFirst = true;
+                currentSet = true;
               }
             }
           }
