@@ -109,8 +109,7 @@ namespace Callavo
         return m_name.Substring(0, idxWhite);
 
       // The extension is stripped only when none of those letters appears.
-      var ext = System.IO.Path.GetFileNameWithoutExtension(m_name);
-      return ext;
+      return System.IO.Path.GetFileNameWithoutExtension(m_name);
     }
 
     public static BaseDigitalTexture CreateFromFile(string filename)

@@ -205,14 +205,14 @@ public static System.Drawing.Color FromHsv(double h, double s, double v, double 
         if (h == 360) { h = 0; } else { h = h / 60; }
 
         // Sector 0..5. Anything from 5 upward, including h over 360, uses the default branch.
-        int temp = (int)Math.Truncate(h);
-        double f = h - temp;
+        int sector = (int)Math.Truncate(h);
+        double f = h - sector;
 
         double p = v * (1.0 - s);
         double q = v * (1.0 - (s * f));
         double t = v * (1.0 - (s * (1.0 - f)));
 
-        switch (temp)
+        switch (sector)
         {
              case 0: r = v; g = t; b = p; break;
              case 1: r = q; g = v; b = p; break;
@@ -256,7 +256,7 @@ public static System.Drawing.Color BlendColors(double amount, bool simpleRamp, b
         return System.Drawing.Color.FromArgb(
             MathUtils.Clamp(0, 255, Convert.ToInt32(amt)),
             MathUtils.Clamp(0, 255, MathUtils.Lerp((byte)255, (byte)0, amount)),
-            (int)0,
+            0,
             MathUtils.Clamp(0, 255, MathUtils.Lerp((byte)0, (byte)255, amount)));
     }
 }

@@ -457,7 +457,7 @@ namespace Callavo
       // Width is fixed at 1024 and height is 1024 times the width/height ratio. The height value
       // is passed as the first size argument.
       int width = DefaultImageSize;
-      double height = (1024.0 * ratio);
+      double height = DefaultImageSize * ratio;
       copy.SaveAsImage(newFilePath, (int)height, width, 32);
 
       var texture = new DigitalTexture(newFilePath);

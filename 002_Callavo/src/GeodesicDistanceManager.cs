@@ -468,8 +468,7 @@ namespace Callavo
                     i = j;
                 }
             }
-            var temp = PQueue[i];
-            return temp;
+            return PQueue[i];
         }
 
         /// <summary>
@@ -478,17 +477,17 @@ namespace Callavo
         /// </summary>
         public int AdjacentFace(Mesh mesh, int actualFace, int n_p0, int n_p1)
         {
-            int favg = -1;
+            int adjacentFace = -1;
             var actualFaceAdjancent = mesh.Faces.AdjacentFaces(actualFace);
             for (int d = 0; d < actualFaceAdjancent.Length; d++)
             {
                 if (AsFaceCommonPoints(mesh, actualFaceAdjancent[d], n_p0, n_p1) == true)
                 {
-                    favg = actualFaceAdjancent[d];
+                    adjacentFace = actualFaceAdjancent[d];
                     break;
                 }
             }
-            return favg;
+            return adjacentFace;
         }
 
         public bool AsFaceCommonPoints(Mesh mesh, int faceNumber, int n_p0, int n_p1)

@@ -155,11 +155,11 @@ namespace Callavo
       string name, Mesh mesh, int materialId)
     {
       float[] vertices = mesh.Vertices.ToFloatArray();
-      int vertexCount = Convert.ToInt32(mesh.Vertices.Count);
+      int vertexCount = mesh.Vertices.Count;
       // Passing true splits quads into triangles, so the index count is always a multiple of
       // three.
       int[] _indices = mesh.Faces.ToIntArray(true);
-      int triangleCount = Convert.ToInt32(_indices.Length / 3);
+      int triangleCount = _indices.Length / 3;
       uint[] tris = new uint[_indices.Length];
       for (int i = 0; i < _indices.Length; i++)
         tris[i] = Convert.ToUInt32(_indices[i]);

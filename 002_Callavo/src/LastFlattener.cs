@@ -687,11 +687,11 @@ namespace Callavo
       if (src.Vertices.Count != tgt.Vertices.Count) {
         return point;
       }
-      var goal = src.Vertices;
+      var verts = src.Vertices;
       var index = -1;
       var dist = 10.0;
-      for (int i = 0; i < goal.Count; i++) {
-        double d = goal[i].DistanceTo(point);
+      for (int i = 0; i < verts.Count; i++) {
+        double d = verts[i].DistanceTo(point);
         if (d < dist) {
           dist = d;
           index = i;
@@ -1370,8 +1370,7 @@ namespace Callavo
       m_meshes[key] = tween;
       var sortedCrvs = GetSortedSplits(tween);
       // The lowest piece by Y after reflow is returned as the new bottom curve for that side.
-      var ans = sortedCrvs[0];
-      return ans;
+      return sortedCrvs[0];
     }
   }  
 }

@@ -70,10 +70,10 @@ namespace Callavo
             sp.m_polylines.Add(poly);
           }
 
-          else if (ConvertCurveToPolyline(item, stitchLen) is PolylineCurve nurcurve)
+          else if (ConvertCurveToPolyline(item, stitchLen) is PolylineCurve polylineCurve)
           {
-            nurcurve.Transform(tr);
-            sp.m_polylines.Add(nurcurve.ToPolyline());
+            polylineCurve.Transform(tr);
+            sp.m_polylines.Add(polylineCurve.ToPolyline());
           }
         }
       }
@@ -105,8 +105,7 @@ namespace Callavo
       // close the polyline.
       if (curve.IsClosed)
         lst.Add(curve.PointAtEnd);
-      var nurcurve = new PolylineCurve(lst);
-      return nurcurve;
+      return new PolylineCurve(lst);
     }
 
     public class HoleInfo

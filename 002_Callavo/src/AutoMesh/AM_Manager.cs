@@ -532,10 +532,10 @@ namespace AutoMesh
                 foreach (Curve c in segments)
                 {
                     Point3d pt = c.PointAt(c.Domain.Mid);
-                    double openness = 1.0;
+                    double maxDistance = 1.0;
                     // A boundary segment is taken as part of the bevel only if its midpoint lies
                     // within 1.0 of the bevel curve. The other segment is the rest of the loop.
-                    if (curve.ClosestPoint(pt, out var t1, openness))
+                    if (curve.ClosestPoint(pt, out var t1, maxDistance))
                     {
                         closest_segments.Add(c);
                     }
@@ -1305,10 +1305,9 @@ namespace AutoMesh
 
                             foreach (AM_CurveSecondary cs in rgn_info.m_PuffyBorders)
                             {
-                                AM_CurveSecondary i = cs;
                                 // Only bands whose parent is this side are used to measure the
                                 // distance from the inner band edge.
-                                if (i.Parent == side && cs.Curve.ClosestPoint(
+                                if (cs.Parent == side && cs.Curve.ClosestPoint(
                                                 AM_Util.To3d(vtx.Coord), out double t))
                                 {
                                     Point3d bpt = cs.Curve.PointAt(t);
@@ -2528,9 +2527,9 @@ namespace AutoMesh
             }
 
             // 4: create supplemental vertices to fill holes created by red curves..
-            foreach(var idx123 in addedVertexes)
+            foreach(var added in addedVertexes)
             {
-                var t = idx123.Key;
+                var t = added.Key;
                 int[] connectedFaces = stitchMesh.TopologyEdges.GetConnectedFaces(
                         stitchMesh.TopologyEdges.GetEdgeIndex(t.Item1, t.Item2));
                 // Only edges with exactly one face are open and get a fill triangle.
@@ -2543,17 +2542,17 @@ namespace AutoMesh
                 Plane innerTriangle = new Plane(
                         stitchMesh.Vertices[t.Item1],
                         stitchMesh.Vertices[t.Item2],
-                        stitchMesh.Vertices[idx123.Value]);
+                        stitchMesh.Vertices[added.Value]);
 
                 // The fill triangle is wound to match the neighbouring face, using the sign of the
                 // normals' dot product.
                 if (Vector3d.Multiply(outerTriangle.Normal, innerTriangle.Normal) < 0)
                 {
-                    stitchMesh.Faces.AddFace(t.Item1, idx123.Value, t.Item2);
+                    stitchMesh.Faces.AddFace(t.Item1, added.Value, t.Item2);
                 }
                 else
                 {
-                    stitchMesh.Faces.AddFace(t.Item1, t.Item2, idx123.Value);
+                    stitchMesh.Faces.AddFace(t.Item1, t.Item2, added.Value);
                 }
             }
 
