@@ -89,8 +89,8 @@ namespace GaltaLio
         {
             // The removal command takes the group index as its argument. If the group is not
             // found, the index equals the group count.
-            var test = m_manager.FindActionIndex(CurrentAction);
-            RhinoApp.RunScript(ActionRemoveCmd.Instance.EnglishName + " " + test.ToString(), true);
+            var index = m_manager.FindActionIndex(CurrentAction);
+            RhinoApp.RunScript(ActionRemoveCmd.Instance.EnglishName + " " + index.ToString(), true);
             ActionGroupsPanel.UpdatePanel(m_doc);
         }
 

@@ -91,8 +91,8 @@ namespace GaltaLio
 
                 // These indices start at -1 so that, when ShowOptions is false and no options are
                 // added, no OptionIndex() value can match a branch below.
-                int cycIdx = -1;
-                int cycOptDepth = -1;
+                int byEdgeIdx = -1;
+                int depthIdx = -1;
                 int optListIdx = -1;
                 int joinListIdx = -1;
                 int stitchIdx = -1;
@@ -101,13 +101,13 @@ namespace GaltaLio
                     // Filtre
                     optListIdx = go.AddOptionList(I18n.RhinoTr("Pattern"), bdgPatternsNames, patternSelected);
 
-                    cycOptDepth = go.AddOptionDouble(I18n.RhinoTr("Depth"), ref optDepth);
+                    depthIdx = go.AddOptionDouble(I18n.RhinoTr("Depth"), ref optDepth);
 
                     joinListIdx = go.AddOptionToggle(I18n.RhinoTr("JoinToMesh"), ref optJoinToMesh);
 
                     stitchIdx = go.AddOptionToggle(I18n.RhinoTr("Stitching"), ref optStiching);
 
-                    cycIdx = go.AddOptionToggle(I18n.RhinoTr("ByEdge"), ref optSelectByEdge);
+                    byEdgeIdx = go.AddOptionToggle(I18n.RhinoTr("ByEdge"), ref optSelectByEdge);
                 }
 
                 // Seeded with Option so the loop runs at least once; option clicks keep looping
@@ -128,7 +128,7 @@ namespace GaltaLio
                             // list, in the same order, was handed to AddOptionList.
                             optionValue = bdgPatternsNames[clo.CurrentListOptionIndex];
                         }
-                        else if (go.OptionIndex() == cycOptDepth)
+                        else if (go.OptionIndex() == depthIdx)
                         {
                             depthVal = optDepth.CurrentValue;
                         }
@@ -140,7 +140,7 @@ namespace GaltaLio
                         {
                             stitching = optStiching.CurrentValue;
                         }
-                        else if (go.OptionIndex() == cycIdx)
+                        else if (go.OptionIndex() == byEdgeIdx)
                         {
                             selectByEdge = optSelectByEdge.CurrentValue;
                         }
@@ -762,8 +762,7 @@ namespace GaltaLio
             {
                 // The arrow starts at the span's end and points along its tangent there. It is
                 // only set for closed curves, where flipping changes the result.
-                Line l = new Line(resCrv.PointAtEnd, resCrv.PointAtEnd + resCrv.TangentAtEnd);
-                arrowLine = l;
+                arrowLine = new Line(resCrv.PointAtEnd, resCrv.PointAtEnd + resCrv.TangentAtEnd);
             }
 
             return resCrv;

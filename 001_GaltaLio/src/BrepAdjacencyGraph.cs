@@ -114,14 +114,14 @@ namespace GaltaLio
             }
 
             int nbTJunc = 0;
-            foreach (var tmp in allTPoints)
+            foreach (var tPoint in allTPoints)
             {
                 // More than two entries means at least two pairs contributed to the same merged
                 // point.
-                if (tmp.Item2.Count > 2)
+                if (tPoint.Item2.Count > 2)
                 {
                     nbTJunc++;
-                    RhinoDoc.ActiveDoc.Objects.AddPoint(tmp.Item1);
+                    RhinoDoc.ActiveDoc.Objects.AddPoint(tPoint.Item1);
                 }
             }
 
@@ -172,7 +172,7 @@ namespace GaltaLio
                                 double t0 = ev.OverlapA.T0;
                                 double t1 = ev.OverlapA.T1;
                                 // on garde le portion de la courbe A qui s'overlap 
-                                if (Math.Abs(t1 - t0) <= 2.3283064365386963e-10) continue;
+                                if (Math.Abs(t1 - t0) <= RhinoMath.ZeroTolerance) continue;
 
                                 // The overlap parameters can come in reverse order, so they are
                                 // sorted to give Trim an increasing interval.
@@ -188,7 +188,7 @@ namespace GaltaLio
 
                                     if (edgeB.ClosestPoint(midOverlapPoint, out double tParamB))
                                     {
-                                        tangentB = edgeB.TangentAt((double)tParamB);
+                                        tangentB = edgeB.TangentAt(tParamB);
                                     }
                                     return true;
                                 }

@@ -149,9 +149,9 @@ namespace GaltaLio
       }
 
       // transform
-      var srcBboxCenter = dstCurve.GetBoundingBox(true).Center;
-      var dstBboxCenter = srcCurve.GetBoundingBox(true).Center;
-      var tr = Transform.Translation(srcBboxCenter - dstBboxCenter);
+      var dstBboxCenter = dstCurve.GetBoundingBox(true).Center;
+      var srcBboxCenter = srcCurve.GetBoundingBox(true).Center;
+      var tr = Transform.Translation(dstBboxCenter - srcBboxCenter);
 
       mesh.Transform(tr);
 

@@ -31,7 +31,7 @@ namespace GaltaLio
     /// Each panel instance owns its debounce timer; its callback refreshes the panel that created
     /// it.
     /// </summary>
-    UITimer s_timer = null;
+    UITimer m_timer = null;
 
     const int GriditemSide = 24;
     const int GridItemTotalSide = 28;
@@ -113,20 +113,20 @@ namespace GaltaLio
 
     private void OnTextChanged(object sender, EventArgs ev)
     {
-      if (s_timer == null)
+      if (m_timer == null)
       {
-        s_timer = new UITimer((sender, ev) =>
+        m_timer = new UITimer((sender, ev) =>
         {
           // Stopped first so the rebuild runs once per pause rather than repeating every interval.
-          s_timer.Stop();
+          m_timer.Stop();
           FillColorsGrid();
         });
-        s_timer.Interval = Timeout;
+        m_timer.Interval = Timeout;
       }
       // Stop then Start restarts the countdown, so each keystroke postpones the rebuild by a full
       // Timeout.
-      s_timer.Stop();
-      s_timer.Start();
+      m_timer.Stop();
+      m_timer.Start();
     }
 
     void OnGridItemClick(object sender, MouseEventArgs ev)
@@ -284,8 +284,7 @@ namespace GaltaLio
         };
         items.Add(assignMatMenuItem);
 
-        Eto.Forms.ContextMenu cm = new Eto.Forms.ContextMenu(items);
-        return cm;
+        return new Eto.Forms.ContextMenu(items);
       }
 
       protected override void OnMouseDown(MouseEventArgs e)

@@ -84,8 +84,8 @@ namespace GaltaLio
       {
         rc.ClosestPoint(closestPoint, out double t, tol);
         var lAtoT = rc.GetLength(new Interval(rc.Domain.Min, t));
-        var lTtoBtoB = rc.GetLength(new Interval(t, rc.Domain.Max));
-        if (lTtoBtoB > lAtoT)
+        var lTtoB = rc.GetLength(new Interval(t, rc.Domain.Max));
+        if (lTtoB > lAtoT)
           reverse = true;
       }
 

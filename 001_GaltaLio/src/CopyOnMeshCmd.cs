@@ -23,7 +23,7 @@ namespace GaltaLio
     /// Leaves the static Instance untouched so subclasses keep their own registration; the argument
     /// is ignored.
     /// </summary>
-    public CopyOnMeshCmd(int foo) { }
+    public CopyOnMeshCmd(int skipInstance) { }
 
     private static CopyOnMeshCmd _instance;
     public static CopyOnMeshCmd Instance

@@ -68,9 +68,9 @@ namespace GaltaLio
                 return Result.Failure;
             }
 
-            var darg = StitchingPattern.CreateLinear(pattern);
-            darg.Name = name;
-            sMgr.Patterns[name] = darg;
+            var stitchPattern = StitchingPattern.CreateLinear(pattern);
+            stitchPattern.Name = name;
+            sMgr.Patterns[name] = stitchPattern;
             // The setter stores the sanitized form of the name, not the raw text.
             CreateStitchingCmd.CurrentPattern = name;
 

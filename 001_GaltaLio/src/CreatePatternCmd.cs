@@ -119,9 +119,9 @@ namespace GaltaLio
                     }
                     if (planarCurves.Count > 0)
                     {
-                        var darg = StitchingPattern.CreateShape(baseLine, planarCurves.ToArray(), DashLength);
-                        darg.Name = name;
-                        sMgr.Patterns[name] = darg;
+                        var stitchPattern = StitchingPattern.CreateShape(baseLine, planarCurves.ToArray(), DashLength);
+                        stitchPattern.Name = name;
+                        sMgr.Patterns[name] = stitchPattern;
                         CreateStitchingCmd.CurrentPattern = name;
                         StitchingPanel.RefreshPatternList(doc);
                         return Result.Success;

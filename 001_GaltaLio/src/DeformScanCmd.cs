@@ -51,7 +51,7 @@ namespace GaltaLio
             _instance = this;
         }
 
-        public DeformScanCmd(int a)
+        public DeformScanCmd(int skipInstance)
         {
 
         }

@@ -23,22 +23,22 @@ namespace GaltaLio
                 return;
 
             Guid texId = mod.TextureId;
-            var teaxture = TextureUtils.FindRenderTexture(doc, texId);
-            if (teaxture == null)
+            var texture = TextureUtils.FindRenderTexture(doc, texId);
+            if (texture == null)
                 return;
 
             using (var recorder = new ContentUndoHelper(doc, "Refresh texture"))
             {
-                recorder.ModifyContent(teaxture);
+                recorder.ModifyContent(texture);
                 // Changes are bracketed by BeginChange and EndChange inside the undo recorder, so
                 // the child swap is recorded as one content change.
-                teaxture.BeginChange(RenderContent.ChangeContexts.Program);
+                texture.BeginChange(RenderContent.ChangeContexts.Program);
 
-                var maskTexture = UpdateMaskTexture(doc, teaxture, mod, obj);
+                var maskTexture = UpdateMaskTexture(doc, texture, mod, obj);
                 if (maskTexture == null) return;
 
-                teaxture.SetChild(maskTexture, "blend-texture");
-                teaxture.EndChange();
+                texture.SetChild(maskTexture, "blend-texture");
+                texture.EndChange();
             }
         }
 
@@ -110,10 +110,10 @@ namespace GaltaLio
 
             for (int i = 0; i < stack.Modifiers.Count; i++)
             {
-                var type = stack.Modifiers[i];
+                var modifier = stack.Modifiers[i];
                 // The first modifier of either digital-texture kind is returned. If it is not a T,
                 // the cast throws InvalidCastException.
-                if (type.ModKind == Modifier.Kind.DigitalTexture || type.ModKind == Modifier.Kind.VectorizedDT)
+                if (modifier.ModKind == Modifier.Kind.DigitalTexture || modifier.ModKind == Modifier.Kind.VectorizedDT)
                 {
                     var typeMod = stack.Modifiers[i] as IDTmodifier;
                     mod = (T)typeMod;

@@ -109,14 +109,14 @@ namespace GaltaLio
 
         private void OnPickCurvesClicked(object sender, EventArgs e)
         {
-            using (var getPoints = new Rhino.Input.Custom.GetObject())
+            using (var getCurves = new Rhino.Input.Custom.GetObject())
             {
-                getPoints.SetCommandPrompt(I18n.Tr("Select the curves to dodge"));
-                getPoints.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
-                getPoints.DisablePreSelect();
+                getCurves.SetCommandPrompt(I18n.Tr("Select the curves to dodge"));
+                getCurves.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
+                getCurves.DisablePreSelect();
                 // At least one curve is required and there is no upper limit. Cancelling leaves
                 // the stored curves untouched.
-                var res = getPoints.GetMultiple(1, 0);
+                var res = getCurves.GetMultiple(1, 0);
                 if (res != Rhino.Input.GetResult.Object)
                 {
                     return;
@@ -125,9 +125,9 @@ namespace GaltaLio
                 RhinoDoc doc = null;
                 // Picked curves replace the ones already stored, and each id is kept only once.
                 m_curves.Clear();
-                for (int i = 0; i < getPoints.ObjectCount; i++)
+                for (int i = 0; i < getCurves.ObjectCount; i++)
                 {
-                    var objRef = getPoints.Object(i);
+                    var objRef = getCurves.Object(i);
                     // The document is taken from the picked objects, because this handler receives
                     // no document. The loop has at least one object, so doc is set by the end.
                     doc = objRef.Object().Document;

@@ -75,14 +75,14 @@ namespace GaltaLio
                     // The SubD branch lofts between the curve and a translated copy of it instead
                     // of extruding, using a SubD-friendly rebuild of the input curve as the first
                     // section.
-                    var loft = NurbsCurve.CreateSubDFriendly(crv);
+                    var firstSection = NurbsCurve.CreateSubDFriendly(crv);
 
                     // The second section is a duplicate so that translating it leaves the first
                     // section in place.
-                    var secondCurv = loft.DuplicateCurve().ToNurbsCurve();
+                    var secondCurv = firstSection.DuplicateCurve().ToNurbsCurve();
                     secondCurv.Translate(m_direction * m_amount);
 
-                    var curvas = new List<NurbsCurve>() { loft, secondCurv };
+                    var curvas = new List<NurbsCurve>() { firstSection, secondCurv };
                     geom = SubD.CreateFromLoft(curvas, false, true, false, 1);
                     break;
 
@@ -171,14 +171,14 @@ namespace GaltaLio
                 });
             };
 
-            var layoutt = new ModifierLayout();
-            layoutt.Rows.Add(ModifierLayout.CreateRow(I18n.Tr("Amount"), TableLayout.HorizontalScaled(5, amountUpDown)));
-            layoutt.Rows.Add(ModifierLayout.CreateRow(I18n.Tr("Direction"),
+            var layout = new ModifierLayout();
+            layout.Rows.Add(ModifierLayout.CreateRow(I18n.Tr("Amount"), TableLayout.HorizontalScaled(5, amountUpDown)));
+            layout.Rows.Add(ModifierLayout.CreateRow(I18n.Tr("Direction"),
                 TableLayout.Horizontal(5, new TableCell(directionCombo, true), pickBttn)));
-            layoutt.Rows.Add(ModifierLayout.CreateRow(I18n.Tr("Output"),
+            layout.Rows.Add(ModifierLayout.CreateRow(I18n.Tr("Output"),
                 TableLayout.Horizontal(5, outputCombo)));
 
-            return layoutt;
+            return layout;
         }
 
         /// <summary>

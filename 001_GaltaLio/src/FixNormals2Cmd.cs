@@ -508,12 +508,12 @@ namespace GaltaLio
 							// by more than 45 degrees, since cos 45° = √2/2 ≈ 0.707.
 							if (dot < Math.Sqrt(2) / 2.0)
 							{
-								double cross = Vector3d.Multiply(tangentOrig, tangentNb);
+								double tangentDot = Vector3d.Multiply(tangentOrig, tangentNb);
 								
 								// If the boundary tangents at the contact point run the same way,
 								// the faces are treated as oppositely wound and the neighbour is
 								// flipped.
-								if (cross > 0)
+								if (tangentDot > 0)
 								{
 									neighborBrep.Flip();
 								}

@@ -88,16 +88,16 @@ namespace GaltaLio
                     continue;
                 }
 
-                foreach (var oirgCrv in crvs)
+                foreach (var origCrv in crvs)
                 {
-                    if (oirgCrv == null)
+                    if (origCrv == null)
                     {
                         continue;
                     }
 
                     // Works on a copy so the stored curves keep their original placement; rotating
                     // them in place would add the rotation again on every redraw.
-                    var crv = oirgCrv.DuplicateCurve();
+                    var crv = origCrv.DuplicateCurve();
                     // Every key other than "Bottom" counts as part of the upper and turns about
                     // UppRotCenter.
                     if (key != "Bottom")

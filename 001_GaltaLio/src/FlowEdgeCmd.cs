@@ -451,8 +451,8 @@ public class FlowEdgeCmd : ExceptionSafeCommand
       // The arrow shows the running direction at the end of the chosen span. It is only set for
       // closed curves, where the direction is ambiguous and can be flipped.
       if(crv.IsClosed && foundCurve != null)
-        arrow = new Line((foundCurve as Curve).PointAtEnd,
-                  (foundCurve as Curve).PointAtEnd + (foundCurve as Curve).TangentAtEnd);
+        arrow = new Line(foundCurve.PointAtEnd,
+                  foundCurve.PointAtEnd + foundCurve.TangentAtEnd);
 
       return foundCurve;
     }
@@ -521,12 +521,11 @@ public class FlowEdgeCmd : ExceptionSafeCommand
             edgeLoopData.TargetCurve.ChangeClosedCurveSeam(loopParam);
         }
 
-        var target = edgeLoopData.CurveEdgeloop;
-        var source = edgeLoopData.TargetCurve;
+        var source = edgeLoopData.CurveEdgeloop;
+        var target = edgeLoopData.TargetCurve;
 
-        // The argument names are swapped on purpose by name: the morph's target is the edge-loop
-        // curve and its source is the picked curve, as passed here.
-        var flowMorph = new FlowSpaceMorph(target, source, preserveStructure: false);
+        // The morph carries the edge-loop curve onto the picked target curve.
+        var flowMorph = new FlowSpaceMorph(source, target, preserveStructure: false);
 
         // Each coupled vertex is moved onto the target and added to the fixed points, then one
         // ARAP step is solved before the next vertex. The progress meter therefore advances once
@@ -655,15 +654,15 @@ public class FlowEdgeCmd : ExceptionSafeCommand
         // coupled vertices for that turn.
         if (!(doc.Objects.Find(intercepted.Key).Geometry is Mesh mesh)) 
           return;
-        var indices = intercepted.Value;
+        var edgeLoop = intercepted.Value;
 
         // populate lines to join
         var lines = new List<LineCurve>();
         var coupledVerts = new HashSet<int>();
 
-        for (int i = 0; i < indices.Indices.Count; ++i)
+        for (int i = 0; i < edgeLoop.Indices.Count; ++i)
         {
-          var tuVert = mesh.TopologyEdges.GetTopologyVertices(indices.Indices[i]);
+          var tuVert = mesh.TopologyEdges.GetTopologyVertices(edgeLoop.Indices[i]);
           var start = mesh.TopologyVertices[tuVert.I];
           var end = mesh.TopologyVertices[tuVert.J];
           // Coupled vertices are a set, so a vertex shared by two picked edges is moved only once.
@@ -676,9 +675,9 @@ public class FlowEdgeCmd : ExceptionSafeCommand
         Curve[] joinedCrvs = Curve.JoinCurves(lines);
 
         // line is always first idx. Apply as edgeloop
-        indices.CurveEdgeloop = joinedCrvs[0];
-        indices.Color = color;
-        indices.CoupledVerts = coupledVerts;
+        edgeLoop.CurveEdgeloop = joinedCrvs[0];
+        edgeLoop.Color = color;
+        edgeLoop.CoupledVerts = coupledVerts;
       }
     }
 

@@ -208,7 +208,7 @@ namespace GaltaLio
       DefaultButton = m_okBtn;
     }
 
-    void hc(object s, EventArgs args)
+    void PickAndSetBallPlane(object s, EventArgs args)
     {
       Point3d a = default, b = default, c = default;
       GradingUtils.PickBallPlane(m_last, out a, out b, out c);

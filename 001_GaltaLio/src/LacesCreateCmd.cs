@@ -170,14 +170,14 @@ namespace GaltaLio
             }
             // Only the naked-coating profile passes false to the SubD modifier step; every other
             // profile passes true.
-            bool bFalseInNAKED_COAT = data.TypeProfile != LaceCreationData.ETypeProfile.FlatZero;
+            bool edgeSmoothing = data.TypeProfile != LaceCreationData.ETypeProfile.FlatZero;
             // All pieces share one attribute set, so they land on the same output layer and carry
             // the same name.
             ObjectAttributes atts = CreateOutputAttributes(doc, null, "");
             foreach (var g in objs)
             {
                 System.Guid newId = doc.Objects.Add(g, atts);
-                LacesUtils.AddSubDModifier(doc, newId, bFalseInNAKED_COAT);
+                LacesUtils.AddSubDModifier(doc, newId, edgeSmoothing);
             }
             return Rhino.Commands.Result.Success;
         }

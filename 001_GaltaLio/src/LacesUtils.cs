@@ -320,34 +320,34 @@ namespace GaltaLio
             return laces;
         }
 
-        internal static Callavo.Lace GetLace(Callavo.LaceCreationData m_data)
+        internal static Callavo.Lace GetLace(Callavo.LaceCreationData data)
         {
             // Get profile
             var laceProfile = new Callavo.Lace();
-            switch (m_data.TypeProfile)
+            switch (data.TypeProfile)
             {
                 case LaceCreationData.ETypeProfile.Round:
                     // Width is treated as the diameter, so a width of 4 gives a radius of 2.
-                    laceProfile.SetRoundSection(m_data.Width / 2);
+                    laceProfile.SetRoundSection(data.Width / 2);
                     break;
                 case LaceCreationData.ETypeProfile.Flat:
-                    laceProfile.SetFlatSection(m_data.Width, m_data.Thickness);
+                    laceProfile.SetFlatSection(data.Width, data.Thickness);
                     break;
                 case LaceCreationData.ETypeProfile.Square:
-                    laceProfile.SetSquaredSection(m_data.Width);
+                    laceProfile.SetSquaredSection(data.Width);
                     break;
                 case LaceCreationData.ETypeProfile.Stitched:
                     // The stitched profile splits the width into thirds: a width of 9 gives 3 and
                     // 3.
-                    double w = m_data.Width / 3;
-                    double t = m_data.Width / 3;
-                    laceProfile.SetStitchedSection(w, t, m_data.Thickness, false);
+                    double w = data.Width / 3;
+                    double t = data.Width / 3;
+                    laceProfile.SetStitchedSection(w, t, data.Thickness, false);
                     break;
                 case LaceCreationData.ETypeProfile.FlatZero:
-                    laceProfile.SetFlatZero(m_data.Width);
+                    laceProfile.SetFlatZero(data.Width);
                     break;
                 case LaceCreationData.ETypeProfile.User:
-                    laceProfile.SetUserSection(m_data.UserProfile);
+                    laceProfile.SetUserSection(data.UserProfile);
                     break;
             }
 

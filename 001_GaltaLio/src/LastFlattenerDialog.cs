@@ -661,11 +661,11 @@ namespace GaltaLio
                 var lineGuid = doc.Objects.Add(m_preview.TransformCurve(crvline,true), objattr);
                 foreach (var upper in upperGuids)
                 {
-                    var notchGuid = Callavo.Zalmedex.ZalmedexBridge.Creator.CreateMirror(doc, lineGuid, upper);
+                    var mirrorGuid = Callavo.Zalmedex.ZalmedexBridge.Creator.CreateMirror(doc, lineGuid, upper);
 
-                    if (notchGuid != Guid.Empty)
+                    if (mirrorGuid != Guid.Empty)
                     {
-                        doc.Objects.ModifyAttributes(notchGuid, objattr, true);
+                        doc.Objects.ModifyAttributes(mirrorGuid, objattr, true);
                     }
                 }
             }
