@@ -35,7 +35,7 @@ namespace GaltaLio
         private Scrollable m_scrollContainer = new Scrollable();
         private Button m_addActionBttn = new Button {Width = -1};
         private Button m_refreshBttn = new Button {Width = k_buttonWidth};
-        private Button m_stopBtn = new Button {Width = 24, Height = 24};
+        private Button m_stopBtn = new Button {Width = k_buttonWidth, Height = 24};
 
         public ActionGroupsPanel(RhinoDoc doc)
         {

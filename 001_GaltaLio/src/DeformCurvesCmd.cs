@@ -223,7 +223,7 @@ namespace GaltaLio
     internal override BaseOptions CreateOptions()
     {
       // Helper mesh edge length, default 2, limited to 0 through 1e8.
-      var edgeLen = new OptionDouble(Settings.GetDouble(EdgeLenKey, 2.0), 0, 1e8);
+      var edgeLen = new OptionDouble(Settings.GetDouble(EdgeLenKey, DefaultEdgeLen), 0, 1e8);
 
       var usingMesh = new OptionToggle(Settings.GetBool(MeshModeKey, true),
         I18n.RhinoTr("Weighted"), I18n.RhinoTr("Mesh"));

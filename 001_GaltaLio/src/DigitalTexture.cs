@@ -192,7 +192,7 @@ namespace GaltaLio
             }
 
             var imageView = new ImageView {
-                Size = new Eto.Drawing.Size(145, 145),
+                Size = new Eto.Drawing.Size(DTmodifierUtils.PreviewSize, DTmodifierUtils.PreviewSize),
                 Image = GetPreview(dig_tex),
             };
 
@@ -202,12 +202,12 @@ namespace GaltaLio
                 ToolTip = I18n.Tr("Regenerate mask"),
             };
 
-            var ScaleLabel = new Label { Text = I18n.Tr("Scale"), Width = 55 };
-            controls.SubDUpDown = new NumericStepper { Width = 75, Value = m_subdivisions, Increment = 1, MinValue = 0, DecimalPlaces = 0 };
-            var ExportSubdLabel = new Label { Text = I18n.Tr("Export"), Width = 55 };
-            controls.ExportSubdUpDown = new NumericStepper { Width = 75, Value = m_exportSubds, Increment = 1, MinValue = 0, DecimalPlaces = 0 };
-            var HeightLabel = new Label { Text = I18n.Tr("Height"), Width = 55 };
-            var WhiteLabel = new Label { Text = I18n.Tr("White"), Width = 55 };
+            var ScaleLabel = new Label { Text = I18n.Tr("Scale"), Width = DTmodifierUtils.LabelWidth };
+            controls.SubDUpDown = new NumericStepper { Width = DTmodifierUtils.TextboxWidth, Value = m_subdivisions, Increment = 1, MinValue = 0, DecimalPlaces = 0 };
+            var ExportSubdLabel = new Label { Text = I18n.Tr("Export"), Width = DTmodifierUtils.LabelWidth };
+            controls.ExportSubdUpDown = new NumericStepper { Width = DTmodifierUtils.TextboxWidth, Value = m_exportSubds, Increment = 1, MinValue = 0, DecimalPlaces = 0 };
+            var HeightLabel = new Label { Text = I18n.Tr("Height"), Width = DTmodifierUtils.LabelWidth };
+            var WhiteLabel = new Label { Text = I18n.Tr("White"), Width = DTmodifierUtils.LabelWidth };
 
 
             var openFolderBttn = new ImageButton {
@@ -359,12 +359,12 @@ namespace GaltaLio
         {
             if (tex is null)
             {
-                var errBmp = new Bitmap(145, 145, PixelFormat.Format24bppRgb);
+                var errBmp = new Bitmap(DTmodifierUtils.PreviewSize, DTmodifierUtils.PreviewSize, PixelFormat.Format24bppRgb);
                 using (Graphics graphic = new Graphics(errBmp))
                 {
-                    graphic.FillRectangle(Brushes.Black, new RectangleF(0, 0, 145, 145));
+                    graphic.FillRectangle(Brushes.Black, new RectangleF(0, 0, DTmodifierUtils.PreviewSize, DTmodifierUtils.PreviewSize));
                     Eto.Drawing.SizeF fontSize = graphic.MeasureString(new Eto.Drawing.Font("Arial", 7, FontStyle.None, FontDecoration.None), I18n.Tr("Preview not available"));
-                    graphic.DrawText(new Eto.Drawing.Font("Arial", 7, FontStyle.None, FontDecoration.None), Colors.White, (145 - fontSize.Width) * 0.5f, ((145 - fontSize.Height) * 0.5f), I18n.Tr("Preview not available"));
+                    graphic.DrawText(new Eto.Drawing.Font("Arial", 7, FontStyle.None, FontDecoration.None), Colors.White, (DTmodifierUtils.PreviewSize - fontSize.Width) * 0.5f, ((DTmodifierUtils.PreviewSize - fontSize.Height) * 0.5f), I18n.Tr("Preview not available"));
                 }
                 return errBmp;
             }

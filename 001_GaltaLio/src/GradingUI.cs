@@ -84,7 +84,7 @@ namespace GaltaLio
       res.BallPickBtn = new Button()
       {
         Image = Resources.PickIcon,
-        Width = 23
+        Width = CommonUtils.IconButtonWidth
       };
 
       res.TargetLenLbl = (Label)I18n.Tr("Target length:");
