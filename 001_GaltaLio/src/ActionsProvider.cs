@@ -20,8 +20,7 @@ namespace GaltaLio
         {
             if (CreationDelegates.ContainsKey(actionKind))
             {
-                var act = CreationDelegates[actionKind]();
-                return act;
+                return CreationDelegates[actionKind]();
             }
             return null;
         }

@@ -46,8 +46,7 @@ namespace GaltaLio
             ArchivableDictionary dict = archive.ReadDictionary();
             if (dict.ContainsKey("mesh"))
             {
-                Guid mesh = dict.GetGuid("mesh", this.Mesh);
-                this.Mesh = mesh;
+                this.Mesh = dict.GetGuid("mesh", this.Mesh);
             }
             this.Degree = dict.GetInteger("degree", this.Degree);
             this.Style = (CurveKnotStyle) dict.GetInteger("knotstyle", (int) this.Style);

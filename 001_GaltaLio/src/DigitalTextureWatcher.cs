@@ -102,8 +102,7 @@ namespace GaltaLio
         /// </summary>
         static double GetNewScaleValue(double oldScale)
         {
-            var y = System.Math.Sign(oldScale) * (System.Math.Abs(oldScale) * 0.1 + 1);
-            return y;
+            return System.Math.Sign(oldScale) * (System.Math.Abs(oldScale) * 0.1 + 1);
         }
 
         public static void Write(this IDTmodifier mod, Rhino.Collections.ArchivableDictionary dict)

@@ -101,8 +101,7 @@ namespace GaltaLio
             Vector3f dir = Vector3f.XAxis;
             if (Dir == Direction.Y) dir = Vector3f.YAxis;
             else if (Dir == Direction.Z) dir = Vector3f.ZAxis;
-            Mesh displacedMesh = MeshUtils.DisplaceMeshOnDirection(input, tex, dir, amount, baseline);
-            return displacedMesh;
+            return MeshUtils.DisplaceMeshOnDirection(input, tex, dir, amount, baseline);
         }
 
         private DropDown CreateTextureDropdown(RhinoDoc doc)

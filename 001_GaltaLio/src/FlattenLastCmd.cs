@@ -396,14 +396,14 @@ namespace GaltaLio
 
                     // The edge is looked up in both vertex orders. Pairs that do not share a mesh
                     // edge are skipped, so gaps are possible where the curve crosses a face.
-                    int id = (int)mesh.TopologyEdges.GetEdgeIndex(topoVert1, topoVert2);
+                    int id = mesh.TopologyEdges.GetEdgeIndex(topoVert1, topoVert2);
                     if (id != -1)
                     {
                         edgesId.Add(id);
                     }
                     else
                     {
-                        id = (int)mesh.TopologyEdges.GetEdgeIndex(topoVert2, topoVert1);
+                        id = mesh.TopologyEdges.GetEdgeIndex(topoVert2, topoVert1);
                         if (id != -1)
                         {
                             edgesId.Add(id);

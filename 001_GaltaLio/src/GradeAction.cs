@@ -272,9 +272,7 @@ namespace GaltaLio
         /// </summary>
         private void OnSizeChanged(RhinoDoc doc, GradingUI ui)
         {
-            var current = m_currentSize;
-            var target = m_targetSize;
-            var res = GetTargetMeasures(m_style, current, target, m_gradingData.OriginLength, m_gradingData.OriginPerimeter);
+            var res = GetTargetMeasures(m_style, m_currentSize, m_targetSize, m_gradingData.OriginLength, m_gradingData.OriginPerimeter);
             if (res.IsValid)
             {
                 m_targetLength = Math.Round(res.X, 2);

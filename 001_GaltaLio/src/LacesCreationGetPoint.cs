@@ -257,9 +257,8 @@ namespace GaltaLio
 
                     // Entries may be null and are skipped; pieces are drawn as wires only.
                     var curPieces = schemaBuilder.CreateLacePieces(laceProfile, m_data.PiecesInContraints, m_data.JointPieces);
-                    foreach (var p in curPieces)
+                    foreach (var piece in curPieces)
                     {
-                        var piece = p;
                         if (piece != null)
                         {
                             e.Display.DrawMeshWires(piece, Color.Black, 2);

@@ -258,7 +258,7 @@ namespace GaltaLio
 				{
 					for (int i = 0; i < m_data.CornerConstraints.Count; i++)
 					{
-						var lc = m_data.CornerConstraints[i] as LacesConstraint;
+						var lc = m_data.CornerConstraints[i];
 						if (i == m_indexEditCorner)
 							e.Display.DrawPoint(lc.GetLocation(), PointStyle.RoundSimple, Color.Black, Color.White, 6, 1, 0, 0, true, true);
 						else
@@ -291,7 +291,7 @@ namespace GaltaLio
 
 						for (int i = 0; i < m_data.CornerConstraints.Count; i++)
 						{
-							var lc = m_data.CornerConstraints[i] as LacesConstraint;
+							var lc = m_data.CornerConstraints[i];
 							int pixRadius = 5;
 							double worldScal;
 							// The 5-pixel pick radius is turned into a world distance at the

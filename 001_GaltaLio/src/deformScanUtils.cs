@@ -205,8 +205,7 @@ namespace GaltaLio
             // If the two vectors are parallel the cross product is zero, so the rotation has no
             // usable axis.
             Vector3d axis = Vector3d.CrossProduct(vectOriginal, vectTarget);
-            Transform transform = Transform.Rotation(angle, axis, firstPointTarget);
-            return transform;
+            return Transform.Rotation(angle, axis, firstPointTarget);
         }
 
         internal static Mesh DeformMesh(Mesh originalMesh, MeshGenerationData data, bool samplesAsVertices, Dictionary<Point3d, Point3d> mapping, bool rigenerate = false)
