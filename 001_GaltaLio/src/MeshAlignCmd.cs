@@ -51,23 +51,23 @@ namespace GaltaLio
                 go.AcceptNothing(false);
                 go.GeometryFilter = ObjectType.Mesh;
 
-                OptionToggle percentageDensityOption = new OptionToggle(ImprovePosition, "False", "True");
-                int percenctageDensityOptionIndex = go.AddOptionToggle("ImprovePosition", ref percentageDensityOption);
-                OptionToggle absoluteDensityOption = new OptionToggle(ImproveRotation, "False", "True");
-                int absoluteDensityOptionIndex = go.AddOptionToggle("ImproveRotation", ref absoluteDensityOption);
+                OptionToggle improvePositionOption = new OptionToggle(ImprovePosition, "False", "True");
+                int improvePositionOptionIndex = go.AddOptionToggle("ImprovePosition", ref improvePositionOption);
+                OptionToggle improveRotationOption = new OptionToggle(ImproveRotation, "False", "True");
+                int improveRotationOptionIndex = go.AddOptionToggle("ImproveRotation", ref improveRotationOption);
 
                 GetResult res = go.Get();
                 // Toggling an option writes the static flag at once and prompts again; the loop
                 // exits on any non-option result.
                 while (res == Rhino.Input.GetResult.Option)
                 {
-                    if (go.OptionIndex() == percenctageDensityOptionIndex)
+                    if (go.OptionIndex() == improvePositionOptionIndex)
                     {
-                        ImprovePosition = percentageDensityOption.CurrentValue;
+                        ImprovePosition = improvePositionOption.CurrentValue;
                     }
-                    else if (go.OptionIndex() == absoluteDensityOptionIndex)
+                    else if (go.OptionIndex() == improveRotationOptionIndex)
                     {
-                        ImproveRotation = absoluteDensityOption.CurrentValue;
+                        ImproveRotation = improveRotationOption.CurrentValue;
                     }
 
                     res = go.Get();

@@ -161,21 +161,21 @@ namespace GaltaLio
         filename = PresetFileName;
       }
       var def = new BrepMeshingUtils(source.m_breps, source.m_groups);
-      var paccade = new BrepMeshingUtils(source.m_breps, source.m_groups);
+      var coarsePreset = new BrepMeshingUtils(source.m_breps, source.m_groups);
 
       // The two built-in presets differ only in maximum edge length, 1.0 against 2.0.
-      paccade.MeshingTolerance = def.MeshingTolerance =
+      coarsePreset.MeshingTolerance = def.MeshingTolerance =
           0.1;
       def.MeshingMaxEdge = 1.0;
-      paccade.MeshingMaxEdge = 2.0;
-      paccade.MeshingMinEdge = def.MeshingMinEdge = 0.2;
-      paccade.JoinMeshes = def.JoinMeshes = true;
-      paccade.JoinTolerance = def.JoinTolerance = 0.1;
-      paccade.Mode = def.Mode = JoinMode.Selection;
+      coarsePreset.MeshingMaxEdge = 2.0;
+      coarsePreset.MeshingMinEdge = def.MeshingMinEdge = 0.2;
+      coarsePreset.JoinMeshes = def.JoinMeshes = true;
+      coarsePreset.JoinTolerance = def.JoinTolerance = 0.1;
+      coarsePreset.Mode = def.Mode = JoinMode.Selection;
       // Presets are keyed by translated name, so a saved preset with the same name replaces a
       // built-in one.
       pRet[I18n.Tr("Edge 1 mm")] = def;
-      pRet[I18n.Tr("Edge 2 mm")] = paccade;
+      pRet[I18n.Tr("Edge 2 mm")] = coarsePreset;
       if (!File.Exists(filename))
         return pRet;
       string pString = File.ReadAllText(filename);

@@ -332,7 +332,7 @@ namespace GaltaLio
 
         m_dc.PickResult.SetToDefault();
 
-        var context = NewMethod();
+        var context = CreatePickContext();
         context.View = e.Viewport.ParentView;
         context.PickStyle = PickStyle.PointPick;
         Transform xform = e.Viewport.GetPickTransform(e.WindowPoint);
@@ -345,7 +345,7 @@ namespace GaltaLio
         m_dc.PickGumball(context, this);
       }
 
-      private static PickContext NewMethod()
+      private static PickContext CreatePickContext()
       {
         return new PickContext();
       }

@@ -39,8 +39,8 @@ namespace GaltaLio
                 getMesh.AddOptionToggle(I18n.RhinoTr("ShrinkwrapShape"), ref shrinkwrapShape);
 
                 // Initial strategy index 2 is "Both". The value is not stored between runs.
-                int listArcOption = 2;
-                int listOptionIdx = getMesh.AddOptionList((string)I18n.RhinoTr("Strategy"), new string[] { (string)I18n.RhinoTr("Shrinkwrap"), (string)I18n.RhinoTr("MarchingCubes"), (string)I18n.RhinoTr("Both") }, listArcOption);
+                int strategyIndex = 2;
+                int listOptionIdx = getMesh.AddOptionList((string)I18n.RhinoTr("Strategy"), new string[] { (string)I18n.RhinoTr("Shrinkwrap"), (string)I18n.RhinoTr("MarchingCubes"), (string)I18n.RhinoTr("Both") }, strategyIndex);
 
                 GetResult gotMesh = GetResult.Option;
 
@@ -50,7 +50,7 @@ namespace GaltaLio
                     gotMesh = getMesh.Get();
                     if (gotMesh == GetResult.Option && getMesh.OptionIndex() == listOptionIdx)
                     {
-                        listArcOption = getMesh.Option().CurrentListOptionIndex;
+                        strategyIndex = getMesh.Option().CurrentListOptionIndex;
                     }
                 }
 
@@ -63,7 +63,7 @@ namespace GaltaLio
                 // newMesh begins as the selected mesh, so strategy 1 remeshes the original
                 // geometry directly.
                 Mesh newMesh = mesh;
-                switch (listArcOption)
+                switch (strategyIndex)
                 {
                     case 0:
                         newMesh = mesh.ShrinkWrap(voxelSize.CurrentValue, shrinkwrapShape.CurrentValue);

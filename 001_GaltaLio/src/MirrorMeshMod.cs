@@ -242,9 +242,9 @@ namespace GaltaLio
         m_mirrorAxis &= (~flag);
     }
 
-    internal void SetCutDirection(bool mirror, int flag)
+    internal void SetCutDirection(bool cut, int flag)
     {
-      if (mirror)
+      if (cut)
         m_cutAxis |= flag;
       else
         m_cutAxis &= (~flag);
@@ -257,10 +257,10 @@ namespace GaltaLio
       Refresh();
     }
 
-    void SetCutDirectionAndRefresh(RhinoDoc doc, bool mirror, int flag)
+    void SetCutDirectionAndRefresh(RhinoDoc doc, bool cut, int flag)
     {
       BeginEdit(doc);
-      SetCutDirection(mirror, flag);
+      SetCutDirection(cut, flag);
       Refresh();
     }
 

@@ -134,13 +134,8 @@ namespace GaltaLio
             Point3d pEnd = crv.PointAtEnd;
             Curve linear = new LineCurve(pStart, pEnd);
             double maxPullback;
-            double t1;
-            double tmp;
-            double t2;
-            double tmp2;
-            double tmp3;
             // Only the maximum distance is used; the parameter outputs are ignored.
-            Curve.GetDistancesBetweenCurves(crv, linear, tolerance, out maxPullback, out tmp, out tmp2, out t1, out tmp3, out t2);
+            Curve.GetDistancesBetweenCurves(crv, linear, tolerance, out maxPullback, out _, out _, out _, out _, out _);
             if(maxPullback < tolerance)
             {
                 crv = linear;

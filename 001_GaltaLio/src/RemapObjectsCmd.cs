@@ -261,7 +261,7 @@ namespace GaltaLio
         }
 
         var morph = new RemapperMorph(remapper);
-        var oldGeometries = new List<GeometryBase>(geometries.Count);
+        var remappedGeometries = new List<GeometryBase>(geometries.Count);
         
         for (var i = 0; i < geometries.Count; i++)
         {
@@ -270,14 +270,14 @@ namespace GaltaLio
           // to the result.
           if(morph.MorhpBrep(geometries[i]))
           {
-            oldGeometries.Add(geometries[i]);
+            remappedGeometries.Add(geometries[i]);
           }
           else
           {
             var transformedGeos = remapper.RemapGeo(geometries[i]);
             foreach (var g in transformedGeos)
             {
-              if(g!=null)oldGeometries.Add(g);
+              if(g!=null)remappedGeometries.Add(g);
             }
           }
           
@@ -303,7 +303,7 @@ namespace GaltaLio
           }
         }
 
-        return oldGeometries;
+        return remappedGeometries;
       }
       
     }

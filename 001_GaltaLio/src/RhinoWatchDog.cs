@@ -90,8 +90,8 @@ namespace GaltaLio
 
             if (e.CommandId == UndoCommandId || e.CommandId == RedoCommandId)
             {
-                var mtf = UndoTextureManager.Acquire();
-                mtf.LateRigenerateBitmap(e.Document);
+                var textureManager = UndoTextureManager.Acquire();
+                textureManager.LateRigenerateBitmap(e.Document);
             }
         }
 
@@ -119,8 +119,8 @@ namespace GaltaLio
             laces_manager?.DeleteObjects(e.ObjectId);
 
             // when deleted, make sure to remove section lines.
-            var tetc = Callavo.ToolingDrawerData.AcquireFromDoc(e.TheObject.Document);
-            tetc.RemoveSectionLine(e.ObjectId);
+            var toolingData = Callavo.ToolingDrawerData.AcquireFromDoc(e.TheObject.Document);
+            toolingData.RemoveSectionLine(e.ObjectId);
 
             // remove deleted piece in outliner
             var ags = ActionGroupsManager.Acquire(e.TheObject.Document);
@@ -187,13 +187,13 @@ namespace GaltaLio
         {
             // The handler removes itself after its first run, so act executes on exactly one idle
             // event. It must be declared before it is assigned so the lambda can refer to itself.
-            EventHandler? escopo = null;
-            escopo = (object o, EventArgs e) =>
+            EventHandler? handler = null;
+            handler = (object o, EventArgs e) =>
             {
                 act();
-                RhinoApp.Idle -= escopo;
+                RhinoApp.Idle -= handler;
             };
-            RhinoApp.Idle += escopo;
+            RhinoApp.Idle += handler;
         }
     }
 }

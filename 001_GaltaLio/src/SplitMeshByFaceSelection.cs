@@ -381,12 +381,12 @@ namespace GaltaLio
                     var crv = cir.ToNurbsCurve();
                     display.DrawCurve(crv, System.Drawing.Color.Magenta, 2);
 
-                    HashSet<int> containedFaces = GetFaceIndicesInsideBrushArea(Mesh, FaceSearchTree, meshPoint.Point, BrushSize, out var foundFaceVertexIndices, out var touchedFaceVertexIndeces);
-                    foreach (var pnts in foundFaceVertexIndices)
+                    HashSet<int> containedFaces = GetFaceIndicesInsideBrushArea(Mesh, FaceSearchTree, meshPoint.Point, BrushSize, out var containedFacePolygons, out var touchedFacePolygons);
+                    foreach (var pnts in containedFacePolygons)
                     {
                         display.DrawPolygon(pnts, System.Drawing.Color.FromArgb(130, System.Drawing.Color.Magenta), true);
                     }
-                    foreach (var pnts in touchedFaceVertexIndeces)
+                    foreach (var pnts in touchedFacePolygons)
                     {
                         display.DrawPolygon(pnts, System.Drawing.Color.FromArgb(110, System.Drawing.Color.Black), false);
                     }
@@ -416,7 +416,7 @@ namespace GaltaLio
         /// A face counts as contained only when every corner is inside the brush sphere. Every face
         /// whose box the sphere reaches is returned as touched, contained or not.
         /// </summary>
-        private static HashSet<int> GetFaceIndicesInsideBrushArea(Mesh mesh, RTree meshRtree, Point3d brushCenter, double brushRadius, out List<List<Point3d>> foundFaceVertexIndices, out List<List<Point3d>> touchedFaceVertexIndeces)
+        private static HashSet<int> GetFaceIndicesInsideBrushArea(Mesh mesh, RTree meshRtree, Point3d brushCenter, double brushRadius, out List<List<Point3d>> containedFacePolygons, out List<List<Point3d>> touchedFacePolygons)
         {
             List<List<Point3d>> containedFaces = new List<List<Point3d>>();
             List<List<Point3d>> touchedFaces = new List<List<Point3d>>();
@@ -466,8 +466,8 @@ namespace GaltaLio
                 }
                 touchedFaces.Add(currentPolygon);
             });
-            foundFaceVertexIndices = containedFaces;
-            touchedFaceVertexIndeces = touchedFaces;
+            containedFacePolygons = containedFaces;
+            touchedFacePolygons = touchedFaces;
             return containedFaceIndices;
         }
     }

@@ -845,7 +845,7 @@ namespace GaltaLio
                 if (isBrush)
                 {
                     var selRect = RectangleF.FromCenter(m_lastMousePos,
-                                new SizeF((float)UISettings.UvBrushRadius * 2, (float)UISettings.UvBrushRadius * 2));
+                                new SizeF(UISettings.UvBrushRadius * 2, UISettings.UvBrushRadius * 2));
 
                     if (m_mouseAction == MouseAction.BrushSelection || m_mouseAction == MouseAction.Warping)
                         g.FillEllipse(SelectionInternal, selRect);
@@ -1042,7 +1042,7 @@ namespace GaltaLio
 
         static void MergeSelectedVertices(List<UvUtils.MeshStorage> uvstorages)
         {
-            PointF directionAverage = new PointF(0, 0);
+            PointF averagePosition = new PointF(0, 0);
             float vertCount = 0.0f;
 
             foreach (var item in uvstorages)
@@ -1050,19 +1050,19 @@ namespace GaltaLio
                 foreach (int extremity in item.SelectedVerts)
                 {
                     vertCount++;
-                    directionAverage += new PointF(item.Uvs.Uvs[(extremity * 2)], item.Uvs.Uvs[(extremity * 2) + 1]);
+                    averagePosition += new PointF(item.Uvs.Uvs[(extremity * 2)], item.Uvs.Uvs[(extremity * 2) + 1]);
                 }
             }
 
             // All selected vertices across every storage collapse to their common average.
-            directionAverage /= vertCount;
+            averagePosition /= vertCount;
 
             foreach (var item in uvstorages)
             {
                 foreach (int extremity in item.SelectedVerts)
                 {
-                    item.Uvs.Uvs[(extremity * 2)] = directionAverage.X;
-                    item.Uvs.Uvs[(extremity * 2) + 1] = directionAverage.Y;
+                    item.Uvs.Uvs[(extremity * 2)] = averagePosition.X;
+                    item.Uvs.Uvs[(extremity * 2) + 1] = averagePosition.Y;
                 }
                 item.UpdatePins();
             }
@@ -1132,12 +1132,12 @@ namespace GaltaLio
         }
 
         /// <summary>
-        /// Every selected U is set to the average U, which forms a vertical line. The variable
-        /// named yAverage actually holds the U average here.
+        /// Every selected U is set to the average U, which forms a vertical line. xAverage holds
+        /// the U average.
         /// </summary>
         public static void StraightenSelectedVerticesAlongY(List<UvUtils.MeshStorage> uvstorages)
         {
-            float yAverage = 0.0f;
+            float xAverage = 0.0f;
             float vertCount = 0.0f;
 
             foreach (var item in uvstorages)
@@ -1145,17 +1145,17 @@ namespace GaltaLio
                 foreach (int extremity in item.SelectedVerts)
                 {
                     vertCount++;
-                    yAverage += item.Uvs.Uvs[(extremity * 2)];
+                    xAverage += item.Uvs.Uvs[(extremity * 2)];
                 }
             }
 
-            yAverage /= vertCount;
+            xAverage /= vertCount;
 
             foreach (var item in uvstorages)
             {
                 foreach (int extremity in item.SelectedVerts)
                 {
-                    item.Uvs.Uvs[(extremity * 2)] = yAverage;
+                    item.Uvs.Uvs[(extremity * 2)] = xAverage;
                 }
                 item.UpdatePins();
             }
@@ -1246,7 +1246,7 @@ namespace GaltaLio
                 if (mesh == null)
                     continue;
 
-                var meshObj = mesh.MeshGeometry;
+                var meshGeometry = mesh.MeshGeometry;
 
                 HashSet<int> selVertsContainer = new HashSet<int>();
 
@@ -1264,7 +1264,7 @@ namespace GaltaLio
                     vertexOffset += mshUvs.Vertices.Count;
                 }
 
-                var selEdgesContainer = MeshUtils.GetEdgesFromVertexSelection(meshObj, selVertsContainer);
+                var selEdgesContainer = MeshUtils.GetEdgesFromVertexSelection(meshGeometry, selVertsContainer);
 
                 dictToBeSelected[mesh.Id] = (selVertsContainer, selEdgesContainer);
             }

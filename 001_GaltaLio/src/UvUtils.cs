@@ -919,13 +919,13 @@ namespace GaltaLio
         public static void ReplaceUvs(RhinoDoc doc, RhinoObject obj, List<MeshStorage> uvmeshes)
         {
             var bakemesh = new Rhino.Geometry.Mesh();
-            UvInfoUserData oldUserdata = uvmeshes.Count > 0 ? uvmeshes[0].GetUserData() : null;
+            UvInfoUserData newUserData = uvmeshes.Count > 0 ? uvmeshes[0].GetUserData() : null;
             var channel = 1;
             var trafo = Transform.Identity;
 
             for (var i = 0; i < uvmeshes.Count; i++)
             {
-                oldUserdata?.AddPinned(uvmeshes[i].PinnedVerts);
+                newUserData?.AddPinned(uvmeshes[i].PinnedVerts);
                 channel = uvmeshes[i].Channel;
                 trafo = uvmeshes[i].StoredTrafo;
 
@@ -963,9 +963,9 @@ namespace GaltaLio
                 obj = doc.Objects.FindId(obj.Id);
             }
 
-            if (oldUserdata != null)
+            if (newUserData != null)
             {
-                UvInfoUserData.ReplaceUserData(obj, oldUserdata);
+                UvInfoUserData.ReplaceUserData(obj, newUserData);
             }
 
             obj.CommitChanges();
@@ -1030,11 +1030,11 @@ namespace GaltaLio
         public static bool IsComplicated(IEnumerable<RhinoObject> objs, bool fromRenderMesh, out string message, out string buttonStr)
         {
             var size = new List<RhinoObject>(objs).Count;
-            var disjoint = CountComponents(objs, fromRenderMesh, out var numFaces, out var textureCoords, out var vertices);
+            var disjoint = CountComponents(objs, fromRenderMesh, out var edgeCount, out var textureCoords, out var vertices);
 
             // These limits (100 parts, 100000 edges, 50000 vertices) only drive a warning; loading
             // still goes ahead.
-            if (disjoint > 100 || numFaces > 100000 ||
+            if (disjoint > 100 || edgeCount > 100000 ||
                 vertices > 50000)
             {
                 message = I18n.Tr("Selected meshes are complicated, loading them in\nthe UV editor may take some time");

@@ -66,13 +66,13 @@ namespace GaltaLio
             double weldThreshold = RhinoMath.ToRadians(m_angleThreshold);
 
             // Welding happens on a duplicate so the input mesh is left intact.
-            Mesh revertMesh = input.DuplicateMesh();
+            Mesh weldedMesh = input.DuplicateMesh();
 
-            revertMesh.Weld(weldThreshold);
+            weldedMesh.Weld(weldThreshold);
 
-            if (revertMesh == null) return input;
+            if (weldedMesh == null) return input;
 
-            return revertMesh;
+            return weldedMesh;
 
         }
 

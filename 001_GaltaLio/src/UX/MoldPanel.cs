@@ -96,12 +96,12 @@ namespace GaltaLio.UX
     void FillForm()
     {
       double tolerance;
-      bool openPanel;
+      bool split;
       MoldAngleAnalysisUtils.Direction selectedDirection;
       Vector3d customDir;
       bool showDirection;
       int selectedPattern;
-      MoldAngleAnalysisUtils.ReadSettings(GaltaLioPlugin.Instance.Settings, out tolerance, out openPanel, out selectedDirection, out customDir, out showDirection, out selectedPattern);
+      MoldAngleAnalysisUtils.ReadSettings(GaltaLioPlugin.Instance.Settings, out tolerance, out split, out selectedDirection, out customDir, out showDirection, out selectedPattern);
 
       MoldAnglesConduit.AngleTolerance = tolerance;
       MoldAngleAnalysisUtils.Patterns = MoldAngleAnalysisPattern.GetDefaultPatterns();
@@ -169,13 +169,13 @@ namespace GaltaLio.UX
 
     void UpdateAnalysis()
     {
-      // Every update rebuilds geometry instead of reusing what the previous analysis kept.
-      bool keepOldGeometry = false;
+      // Split view is off.
+      bool split = false;
       MoldAngleAnalysisUtils.UpdateAnalysis(
         m_doc,
         (MoldAngleAnalysisUtils.Direction)m_directionList.SelectedIndex,
         GetCustomDirection(),
-        keepOldGeometry,
+        split,
         m_showDirectionChk.Checked.GetValueOrDefault(),
         m_patternSet.SelectedIndex);
     }
@@ -234,12 +234,12 @@ namespace GaltaLio.UX
       UpdateAnalysis();
       if (m_analyzeBttn.Checked)
       {
-        bool keepOldGeometry = false;
+        bool split = false;
         MoldAngleAnalysisUtils.UpdateAnalysis(
           m_doc,
           (MoldAngleAnalysisUtils.Direction)m_directionList.SelectedIndex,
           GetCustomDirection(),
-          keepOldGeometry,
+          split,
           m_showDirectionChk.Checked.GetValueOrDefault(),
           m_patternSet.SelectedIndex);
 
@@ -260,12 +260,12 @@ namespace GaltaLio.UX
 
       if (on)
       {
-        bool keepOldGeometry = false;
+        bool split = false;
         MoldAngleAnalysisUtils.InitWithSelectedObjects(
           m_doc,
           (MoldAngleAnalysisUtils.Direction)m_directionList.SelectedIndex,
           GetCustomDirection(),
-          keepOldGeometry,
+          split,
           m_showDirectionChk.Checked.GetValueOrDefault(),
           m_patternSet.SelectedIndex);
       }
@@ -326,12 +326,12 @@ namespace GaltaLio.UX
 
     void StoreSettings()
     {
-      // The stored open-panel flag is always false from here.
-      bool openPanel = false;
+      // The stored split flag is always false from here.
+      bool split = false;
       MoldAngleAnalysisUtils.StoreSettings(
         GaltaLioPlugin.Instance.Settings,
         m_tolStepper.Value,
-        openPanel,
+        split,
         (MoldAngleAnalysisUtils.Direction)m_directionList.SelectedIndex,
         GetCustomDirection(),
         m_showDirectionChk.Checked.GetValueOrDefault(),
@@ -515,11 +515,11 @@ namespace GaltaLio.UX
         var item = e.Item as MoldAnglesItem;
         if (item == null)
         {
-          ((Eto.Forms.Panel)d).BackgroundColor = Eto.Drawing.Colors.Transparent;
+          d.BackgroundColor = Eto.Drawing.Colors.Transparent;
           return;
         }
 
-        ((Eto.Forms.Panel)d).BackgroundColor = Eto.Drawing.Color.FromArgb(item.Color.R, item.Color.G, item.Color.B, item.Color.A);
+        d.BackgroundColor = Eto.Drawing.Color.FromArgb(item.Color.R, item.Color.G, item.Color.B, item.Color.A);
       }
 
       protected override string OnGetIdentifier(CellEventArgs args)

@@ -78,11 +78,11 @@ namespace GaltaLio.UX
             m_conduit = new VertexGroupConduit(doc);
             m_conduit.Enabled = true;
 
-            if ((geometry as Mesh) is Mesh mesh)
+            if (geometry is Mesh mesh)
             {
                 m_conduit.Mesh = mesh;
             }
-            else if (geometry as SubD is SubD subd)
+            else if (geometry is SubD subd)
             {
                 m_conduit.SubD = subd;
             }
@@ -239,11 +239,11 @@ namespace GaltaLio.UX
 
             // The geometry is looked up again on every update, because the conduit's copy from
             // construction may no longer match the document object.
-            if ((geometry as Mesh) is Mesh mesh)
+            if (geometry is Mesh mesh)
             {
                 group.PerformSoftSelection(mesh, m_distanceSel.Value);
             }
-            else if (geometry as SubD is SubD subd)
+            else if (geometry is SubD subd)
             {
                 group.PerformSoftSelection(subd, m_distanceSel.Value);
             }
@@ -265,9 +265,9 @@ namespace GaltaLio.UX
             // objects are ignored, because only the entry for this object's id is read.
             this.PushPickButton((s, e) =>
             {
-                var curDT = CommonUtils.GetVerticesFromSubObject(I18n.Tr("Select vertices, edges or faces to add"), ObjectType.None);
+                var selection = CommonUtils.GetVerticesFromSubObject(I18n.Tr("Select vertices, edges or faces to add"), ObjectType.None);
 
-                if (curDT.TryGetValue(m_rhobj.Id, out HashSet<int> pieceSet))
+                if (selection.TryGetValue(m_rhobj.Id, out HashSet<int> pieceSet))
                 {
                     VertexGroup vg = m_vertexGroups.Groups[m_groupList.SelectedRow];
 
