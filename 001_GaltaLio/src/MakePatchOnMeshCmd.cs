@@ -300,12 +300,12 @@ namespace GaltaLio
             {
                 // The curve is pulled onto the support mesh so the split runs on a polyline lying
                 // on the surface.
-                PolylineCurve pCurve = data.Curve.PullToMesh(data.SupportMesh, (double)PullTolerance);
+                PolylineCurve pCurve = data.Curve.PullToMesh(data.SupportMesh, PullTolerance);
 
                 if (data.SplitComponents == null)
                 {
-                    Mesh[] splitResult = data.SupportMesh.SplitWithProjectedPolylines(new List<PolylineCurve>() { pCurve }, (double)SplitTolerance);
-                    data.SplitComponents = RemoveInvalidComponents(splitResult, pCurve, (double)MaxCurveDistance);
+                    Mesh[] splitResult = data.SupportMesh.SplitWithProjectedPolylines(new List<PolylineCurve>() { pCurve }, SplitTolerance);
+                    data.SplitComponents = RemoveInvalidComponents(splitResult, pCurve, MaxCurveDistance);
                     if (data.SplitComponents == null)
                     {
                         return null;
@@ -313,7 +313,7 @@ namespace GaltaLio
 
                     // With two components, the one judged inside the curve becomes the default
                     // patch.
-                    data.ComponentIndex = TryGetComponentInsideCurve(pCurve, data.SplitComponents, (double)TestLineLen);
+                    data.ComponentIndex = TryGetComponentInsideCurve(pCurve, data.SplitComponents, TestLineLen);
                 }
 
                 generatedMesh = data.SplitComponents[data.ComponentIndex];
@@ -340,7 +340,7 @@ namespace GaltaLio
             // Flattening onto world XY drops any leftover Z from the UV mapping, so the planar
             // mesher gets a flat outline.
             Curve onXYplane = Curve.ProjectToPlane(rectilinearUVs, Plane.WorldXY);
-            Mesh planarMesh = MeshUtils.CreatePlanarQuadMesh(onXYplane, edgeLen, (double)EdgeLenRemapper);
+            Mesh planarMesh = MeshUtils.CreatePlanarQuadMesh(onXYplane, edgeLen, EdgeLenRemapper);
             Mesh remapped = data.ToMeshRemapper.Remap(planarMesh);
 
             return remapped;

@@ -231,7 +231,7 @@ namespace GaltaLio
 
                 // For SubD objects the input is already a Mesh here, so BuildRenderMesh returns a
                 // Mesh and never takes its SubD branch.
-                var modMesh = BuildRenderMesh(rhObj.Document, (GeometryBase)mesh, false) as Mesh;
+                var modMesh = BuildRenderMesh(rhObj.Document, mesh, false) as Mesh;
                 // Stops at the first failure, so later entries of meshList stay null; callers must
                 // allow for null entries.
                 if (modMesh == null)

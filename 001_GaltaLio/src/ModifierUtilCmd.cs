@@ -425,10 +425,10 @@ namespace GaltaLio
             MultiResolutionMod mod = modifier as MultiResolutionMod;
             using( var getOption = new GetOption() )
             {
-                var strategyOpt = new OptionInteger( (int)mod.Strategy );
+                var strategyOpt = new OptionInteger( mod.Strategy );
                 getOption.AddOptionInteger( "Strategy", ref strategyOpt );
 
-                var subOpt = new OptionInteger( (int)mod.Subdivision );
+                var subOpt = new OptionInteger( mod.Subdivision );
                 getOption.AddOptionInteger( "Subdivision", ref subOpt );
 
                 var res = getOption.Get();
@@ -439,8 +439,8 @@ namespace GaltaLio
                     res = getOption.Get();
                 }
 
-                mod.Strategy = (int)strategyOpt.CurrentValue;
-                mod.Subdivision = (int)subOpt.CurrentValue;
+                mod.Strategy = strategyOpt.CurrentValue;
+                mod.Subdivision = subOpt.CurrentValue;
             }
         }
 
@@ -452,7 +452,7 @@ namespace GaltaLio
                 var smooth = new OptionToggle( mod.EdgeSmoothing, "No", "Yes" );
                 getOption.AddOptionToggle( "SmoothEdges", ref smooth );
 
-                var subOpt = new OptionInteger( (int)mod.Subdivision );
+                var subOpt = new OptionInteger( mod.Subdivision );
                 getOption.AddOptionInteger( "Subdivision", ref subOpt );
                 // Enum list options carry no ref holder, so their selection is applied inside the
                 // loop whenever that option is the one picked.
@@ -469,7 +469,7 @@ namespace GaltaLio
                 }
 
                 mod.EdgeSmoothing = smooth.CurrentValue;
-                mod.Subdivision = (int)subOpt.CurrentValue;
+                mod.Subdivision = subOpt.CurrentValue;
             }
         }
 
@@ -512,12 +512,12 @@ namespace GaltaLio
                 }
 
                 // Axis flags go in as 1, 2 and 4 for X, Y and Z.
-                mod.SetMirror( mirrorAxisX.CurrentValue, 1 );
-                mod.SetMirror( mirrorAxisY.CurrentValue, 2 );
-                mod.SetMirror( mirrorAxisZ.CurrentValue, 4 );
-                mod.SetCutDirection( cutAxisX.CurrentValue, 1 );
-                mod.SetCutDirection( cutAxisY.CurrentValue, 2 );
-                mod.SetCutDirection( cutAxisZ.CurrentValue, 4 );
+                mod.SetMirror( mirrorAxisX.CurrentValue, MirrorMeshMod.DirectionX );
+                mod.SetMirror( mirrorAxisY.CurrentValue, MirrorMeshMod.DirectionY );
+                mod.SetMirror( mirrorAxisZ.CurrentValue, MirrorMeshMod.DirectionZ );
+                mod.SetCutDirection( cutAxisX.CurrentValue, MirrorMeshMod.DirectionX );
+                mod.SetCutDirection( cutAxisY.CurrentValue, MirrorMeshMod.DirectionY );
+                mod.SetCutDirection( cutAxisZ.CurrentValue, MirrorMeshMod.DirectionZ );
                 mod.Weld = weld.CurrentValue;
                 mod.WeldTol = weldTol.CurrentValue;
                 mod.MergeTolerance = mergeTolerance.CurrentValue;
@@ -783,7 +783,6 @@ namespace GaltaLio
                 {
                     res = getOption.Get();
                 }
-                var prev = getOption.StringResult();
                 if( getOption.StringResult() == "Locator" )
                 {
                     getOption.Get();
@@ -1177,8 +1176,8 @@ namespace GaltaLio
                 modifierDt.Rotation = rotationOption.CurrentValue;
                 modifierDt.Black = blackOption.CurrentValue;
                 modifierDt.White = whiteOption.CurrentValue;
-                modifierDt.Subdivions = (int)subdivisionOption.CurrentValue;
-                modifierDt.ExportSubds = (int)exportSubdsOption.CurrentValue;
+                modifierDt.Subdivions = subdivisionOption.CurrentValue;
+                modifierDt.ExportSubds = exportSubdsOption.CurrentValue;
                 modifierDt.FadeAtBorders = fadeOption.CurrentValue;
                 modifierDt.FadeAmount = fadeAmountOption.CurrentValue;
                 modifierDt.PreviewMode = previewOption.CurrentValue;

@@ -463,10 +463,10 @@ namespace GaltaLio
 			// The button captions come from the stored ids, so a rebuilt UI shows the current
 			// picks.
 			m_sourceBtn.Text = CommonUtils.GetPickButtonText( doc, m_sourceId, I18n.Tr("Source") );
-			m_sourceBtn.Image = (Eto.Drawing.Image)Resources.PickIcon;
+			m_sourceBtn.Image = Resources.PickIcon;
 			m_sourceBtn.ImagePosition = ButtonImagePosition.Left;
 			m_targetBtn.Text = CommonUtils.GetPickButtonText( doc, m_targetId, I18n.Tr( "Target" ) );
-			m_targetBtn.Image = (Eto.Drawing.Image)Resources.PickIcon;
+			m_targetBtn.Image = Resources.PickIcon;
 			m_targetBtn.ImagePosition = ButtonImagePosition.Left;
 
 			m_sourceBtn.Click += OnPickMeshClicked;

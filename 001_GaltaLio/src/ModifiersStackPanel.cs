@@ -287,7 +287,7 @@ namespace GaltaLio
             // Display controls without any items
             Content = new TableLayout
             {
-                Spacing = new Size(3, 3),
+                Spacing = new Size(k_defaultSpacing, k_defaultSpacing),
                 Rows =
                 {
                     m_multiGbx,

@@ -208,8 +208,7 @@ namespace GaltaLio
 
         public static bool SetPrintWidth(RhinoDoc doc)
         {
-            var ret = false;
-            return ret;
+            return false;
         }
 
         /// <summary>

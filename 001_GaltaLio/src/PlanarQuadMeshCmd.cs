@@ -228,7 +228,7 @@ namespace GaltaLio
 
             Dictionary<Curve, CurveTransformData> objCurves = SortAndTransformCurves(crvs, doc.ModelAbsoluteTolerance);
 
-            OptionDouble edgeLength = new OptionDouble(Settings.GetDouble(EdgeLengthKey, (double)2));
+            OptionDouble edgeLength = new OptionDouble(Settings.GetDouble(EdgeLengthKey, 2.0));
 
             using (GetObject getCurves = new GetObject())
             using (PreviewConduit conduit = new PreviewConduit(doc))

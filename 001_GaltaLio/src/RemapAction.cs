@@ -266,7 +266,7 @@ namespace GaltaLio
             // shrink the cutoff. Example: with a mean of 2, a minimum of 10 and a level of 5, the
             // cutoff is max(2,10)*5 = 50.
             mean = Math.Max(mean, m_confidenceMin);
-            double thres = mean * (double)m_confidenceLevel;
+            double thres = mean * m_confidenceLevel;
 
             // The second pass snaps every vertex that moved farther than the cutoff back to its
             // original position. Vertices within the cutoff keep their remapped position.

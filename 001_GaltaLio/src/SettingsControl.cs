@@ -473,10 +473,10 @@ namespace GaltaLio
     {
       m_mainLayout = new TableLayout { Padding  = 20, Spacing  = new Size(5, 5) };
       
-      m_uvColorBox      = new GroupBox {Padding = 5, Text = Callavo.I18n.Tr("UV editing"),  Content = CreateUvEditSection()};
-      m_digTextureBox   = new GroupBox {Padding = 5, Text = Callavo.I18n.Tr("Tooling textures"),    Content = CreateDigitalTextureSection()};
-      m_flatteningGroup   = new GroupBox {Padding = 5, Text = "Last flattening options", Content = CreateFlatteningSection()};
-      m_miscBox     = new GroupBox {Padding = 5, Text = Callavo.I18n.Tr("Misc"),           Content = CreateMiscSection()};
+      m_uvColorBox      = new GroupBox {Padding = DefaultGroupBoxPadding, Text = Callavo.I18n.Tr("UV editing"),  Content = CreateUvEditSection()};
+      m_digTextureBox   = new GroupBox {Padding = DefaultGroupBoxPadding, Text = Callavo.I18n.Tr("Tooling textures"),    Content = CreateDigitalTextureSection()};
+      m_flatteningGroup   = new GroupBox {Padding = DefaultGroupBoxPadding, Text = "Last flattening options", Content = CreateFlatteningSection()};
+      m_miscBox     = new GroupBox {Padding = DefaultGroupBoxPadding, Text = Callavo.I18n.Tr("Misc"),           Content = CreateMiscSection()};
 
       m_mainLayout.Rows.Add(m_uvColorBox);
       m_mainLayout.Rows.Add(m_digTextureBox);
@@ -511,7 +511,7 @@ namespace GaltaLio
         Cells = { new Label { Text = Callavo.I18n.Tr("Handle circle") + ":" }, m_uvMovementCircleColorPck, new Label{Text = Callavo.I18n.Tr("Warping")+":"}, m_uvWarpColorPck, new TableCell(null, true) }
       });
 
-      var backgroundGroup = new GroupBox{Padding = 5, Text = Callavo.I18n.Tr("UV backgrounds")};
+      var backgroundGroup = new GroupBox{Padding = DefaultGroupBoxPadding, Text = Callavo.I18n.Tr("UV backgrounds")};
       var btnsLayout = TableLayout.Horizontal(5, m_addBtn, m_removeBtn, m_uvbgimageLbl, new TableCell(m_uvbgimageBox, true), m_uvbgBrowseBtn);
       
       // Only the Name column is editable. The Path column shows the dictionary key and expands to

@@ -371,8 +371,8 @@ namespace GaltaLio
 					new StackLayout
 					{
 						Orientation = Orientation.Horizontal,
-						Padding = new Padding(5),
-						Spacing = 5,
+						Padding = new Padding(ThisSpacing),
+						Spacing = ThisSpacing,
 						Items = { null, m_mergeBtn, m_editButton}
 					},
 				}

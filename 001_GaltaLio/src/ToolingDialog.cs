@@ -460,7 +460,7 @@ namespace GaltaLio
             while(GetSectionNames().Contains(s))
             {
                 char c = s[0];
-                int charVal = Convert.ToInt16(Convert.ToChar(c)) + 1;
+                int charVal = Convert.ToInt16(c) + 1;
                 s = Convert.ToChar(charVal).ToString();
             }
             lbl = s;

@@ -195,7 +195,7 @@ namespace GaltaLio.UX
             m_convertToSubD = new CheckBox() { Text = I18n.Tr("Convert to SubD") };
 
             m_pickLbl = new Label() { Text = I18n.Tr("Pick") };
-            m_pickSupportBttn = new Button() { Text = I18n.Tr("Support"), Image = (Image)Resources.PickIcon };
+            m_pickSupportBttn = new Button() { Text = I18n.Tr("Support"), Image = Resources.PickIcon };
 
             m_cancelBtn = new Button();
             m_okBtn = new Button();

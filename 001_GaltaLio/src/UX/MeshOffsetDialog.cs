@@ -421,7 +421,7 @@ namespace GaltaLio.UX
             m_clusterValueLbl.Text = m_clusterSlider.Value.ToString();
             // The slider range is 1 to 16, so the cluster parameter stays in that range when it is
             // set here.
-            m_data.ClusterParameter = (int)m_clusterSlider.Value;
+            m_data.ClusterParameter = m_clusterSlider.Value;
             m_conduit.Mesh = m_data.OffsetMesh(Tol);
             DeselectInCombo();
             m_doc.Views.Redraw();
