@@ -126,7 +126,7 @@ namespace GaltaLio
             Vector3d normal = Vector3d.ZAxis;
             GeometryBase surfGeometry;
             Guid surfObjectId;
-            if (LacesConstraintsCmd.GetClosestPoint(this.GeomObjects, e.CurrentPoint, out normal, out surfGeometry, out surfObjectId))
+            if (LacesUtils.GetClosestPoint(this.GeomObjects, e.CurrentPoint, out normal, out surfGeometry, out surfObjectId))
             {
               // The second radius is Radius + Offset/2. With the defaults (radius 2, offset 1)
               // that is 2.5.
@@ -154,7 +154,7 @@ namespace GaltaLio
             Vector3d normal = Vector3d.ZAxis;
             GeometryBase surfGeometry;
             Guid surfObjectId;
-            if (LacesConstraintsCmd.GetClosestPoint(this.GeomObjects, e.CurrentPoint, out normal, out surfGeometry, out surfObjectId))
+            if (LacesUtils.GetClosestPoint(this.GeomObjects, e.CurrentPoint, out normal, out surfGeometry, out surfObjectId))
             {
               e.Display.DrawPoint(e.CurrentPoint, Color.Black);
               e.Display.DrawLine(m_points[0].Item1, e.CurrentPoint, Color.Black);
@@ -165,7 +165,7 @@ namespace GaltaLio
             Vector3d normal = Vector3d.ZAxis;
             GeometryBase surfGeometry;
             Guid surfObjectId;
-            if (LacesConstraintsCmd.GetClosestPoint(this.GeomObjects, e.CurrentPoint, out normal, out surfGeometry, out surfObjectId))
+            if (LacesUtils.GetClosestPoint(this.GeomObjects, e.CurrentPoint, out normal, out surfGeometry, out surfObjectId))
             {
               e.Display.DrawPoint(e.CurrentPoint, Color.Black);
               e.Display.DrawLine(m_points[0].Item1, e.CurrentPoint, Color.Black);
@@ -462,7 +462,7 @@ namespace GaltaLio
                 Guid surfId;
                 // The bounding box centre must lie within the closest point tolerance of an
                 // accepted object, or no eyelet is made.
-                if (LacesConstraintsCmd.GetClosestPoint(constraintData.Geoms, pointOnCurve, out normalForClosestPoint, out surfGeometry, out surfId))
+                if (LacesUtils.GetClosestPoint(constraintData.Geoms, pointOnCurve, out normalForClosestPoint, out surfGeometry, out surfId))
                 {
                   // Negating the Y axis reverses the plane normal, so the eyelet plane faces the
                   // same way as the surface normal.
@@ -614,7 +614,7 @@ namespace GaltaLio
           if (get_rc == GetResult.Point)
           {
             Vector3d normalForClosestPoint = Vector3d.ZAxis;
-            if (!LacesConstraintsCmd.GetClosestPoint(constraintData.Geoms, cgp.Point(),out normalForClosestPoint,out geomForEye, out geomIdForEye))
+            if (!LacesUtils.GetClosestPoint(constraintData.Geoms, cgp.Point(),out normalForClosestPoint,out geomForEye, out geomIdForEye))
             {
               RhinoApp.WriteLine(I18n.Tr("The picked point has to be close to the surface"));
               get_rc = cgp.Get();
@@ -741,8 +741,9 @@ namespace GaltaLio
     }
 
     /// <summary>
-    /// Every object is tested and the nearest match within 1.0 model unit wins; the function
-    /// returns false when no object is within it.
+    /// Every object is tested, and a later match overwrites an earlier one, so the last object in
+    /// the list within tolerance wins. The function returns false when no object is within 1.0
+    /// model unit.
     /// </summary>
     internal static bool GetClosestPoint(List<RhinoObject> geoms,Point3d testPoint,out Vector3d normal,out GeometryBase surfGeometry, out Guid surfObjectId )
     {
@@ -754,7 +755,6 @@ namespace GaltaLio
         return false;
 
       double testToleranceClosestPoint = 1.0;
-      double bestDistance = double.MaxValue;
 
       for (int i = 0; i < geoms.Count; ++i)
       {
@@ -766,9 +766,8 @@ namespace GaltaLio
           Vector3d closestMeshNormal;
 
           // A result of -1 means no mesh face lies within the tolerance.
-          if (meshObj.ClosestPoint(testPoint, out closestPoint, out closestMeshNormal, testToleranceClosestPoint) != -1 && closestPoint.DistanceTo(testPoint) < bestDistance)
+          if (meshObj.ClosestPoint(testPoint, out closestPoint, out closestMeshNormal, testToleranceClosestPoint) != -1)
           {
-            bestDistance = closestPoint.DistanceTo(testPoint);
             normal = closestMeshNormal;
             surfGeometry = geometry;
             surfObjectId = geoms[i].Id;
@@ -782,10 +781,8 @@ namespace GaltaLio
           {
             // Surface.ClosestPoint has no distance limit, so the tolerance is applied here by
             // hand.
-            double dist = srf.PointAt(u, v).DistanceTo(testPoint);
-            if (dist < testToleranceClosestPoint && dist < bestDistance)
+            if (srf.PointAt(u, v).DistanceTo(testPoint) < testToleranceClosestPoint)
             {
-              bestDistance = dist;
               normal = srf.NormalAt(u, v);
               surfGeometry = geometry;
               surfObjectId = geoms[i].Id;
@@ -800,9 +797,8 @@ namespace GaltaLio
           ComponentIndex compIdx;
           double u, v;
           Vector3d srfNormal;
-          if (srf.ClosestPoint(testPoint, out closestPoint, out compIdx, out u, out v, testToleranceClosestPoint, out srfNormal) && closestPoint.DistanceTo(testPoint) < bestDistance)
+          if (srf.ClosestPoint(testPoint, out closestPoint, out compIdx, out u, out v, testToleranceClosestPoint, out srfNormal))
           {
-            bestDistance = closestPoint.DistanceTo(testPoint);
             normal = srfNormal;
             surfGeometry = geometry;
             surfObjectId = geoms[i].Id;
