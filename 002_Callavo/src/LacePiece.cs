@@ -137,11 +137,11 @@ namespace Callavo
       double curveLength = 0.0;
       for (int i = 0; i < m_samples.Count; i++)
       {
-        sampleLengthParameters[i] = curveLength;
         if (i > 0)
         {
           curveLength += m_samples[i].Location.DistanceTo(m_samples[i - 1].Location);
         }
+        sampleLengthParameters[i] = curveLength;
       }
       return sampleLengthParameters;
     }

@@ -183,11 +183,11 @@ namespace Callavo
       double currLenght = 0.0;
       for (int i = 0; i < m_samples.Count; i++)
       {
-        parameters[i] = currLenght;
         if (i > 0)
         {
           currLenght += m_samples[i].Location.DistanceTo(m_samples[i - 1].Location);
         }
+        parameters[i] = currLenght;
       }
       return parameters;
     }

@@ -89,11 +89,11 @@ namespace Callavo.Laces
             double acc = 0.0;
             for(int j=0; j<m_samples.Count; j++)
             {
-                length[j] = acc;
                 if (j > 0)
                 {
                     acc += m_samples[j].Location.DistanceTo(m_samples[j-1].Location);
                 }
+                length[j] = acc;
             }
 
             return length;
