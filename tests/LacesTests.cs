@@ -140,6 +140,8 @@ namespace Tests
             var openDoc = NewDocWithSupport(out var openMeshId);
             extremities = 1;
             RhinoApp.RunScript(Schema(openMeshId), false);
+            // Enter after one corner, then Enter again: nothing to bake, and no error.
+            Assert.DoesNotContain("Error while running command", GaltaLioHost.Run($"-_B_LacesOnSchema {openMeshId} _Enter 4,4,0 _Enter _Enter"));
             HeadlessEto.WindowShown -= pressOk;
 
             // Four corners and one eyelet halfway along each side, baked with the lace pieces.

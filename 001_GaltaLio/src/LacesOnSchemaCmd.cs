@@ -463,7 +463,7 @@ namespace GaltaLio
 		{
 			// Bakes the last preview: eyelet curves are registered in the laces object, pieces get
 			// a subdivision modifier, rings are added as they are.
-			if (m_lacesOnSchemaData == null || m_preview == null)
+			if (m_lacesOnSchemaData == null || m_preview == null || m_preview.Eyelets == null)
 				return;
 
 
