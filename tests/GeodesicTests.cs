@@ -104,6 +104,11 @@ namespace Tests
             // The isolines: the contours themselves, at the start, at each step and at the far corners.
             var levels = node.Out(0).Cast<PolylineCurve>().Select(p => Enumerable.Range(0, p.PointCount).Average(i => p.Point(i).DistanceTo(centre)) / step);
             Assert.Equal(new[] { 0, 1, 2, 3, 4, 4, 4, 4, 5 }, levels.Select(l => (int)Math.Round(l)));
+            // Solved again, then on the grid scaled twice about the start: same counts and start, new distances.
+            var big = Meshes.Grid(8);
+            big.Transform(Transform.Scale(centre, 2));
+            var first = node.Solve(Meshes.Grid(8), centre, 5).Solve(big, centre, 5).Out(1).Cast<PolylineCurve>().First();
+            Assert.Equal(2 * step, first.Point(0).DistanceTo(centre), 2);
         }
     }
 }

@@ -92,10 +92,11 @@ namespace LorneVia
             // and the next solve with a real hash rebuilds it once more.
             if (m_distanceManager != null) 
             {
-                // Example: 120 vertices, 200 faces and start (0,0,0) give "V120_F200::PT0,0,0".
+                // Example: 120 vertices, 200 faces and start (0,0,0) give "V120_F200::PT0,0,0::" and the
+                // vertex locations, so a moved or reshaped mesh rebuilds the map.
                 // The tolerance and step count are not part of the hash, so changing them reuses
                 // the map.
-                check_hash = "V" + mesh.Vertices.Count.ToString() + "_F" + mesh.Faces.Count.ToString() + "::PT" + startPt.ToString();
+                check_hash = "V" + mesh.Vertices.Count.ToString() + "_F" + mesh.Faces.Count.ToString() + "::PT" + startPt.ToString() + "::" + string.Join(";", mesh.Vertices);
             }
 
             //Check if we need to rebuild the distnace map
@@ -103,7 +104,7 @@ namespace LorneVia
             {
                 //Build the distance map
                 m_distanceManager = new Callavo.GeodesicDistanceManager();
-                var startPoints = new List<Point3d>() { mesh.Vertices[closestIdx]};
+                var startPoints = new List<Point3d>() { mesh.TopologyVertices[closestIdx]};
                 // Iteration cap passed to Build for the distance computation.
                 int itrLimit = 100000;
                 m_distanceManager.Build(mesh, cmMesh, startPoints, itrLimit);
