@@ -35,15 +35,14 @@ namespace GaltaLio
 			var process = Process.Start(info);
 
 			var result = new List<string>();
-			// Waits for exit before reading output, so output large enough to fill the pipe buffer
-			// can block both sides.
-			process.WaitForExit();
-
 			using (StreamReader reader = process.StandardOutput)
 			{
 				Regex regex = new Regex(@"(\d+)\.(\d+)\.(\d+)");
 
 				string stringResult = reader.ReadToEnd();
+				// The output is read to its end before waiting, so a listing larger than the pipe buffer
+				// cannot block the child.
+				process.WaitForExit();
 				MatchCollection matches = regex.Matches(stringResult);
 				for (int i = 0; i < matches.Count; i++)
 				{
