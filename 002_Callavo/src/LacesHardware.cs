@@ -165,7 +165,7 @@ namespace Callavo
               if (normal != Vector3d.Zero)
                 normalZ = normal;
 
-              pt += (m_lace.Thickness / 2) * normalZ;
+              pt = P + (m_lace.Thickness / 2) * normalZ;
               
             }
           }
