@@ -158,6 +158,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ResumingPreviewOnTheMultipleObjectsPanelSelectsTheObjectsAgain()
+        {
+            doc.Objects.Select(new[] { doc.Objects.Add(Meshes.Grid(1)), doc.Objects.Add(Meshes.Grid(1, 5)) });
+            var play = (Button)typeof(ModifiersStackPanel).GetField("m_solveMultiBtn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(new ModifiersStackPanel(doc));
+            play.PerformClick();   // pause
+            play.PerformClick();   // play
+            Assert.Equal(2, doc.Objects.GetSelectedObjects(false, false).Count());
+        }
+
+        [Fact]
         public void ArrayLaysTheCopiesOutAtItsDistances()
         {
             var id = doc.Objects.Add(Meshes.Grid(1));

@@ -258,8 +258,13 @@ namespace GaltaLio
             m_multiCurrIds.Clear();
             GroupBox dtGbx = null;
             List<IDTmodifier> dtMods;
-            // Only when shared digital-texture modifiers are found are the ids recorded and a
-            // texture group built. Otherwise dtGbx stays null and that row is left empty.
+            // update multi-objects stored ids
+            foreach (RhinoObject rhObj in objectsList)
+            {
+                m_multiCurrIds.Add(rhObj.Id);
+            }
+            // Only when shared digital-texture modifiers are found is a texture group built.
+            // Otherwise dtGbx stays null and that row is left empty.
             if (DigitalTexturesUtils.FindDigitalTexturesMods(objectsList, out dtMods))
             {
                 // rebuild UI
@@ -276,12 +281,6 @@ namespace GaltaLio
                     Text = I18n.Tr("Digital textures"), 
                     Content = ctrl
                 };
-
-                // update multi-objects stored ids
-                foreach (RhinoObject rhObj in objectsList)
-                {
-                    m_multiCurrIds.Add(rhObj.Id);
-                }
             }
 
             // Display controls without any items
