@@ -321,6 +321,23 @@ namespace Tests
         }
 
         [Fact]
+        public void FlowEdgeFlipsTheSubCurveOfAClosedTarget()
+        {
+            ExceptionSafeCommand.LicenseInitialized = true;
+            var doc = GaltaLioHost.NewDoc();
+            var grid = Meshes.Grid(6);
+            var id = doc.Objects.Add(grid);
+            var target = doc.Objects.Add(new PolylineCurve(new[] { new Point3d(6, 8, 0), new Point3d(0, 8, 0), new Point3d(0, 4, 0), new Point3d(6, 4, 0), new Point3d(6, 8, 0) }));
+            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
+            int before = doc.Objects.Count;
+
+            // Flipped, the span from 0,4 to 6,4 runs the long way round, over the top side.
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter SelectSubCurve=Yes {target} 0,4,0 Flip=Yes 6,4,0 _Enter", false);
+
+            Near(new Point3d(3, 8, 0), Added<Mesh>(doc, before).Vertices[24]);
+        }
+
+        [Fact]
         public void FlowEdgeFlowsTheLoopPickedOnTheFirstOfTwoPieces()
         {
             ExceptionSafeCommand.LicenseInitialized = true;

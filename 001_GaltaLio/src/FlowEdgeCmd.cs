@@ -339,7 +339,10 @@ public class FlowEdgeCmd : ExceptionSafeCommand
           SelCurveDynamicDraw(doc, e, curve, startParam, optionFlip.CurrentValue);
         };
         gpt.SetCommandPrompt(I18n.Tr("Please select the end of the curve"));
-        var providedEndParam = gpt.Get();
+        GetResult providedEndParam;
+        // Toggling Flip re-prompts for the end and flips the previewed span.
+        while ((providedEndParam = gpt.Get()) == GetResult.Option)
+        { };
 
         if (providedEndParam != GetResult.Point)
           return false;
