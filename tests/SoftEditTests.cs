@@ -115,6 +115,19 @@ namespace Tests
         }
 
         [Fact]
+        public void EditAlongNormalPushesTheGripsInOnADragDownTheScreen()
+        {
+            var id = doc.Objects.Add(Meshes.Grid(2));                                // normals along +Z
+            var obj = doc.Objects.FindId(id);
+            obj.GripsOn = true;
+            obj.GetGrips()[4].Select(true);
+
+            RhinoApp.RunScript("-_B_EditAlongNormal Action=Move 0,0,0 0,-1.5,0", false);   // down in the Top view
+
+            Assert.Equal(new Point3f(1, 1, -1.5f), MeshOf(id).Vertices[4]);
+        }
+
+        [Fact]
         public void EditAlongNormalExtrudesAnOpenRunOfBorderGripsIntoAWall()
         {
             var id = doc.Objects.Add(Meshes.Grid(2));

@@ -403,11 +403,11 @@ namespace GaltaLio
       Vector3d rayDir = sndPt - fstPt;
       Vector3d viewDir = rViwport.CameraTarget - rViwport.CameraLocation;
       viewDir.Unitize();
-      Vector3d right = rViwport.CameraUp;
+      Vector3d right = rViwport.CameraX;
       right.Unitize();
-      // Derived from the camera view and up vectors; used only as the reference direction for the
-      // angle test.
-      Vector3d up = Vector3d.CrossProduct(viewDir, right);
+      // Derived from the camera right and view vectors; used only as the reference direction for
+      // the angle test.
+      Vector3d up = Vector3d.CrossProduct(right, viewDir);
 
       // The plane gives a signed angle from 0 to 2π; angles between π/2 and 3π/2 mean a downward
       // drag, for example 180° flips the sign.
