@@ -82,6 +82,19 @@ namespace Tests
         }
 
         [Fact]
+        public void BlueprintGenJoiningByGroupDrawsAGroupedMesh()
+        {
+            var box = GaltaLioHost.AddSelected(doc, Box());
+            doc.Groups.Add(new[] { box });
+            var data = ToolingDrawerData.AcquireFromDoc(doc);
+            data.AutoJoin = true;
+            data.AutoJoinType = ToolingDrawerData.EAutoJoin.ByGroup;
+            GaltaLioHost.Run("-_B_BlueprintGen", w => ((Dialog)w).DefaultButton.PerformClick());
+
+            Assert.Equal(250, OnLayer("ToolingDraw::Views::TOP").Diagonal.Y, 6);
+        }
+
+        [Fact]
         public void BlueprintGenUnrollsALongitudinalSectionAlongItsLine()
         {
             GaltaLioHost.AddSelected(doc, Box());

@@ -1545,7 +1545,7 @@ namespace Callavo
     {
       if (geometries.Count > 0)
       {
-        var breps = Brep.JoinBreps(geometries.Cast<Brep>(), m_data.AutoJoinTol);
+        var breps = Brep.JoinBreps(geometries.OfType<Brep>(), m_data.AutoJoinTol);
 
         if (breps != null)
         {
