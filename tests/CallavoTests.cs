@@ -61,6 +61,20 @@ namespace Tests
         }
     }
 
+    public class CallavoDrawTests
+    {
+        [Fact]
+        public void ALeaderWithoutAStyleIsDrawnInTheDocumentsCurrentStyle()
+        {
+            var doc = Rhino.RhinoDoc.CreateHeadless(null);
+            var ids = new DrawContext(new DocAdapter(doc)).AddLeader("Toe", new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0) });
+            // The label sits one unit past the end, lifted by the current style's gap (0.25).
+            var label = (Rhino.Geometry.TextEntity)doc.Objects.FindId(ids.Last()).Geometry;
+            Assert.Equal("Toe", label.PlainText);
+            Assert.Equal(new Point3d(11, 0.25, 0), label.Plane.Origin);
+        }
+    }
+
     public class CallavoRecordTests
     {
         class Counter : IUndoRedo

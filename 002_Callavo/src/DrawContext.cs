@@ -467,10 +467,12 @@ namespace Callavo
             {
                 m_doc.SetCurrentDimStyle(ds.Name);
             }
+            // Without a style, the document's current one, which the label is written in, gives
+            // the scale and the gap.
+            ds = ds ?? (m_doc.RhinoDoc ?? RhinoDoc.ActiveDoc).DimStyles.Current;
 
             FontData savedFont = new FontData(m_FontData);
             FontData leaderFont = new FontData(m_FontData);
-            // ds is used without a null check here even though it defaults to null.
             leaderFont.FontHeight /= ds.DimensionScale;
             TextJustification savedJustification = m_Justification;
             SetFont(leaderFont);
