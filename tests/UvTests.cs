@@ -482,6 +482,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TransferFromAMeshWithoutUvsLeavesTheTargetsUvs()
+        {
+            var target = Textured(2, 0, 0.5f);
+            Callavo.TextureUtils.TransferUvs(Meshes.Grid(2), target, Callavo.TextureUtils.TransferMethod.Distance, 1);
+            Assert.Equal(9, target.TextureCoordinates.Count);
+            Assert.Equal(new Point2f(1, 1), target.TextureCoordinates[8]);
+        }
+
+        [Fact]
         public void UvTransferModifierTakesTheLocatorsUvs()
         {
             var doc = GaltaLioHost.NewDoc();

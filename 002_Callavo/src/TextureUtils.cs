@@ -248,12 +248,12 @@ namespace Callavo
     public static void TransferUvs(Mesh sourceMesh, Mesh destMesh, TransferMethod mode, double distance)
     {
       // Clearing first means every vertex without a hit ends up with UV (0, 0), and no old
-      // coordinates survive.
+      // coordinates survive; a transfer that fails puts the old ones back.
+      var oldUvs = destMesh.TextureCoordinates.ToArray();
       destMesh.TextureCoordinates.Clear();
       var transferUvData = new TransferUvsData(mode, sourceMesh, destMesh, distance);
       var executeSync = false;
-      if (TransferUvs(transferUvData, executeSync, out var newUvList, out var err))
-        destMesh.TextureCoordinates.AddRange(newUvList);
+      destMesh.TextureCoordinates.AddRange(TransferUvs(transferUvData, executeSync, out var newUvList, out var err) ? newUvList : oldUvs);
     }
 
 
