@@ -59,6 +59,18 @@ namespace Tests
         }
 
         [Fact]
+        public void CreateRunAgainAfterADepthChangeBuildsTheSameStripsAtTheNewDepth()
+        {
+            var pattern = BindingsDefaultPatterns.CreateDefaultPatterns()[BindingsDefaultPatterns.DefaultPatternName];
+            var builder = new BindingsMeshBuilder(0.001, 0.0172, pattern, new[] { Meshes.Grid(3), Meshes.Grid(3, 5) }, new[] { Border(3), Border(5) }) { JoinToMesh = false };
+            Assert.True(builder.Create());
+            builder.Depth = 2;
+            Assert.True(builder.Create());
+            Assert.Equal(12, builder.BindingsMeshes[0].Faces.Count);
+            Assert.Equal(2, builder.BindingsMeshes[0].GetBoundingBox(true).Max.Z, 3);
+        }
+
+        [Fact]
         public void PatternsRoundTripThroughBindingIOJsonAndArchive()
         {
             var source = RhinoDoc.CreateHeadless(null);

@@ -450,6 +450,7 @@ namespace Callavo
             for (int a = 0; a < 2; a++)
             {
                 var ptsConnection = m_ptsConnections[a];
+                ptsConnection.Clear();
                 Curve edgeCurve = m_edgeCurves[a];
                 // Each edge point is paired with the closest point on the other side's spline.
                 Curve splineCurve = m_splineCurves[a == 0 ? 1 : 0];
