@@ -112,6 +112,12 @@ namespace Tests
             Assert.Equal(5.1, box.Max.Y, 3);
             Assert.Equal(0.2, box.Max.Z, 3);
             Assert.DoesNotContain(stitch.Vertices, v => v.X > 5.001 && v.X < 6.999);
+            // Around the thread each quad spans one step of V, the quad that closes the tube too.
+            foreach (var f in stitch.Faces.Where(f => f.IsQuad))
+            {
+                var v = new[] { f.A, f.B, f.C, f.D }.Select(i => stitch.TextureCoordinates[i].Y).ToList();
+                Assert.InRange(v.Max() - v.Min(), 0, 0.2f);
+            }
         }
 
         [Fact]

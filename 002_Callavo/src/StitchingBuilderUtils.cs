@@ -49,7 +49,7 @@ namespace Callavo
            
             int segments = 8;
             double angleInc = 2 * Math.PI / segments;
-            int[,] indices = new int[2, segments];
+            int[,] indices = new int[2, segments + 1];
             double x;
             double xRatio = 0;
             if (stitching.Style == Stitching.EStyle.Rounded)
@@ -66,12 +66,13 @@ namespace Callavo
                 xRatio = perRadius / x;
             }
 
-            // V steps by 1/7, so the 8 rim vertices span [0,1] with no seam vertex repeated.
-            double incThreadDiam = 1 / (double)(segments - 1);
+            // V steps by 1/8; a ninth rim vertex repeats the first at V 1, so the tube's seam
+            // closes on it.
+            double incThreadDiam = 1 / (double)segments;
             for (int j = 0; j < 2; j++)
             {
                 Point3d pt = j == 0 ? p0 : p1;
-                for (int i = 0; i < segments; i++)
+                for (int i = 0; i <= segments; i++)
                 {
                     double angle = i * angleInc;
                     Vector3d v = stitching.ThreadDiam / 2 * Math.Cos(angle) * cs +
@@ -90,8 +91,8 @@ namespace Callavo
 
             for (int i = 0; i < segments; i++)
             {
-                // The modulo wraps the last quad back to the first rim vertex, closing the tube.
-                int i1 = (i + 1) % segments;
+                // The last quad ends on the seam vertex, closing the tube.
+                int i1 = i + 1;
                 int p00 = indices[0, i];
                 int p01 = indices[0, i1];
                 int p11 = indices[1, i1];
@@ -105,7 +106,7 @@ namespace Callavo
                 {
                     int countBorders = 4;
                     double borderIncType = xRatio / (countBorders - 1);
-                    int[,,] indices1 = new int[2, countBorders, segments];
+                    int[,,] indices1 = new int[2, countBorders, segments + 1];
                     // Three 30-degree steps sweep from the tube rim to the tip of a hemisphere.
                     double incAngleBorder = 0.5 * Math.PI / (countBorders - 1);
                     double incBorderRadius = stitching.ThreadDiam / 2;
@@ -118,7 +119,7 @@ namespace Callavo
                         // A single tip vertex serves as the pole shared by every ring.
                         int p0Unic = mesh.Vertices.Add(pt1 - useDirection * incBorderRadius * p0p1);
                         mesh.TextureCoordinates.Add(j == 0 ? 0 : 1, 0.5);
-                        for (int i = 0; i < segments; i++)
+                        for (int i = 0; i <= segments; i++)
                         {
                             double angle = i * angleInc;
                             for (int k = 0; k < countBorders; k++)
@@ -150,7 +151,7 @@ namespace Callavo
 
                     for (int i = 0; i < segments; i++)
                     {
-                        int i1 = (i + 1) % segments;
+                        int i1 = i + 1;
                         for (int j = 0; j < 2; j++)
                         {
                             for (int i3 = 0; i3 < countBorders - 1; i3++)
@@ -183,7 +184,7 @@ namespace Callavo
                 case Stitching.EStyle.Curved:
                 {
                     int countBorders = 3;
-                    int[,,] indices1 = new int[2, countBorders, segments];
+                    int[,,] indices1 = new int[2, countBorders, segments + 1];
 
                     double incAngleBorder = 0.5 * Math.PI / (countBorders - 1);
                     // The curved cap bends the thread down around a centre that lies below the
@@ -196,7 +197,7 @@ namespace Callavo
                         Point3d pt1 = pt + d - incBorderRadius * ptsNormal;
                         double useDirection = j == 0 ? 1 : -1;
 
-                        for (int i = 0; i < segments; i++)
+                        for (int i = 0; i <= segments; i++)
                         {
                             double angle = i * angleInc;
                             double r0 = stitching.ThreadDiam / 2 * Math.Cos(angle);
@@ -228,7 +229,7 @@ namespace Callavo
 
                     for (int i = 0; i < segments; i++)
                     {
-                        int i1 = (i + 1) % segments;
+                        int i1 = i + 1;
                         for (int j = 0; j < 2; j++)
                         {
                             for (int i3 = 0; i3 < countBorders - 1; i3++)
