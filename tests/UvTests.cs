@@ -482,6 +482,13 @@ namespace Tests
         }
 
         [Fact]
+        public void TransferUvsDialogShowsTheMethodItOpensWith()
+        {
+            using (var dialog = new TransferUvsDialog(Callavo.TextureUtils.TransferMethod.Topology, 5))
+                Assert.Equal("Topology based", dialog.Children.OfType<Eto.Forms.DropDown>().Single().SelectedValue?.ToString());
+        }
+
+        [Fact]
         public void TransferFromAMeshWithoutUvsLeavesTheTargetsUvs()
         {
             var target = Textured(2, 0, 0.5f);

@@ -52,10 +52,10 @@ namespace GaltaLio
 			// distance.
 			this.DefaultButton = m_okBtn;
 
-			// FillForm sets SelectedIndex before LocalizeForm adds the items, and before MapEvents
-			// hooks the change handler.
-			this.FillForm();
+			// LocalizeForm adds the items before FillForm selects one, and MapEvents hooks the
+			// change handler last.
 			this.LocalizeForm();
+			this.FillForm();
 			MapEvents();
 		}
 		#endregion
