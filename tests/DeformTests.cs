@@ -301,21 +301,27 @@ namespace Tests
             Assert.Equal(4, alongX ? mesh.Vertices[49].Y : mesh.Vertices[59].X, 3);
         }
 
-        [Fact]
-        public void FlowEdgeFlowsThePickedEdgeLoopOntoTheCurve()
+        /// <summary>Flows the edges of the row y = 3 of a 6 x 6 grid, picked as sub-objects, onto the target with
+        /// B_FlowEdge, typing the options before the target's id and the picks after it; returns the added mesh.</summary>
+        static Mesh FlowGridRowOnto(Curve targetCurve, string options = "", string picks = "")
         {
             ExceptionSafeCommand.LicenseInitialized = true;
             var doc = GaltaLioHost.NewDoc();
             var grid = Meshes.Grid(6);
             var id = doc.Objects.Add(grid);
-            var target = doc.Objects.Add(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
-            // The edges of the row y = 3, picked as sub-objects.
+            var target = doc.Objects.Add(targetCurve);
             var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {target} _Enter", false);
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {options}{target} {picks}_Enter", false);
 
-            var flowed = Added<Mesh>(doc, before);
+            return Added<Mesh>(doc, before);
+        }
+
+        [Fact]
+        public void FlowEdgeFlowsThePickedEdgeLoopOntoTheCurve()
+        {
+            var flowed = FlowGridRowOnto(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
             Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
             Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
         }
@@ -323,18 +329,10 @@ namespace Tests
         [Fact]
         public void FlowEdgeFlipsTheSubCurveOfAClosedTarget()
         {
-            ExceptionSafeCommand.LicenseInitialized = true;
-            var doc = GaltaLioHost.NewDoc();
-            var grid = Meshes.Grid(6);
-            var id = doc.Objects.Add(grid);
-            var target = doc.Objects.Add(new PolylineCurve(new[] { new Point3d(6, 8, 0), new Point3d(0, 8, 0), new Point3d(0, 4, 0), new Point3d(6, 4, 0), new Point3d(6, 8, 0) }));
-            var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
-            int before = doc.Objects.Count;
-
             // Flipped, the span from 0,4 to 6,4 runs the long way round, over the top side.
-            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter SelectSubCurve=Yes {target} 0,4,0 Flip=Yes 6,4,0 _Enter", false);
-
-            Near(new Point3d(3, 8, 0), Added<Mesh>(doc, before).Vertices[24]);
+            var flowed = FlowGridRowOnto(new PolylineCurve(new[] { new Point3d(6, 8, 0), new Point3d(0, 8, 0), new Point3d(0, 4, 0), new Point3d(6, 4, 0), new Point3d(6, 8, 0) }),
+                "SelectSubCurve=Yes ", "0,4,0 Flip=Yes 6,4,0 ");
+            Near(new Point3d(3, 8, 0), flowed.Vertices[24]);
         }
 
         [Fact]
