@@ -47,8 +47,21 @@ namespace Tests
             var mesh = Meshes.Grid(2);
             mesh.Append(Meshes.Grid(1, 10));
             mesh.Faces.ConvertQuadsToTriangles();
-            MeshUtils.ColorMesh(mesh, out int count);
+            var labels = MeshUtils.ColorMesh(mesh, out int count);
             Assert.Equal(2, count);
+            Assert.Equal(new[] { 0, 1 }, labels.Distinct());
+            // Quads count by all four corners.
+            MeshUtils.ColorMesh(Meshes.Grid(2), out int quadCount);
+            Assert.Equal(1, quadCount);
+        }
+
+        [Fact]
+        public void MeshesWithOtherFacesHaveNotTheSameTopology()
+        {
+            var fewer = Meshes.Grid(2);
+            fewer.Faces.DeleteFaces(new[] { 3 }, false);
+            Assert.False(MeshUtils.HaveSameTopology(fewer, Meshes.Grid(2)));
+            Assert.False(MeshUtils.HaveSameTopology(Meshes.Grid(2), fewer));
         }
 
         [Fact]

@@ -991,9 +991,8 @@ namespace Callavo
 
         public static bool HaveSameTopology(Mesh fst, Mesh snd)
         {
-            // Vertex counts are compared, but the face loop indexes snd with the face count of
-            // fst.
-            if (fst.Vertices.Count != snd.Vertices.Count)
+            // Vertex and face counts are compared first, so the face loop stays within snd.
+            if (fst.Vertices.Count != snd.Vertices.Count || fst.Faces.Count != snd.Faces.Count)
                 return false;
 
             for (var i = 0; i < fst.Faces.Count; i++)
@@ -1037,7 +1036,7 @@ namespace Callavo
                 {
                     var f = input.Faces[conn];
                     /*For each face, add the next face to the closed*/
-                    for (var i = 0; i < 3; i++)
+                    for (var i = 0; i < (f.IsQuad ? 4 : 3); i++)
                     {
                         if (f[i] == lastConnected + 1)
                             lastConnected++;
@@ -1061,6 +1060,7 @@ namespace Callavo
                             closed.Enqueue(i);
                             break;
                         }
+                            open.Add(i);
                     }
                 }
             }
