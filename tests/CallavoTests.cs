@@ -71,6 +71,11 @@ namespace Tests
             Assert.True(thick.IsClosed);
             var box = thick.GetBoundingBox(true);
             Assert.Equal(0.5, box.Max.Z - box.Min.Z, 3);
+            // Thickened downwards, the cap on the input's side faces up, out of the shell.
+            var down = MeshUtils.Thicken(Meshes.Grid(3), -0.5f, true);
+            var cap = Enumerable.Range(0, down.Faces.Count).Where(f => down.Faces.GetFaceCenter(f).Z == 0).ToList();
+            Assert.Equal(9, cap.Count);
+            Assert.All(cap, f => Assert.True(down.FaceNormals[f].Z > 0));
         }
     }
 

@@ -785,7 +785,8 @@ namespace Callavo
             var mesh = m.DuplicateMesh();
             // A negative amount flips the mesh and thickens by the absolute value, so the offset
             // side keeps outward-facing normals.
-            if (amount < 0 && flipWhenNegative)
+            var flipped = amount < 0 && flipWhenNegative;
+            if (flipped)
             {
                 mesh.Flip(true, true, true);
                 mesh.RebuildNormals();
@@ -859,12 +860,13 @@ namespace Callavo
             // Welding the separate wall quads joins their coincident corners.
             thickenedMesh.Weld(Math.PI);
             mesh.Append(thickenedMesh);
-            // The cap is a flipped copy of the untouched input m, which closes the side opposite
-            // the offset.
+            // The cap is a copy of the untouched input m, facing away from the offset side: flipped,
+            // unless the mesh was flipped above for a negative amount.
             if (cap)
             {
                 var bottom = m.DuplicateMesh();
-                bottom.Flip(true, true, true);
+                if (!flipped)
+                    bottom.Flip(true, true, true);
                 mesh.Append(bottom);
             }
 
