@@ -180,6 +180,12 @@ namespace Tests
             var offset = Added(doc, id).Single();
             Assert.Equal(16, offset.Vertices.Count);
             Assert.All(offset.Vertices, v => Assert.Equal(3f, v.Z, 3));
+            // A point on a vertex gives that vertex its own offset, whatever the points near it give.
+            doc.Objects.Select(id);
+            RhinoApp.RunScript("-_B_MeshOffset 1,1,2 1 2,1,2 0 _Enter", false);
+            var mesh = (Mesh)doc.Objects.Last().Geometry;
+            Assert.Equal(3f, mesh.Vertices[5].Z, 3);
+            Assert.Equal(2f, mesh.Vertices[6].Z, 3);
         }
 
         [Fact]

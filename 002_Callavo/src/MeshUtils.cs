@@ -1060,9 +1060,9 @@ namespace Callavo
                         if (componentIndex[i] < 0)
                         {
                             closed.Enqueue(i);
+                            open.Add(i);
                             break;
                         }
-                            open.Add(i);
                     }
                 }
             }
@@ -1361,10 +1361,13 @@ namespace Callavo
                 var q = t;
                 /*l[i]  = Dif( q[i] )*/
                 var l = p.DistanceTo(q);
-                // The weight is 1 / l^clusterParam. A point within tol of p keeps weight 1 rather
-                // than overflowing. With clusterParam 3, a point at distance 2 gets 0.125.
+                // The weight is 1 / l^clusterParam. A point within tol of p is weighted as if it were
+                // at tol, more than any farther point, rather than overflowing. With clusterParam 3, a
+                // point at distance 2 gets 0.125.
                 if (!RhinoMath.EpsilonEquals(l, 0, tol))
                     accDist *= Math.Pow(l, -clusterParam);
+                else
+                    accDist *= Math.Pow(tol, -clusterParam);
                 weightInv.Add(accDist);
             }
 
