@@ -95,6 +95,19 @@ namespace Tests
         }
 
         [Fact]
+        public void BlueprintGenDrawsTheSheetsGridAtTheDrawScale()
+        {
+            GaltaLioHost.AddSelected(doc, Box());
+            ToolingDrawerData.AcquireFromDoc(doc).DrawScale = 0.5;    // the A1 sheet drawn twice its size
+            Assert.DoesNotContain("Error", GaltaLioHost.Run("-_B_BlueprintGen", w => ((Dialog)w).DefaultButton.PerformClick()));
+
+            // Eight columns 210 wide and six rows 198 high, labelled in the middle of the border, 20 wide.
+            var labels = doc.Objects.Select(o => o.Geometry).OfType<TextEntity>().Where(t => t.PlainText == "H" || t.PlainText == "6").Select(t => t.Plane.Origin);
+            Assert.Equal(new[] { new Point3d(1575, 10, 0), new Point3d(1575, 1178, 0), new Point3d(10, 1089, 0), new Point3d(1672, 1089, 0) }, labels);
+            Assert.Equal(250, OnLayer("ToolingDraw::Views::TOP").Diagonal.Y, 6);
+        }
+
+        [Fact]
         public void BlueprintGenUnrollsALongitudinalSectionAlongItsLine()
         {
             GaltaLioHost.AddSelected(doc, Box());

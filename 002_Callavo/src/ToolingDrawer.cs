@@ -1015,12 +1015,12 @@ namespace Callavo
 
       // LAYOUTS
       m_drawSpace = new DrawSpaceManager();
-      m_drawSpace.SetRoot(paperSize, border);
       var mainLayerIndex = GetMainLayer(m_doc).Index;
 
       dc.SetLayer(GetEntitiesLayerIndex(LAYER_PAPERBORDERS));
 
       var rectPaper = new Rect2d(factor * paperSize.Left, factor * paperSize.Right, factor * paperSize.Bottom, factor * paperSize.Top);
+      m_drawSpace.SetRoot(rectPaper, factor * border);
       dc.AddRectangle(rectPaper);
 
       var area2 = rectPaper;
@@ -1033,8 +1033,8 @@ namespace Callavo
 
       // The small epsilon keeps an exact fit, such as 297 / 29.7, from rounding down to one
       // division too few.
-      var numDivsX = (int)(paperSize.Width / subDivWidth + 0.00001);
-      var numDivsY = (int)(paperSize.Height / subDivHeight + 0.00001);
+      var numDivsX = (int)(paperSize.Width / subDivSize.X + 0.00001);
+      var numDivsY = (int)(paperSize.Height / subDivSize.Y + 0.00001);
 
       var ll = new Point2d(rectPaper.Left, rectPaper.Bottom);
       var ul = new Point2d(rectPaper.Left, rectPaper.Top);
@@ -1056,14 +1056,14 @@ namespace Callavo
         if (i > 0)
           dc.AddLine(p1, p2);
 
-        dc.AddText(str, p1 + 0.5 * subDivWidth * new Vector2d(1, 0) + 0.5 * border * new Vector2d(0, 1));
+        dc.AddText(str, p1 + 0.5 * subDivWidth * new Vector2d(1, 0) + 0.5 * factor * border * new Vector2d(0, 1));
 
         var p3 = ul + (i * subDivWidth) * new Vector2d(1, 0);
         var p4 = p3 - (factor * border) * new Vector2d(0, 1);
         if (i > 0)
           dc.AddLine(p3, p4);
 
-        dc.AddText(str, p3 + 0.5 * subDivWidth * new Vector2d(1, 0) - 0.5 * border * new Vector2d(0, 1));
+        dc.AddText(str, p3 + 0.5 * subDivWidth * new Vector2d(1, 0) - 0.5 * factor * border * new Vector2d(0, 1));
       }
 
       for (int i = 0; i < numDivsY; i++)
@@ -1074,14 +1074,14 @@ namespace Callavo
           dc.AddLine(p1, p2);
 
         // Rows are numbered from 1, on both the left and the right edge.
-        dc.AddText((i + 1).ToString(), p1 + 0.5 * subDivHeight * new Vector2d(0, 1) + 0.5 * border * new Vector2d(1, 0));
+        dc.AddText((i + 1).ToString(), p1 + 0.5 * subDivHeight * new Vector2d(0, 1) + 0.5 * factor * border * new Vector2d(1, 0));
 
         var p3 = lr + (i * subDivHeight) * new Vector2d(0, 1);
         var p4 = p3 - (factor * border) * new Vector2d(1, 0);
         if (i > 0)
           dc.AddLine(p3, p4);
 
-        dc.AddText((i + 1).ToString(), p3 + 0.5 * subDivHeight * new Vector2d(0, 1) - 0.5 * border * new Vector2d(1, 0));
+        dc.AddText((i + 1).ToString(), p3 + 0.5 * subDivHeight * new Vector2d(0, 1) - 0.5 * factor * border * new Vector2d(1, 0));
       }
 
       // LAYOUT DATA
