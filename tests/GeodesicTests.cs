@@ -109,6 +109,10 @@ namespace Tests
             big.Transform(Transform.Scale(centre, 2));
             var first = node.Solve(Meshes.Grid(8), centre, 5).Solve(big, centre, 5).Out(1).Cast<PolylineCurve>().First();
             Assert.Equal(2 * step, first.Point(0).DistanceTo(centre), 2);
+            // Scaled to a tenth, the contours come closer than one unit apart and still make the paths.
+            var small = Meshes.Grid(8);
+            small.Transform(Transform.Scale(centre, 0.1));
+            Assert.Equal(0.1 * step, node.Solve(small, centre, 5).Out(1).Cast<PolylineCurve>().First().Point(0).DistanceTo(centre), 3);
         }
     }
 }

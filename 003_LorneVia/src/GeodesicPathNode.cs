@@ -144,11 +144,11 @@ namespace LorneVia
 
         /// <summary>
         /// Joins neighbouring contours into paths. Closed loops are spiralled together; open runs
-        /// are chained end to end. Returns null for missing input or an interval step below 1.
+        /// are chained end to end. Returns null for missing input or an interval step that is not positive.
         /// </summary>
         Polyline[] BuildPaths(Tuple<int,Polyline>[] lines, double intervalStep )
         {
-            if (lines == null || intervalStep < 1.0) return null;
+            if (lines == null || intervalStep <= 0.0) return null;
 
             List<Polyline> paths = new List<Polyline>();
            
