@@ -125,6 +125,12 @@ namespace Tests
             RhinoApp.RunScript("-_B_EditAlongNormal Action=Move 0,0,0 0,-1.5,0", false);   // down in the Top view
 
             Assert.Equal(new Point3f(1, 1, -1.5f), MeshOf(id).Vertices[4]);
+            // Enter at the base point takes the origin.
+            obj = doc.Objects.FindId(id);
+            obj.GripsOn = true;
+            obj.GetGrips()[4].Select(true);
+            RhinoApp.RunScript("-_B_EditAlongNormal Action=Move _Enter 0,-1,0", false);
+            Assert.Equal(new Point3f(1, 1, -2.5f), MeshOf(id).Vertices[4]);
         }
 
         [Fact]

@@ -89,14 +89,15 @@ namespace GaltaLio
           // Because we are always setting it
           res = gp.Get();
         }
-        // Only Cancel aborts; with AcceptNothing a Nothing result continues and the point read
-        // below is used as the base.
+        // Only Cancel aborts; with AcceptNothing a Nothing result continues with the origin as
+        // the base.
         if (res == GetResult.Cancel)
         {
           return Result.Nothing;
         }
 
-        fstPt = gp.Point();
+        if (res == GetResult.Point)
+          fstPt = gp.Point();
       }
       Color previewColor = ApplicationSettings.AppearanceSettings.FeedbackColor;
 
