@@ -313,10 +313,14 @@ namespace Tests
             var edges = string.Join(" ", Enumerable.Range(0, 6).Select(i => $"{id}:e{grid.TopologyEdges.GetEdgeIndex(21 + i, 22 + i)}"));
             int before = doc.Objects.Count;
 
-            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {options}{target} {picks}_Enter", false);
+            RhinoApp.RunScript($"-_B_FlowEdge {edges} _Enter {options}{target} {string.Format(picks, edges, target)}_Enter", false);
 
             return Added<Mesh>(doc, before);
         }
+
+        /// <summary>B_FlowEdge's saved settings, which outlast a run as Rhino's do.</summary>
+        static PersistentSettings FlowEdgeSettings => ((Rhino.Commands.Command)typeof(Rhino.Commands.Command)
+            .GetMethod("Find", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { "B_FlowEdge" })).Settings;
 
         [Fact]
         public void FlowEdgeFlowsThePickedEdgeLoopOntoTheCurve()
@@ -324,6 +328,31 @@ namespace Tests
             var flowed = FlowGridRowOnto(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)));
             Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
             Near(new Point3d(6, 4, 0), flowed.Vertices[27]);
+        }
+
+        [Fact]
+        public void FlowEdgeRunsTheSavedIterationCount()
+        {
+            var line = new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0));
+            var threeSteps = FlowGridRowOnto(line);
+            FlowEdgeSettings.SetInteger("flow_iterations", 1);
+            try
+            {
+                Assert.NotEqual(threeSteps.Vertices[10], FlowGridRowOnto(line).Vertices[10]);
+            }
+            finally { FlowEdgeSettings.SetInteger("flow_iterations", 3); }
+        }
+
+        [Fact]
+        public void FlowEdgeLetsTheEdgesOfAnAbortedSubCurvePickBePickedAgain()
+        {
+            try
+            {
+                // The start of the sub-curve is not given: the same edges are picked again, then the line from 1 to 5.
+                var flowed = FlowGridRowOnto(new LineCurve(new Point3d(0, 4, 0), new Point3d(6, 4, 0)), "SelectSubCurve=Yes ", "_Enter {0} _Enter {1} 1,4,0 5,4,0 ");
+                Near(new Point3d(3, 4, 0), flowed.Vertices[24]);
+            }
+            finally { FlowEdgeSettings.SetBool("selectsubcurve", false); }
         }
 
         [Fact]

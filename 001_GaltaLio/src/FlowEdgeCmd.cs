@@ -232,9 +232,16 @@ public class FlowEdgeCmd : ExceptionSafeCommand
                 if (optSelectCrv.CurrentValue)
                 {
                   // If the sub-curve pick fails or is aborted, this turn's edges are dropped
-                  // without being stored, and picking starts again.
+                  // without being stored, and picking starts again, with those edges free to pick.
                   if (!SelectSubCurve(doc, tempTargetCurve, out tempTargetCurve))
+                  {
+                    foreach (var edgeLoop in thisTurnPickedEdges)
+                    {
+                      selectedEdgesIndeces[edgeLoop.Key].RemoveAll(edgeLoop.Value.Indices.Contains);
+                      conduit.Edges.Remove(edgeLoop.Value);
+                    }
                     continue;
+                  }
                 }
 
                 // Every loop picked in the same turn follows the same target curve.
@@ -258,6 +265,8 @@ public class FlowEdgeCmd : ExceptionSafeCommand
         }
       }
       
+      // The option shows the saved count even when it is not touched, so the solver runs that.
+      m_iterations = optIterations.CurrentValue;
       foreach (KeyValuePair<Guid, FlowEdgeData> kvp in flowEdgeDict)
       {
         RhinoObject ro = doc.Objects.Find(kvp.Key);
